@@ -1,0 +1,206 @@
+using System;
+using System.Collections;
+using System.Threading.Tasks;
+
+namespace SshClient
+{
+  internal abstract partial class SshSession2 : HttpProxyConnection
+  {
+        /// <summary>
+        /// Looks up the channel named by the packet's channel field. An unknown id yields null only
+        /// when evj is set; otherwise it throws SshException 1023.
+        /// </summary>
+        private async Task<Channel> GetPacketChannelAsync(SftpPacket packet, bool accepted)
+        {
+            string text;
+            Channel Result;
+            text = packet.pS().ToString() ?? "";
+            if (!channels.ContainsKey(text))
+            {
+                if (evj)
+                {
+                    Result = null;
+                }
+                else
+                {
+                    string reason = "Received channel message with an invalid channel id.";
+                    throw new SshException(1023, reason);
+                }
+            }
+            else
+            {
+                Channel channel = (Channel)BufferPool.w(channels, text);
+                if (accepted)
+                {
+                    int reasonCode = packet.S();
+                    channel.i(reasonCode);
+                    // Disposes the channel only when its LN() value has fallen to zero or below,
+                    // the session is not ready, key exchange is complete and LE() holds. The
+                    // disposed channel is still returned to the caller.
+                    if (channel.LN() <= 0 && !isReady && IsKexComplete() && channel.LE())
+                    {
+                        await DisposeChannelAsync(channel).ConfigureAwait(continueOnCapturedContext: false);
+                    }
+                }
+                Result = channel;
+            }
+            return Result;
+        }
+
+        private async Task SendWindowAdjustAsync(Channel channel)
+        {
+            // Sends the difference between windowSize and LN() as message 93. For example, a
+            // windowSize of 131072 with LN() at 100000 sends 31072. That amount is passed to n()
+            // only after the send succeeds, so a failed send leaves the channel unchanged.
+            int num = windowSize - channel.LN();
+            SftpPacket packet = CreatePacket(93);
+            packet.rp(channel.Ld());
+            packet.rp(num);
+            await SendPacketAsync(packet).ConfigureAwait(continueOnCapturedContext: false);
+            channel.n(num);
+        }
+
+        private async Task SendEofToCurrentChannelAsync()
+        {
+            await SendEofAsync(GetChannel(nextChannelId.ToString() ?? "")).ConfigureAwait(continueOnCapturedContext: false);
+        }
+
+        private async Task CloseChannelStreamsAsync(Channel channel)
+        {
+            // Lh() is awaited first and only when evi is set; LA() always runs afterwards.
+            if (evi)
+            {
+                await channel.Lh().ConfigureAwait(continueOnCapturedContext: false);
+            }
+            await channel.LA().ConfigureAwait(continueOnCapturedContext: false);
+        }
+
+        private async Task RequestServiceAsync(string serviceName)
+        {
+            LogInfo("Requesting service: \"" + serviceName + "\".");
+            SftpPacket packet = CreatePacket(5);
+            packet.rA(serviceName);
+            // Sends message 5 and waits for message 6 as the reply, so the "accepted" log line is
+            // written only after that reply arrives.
+            await ProcessMessageAsync(packet, 6).ConfigureAwait(continueOnCapturedContext: false);
+            LogInfo("Service request \"" + serviceName + "\" accepted.");
+        }
+
+        private async Task SetChannelStateAsync(Channel channel, int state)
+        {
+            channel.ro(state);
+            await HandleChannelDataAsync(channel).ConfigureAwait(continueOnCapturedContext: false);
+            if (channel.Lk() > 0 && r() == 0)
+            {
+                // Clearing with & -2 removes bit 0 of the channel's flags and leaves every other
+                // bit as it was.
+                channel.rV(channel.Ls() & -2);
+                if (channel.LU())
+                {
+                    OnChannelOpened(channel);
+                }
+            }
+        }
+
+        private async Task SendPendingChannelDataAsync(Channel channel)
+        {
+            int m = 0;
+            // Walks the pending data in pieces no longer than maxPacketSize, advancing the offset
+            // m each time. It stops when U() returns zero or less, so empty pending data sends
+            // nothing.
+            while (m <= channel.x())
+            {
+                int num = channel.U(channel.x() - m, maxPacketSize);
+                if (num <= 0)
+                {
+                    break;
+                }
+                await SendChannelDataAsync(channel, channel.g(), m, num).ConfigureAwait(continueOnCapturedContext: false);
+                m += num;
+            }
+            // Passes the total sent to U(m) once after the loop, and only when something was
+            // actually sent.
+            if (m > 0)
+            {
+                channel.U(m);
+            }
+        }
+
+        private async Task FlushQueuedPacketsAsync(bool useFastPath)
+        {
+            // evz serializes flushing, so queued packets leave in queue order. The finally block
+            // releases it even when a write throws.
+            await evz.WaitAsync();
+            try
+            {
+                while (evr.J() > 0)
+                {
+                    if (!useFastPath)
+                    {
+                        await FlushAsync(evr.c(), 1).ConfigureAwait(continueOnCapturedContext: false);
+                        evr.b();
+                        continue;
+                    }
+                    byte[] array = evr.c();
+                    try
+                    {
+                        // The packet is removed from the queue before it is written. If the write
+                        // fails, that packet is not retried.
+                        evr.b();
+                        await WriteBufferAsync(array, array.Length).ConfigureAwait(continueOnCapturedContext: false);
+                        array = null;
+                    }
+                    catch (SshException ex2)
+                    {
+                        SshException ex3 = ex2;
+                        if (ex3.d() != 135)
+                        {
+                            throw ex3;
+                        }
+                        // Error code 135 from the write is rethrown as SshException 1130; any
+                        // other code is rethrown unchanged.
+                        throw new SshException(1130, "operation would block");
+                    }
+                }
+            }
+            finally
+            {
+                evz.Release();
+            }
+        }
+
+        private async Task ClearChannelFlagsAsync(int flagMode)
+        {
+            try
+            {
+                await evy.WaitAsync();
+                Task task = Task.Run((Func<Task>)GetCredentialsAsync);
+                IEnumerator enumerator = BufferPool.g(channels);
+                while (enumerator.MoveNext())
+                {
+                    Channel channel = (Channel)BufferPool.w(channels, enumerator.Current);
+                    switch (flagMode)
+                    {
+                        // Mode 1 clears bit 2 (& -5) and mode 2 clears bit 1 (& -3). Any other
+                        // mode clears nothing, but LU() is still checked for each channel.
+                        case 1:
+                            channel.rV(channel.Ls() & -5);
+                            break;
+                        case 2:
+                            channel.rV(channel.Ls() & -3);
+                            break;
+                    }
+                    if (channel.LU())
+                    {
+                        OnChannelOpened(channel);
+                    }
+                    channel = null;
+                }
+            }
+            finally
+            {
+                evy.Release();
+            }
+        }
+    }
+}

@@ -1,0 +1,204 @@
+using System;
+using System.IO;
+using System.Security;
+using System.Threading.Tasks;
+
+#pragma warning disable CS1591
+
+namespace SshClient
+{
+    internal sealed partial class SftpSession2 : ScpCommandBase
+    {
+        /// <summary>
+        /// Opens the file-transfer service on this channel, negotiates the protocol version and
+        /// reads the newline extension; isInitialized is set only after all of that succeeds.
+        /// </summary>
+        private async Task StartSftpSubsystemAsync(SshClientSession connection)
+        {
+            await connection.ChannelRequestAsync(this, null);
+            try
+            {
+                // Without an authToken the standard "subsystem" request is made. Otherwise the
+                // token is sent as an "exec" command instead.
+                if (ArrayHelper.IsNullOrEmpty(authToken))
+                    await connection.StartServiceAsync(this, "subsystem", "sftp");
+                else
+                    await connection.StartServiceAsync(this, "exec", authToken);
+            }
+            catch (SshException)
+            {
+                // Only SshException triggers the plain "shell" fallback. An exception thrown by
+                // that fallback request is not caught here.
+                connection.LogInfo("Request for sftp subsystem failed; attempting fallback.");
+                await connection.StartServiceAsync(this, "shell", null);
+            }
+            SftpPacket os = SftpPacketFactory.Create((byte)1);
+            os.WriteInt(fileAccessMode);
+            int requestId = await this.ReadBytesAsync(os);
+            // Pumps incoming data until at least one packet is queued. This loop returns only once
+            // a packet arrives.
+            while (this.PacketCount() == 0)
+                await ((IConnectionFlush)connection).ProcessIncomingAsync();
+            SftpPacket response = this.PeekPacket();
+            // The reply is dequeued before it is checked, so a failed check still leaves it out of
+            // the queue.
+            this.RemoveFirstPacket();
+            // Checks the reply against type 2 and the request number returned when the init packet
+            // was sent.
+            await this.WriteChunkAsync(response, 2, 0, requestId, "FXP initialization");
+            this.protocolVersionNumber = response.ReadInt();
+            // The session uses the lower of the server's reply and fileAccessMode, which was also
+            // the version offered. For example, a server answering 6 to an offer of 3 gives 3.
+            this.protocolVersionNumber = Math.Min(this.fileAccessMode, this.protocolVersionNumber);
+            // Extension pairs are read only when the agreed version is above 3; for 3 or below,
+            // any trailing data in the reply is left unread.
+            if (this.protocolVersionNumber > 3)
+            {
+                // Reads name/value string pairs until the packet is used up and stops at the first
+                // "newline" pair. Later pairs are never read.
+                while (response.GetPosition() < response.GetLength())
+                {
+                    string extensionName = response.ReadString();
+                    string extensionValue = response.ReadString();
+                    if (extensionName.Equals("newline"))
+                    {
+                        this.receiveBuffer = ArrayHelper.ToBytes(extensionValue);
+                        break;
+                    }
+                }
+            }
+            connection.LogInfo("Negotiated SFTP protocol draft version: " + this.protocolVersionNumber.ToString());
+            base.isInitialized = true;
+        }
+    }
+
+
+    internal sealed class PacketBuffer
+    {
+        public byte[] Data = (byte[])null;
+        public long Position = 0;
+
+        internal PacketBuffer(byte[] data) => this.Data = data;
+    }
+
+    internal sealed class SftpSessionState
+    {
+        public int SentCount = 0;
+        public int Retries = 0;
+        public string HostName = "";
+        public string UserName = "";
+        public byte[] SessionId = (byte[])null;
+        public int ExchangeCount = 0;
+        public long BytesSent = 0L;
+        public long BytesReceived = 0L;
+        public long SequenceNumber = 0L;
+        public long ChannelWindow = 0L;
+        public int MaxPacketSize = 0;
+        public int Timeout = 0;
+        public byte[] InitialVector = (byte[])null;
+        public bool CloseOnDispose = true;
+        public bool Disposed = false;
+        public bool Connected = false;
+        public bool IsReady = true;
+        public bool Verbose = false;
+        public bool EncryptionEnabled = false;
+        public bool CompressionEnabled = false;
+        public bool KeepAlive = false;
+        public bool Strict = false;
+        public int MaxAttempts = 3;
+        public int ChannelId = 0;
+        public int BlockSize = 8;
+        public int Priority = 0;
+        public int Offset = 0;
+        public int Length = 0;
+        public long FileOffset = 0L;
+        public long FileSize = 0L;
+        public string CurrentPath = "";
+        public string RemotePath = "";
+        public string LocalPath = "";
+        public string ServerVersion = "";
+        public string OwnerName = "";
+        public string GroupName = "";
+        public IDataStream Transport = (IDataStream)null;
+        public IDataStream ControlTransport = (IDataStream)null;
+        public byte[] ReadBuffer = (byte[])null;
+        public byte[] WriteBuffer = (byte[])null;
+        public byte[] Digest = (byte[])null;
+        public FileTimeConverter Options = (FileTimeConverter)null;
+        public RemoteFileInfo SessionInfo = (RemoteFileInfo)null;
+
+        private ByteQueue requestIds = new ByteQueue();
+        private ByteQueue packets = new ByteQueue();
+        public ByteQueue PendingRequests = new ByteQueue();
+        public SshException LastException = (SshException)null;
+
+        /// <summary>
+        /// Request numbers are stored boxed, so Contains compares boxed ints by value.
+        /// </summary>
+        public bool ContainsRequestId(int requestId) => requestIds.Contains((object)requestId);
+
+        public void EnqueuePacket(SftpPacket packet) => SftpPacketFactory.Append(packet, packets);
+
+        /// <summary>
+        /// Throws if the queue is empty. Callers check PacketCount first.
+        /// </summary>
+        public SftpPacket PeekPacket() => (SftpPacket)packets[0];
+
+        public void RemovePacket() => packets.RemoveAt(0);
+
+        public int PacketCount() => packets.Count;
+
+        public void EnqueueRequestId(int requestId) => requestIds.Add((object)requestId);
+
+        public int PeekRequestId() => (int)requestIds[0];
+
+        public void RemoveRequestId() => requestIds.RemoveAt(0);
+
+        public int RequestIdCount() => requestIds.Count;
+
+        /// <summary>
+        /// Flush and close errors of type IOException are ignored, and both fields are always set
+        /// to null, so a second call does nothing.
+        /// </summary>
+        public async Task CloseStreamsAsync()
+        {
+            if (this.Transport != null)
+            {
+                try
+                {
+                    await this.Transport.FlushAsync();
+                }
+                catch (IOException)
+                {
+                }
+                // With CloseOnDispose false, the streams are released but not closed, leaving
+                // their owner to close them.
+                if (this.CloseOnDispose)
+                {
+                    try
+                    {
+                        this.Transport.Close();
+                    }
+                    catch (IOException)
+                    {
+                    }
+                }
+                this.Transport = (IDataStream)null;
+            }
+            if (this.ControlTransport != null)
+            {
+                if (this.CloseOnDispose)
+                {
+                    try
+                    {
+                        this.ControlTransport.Close();
+                    }
+                    catch (IOException)
+                    {
+                    }
+                }
+                this.ControlTransport = (IDataStream)null;
+            }
+        }
+    }
+}
