@@ -79,7 +79,7 @@ namespace SshClient
 		
 		public static int GetMacKeySize(string algorithm, bool etm) {
 			if (algorithm.StartsWith("hmac-sha1", StringComparison.Ordinal))
-				return etm ? 16 : 20;
+				return 20;
 			else if (algorithm.StartsWith("hmac-md5", StringComparison.Ordinal))
 				return 16;
 			else if (algorithm.StartsWith("hmac-sha2-256", StringComparison.Ordinal))

@@ -20,10 +20,10 @@ namespace SshClient
 
 		internal bool IsNativeApiUsed()
 		{
-			// The native CryptoAPI path needs three things: ProtocolBase.P() is true, afs is set,
+			// The native CryptoAPI path needs three things: Defaults.P() is true, afs is set,
 			// and UseInternalSecurityApi is off. Each store and import method branches on this
 			// check.
-			return ProtocolBase.P() && ProtocolBase.afs && !this.UseInternalSecurityApi;
+			return Defaults.P() && Defaults.afs && !this.UseInternalSecurityApi;
 		}
 
 		private void InitStoreEnumCallback()
@@ -38,9 +38,9 @@ namespace SshClient
 
 		private CertificateEntry certificate = new CertificateEntry();
 
-		private ObjectList certificateExtensions = new ObjectList();
+		private ByteQueue certificateExtensions = new ByteQueue();
 
-		private ObjectList customExtensions = new ObjectList();
+		private ByteQueue customExtensions = new ByteQueue();
 
 		private int keyLength = 2048;
 
@@ -74,9 +74,9 @@ namespace SshClient
 
 		private bool replaceKey = false;
 
-		private byte[] storeContent = StringHelper.jw("MY");
+		private byte[] storeContent = ArrayHelper.jw("MY");
 
-		private byte[] exportedData = ProtocolBase.Empty;
+		private byte[] exportedData = Defaults.Empty;
 
 		private bool encodeExportedCert = false;
 
@@ -122,14 +122,14 @@ namespace SshClient
 		{
 			this.listener = events as CertificateEventListener;
 			this.UseInternalSecurityApi = useInternalSecurityApi;
-			if (!useInternalSecurityApi && ProtocolBase.P())
+			if (!useInternalSecurityApi && Defaults.P())
 			{
 				this.InitStoreEnumCallback();
 			}
 			this.Reset();
 		}
 
-		internal ObjectList GetCertificateExtensions()
+		internal ByteQueue GetCertificateExtensions()
 		{
 			return this.certificateExtensions;
 		}
@@ -169,7 +169,7 @@ namespace SshClient
 
 		internal void SetStoreContent(byte[] value, int offset, int length)
 		{
-			this.storeContent = StringHelper.L(value, offset, length);
+			this.storeContent = ArrayHelper.L(value, offset, length);
 		}
 
 		internal byte[] GetStoreContent()
@@ -244,7 +244,7 @@ namespace SshClient
 			{
 				value = "";
 			}
-			this.certSerialNumber = StringHelper.J(8, value);
+			this.certSerialNumber = ArrayHelper.J(8, value);
 		}
 
 		internal void SetSignatureAlgorithm(string value)
@@ -299,7 +299,7 @@ namespace SshClient
 
 		internal string GetOutputFormatName()
 		{
-			if (StringHelper.WQ(this.outputFormat, "OpenSSHPublicKey"))
+			if (ArrayHelper.WQ(this.outputFormat, "OpenSSHPublicKey"))
 			{
 				return "OpenSSH";
 			}
@@ -311,7 +311,7 @@ namespace SshClient
 		/// read and returns the current value as a string. A write stores the value and returns "".
 		/// Names that match nothing fall through to the base class.
 		/// </summary>
-		protected internal override async Task<string> ExecuteCommandAsync(SettingRequest request)
+		protected internal override async Task<string> ExecuteCommandAsync(AuthRequest request)
 		{
 			if (request.W("CertValidityTime"))
 			{
@@ -502,7 +502,7 @@ namespace SshClient
 					{
 						ExtensionBuilder builder = new ExtensionBuilder();
 						// The usage flags are packed into 2 bytes for the extension body.
-						builder.o = StringHelper.T(request.V(), 2);
+						builder.o = ArrayHelper.T(request.V(), 2);
 						value = builder.c();
 					}
 					this.SetCustomExtension("2.5.29.15", value);
@@ -535,7 +535,7 @@ namespace SshClient
 					if (request.V() != 0)
 					{
 						ExtensionBuilder builder = new ExtensionBuilder();
-						builder.o = StringHelper.T(request.V(), 2);
+						builder.o = ArrayHelper.T(request.V(), 2);
 						value = builder.c();
 					}
 					this.SetCustomExtension("2.5.29.15", value);
@@ -566,7 +566,7 @@ namespace SshClient
 				{
 					// An empty string clears the pending subject-alternative-names extension
 					// instead of encoding it.
-					byte[] value = StringHelper.jQ(request.d()) ? null : CertificateValidator.LC(request.d()).c();
+					byte[] value = ArrayHelper.jQ(request.d()) ? null : CertificateValidator.LC(request.d()).c();
 					this.SetCustomExtension("2.5.29.17", value);
 				}
 				return "";
@@ -593,7 +593,7 @@ namespace SshClient
 				}
 				else
 				{
-					byte[] value = StringHelper.jQ(request.d()) ? null : CertificateValidator.BV(request.d());
+					byte[] value = ArrayHelper.jQ(request.d()) ? null : CertificateValidator.BV(request.d());
 					this.SetCustomExtension("2.5.29.37", value);
 				}
 				return "";
@@ -607,7 +607,7 @@ namespace SshClient
 					{
 						// The raw extension bytes are returned in text form. A null conversion
 						// result becomes "".
-						return StringHelper.jR(constraints) ?? "";
+						return ArrayHelper.jR(constraints) ?? "";
 					}
 					return "";
 				}
@@ -617,7 +617,7 @@ namespace SshClient
 					try
 					{
 						this.certificate.E(true);
-						this.certificate.c("2.5.29.19", StringHelper.jK(request.W()));
+						this.certificate.c("2.5.29.19", ArrayHelper.jK(request.W()));
 					}
 					finally
 					{
@@ -626,7 +626,7 @@ namespace SshClient
 				}
 				else
 				{
-					byte[] value = StringHelper.jK(request.W());
+					byte[] value = ArrayHelper.jK(request.W());
 					this.SetCustomExtension("2.5.29.19", value);
 				}
 				return "";
@@ -637,11 +637,11 @@ namespace SshClient
 			}
 			if (request.W("ExportedCert"))
 			{
-				return StringHelper.jI(StringHelper.jp(this.exportedData) ? StringHelper.x(8, this.exportedData) : this.exportedData);
+				return ArrayHelper.jI(ArrayHelper.jp(this.exportedData) ? ArrayHelper.x(8, this.exportedData) : this.exportedData);
 			}
 			if (request.W("SavedCert") && request.U())
 			{
-				return StringHelper.jI(StringHelper.jp(this.exportedData) ? StringHelper.x(8, this.exportedData) : this.exportedData);
+				return ArrayHelper.jI(ArrayHelper.jp(this.exportedData) ? ArrayHelper.x(8, this.exportedData) : this.exportedData);
 			}
 			if (request.W("JWKAlgorithm"))
 			{
@@ -650,52 +650,52 @@ namespace SshClient
 					// JWK attributes live in the certificate's attribute table under keys of the
 					// form "JWK_<n>_<name>". Writing them requires a certificate; with none
 					// assigned, reads return "".
-					return (this.certificate == null) ? "" : ((string)HashtableHelper.w(this.certificate.k(), "JWK_2_alg"));
+					return (this.certificate == null) ? "" : ((string)BufferPool.w(this.certificate.k(), "JWK_2_alg"));
 				}
 				if (this.certificate == null)
 				{
 					throw new SshException(202, "Cert must be set before attempting to set this configuration setting.");
 				}
-				HashtableHelper.j(this.certificate.k(), "JWK_2_alg", request.W());
+				BufferPool.j(this.certificate.k(), "JWK_2_alg", request.W());
 				return "";
 			}
 			if (request.W("JWKKeyId"))
 			{
 				if (request.U())
 				{
-					return (this.certificate == null) ? "" : ((string)HashtableHelper.w(this.certificate.k(), "JWK_2_kid"));
+					return (this.certificate == null) ? "" : ((string)BufferPool.w(this.certificate.k(), "JWK_2_kid"));
 				}
 				if (this.certificate == null)
 				{
 					throw new SshException(202, "Cert must be set before attempting to set this configuration setting.");
 				}
-				HashtableHelper.j(this.certificate.k(), "JWK_2_kid", request.W());
+				BufferPool.j(this.certificate.k(), "JWK_2_kid", request.W());
 				return "";
 			}
 			if (request.W("JWKKeyOps"))
 			{
 				if (request.U())
 				{
-					return (this.certificate == null) ? "" : ((string)HashtableHelper.w(this.certificate.k(), "JWK_1_key_ops"));
+					return (this.certificate == null) ? "" : ((string)BufferPool.w(this.certificate.k(), "JWK_1_key_ops"));
 				}
 				if (this.certificate == null)
 				{
 					throw new SshException(202, "Cert must be set before attempting to set this configuration setting.");
 				}
-				HashtableHelper.j(this.certificate.k(), "JWK_1_key_ops", request.W());
+				BufferPool.j(this.certificate.k(), "JWK_1_key_ops", request.W());
 				return "";
 			}
 			if (request.W("JWKUse"))
 			{
 				if (request.U())
 				{
-					return (this.certificate == null) ? "" : ((string)HashtableHelper.w(this.certificate.k(), "JWK_2_use"));
+					return (this.certificate == null) ? "" : ((string)BufferPool.w(this.certificate.k(), "JWK_2_use"));
 				}
 				if (this.certificate == null)
 				{
 					throw new SshException(202, "Cert must be set before attempting to set this configuration setting.");
 				}
-				HashtableHelper.j(this.certificate.k(), "JWK_2_use", request.W());
+				BufferPool.j(this.certificate.k(), "JWK_2_use", request.W());
 				return "";
 			}
 			if (request.W("JWKExportX5C"))
@@ -836,9 +836,9 @@ namespace SshClient
 				CustomExtension extension = (CustomExtension)this.customExtensions.W(request.i());
 				if (request.U())
 				{
-					return StringHelper.jR(extension.c());
+					return ArrayHelper.jR(extension.c());
 				}
-				extension.W(StringHelper.jK(request.W()));
+				extension.W(ArrayHelper.jK(request.W()));
 				return "";
 			}
 			if (request.W("X509Algorithm") && request.U())
@@ -866,7 +866,7 @@ namespace SshClient
 				this.searchMachineStore = request.m();
 				return "";
 			}
-			if (ProtocolBase.P() && request.W("PKCS11DllPath"))
+			if (Defaults.P() && request.W("PKCS11DllPath"))
 			{
 				if (this.keyBlobSigner == null)
 				{
@@ -879,7 +879,7 @@ namespace SshClient
 				this.keyBlobSigner.W(request.W());
 				return "";
 			}
-			if (ProtocolBase.P() && request.W("PKCS11CheckSlotEvent"))
+			if (Defaults.P() && request.W("PKCS11CheckSlotEvent"))
 			{
 				if (this.keyBlobSigner == null)
 				{
@@ -887,7 +887,7 @@ namespace SshClient
 				}
 				return this.keyBlobSigner.H().ToString();
 			}
-			if (ProtocolBase.P() && request.W("PKCS11ListSlots"))
+			if (Defaults.P() && request.W("PKCS11ListSlots"))
 			{
 				if (this.keyBlobSigner == null)
 				{
@@ -903,13 +903,13 @@ namespace SshClient
 				}
 				return slotList;
 			}
-			if (ProtocolBase.P() && request.W("PKCS11ParseStore"))
+			if (Defaults.P() && request.W("PKCS11ParseStore"))
 			{
 				string store = request.W();
-				string[] parts = StringHelper.Wd(store, ";");
-				CertificateEntry entry = new CertificateEntry(20, StringHelper.jK(parts[0]), parts[1], "*");
-				string dllPath = (string)HashtableHelper.w(entry.k(), "PKCS11_DLL_PATH");
-				int slotId = (int)HashtableHelper.w(entry.k(), "PKCS11_SLOT_ID");
+				string[] parts = ArrayHelper.Wd(store, ";");
+				CertificateEntry entry = new CertificateEntry(20, ArrayHelper.jK(parts[0]), parts[1], "*");
+				string dllPath = (string)BufferPool.w(entry.k(), "PKCS11_DLL_PATH");
+				int slotId = (int)BufferPool.w(entry.k(), "PKCS11_SLOT_ID");
 				return dllPath + ";" + slotId.ToString();
 			}
 			if (request.W("HasOCSP") && request.U())
@@ -938,7 +938,7 @@ namespace SshClient
 			}
 			if (request.W("CheckOCSP"))
 			{
-				ObjectList chain = new ObjectList();
+				ByteQueue chain = new ByteQueue();
 				try
 				{
 					// A failure to read the chain is ignored, and the check then runs with an
@@ -957,7 +957,7 @@ namespace SshClient
 			}
 			if (request.W("CheckCRL"))
 			{
-				ObjectList chain = new ObjectList();
+				ByteQueue chain = new ByteQueue();
 				try
 				{
 					CertificateEntry[] certificates = this.certificate.c();
@@ -990,17 +990,17 @@ namespace SshClient
 			Hashtable options = new Hashtable();
 			// Certificate attributes are passed on only for JWK output, because that is where the
 			// JWK_* entries are emitted.
-			if (StringHelper.WQ("JWK", format))
+			if (ArrayHelper.WQ("JWK", format))
 			{
-				HashtableHelper.j(options, "CertAttrs", this.certificate.k());
+				BufferPool.j(options, "CertAttrs", this.certificate.k());
 			}
 			if (this.certComment.Length > 0)
 			{
-				HashtableHelper.j(options, "Comment", this.certComment);
+				BufferPool.j(options, "Comment", this.certComment);
 			}
 			try
 			{
-				if (StringHelper.WQ("P7B", format))
+				if (ArrayHelper.WQ("P7B", format))
 				{
 					// P7B output comes straight from the certificate. Every other format is
 					// encoded from the certificate's store through CertificateValidator.m.
@@ -1023,7 +1023,7 @@ namespace SshClient
 			}
 			// An empty file name still fills exportedData, which the ExportedCert setting can then
 			// read, and skips the file write.
-			if (StringHelper.jQ(fileName))
+			if (ArrayHelper.jQ(fileName))
 			{
 				return;
 			}
@@ -1110,14 +1110,14 @@ namespace SshClient
 				{
 					// For store type 2, storeContent holds the target file path, and the PFX bytes
 					// are written there.
-					FileHandle file = new FileHandle(StringHelper.jF(this.storeContent));
+					FileHandle file = new FileHandle(ArrayHelper.jF(this.storeContent));
 					file.lG(pfx);
 					file.Bz();
 				}
 				else if (this.storeType == 3)
 				{
 					// For store type 3, the PFX bytes become the store content itself.
-					this.storeContent = StringHelper.d(pfx);
+					this.storeContent = ArrayHelper.d(pfx);
 				}
 				else
 				{
@@ -1128,16 +1128,16 @@ namespace SshClient
 					// and as PKCS8 otherwise. The certificate PEM and key PEM are concatenated
 					// into one text.
 					byte[] keyPem = CertificateValidator.m(store, ((store.pC().o() || store.pC().W()) ? "PKCS1" : "PKCS8"), true, "", new Hashtable());
-					string pem = StringHelper.jI(certificatePem) + StringHelper.jI(keyPem);
+					string pem = ArrayHelper.jI(certificatePem) + ArrayHelper.jI(keyPem);
 					if (this.storeType == 6)
 					{
-						FileHandle file = new FileHandle(StringHelper.jF(this.storeContent));
-						file.lG(StringHelper.jb(pem));
+						FileHandle file = new FileHandle(ArrayHelper.jF(this.storeContent));
+						file.lG(ArrayHelper.jb(pem));
 						file.Bz();
 					}
 					else
 					{
-						this.storeContent = StringHelper.jb(pem);
+						this.storeContent = ArrayHelper.jb(pem);
 					}
 				}
 				this.LogInfo("Successfully created certificate, setting it to the Certificate property.");
@@ -1218,11 +1218,11 @@ namespace SshClient
 				")"
 			}));
 			// The input is logged before parsing, and only at log level 3 or higher.
-			this.WriteCertificateContent(StringHelper.jV(data), "Input certificate");
+			this.WriteCertificateContent(ArrayHelper.jV(data), "Input certificate");
 			CertificateStore store = new CertificateStore();
 			try
 			{
-				store.o(StringHelper.jV(data), password);
+				store.o(ArrayHelper.jV(data), password);
 				store.r(subject);
 			}
 			finally
@@ -1427,14 +1427,14 @@ namespace SshClient
 			// A PFX or PKCS12 export that includes the private key goes through ExportPfx, which
 			// only works for Windows-backed stores. Every other combination, including PFX without
 			// the key, uses the generic encoder.
-			if (store.W() && includePrivateKey && (StringHelper.WQ("PFX", format) || StringHelper.WQ("PKCS12", format)))
+			if (store.W() && includePrivateKey && (ArrayHelper.WQ("PFX", format) || ArrayHelper.WQ("PKCS12", format)))
 			{
 				this.exportedData = this.ExportPfx(password);
 			}
 			else
 			{
 				Hashtable options = new Hashtable();
-				if (StringHelper.WQ("JWK", format))
+				if (ArrayHelper.WQ("JWK", format))
 				{
 					if (this.exportX5c)
 					{
@@ -1448,68 +1448,68 @@ namespace SshClient
 								{
 									x5c += ", ";
 								}
-								string encoded = StringHelper.jI(StringHelper.W(chain[i].mT(), false));
+								string encoded = ArrayHelper.jI(ArrayHelper.W(chain[i].mT(), false));
 								x5c = x5c + "\"" + encoded + "\"";
 							}
 							x5c += "]";
 							// The x5c value is a JSON array of the encoded chain certificates, for
 							// example ["AAA", "BBB"] for a chain of two. It is stored on the
 							// certificate, so it persists across later exports.
-							HashtableHelper.j(this.certificate.k(), "JWK_6_x5c", x5c);
+							BufferPool.j(this.certificate.k(), "JWK_6_x5c", x5c);
 						}
 					}
 					string attributes = "";
-					IEnumerator names = HashtableHelper.g(this.certificate.k());
+					IEnumerator names = BufferPool.g(this.certificate.k());
 					while (names.MoveNext())
 					{
 						// Each attribute key begins with a 6-character prefix such as "JWK_2_",
 						// which is stripped for the log. For example, "JWK_1_key_ops" is logged as
 						// "key_ops".
 						string name = ((string)names.Current).Substring(6);
-						attributes = attributes + "\n\t" + name + ": " + HashtableHelper.w(this.certificate.k(), names.Current);
+						attributes = attributes + "\n\t" + name + ": " + BufferPool.w(this.certificate.k(), names.Current);
 					}
 					if (attributes.Length > 0)
 					{
 						this.LogInfo(attributes);
 					}
-					HashtableHelper.j(options, "CertAttrs", this.certificate.k());
+					BufferPool.j(options, "CertAttrs", this.certificate.k());
 				}
 				if (this.certComment.Length > 0)
 				{
 					this.LogInfo("\n\tComment: " + this.certComment);
-					HashtableHelper.j(options, "Comment", this.certComment);
+					BufferPool.j(options, "Comment", this.certComment);
 				}
-				if (StringHelper.WQ("PFX", format) || StringHelper.WQ("PKCS12", format))
+				if (ArrayHelper.WQ("PFX", format) || ArrayHelper.WQ("PKCS12", format))
 				{
 					// PFX and PKCS12 output from the generic encoder carries the certificate
 					// subject as a "FakeCertSubject" option.
-					HashtableHelper.j(options, "FakeCertSubject", this.certificate.mo());
+					BufferPool.j(options, "FakeCertSubject", this.certificate.mo());
 				}
 				this.exportedData = CertificateValidator.m(store, format, includePrivateKey, password, options);
 			}
 			this.LogInfo("Successfully exported certificate.");
 			this.WriteCertificateContent(this.exportedData, "Exported certificate content");
 			// When encoding is on, only P7B, PFX and PKCS12 output is re-encoded: P7B with a
-			// "PKCS7" label, and PFX or PKCS12 through StringHelper.V. Other formats are left
+			// "PKCS7" label, and PFX or PKCS12 through ArrayHelper.V. Other formats are left
 			// unchanged.
 			if (this.encodeExportedCert)
 			{
-				if (StringHelper.WQ(format, "P7B") || StringHelper.WQ(format, "PKCS12") || StringHelper.WQ(format, "PFX"))
+				if (ArrayHelper.WQ(format, "P7B") || ArrayHelper.WQ(format, "PKCS12") || ArrayHelper.WQ(format, "PFX"))
 				{
 					this.LogInfo("Encoding the exported certificate data in Base64 format.");
 				}
-				if (StringHelper.WQ(format, "P7B"))
+				if (ArrayHelper.WQ(format, "P7B"))
 				{
-					this.exportedData = StringHelper.U(this.exportedData, "PKCS7");
+					this.exportedData = ArrayHelper.ToPem(this.exportedData, "PKCS7");
 				}
-				else if (StringHelper.WQ(format, "PFX") || StringHelper.WQ(format, "PKCS12"))
+				else if (ArrayHelper.WQ(format, "PFX") || ArrayHelper.WQ(format, "PKCS12"))
 				{
-					this.exportedData = StringHelper.V(this.exportedData);
+					this.exportedData = ArrayHelper.V(this.exportedData);
 				}
 			}
 			try
 			{
-				if (!StringHelper.jQ(fileName))
+				if (!ArrayHelper.jQ(fileName))
 				{
 					this.LogInfo("Writing exported certificate data to file: " + fileName + ".");
 					// An existing file is overwritten. Any failure, including a failure to open
@@ -1529,7 +1529,7 @@ namespace SshClient
 		internal async Task GenerateKeyAsync(string keyName)
 		{
 			// An existing key container with this name is rejected unless ReplaceKey is set.
-			if (ProtocolBase.P() && NativeCertApi.S(keyName) && !this.replaceKey)
+			if (Defaults.P() && NativeCertApi.S(keyName) && !this.replaceKey)
 			{
 				throw new SshException(221, "Could not generate key: A key with that name already exists.");
 			}
@@ -1538,11 +1538,11 @@ namespace SshClient
 			this.keys.pQ();
 			try
 			{
-				string algorithm = StringHelper.jQ(this.publicKeyAlgorithm) ? "RSA" : this.publicKeyAlgorithm;
+				string algorithm = ArrayHelper.jQ(this.publicKeyAlgorithm) ? "RSA" : this.publicKeyAlgorithm;
 				// A provider name containing "DSS" forces DSA regardless of PublicKeyAlgorithm. An
 				// empty algorithm means RSA.
 				KeyMaterial key = CertificateValidator.mn(this.cryptoProvider.Contains("DSS") ? "DSA" : algorithm, this.keyLength);
-				if (ProtocolBase.P() && !key.i())
+				if (Defaults.P() && !key.i())
 				{
 					string pem = CertificateValidator.gv(key, "");
 					// Flag 128 is set when ReplaceKey is on, and 32 when the store type is 1. For
@@ -1563,7 +1563,7 @@ namespace SshClient
 
 		internal async Task DeleteKeySetAsync(string keyName)
 		{
-			if (!ProtocolBase.P())
+			if (!Defaults.P())
 			{
 				throw new SshException(702, "Functionality not available on " + PlatformInfo.H() + ".");
 			}
@@ -1612,7 +1612,7 @@ namespace SshClient
 		{
 			try
 			{
-				ObjectList attributes = new ObjectList();
+				ByteQueue attributes = new ByteQueue();
 				ExtensionEntry extensions = null;
 				// Every certificate extension, then the SAN, key-usage and EKU request settings,
 				// are gathered into a single extension list. The list becomes one attribute under
@@ -1631,7 +1631,7 @@ namespace SshClient
 					}
 					extensions.pH(entry);
 				}
-				if (!StringHelper.jQ(this.requestSubjectAltNames))
+				if (!ArrayHelper.jQ(this.requestSubjectAltNames))
 				{
 					ExtensionValue altNames = CertificateValidator.LC(this.requestSubjectAltNames);
 					ExtensionEntry entry = new ExtensionEntry();
@@ -1648,7 +1648,7 @@ namespace SshClient
 				if (this.requestUsageFlags > 0)
 				{
 					ExtensionBuilder builder = new ExtensionBuilder();
-					builder.o = StringHelper.T(this.requestUsageFlags, 2);
+					builder.o = ArrayHelper.T(this.requestUsageFlags, 2);
 					ExtensionEntry entry = new ExtensionEntry();
 					entry.rA();
 					entry.pS("2.5.29.15");
@@ -1660,7 +1660,7 @@ namespace SshClient
 					}
 					extensions.pH(entry);
 				}
-				if (!StringHelper.jQ(this.requestExtendedKeyUsage))
+				if (!ArrayHelper.jQ(this.requestExtendedKeyUsage))
 				{
 					ExtensionEntry entry = new ExtensionEntry();
 					entry.rA();
@@ -1692,7 +1692,7 @@ namespace SshClient
 				}
 				if (key == null)
 				{
-					if (ProtocolBase.P() && NativeCertApi.S(keyName))
+					if (Defaults.P() && NativeCertApi.S(keyName))
 					{
 						key = new KeyMaterial();
 						byte[] keyBlob = NativeCertApi.J(keyName);
@@ -1700,14 +1700,14 @@ namespace SshClient
 					}
 					else
 					{
-						string algorithm = StringHelper.jQ(this.publicKeyAlgorithm) ? "RSA" : this.publicKeyAlgorithm;
+						string algorithm = ArrayHelper.jQ(this.publicKeyAlgorithm) ? "RSA" : this.publicKeyAlgorithm;
 						key = CertificateValidator.mn(this.cryptoProvider.Contains("DSS") ? "DSA" : algorithm, this.keyLength);
 					}
 				}
 				CsrResult csr = CertificateValidator.J(key, subject, this.signatureAlgorithm, attributes);
 				// The request is returned as PEM with a "CERTIFICATE REQUEST" label. Any failure
 				// is wrapped as error 285.
-				return StringHelper.jI(StringHelper.U(csr.c(), "CERTIFICATE REQUEST"));
+				return ArrayHelper.jI(ArrayHelper.ToPem(csr.c(), "CERTIFICATE REQUEST"));
 			}
 			catch (Exception ex)
 			{
@@ -1725,7 +1725,7 @@ namespace SshClient
 				// exception falls through to the internal signer, and only the internal signer's
 				// failure is raised.
 				result = store.u(csr, serialNumber, this.validityOffset, this.validityDays, this.signatureAlgorithm);
-				if (!StringHelper.jQ(result))
+				if (!ArrayHelper.jQ(result))
 				{
 					return result;
 				}
@@ -1754,14 +1754,14 @@ namespace SshClient
 
 		internal async Task ImportSignedCsrAsync(byte[] signedCsr, string keyName)
 		{
-			if (!ProtocolBase.P())
+			if (!Defaults.P())
 			{
 				throw new SshException(702, "Functionality not available on " + PlatformInfo.H() + ".");
 			}
 			CertificateStoreBase store = this.OpenStore();
 			// Input that starts with a PEM PKCS7 header is unwrapped before import. Any other
 			// input is passed on as it is.
-			if (ByteBuffer.q(signedCsr, StringHelper.jb("-----BEGIN PKCS7-----")))
+			if (ByteBuffer.q(signedCsr, ArrayHelper.jb("-----BEGIN PKCS7-----")))
 			{
 				this.LogInfo("Decoding signed CSR from PKCS#7 format.");
 				Pkcs7Store pkcs7 = new Pkcs7Store();
@@ -1827,7 +1827,7 @@ namespace SshClient
 		{
 			// The string length is the index of the first zero byte in the buffer.
 			int length = ByteBuffer.V(buffer, new byte[1]);
-			return StringHelper.jt(buffer, 0, length);
+			return ArrayHelper.jt(buffer, 0, length);
 		}
 
 		internal void ListKeyContainers()
@@ -1890,7 +1890,7 @@ namespace SshClient
 			this.keyType = 1;
 			this.SetCertificate(null);
 			this.storeType = 0;
-			this.storeContent = StringHelper.jw("MY");
+			this.storeContent = ArrayHelper.jw("MY");
 			this.storePassword = "";
 			this.reservedText = "";
 			// The default serial is derived from the current clock ticks, so each Reset gives a
@@ -1904,7 +1904,7 @@ namespace SshClient
 
 		internal async Task<string> ListCurrentUserStoresAsync()
 		{
-			if (!ProtocolBase.P())
+			if (!Defaults.P())
 			{
 				throw new SshException(702, "Functionality not available on " + PlatformInfo.H() + ".");
 			}
@@ -1928,7 +1928,7 @@ namespace SshClient
 
 		internal async Task<string> ListLocalMachineStoresAsync()
 		{
-			if (!ProtocolBase.P())
+			if (!Defaults.P())
 			{
 				throw new SshException(702, "Functionality not available on " + PlatformInfo.H() + ".");
 			}
@@ -1958,7 +1958,7 @@ namespace SshClient
 			string[] subKeyNames = registryKey.GetSubKeyNames();
 			for (int i = 0; i < subKeyNames.Length; i++)
 			{
-				string name = StringHelper.jY(subKeyNames[i]);
+				string name = ArrayHelper.KeyName(subKeyNames[i]);
 				this.WriteStoreName(name);
 			}
 		}
@@ -1970,15 +1970,15 @@ namespace SshClient
 			// module path, and the signer is released in finally.
 			if (this.storeType == 20 || this.storeType == 23)
 			{
-				if (!ProtocolBase.P())
+				if (!Defaults.P())
 				{
 					throw new SshException(702, "PKCS11 is not supported in no-Windows platform.");
 				}
 				KeyBlobSigner signer = new KeyBlobSigner(null, new object());
 				try
 				{
-					signer.c(StringHelper.jF(this.storeContent), this.storePassword);
-					ObjectList certificates = signer.W();
+					signer.c(ArrayHelper.jF(this.storeContent), this.storePassword);
+					ByteQueue certificates = signer.W();
 					for (int i = 0; i < certificates.b(); i++)
 					{
 						CertificateEntry entry = (CertificateEntry)certificates.W(i);
@@ -2096,7 +2096,7 @@ namespace SshClient
 				// hosts a trust result of 1 or 4 counts as success (status 0), and any other
 				// result becomes the status.
 				status = 32;
-				if (!ProtocolBase.P())
+				if (!Defaults.P())
 				{
 					if (this.IsTrustFrameworkAvailable())
 					{
@@ -2142,7 +2142,7 @@ namespace SshClient
 								if (trustStore == null)
 								{
 									trustStore = new TrustStore();
-									trustStore.p(6, StringHelper.jV(path), null);
+									trustStore.p(6, ArrayHelper.jV(path), null);
 									TrustCacheEntry entry = new TrustCacheEntry();
 									entry.Store = trustStore;
 									entry.Modified = file.o();
@@ -2166,7 +2166,7 @@ namespace SshClient
 								TrustResult bySubject = null;
 								try
 								{
-									bySubject = trustStore.p(current.mo(), ProtocolBase.Empty);
+									bySubject = trustStore.p(current.mo(), Defaults.Empty);
 								}
 								catch
 								{
@@ -2179,7 +2179,7 @@ namespace SshClient
 								TrustResult byIssuer = null;
 								try
 								{
-									byIssuer = trustStore.p(current.mb(), ProtocolBase.Empty);
+									byIssuer = trustStore.p(current.mb(), Defaults.Empty);
 								}
 								catch
 								{
@@ -2204,8 +2204,8 @@ namespace SshClient
 					CertificateEntry root = chain[chain.Length - 1];
 					ManagedWindowsStore store = new ManagedWindowsStore();
 					string[] storeNames;
-					// When ProtocolBase.x() is true, only the "Root" store is searched.
-					if (ProtocolBase.x())
+					// When Defaults.x() is true, only the "Root" store is searched.
+					if (Defaults.x())
 					{
 						storeNames = new string[]
 						{
@@ -2246,12 +2246,12 @@ namespace SshClient
 						{
 							// The store is reopened for each location and name, and closed in
 							// finally after every attempt.
-							store.p(location, StringHelper.jV(storeNames[n]), string.Empty);
+							store.p(location, ArrayHelper.jV(storeNames[n]), string.Empty);
 							try
 							{
 								try
 								{
-									TrustResult bySubject = store.p(root.mo(), ProtocolBase.Empty);
+									TrustResult bySubject = store.p(root.mo(), Defaults.Empty);
 									if (bySubject != null && !string.IsNullOrEmpty(bySubject.d()) && ByteBuffer.i(root.mT(), bySubject.q()))
 									{
 										// Clearing bit 32 (-33 is ~0x20) keeps any other bits,
@@ -2261,7 +2261,7 @@ namespace SshClient
 										found = true;
 										break;
 									}
-									TrustResult byIssuer = store.p(root.mb(), ProtocolBase.Empty);
+									TrustResult byIssuer = store.p(root.mb(), Defaults.Empty);
 									if (byIssuer != null && !string.IsNullOrEmpty(byIssuer.d()) && CertificateValidator.gS(root.mT(), byIssuer.q()))
 									{
 										status &= -33;
@@ -2395,15 +2395,15 @@ namespace SshClient
 			{
 				return;
 			}
-			if (File.Exists(StringHelper.jF(content)))
+			if (File.Exists(ArrayHelper.jF(content)))
 			{
-				content = CertificateValidator.Bq(StringHelper.jF(content));
+				content = CertificateValidator.Bq(ArrayHelper.jF(content));
 			}
-			if (StringHelper.jp(content))
+			if (ArrayHelper.jp(content))
 			{
-				content = StringHelper.x(1, content);
+				content = ArrayHelper.x(1, content);
 			}
-			this.Log(3, label + ": \n" + StringHelper.jI(content), "Certificate Store");
+			this.Log(3, label + ": \n" + ArrayHelper.jI(content), "Certificate Store");
 		}
 
 		public void LogInfo(string message)

@@ -16,7 +16,7 @@ namespace SshClient {
 		private jwA sftpChannel = null;
 		private bool checkResult = false;
 		private jGb fileAttributes = null;
-		private PathList directoryEntries = new PathList();
+		private ByteQueue directoryEntries = new ByteQueue();
 		private string[] ignoredEntries = new string[0];
 		private jpi owner = null;
 /// <summary>
@@ -199,7 +199,7 @@ public bool sg() {
 public bool sN() {
 	return sg();
 }
-public PathList sl() {
+public ByteQueue sl() {
 	return directoryEntries;
 }
 public override void Xz() {
@@ -295,7 +295,7 @@ protected internal override string XO(jSN setting) {
 		if (setting.c()) {
 			// Terminal modes are stored as opcode/value pairs ended by a zero opcode. They are
 			// read back as a comma list, for example pairs (3,127) and (4,21) give "3=127,4=21".
-			ReceivedData modes = new ReceivedData(shellChannel.J());
+			SftpPacket modes = new SftpPacket(shellChannel.J());
 			byte opcode = 0;
 			jLU builder = new jLU();
 			while ((opcode = modes.k()) != 0) {
@@ -310,7 +310,7 @@ protected internal override string XO(jSN setting) {
 		// Text input is the same comma list. Parsing stops at a zero opcode, and a zero terminator
 		// is always appended. Malformed numbers raise the exceptions of byte.Parse or int.Parse.
 		string[] pairs = BufferUtils.m(setting.m(), ",", true);
-		ReceivedData encoded = new ReceivedData();
+		SftpPacket encoded = new SftpPacket();
 			for (int i = 0; i < pairs.Length; i++) {
 			string[] pair = BufferUtils.m(pairs[i], "=", true);
 			byte mode = byte.Parse(pair[0]);
@@ -1028,7 +1028,7 @@ private void RequireChannelType(int type, int alternative) {
 	message += "' is required but does not exist. Set ChannelType and try again.";
 	throw new EngineException(1039, message);
 }
-public void n(ReceivedData packet, bool outgoing) {
+public void n(SftpPacket packet, bool outgoing) {
 	// Packet logging happens only when the log level is above 1. A level above 2 passes the extra
 	// flag to the packet formatter.
 	if (Xf() > 1) {
@@ -1086,7 +1086,7 @@ public override void Xv() {
 		error = ex;
 	}
 	Hashtable channels = cG();
-	PathList finished = new PathList();
+	ByteQueue finished = new ByteQueue();
 	IEnumerator keys = ThreadWaiter.d(jmx);
 
 	while (keys.MoveNext()) {
@@ -1148,13 +1148,13 @@ protected internal override void pe(ChannelCommand channel) {
  ThreadWaiter.W(cG(), channel.r(), channel);
 	((SessionBase2)channel).pp();
 }
-protected internal override void Il(ChannelCommand channel, ReceivedData data) {
+protected internal override void Il(ChannelCommand channel, SftpPacket data) {
 	((SessionBase2)channel).wB(data);
 }
-protected internal override void ID(ChannelCommand channel, ReceivedData data) {
+protected internal override void ID(ChannelCommand channel, SftpPacket data) {
 	((SessionBase2)channel).wl(data);
 }
-protected internal override void MI(ChannelCommand channel, string request, ReceivedData data, bool[] reply) {
+protected internal override void MI(ChannelCommand channel, string request, SftpPacket data, bool[] reply) {
 	((SessionBase2)channel).IX(request, data, reply);
 }
 /// <summary>

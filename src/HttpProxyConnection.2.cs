@@ -9,16 +9,19 @@ namespace SshClient
   internal partial class HttpProxyConnection : IConnectionFlush, IConnectionHandler
   {
 
-    protected override async Task RD(int port)
+    internal override async Task ReadPacketAsync(int port)
     {
-      await base.RD(port);
+      await base.ReadPacketAsync(port);
       // Both counters must be positive; a zero or negative value skips the deadline check
       // entirely.
       if ((asi > 0) && (asj > 0) && IsConnected()) {
         // Example: asj = 1000, asi = 30, ash = 1000 and Clock.E() = 31500 give 1000 + 30000 -
         // 31500 = -500, so S(false, false) runs once the deadline has passed.
         long waitFor = (asj + asi * ash - Clock.E());
-        if (waitFor <= 0) await S(false, false);
+        if (waitFor <= 0) {
+          afz = new SshException(302, "Timeout.");
+          await S(false, false);
+        }
       }
 
       if (recordLayer != null) await recordLayer.MB(port);
@@ -66,33 +69,15 @@ namespace SshClient
       P();
     }
 
-    internal async Task ExecuteAsync(SshException error, object context, object data) {
-
-      // When tunneled with a live R, the error goes to the event queue instead of the listener,
-      // and the caller waits until the queue is ready.
-      if (isTunneled && base.R != null && base.R != BufferPool.h()) {
-        eventQueue.b(error, context);
-        await WaitForReady();
-      }
-      else {
-        if (error == null) {
-          NotifyReply(data as string, 0, "OK", "");
-        }
-        else {
-          NotifyReply(data as string, error.d(), error.a(), "");
-        }
-      }
-    }
-
     internal async Task ExecuteWithFlagAsync(SshException error, object context, object data, bool isServer) {
 
       if (isTunneled && base.R != null && base.R != BufferPool.h()) {
         eventQueue.b(error, context);
-        // Server-side calls wait through WaitForReady; client-side calls wait through YJ.
+        // Server-side and client-side calls both wait through WaitForReady.
         if (isServer) {
-          await WaitForReady();
+          WaitForReady();
         } else {
-          await YJ();
+          WaitForReady();
         }
       }
       else {
@@ -119,28 +104,32 @@ namespace SshClient
     }
 
     public async Task ProcessRequestAsync(SshException error) {
-        await YC(error, null, null);
+        await FinishAsync(error, null, null);
     }
 
 
+    /// <summary>
+    /// Throws the firewall error for a refused SOCKS request: d() is 1 for SOCKS5 and 2 for
+    /// SOCKS4, a() the reply code.
+    /// </summary>
     public async Task HandleRequestAsync(SshException error) {
       string message = "";
+      int code = int.Parse(error.a());
       // Codes other than 1 and 2 leave the message empty but still throw below.
       switch (error.d()) {
         case 1: { 
-          // Slot 0 of the table is an empty string, so the code is shifted by one: 0 selects
-          // "General SOCKS server failure." A result outside the table throws
-          // IndexOutOfRangeException.
-          message = ErrorMessages[error.cx(6736) + 1];
+          // Slot 0 of the table is an empty string, so SOCKS5 codes 1-8 index it directly. A
+          // code outside the table throws IndexOutOfRangeException.
+          message = ErrorMessages[code];
           break;
         }
         case 2: {
-          // Same one-based shift as the SOCKS table; the result must stay within 0..2.
-          message = IdentdErrorMessages[error.cx(7990) + 1];
+          // SOCKS4 codes 91-93 map to slots 1-3; the result must stay within 0..3.
+          message = IdentdErrorMessages[code - 90];
           break;
         }
       }
-      throw (Uh(this, "IPPort" + " (" + "ServerSocket" + ")", "MP", 255, "u", message, error.d(), error));
+      throw new SshException(118, "Firewall error. " + message);
     }
 
     virtual public async Task SendErrorAsync(int code, string text) {
@@ -176,6 +165,33 @@ namespace SshClient
     }
 
     virtual public void OnSessionEnded(int code, string text, string extra) {
+    }
+
+    // The event fires behind the virtuals above. No component listens at this level: the
+    // layers above override the virtuals and raise their own events.
+    private async Task VK(int code, string text, string extra) {
+    }
+
+    private async Task VV(byte[] data, bool flag, object extra) {
+    }
+
+    private async Task VT(int code, byte[] data, object extra) {
+    }
+
+    private async Task V() {
+    }
+
+    private async Task BR(int code, string text) {
+    }
+
+    // Runs the events queued for the owning thread.
+    private void P() {
+      TaskRunner.W(eventQueue.o());
+    }
+
+    // Starts the keep-alive timer: one tick after the given seconds (KeepAliveTimerTick).
+    internal void S(int seconds) {
+      KeepAliveTimerTick(seconds);
     }
   }
 }

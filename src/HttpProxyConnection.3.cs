@@ -12,7 +12,7 @@ namespace SshClient{
     /// value is returned as text; otherwise the value is stored and the method falls through to
     /// return an empty string. Names not matched here go to the base class.
     /// </summary>
-    override internal async Task<string> ResolveHostAsync(AuthRequest i){
+    protected internal override async Task<string> HandleRequestAsync(AuthRequest i){
       if (i.W("Domain")) {
         if (i.U()) { return serverName; }
         else { serverName = i.W(); }
@@ -35,20 +35,20 @@ namespace SshClient{
         if (i.U()) { return DW().ToString(); }
         else { pb(i.m()); }
       }else if (i.W("TcpNoDelay")) {
-        if (i.U()) { return IsRecordOpen().ToString(); }
-        else { SetRecordOpen(i.m()); }
+        if (i.U()) { return IsTcpNoDelay().ToString(); }
+        else { SetTcpNoDelay(i.m()); }
       }else if (i.W("InBufferSize")) {
-        if (i.U()) { return GetRecordCapacity().ToString(); }
-        else { SetRecordCapacity(i.V()); }
+        if (i.U()) { return GetInBufferSize().ToString(); }
+        else { SetInBufferSize(i.V()); }
       }else if (i.W("OutBufferSize")) {
-        if (i.U()) { return GetRecordLength().ToString(); }
-        else { SetRecordLength(i.V()); }
+        if (i.U()) { return GetOutBufferSize().ToString(); }
+        else { SetOutBufferSize(i.V()); }
       }else if (i.W("MaxLineLength")) {
-        if (i.U()) { return GetRecordSize().ToString(); }
-        else { SetRecordSize(i.V()); }
+        if (i.U()) { return GetMaxLineLength().ToString(); }
+        else { SetMaxLineLength(i.V()); }
       }else if (i.W("UseHTTPPolicyFileMethod")) {
-        if (i.U()) { return IsRecordReady().ToString(); }
-        else { SetRecordEnabled(i.m()); }
+        if (i.U()) { return IsUseHttpPolicyFileMethod().ToString(); }
+        else { SetUseHttpPolicyFileMethod(i.m()); }
       }else if (i.W("hf13FireConnectionStatusFromMainThread") || i.W("SynchronizeConnectionStatusEvent")) {
         if (i.U()) { return isTunneled.ToString(); }
         else { isTunneled = i.m(); }
@@ -68,8 +68,8 @@ namespace SshClient{
           }
         }
       }else if (i.W("MaxTransferRate")) {
-        if (i.U()) { return GetRecordPosition().ToString(); }
-        else { SetRecordPosition(i.y()); }
+        if (i.U()) { return GetMaxTransferRate().ToString(); }
+        else { SetMaxTransferRate(i.y()); }
       }else if (i.W("RaiseProxyReadErrors")) {
         if (i.U()) { return useProxyConfig.ToString(); }
         else { useProxyConfig = i.m(); }
@@ -87,8 +87,8 @@ namespace SshClient{
         if (i.U()) { return recordLayer.MQ().ToString(); }
         else { recordLayer.MC(i.m()); }
       }else if (i.W("Blocking")) {
-        if (i.U()) { return recordLayer.Mf().ToString(); }
-        else { recordLayer.Mp(i.m()); }
+        if (i.U()) { return recordLayer.GetBlocking().ToString(); }
+        else { recordLayer.SetBlocking(i.m()); }
       }else if (i.W("ForceDisconnectOnSSLExpiredContext")) {
         if (i.U()) { return n().ToString(); }
         else { b(i.m()); }
@@ -160,31 +160,31 @@ namespace SshClient{
       }else if (i.W("FirewallAutoDetect")) {
         // Every firewall setting creates the firewall data on first use, so reading a value before
         // any has been set returns its default instead of failing on null.
-        if (proxySettings == null) { proxySettings = new FirewallData(); }
+        if (proxySettings == null) { proxySettings = new FirewallHandle(); }
         if (i.U()) { return proxySettings.x().ToString(); }
         else { proxySettings.J(i.m()); }
       }else if (i.W("FirewallType")) {
-        if (proxySettings == null) { proxySettings = new FirewallData(); }
+        if (proxySettings == null) { proxySettings = new FirewallHandle(); }
         if (i.U()) { return proxySettings.E().ToString(); }
         else { proxySettings.S(i.V()); }
       }else if (i.W("FirewallHost")) {
-        if (proxySettings == null) { proxySettings = new FirewallData(); }
+        if (proxySettings == null) { proxySettings = new FirewallHandle(); }
         if (i.U()) { return proxySettings.d(); }
         else { proxySettings.g(i.d()); }
       }else if (i.W("FirewallPort")) {
-        if (proxySettings == null) { proxySettings = new FirewallData(); }
+        if (proxySettings == null) { proxySettings = new FirewallHandle(); }
         if (i.U()) { return proxySettings.V().ToString(); }
         else { proxySettings.U(i.V()); }
       }else if (i.W("FirewallUser")) {
-        if (proxySettings == null) { proxySettings = new FirewallData(); }
+        if (proxySettings == null) { proxySettings = new FirewallHandle(); }
         if (i.U()) { return proxySettings.U(); }
         else { proxySettings.i(i.d()); }
       }else if (i.W("FirewallPassword")) {
-        if (proxySettings == null) { proxySettings = new FirewallData(); }
+        if (proxySettings == null) { proxySettings = new FirewallHandle(); }
         if (i.U()) { return proxySettings.k(); }
         else { proxySettings.c(i.d()); }
       }else if (i.W("FirewallAuthorization")) {
-        if (proxySettings == null) { proxySettings = new FirewallData(); }
+        if (proxySettings == null) { proxySettings = new FirewallHandle(); }
         if (i.U()) { return proxySettings.L(); }
         else { proxySettings.y(i.d()); }
       }else if (i.W("CloseStreamAfterTransfer")) {
@@ -198,20 +198,20 @@ namespace SshClient{
         if (i.U()) { return k; }
         else { k = i.d(); }
       }else if (i.W("TCPKeepAlive")) {
-        if (i.U()) { return IsRecordLocked().ToString(); }
-        else { SetRecordLocked(i.m()); }
+        if (i.U()) { return IsTcpKeepAlive().ToString(); }
+        else { SetTcpKeepAlive(i.m()); }
       }else if (i.W("KeepAliveTime")) {
-        if (i.U()) { return GetRecordCount().ToString(); }
-        else { SetRecordCount(i.V()); }
+        if (i.U()) { return GetTcpKeepAliveTime().ToString(); }
+        else { SetTcpKeepAliveTime(i.V()); }
       }else if (i.W("KeepAliveInterval")) {
-        if (i.U()) { return GetRecordOffset().ToString(); }
-        else { SetRecordOffset(i.V()); }
+        if (i.U()) { return GetTcpKeepAliveInterval().ToString(); }
+        else { SetTcpKeepAliveInterval(i.V()); }
       }else if (i.W("LingerTime")) {
-        if (i.U()) { return GetRecordLimit().ToString(); }
-        else { SetRecordLimit(i.V()); }
+        if (i.U()) { return GetLingerTime().ToString(); }
+        else { SetLingerTime(i.V()); }
       }else if (i.W("Linger")) {
-        if (i.U()) { return IsRecordPending().ToString(); }
-        else { SetRecordPaused(i.m()); }
+        if (i.U()) { return IsLinger().ToString(); }
+        else { SetLinger(i.m()); }
       }else if (i.W("NoLMResponseNTLMv1")) {
         if (i.U()) { return sessionResumed.ToString(); }
         else { sessionResumed = i.m(); }
@@ -313,7 +313,7 @@ namespace SshClient{
         if (i.U()) { return bch.r.ToString(); }
         else { bch.r = i.m(); }
       }
-      else { return await base.ResolveHostAsync(i); }
+      else { return await base.HandleRequestAsync(i); }
       // Reached after every write branch; a write has no value to report.
       return "";
     }

@@ -170,7 +170,7 @@ namespace SshClient
 
 		public async Task SendData(string text)
 		{
-			await WriteBytesAsync(ArrayHelper.We(text, ((Defaults)this).r()));
+			await WriteBytesAsync(ArrayHelper.We(text, ((ProtocolBase)this).r()));
 		}
 
 		public async Task SendInput(string text)

@@ -4,10 +4,881 @@
   using System.Security.Cryptography;
   using System.Runtime.CompilerServices;
   using System.Threading.Tasks;
+  using System.Globalization;
   namespace SshClient
   {
-    internal partial class HttpProxyConnection : IConnectionFlush, IConnectionHandler
+    internal partial class HttpProxyConnection : ProtocolBase, IConnectionFlush, IConnectionHandler
     {
+      // 0 not connected, 1 connecting (the socket or the proxy tunnel), 2 connected.
+      protected internal int connectionState = 0;
+      // The socket transport.
+      protected internal TcpClientSocket recordLayer;
+      // The firewall (proxy) settings; null until one is set.
+      protected internal FirewallHandle proxySettings = null;
+      // RemoteHost and RemotePort.
+      protected internal string host = "";
+      protected internal int port = 0;
+      // EOL, MaxLineLength and SingleLineMode as set; ApplyBufferState hands them to the
+      // record layer again after a proxy tunnel has used it.
+      private byte[] serverKey = new byte[0];
+      private int recordSize = 0;
+      private bool recordFlag = false;
+      // AcceptData.
+      private bool isTrusted = true;
+      private bool readable = false;
+      private bool useCachedSize = false;
+      private int cachedSize = 0;
+      private int depth = 0;
+      private IDataStream pendingMessage = null;
+      // Which proxy reply reader takes received data: 0 none, 1 HTTP Basic, 2 HTTP plain,
+      // Digest or NTLM, 3 SOCKS4, 4 SOCKS5 method, 5 SOCKS5 login, 6 SOCKS5 CONNECT.
+      private int proxyHandler = 0;
+      // HTTP proxy: the status line, the reply buffers, the phase of the Digest exchange, the
+      // line settings to give back (bat, bau), the body counters (bay, baz) and chunked flag
+      // (bba), bytes sent after the CONNECT headers, and the encoding of error texts (bdi).
+      private byte[] errorData = null;
+      private LineBuffer bax = new LineBuffer();
+      private LineBuffer baw = new LineBuffer();
+      private int headerPhase = 0;
+      private bool bat = false;
+      private byte[] bau = new byte[0];
+      private int bay = 0;
+      private int baz = 0;
+      private bool bba = false;
+      private byte[] receiveBuffer = new byte[0];
+      private DigestAuth cipherState = new DigestAuth();
+      private string bdi = "UTF-8";
+      private bool logEnabled = false;
+      private string pendingPrefix = "";
+      // NTLM / Negotiate: Domain, UseSystemSSPI, ExtendedProtection, NoLMResponseNTLMv1,
+      // UseNTLMV2, KerberosSPN, KerberosKDC.
+      private Handshaker handshaker = null;
+      private string serverName = "";
+      private bool allowRenegotiation = false;
+      private bool allowSessionReuse = false;
+      private bool sessionResumed = false;
+      private bool useNtlmV2 = true;
+      private string k = "";
+      private string bdf = "";
+      // Shell: the wait mode (a maximum length, -1 any), the text that ends it, the result.
+      private int bdg = 0;
+      private string bdc = null;
+      private string bdb = null;
+      private bool isAwaitingData = false;
+      // Events raised off the owning thread wait here; replySink gets ConnectionStatus and
+      // Error when no layer above overrides them; innerHandler gets status and certificate
+      // checks.
+      private EventQueue eventQueue;
+      private IReplySink replySink = null;
+      private IConnectionHandler innerHandler = null;
+      // SynchronizeConnectionStatusEvent, RaiseProxyReadErrors, CloseStreamAfterTransfer.
+      private bool isTunneled = false;
+      private bool useProxyConfig = false;
+      private bool isSecure = false;
+      private byte[] firewallData = new byte[0];
+      private bool firewallListener = false;
+      // TLS settings. They are kept and reported; this build opens no TLS connection.
+      private int sslProvider = 0;
+      private bool useInternalTls = true;
+      private int tlsProtocolOverride = -1;
+      private bool tls13Allowed = false;
+      private int handshakeStage = 0;
+      private object sessionObject = null;
+      private object lastSessionObject = null;
+      private bool skipVerify = false;
+      private CertificateData trustedCertificate = null;
+      private CertificateData remoteKeyMaterial = null;
+      private CertificateData clientKeyMaterial = null;
+      private CertificateData localCertificate = null;
+      private int sslStartMode = 3;
+      private string sslCipherSuites = "*";
+      private int sslSecurityFlags = 0;
+      private bool includeCertChain = false;
+      private bool reuseSslSession = false;
+      private int sslCipherStrength = 0;
+      private int sslEnabledProtocols = 0;
+      private bool sslClientMode = false;
+      private bool useDefaultCredentials = false;
+      private bool sslRenegotiation = false;
+      private bool forceDisconnectOnExpiredContext = false;
+      private string proxyExceptions = "";
+      private bool maskSensitive = false;
+      private int bbo = 0;
+      private string bbw = "";
+      private string bby = "";
+      private byte[] bcf = null;
+      private bool bcc = false;
+      private string bcg = "";
+      private string bca = "";
+      private string bcb = "";
+      private CertCheckOptions bch = new CertCheckOptions();
+      private string bci = "";
+      private string bck = "";
+      private string bcj = "";
+      private string bbx = "";
+      private bool bcd = false;
+      private bool bce = false;
+      private string bdj = "";
+      // ConnectionTimeout in seconds; 0 uses the timeout.
+      private int bbl = 0;
+      // AllowPlatformAES, ReduceMemoryAllocation, and whether empty sends are skipped.
+      protected internal bool WW = false;
+      protected internal bool WJ = false;
+      protected internal bool Wx = true;
+      // The timed operation: asf set while one runs, asl while its timer is armed, asi its
+      // timeout in seconds counted from asj (ms, moved on by activity), ash ms per second.
+      protected internal int asf = 0;
+      protected internal bool asl = false;
+      protected internal int asi = 0;
+      protected internal long asj = 0;
+      protected internal int ash = 1000;
+      private object actionThread = null;
+      private int logLevel = 1;
+      // The local host a listener binds to, as set.
+      protected internal string bai = "";
+      private bool isServer = false;
+      // The keep-alive tick in progress, if any.
+      private TaskCompletionSource<int> azw = null;
+
+      public HttpProxyConnection(object owner, object context) : this(owner, null, context)
+      {
+      }
+
+      /// <summary>
+      /// socket is a connection accepted elsewhere (or null); context is the component's sync
+      /// object.
+      /// </summary>
+      public HttpProxyConnection(object owner, System.Net.Sockets.Socket socket, object context) : base(context)
+      {
+        this.recordLayer = new TcpClientSocket(this, socket, context);
+        this.isServer = socket != null;
+        this.eventQueue = new EventQueue(this);
+        this.replySink = owner as IReplySink;
+      }
+
+      public virtual void AttachEvents(object sink)
+      {
+        this.replySink = sink as IReplySink;
+      }
+
+      public virtual void DetachEvents()
+      {
+        this.replySink = null;
+      }
+
+      /// <summary>Sets Connected to true (connect and wait) or false.</summary>
+      public virtual async Task OpenConnection(bool connect)
+      {
+        if (connect)
+        {
+          await Connect(true);
+        }
+        else
+        {
+          await S(false, false);
+        }
+      }
+
+      /// <summary>Closes the connection.</summary>
+      public virtual void Disconnect(bool requested)
+      {
+        TaskRunner.W(S(false, false));
+      }
+
+      /// <summary>
+      /// Connects (true) or closes (false). A connect resolves the host (or the proxy), hands
+      /// the line settings to the record layer and starts the socket; with wait it waits until
+      /// the connection (and the proxy tunnel) is open, or fails with the error that ended it.
+      /// The wait ends after ConnectionTimeout, else the timeout, when either is set.
+      /// </summary>
+      internal async Task S(bool connect, bool wait)
+      {
+        if (!connect)
+        {
+          await ShutdownSocketAsync();
+          this.connectionState = 0;
+          this.proxyHandler = 0;
+          return;
+        }
+        if (this.connectionState != 0)
+        {
+          return;
+        }
+        this.afz = null;
+        this.handshakeStage = 0;
+        if (Ku())
+        {
+          ApplyProxySettings();
+        }
+        string target = HasProxy() ? this.proxySettings.d() : this.host;
+        int targetPort = HasProxy() ? this.proxySettings.V() : this.port;
+        this.connectionState = 1;
+        try
+        {
+          await this.recordLayer.SetRemoteHostAsync(target);
+          this.recordLayer.SetRemotePort(targetPort);
+          if (this.afz != null)
+          {
+            throw this.afz;
+          }
+          ApplyBufferState();
+          await this.recordLayer.f(true, wait);
+        }
+        catch (Exception)
+        {
+          this.connectionState = 0;
+          throw;
+        }
+        if (!wait)
+        {
+          return;
+        }
+        long start = Clock.E();
+        // handshakeStage 3 tells that Connected has been raised as well.
+        while (this.connectionState == 1 || (this.connectionState == 2 && this.handshakeStage != 3))
+        {
+          int limit = this.bbl > 0 ? this.bbl : this.r();
+          if (limit > 0 && Clock.E() - start >= (long)limit * this.ash)
+          {
+            SshException timeout = new SshException(302, "Timeout.");
+            await S(false, false);
+            throw timeout;
+          }
+          await J();
+        }
+        if (this.connectionState != 2)
+        {
+          throw this.afz ?? new SshException(32000, "Connection closed.");
+        }
+      }
+
+      /// <summary>
+      /// Reset: closes the connection and sets the connection settings back to their defaults.
+      /// </summary>
+      public virtual async Task RunReceiveLoopAsync()
+      {
+        if (this.connectionState != 0)
+        {
+          await S(false, false);
+        }
+        this.host = "";
+        this.port = 0;
+        this.serverKey = new byte[0];
+        this.recordSize = 0;
+        this.recordFlag = false;
+        this.isTrusted = true;
+        this.proxySettings = null;
+        this.afz = null;
+      }
+
+      /// <summary>Interrupt: a connect still in progress is abandoned.</summary>
+      internal virtual async Task ProcessLoopAsync()
+      {
+        if (this.connectionState == 1)
+        {
+          this.afz = new SshException(301, "Interrupted.");
+          await S(false, false);
+        }
+      }
+
+      /// <summary>A hook the layers above override; nothing to do here.</summary>
+      internal virtual async Task ReceiveAsync(int count)
+      {
+      }
+
+      /// <summary>LogLevel.</summary>
+      public virtual int GetWindowSize()
+      {
+        return this.logLevel;
+      }
+
+      public virtual void RI(int value)
+      {
+        this.logLevel = value;
+      }
+
+      public bool IsConnected2()
+      {
+        return IsConnected();
+      }
+
+      /// <summary>Called when a layer above finds the connection gone; the close has already been reported.</summary>
+      public virtual void OnDisconnected()
+      {
+      }
+
+      /// <summary>SingleLineMode, under the names the transport uses.</summary>
+      public bool IsSingleLineMode()
+      {
+        return DW();
+      }
+
+      public void SetConnectedState(bool value)
+      {
+        pb(value);
+      }
+
+      /// <summary>Raises the error as the Error event.</summary>
+      public void RaiseError(SshException error)
+      {
+        w(error);
+      }
+
+      /// <summary>
+      /// An error the connection cannot go on after: it is raised as the Error event and the
+      /// connection is closed, Disconnected reporting the same error.
+      /// </summary>
+      public void OnError(SshException error)
+      {
+        w(error);
+        this.recordLayer.w(error);
+        try
+        {
+          TaskRunner.W(S(false, false));
+        }
+        catch (SshException)
+        {
+        }
+      }
+
+      /// <summary>Sends length bytes of buffer, kept out of the data-sent hook.</summary>
+      internal async Task WriteBufferAsync(byte[] buffer, int length)
+      {
+        await ReadCountAsync(buffer, 0, length, 1, 65536);
+      }
+
+      /// <summary>Whether this connection was accepted by a listener (server side).</summary>
+      public bool IsServer()
+      {
+        return this.isServer;
+      }
+
+      /// <summary>The banner a server sends; none here.</summary>
+      public virtual string GetBannerText()
+      {
+        return "";
+      }
+
+      /// <summary>Whether logs mask sensitive data (MaskSensitive).</summary>
+      public virtual bool IsAuthenticated2()
+      {
+        return Rz();
+      }
+
+      /// <summary>RemoteHost, under the name the client session uses.</summary>
+      public void F(string value)
+      {
+        rK(value);
+      }
+
+      /// <summary>KerberosSPN.</summary>
+      public string v()
+      {
+        return this.k;
+      }
+
+      internal Task c(string host, int port)
+      {
+        return Connect(host, port);
+      }
+
+      /// <summary>Waits for the next line (maxLength 0: any length); gives it without its line end.</summary>
+      internal async Task<string> rH(int maxLength)
+      {
+        return await Shell(maxLength > 0 ? maxLength : -1, null);
+      }
+
+      /// <summary>Waits for maxLength characters (0: a line) or the terminator text.</summary>
+      internal async Task<string> U(int maxLength, string terminator)
+      {
+        return await Shell(maxLength > 0 ? maxLength : -1, terminator);
+      }
+
+      private async Task<string> KI()
+      {
+        return await rH(0);
+      }
+
+      /// <summary>Sends a line: the text and CRLF.</summary>
+      internal async Task rj(string line)
+      {
+        await SendInput(line);
+      }
+
+      /// <summary>Whether the record layer may hand on data now: AcceptData, or a proxy reply.</summary>
+      internal bool AcceptsData()
+      {
+        return this.proxyHandler != 0 || this.isTrusted;
+      }
+
+      /// <summary>Bytes passing the socket (0 out, 1 in after a filter); nothing logs them here.</summary>
+      internal virtual void Q(int direction, byte[] buffer, int offset, int count)
+      {
+      }
+
+      /// <summary>The timeout in seconds (hides the charset r() of ProtocolBase).</summary>
+      public new int r()
+      {
+        return GetTimeout();
+      }
+
+      /// <summary>Starts the timeout of an operation.</summary>
+      public void RA()
+      {
+        this.asf = 1;
+        this.asl = true;
+        this.asi = GetTimeout();
+        this.asj = Clock.E();
+        this.actionThread = BufferPool.h();
+      }
+
+      /// <summary>Ends the operation and its timeout.</summary>
+      public void c()
+      {
+        this.asf = 0;
+        this.asl = false;
+        this.asi = 0;
+        this.asj = 0;
+        this.actionThread = null;
+      }
+
+      /// <summary>Starts the timeout of the operation again.</summary>
+      public void b()
+      {
+        RA();
+      }
+
+      /// <summary>Activity (bytes sent or received) moves the timeout on.</summary>
+      public void i(int count)
+      {
+        if (this.asj > 0)
+        {
+          this.asj = Clock.E();
+        }
+      }
+
+      /// <summary>The thread running the current operation.</summary>
+      public object E()
+      {
+        return this.actionThread;
+      }
+
+      /// <summary>The certificate file of the TLS settings; none.</summary>
+      public string a()
+      {
+        return "";
+      }
+
+      /// <summary>One DoEvents unit.</summary>
+      public async Task J()
+      {
+        await ReadAsync();
+      }
+
+      public Task FlushAsync()
+      {
+        return J();
+      }
+
+      /// <summary>RemoteHost.</summary>
+      public string Ks()
+      {
+        return this.host;
+      }
+
+      public void rK(string value)
+      {
+        this.host = value ?? "";
+      }
+
+      /// <summary>RemotePort.</summary>
+      public int Kn()
+      {
+        return this.port;
+      }
+
+      public void rC(int value)
+      {
+        this.port = value;
+      }
+
+      /// <summary>SingleLineMode. Lines are then taken one at a time (Shell, rH), so setting it stops AcceptData until the next request.</summary>
+      public bool DW()
+      {
+        return this.recordFlag;
+      }
+
+      public void pb(bool value)
+      {
+        this.recordFlag = value;
+        if (value)
+        {
+          this.isTrusted = false;
+        }
+        this.recordLayer.Me(value);
+      }
+
+      public virtual string GetLocalHost()
+      {
+        return this.recordLayer.GetLocalHost();
+      }
+
+      public virtual void SetLocalHost(string value)
+      {
+        this.recordLayer.SetLocalHost(value);
+      }
+
+      public virtual int GetLocalPort()
+      {
+        return this.recordLayer.GetLocalPort();
+      }
+
+      public virtual void SetLocalPort(int value)
+      {
+        this.recordLayer.SetLocalPort(value);
+      }
+
+      /// <summary>LocalHost.</summary>
+      public string MI()
+      {
+        return GetLocalHost();
+      }
+
+      public void MR(string value)
+      {
+        SetLocalHost(value);
+      }
+
+      /// <summary>LocalPort.</summary>
+      public int MB()
+      {
+        return GetLocalPort();
+      }
+
+      public void MM(int value)
+      {
+        SetLocalPort(value);
+      }
+
+      /// <summary>RemoteHostIP.</summary>
+      public string KH()
+      {
+        return this.recordLayer.GetRemoteHost();
+      }
+
+      /// <summary>UseIPv6.</summary>
+      public bool DD()
+      {
+        return this.recordLayer.IsIPv6Enabled();
+      }
+
+      public void d(bool value)
+      {
+        this.recordLayer.SetIPv6Enabled(value);
+      }
+
+      /// <summary>IPVersion.</summary>
+      public int DK()
+      {
+        return this.recordLayer.GetIPVersion();
+      }
+
+      public void pS(int value)
+      {
+        this.recordLayer.SetIPVersion(value);
+      }
+
+      /// <summary>Firewall.</summary>
+      public FirewallHandle GetFirewall()
+      {
+        return this.proxySettings;
+      }
+
+      public void SetFirewall(FirewallHandle value)
+      {
+        this.proxySettings = value;
+      }
+
+      /// <summary>FirewallAutoDetect.</summary>
+      private bool Ku()
+      {
+        return this.proxySettings != null && this.proxySettings.x();
+      }
+
+      /// <summary>The system's proxy for a URL; kept by Windows only, so none here.</summary>
+      private void n(string url, ref string proxyHost, ref int proxyPort)
+      {
+      }
+
+      /// <summary>FirewallData.</summary>
+      public byte[] KB()
+      {
+        return this.firewallData;
+      }
+
+      public void rF(byte[] value)
+      {
+        this.firewallData = value;
+      }
+
+      /// <summary>FirewallListener.</summary>
+      public bool Du()
+      {
+        return this.firewallListener;
+      }
+
+      public void pj(bool value)
+      {
+        this.firewallListener = value;
+      }
+
+      /// <summary>ProxyExceptionsList.</summary>
+      public string DJ()
+      {
+        return this.proxyExceptions;
+      }
+
+      public void pF(string value)
+      {
+        this.proxyExceptions = value;
+      }
+
+      /// <summary>MaskSensitive.</summary>
+      public bool Rz()
+      {
+        return this.maskSensitive;
+      }
+
+      public void pp(bool value)
+      {
+        this.maskSensitive = value;
+      }
+
+      /// <summary>UseNTLMV2.</summary>
+      public bool DV()
+      {
+        return this.useNtlmV2;
+      }
+
+      public void n(bool value)
+      {
+        this.useNtlmV2 = value;
+      }
+
+      /// <summary>KerberosSPN.</summary>
+      private string KK()
+      {
+        return this.k;
+      }
+
+      /// <summary>The NTLM / Negotiate log.</summary>
+      private string q()
+      {
+        return this.handshaker == null ? "" : this.handshaker.b();
+      }
+
+      /// <summary>ForceDisconnectOnSSLExpiredContext.</summary>
+      public bool n()
+      {
+        return this.forceDisconnectOnExpiredContext;
+      }
+
+      public void b(bool value)
+      {
+        this.forceDisconnectOnExpiredContext = value;
+      }
+
+      /// <summary>SSLEnabledCipherSuites (also SSLAlgorithmList).</summary>
+      public string KY()
+      {
+        return this.sslCipherSuites;
+      }
+
+      public void pX(string value)
+      {
+        this.sslCipherSuites = value;
+      }
+
+      /// <summary>SSLSecurityFlags.</summary>
+      public int KW()
+      {
+        return this.sslSecurityFlags;
+      }
+
+      public void rS(int value)
+      {
+        this.sslSecurityFlags = value;
+      }
+
+      /// <summary>SSLIncludeCertChain.</summary>
+      public bool Dq()
+      {
+        return this.includeCertChain;
+      }
+
+      public void pK(bool value)
+      {
+        this.includeCertChain = value;
+      }
+
+      /// <summary>ReuseSSLSession.</summary>
+      public bool DC()
+      {
+        return this.reuseSslSession;
+      }
+
+      public void pQ(bool value)
+      {
+        this.reuseSslSession = value;
+      }
+
+      /// <summary>SSLProvider.</summary>
+      public string KV()
+      {
+        return this.sslProvider.ToString();
+      }
+
+      public void pi(string value)
+      {
+        this.sslProvider = int.Parse(value.Trim());
+      }
+
+      /// <summary>SSLCipherStrength.</summary>
+      public int KM()
+      {
+        return this.sslCipherStrength;
+      }
+
+      public void pd(int value)
+      {
+        this.sslCipherStrength = value;
+      }
+
+      /// <summary>SSLEnabledProtocols.</summary>
+      public int KP()
+      {
+        return this.sslEnabledProtocols;
+      }
+
+      public void pz(int value)
+      {
+        this.sslEnabledProtocols = value;
+      }
+
+      /// <summary>SSLClientMode.</summary>
+      public bool DH()
+      {
+        return this.sslClientMode;
+      }
+
+      public void pY(bool value)
+      {
+        this.sslClientMode = value;
+      }
+
+      /// <summary>UseDefaultCredentials.</summary>
+      public bool Dt()
+      {
+        return this.useDefaultCredentials;
+      }
+
+      public void pA(bool value)
+      {
+        this.useDefaultCredentials = value;
+      }
+
+      /// <summary>AcceptAnyServerCert.</summary>
+      public bool KD()
+      {
+        return this.skipVerify;
+      }
+
+      public void pn(bool value)
+      {
+        this.skipVerify = value;
+      }
+
+      /// <summary>SSLEnableRenegotiation.</summary>
+      public bool Dn()
+      {
+        return this.sslRenegotiation;
+      }
+
+      public void pO(bool value)
+      {
+        this.sslRenegotiation = value;
+      }
+
+      /// <summary>Checks the TLS settings before a listener starts.</summary>
+      protected internal void Ds()
+      {
+        ConfigureSsl();
+      }
+
+      /// <summary>SSLStartMode (3: none).</summary>
+      public int DI()
+      {
+        return this.sslStartMode;
+      }
+
+      /// <summary>SSLCert.</summary>
+      public CertificateData DR()
+      {
+        return this.localCertificate;
+      }
+
+      /// <summary>The trusted server certificate (SSLAcceptServerCert).</summary>
+      internal CertificateData Da()
+      {
+        return this.trustedCertificate;
+      }
+
+      /// <summary>UseInternalSecurityAPI.</summary>
+      public bool t()
+      {
+        return this.useInternalTls;
+      }
+
+      private void F(bool value)
+      {
+        this.useInternalTls = value;
+      }
+
+      /// <summary>The TLS protocol version forced by ConfigureSsl.</summary>
+      private void V(int value)
+      {
+        this.tlsProtocolOverride = value;
+      }
+
+      /// <summary>Looks up a Windows TLS cipher suite; reached only on Windows.</summary>
+      private static bool g(string name, ref uint suiteId)
+      {
+        return false;
+      }
+
+      /// <summary>Raises the error as the Error event.</summary>
+      private void w(SshException error)
+      {
+        NotifyStatus(error.d(), error.a());
+      }
+
+      /// <summary>Logs a TLS message.</summary>
+      private void e(string message, SshException error)
+      {
+        OnSessionEnded(2, error == null ? message : message + " " + error.a(), "Info");
+      }
+
+      /// <summary>Waits about ms milliseconds for an event.</summary>
+      private async Task pT(int ms)
+      {
+        await BufferPool.K(age, ms);
+      }
+
+      private async Task Do()
+      {
+        await J();
+      }
+
       /// <summary>
       /// Picks a proxy for this connection. Order of precedence: when Defaults.m() and Ku() both
       /// hold, system proxy lookup is tried first, HTTPS then SOCKS; otherwise, or when neither
@@ -108,41 +979,33 @@
       }
 
       /// <summary>
-      /// Each async entry point below builds its state machine by hand in the same way: create the
-      /// builder, set the owner and arguments, set State to -1 so the first MoveNext starts at the
-      /// top, then Start it and return the builder's task. A new method should follow the same
-      /// order, because Start runs synchronously up to the first await and needs its fields set
-      /// first.
+      /// The socket is up (the record layer calls this): through a proxy the tunnel is asked for
+      /// first; otherwise the connection is complete at once.
       /// </summary>
-      public virtual Task ConnectAsync()
+      public virtual async Task ConnectAsync()
       {
-        var stateMachine = new ConnectState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<ConnectState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        if (HasProxy())
+        {
+          await ReadHeaderAsync();
+          return;
+        }
+        await CheckAsync();
       }
 
-      public virtual Task ShutdownAsync()
+      public virtual async Task ShutdownAsync()
       {
-        var stateMachine = new ShutdownState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<ShutdownState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await S(false, false);
       }
 
-      public virtual Task SetEnabledAsync(bool enabled)
+      public virtual async Task SetEnabledAsync(bool enabled)
       {
-        var stateMachine = new SetEnabledState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Enabled = enabled;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<SetEnabledState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        // AcceptData: while false the record layer keeps what arrives; set again, it hands on
+        // what it holds.
+        this.isTrusted = enabled;
+        if (enabled)
+        {
+          await GetRecordAsync();
+        }
       }
 
       public bool IsCertValid()
@@ -164,24 +1027,16 @@
         this.recordLayer.II(this.serverKey);
       }
 
-      public Task SendAsync(byte[] data, int length, bool flag)
+      public async Task SendAsync(byte[] data, int length, bool flag)
       {
-        var stateMachine = new SendAsyncState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Data = data;
-        stateMachine.Length = length;
-        stateMachine.Flag = flag;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<SendAsyncState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await ReadCountAsync(data, 0, length, flag ? 1 : 0, 65536);
       }
 
       /// <summary>
-      /// Takes a copy of the slice data[offset, offset+length) and stores it as the server key;
-      /// despite the name, nothing is sent here.
+      /// Takes a copy of the slice data[offset, offset+length) and stores it as the server key
+      /// (the EOL).
       /// </summary>
-      public void SendRange(byte[] data, int offset, int length)
+      public void SetServerKeyRange(byte[] data, int offset, int length)
       {
         SetServerKey(ArrayHelper.L(data, offset, length));
       }
@@ -191,49 +1046,32 @@
         return this.serverKey;
       }
 
-      public virtual Task SendTextAsync(string text)
+      public virtual async Task SendTextAsync(string text)
       {
-        var stateMachine = new SendTextState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Text = text;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<SendTextState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await WriteBytesAsync(ArrayHelper.We(text, ((ProtocolBase)this).r()));
       }
 
-      public Task HandleMessageAsync(IDataStream message)
+      public async Task HandleMessageAsync(IDataStream message)
       {
-        var stateMachine = new HandleMessageState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Message = message;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<HandleMessageState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await DispatchMessageAsync(message, false);
       }
 
-      public virtual Task DispatchMessageAsync(IDataStream message, bool flag)
+      public virtual async Task DispatchMessageAsync(IDataStream message, bool flag)
       {
-        var stateMachine = new DispatchState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Message = message;
-        stateMachine.Flag = flag;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<DispatchState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        // Sends the stream to its end; with flag set the bytes are kept out of the data-sent
+        // hook.
+        byte[] buffer = new byte[65536];
+        int read;
+        while ((read = await message.W(buffer, 0, buffer.Length)) > 0)
+        {
+          await ReadCountAsync(buffer, 0, read, flag ? 1 : 0, 65536);
+        }
       }
 
-      public virtual Task ProcessMessageAsync(IDataStream message)
+      public virtual async Task ProcessMessageAsync(IDataStream message)
       {
-        var stateMachine = new ProcessMessageState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Message = message;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<ProcessMessageState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        SetPendingMessage(message);
+        await DispatchMessageAsync(message, false);
       }
 
 
@@ -242,92 +1080,57 @@
         this.pendingMessage = message;
       }
 
-      protected internal virtual Task StartAsync()
+      protected internal virtual async Task StartAsync()
       {
-        var stateMachine = new StartState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<StartState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        // The connection is open: Connected.
+        await SendErrorAsync(0, "OK");
       }
 
-      public Task WriteBytesAsync(byte[] data)
+      public async Task WriteBytesAsync(byte[] data)
       {
-        var stateMachine = new WriteBytesState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Data = data;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<WriteBytesState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await WriteRangeAsync(data, 0, data.Length);
       }
 
-      public virtual Task WriteRangeAsync(byte[] data, int offset, int length)
+      public virtual async Task WriteRangeAsync(byte[] data, int offset, int length)
       {
-        var stateMachine = new WriteRangeState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Data = data;
-        stateMachine.Offset = offset;
-        stateMachine.Length = length;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<WriteRangeState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await ReadSegmentAsync(data, offset, length);
       }
 
-      internal Task ReadSegmentAsync(byte[] buffer, int offset, int length)
+      internal async Task ReadSegmentAsync(byte[] buffer, int offset, int length)
       {
-        var stateMachine = new ReadSegmentState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Buffer = buffer;
-        stateMachine.Offset = offset;
-        stateMachine.Length = length;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<ReadSegmentState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await ReadCountAsync(buffer, offset, length, 0, 65536);
       }
 
-      internal Task ReadCountAsync(byte[] buffer, int offset, int length, int count, int limit)
+      /// <summary>
+      /// Sends length bytes from offset in pieces of at most limit bytes; count is the send flag
+      /// (1 keeps the bytes out of the data-sent hook). With a timeout a piece waits until the
+      /// socket takes it; without one a full socket gives error 135 and ReadyToSend follows.
+      /// </summary>
+      internal async Task ReadCountAsync(byte[] buffer, int offset, int length, int count, int limit)
       {
-        var stateMachine = new ReadCountState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Buffer = buffer;
-        stateMachine.Offset = offset;
-        stateMachine.Length = length;
-        stateMachine.Count = count;
-        stateMachine.Limit = limit;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<ReadCountState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        if (connectionState != 2)
+        {
+          throw new SshException(1117, "Action impossible while not connected.");
+        }
+        bool blocking = this.r() > 0;
+        recordLayer.E = BufferPool.h();
+        while (length > 0)
+        {
+          int piece = Math.Min(length, limit);
+          await recordLayer.SendAsync(buffer, offset, piece, count, blocking);
+          offset += piece;
+          length -= piece;
+        }
       }
 
-      internal virtual Task FlushAsync(byte[] buffer, int position)
+      internal virtual async Task FlushAsync(byte[] buffer, int position)
       {
-        var stateMachine = new FlushState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Buffer = buffer;
-        stateMachine.Position = position;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<FlushState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await ReadCountAsync(buffer, 0, buffer.Length, position, 65536);
       }
 
-      internal Task WriteSegmentAsync(byte[] buffer, int offset, int length, int position)
+      internal async Task WriteSegmentAsync(byte[] buffer, int offset, int length, int position)
       {
-        var stateMachine = new WriteRangeStateMachine2();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Buffer = buffer;
-        stateMachine.Offset = offset;
-        stateMachine.Length = length;
-        stateMachine.Position = position;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<WriteRangeStateMachine2>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await ReadCountAsync(buffer, offset, length, position, 65536);
       }
 
       /// <summary>
@@ -361,37 +1164,33 @@
       /// The size is kept here as well as pushed to the record layer so that ApplyBufferState can
       /// apply it again later.
       /// </summary>
-      public void SetRecordSize(int size)
+      public void SetMaxLineLength(int size)
       {
         recordSize = size;
         recordLayer.MQ(size);
       }
 
-      public int GetRecordSize()
+      public int GetMaxLineLength()
       {
         return recordSize;
       }
 
-      public Task SkipAsync(int index)
+      public async Task SkipAsync(int index)
       {
-        var stateMachine = new EnsureReadyStateMachine();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Index = index;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<EnsureReadyStateMachine>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await SetCountAsync(index);
+        if (!Wx)
+        {
+          await ReadBytesAsync(Defaults.afk, 0, 0, false);
+        }
       }
 
-      public Task SetCountAsync(int value)
+      public async Task SetCountAsync(int value)
       {
-        var stateMachine = new SetCountState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Value = value;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<SetCountState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        this.depth = value;
+        if (!Wx)
+        {
+          await ReadBytesAsync(Defaults.afk, 0, 0, false);
+        }
       }
 
       public int GetDepth()
@@ -399,102 +1198,102 @@
         return depth;
       }
 
-      public bool IsRecordReady()
+      public bool IsUseHttpPolicyFileMethod()
       {
         return recordLayer.Mt();
       }
 
-      public void SetRecordEnabled(bool enabled)
+      public void SetUseHttpPolicyFileMethod(bool enabled)
       {
         recordLayer.Ms(enabled);
       }
 
-      public void SetRecordPaused(bool paused)
+      public void SetLinger(bool paused)
       {
-        recordLayer.Mv(paused);
+        recordLayer.SetLinger(paused);
       }
 
-      public bool IsRecordPending()
+      public bool IsLinger()
       {
-        return recordLayer.Mj();
+        return recordLayer.GetLinger();
       }
 
-      public void SetRecordLimit(int limit)
+      public void SetLingerTime(int limit)
       {
-        recordLayer.MO(limit);
+        recordLayer.SetLingerTime(limit);
       }
 
-      public int GetRecordLimit()
+      public int GetLingerTime()
       {
-        return recordLayer.Mz();
+        return recordLayer.GetLingerTime();
       }
 
-      public void SetRecordOpen(bool open)
+      public void SetTcpNoDelay(bool open)
       {
         recordLayer.Mt(open);
       }
 
-      public bool IsRecordOpen()
+      public bool IsTcpNoDelay()
       {
         return recordLayer.IR();
       }
 
-      public virtual void SetRecordLocked(bool locked)
+      public virtual void SetTcpKeepAlive(bool locked)
       {
-        recordLayer.Mj(locked);
+        recordLayer.SetKeepAlive(locked);
       }
 
-      public virtual bool IsRecordLocked()
+      public virtual bool IsTcpKeepAlive()
       {
-        return recordLayer.IM();
+        return recordLayer.GetKeepAlive();
       }
 
-      public void SetRecordCount(int count)
+      public void SetTcpKeepAliveTime(int count)
       {
-        recordLayer.Mz(count);
+        recordLayer.SetKeepAliveTime(count);
       }
 
-      public int GetRecordCount()
+      public int GetTcpKeepAliveTime()
       {
-        return recordLayer.II();
+        return recordLayer.GetKeepAliveTime();
       }
 
-      public virtual void SetRecordOffset(int offset)
+      public virtual void SetTcpKeepAliveInterval(int offset)
       {
-        recordLayer.IG(offset);
+        recordLayer.SetKeepAliveInterval(offset);
       }
 
-      public virtual int GetRecordOffset()
+      public virtual int GetTcpKeepAliveInterval()
       {
-        return recordLayer.IB();
+        return recordLayer.GetKeepAliveInterval();
       }
 
-      public virtual void SetRecordCapacity(int capacity)
+      public virtual void SetInBufferSize(int capacity)
       {
-        recordLayer.IR(capacity);
+        recordLayer.ApplyReceiveBufferSize(capacity);
       }
 
-      public int GetRecordCapacity()
+      public int GetInBufferSize()
       {
-        return recordLayer.Il();
+        return recordLayer.GetReceiveBufferSize();
       }
 
-      public virtual void SetRecordLength(int length)
+      public virtual void SetOutBufferSize(int length)
       {
-        recordLayer.IM(length);
+        recordLayer.SetSendBufferSize(length);
       }
 
-      public int GetRecordLength()
+      public int GetOutBufferSize()
       {
-        return recordLayer.ID();
+        return recordLayer.GetSendBufferSize();
       }
 
-      internal void SetRecordPosition(long position)
+      internal void SetMaxTransferRate(long position)
       {
         recordLayer.Mw(position);
       }
 
-      internal long GetRecordPosition()
+      internal long GetMaxTransferRate()
       {
         return recordLayer.MA();
       }
@@ -527,26 +1326,77 @@
         return "";
       }
 
-      private Task ReadPacketAsync()
+      private async Task ReadPacketAsync()
       {
-        var stateMachine = new SendConnectRequestStateMachine();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<SendConnectRequestStateMachine>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        string requestText = "CONNECT " + this.host + ":" + this.port.ToString() + " HTTP/1.0\r\n";
+        string proxyAuthHeader = this.proxySettings.L();
+        // The Basic header is added only when L() yields credentials; an empty result sends
+        // the request without it.
+        if (proxyAuthHeader.Length > 0)
+        {
+          requestText = requestText + "Proxy-Authorization: Basic " + proxyAuthHeader + "\r\n";
+        }
+        requestText += BuildUserAgentHeader();
+        await ProcessRecordAsync(ArrayHelper.jw(requestText));
+        if (this.receiveBuffer.Length != 0)
+        {
+          await ProcessRecordAsync(this.receiveBuffer);
+        }
+        // afo is written after the body as the request's closing bytes.
+        await ProcessRecordAsync(Defaults.afo);
       }
 
-      private Task SendFlaggedAsync(byte[] data, bool isFinal)
+      private async Task SendFlaggedAsync(byte[] data, bool isFinal)
       {
-        var stateMachine = new ReceiveDataStateMachine();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Data = data;
-        stateMachine.IsFinal = isFinal;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<ReceiveDataStateMachine>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        int dataLength = data.Length;
+        if (this.errorData == null)
+        {
+          if (isFinal)
+          {
+            this.bax.H(data, 0, data.Length);
+            int lineLength = this.bax.J();
+            // Drops a trailing carriage return (13) so the stored status line and the
+            // forwarded data both end without it.
+            if (this.bax.T(lineLength - 1) == 13)
+            {
+              lineLength--;
+              dataLength--;
+            }
+            this.errorData = this.bax.U(0, lineLength);
+          }
+          else
+          {
+            this.bax.H(data);
+          }
+        }
+        else if (isFinal && (data.Length == 0 || data[0] == 13))
+        {
+          try
+          {
+            // Index 9 is the first digit of the status code in a line such as "HTTP/1.0
+            // 200 OK", since "HTTP/1.x " is nine characters; 50 is '2' and 52 is '4'.
+            if (this.errorData[9] == 50)
+            {
+              await CheckAsync();
+            }
+            else if (this.errorData[9] == 52)
+            {
+              throw new SshException(118, "Firewall error. " + ArrayHelper.Wp(this.errorData, this.bdi) + ".");
+            }
+          }
+          catch (Exception)
+          {
+            throw new SshException(118, "Firewall error. " + ArrayHelper.Wp(this.errorData, this.bdi) + ".");
+          }
+        }
+        if (dataLength == data.Length)
+        {
+          OnDataReceived(data);
+        }
+        else
+        {
+          OnDataReceived(ArrayHelper.L(data, 0, dataLength));
+        }
       }
 
       /// <summary>
@@ -600,111 +1450,310 @@
         return "";
       }
 
-      protected internal virtual Task ProcessRecordAsync(byte[] request)
+      protected internal virtual async Task ProcessRecordAsync(byte[] request)
       {
-        var stateMachine = new SendRawStateMachine();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Request = request;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<SendRawStateMachine>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await this.recordLayer.Iw(request);
       }
 
-      private Task CloseAsync()
+      private async Task CloseAsync()
       {
-        var stateMachine = new CloseState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<CloseState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        string authToken = ComputeAuthToken(GetAuthScheme(), this.proxySettings.U(), this.proxySettings.k(), Ks(), "");
+        OnSessionEnded(2, q(), "Info");
+        string requestText = "CONNECT " + this.host + ":" + this.port.ToString() + " HTTP/1.0\r\nProxy-Authorization: " + GetAuthScheme() + " " + authToken + "\r\nProxy-Connection: Keep-Alive\r\n" + BuildUserAgentHeader() + "\r\n";
+        await ProcessRecordAsync(ArrayHelper.jw(requestText));
+        if (this.receiveBuffer.Length != 0)
+        {
+          await ProcessRecordAsync(this.receiveBuffer);
+        }
+        this.headerPhase = 1;
       }
 
-      private Task ResetAsync()
+      private async Task ResetAsync()
       {
-        var stateMachine = new ResetState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<ResetState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        string requestText = "CONNECT " + this.host + ":" + this.port.ToString() + " HTTP/1.0\r\nHost: " + this.host + ":" + this.port.ToString() + "\r\nContent-Length: 0\r\nProxy-Connection: Keep-Alive\r\nPragma: no-cache\r\n" + BuildUserAgentHeader() + "\r\n";
+        await ProcessRecordAsync(ArrayHelper.jw(requestText));
+        if (this.receiveBuffer.Length != 0)
+        {
+          await ProcessRecordAsync(this.receiveBuffer);
+        }
+        this.headerPhase = 1;
       }
 
-      private Task PrepareAsync(byte[] data, bool allowSkip)
+      private async Task PrepareAsync(byte[] data, bool allowSkip)
       {
-        var stateMachine = new PrepareState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Data = data;
-        stateMachine.allowSkip = allowSkip;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<PrepareState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        this.baw.H(data);
+        // Unless allowSkip is set, input is only buffered while the record layer reports MO(),
+        // so lines are parsed later from the accumulated buffer.
+        if (!allowSkip && this.recordLayer.MO())
+        {
+          return;
+        }
+        string statusLine = "";
+        int firstSpace = 0;
+        int secondSpace = 0;
+        string statusCode = "";
+        string reasonPhrase = "";
+        // headerPhase drives a state machine: 1 first status line, 2 headers, 7 chunk size
+        // line, 3 body bytes, 4 send digest CONNECT, 5 second status line, 6 tunnel open.
+        switch (this.headerPhase)
+        {
+        case 1:
+        {
+          statusLine = this.baw.E();
+          firstSpace = statusLine.IndexOf(" ", StringComparison.Ordinal);
+          secondSpace = statusLine.IndexOf(" ", firstSpace + 1, StringComparison.Ordinal);
+          statusCode = ArrayHelper.a(statusLine, firstSpace + 1, secondSpace);
+          reasonPhrase = ArrayHelper.WU(statusLine, secondSpace + 1);
+          int statusValue = int.Parse(statusCode.Trim());
+          // 401 and 407 lead into the digest exchange and any 2xx means the tunnel is
+          // already open; every other status is reported as a firewall error.
+          if (statusValue != 401 && statusValue != 407 && statusCode[0] != '2')
+          {
+            await S(false, false);
+            NotifyStatus(118, statusLine);
+            string errorText = "Firewall error while attempting digest authentication. Expected 401 or 407 but got: " + statusValue.ToString() + " " + reasonPhrase;
+            throw new SshException(118, errorText);
+          }
+          this.baw.b();
+          if (statusCode[0] == '2')
+          {
+            this.headerPhase = 6;
+            this.recordLayer.Me(this.bat);
+            this.recordLayer.II(this.bau);
+            await CheckAsync();
+          }
+          else
+          {
+            this.headerPhase = 2;
+          }
+          break;
+        }
+        case 2:
+        {
+          statusLine = this.baw.E();
+          if (statusLine.Length == 0)
+          {
+            // With chunked encoding the empty line ending the headers is followed by a
+            // hexadecimal chunk size rather than a counted body.
+            if (this.bba)
+            {
+              this.headerPhase = 7;
+              break;
+            }
+            this.headerPhase = 3;
+            this.recordLayer.Me(false);
+            this.recordLayer.II(Defaults.afk);
+          }
+          // After the blank line the phase has already moved on, so this parse runs once
+          // more on the empty line and matches no header.
+          string headerName = HttpHeaderParser.E(statusLine);
+          string headerValue = HttpHeaderParser.H(statusLine);
+          if (ArrayHelper.WQ(headerName, "Content-Length"))
+          {
+            this.bay = int.Parse(headerValue.Trim());
+            this.baz = 0;
+            this.bba = false;
+          }
+          else if (ArrayHelper.WQ(headerName, "Proxy-Authenticate"))
+          {
+            if (headerValue.ToLower(CultureInfo.InvariantCulture).Trim().StartsWith("digest", StringComparison.Ordinal))
+            {
+              this.cipherState.S(headerValue);
+            }
+          }
+          else if (ArrayHelper.WQ(headerName, "Transfer-Encoding"))
+          {
+            if (headerValue.Length > 0 && ArrayHelper.WQ(headerValue, "Chunked"))
+            {
+              this.bba = true;
+            }
+          }
+          break;
+        }
+        case 7:
+          try
+          {
+            // Chunk sizes are hexadecimal, so "1A" gives 26 body bytes; a size of 0 is the
+            // final chunk and moves straight to sending the digest request.
+            this.bay = int.Parse(this.baw.E().Trim(), NumberStyles.HexNumber);
+            this.baz = 0;
+            if (this.bay == 0)
+            {
+              this.recordLayer.Me(false);
+              this.recordLayer.II(Defaults.afk);
+              this.headerPhase = 4;
+            }
+            else
+            {
+              this.headerPhase = 3;
+            }
+          }
+          catch (Exception parseError)
+          {
+            throw new SshException(118, "Failed to parse trunked length: " + SshException.E(parseError));
+          }
+          break;
+        case 3:
+          // baz counts the body bytes received against bay from Content-Length or the chunk
+          // size; the proxy's body is consumed so the next CONNECT is not mixed with it.
+          this.baz = this.baz + data.Length;
+          if (!this.bba && this.baz < this.bay)
+          {
+            break;
+          }
+          if (this.bba)
+          {
+            if (this.baz < this.bay)
+            {
+              // Two more bytes are counted for the CRLF that ends each chunk's data.
+              this.baz = this.baz + 2;
+            }
+            else
+            {
+              this.headerPhase = 7;
+            }
+            break;
+          }
+          this.headerPhase = 4;
+          // Once a non-chunked body is fully read, falls through so the authenticated
+          // CONNECT is sent on the same call.
+          goto case 4;
+        case 4:
+        {
+          this.cipherState.S(this.proxySettings.U(), this.proxySettings.k());
+          this.cipherState.b("CONNECT", this.proxySettings.m(), Defaults.afk);
+          string requestText = this.cipherState.b();
+          // This request targets Ks() and Kn() rather than host and port.
+          string connectText = "CONNECT " + Ks() + ":" + Kn().ToString() + " HTTP/1.0\r\nContent-Length: 0\r\nProxy-Connection: Keep-Alive\r\nPragma: no-cache\r\nProxy-Authorization: " + requestText + "\r\n" + BuildUserAgentHeader() + "\r\n";
+          await ProcessRecordAsync(ArrayHelper.jw(connectText));
+          this.headerPhase = 5;
+          break;
+        }
+        case 5:
+        {
+          statusLine = this.baw.E();
+          firstSpace = statusLine.IndexOf(" ", StringComparison.Ordinal);
+          secondSpace = statusLine.IndexOf(" ", firstSpace + 1, StringComparison.Ordinal);
+          statusCode = ArrayHelper.a(statusLine, firstSpace + 1, secondSpace);
+          reasonPhrase = ArrayHelper.WU(statusLine, secondSpace + 1);
+          // Only a 2xx reply to the digest CONNECT opens the tunnel; anything else closes
+          // via S(false, false) before throwing.
+          if (statusCode[0] != '2')
+          {
+            await S(false, false);
+            NotifyStatus(118, this.bax.E());
+            string errorMessage = "Firewall error after digest authentication. Expected a status code beginning with 2 but got: " + statusCode + " " + reasonPhrase;
+            throw new SshException(118, errorMessage);
+          }
+          this.baw.b();
+          this.headerPhase = 6;
+          this.recordLayer.Me(this.bat);
+          this.recordLayer.II(this.bau);
+          await CheckAsync();
+          break;
+        }
+        case 6:
+          break;
+        default:
+          break;
+        }
+        this.baw.b();
       }
 
-      private Task ParseAsync(byte[] data, bool isRetry)
+      /// <summary>
+      /// The SOCKS4 reply (8 bytes): code 90 grants the connection, 91-93 refuse it.
+      /// </summary>
+      private async Task ParseAsync(byte[] data, bool isRetry)
       {
-        var stateMachine = new ConnectResponseReader();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Data = data;
-        stateMachine.IsRetry = isRetry;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<ConnectResponseReader>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        if (data[1] != 90)
+        {
+          await HandleRequestAsync(new SshException(2, data[1].ToString()));
+        }
+        await CheckAsync();
       }
 
-      private Task ShutdownSocketAsync()
+      private async Task ShutdownSocketAsync()
       {
-        var stateMachine = new ShutdownSocketState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<ShutdownSocketState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await this.recordLayer.f(false, false);
       }
 
-      private Task EncodeAndSendAsync(byte[] reply, bool hasFailed)
+      /// <summary>
+      /// The SOCKS5 method choice (2 bytes): 0 goes straight to the CONNECT, 2 sends the user and
+      /// password first; 255 or anything else means no offered method was taken.
+      /// </summary>
+      private async Task EncodeAndSendAsync(byte[] reply, bool hasFailed)
       {
-        var stateMachine = new EncodeSendState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Reply = reply;
-        stateMachine.HasFailed = hasFailed;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<EncodeSendState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        if (reply[0] != 5 || (reply[1] != 0 && reply[1] != 2))
+        {
+          throw new SshException(118, "Firewall error. The SOCKS5 server accepts none of the offered authentication methods.");
+        }
+        if (reply[1] == 2)
+        {
+          this.proxyHandler = 5;
+          await ReadRecordAsync();
+          return;
+        }
+        await WriteHandshakeAsync();
       }
 
-      private Task ClearBuffersAsync()
+      /// <summary>
+      /// The SOCKS4 CONNECT: version 4, command 1, port, IPv4 address, user id and a 0. A host
+      /// name goes SOCKS4a style (address 0.0.0.1, the name and a 0 after the user id). The
+      /// reply is read as one 8-byte record.
+      /// </summary>
+      private async Task ClearBuffersAsync()
       {
-        var stateMachine = new ClearState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<ClearState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        byte[] address = ParseDottedAddress(this.host);
+        System.IO.MemoryStream request = new System.IO.MemoryStream();
+        request.WriteByte(4);
+        request.WriteByte(1);
+        request.WriteByte((byte)(this.port >> 8));
+        request.WriteByte((byte)this.port);
+        if (address[0] == 1)
+        {
+          request.Write(address, 1, 4);
+        }
+        else
+        {
+          request.Write(new byte[] { 0, 0, 0, 1 }, 0, 4);
+        }
+        byte[] user = ArrayHelper.jw(this.proxySettings.U());
+        request.Write(user, 0, user.Length);
+        request.WriteByte(0);
+        if (address[0] != 1)
+        {
+          request.Write(address, 2, address.Length - 2);
+          request.WriteByte(0);
+        }
+        this.recordLayer.MQ(8);
+        await ProcessRecordAsync(request.ToArray());
       }
 
-      private Task LoadStateAsync()
+      /// <summary>
+      /// The SOCKS5 greeting: no authentication, plus user/password when a user is set. The
+      /// reply is read as one 2-byte record.
+      /// </summary>
+      private async Task LoadStateAsync()
       {
-        var stateMachine = new LoadState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<LoadState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        byte[] greeting = this.proxySettings.U().Length > 0 ? new byte[] { 5, 2, 0, 2 } : new byte[] { 5, 1, 0 };
+        this.recordLayer.MQ(2);
+        await ProcessRecordAsync(greeting);
       }
 
-      private Task ReadRecordAsync()
+      /// <summary>
+      /// The SOCKS5 user/password request (RFC 1929); the reply is 2 bytes.
+      /// </summary>
+      private async Task ReadRecordAsync()
       {
-        var stateMachine = new ReadRecordState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<ReadRecordState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        byte[] user = ArrayHelper.jw(this.proxySettings.U());
+        byte[] password = ArrayHelper.jw(this.proxySettings.k());
+        byte[] request = new byte[3 + user.Length + password.Length];
+        request[0] = 1;
+        request[1] = (byte)user.Length;
+        Array.Copy(user, 0, request, 2, user.Length);
+        request[2 + user.Length] = (byte)password.Length;
+        Array.Copy(password, 0, request, 3 + user.Length, password.Length);
+        await ProcessRecordAsync(request);
       }
 
       private byte[] ParseDottedAddress(string address)
@@ -747,34 +1796,86 @@
         return result;
       }
 
-      private Task ReadHeaderAsync()
+      /// <summary>
+      /// The proxy is connected: the tunnel to host:port is asked for. The line settings are
+      /// kept in bat and bau and come back when the tunnel is open (CheckAsync). Type 2 is
+      /// SOCKS4, 3 SOCKS5; the others are an HTTP CONNECT, read a line at a time: with
+      /// credentials Basic is sent at once, type 4 uses NTLM, else a plain CONNECT that can go
+      /// on to Digest.
+      /// </summary>
+      private async Task ReadHeaderAsync()
       {
-        var stateMachine = new ProxyOpenFlow();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<ProxyOpenFlow>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        this.bat = this.recordFlag;
+        this.bau = this.serverKey;
+        this.receiveBuffer = Defaults.afk;
+        this.recordLayer.Me(false);
+        this.recordLayer.II(Defaults.afk);
+        switch (this.proxySettings.E())
+        {
+          case 2:
+            this.proxyHandler = 3;
+            await ClearBuffersAsync();
+            break;
+          case 3:
+            this.proxyHandler = 4;
+            await LoadStateAsync();
+            break;
+          default:
+            this.recordLayer.II(new byte[] { 10 });
+            this.recordLayer.MQ(0);
+            this.errorData = null;
+            this.bax.b();
+            this.baw.b();
+            if (this.proxySettings.E() == 4)
+            {
+              this.proxyHandler = 2;
+              await CloseAsync();
+            }
+            else if (this.proxySettings.L().Length > 0)
+            {
+              this.proxyHandler = 1;
+              await ReadPacketAsync();
+            }
+            else
+            {
+              this.proxyHandler = 2;
+              await ResetAsync();
+            }
+            break;
+        }
       }
 
-      private Task WriteHandshakeAsync()
+      /// <summary>
+      /// The SOCKS5 CONNECT to host:port. The reply is read as a 5-byte record (version, code,
+      /// 0, address type, first address byte), then the rest of the address (SetRecordType).
+      /// </summary>
+      private async Task WriteHandshakeAsync()
       {
-        var stateMachine = new SocksConnectAddressRequest();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<SocksConnectAddressRequest>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        byte[] address = ParseDottedAddress(this.host);
+        byte[] request = new byte[3 + address.Length + 2];
+        request[0] = 5;
+        request[1] = 1;
+        request[2] = 0;
+        Array.Copy(address, 0, request, 3, address.Length);
+        request[request.Length - 2] = (byte)(this.port >> 8);
+        request[request.Length - 1] = (byte)this.port;
+        this.proxyHandler = 6;
+        this.headerPhase = 0;
+        this.recordLayer.MQ(5);
+        await ProcessRecordAsync(request);
       }
 
-      private Task ReadAsync()
+      /// <summary>
+      /// One DoEvents unit: events queued for the owning thread run when called on it, then one
+      /// tick of up to 20 ms.
+      /// </summary>
+      private async Task ReadAsync()
       {
-        var stateMachine = new ReadState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<ReadState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        if (this.R != null && object.ReferenceEquals(BufferPool.h(), this.R))
+        {
+          await eventQueue.o();
+        }
+        await ReadPacketAsync(20);
       }
 
       /// <summary>
@@ -813,27 +1914,35 @@
         recordLayer.MQ(size);
       }
 
-      private Task ProcessAsync(byte[] reply)
+      /// <summary>
+      /// The SOCKS5 CONNECT reply: first the 5-byte header (code 0 is success), then the rest
+      /// of the bound address, after which the tunnel is open.
+      /// </summary>
+      private async Task ProcessAsync(byte[] reply)
       {
-        var stateMachine = new ProcessState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Reply = reply;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<ProcessState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        if (this.headerPhase != 4)
+        {
+          this.errorData = reply;
+          if (reply[1] != 0)
+          {
+            await HandleRequestAsync(new SshException(1, reply[1].ToString()));
+          }
+          SetRecordType(reply[3], reply[4]);
+          return;
+        }
+        await CheckAsync();
       }
 
-      private Task EncodeAsync(byte[] buffer, bool isRetry)
+      /// <summary>
+      /// The SOCKS5 user/password reply: status 0 is success.
+      /// </summary>
+      private async Task EncodeAsync(byte[] buffer, bool isRetry)
       {
-        var stateMachine = new EncodeState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Buffer = buffer;
-        stateMachine.IsRetry = isRetry;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<EncodeState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        if (buffer[1] != 0)
+        {
+          throw new SshException(118, "Firewall error. SOCKS5 authentication failed.");
+        }
+        await WriteHandshakeAsync();
       }
 
       /// <summary>
@@ -851,42 +1960,94 @@
       {
       }
 
-      internal Task NotifyErrorAsync(SshException error)
+      /// <summary>
+      /// The connect failed (the record layer calls this): the error is kept for the waiting
+      /// caller and Connected reports it.
+      /// </summary>
+      internal async Task NotifyErrorAsync(SshException error)
       {
-        var stateMachine = new NotifyState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Error = error;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<NotifyState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        if (error == null)
+        {
+          error = new SshException(700, "Connection failed.");
+        }
+        this.afz = error;
+        this.proxyHandler = 0;
+        this.connectionState = 0;
+        BufferPool.d(age);
+        await SendErrorAsync(error.d(), error.a());
       }
 
-      internal Task DecodeAsync(byte[] data, bool flag)
+      /// <summary>
+      /// Bytes from the record layer; flag tells that they ended at a line end. While a proxy
+      /// tunnel is being opened they go to the proxy's reply reader; then to DataIn
+      /// (SendDataAsync), and to the text that Shell waits for, if any. Once that text is
+      /// complete, AcceptData turns off until the next request.
+      /// </summary>
+      internal async Task DecodeAsync(byte[] data, bool flag)
       {
-        var stateMachine = new DecodeState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Data = data;
-        stateMachine.Flag = flag;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<DecodeState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        switch (this.proxyHandler)
+        {
+          case 1:
+            await SendFlaggedAsync(data, flag);
+            return;
+          case 2:
+            await PrepareAsync(data, flag);
+            return;
+          case 3:
+            await ParseAsync(data, flag);
+            return;
+          case 4:
+            await EncodeAndSendAsync(data, flag);
+            return;
+          case 5:
+            await EncodeAsync(data, flag);
+            return;
+          case 6:
+            await ProcessAsync(data);
+            return;
+        }
+        await SendDataAsync(data, flag);
+        if (this.bdg != 0 && this.bdb == null)
+        {
+          this.baw.H(data);
+          if (flag || (this.bdg > 0 && this.baw.J() >= this.bdg) || (this.bdc != null && this.baw.E().Contains(this.bdc)))
+          {
+            this.isTrusted = false;
+            this.bdb = this.baw.E();
+            BufferPool.d(age);
+          }
+        }
       }
 
       protected internal virtual void OnDataReceived(byte[] data)
       {
       }
 
-      internal Task FailAsync(SshException error)
+      /// <summary>
+      /// The connection closed, by either side or on an error (the record layer calls this):
+      /// a connect still waiting fails with the error, and Disconnected reports it.
+      /// </summary>
+      internal async Task FailAsync(SshException error)
       {
-        var stateMachine = new FailState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Error = error;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<FailState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        if (error != null)
+        {
+          this.afz = error;
+        }
+        else if (this.connectionState == 1 && this.afz == null)
+        {
+          this.afz = new SshException(32000, "Connection closed.");
+        }
+        this.proxyHandler = 0;
+        this.connectionState = 0;
+        BufferPool.d(age);
+        if (error == null)
+        {
+          await ForwardAsync(0, "OK");
+        }
+        else
+        {
+          await ForwardAsync(error.d(), error.a());
+        }
       }
 
       internal void SendError(SshException error)
@@ -898,14 +2059,10 @@
         this.w(error);
       }
 
-      internal Task GetRecordAsync()
+      /// <summary>Hands on the data the record layer holds, as far as AcceptData allows.</summary>
+      internal async Task GetRecordAsync()
       {
-        var stateMachine = new RecordState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<RecordState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await this.recordLayer.IC();
       }
 
       internal void ClearReadableFlag()
@@ -913,15 +2070,9 @@
         this.readable = false;
       }
 
-      private Task<bool> IsReadyAsync(int timeoutSeconds)
+      private async Task<bool> IsReadyAsync(int timeoutSeconds)
       {
-        var stateMachine = new IsReadyState();
-        stateMachine.Builder = AsyncTaskMethodBuilder<bool>.Create();
-        stateMachine.Owner = this;
-        stateMachine.TimeoutSeconds = timeoutSeconds;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<IsReadyState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        throw new SshException(702, "SSL/TLS is not available in this build.");
       }
 
       /// <summary>
@@ -1025,24 +2176,26 @@
         }
       }
 
-      private Task CheckAsync()
+      /// <summary>
+      /// The connection, or the tunnel through the proxy, is open: the line settings go back to
+      /// the record layer, the state becomes connected, Connected is raised and the data the
+      /// record layer already holds is handed on.
+      /// </summary>
+      private async Task CheckAsync()
       {
-        var stateMachine = new CheckState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<CheckState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        this.proxyHandler = 0;
+        this.headerPhase = 0;
+        ApplyBufferState();
+        this.connectionState = 2;
+        await StartAsync();
+        this.handshakeStage = 3;
+        BufferPool.d(age);
+        await GetRecordAsync();
       }
 
-      private Task SetupAsync()
+      private async Task SetupAsync()
       {
-        var stateMachine = new RetryHandshakeStateMachine();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<RetryHandshakeStateMachine>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        throw new SshException(702, "SSL/TLS is not available in this build.");
       }
 
       /// <summary>
@@ -1061,28 +2214,19 @@
         }
       }
 
-      private Task ReadBytesAsync(byte[] buffer, int offset, int count, bool flush)
+      /// <summary>Sends count bytes (none: nothing); flush keeps them out of the data-sent hook.</summary>
+      private async Task ReadBytesAsync(byte[] buffer, int offset, int count, bool flush)
       {
-        var stateMachine = new ReadBytesState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Buffer = buffer;
-        stateMachine.Offset = offset;
-        stateMachine.Count = count;
-        stateMachine.Flush = flush;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<ReadBytesState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        if (count > 0)
+        {
+          await ReadCountAsync(buffer, offset, count, flush ? 1 : 0, 65536);
+        }
       }
 
-      public override Task ReenterAsync()
+      /// <summary>Interrupt.</summary>
+      public override async Task ReenterAsync()
       {
-        var stateMachine = new ReenterState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<ReenterState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        await ProcessLoopAsync();
       }
 
       internal void ForwardMessage(string message)
@@ -1233,17 +2377,22 @@
                 handshakeStage = 3;
       }
 
-      internal Task FinishAsync(SshException error, object context, object data)
+      internal async Task FinishAsync(SshException error, object context, object data)
       {
-        var stateMachine = new ErrorState();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Error = error;
-        stateMachine.Context = context;
-        stateMachine.Data = data;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<ErrorState>(ref stateMachine);
-        return stateMachine.Builder.Task;
+        // When tunneled with a live R, the error goes to the event queue instead of the listener,
+        // and the caller waits until the queue is ready.
+        if (isTunneled && base.R != null && base.R != BufferPool.h()) {
+          eventQueue.b(error, context);
+          WaitForReady();
+        }
+        else {
+          if (error == null) {
+            NotifyReply(data as string, 0, "OK", "");
+          }
+          else {
+            NotifyReply(data as string, error.d(), error.a(), "");
+          }
+        }
       }
     }
   }

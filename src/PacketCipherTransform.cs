@@ -21,8 +21,8 @@ _cipher = (AeadCipher)CipherFactory.V("CHACHA20-POLY1305");
 ((CipherControl)_cipher).x(true);
 // ChaCha keys are 64 bytes: bytes 32 to 63 encrypt the length field, bytes 0 to 31 feed the AEAD
 // cipher.
-_headerKey = ArrayUtil.q(key, 32, 32);
-key = ArrayUtil.q(key, 0, 32);
+_headerKey = ArrayHelper.q(key, 32, 32);
+key = ArrayHelper.q(key, 0, 32);
 _chacha = new ChaChaEngine();
 } else {
 _cipher = (AeadCipher)CipherFactory.V("aes-gcm");
@@ -46,12 +46,12 @@ _chacha.S();
 // Keys the header engine with the second 32 bytes of the key and uses the packet nonce, so the
 // length field never shares a keystream with the payload key.
 _chacha.b(_headerKey, tag, 0L);
-byte[] h = ArrayUtil.q(header, offset, 4);
+byte[] h = ArrayHelper.q(header, offset, 4);
 _chacha.S(h);
 if (result != null) {
 StreamHelper.CopyArraySegment(h, 0, result, rOffset, 4);
 return 0;
-} else return ArrayUtil.U(h, 0, 4);
+} else return ArrayHelper.ReadInt(h, 0, 4);
 }
 
 
@@ -81,7 +81,7 @@ return 0;
 				packetLength = EncryptChaChaPayload(input, offset, mac, null, 0);
 			}
 			else {
-				packetLength = ArrayUtil.U(input, offset, 4);
+				packetLength = ArrayHelper.ReadInt(input, offset, 4);
 			}
 			// Guards the 4 + packetLength + taglen sum below from overflowing int; a negative
 			// length also lands here.

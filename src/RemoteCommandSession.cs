@@ -149,7 +149,7 @@ namespace SshClient
 					c();
 				}
 
-				((Defaults) this).y();
+				((ProtocolBase) this).y();
 			}
 		}
 

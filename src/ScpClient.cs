@@ -115,7 +115,7 @@ namespace SshClient
 			}
 			((IConnectionFlush)this).U(true);
 			((IConnectionFlush)this).H(true);
-			((Defaults)this).i("UTF-8");
+			((ProtocolBase)this).i("UTF-8");
 		}
 
 		public override void AttachEvents(Object sender)
@@ -364,7 +364,7 @@ namespace SshClient
 			{
 				this.c();
 				this.actionCode = previousAction;
-				((Defaults)this).y();
+				((ProtocolBase)this).y();
 			}
 		}
 
@@ -486,7 +486,7 @@ namespace SshClient
 					}
 					this.ProcessPendingResponses();
 					this.CheckInterrupted();
-					((Defaults)this).y();
+					((ProtocolBase)this).y();
 					byte[] databuf = new byte[1024];
 					int read = await input.W(databuf, 0, databuf.Length);
 					if (read < 0) {

@@ -34,8 +34,8 @@ namespace SshClient
 		private StreamHandle inputStream = null;
 		private StreamHandle outputFile = null;
 		private PacketBuffer receiveBuffer = new PacketBuffer();
-		private PathList directoryStack = new PathList();
-		private PathList uploadQueue = null;
+		private ByteQueue directoryStack = new ByteQueue();
+		private ByteQueue uploadQueue = null;
 		/// <summary>
 		/// A single zero byte, the SCP acknowledgement sent after each control line and after each
 		/// file's data.
@@ -197,7 +197,7 @@ namespace SshClient
 			inputStream = null;
 			outputFile = null;
 			receiveBuffer = new PacketBuffer();
-			directoryStack = new PathList();
+			directoryStack = new ByteQueue();
 		}
 		/// <summary>
 		/// Copies only configuration and the stream handles; per-transfer progress state is not
@@ -636,7 +636,7 @@ namespace SshClient
 				{
 					base.y = base.i.pX();
 				}
-				uploadQueue = new PathList();
+				uploadQueue = new ByteQueue();
 				if (inputStream != null)
 				{
 					PendingTransfer item = new PendingTransfer();
@@ -1124,7 +1124,7 @@ namespace SshClient
 			}
 		}
 
-		public override void OnDataReceived(ReceivedData data)
+		public override void OnDataReceived(SftpPacket data)
 		{
 			byte[] bytes = data.EN();
 			if (kdl == 1 && receivingData)
@@ -1173,7 +1173,7 @@ namespace SshClient
 			return new LocalClock((long) seconds * 1000).S("MM/dd/yyyy HH:mm:ss");
 		}
 
-		private static string BuildPath(string basePath, PathList parts, char separator)
+		private static string BuildPath(string basePath, ByteQueue parts, char separator)
 		{
 			basePath = AppendSeparator(basePath, separator);
 			for (int index = 0; index < parts.Count; ++index)

@@ -23,7 +23,7 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
   private String languageTag = "";
   private String errorMessage = "";
   private String pendingName = "";
-  private byte[] resultData = ProtocolBase.Empty;
+  private byte[] resultData = Defaults.Empty;
   private String localRoot = "";
   private Hashtable handles = new Hashtable();
   private int handleCounter = 0;
@@ -78,7 +78,7 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
   }
   public void SetResultDataRange(byte[] value, int index, int count) {
     if (value == null || count == 0) {
-      resultData = ProtocolBase.Empty;
+      resultData = Defaults.Empty;
     } else {
       resultData = ArrayHelper.L(value, index, count);
     }
@@ -186,11 +186,11 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
     finally {
       LogPacketInfo(packet, true);
       sending = false;
-      HashtableHelper.d(age);
+      BufferPool.d(age);
     }
   }
 
-  protected internal SshChannel GetChannel() {
+  protected internal Channel GetChannel() {
     if (WorkingPath == null || WorkingPath.Length == 0) {
       return null;
     }
@@ -711,7 +711,7 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
     await SendPacketAsync(reply);
   }
 
-  protected internal override SshChannel CreateChannel(SshSession2 session, String type, String name) {
+  protected internal override Channel CreateChannel(SshSession2 session, String type, String name) {
     if (ArrayHelper.jQ(WorkingPath)) {
       return base.CreateChannel(session, type, name);
     }
@@ -722,14 +722,14 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
     return channel;
   }
 
-  protected internal override async Task SendChannelCloseAsync(SshChannel channel) {
+  protected internal override async Task SendChannelCloseAsync(Channel channel) {
     if (ArrayHelper.WQ(WorkingPath, channel.F())) {
       WorkingPath = "";
     }
     await base.SendChannelCloseAsync(channel);
   }
 
-  protected internal override async Task SendChannelDataAsync(SshChannel channel, SftpPacket packet) {
+  protected internal override async Task SendChannelDataAsync(Channel channel, SftpPacket packet) {
     if (WorkingPath.Equals(channel.F())) {
       await WriteBytesAsync2(packet.pH());
     }
@@ -787,22 +787,22 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
 
   private void AddHandle(SftpOpenHandle handle) {
     handle.r(NextHandleId());
-    HashtableHelper.j(handles, handle.E(), handle);
+    BufferPool.j(handles, handle.E(), handle);
   }
 
   private void AddHandle(SftpOpenHandle handle, String id) {
     handle.r(id);
-    HashtableHelper.j(handles, handle.E(), handle);
+    BufferPool.j(handles, handle.E(), handle);
   }
 
   protected internal SftpOpenHandle FindHandle(String id) {
-    return (SftpOpenHandle)HashtableHelper.w(handles, id);
+    return (SftpOpenHandle)BufferPool.w(handles, id);
   }
 
   public bool CloseMatchingHandle(String path) {
-    IEnumerator keys = HashtableHelper.g(handles);
+    IEnumerator keys = BufferPool.g(handles);
     while (keys.MoveNext()) {
-      SftpOpenHandle handle = (SftpOpenHandle)HashtableHelper.w(handles, keys.Current);
+      SftpOpenHandle handle = (SftpOpenHandle)BufferPool.w(handles, keys.Current);
       if (handle.F().Equals(path)) {
         try {
           handle.H();
@@ -821,11 +821,11 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
   }
 
   private void CloseAllHandles() {
-    IEnumerator keys = HashtableHelper.g(handles);
+    IEnumerator keys = BufferPool.g(handles);
     try {
       while (keys.MoveNext()) {
         String key = (String)keys.Current;
-        SftpOpenHandle handle = (SftpOpenHandle)HashtableHelper.w(handles, key);
+        SftpOpenHandle handle = (SftpOpenHandle)BufferPool.w(handles, key);
         handle.H();
       }
     }
@@ -1123,7 +1123,7 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
   }
 
   public int ReadFileData(String handleId, long offset, int length, byte[] buffer, int[] status) {
-    resultData = ProtocolBase.Empty;
+    resultData = Defaults.Empty;
     SftpOpenHandle handle = FindHandle(handleId);
     if (handle == null || handle.V()) {
       status[0] = 9;

@@ -227,7 +227,7 @@ namespace SshClient {
 
                 // The path is encoded with the connection's charset, so changing the charset
                 // changes the bytes the server receives.
-                this.Request.WriteString(this.SourcePath, ((Defaults) this.Owner.GetConnection()).GetCharset());
+                this.Request.WriteString(this.SourcePath, ((ProtocolBase) this.Owner.GetConnection()).GetCharset());
 
                 intAwaiter = this.Owner.ReadBytesAsync(this.Request).GetAwaiter();
 
@@ -625,9 +625,9 @@ namespace SshClient {
 
                 // The target is written before the source, and the two strings must stay in this
                 // order in the request.
-                this.SourceRequest.WriteString(this.TargetPath, ((Defaults) this.Owner.GetConnection()).GetCharset());
+                this.SourceRequest.WriteString(this.TargetPath, ((ProtocolBase) this.Owner.GetConnection()).GetCharset());
 
-                this.SourceRequest.WriteString(this.SourcePath, ((Defaults) this.Owner.GetConnection()).GetCharset());
+                this.SourceRequest.WriteString(this.SourcePath, ((ProtocolBase) this.Owner.GetConnection()).GetCharset());
 
                 intAwaiter = this.Owner.ReadBytesAsync(this.SourceRequest).GetAwaiter();
 
@@ -987,7 +987,7 @@ namespace SshClient {
 
                 this.Request = SftpPacketFactory.Create(17);
 
-                this.Request.WriteString(this.FilePath, ((Defaults) this.Owner.GetConnection()).GetCharset());
+                this.Request.WriteString(this.FilePath, ((ProtocolBase) this.Owner.GetConnection()).GetCharset());
 
                 // From protocol version 4 onward, an extra 32-bit field follows the path. For
                 // earlier versions it is left out, so the request layout depends on the negotiated
@@ -1365,7 +1365,7 @@ namespace SshClient {
                 // the same way.
                 this.Request = SftpPacketFactory.Create(this.Job.KeepAlive ? (byte) 7 : (byte) 17);
 
-                this.Request.WriteString(this.FilePath, ((Defaults) this.Owner.GetConnection()).GetCharset());
+                this.Request.WriteString(this.FilePath, ((ProtocolBase) this.Owner.GetConnection()).GetCharset());
 
                 if (!(this.Owner.protocolVersionNumber < 4)) {
                   // The same version rule applies as in the properties request, but this request

@@ -88,7 +88,7 @@ L0:
 										Job.Retries = 9;
 										goto L9;
 									case 3:
-										this.OpenRequest = SftpPacketFactory.CreateOpenPacket(Owner.delimiter, Owner.localPath, 14, Owner.fileSize, Owner.protocolVersionNumber, Owner.priority, Owner.preserveTimes, Owner.isCompressed, "\\", ((Defaults)(Owner.GetTransport())).GetCharset());
+										this.OpenRequest = SftpPacketFactory.CreateOpenPacket(Owner.delimiter, Owner.localPath, 14, Owner.fileSize, Owner.protocolVersionNumber, Owner.priority, Owner.preserveTimes, Owner.isCompressed, "\\", ((ProtocolBase)(Owner.GetTransport())).GetCharset());
 										openAwaiter = Owner.ReadBytesAsync(this.OpenRequest).GetAwaiter();
 										if (openAwaiter.IsCompleted)
 										{
@@ -597,7 +597,7 @@ L4:
 							Session.OwnerName = SftpPacketFactory.CombinePath(Session.CompressionEnabled, Session.HostName, Session.OwnerName);
 						}
 						this.EntryRequest = SftpPacketFactory.CreatePacket((byte)(17));
-						this.EntryRequest.WriteString(Session.OwnerName, ((Defaults)(Owner.GetTransport())).GetCharset());
+						this.EntryRequest.WriteString(Session.OwnerName, ((ProtocolBase)(Owner.GetTransport())).GetCharset());
 						// Only protocol version 4 and later get the extra zero 32-bit field after
 						// the path.
 						if (!(Owner.protocolVersionNumber < 4))
@@ -699,7 +699,7 @@ L12:
 L13:
 						;
 						this.FileRequest = SftpPacketFactory.CreatePacket((byte)(14));
-						this.FileRequest.WriteString(Session.OwnerName, ((Defaults)(Owner.GetTransport())).GetCharset());
+						this.FileRequest.WriteString(Session.OwnerName, ((ProtocolBase)(Owner.GetTransport())).GetCharset());
 						this.FileRequest.WriteUInt32(0);
 						if (!(Owner.fileAccessMode < 4))
 						{
@@ -956,7 +956,7 @@ L0:
 											this.LocalPath = SftpPacketFactory.CombinePath(Session.CompressionEnabled, Session.HostName, Session.OwnerName);
 										}
 										this.OpenRequest = SftpPacketFactory.CreatePacket((byte)(15));
-										this.OpenRequest.WriteString(this.LocalPath, ((Defaults)(Owner.GetTransport())).GetCharset());
+										this.OpenRequest.WriteString(this.LocalPath, ((ProtocolBase)(Owner.GetTransport())).GetCharset());
 										openAwaiter = Owner.ReadBytesAsync(this.OpenRequest).GetAwaiter();
 										if (openAwaiter.IsCompleted)
 										{

@@ -86,7 +86,7 @@ namespace SshClient
 								remotePath = SftpPacketFactory.ResolvePath(state.CompressionEnabled, state.HostName, remotePath);
 							}
 							SftpPacket statPacket = SftpPacketFactory.CreatePacket(state.KeepAlive ? (byte)7 : (byte)17);
-							statPacket.WriteString(remotePath, ((Defaults)GetConnection()).GetEncoding());
+							statPacket.WriteString(remotePath, ((ProtocolBase)GetConnection()).GetEncoding());
 							// From protocol version 4 on, the request carries an attribute-flags
 							// word, and 65535 sets all of its bits.
 							if (protocolVersionNumber >= 4)
@@ -122,7 +122,7 @@ namespace SshClient
 						}
 						case 3:
 						{
-							SftpPacket openPacket = SftpPacketFactory.CreateOpenPacket(state.HostName, state.UserName, 3, state.FileSize, protocolVersionNumber, state.Length, state.Verbose, state.CompressionEnabled, "\\", ((Defaults)GetConnection()).GetEncoding());
+							SftpPacket openPacket = SftpPacketFactory.CreateOpenPacket(state.HostName, state.UserName, 3, state.FileSize, protocolVersionNumber, state.Length, state.Verbose, state.CompressionEnabled, "\\", ((ProtocolBase)GetConnection()).GetEncoding());
 							int requestId = await ReadBytesAsync(openPacket);
 							state.EnqueueRequestId(requestId);
 							state.Retries = 4;

@@ -149,7 +149,7 @@ namespace SshClient {
 				goto case 3;
 			case 1:
 			{
-				SftpPacket command = SftpPacketFactory.CreateOpenRequest(context.HostName, context.UserName, context.SentCount, context.BytesReceived, protocolVersionNumber, priority, 2, isCompressed, "\\", ((Defaults)GetDefaults()).GetCharset());
+				SftpPacket command = SftpPacketFactory.CreateOpenRequest(context.HostName, context.UserName, context.SentCount, context.BytesReceived, protocolVersionNumber, priority, 2, isCompressed, "\\", ((ProtocolBase)GetDefaults()).GetCharset());
 				int count = await (ReadBytesAsync(command));
 				context.EnqueueRequestId(count);
 				context.Retries = 2;

@@ -26,7 +26,7 @@ namespace SshClient {
 			}
 			switch (state) {
 				case 1: {
-					SftpPacket openPacket = SftpPacketFactory.N(request.HostName, request.UserName, request.SentCount, request.BytesReceived, protocolVersionNumber, priority, preserveTimes, isCompressed, "\\", ((Defaults) LI()).r());
+					SftpPacket openPacket = SftpPacketFactory.N(request.HostName, request.UserName, request.SentCount, request.BytesReceived, protocolVersionNumber, priority, preserveTimes, isCompressed, "\\", ((ProtocolBase) LI()).r());
 					int requestId = await ReadBytesAsync(openPacket);
 
 					request.EnqueueRequestId(requestId);
@@ -136,7 +136,7 @@ namespace SshClient {
 				if (state == 0) {
 					SftpPacket packet = SftpPacketFactory.x((byte) 16);
 
-					packet.E(request.HostName, ((Defaults) LI()).r());
+					packet.E(request.HostName, ((ProtocolBase) LI()).r());
 					// Only the values 2 and 3 are written as the extra control byte; any other
 					// Priority leaves the packet without it.
 					if (request.Priority == 2 || request.Priority == 3) {
@@ -164,7 +164,7 @@ namespace SshClient {
 							throw new SshException(1106, "Cannot resolve path \"" + request.HostName + "\": path does not exist.");
 						}
 						response.pS();
-						request.HostName = response.rK(((Defaults) LI()).r());
+						request.HostName = response.rK(((ProtocolBase) LI()).r());
 						if (!request.HostName.EndsWith(AlgorithmNames.ffh, StringComparison.Ordinal)) {
 							request.HostName = request.HostName + AlgorithmNames.ffh;
 						}
@@ -260,7 +260,7 @@ namespace SshClient {
 							// From protocol version 3 on, the server's own message text is used;
 							// older versions fall back to a local text for the code.
 							if (protocolVersionNumber > 2) {
-								errorText = packet.rK(((Defaults) LI()).r());
+								errorText = packet.rK(((ProtocolBase) LI()).r());
 							} else {
 								errorText = SftpPacketFactory.V(errorCode);
 							}
@@ -304,7 +304,7 @@ namespace SshClient {
 			await ForwardRequestAsync(operation);
 			serverEndpoint = operation;
 			boundSource = operation.age;
-			((Defaults) operation).i("UTF-8");
+			((ProtocolBase) operation).i("UTF-8");
 			// Buffers left from an earlier session are dropped before the protocol exchange starts
 			// again.
 			chunkBuffers.Clear();

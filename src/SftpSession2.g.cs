@@ -65,7 +65,7 @@ internal sealed partial class SftpSession2 : ScpCommandBase {
 						path = SftpPacketFactory.J(request.CompressionEnabled, request.HostName, request.UserName);
 					}
 					SftpPacket packet = SftpPacketFactory.x(17);
-					packet.E(path, ((Defaults)LI()).r());
+					packet.E(path, ((ProtocolBase)LI()).r());
 					if (!(protocolVersionNumber < 4)) {
 						packet.rp(65535);
 					}
@@ -94,7 +94,7 @@ internal sealed partial class SftpSession2 : ScpCommandBase {
 					break;
 				}
 				case 3: {
-					SftpPacket packet = SftpPacketFactory.N(request.HostName, request.UserName, request.SentCount, request.FileSize, protocolVersionNumber, request.Length, request.Verbose, request.CompressionEnabled, "\\", ((Defaults)LI()).r());
+					SftpPacket packet = SftpPacketFactory.N(request.HostName, request.UserName, request.SentCount, request.FileSize, protocolVersionNumber, request.Length, request.Verbose, request.CompressionEnabled, "\\", ((ProtocolBase)LI()).r());
 					int requestId = await ReadBytesAsync(packet);
 					request.EnqueueRequestId(requestId);
 					request.Retries = 4;

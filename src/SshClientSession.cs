@@ -311,7 +311,7 @@ namespace SshClient
 		/// <summary>
         /// The expected server host key. If specified, the server's host key is accepted when it matches this key.<para></para>
 		/// </summary>
-        public CertificateData GetAllowedHostKeys()
+        public CertificateData GetHostKey()
 		{
 				return expectedHostKey;
 		}
@@ -319,7 +319,7 @@ namespace SshClient
 		/// <summary>
         /// Whether any server host key is accepted without verification.<para></para>
 		/// </summary>
-        public bool GetAllowedKex()
+        public bool GetAcceptAnyServerCert()
 		{
 				return acceptAnyServerCert;
 		}
@@ -327,7 +327,7 @@ namespace SshClient
         /// <summary>
         /// Username for the connected user.<para></para>
 		/// </summary>
-        public string GetAllowedMacs()
+        public string GetUser()
 		{
 				return user;
 		}
@@ -548,7 +548,7 @@ namespace SshClient
 			{
 				if (int1.U())
 				{
-					return GetAllowedKex().ToString() ?? "";
+					return GetAcceptAnyServerCert().ToString() ?? "";
 				}
 				SetAcceptAnyServerCert(int1.m());
 			}
@@ -678,7 +678,7 @@ namespace SshClient
 					string[] string1 = ArrayHelper.Wd(int1.d(), ",");
 					if (string1.Length == 4)
 					{
-						await ResizeTerminalAsync(GetChannel(string1[0]), (int)ArrayHelper.jx(string1[1]), (int)ArrayHelper.jx(string1[2]), ((Defaults)this).g(string1[3], "true") == 0);
+						await ResizeTerminalAsync(GetChannel(string1[0]), (int)ArrayHelper.jx(string1[1]), (int)ArrayHelper.jx(string1[2]), ArrayHelper.WQ(string1[3], "true"));
 					}
 					string1 = null;
 				}
@@ -952,6 +952,9 @@ namespace SshClient
 			serverHostKey = null;
 			((HttpProxyConnection)this).SetServerKey(Defaults.afo);
 			pb(true);
+			// gss-* key exchange needs SSPI, so where Defaults.P() is false it is not offered.
+			if (!Defaults.P())
+				SetKexAlgorithms(Array.FindAll(GetKexNames(), kex => !AlgorithmNames.H(kex)));
 			await base.S(true, true);
 			await base.NegotiateAsync();
 			await AuthenticateServiceAsync("ssh-connection");
@@ -964,7 +967,8 @@ namespace SshClient
 			await OpenConnection(false);
 		}
 
-		public async Task WaitForPendingAsync()
+		/// <summary>Exchanges keys again (rekey) on the open connection.</summary>
+		public async Task ExchangeKeysAsync()
 		{
 			await ReadNextPacketAsync();
 		}
@@ -1780,7 +1784,7 @@ public override void ProcessOutput(byte[] value) {
 							LogInfo("Using Kerberos Realm '" + kerbRealm + "'.");
 						if (hasPassword)
 						{
-							gssBackend.S(GetAllowedMacs() + (foundMechanism ? "@" + kerbRealm : ""), null, GetPassword());
+							gssBackend.S(GetUser() + (foundMechanism ? "@" + kerbRealm : ""), null, GetPassword());
 						}
 						String tgtString = ((HttpProxyConnection)this).v();
 						if (foundMechanism && (tgtString == null || tgtString.Length == 0))
@@ -2092,7 +2096,7 @@ public override void ProcessOutput(byte[] value) {
 		request.ro(true);
 		if ((object)parameter != null && parameter.Length > 0)
 		{
-			request.E(parameter, ((Defaults)this).r());
+			request.E(parameter, ((ProtocolBase)this).r());
 		}
 		SftpPacket response = await BuildMessageAsync(request, new byte[] { 99, 100 });
 		if (ReadMessageType(response) == 100)
@@ -2180,7 +2184,7 @@ public override void ProcessOutput(byte[] value) {
 		}
 		if (hasPassword)
 		{
-			kerberos.S(GetAllowedMacs() + (flag ? "@" + text : ""), null, GetPassword());
+			kerberos.S(GetUser() + (flag ? "@" + text : ""), null, GetPassword());
 		}
 		string text2 = ((HttpProxyConnection)this).v();
 		if (flag && (text2 == null || text2.Length == 0))
@@ -2220,7 +2224,7 @@ public override void ProcessOutput(byte[] value) {
 		}
 		if (hasPassword)
 		{
-			kerberos.S(GetAllowedMacs() + (flag ? "@" + text : ""), null, GetPassword());
+			kerberos.S(GetUser() + (flag ? "@" + text : ""), null, GetPassword());
 		}
 		string text2 = ((HttpProxyConnection)this).v();
 		if (flag && (text2 == null || text2.Length == 0))
@@ -2552,9 +2556,11 @@ public override void ProcessOutput(byte[] value) {
 			byte[] array7 = OS2.pH();
 			byte[] array8 = OS2.pH();
 			// The current time must lie within the certificate's valid-after and valid-before
-			// range. If it does, the CA's SHA1 RSA signature over the certificate body is checked.
+			// range. If it does, the CA's RSA signature (ssh-rsa, rsa-sha2-256 or rsa-sha2-512) over
+			// the certificate body is checked.
 			long int2 = ArrayHelper.d();
-			if (int2 < num || int2 > num2)
+			// The bounds are uint64 (valid-before "forever" is all ones), so they compare unsigned.
+			if ((ulong)int2 < (ulong)num || (ulong)int2 > (ulong)num2)
 			{
 				LogInfo("The server host key is expired.(valid after: " + FormatUnixTime(num) + "  valid before: " + FormatUnixTime(num2) + ").");
 				BufferPool.j(hashtable, "Result", "False");
@@ -2568,12 +2574,12 @@ public override void ProcessOutput(byte[] value) {
 				byte[] array9 = OS.ri(int3);
 				byte[] array10 = OS.pH();
 				SftpPacket OS3 = new SftpPacket(array10);
-				OS3.pr();
+				string caSigAlgorithm = OS3.pr();
 				byte[] array11 = OS3.pH();
 				RSAParameters rSAParameters = default(RSAParameters);
 				rSAParameters.Exponent = array7;
 				rSAParameters.Modulus = array8;
-				if (!CipherFactory.J(rSAParameters, array11, array9, "SHA1"))
+				if (!CipherFactory.J(rSAParameters, array11, array9, caSigAlgorithm == "rsa-sha2-512" ? "SHA512" : caSigAlgorithm == "rsa-sha2-256" ? "SHA256" : "SHA1"))
 				{
 					LogInfo("Failed to verify signed host key.");
 					BufferPool.j(hashtable, "Result", "False");

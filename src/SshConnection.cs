@@ -23,7 +23,7 @@ namespace SshClient {
 		private string bannerMessage = "";
 
 		/// <summary>The keyboard-interactive prompts of this connection</summary>
-		private ObjectList prompts = new ObjectList();
+		private ByteQueue prompts = new ByteQueue();
 
 		/// <summary>Constructor</summary>
 		internal SshConnection(object owner, System.Net.Sockets.Socket socket, string name) : base(owner, socket, name) {
@@ -133,11 +133,11 @@ namespace SshClient {
 
 		}
 
-		public override void SendPacket(BigNumber value) {
+		public override void SendPacket(PublicKeyBlob value) {
 			esy = value;
 		}
 
-		public override void SetPublicKeyOverride(BigNumber value) {
+		public override void SetPublicKeyOverride(PublicKeyBlob value) {
 			esx = value;
 		}
 
@@ -150,20 +150,20 @@ namespace SshClient {
 		}
 
 		private void ComputeSharedSecret() {
-			if( GssUtil.c( GssMechanism ) ) {
+			if( AlgorithmNames.c( GssMechanism ) ) {
 				byte[] secret = null;
 				DhKeyPair peer = new DhKeyPair(euc.cax, eue);
 				try {
-					secret = CryptoFactory.uS(euc, peer);
+					secret = CipherFactory.uS(euc, peer);
 				}
 				catch( Exception e ) {
 					NotifyStatus(1038, SshException.E(e));
 				}
-				esw = new BigNumber(1, secret);
+				esw = new PublicKeyBlob(1, secret);
 			}
 			else {
 				try {
-					esw = new BigNumber(1, KeyExchangeHasher.b(esx, esy, esv, est, esu));
+					esw = new PublicKeyBlob(1, KeyExchangeHasher.b(esx, esy, esv, est, esu));
 				}
 				catch( Exception e ) {
 					throw new SshException(1038, "Diffie Hellman failed. " + e.Message);
@@ -172,19 +172,19 @@ namespace SshClient {
 		}
 
 		public override void ResetState2() {
-			if( ProtocolBase.aft ) {
+			if( Defaults.aft ) {
 				this.ComputeSharedSecret();
 			}
-			else if( GssUtil.c( GssMechanism ) ) {
+			else if( AlgorithmNames.c( GssMechanism ) ) {
 				byte[] secret = null;
 				DhKeyPair peer = new DhKeyPair(euc.cax, eue);
 				try {
-					secret = CryptoFactory.uS(euc, peer);
+					secret = CipherFactory.uS(euc, peer);
 				}
 				catch( Exception e ) {
 					NotifyStatus(1038, SshException.E(e));
 				}
-				esw = new BigNumber(1, secret);
+				esw = new PublicKeyBlob(1, secret);
 			}
 			else {
 				esw = esx.b(esv, est);
@@ -215,7 +215,7 @@ namespace SshClient {
 			return server.WQ();
 		}
 
-		public ObjectList GetEnvironment2() {
+		public ByteQueue GetEnvironment2() {
 			if( prompts != null && prompts.Count > 0 ) return prompts;
 			else return server.WC();
 		}
@@ -318,29 +318,29 @@ namespace SshClient {
 
 			await BaseHandleKexMessageAsync(packet);
 
-			if( GssUtil.c( GssMechanism ) ) {
+			if( AlgorithmNames.c( GssMechanism ) ) {
 				Exception failure = null;
 				try {
-					System.Security.Cryptography.AsymmetricAlgorithm ecdh = CryptoFactory.o("ecdh");
+					System.Security.Cryptography.AsymmetricAlgorithm ecdh = CipherFactory.o("ecdh");
 					if( GssMechanism.Equals("ecdh-sha2-nistp256") ) {
-						CryptoFactory.K(ecdh, 0);
-						ete = CryptoFactory.x("SHA256");
+						CipherFactory.K(ecdh, 0);
+						ete = CipherFactory.x("SHA256");
 					}
 					else if( GssMechanism.Equals("ecdh-sha2-nistp384") ) {
-						CryptoFactory.K(ecdh, 1);
-						ete = CryptoFactory.x("SHA384");
+						CipherFactory.K(ecdh, 1);
+						ete = CipherFactory.x("SHA384");
 					}
 					else if( GssMechanism.Equals("ecdh-sha2-nistp521") ) {
-						CryptoFactory.K(ecdh, 2);
-						ete = CryptoFactory.x("SHA512");
+						CipherFactory.K(ecdh, 2);
+						ete = CipherFactory.x("SHA512");
 					}
 					else if( GssMechanism.Equals("curve25519-sha256") || GssMechanism.Equals("curve25519-sha256@libssh.org") ) {
-						CryptoFactory.K(ecdh, 5);
-						ete = CryptoFactory.x("SHA256");
+						CipherFactory.K(ecdh, 5);
+						ete = CipherFactory.x("SHA256");
 					}
-					euc = (DhKeyPair)CryptoFactory.b(ecdh, true);
+					euc = (DhKeyPair)CipherFactory.b(ecdh, true);
 
-					byte[] publicKey = ProtocolBase.Empty;
+					byte[] publicKey = Defaults.Empty;
 					if( GssMechanism.Equals("curve25519-sha256") || GssMechanism.Equals("curve25519-sha256@libssh.org") ) {
 						publicKey = euc.caw;
 					}
@@ -358,7 +358,7 @@ namespace SshClient {
 					throw new SshException(1038, SshException.E(failure));
 				}
 			}
-			else if( !GssUtil.b( GssMechanism ) ) {
+			else if( !AlgorithmNames.b( GssMechanism ) ) {
 				InitDhGroup();
 			}
 
@@ -380,8 +380,8 @@ namespace SshClient {
 			LogInfo("Received Diffie-Hellman group exchange request (" + etb + "<" + eta + "<" + etc + ").");
 
 			// We don't want to allow anything smaller than what was requested
-			for( int i = 0; i < GssUtil.S.Length; i++ ) {
-				if( GssUtil.S[ i ] >= eta ) {
+			for( int i = 0; i < AlgorithmNames.S.Length; i++ ) {
+				if( AlgorithmNames.S[ i ] >= eta ) {
 					idx = i;
 					break;
 				}
@@ -393,19 +393,19 @@ namespace SshClient {
 					idx = 0;
 				}
 				else {
-					idx = GssUtil.S.Length - 1;
+					idx = AlgorithmNames.S.Length - 1;
 				}
 			}
 
-			// When ProtocolBase.aft is set, primes above 4096 bits are stepped down, e.g. an 8192
+			// When Defaults.aft is set, primes above 4096 bits are stepped down, e.g. an 8192
 			// pick becomes 4096. This assumes at least one entry is 4096 bits or less, otherwise
 			// idx goes negative.
-			while( ProtocolBase.aft && GssUtil.S[ idx ] > 4096 ) {
+			while( Defaults.aft && AlgorithmNames.S[ idx ] > 4096 ) {
 				idx--;
 			}
 
-			est = new BigNumber( GssUtil.A[ idx ], 16 );
-			esu = new BigNumber( "2", 10 );
+			est = new PublicKeyBlob( AlgorithmNames.A[ idx ], 16 );
+			esu = new PublicKeyBlob( "2", 10 );
 			int bits = est.J();
 
 			InitDiffieHellmanGroup(est.J());
@@ -421,15 +421,15 @@ namespace SshClient {
 
 		protected internal void InitDiffieHellmanGroup(int bits) {
 			try {
-				if( GssMechanism.Equals(GssUtil.ffk) ) {
-					ete = CryptoFactory.x("SHA256");
+				if( GssMechanism.Equals(AlgorithmNames.ffk) ) {
+					ete = CipherFactory.x("SHA256");
 				}
 				else {
-					ete = CryptoFactory.x("SHA1");
+					ete = CipherFactory.x("SHA1");
 				}
 				// The private exponent has bits/8 random bytes, so a 2048-bit prime gets a
 				// 256-byte exponent.
-				SetDhPrivateExponent(new BigNumber(1, CryptoFactory.S(bits / 8)));
+				SetDhPrivateExponent(new PublicKeyBlob(1, CipherFactory.S(bits / 8)));
 			}
 			catch( System.Security.Cryptography.CryptographicException e ) {
 				string message = "Cannot set diffie-hellman group: " + SshException.E(e);
@@ -446,11 +446,11 @@ namespace SshClient {
 			byte packetType = 31; // SSH_MSG_KEXDH_REPLY
 
 			SetSessionId(hostKey);
-			if( GssUtil.c( GssMechanism ) ) {
+			if( AlgorithmNames.c( GssMechanism ) ) {
 				SetPrivateKeyBlobOverride(packet.pH());
 			}
 			else {
-				SetPublicKeyOverride(new BigNumber(1, packet.pH()));
+				SetPublicKeyOverride(new PublicKeyBlob(1, packet.pH()));
 			}
 			ComputeExchangeHash();
 
@@ -458,14 +458,14 @@ namespace SshClient {
 
 				// Group exchange replies with type 33 instead of 31; the packet layout is
 				// otherwise the same.
-				if( GssUtil.b( GssMechanism ) ) {
+				if( AlgorithmNames.b( GssMechanism ) ) {
 					packetType = 33; // SSH_MSG_KEX_DH_GEX_REPLY
 				}
 
 				// Construct the key exchange response
 				SftpPacket reply = SshSession2.DecodePacketType(packetType);
 				reply.rU(hostKey);
-				if( GssUtil.c( GssMechanism ) ) {
+				if( AlgorithmNames.c( GssMechanism ) ) {
 					reply.rU(eud);
 				}
 				else {
@@ -523,15 +523,15 @@ namespace SshClient {
 		}
 
 		/// <summary>Open a new channel of the given type</summary>
-		public override SshChannel OpenChannel( string channelType ) {
+		public override Channel OpenChannel( string channelType ) {
 
-			SshChannel channel;
+			Channel channel;
 
 			// Handle channel numbers
 			int id = nextChannelId;
 			// Searches from nextChannelId for a free id, wrapping modulo GetReceiveWindow();
 			// coming back to the start means every id is taken.
-			while( HashtableHelper.w(channels, id.ToString()) != null ) {
+			while( BufferPool.w(channels, id.ToString()) != null ) {
 				id = (id+1) % GetReceiveWindow();
 				if( id == nextChannelId ) {
 					throw new SshException( 1020, "No channels available." );
@@ -549,7 +549,7 @@ namespace SshClient {
 			channel = CreateChannel( this, channelType, name );
 
 			channel.d(nextChannelId, GetMaxWindowSize(), this.GetMaxPacketSize());
-			HashtableHelper.j( (System.Collections.IDictionary)channels, key, channel );
+			BufferPool.j( (System.Collections.IDictionary)channels, key, channel );
 
 			return channel;
 		}
@@ -562,7 +562,7 @@ namespace SshClient {
 			bool tooMany = false; // We don't have any free
 			// Same free-id search as OpenChannel, but a full table is not thrown: it is answered
 			// with a failure reason 4 after the packet fields below are still read.
-			while( HashtableHelper.w(channels, id.ToString()) != null ) {
+			while( BufferPool.w(channels, id.ToString()) != null ) {
 				id = (id+1) % GetReceiveWindow();
 				if( id == nextChannelId ) {
 					tooMany = true;
@@ -608,14 +608,14 @@ namespace SshClient {
 			else { // We're cool to open a channel
 
 				// Initialize the new channel
-				SshChannel channel = CreateChannel( this, channelType, name );
+				Channel channel = CreateChannel( this, channelType, name );
 
 				// The local window is fixed at 1048576 bytes for channels opened by the client,
 				// while OpenChannel uses GetMaxWindowSize().
 				channel.d( nextChannelId, 1048576, this.GetMaxPacketSize() );
 				channel.U( senderChannel, windowSize, maxPacketSize );
 
-				HashtableHelper.j( (System.Collections.IDictionary)channels, key, channel );
+				BufferPool.j( (System.Collections.IDictionary)channels, key, channel );
 
 				// Send the response that we're opening the channel
 				packet = SshSession2.DecodePacketType(91);
@@ -852,7 +852,7 @@ namespace SshClient {
 							infoRequest.E( GetKeepAliveInterval(), "UTF-8" );
 							infoRequest.rA("");
 
-							ObjectList promptList = GetEnvironment2();
+							ByteQueue promptList = GetEnvironment2();
 							// The prompt count is what remains after promptIndex, so prompts added
 							// by the server during a round are sent in the next round.
 							infoRequest.rp(promptList.Count - promptIndex);
@@ -904,7 +904,7 @@ namespace SshClient {
 						}
 
 					}
-					else if( ProtocolBase.afs && ArrayHelper.WQ( method, "gssapi-with-mic" ) && ProtocolBase.P() ) // GSSAPI Authentication
+					else if( Defaults.afs && ArrayHelper.WQ( method, "gssapi-with-mic" ) && Defaults.P() ) // GSSAPI Authentication
 					{
 						await GssapiAuthenticateAsync(user, service, request, success, partial, methods);
 					}
@@ -951,7 +951,7 @@ namespace SshClient {
 		async private System.Threading.Tasks.Task GssapiAuthenticateAsync(string user, string service, SftpPacket request, bool[] success, bool[] partial, string[] methods)
 		{
 
-			string mechanism = GssUtil.y(request, GetTimeout());
+			string mechanism = AlgorithmNames.y(request, GetTimeout());
 
 			KerberosClient context = new KerberosClient();
 
@@ -1116,7 +1116,7 @@ namespace SshClient {
 			// For group-exchange mechanisms the order is enforced by esh: a request (30 or 34) is
 			// accepted only in state 1 and moves to 2, and the init (32) only in state 2 and moves
 			// to 3. Any other order raises error 13003.
-			if( GssUtil.b( GssMechanism ) ) {
+			if( AlgorithmNames.b( GssMechanism ) ) {
 				switch( SshSession2.ReadMessageType(packet) ) {
 					case 30: {
 
@@ -1222,7 +1222,7 @@ namespace SshClient {
 
 		}
 
-		async protected internal override System.Threading.Tasks.Task SendChannelDataWindowAsync(SshChannel channel, byte[] buffer, int pos, int count) {
+		async protected internal override System.Threading.Tasks.Task SendChannelDataWindowAsync(Channel channel, byte[] buffer, int pos, int count) {
 
 			int sent = 0;
 			int chunkSize = 0;
@@ -1258,31 +1258,31 @@ namespace SshClient {
 			server.R( connectionName, user, service, method, value, success, partial, methods, algorithm );
 		}
 
-		async protected internal override System.Threading.Tasks.Task ReadChannelAsync(SshChannel channel)
+		async protected internal override System.Threading.Tasks.Task ReadChannelAsync(Channel channel)
 		{
 
 			server.d( connectionName, channel );
 			
 		}
 
-		async protected internal override System.Threading.Tasks.Task SendChannelCloseAsync(SshChannel channel)
+		async protected internal override System.Threading.Tasks.Task SendChannelCloseAsync(Channel channel)
 		{
 			await server.Y( connectionName, channel );
 		}
 
-		async protected internal override System.Threading.Tasks.Task SendChannelDataAsync(SshChannel channel, SftpPacket packet)
+		async protected internal override System.Threading.Tasks.Task SendChannelDataAsync(Channel channel, SftpPacket packet)
 		{
 
 			server.D( connectionName, channel.F(), packet.pH() );
 			
 		}
 
-		protected internal override void SendChannelRequest(SshChannel channel, string requestType, SftpPacket packet, bool[] accept)
+		protected internal override void SendChannelRequest(Channel channel, string requestType, SftpPacket packet, bool[] accept)
 		{
 			server.D( connectionName, channel.F(), requestType, packet.F(), accept );
 		}
 
-		protected internal override void HandleChannelRequest(SshChannel channel, string requestType, SftpPacket packet)
+		protected internal override void HandleChannelRequest(Channel channel, string requestType, SftpPacket packet)
 		{
 			server.D( connectionName, channel.F(), requestType, packet.F() );
 		}
@@ -1297,7 +1297,7 @@ namespace SshClient {
 			server.X( connectionName, code, description, message );
 		}
 
-		async protected internal override System.Threading.Tasks.Task OnChannelClosedAsync(SshChannel channel) {
+		async protected internal override System.Threading.Tasks.Task OnChannelClosedAsync(Channel channel) {
 			await server.u( connectionName, channel.F() );
 		}
 
@@ -1306,7 +1306,7 @@ namespace SshClient {
 			server.l( connectionName, name, channelType, data, accept );
 		}
 
-		protected internal override void OnChannelOpened(SshChannel channel) {
+		protected internal override void OnChannelOpened(Channel channel) {
 			server.o( connectionName, connectionName + "." + channel.r().ToString() );
 		}
 

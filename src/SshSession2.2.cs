@@ -11,461 +11,76 @@ namespace SshClient
 {
     internal abstract partial class SshSession2:HttpProxyConnection
     {
+        /// <summary>
+        /// Sends payload as channel data and returns only once all of it is sent, waiting for the
+        /// remote window as needed.
+        /// </summary>
         protected internal async System.Threading.Tasks.Task SendKexPacketAsync(Channel channel, byte[] payload)
         {
-            int position = 0;
-            byte[] buffer;
-            if (ServerIv != null)
-            {
-                buffer = new byte[ServerIv.ToByteArray().Length + channel.MessageCode + 6];
-            }
-            else
-            {
-                buffer = new byte[channel.MessageCode + 6];
-            }
-            WriteUInt32(ref buffer, channel.HeaderOffset, payload.Length + 5);
-            position = 4;
-            buffer[position++] = (byte)channel.MessageCode;
-            Clock.CopyBytes(payload, 0, buffer, position, payload.Length);
-            position += payload.Length;
-            // The overflow check runs after the copy, so an oversized payload fails with 104
-            // before anything is sent.
-            if (position > buffer.Length)
-            {
-                throw new SshException(104, "Sender buffer advanced outside allocated array region.");
-            }
-            else
-            {
-                await this.SendRawAsync(buffer);
-            }
+            await this.SendChannelDataWindowAsync(channel, payload, 0, payload.Length);
         }
 
         /// <summary>
-        /// Packet layout: a 4-byte length, the message code byte, the recipient channel id, a
-        /// 4-byte data length, then the data.
+        /// Sends what the remote window takes now and queues the rest on the channel.
         /// </summary>
         protected internal async System.Threading.Tasks.Task ReceivePacketAsync(Channel channel, byte[] payload)
         {
-            int position = 0;
-            byte[] buffer;
-            if (ServerIv != null)
-            {
-                buffer = new byte[ServerIv.ToByteArray().Length + channel.MessageCode + 10];
-            }
-            else
-            {
-                buffer = new byte[channel.MessageCode + 10];
-            }
-            WriteUInt32(ref buffer, channel.HeaderOffset, payload.Length + 9);
-            position = 4;
-            buffer[position++] = (byte)channel.MessageCode;
-            WriteNumber(ref buffer, position, channel.RemoteId, SshClient.AlgorithmNames.UInt32Length);
-            position += SshClient.AlgorithmNames.UInt32Length;
-            WriteUInt32(ref buffer, position, payload.Length, 4);
-            position += 4;
-            Clock.CopyBytes(payload, 0, buffer, position, payload.Length);
-            position += payload.Length;
-            if (position > buffer.Length)
-            {
-                throw new SshException(104, "Sender buffer advanced outside allocated array region.");
-            }
-            else
-            {
-                await this.SendRawAsync(buffer);
-            }
-        }
-
-        /// <summary>
-        /// Same layout as ReceivePacketAsync. The buffer keeps room for the MAC, and nothing is
-        /// sent if protection returns null or an empty array.
-        /// </summary>
-        protected internal async System.Threading.Tasks.Task ReadPayloadAsync(Channel channel, byte[] data, int offset, int count)
-        {
-            int position = 0;
-            int macLength = GetMacLength();
-            byte[] buffer;
-            if (ServerIv != null)
-            {
-                buffer = new byte[ServerIv.ToByteArray().Length + channel.MessageCode + 10 + macLength];
-            }
-            else
-            {
-                buffer = new byte[channel.MessageCode + 10 + macLength];
-            }
-            WriteUInt32(ref buffer, channel.HeaderOffset, count + 9);
-            position = 4;
-            buffer[position++] = (byte)channel.MessageCode;
-            WriteNumber(ref buffer, position, channel.RemoteId, SshClient.AlgorithmNames.UInt32Length);
-            position += SshClient.AlgorithmNames.UInt32Length;
-            WriteUInt32(ref buffer, position, count, SshClient.AlgorithmNames.LengthFieldSize);
-            position += SshClient.AlgorithmNames.LengthFieldSize;
-            Clock.CopyBytes(data, offset, buffer, position, count);
-            buffer = await this.ProtectPacketAsync(channel, buffer);
-            if (buffer == null || buffer.Length <= 0)
-            {
-                return;
-            }
-            await this.SendRawAsync(buffer);
-        }
-
-        protected internal async System.Threading.Tasks.Task<SftpPacket> ParsePacketAsync(byte[] data)
-        {
-            bool isConnected;
-            isConnected = this.connected;
-            if (!isConnected)
-            {
-                await this.EnsureConnectedAsync();
-            }
-            base.currentRequest = new TransportRequest(13, new SshClient.RequestParameter[] {new SshClient.RequestParameter(31, data)});
-            base.currentRequest.SetTimeout(1000);
-            base.ExecuteRequest(base.currentRequest);
-            base.currentRequest.Complete();
-            SftpPacket reply = (SftpPacket)(((IResponseHolder)base.currentRequest).Response.Packet);
-            byte messageType = (byte)reply.ReadByte();
-            if (messageType != 31)
-            {
-                throw new SshException(102, AlgorithmNames.UnexpectedReplyText);
-            }
-
-            return reply;
+            await this.WriteBlobAsync(channel.F(), payload);
         }
 
         protected internal async System.Threading.Tasks.Task<SftpPacket> ReadMessageTypeAsync(byte messageType)
         {
-            bool isConnected;
-            isConnected = this.connected;
-            if (!isConnected)
-            {
-                await this.EnsureConnectedAsync();
-            }
-            this.PrepareRequest('%', messageType);
-            base.currentRequest.SetTimeout(1000);
-            if (base.currentRequest.PendingCount > 0)
-            {
-                base.currentRequest.Reset();
-            }
-            base.ExecuteRequest(base.currentRequest);
-            SftpPacket reply = (SftpPacket)(((IResponseHolder)base.currentRequest).Response.Packet);
-            if ((byte)reply.ReadByte() != messageType)
-            {
-                if ((byte)reply.ReadByte() == 2)
-                {
-                    string reason = ArrayHelper.SubstringFrom(reply.GetText(), reply.GetPosition()).Trim();
-                    reason = "The remote host has disconnected unexpectedly: " + reason;
-                    throw new SshException(104, reason);
-                }
-                else
-                {
-                    throw new SshException(104, "Unexpected Reply");
-                }
-            }
-
-            return reply;
+            return await this.BuildMessageAsync(null, new byte[] { messageType });
         }
 
-        /// <summary>
-        /// Sends a request and checks the reply type. A reply of 91 drains the response until it
-        /// throws (200 ms timeout), then fails with the service-rejected text.
-        /// </summary>
         protected internal async System.Threading.Tasks.Task<SftpPacket> ProcessMessageAsync(SftpPacket packet, byte expectedType)
         {
-            bool isConnected;
-            SftpPacket request;
-            request = packet;
-            isConnected = this.connected;
-            if (!isConnected)
-            {
-                this.EnsureConnectedAsync();
-            }
-            else if (Defaults.fIsDesktop)
-            {
-                ArrayHelper.sleep(0);
-            }
-            base.currentRequest = new TransportRequest(13, new SshClient.RequestParameter[] {new SshClient.RequestParameter(31, request.ToArray())});
-            base.currentRequest.SetTimeout(30000);
-            base.ExecuteRequest(base.currentRequest);
-            bool unexpected = false;
-            byte requestType = (byte)request.ReadByte();
-            SftpPacket reply;
-            reply = (SftpPacket)(((IResponseHolder)base.currentRequest).Response.Packet);
-            byte replyType = (byte)reply.ReadByte();
-            if (replyType != expectedType)
-            {
-                if ((byte)reply.ReadByte() == 91)
-                {
-                    string message;
-                    message = AlgorithmNames.ServiceRejectedText;
-                    base.currentRequest.SetTimeout(200);
-                    try
-                    {
-                        this.keepReading = false;
-                        while (true)
-                        {
-                            ((IResponseHolder)base.currentRequest).Response.Drain();
-                        }
-                    }
-                    catch (SshException)
-                    {
-                    }
-
-                    throw new SshException(AlgorithmNames.ProtocolErrorCode, message);
-                }
-                else
-                {
-                    unexpected = true;
-                }
-            }
-
-            // Request types 96 and 80 trigger a rekey: either because the reply was expected, or
-            // because more than rekeyInterval has passed since lastRekeyTime. After the rekey the
-            // request is run again and the reply rechecked.
-            if ((requestType == 96) || requestType == (byte)80)
-            {
-                bool wasUnexpected;
-                wasUnexpected = unexpected;
-                if (!wasUnexpected)
-                {
-                    await this.RekeyAsync(false);
-                }
-                double now, elapsed;
-                now = ArrayHelper.Now();
-                if (lastRekeyTime != 0)
-                {
-                    elapsed = now - lastRekeyTime;
-                    if ((long)ArrayHelper.Truncate(elapsed) > this.rekeyInterval)
-                    {
-                        await this.RekeyAsync(false);
-                    }
-                }
-
-                unexpected = false;
-                base.currentRequest.SetTimeout(30000);
-                base.ExecuteRequest(base.currentRequest);
-                reply = (SftpPacket)(((IResponseHolder)base.currentRequest).Response.Packet);
-                replyType = (byte)reply.ReadByte();
-                if (replyType != expectedType)
-                {
-                    if ((byte)reply.ReadByte() != (byte)2)
-                    {
-                        unexpected = true;
-                    }
-                    else
-                    {
-                        // Type 2 is reported as a disconnect, with the rest of the reply text as
-                        // the reason.
-                        string reason = ArrayHelper.SubstringFrom(reply.GetText(), reply.GetPosition()).Trim();
-                        reason = "The remote host has disconnected unexpectedly: " + reason;
-                        throw new SshException(104, reason);
-                    }
-                }
-
-                lastRekeyTime = now;
-            }
-
-            bool failed;
-            failed = unexpected;
-            if (failed)
-            {
-                string message = "The received packet is not an expected response packet (" + ((int)replyType).ToString() + ")";
-                throw new SshException(104, message);
-            }
-            else
-            {
-                return reply;
-            }
+            return await this.BuildMessageAsync(packet, new byte[] { expectedType });
         }
 
         /// <summary>
-        /// Like ProcessMessageAsync but expects reply type 21. It then compares the reply type with
-        /// the type found in replyData.
+        /// Sends packet (when not null), then pumps the connection until a message of one of the
+        /// types in replyData arrives among those no handler took (an empty list takes any), and
+        /// returns it with its position after the type byte.
         /// </summary>
         protected internal async System.Threading.Tasks.Task<SftpPacket> BuildMessageAsync(SftpPacket packet, byte[] replyData)
         {
-            bool isConnected;
-            SftpPacket request;
-            request = packet;
-            isConnected = this.connected;
-            if (!isConnected)
+            if (packet != null)
             {
-                this.EnsureConnectedAsync();
+                await this.SendPacketAsync(packet);
             }
-            else if (Defaults.fIsDesktop)
+            while (true)
             {
-                ArrayHelper.sleep(0);
-            }
-            base.currentRequest = new TransportRequest(13, new SshClient.RequestParameter[] {new SshClient.RequestParameter(31, request.ToArray())});
-            base.currentRequest.SetTimeout(1000);
-            base.ExecuteRequest(base.currentRequest);
-            bool unexpected = false;
-            byte requestType = (byte)request.ReadByte();
-            SftpPacket reply;
-            reply = (SftpPacket)(((IResponseHolder)base.currentRequest).Response.Packet);
-            byte replyType = (byte)reply.ReadByte();
-            if (replyType != 21)
-            {
-                if ((byte)reply.ReadByte() != 91)
+                for (int index = 0; index < this.packetQueue.Count; index++)
                 {
-                    unexpected = true;
-                }
-                else
-                {
-                    string message;
-                    message = AlgorithmNames.ServiceRejectedText;
-                    base.currentRequest.SetTimeout(200);
-                    try
+                    SftpPacket reply = (SftpPacket)this.packetQueue[index];
+                    if (replyData.Length == 0 || System.Array.IndexOf(replyData, (byte)ReadMessageType(reply)) >= 0)
                     {
-                        this.keepReading = false;
-                        while (true)
-                        {
-                            ((IResponseHolder)base.currentRequest).Response.Drain();
-                        }
-                    }
-                    catch (SshException)
-                    {
-                    }
-
-                    throw new SshException(AlgorithmNames.ProtocolErrorCode, message);
-                }
-            }
-
-            if (unexpected == true)
-            {
-                base.currentRequest.SetTimeout(1000);
-                base.ExecuteRequest(base.currentRequest);
-                reply = (SftpPacket)(((IResponseHolder)base.currentRequest).Response.Packet);
-                replyType = (byte)reply.ReadByte();
-                switch (replyType)
-                {
-                    case 96:
-                        await this.RekeyAsync(false);
-                        break;
-                    default:
-                        break;
-                }
-
-            }
-
-            byte expectedType = 0;
-            if (replyData != null)
-            {
-                int dataLength = replyData.Length;
-                // The expected type is the byte after the length byte at offset 5 of replyData. It
-                // stays 0 if that length is not below the data length or if replyData is null or
-                // empty.
-                if (replyType == 21 && dataLength > 0)
-                {
-                    PacketReader reader;
-                    reader = new PacketReader(SshClient.AlgorithmNames.UInt32Length);
-                    reader.Load(replyData);
-                    reader.Position = 5;
-                    int length;
-                    length = reader.ReadByte();
-                    if (length < dataLength)
-                    {
-                        expectedType = (byte)reader.ReadByte();
-                    }
-                    else
-                    {
-                        expectedType = 0;
+                        this.packetQueue.RemoveAt(index);
+                        return reply;
                     }
                 }
+                if (!this.IsConnected())
+                {
+                    throw new SshException(1001, "Action impossible while not connected.");
+                }
+                await ((IConnectionFlush)this).J();
             }
-
-            if (expectedType != replyType)
-            {
-                string message = "The received packet is not an expected response packet (" + ((int)replyType).ToString() + ")";
-                throw new SshException(AlgorithmNames.ProtocolErrorCode, message);
-            }
-            else if (replyType > 91)
-            {
-                string message = "The remote host sent the following upon closing the connection: ";
-                PacketReader reader;
-                reader = new PacketReader(AlgorithmNames.UInt32Length);
-                reader.Load(replyData);
-                reader.Position = 5;
-                if (replyType == 97)
-                {
-                    int reasonCode = reader.ReadByte();
-                    message = message + AlgorithmNames.GetDisconnectReason((int)reasonCode);
-                }
-
-                byte[] descriptionBytes = reader.ReadBlob();
-                string description = AlgorithmNames.DecodeText(descriptionBytes);
-                if (description != null)
-                {
-                    message = message + " - " + description;
-                }
-
-                throw new SshException(104, message);
-            }
-            else
-            {
-                return reply;
-            }
-        }
-
-        /// <summary>
-        /// Reads and exchanges the version line only once, and only when Settings is empty. A
-        /// one-character line is treated as empty, and a read failure leaves remoteVersion as it
-        /// was.
-        /// </summary>
-        protected internal virtual async System.Threading.Tasks.Task NegotiateAsync()
-        {
-            if (!this.versionExchanged && this.Settings.Count() == 0)
-            {
-                try
-                {
-                    StringBuilder line;
-                    line = new StringBuilder();
-                    await this.ReadLineAsync(20, line);
-                    if (line.Length == 1)
-                    {
-                        line = new StringBuilder();
-                    }
-
-                    this.remoteVersion = line.ToString();
-                }
-                catch
-                {
-                }
-
-                try
-                {
-                    await this.ExchangeVersionsAsync(false);
-                    this.versionExchanged = true;
-                }
-                catch (Exception ex)
-                {
-                    // Any failure during the version exchange is reported as code 104.
-                    string message = "The connection was unexpectedly closed: " + SshClient.SshException.GetMessage(ex);
-                    throw new SshException(104, message);
-                }
-            }
-        }
-
-        protected internal async System.Threading.Tasks.Task HandshakeAsync()
-        {
-            await this.WriteBufferAsync(null, 0);
-        }
-
-        protected internal async System.Threading.Tasks.Task DisconnectAsync2()
-        {
-            await ((ISessionInfo)this).TurnOffIdleTimeout();
         }
 
         public void SetSessionId(byte[] hostKey)
         {
-            this.PendingCompression = hostKey;
+            this.etl = hostKey;
         }
 
         public PublicKeyBlob GetDhPublicA()
         {
-            return this.ServerMacKey;
+            return this.esx;
         }
 
         public PublicKeyBlob GetDhPublicB()
         {
-            return this.ClientIv;
+            return this.esy;
         }
 
         public void SetDhPrivateExponentHex(string hex)
@@ -476,9 +91,9 @@ namespace SshClient
 
         public string GetDhPrivateExponentHex()
         {
-            if (this.ClientMacKey != null)
+            if (this.esv != null)
             {
-                return this.ClientMacKey.ToRadixString(16);
+                return this.esv.ToRadixString(16);
             }
             else
             {
@@ -487,7 +102,7 @@ namespace SshClient
         }
 
         /// <summary>
-        /// Loads the prime p (ClientCipherKey) and generator 2 (ServerCipherKey) for the negotiated
+        /// Loads the prime p (est) and generator 2 (esu) for the negotiated
         /// mechanism and picks the hash for H. It then makes a random private exponent of bits/8
         /// bytes, for example 256 bytes for a 2048-bit group, and sends the public value.
         /// </summary>
@@ -496,51 +111,51 @@ namespace SshClient
             int bits = 0;
             try
             {
-                if (GssMechanism.Equals(SshClient.AlgorithmNames.DhGroup1Sha1))
+                if (esb.Equals(SshClient.AlgorithmNames.DhGroup1Sha1))
                 {
-                    this.ClientCipherKey = new PublicKeyBlob("FFFFFFFFFFFFFFFFC90FDAA22168C234C4C6628B80DC1CD129024E088A67CC74020BBEA63B139B22514A08798E3404DDEF9519B3CD3A431B302B0A6DF25F14374FE1356D6D51C245E485B576625E7EC6F44C42E9A637ED6B0BFF5CB6F406B7EDEE386BFB5A899FA5AE9F24117C4B1FE649286651ECE65381FFFFFFFFFFFFFFFF", 16);
-                    this.ServerCipherKey = new PublicKeyBlob("2", 10);
+                    this.est = new PublicKeyBlob("FFFFFFFFFFFFFFFFC90FDAA22168C234C4C6628B80DC1CD129024E088A67CC74020BBEA63B139B22514A08798E3404DDEF9519B3CD3A431B302B0A6DF25F14374FE1356D6D51C245E485B576625E7EC6F44C42E9A637ED6B0BFF5CB6F406B7EDEE386BFB5A899FA5AE9F24117C4B1FE649286651ECE65381FFFFFFFFFFFFFFFF", 16);
+                    this.esu = new PublicKeyBlob("2", 10);
                     bits = 1024;
-                    NegotiatedKex = CipherFactory.CreateHash("SHA1");
+                    ete = CipherFactory.CreateHash("SHA1");
                 }
-                else if (GssMechanism.Equals(SshClient.AlgorithmNames.DhGroup14Sha1) || GssMechanism.Equals(SshClient.AlgorithmNames.DhGroup14Sha1Alt))
+                else if (esb.Equals(SshClient.AlgorithmNames.DhGroup14Sha1) || esb.Equals(SshClient.AlgorithmNames.DhGroup14Sha1Alt))
                 {
-                    this.ClientCipherKey = new PublicKeyBlob("FFFFFFFFFFFFFFFFC90FDAA22168C234C4C6628B80DC1CD129024E088A67CC74020BBEA63B139B22514A08798E3404DDEF9519B3CD3A431B302B0A6DF25F14374FE1356D6D51C245E485B576625E7EC6F44C42E9A637ED6B0BFF5CB6F406B7EDEE386BFB5A899FA5AE9F24117C4B1FE649286651ECE45B3DC2007CB8A163BF0598DA48361C55D39A69163FA8FD24CF5F83655D23DCA3AD961C62F356208552BB9ED529077096966D670C354E4ABC9804F1746C08CA18217C32905E462E36CE3BE39E772C180E86039B2783A2EC07A28FB5C55DF06F4C52C9DE2BCBF6955817183995497CEA956AE515D2261898FA051015728E5A8AACAA68FFFFFFFFFFFFFFFF", 16);
-                    this.ServerCipherKey = new PublicKeyBlob("2", 10);
+                    this.est = new PublicKeyBlob("FFFFFFFFFFFFFFFFC90FDAA22168C234C4C6628B80DC1CD129024E088A67CC74020BBEA63B139B22514A08798E3404DDEF9519B3CD3A431B302B0A6DF25F14374FE1356D6D51C245E485B576625E7EC6F44C42E9A637ED6B0BFF5CB6F406B7EDEE386BFB5A899FA5AE9F24117C4B1FE649286651ECE45B3DC2007CB8A163BF0598DA48361C55D39A69163FA8FD24CF5F83655D23DCA3AD961C62F356208552BB9ED529077096966D670C354E4ABC9804F1746C08CA18217C32905E462E36CE3BE39E772C180E86039B2783A2EC07A28FB5C55DF06F4C52C9DE2BCBF6955817183995497CEA956AE515D2261898FA051015728E5A8AACAA68FFFFFFFFFFFFFFFF", 16);
+                    this.esu = new PublicKeyBlob("2", 10);
                     bits = 2048;
-                    NegotiatedKex = CipherFactory.CreateHash("SHA1");
+                    ete = CipherFactory.CreateHash("SHA1");
                 }
-                else if (GssMechanism.Equals(SshClient.AlgorithmNames.DhGroup14Sha256) || GssMechanism.Equals(SshClient.AlgorithmNames.DhGroup14Sha256Alt))
+                else if (esb.Equals(SshClient.AlgorithmNames.DhGroup14Sha256) || esb.Equals(SshClient.AlgorithmNames.DhGroup14Sha256Alt))
                 {
-                    this.ClientCipherKey = new PublicKeyBlob("FFFFFFFFFFFFFFFFC90FDAA22168C234C4C6628B80DC1CD129024E088A67CC74020BBEA63B139B22514A08798E3404DDEF9519B3CD3A431B302B0A6DF25F14374FE1356D6D51C245E485B576625E7EC6F44C42E9A637ED6B0BFF5CB6F406B7EDEE386BFB5A899FA5AE9F24117C4B1FE649286651ECE45B3DC2007CB8A163BF0598DA48361C55D39A69163FA8FD24CF5F83655D23DCA3AD961C62F356208552BB9ED529077096966D670C354E4ABC9804F1746C08CA18217C32905E462E36CE3BE39E772C180E86039B2783A2EC07A28FB5C55DF06F4C52C9DE2BCBF6955817183995497CEA956AE515D2261898FA051015728E5A8AACAA68FFFFFFFFFFFFFFFF", 16);
-                    this.ServerCipherKey = new PublicKeyBlob("2", 10);
+                    this.est = new PublicKeyBlob("FFFFFFFFFFFFFFFFC90FDAA22168C234C4C6628B80DC1CD129024E088A67CC74020BBEA63B139B22514A08798E3404DDEF9519B3CD3A431B302B0A6DF25F14374FE1356D6D51C245E485B576625E7EC6F44C42E9A637ED6B0BFF5CB6F406B7EDEE386BFB5A899FA5AE9F24117C4B1FE649286651ECE45B3DC2007CB8A163BF0598DA48361C55D39A69163FA8FD24CF5F83655D23DCA3AD961C62F356208552BB9ED529077096966D670C354E4ABC9804F1746C08CA18217C32905E462E36CE3BE39E772C180E86039B2783A2EC07A28FB5C55DF06F4C52C9DE2BCBF6955817183995497CEA956AE515D2261898FA051015728E5A8AACAA68FFFFFFFFFFFFFFFF", 16);
+                    this.esu = new PublicKeyBlob("2", 10);
                     bits = 2048;
-                    NegotiatedKex = CipherFactory.CreateHash("SHA256");
+                    ete = CipherFactory.CreateHash("SHA256");
                 }
-                else if (GssMechanism.Equals(SshClient.AlgorithmNames.DhGroup16Sha512) || GssMechanism.Equals(SshClient.AlgorithmNames.DhGroup16Sha512Alt))
+                else if (esb.Equals(SshClient.AlgorithmNames.DhGroup16Sha512) || esb.Equals(SshClient.AlgorithmNames.DhGroup16Sha512Alt))
                 {
-                    this.ClientCipherKey = new PublicKeyBlob("FFFFFFFFFFFFFFFFC90FDAA22168C234C4C6628B80DC1CD129024E088A67CC74020BBEA63B139B22514A08798E3404DDEF9519B3CD3A431B302B0A6DF25F14374FE1356D6D51C245E485B576625E7EC6F44C42E9A637ED6B0BFF5CB6F406B7EDEE386BFB5A899FA5AE9F24117C4B1FE649286651ECE45B3DC2007CB8A163BF0598DA48361C55D39A69163FA8FD24CF5F83655D23DCA3AD961C62F356208552BB9ED529077096966D670C354E4ABC9804F1746C08CA18217C32905E462E36CE3BE39E772C180E86039B2783A2EC07A28FB5C55DF06F4C52C9DE2BCBF6955817183995497CEA956AE515D2261898FA051015728E5A8AAAC42DAD33170D04507A33A85521ABDF1CBA64ECFB850458DBEF0A8AEA71575D060C7DB3970F85A6E1E4C7ABF5AE8CDB0933D71E8C94E04A25619DCEE3D2261AD2EE6BF12FFA06D98A0864D87602733EC86A64521F2B18177B200CBBE117577A615D6C770988C0BAD946E208E24FA074E5AB3143DB5BFCE0FD108E4B82D120A92108011A723C12A787E6D788719A10BDBA5B2699C327186AF4E23C1A946834B6150BDA2583E9CA2AD44CE8DBBBC2DB04DE8EF92E8EFC141FBECAA6287C59474E6BC05D99B2964FA090C3A2233BA186515BE7ED1F612970CEE2D7AFB81BDD762170481CD0069127D5B05AA993B4EA988D8FDDC186FFB7DC90A6C08F4DF435C934063199FFFFFFFFFFFFFFFF", 16);
-                    this.ServerCipherKey = new PublicKeyBlob("2", 10);
+                    this.est = new PublicKeyBlob("FFFFFFFFFFFFFFFFC90FDAA22168C234C4C6628B80DC1CD129024E088A67CC74020BBEA63B139B22514A08798E3404DDEF9519B3CD3A431B302B0A6DF25F14374FE1356D6D51C245E485B576625E7EC6F44C42E9A637ED6B0BFF5CB6F406B7EDEE386BFB5A899FA5AE9F24117C4B1FE649286651ECE45B3DC2007CB8A163BF0598DA48361C55D39A69163FA8FD24CF5F83655D23DCA3AD961C62F356208552BB9ED529077096966D670C354E4ABC9804F1746C08CA18217C32905E462E36CE3BE39E772C180E86039B2783A2EC07A28FB5C55DF06F4C52C9DE2BCBF6955817183995497CEA956AE515D2261898FA051015728E5A8AAAC42DAD33170D04507A33A85521ABDF1CBA64ECFB850458DBEF0A8AEA71575D060C7DB3970F85A6E1E4C7ABF5AE8CDB0933D71E8C94E04A25619DCEE3D2261AD2EE6BF12FFA06D98A0864D87602733EC86A64521F2B18177B200CBBE117577A615D6C770988C0BAD946E208E24FA074E5AB3143DB5BFCE0FD108E4B82D120A92108011A723C12A787E6D788719A10BDBA5B2699C327186AF4E23C1A946834B6150BDA2583E9CA2AD44CE8DBBBC2DB04DE8EF92E8EFC141FBECAA6287C59474E6BC05D99B2964FA090C3A2233BA186515BE7ED1F612970CEE2D7AFB81BDD762170481CD0069127D5B05AA993B4EA988D8FDDC186FFB7DC90A6C08F4DF435C934063199FFFFFFFFFFFFFFFF", 16);
+                    this.esu = new PublicKeyBlob("2", 10);
                     bits = 4096;
-                    NegotiatedKex = CipherFactory.CreateHash("SHA512");
+                    ete = CipherFactory.CreateHash("SHA512");
                 }
-                else if (GssMechanism.Equals(SshClient.AlgorithmNames.DhGroup18Sha512))
+                else if (esb.Equals(SshClient.AlgorithmNames.DhGroup18Sha512))
                 {
-                    this.ClientCipherKey = new PublicKeyBlob("FFFFFFFFFFFFFFFFC90FDAA22168C234C4C6628B80DC1CD129024E088A67CC74020BBEA63B139B22514A08798E3404DDEF9519B3CD3A431B302B0A6DF25F14374FE1356D6D51C245E485B576625E7EC6F44C42E9A637ED6B0BFF5CB6F406B7EDEE386BFB5A899FA5AE9F24117C4B1FE649286651ECE45B3DC2007CB8A163BF0598DA48361C55D39A69163FA8FD24CF5F83655D23DCA3AD961C62F356208552BB9ED529077096966D670C354E4ABC9804F1746C08CA18217C32905E462E36CE3BE39E772C180E86039B2783A2EC07A28FB5C55DF06F4C52C9DE2BCBF6955817183995497CEA956AE515D2261898FA051015728E5A8AAAC42DAD33170D04507A33A85521ABDF1CBA64ECFB850458DBEF0A8AEA71575D060C7DB3970F85A6E1E4C7ABF5AE8CDB0933D71E8C94E04A25619DCEE3D2261AD2EE6BF12FFA06D98A0864D87602733EC86A64521F2B18177B200CBBE117577A615D6C770988C0BAD946E208E24FA074E5AB3143DB5BFCE0FD108E4B82D120A92108011A723C12A787E6D788719A10BDBA5B2699C327186AF4E23C1A946834B6150BDA2583E9CA2AD44CE8DBBBC2DB04DE8EF92E8EFC141FBECAA6287C59474E6BC05D99B2964FA090C3A2233BA186515BE7ED1F612970CEE2D7AFB81BDD762170481CD0069127D5B05AA993B4EA988D8FDDC186FFB7DC90A6C08F4DF435C93402849236C3FAB4D27C7026C1D4DCB2602646DEC9751E763DBA37BDF8FF9406AD9E530EE5DB382F413001AEB06A53ED9027D831179727B0865A8918DA3EDBEBCF9B14ED44CE6CBACED4BB1BDB7F1447E6CC254B332051512BD7AF426FB8F401378CD2BF5983CA01C64B92ECF032EA15D1721D03F482D7CE6E74FEF6D55E702F46980C82B5A84031900B1C9E59E7C97FBEC7E8F323A97A7E36CC88BE0F1D45B7FF585AC54BD407B22B4154AACC8F6D7EBF48E1D814CC5ED20F8037E0A79715EEF29BE32806A1D58BB7C5DA76F550AA3D8A1FBFF0EB19CCB1A313D55CDA56C9EC2EF29632387FE8D76E3C0468043E8F663F4860EE12BF2D5B0B7474D6E694F91E6DBE115974A3926F12FEE5E438777CB6A932DF8CD8BEC4D073B931BA3BC832B68D9DD300741FA7BF8AFC47ED2576F6936BA424663AAB639C5AE4F5683423B4742BF1C978238F16CBE39D652DE3FDB8BEFC848AD922222E04A4037C0713EB57A81A23F0C73473FC646CEA306B4BCBC8862F8385DDFA9D4B7FA2C087E879683303ED5BDD3A062B3CF5B3A278A66D2A13F83F44F82DDF310EE074AB6A364597E899A0255DC164F31CC50846851DF9AB48195DED7EA1B1D510BD7EE74D73FAF36BC31ECFA268359046F4EB879F924009438B481C6CD7889A002ED5EE382BC9190DA6FC026E479558E4475677E9AA9E3050E2765694DFC81F56E880B96E7160C980DD98EDD3DFFFFFFFFFFFFFFFFF", 16);
-                    this.ServerCipherKey = new PublicKeyBlob("2", 10);
+                    this.est = new PublicKeyBlob("FFFFFFFFFFFFFFFFC90FDAA22168C234C4C6628B80DC1CD129024E088A67CC74020BBEA63B139B22514A08798E3404DDEF9519B3CD3A431B302B0A6DF25F14374FE1356D6D51C245E485B576625E7EC6F44C42E9A637ED6B0BFF5CB6F406B7EDEE386BFB5A899FA5AE9F24117C4B1FE649286651ECE45B3DC2007CB8A163BF0598DA48361C55D39A69163FA8FD24CF5F83655D23DCA3AD961C62F356208552BB9ED529077096966D670C354E4ABC9804F1746C08CA18217C32905E462E36CE3BE39E772C180E86039B2783A2EC07A28FB5C55DF06F4C52C9DE2BCBF6955817183995497CEA956AE515D2261898FA051015728E5A8AAAC42DAD33170D04507A33A85521ABDF1CBA64ECFB850458DBEF0A8AEA71575D060C7DB3970F85A6E1E4C7ABF5AE8CDB0933D71E8C94E04A25619DCEE3D2261AD2EE6BF12FFA06D98A0864D87602733EC86A64521F2B18177B200CBBE117577A615D6C770988C0BAD946E208E24FA074E5AB3143DB5BFCE0FD108E4B82D120A92108011A723C12A787E6D788719A10BDBA5B2699C327186AF4E23C1A946834B6150BDA2583E9CA2AD44CE8DBBBC2DB04DE8EF92E8EFC141FBECAA6287C59474E6BC05D99B2964FA090C3A2233BA186515BE7ED1F612970CEE2D7AFB81BDD762170481CD0069127D5B05AA993B4EA988D8FDDC186FFB7DC90A6C08F4DF435C93402849236C3FAB4D27C7026C1D4DCB2602646DEC9751E763DBA37BDF8FF9406AD9E530EE5DB382F413001AEB06A53ED9027D831179727B0865A8918DA3EDBEBCF9B14ED44CE6CBACED4BB1BDB7F1447E6CC254B332051512BD7AF426FB8F401378CD2BF5983CA01C64B92ECF032EA15D1721D03F482D7CE6E74FEF6D55E702F46980C82B5A84031900B1C9E59E7C97FBEC7E8F323A97A7E36CC88BE0F1D45B7FF585AC54BD407B22B4154AACC8F6D7EBF48E1D814CC5ED20F8037E0A79715EEF29BE32806A1D58BB7C5DA76F550AA3D8A1FBFF0EB19CCB1A313D55CDA56C9EC2EF29632387FE8D76E3C0468043E8F663F4860EE12BF2D5B0B7474D6E694F91E6DBE115974A3926F12FEE5E438777CB6A932DF8CD8BEC4D073B931BA3BC832B68D9DD300741FA7BF8AFC47ED2576F6936BA424663AAB639C5AE4F5683423B4742BF1C978238F16CBE39D652DE3FDB8BEFC848AD922222E04A4037C0713EB57A81A23F0C73473FC646CEA306B4BCBC8862F8385DDFA9D4B7FA2C087E879683303ED5BDD3A062B3CF5B3A278A66D2A13F83F44F82DDF310EE074AB6A364597E899A0255DC164F31CC50846851DF9AB48195DED7EA1B1D510BD7EE74D73FAF36BC31ECFA268359046F4EB879F924009438B481C6CD7889A002ED5EE382BC9190DA6FC026E479558E4475677E9AA9E3050E2765694DFC81F56E880B96E7160C980DD98EDD3DFFFFFFFFFFFFFFFFF", 16);
+                    this.esu = new PublicKeyBlob("2", 10);
                     bits = 8192;
-                    NegotiatedKex = CipherFactory.CreateHash("SHA512");
+                    ete = CipherFactory.CreateHash("SHA512");
                 }
-                else if (GssMechanism.Equals(SshClient.AlgorithmNames.DhGexSha1) || GssMechanism.Equals(SshClient.AlgorithmNames.DhGexSha256) || GssMechanism.Equals(SshClient.AlgorithmNames.DhGexSha1Alt))
+                else if (esb.Equals(SshClient.AlgorithmNames.DhGexSha1) || esb.Equals(SshClient.AlgorithmNames.DhGexSha256) || esb.Equals(SshClient.AlgorithmNames.DhGexSha1Alt))
                 {
                     // Group exchange picks the first entry in GroupSizes that is at least
-                    // PreferredGroupSize. If none is large enough, a preference below 1024 gets
+                    // eta. If none is large enough, a preference below 1024 gets
                     // the first entry and anything else gets the last.
                     int groupIndex, index;
                     groupIndex = -1;
                     for (index = 0; index < SshClient.AlgorithmNames.GroupSizes.Length; index++)
                     {
-                        if (SshClient.AlgorithmNames.GroupSizes[index] >= PreferredGroupSize)
+                        if (SshClient.AlgorithmNames.GroupSizes[index] >= eta)
                         {
                             groupIndex = index;
                             break;
@@ -549,7 +164,7 @@ namespace SshClient
 
                     if (groupIndex < 0)
                     {
-                        if (PreferredGroupSize < 1024)
+                        if (eta < 1024)
                         {
                             groupIndex = 0;
                         }
@@ -566,20 +181,20 @@ namespace SshClient
                         groupIndex--;
                     }
 
-                    this.ClientCipherKey = new PublicKeyBlob(SshClient.AlgorithmNames.GroupPrimes[groupIndex], 16);
-                    this.ServerCipherKey = new PublicKeyBlob("2", 10);
+                    this.est = new PublicKeyBlob(SshClient.AlgorithmNames.GroupPrimes[groupIndex], 16);
+                    this.esu = new PublicKeyBlob("2", 10);
                     // For group exchange the bit count comes from the chosen prime, so the
                     // exponent length follows the group.
-                    bits = this.ClientCipherKey.BitLength();
+                    bits = this.est.BitLength();
                     try
                     {
-                        if (GssMechanism.Equals(SshClient.AlgorithmNames.DhGexSha256))
+                        if (esb.Equals(SshClient.AlgorithmNames.DhGexSha256))
                         {
-                            NegotiatedKex = CipherFactory.CreateHash("SHA256");
+                            ete = CipherFactory.CreateHash("SHA256");
                         }
                         else
                         {
-                            NegotiatedKex = CipherFactory.CreateHash("SHA1");
+                            ete = CipherFactory.CreateHash("SHA1");
                         }
                     }
                     catch (CryptographicException ex)
@@ -603,34 +218,8 @@ namespace SshClient
         /// </summary>
         public void SetDhPrivateExponent(PublicKeyBlob exponent)
         {
-            this.ClientMacKey = exponent;
-            this.SendPacket(ServerCipherKey.ModPow(ClientMacKey, ClientCipherKey));
-        }
-
-        protected internal virtual async System.Threading.Tasks.Task HandleKexMessageAsync(SftpPacket packet)
-        {
-            ((ISessionInfo)this).Counters.Set("11", (packet.ToArray().Length - 1).ToString());
-            await this.ProcessKexInitAsync(packet.ToArray());
-        }
-
-        public void SetFirstKexFollows(bool follows)
-        {
-            this.firstKexFollows = follows;
-        }
-
-        public bool GetFirstKexFollows()
-        {
-            return this.firstKexFollows;
-        }
-
-        public void SetSequenceNumber(long sequence)
-        {
-            this.sequenceNumber = sequence;
-        }
-
-        public long GetSequenceNumber()
-        {
-            return this.sequenceNumber;
+            this.esv = exponent;
+            this.SendPacket(esu.ModPow(esv, est));
         }
 
         /// <summary>
@@ -654,12 +243,12 @@ namespace SshClient
         /// <summary>
         /// Builds the exchange hash H along a FIPS path. For non-Curve25519 exchanges, ResetState2
         /// may fail, and then the shared secret is computed here from the DH values and never
-        /// stored in ServerIv. computed records which of the two paths was taken.
+        /// stored in esw. computed records which of the two paths was taken.
         /// </summary>
         protected internal void ComputeKeyExchange()
         {
             bool isCurveKex;
-            isCurveKex = AlgorithmNames.IsCurve25519Kex(this.GssMechanism);
+            isCurveKex = AlgorithmNames.IsCurve25519Kex(this.esb);
             bool computed = true;
             if (isCurveKex)
             {
@@ -681,7 +270,7 @@ namespace SshClient
                     SshClient.PublicKeyBlob secret;
                     if (base.IsServer())
                     {
-                        secret = ClientIv.ModPow(ClientMacKey, ClientCipherKey);
+                        secret = esy.ModPow(esv, est);
                         this.SharedSecretLength = secret.ToByteArray().Length;
                         // A secret whose encoded length is 7 mod 8 is rejected. The server side
                         // throws; the client side below keeps picking a new group and exponent
@@ -693,14 +282,14 @@ namespace SshClient
                     }
                     else
                     {
-                        secret = ServerMacKey.ModPow(ClientMacKey, ClientCipherKey);
+                        secret = esx.ModPow(esv, est);
                         this.SharedSecretLength = secret.ToByteArray().Length;
                         // InitDhGroup also sends a new public value, so each retry replaces the
                         // exponent the peer sees.
                         while (this.SharedSecretLength % 8 == 7)
                         {
                             this.InitDhGroup();
-                            secret = ServerMacKey.ModPow(ClientMacKey, ClientCipherKey);
+                            secret = esx.ModPow(esv, est);
                             this.SharedSecretLength = secret.ToByteArray().Length;
                         }
 
@@ -711,36 +300,36 @@ namespace SshClient
             }
 
             SftpPacket hashData = new SftpPacket();
-            hashData.WriteString(this.TrimVersionBanner(this.ClientLanguageTag));
-            hashData.WriteString(this.TrimVersionBanner(this.ServerLanguageTag));
-            hashData.WriteBlob(this.ClientCompressionContext);
-            hashData.WriteBlob(this.ServerCompressionContext);
-            hashData.WriteBlob(this.PendingCompression);
+            hashData.WriteString(this.TrimVersionBanner(this.eth));
+            hashData.WriteString(this.TrimVersionBanner(this.eti));
+            hashData.WriteBlob(this.etj);
+            hashData.WriteBlob(this.etk);
+            hashData.WriteBlob(this.etl);
             // The field order must match the peer's exactly: versions, both KEXINIT payloads, host
             // key, then the exchange-specific fields. One field out of place gives a different H,
             // and signature checks fail.
-            if (AlgorithmNames.IsGroupExchange(this.GssMechanism))
+            if (AlgorithmNames.IsGroupExchange(this.esb))
             {
                 // With the legacy group request, only the preferred size was sent, so min and max
                 // are left out of the hash as well.
-                if (!UseLegacyGroupRequest)
+                if (!etd)
                 {
-                    hashData.WriteInt(this.MinGroupSize);
+                    hashData.WriteInt(this.etb);
                 }
 
-                hashData.WriteInt(this.PreferredGroupSize);
-                if (!UseLegacyGroupRequest)
+                hashData.WriteInt(this.eta);
+                if (!etd)
                 {
-                    hashData.WriteInt(this.ReceiveBufferLimit);
+                    hashData.WriteInt(this.etc);
                 }
 
-                hashData.WriteBlob(this.ClientCipherKey.ToByteArray());
-                hashData.WriteBlob(this.ServerCipherKey.ToByteArray());
-                hashData.WriteBlob(this.ServerMacKey.ToByteArray());
-                hashData.WriteBlob(this.ClientIv.ToByteArray());
+                hashData.WriteBlob(this.est.ToByteArray());
+                hashData.WriteBlob(this.esu.ToByteArray());
+                hashData.WriteBlob(this.esx.ToByteArray());
+                hashData.WriteBlob(this.esy.ToByteArray());
                 if (computed)
                 {
-                    hashData.WriteBlob(this.ServerIv.ToByteArray());
+                    hashData.WriteBlob(this.esw.ToByteArray());
                 }
                 else
                 {
@@ -757,17 +346,17 @@ namespace SshClient
             }
             else if (isCurveKex)
             {
-                hashData.WriteBlob(this.ClientEphemeralKey);
-                hashData.WriteBlob(this.ServerEphemeralKey);
-                hashData.WriteBlob(this.ServerIv.ToByteArray());
+                hashData.WriteBlob(this.eue);
+                hashData.WriteBlob(this.eud);
+                hashData.WriteBlob(this.esw.ToByteArray());
             }
             else
             {
-                hashData.WriteBlob(this.ServerMacKey.ToByteArray());
-                hashData.WriteBlob(this.ClientIv.ToByteArray());
+                hashData.WriteBlob(this.esx.ToByteArray());
+                hashData.WriteBlob(this.esy.ToByteArray());
                 if (computed)
                 {
-                    hashData.WriteBlob(this.ServerIv.ToByteArray());
+                    hashData.WriteBlob(this.esw.ToByteArray());
                 }
                 else
                 {
@@ -785,17 +374,17 @@ namespace SshClient
             {
                 if (isCurveKex | computed)
                 {
-                    NegotiatedHostKey = NegotiatedKex.ComputeHash(hashData.ToArray());
+                    etf = ete.ComputeHash(hashData.ToArray());
                 }
                 else
                 {
                     if (base.IsServer())
                     {
-                        NegotiatedHostKey = SshClient.NativeKexHash.Compute(this.ClientIv, this.ServerMacKey, this.ClientMacKey, this.ClientCipherKey, this.ServerCipherKey, SshClient.KexHashMode.Default, this.GetHashName(this.NegotiatedKex), hashData.ToArray(), null);
+                        etf = SshClient.NativeKexHash.Compute(this.esy, this.esx, this.esv, this.est, this.esu, SshClient.KexHashMode.Default, this.GetHashName(this.ete), hashData.ToArray(), null);
                     }
                     else
                     {
-                        NegotiatedHostKey = SshClient.NativeKexHash.Compute(this.ServerMacKey, this.ClientIv, this.ClientMacKey, this.ClientCipherKey, this.ServerCipherKey, SshClient.KexHashMode.Default, this.GetHashName(this.NegotiatedKex), hashData.ToArray(), null);
+                        etf = SshClient.NativeKexHash.Compute(this.esx, this.esy, this.esv, this.est, this.esu, SshClient.KexHashMode.Default, this.GetHashName(this.ete), hashData.ToArray(), null);
                     }
 
                 }
@@ -809,9 +398,9 @@ namespace SshClient
 
             // The session id is the first exchange hash and is kept across later key exchanges.
             // Only the first computation fills it.
-            if (this.NegotiatedCipher == null)
+            if (this.etg == null)
             {
-                this.NegotiatedCipher = this.NegotiatedHostKey;
+                this.etg = this.etf;
             }
 
             return;
@@ -860,56 +449,56 @@ namespace SshClient
 
             this.ResetState2();
             SshClient.SftpPacket hashData = new SshClient.SftpPacket();
-            hashData.WriteString(this.TrimVersionBanner(this.ClientLanguageTag));
-            hashData.WriteString(this.TrimVersionBanner(this.ServerLanguageTag));
-            hashData.WriteBlob(this.ClientCompressionContext);
-            hashData.WriteBlob(this.ServerCompressionContext);
+            hashData.WriteString(this.TrimVersionBanner(this.eth));
+            hashData.WriteString(this.TrimVersionBanner(this.eti));
+            hashData.WriteBlob(this.etj);
+            hashData.WriteBlob(this.etk);
             // For GSS key exchange without a host key, an empty blob stands in its place, so the
             // field count still matches the peer's.
-            if (AlgorithmNames.IsGssKex(this.GssMechanism) && (this.PendingCompression == null))
+            if (AlgorithmNames.IsGssKex(this.esb) && (this.etl == null))
             {
                 hashData.WriteBlob(Defaults.Empty);
             }
             else
             {
-                hashData.WriteBlob(this.PendingCompression);
+                hashData.WriteBlob(this.etl);
             }
 
-            if (AlgorithmNames.IsGroupExchange(this.GssMechanism))
+            if (AlgorithmNames.IsGroupExchange(this.esb))
             {
-                if (!UseLegacyGroupRequest)
+                if (!etd)
                 {
-                    hashData.WriteInt(this.MinGroupSize);
+                    hashData.WriteInt(this.etb);
                 }
 
-                hashData.WriteInt(this.PreferredGroupSize);
-                if (!UseLegacyGroupRequest)
+                hashData.WriteInt(this.eta);
+                if (!etd)
                 {
-                    hashData.WriteInt(this.ReceiveBufferLimit);
+                    hashData.WriteInt(this.etc);
                 }
 
-                hashData.WriteBlob(this.ClientCipherKey.ToByteArray());
-                hashData.WriteBlob(this.ServerCipherKey.ToByteArray());
-                hashData.WriteBlob(this.ServerMacKey.ToByteArray());
-                hashData.WriteBlob(this.ClientIv.ToByteArray());
-                hashData.WriteBlob(this.ServerIv.ToByteArray());
+                hashData.WriteBlob(this.est.ToByteArray());
+                hashData.WriteBlob(this.esu.ToByteArray());
+                hashData.WriteBlob(this.esx.ToByteArray());
+                hashData.WriteBlob(this.esy.ToByteArray());
+                hashData.WriteBlob(this.esw.ToByteArray());
             }
-            else if (AlgorithmNames.IsCurve25519Kex(this.GssMechanism) || AlgorithmNames.IsEcdhKex(this.GssMechanism))
+            else if (AlgorithmNames.IsCurve25519Kex(this.esb) || AlgorithmNames.IsEcdhKex(this.esb))
             {
-                hashData.WriteBlob(this.ClientEphemeralKey);
-                hashData.WriteBlob(this.ServerEphemeralKey);
-                hashData.WriteBlob(this.ServerIv.ToByteArray());
+                hashData.WriteBlob(this.eue);
+                hashData.WriteBlob(this.eud);
+                hashData.WriteBlob(this.esw.ToByteArray());
             }
             else
             {
-                hashData.WriteBlob(this.ServerMacKey.ToByteArray());
-                hashData.WriteBlob(this.ClientIv.ToByteArray());
-                hashData.WriteBlob(this.ServerIv.ToByteArray());
+                hashData.WriteBlob(this.esx.ToByteArray());
+                hashData.WriteBlob(this.esy.ToByteArray());
+                hashData.WriteBlob(this.esw.ToByteArray());
             }
 
             try
             {
-                this.NegotiatedHostKey = this.NegotiatedKex.ComputeHash(hashData.ToArray());
+                this.etf = this.ete.ComputeHash(hashData.ToArray());
             }
             catch (CryptographicException ex)
             {
@@ -918,36 +507,36 @@ namespace SshClient
                 throw new SshException(1011, message);
             }
 
-            if (this.NegotiatedCipher == null)
+            if (this.etg == null)
             {
-                this.NegotiatedCipher = this.NegotiatedHostKey;
+                this.etg = this.etf;
             }
 
             return;
         }
 
         /// <summary>
-        /// Computed lazily on first use. Later calls return the cached hash until NegotiatedHostKey
+        /// Computed lazily on first use. Later calls return the cached hash until etf
         /// is cleared.
         /// </summary>
         public byte[] GetExchangeHash()
         {
-            if (this.NegotiatedHostKey == null)
+            if (this.etf == null)
             {
                 this.ComputeExchangeHash();
             }
 
-            return this.NegotiatedHostKey;
+            return this.etf;
         }
 
         public byte[] GetSessionId()
         {
-            if (this.NegotiatedCipher == null)
+            if (this.etg == null)
             {
                 this.ComputeExchangeHash();
             }
 
-            return this.NegotiatedCipher;
+            return this.etg;
         }
 
         /// <summary>
@@ -957,34 +546,34 @@ namespace SshClient
         /// </summary>
         protected internal void DeriveKeys()
         {
-            this.ClientToServerIv = this.DeriveKey('A', AlgorithmKeySizes.GetCipherBlockSize(this.ClientEncryption));
-            this.ClientToServerKey = this.DeriveKey('C', AlgorithmKeySizes.GetCipherKeySize(this.ClientEncryption));
+            this.etr = this.DeriveKey('A', AlgorithmKeySizes.GetCipherBlockSize(this.etp));
+            this.etq = this.DeriveKey('C', AlgorithmKeySizes.GetCipherKeySize(this.etp));
             // AEAD ciphers authenticate packets themselves, so no integrity key is derived for
             // them and the old integrity key field is left as it was.
-            if (!IsAeadCipher(this.ClientEncryption))
+            if (!IsAeadCipher(this.etp))
             {
-                this.ClientToServerIntegrityKey = this.DeriveKey('E', AlgorithmKeySizes.GetMacKeySize(this.ClientMac, this.isAuthenticated));
+                this.ett = this.DeriveKey('E', AlgorithmKeySizes.GetMacKeySize(this.ets, this.isAuthenticated));
             }
 
-            this.ServerToClientIv = this.DeriveKey('B', AlgorithmKeySizes.GetCipherBlockSize(this.ServerEncryption));
-            this.ServerToClientKey = this.DeriveKey('D', AlgorithmKeySizes.GetCipherKeySize(this.ServerEncryption));
-            if (!IsAeadCipher(this.ServerEncryption))
+            this.etz = this.DeriveKey('B', AlgorithmKeySizes.GetCipherBlockSize(this.etx));
+            this.ety = this.DeriveKey('D', AlgorithmKeySizes.GetCipherKeySize(this.etx));
+            if (!IsAeadCipher(this.etx))
             {
-                this.ServerToClientIntegrityKey = this.DeriveKey('F', AlgorithmKeySizes.GetMacKeySize(this.ServerMac, this.isAuthenticated));
+                this.eub = this.DeriveKey('F', AlgorithmKeySizes.GetMacKeySize(this.eua, this.isAuthenticated));
             }
 
             return;
         }
 
         /// <summary>
-        /// Same derivation as DeriveKey. When ServerIv is null, the shared secret exists only in
+        /// Same derivation as DeriveKey. When esw is null, the shared secret exists only in
         /// the native hash. Only its length (plus a zero pad byte when length % 8 == 1) is passed
         /// as secretData, and the native call puts the secret in front of hashInput.
         /// </summary>
         private byte[] DeriveKeyWithHash(char letter, int length)
         {
             bool hasSecret;
-            hasSecret = this.ServerIv != null;
+            hasSecret = this.esw != null;
             byte[] secret = null;
             SshClient.SftpPacket secretData;
             secretData = new SshClient.SftpPacket();
@@ -999,7 +588,7 @@ namespace SshClient
                 // hashInput, because the native call adds it.
                 if (hasSecret)
                 {
-                    secret = this.ServerIv.ToByteArray();
+                    secret = this.esw.ToByteArray();
                     hashInput.WriteBlob(secret);
                 }
                 else
@@ -1014,21 +603,21 @@ namespace SshClient
 
                 hashInput.WriteRaw(exchangeHash);
                 hashInput.AppendByte((byte)letter);
-                hashInput.WriteRaw(this.NegotiatedCipher);
+                hashInput.WriteRaw(this.etg);
                 byte[] digest = null;
                 if (hasSecret)
                 {
-                    digest = this.NegotiatedKex.ComputeHash(hashInput.ToArray());
+                    digest = this.ete.ComputeHash(hashInput.ToArray());
                 }
                 else
                 {
                     if (base.IsServer())
                     {
-                        digest = SshClient.NativeKexHash.Compute(this.ClientIv, this.ServerMacKey, this.ClientMacKey, this.ClientCipherKey, this.ServerCipherKey, SshClient.KexHashMode.Default, this.GetHashName(this.NegotiatedKex), secretData.ToArray(), hashInput.ToArray());
+                        digest = SshClient.NativeKexHash.Compute(this.esy, this.esx, this.esv, this.est, this.esu, SshClient.KexHashMode.Default, this.GetHashName(this.ete), secretData.ToArray(), hashInput.ToArray());
                     }
                     else
                     {
-                        digest = SshClient.NativeKexHash.Compute(this.ServerMacKey, this.ClientIv, this.ClientMacKey, this.ClientCipherKey, this.ServerCipherKey, SshClient.KexHashMode.Default, this.GetHashName(this.NegotiatedKex), secretData.ToArray(), hashInput.ToArray());
+                        digest = SshClient.NativeKexHash.Compute(this.esx, this.esy, this.esv, this.est, this.esu, SshClient.KexHashMode.Default, this.GetHashName(this.ete), secretData.ToArray(), hashInput.ToArray());
                     }
                 }
 
@@ -1047,17 +636,17 @@ namespace SshClient
                     hashInput.WriteRange(key, 0, filled);
                     if (hasSecret)
                     {
-                        digest = this.NegotiatedKex.ComputeHash(hashInput.ToArray());
+                        digest = this.ete.ComputeHash(hashInput.ToArray());
                     }
                     else
                     {
                         if (base.IsServer())
                         {
-                            digest = SshClient.NativeKexHash.Compute(this.ClientIv, this.ServerMacKey, this.ClientMacKey, this.ClientCipherKey, this.ServerCipherKey, SshClient.KexHashMode.Default, this.GetHashName(this.NegotiatedKex), secretData.ToArray(), hashInput.ToArray());
+                            digest = SshClient.NativeKexHash.Compute(this.esy, this.esx, this.esv, this.est, this.esu, SshClient.KexHashMode.Default, this.GetHashName(this.ete), secretData.ToArray(), hashInput.ToArray());
                         }
                         else
                         {
-                            digest = SshClient.NativeKexHash.Compute(this.ServerMacKey, this.ClientIv, this.ClientMacKey, this.ClientCipherKey, this.ServerCipherKey, SshClient.KexHashMode.Default, this.GetHashName(this.NegotiatedKex), secretData.ToArray(), hashInput.ToArray());
+                            digest = SshClient.NativeKexHash.Compute(this.esx, this.esy, this.esv, this.est, this.esu, SshClient.KexHashMode.Default, this.GetHashName(this.ete), secretData.ToArray(), hashInput.ToArray());
                         }
                     }
 
@@ -1084,7 +673,7 @@ namespace SshClient
         {
             // In FIPS mode, every exchange except Curve25519 goes through the variant that can
             // leave the shared secret inside the native hash.
-            if (Defaults.fIsFIPSApproved && !AlgorithmNames.IsCurve25519Kex(this.GssMechanism))
+            if (Defaults.fIsFIPSApproved && !AlgorithmNames.IsCurve25519Kex(this.esb))
             {
                 return this.DeriveKeyWithHash(letter, length);
             }
@@ -1095,7 +684,7 @@ namespace SshClient
                 key = new byte[length];
                 byte[] exchangeHash = this.GetExchangeHash();
                 byte[] secret;
-                secret = this.ServerIv.ToByteArray();
+                secret = this.esw.ToByteArray();
                 SshClient.SftpPacket hashInput;
                 hashInput = new SshClient.SftpPacket();
                 // K is written as a length-prefixed blob, but H, the letter and the session id are
@@ -1103,8 +692,8 @@ namespace SshClient
                 hashInput.WriteBlob(secret);
                 hashInput.WriteRaw(exchangeHash);
                 hashInput.AppendByte((byte)letter);
-                hashInput.WriteRaw(this.NegotiatedCipher);
-                byte[] digest = this.NegotiatedKex.ComputeHash(hashInput.ToArray());
+                hashInput.WriteRaw(this.etg);
+                byte[] digest = this.ete.ComputeHash(hashInput.ToArray());
                 int filled;
                 filled = Math.Min(digest.Length, length);
                 System.Array.Copy(digest, 0, key, 0, filled);
@@ -1114,7 +703,7 @@ namespace SshClient
                     hashInput.WriteBlob(secret);
                     hashInput.WriteRaw(exchangeHash);
                     hashInput.WriteRange(key, 0, filled);
-                    digest = this.NegotiatedKex.ComputeHash(hashInput.ToArray());
+                    digest = this.ete.ComputeHash(hashInput.ToArray());
                     System.Array.Copy(digest, 0, key, filled, Math.Min(length - filled, digest.Length));
                     // filled can pass length on the last round (20 + 20 = 40 for a 32-byte key).
                     // The copy above is clamped, and the loop stops once filled reaches
@@ -1154,8 +743,8 @@ namespace SshClient
 
                 if (macName.Equals("none"))
                 {
-                    this.ServerHostKey = null;
-                    this.RekeyCount = 0;
+                    this.outHmac = null;
+                    this.outMacLength = 0;
                 }
                 else
                 {
@@ -1180,9 +769,9 @@ namespace SshClient
 
                     }
 
-                    this.ServerKeysReceived = parts[parts.Length - 1].Equals("etm@openssh.com");
-                    this.ServerHostKey = null;
-                    this.encryptUmac = null;
+                    this.outEncryptThenMac = parts[parts.Length - 1].Equals("etm@openssh.com");
+                    this.outHmac = null;
+                    this.outUmac = null;
                     if (hmacName.StartsWith("umac", StringComparison.Ordinal))
                     {
                         if (Defaults.fIsFIPSApproved)
@@ -1190,11 +779,11 @@ namespace SshClient
                             throw new System.Security.Cryptography.CryptographicException("UMAC algorithm is not supported in FIPS compliant mode.");
                         }
 
-                        // RekeyCount holds the MAC length in bits here and is turned into bytes
+                        // outMacLength holds the MAC length in bits here and is turned into bytes
                         // below. For example, umac-64 gives 64 / 8 = 8 bytes.
-                        this.RekeyCount = (hmacName.StartsWith("umac64", StringComparison.Ordinal)) ? 64 : 128;
-                        this.encryptUmac = new NativeRsa();
-                        this.encryptUmac.Initialize(macKey, this.RekeyCount);
+                        this.outMacLength = (hmacName.StartsWith("umac64", StringComparison.Ordinal)) ? 64 : 128;
+                        this.outUmac = new Umac();
+                        this.outUmac.Initialize(macKey, this.outMacLength);
                     }
                     else
                     {
@@ -1202,20 +791,20 @@ namespace SshClient
                         {
                             try
                             {
-                                this.ServerHostKey = CipherFactory.CreateFipsHmac(hmacName, true);
+                                this.outHmac = CipherFactory.CreateFipsHmac(hmacName, true);
                             }
                             catch (System.Exception)
                             {
                             }
                         }
 
-                        if (this.ServerHostKey == null)
+                        if (this.outHmac == null)
                         {
-                            this.ServerHostKey = CipherFactory.CreateHmac(hmacName);
+                            this.outHmac = CipherFactory.CreateHmac(hmacName);
                         }
 
-                        CipherFactory.SetHmacKey(this.ServerHostKey, macKey);
-                        this.RekeyCount = CipherFactory.GetHashSize(this.ServerHostKey);
+                        CipherFactory.SetHmacKey(this.outHmac, macKey);
+                        this.outMacLength = CipherFactory.GetHashSize(this.outHmac);
                     }
 
                     int truncatedAt;
@@ -1224,26 +813,26 @@ namespace SshClient
                     {
                         // A "-96" name truncates the MAC to 96 bits, which is 12 bytes after the
                         // division below.
-                        this.RekeyCount = 96;
+                        this.outMacLength = 96;
                     }
 
-                    this.RekeyCount /= 8;
+                    this.outMacLength /= 8;
                 }
 
                 if (compression.Equals("zlib"))
                 {
-                    this.KeyExchangeState = new DecompressorState();
+                    this.compressor = new CompressorState();
                     // zlib needs a state object plus a 64 KiB work buffer. Both are cleared when
                     // compression is off.
-                    this.DefaultWindowSize = new byte[65536];
+                    this.compressionBuffer = new byte[65536];
                 }
                 else
                 {
-                    this.KeyExchangeState = null;
-                    this.DefaultWindowSize = null;
+                    this.compressor = null;
+                    this.compressionBuffer = null;
                 }
 
-                this.isRekeying = false;
+                this.zlibHeaderWritten = false;
             }
             catch (CryptographicException ex)
             {
@@ -1256,7 +845,7 @@ namespace SshClient
 
         /// <summary>
         /// direction 0 builds the inbound (decrypting) transform and 1 the outbound one. The
-        /// per-direction counter or nonce is kept in encryptedBuffer (inbound) or encryptIv
+        /// per-direction counter or nonce is kept in decryptIv (inbound) or encryptIv
         /// (outbound).
         /// </summary>
         protected internal ICryptoTransform CreateCipherTransform(string cipherName, int direction, byte[] key, byte[] iv)
@@ -1271,7 +860,7 @@ namespace SshClient
             {
                 if (direction == 0)
                 {
-                    this.encryptedBuffer = (byte[])iv.Clone();
+                    this.decryptIv = (byte[])iv.Clone();
                 }
                 else
                 {
@@ -1291,7 +880,7 @@ namespace SshClient
                 {
                     // chacha20-poly1305 uses only the low 32 bits of the packet sequence number as
                     // its per-direction state.
-                    this.encryptedBuffer = SshClient.ArrayHelper.EncodeUInt32(this.IncomingSequence & (0xffffffffL));
+                    this.decryptIv = SshClient.ArrayHelper.EncodeUInt32(this.inSequence & (0xffffffffL));
                 }
                 else
                 {
@@ -1353,14 +942,14 @@ namespace SshClient
                 {
                     if (isCounterMode)
                     {
-                        this.encryptedBuffer = (byte[])iv.Clone();
+                        this.decryptIv = (byte[])iv.Clone();
                         // CTR decryption also uses an encryptor, because the keystream is produced
                         // by encrypting the counter in both directions.
                         return algorithm.CreateEncryptor(key, transformIv);
                     }
                     else
                     {
-                        this.encryptedBuffer = null;
+                        this.decryptIv = null;
                         return algorithm.CreateDecryptor(key, transformIv);
                     }
 
@@ -1384,14 +973,14 @@ namespace SshClient
         }
 
         /// <summary>
-        /// Mirror of SetupEncryption for the inbound direction. BytesSent holds the inbound MAC
-        /// length in bytes, and LocalWindowSize is sized to hold one received MAC.
+        /// Mirror of SetupEncryption for the inbound direction. macLength holds the inbound MAC
+        /// length in bytes, and receivedMac is sized to hold one received MAC.
         /// </summary>
         protected internal void SetupDecryption(string cipherName, byte[] iv, byte[] key, string macName, byte[] macKey, string compression)
         {
             try
             {
-                this.encryptedBuffer = null;
+                this.decryptIv = null;
                 this.decryptor = this.CreateCipherTransform(cipherName, 0, key, iv);
                 this.blockSize = CipherFactory.GetBlockSize(this.decryptor);
                 if (cipherName.Equals("arcfour128") || cipherName.Equals("arcfour256"))
@@ -1407,8 +996,8 @@ namespace SshClient
 
                 if (macName.Equals("none"))
                 {
-                    this.SharedSecret = null;
-                    this.BytesSent = 0;
+                    this.inHmac = null;
+                    this.macLength = 0;
                 }
                 else
                 {
@@ -1429,9 +1018,9 @@ namespace SshClient
 
                     }
 
-                    this.ClientKeysSent = parts[parts.Length - 1].Equals("etm@openssh.com");
-                    this.SharedSecret = null;
-                    this.decryptUmac = null;
+                    this.encryptThenMac = parts[parts.Length - 1].Equals("etm@openssh.com");
+                    this.inHmac = null;
+                    this.inUmac = null;
                     if (hmacName.StartsWith("umac", StringComparison.Ordinal))
                     {
                         if (Defaults.fIsFIPSApproved)
@@ -1439,9 +1028,9 @@ namespace SshClient
                             throw new System.Security.Cryptography.CryptographicException("UMAC algorithm is not supported in FIPS compliant mode.");
                         }
 
-                        this.BytesSent = (hmacName.StartsWith("umac64", StringComparison.Ordinal)) ? 64 : 128;
-                        this.decryptUmac = new NativeRsa();
-                        this.decryptUmac.Initialize(macKey, this.BytesSent);
+                        this.macLength = (hmacName.StartsWith("umac64", StringComparison.Ordinal)) ? 64 : 128;
+                        this.inUmac = new Umac();
+                        this.inUmac.Initialize(macKey, this.macLength);
                     }
                     else
                     {
@@ -1449,46 +1038,46 @@ namespace SshClient
                         {
                             try
                             {
-                                this.SharedSecret = CipherFactory.CreateFipsHmac(hmacName, true);
+                                this.inHmac = CipherFactory.CreateFipsHmac(hmacName, true);
                             }
                             catch (System.Exception)
                             {
                             }
                         }
 
-                        if (this.SharedSecret == null)
+                        if (this.inHmac == null)
                         {
-                            this.SharedSecret = CipherFactory.CreateHmac(hmacName);
+                            this.inHmac = CipherFactory.CreateHmac(hmacName);
                         }
 
-                        CipherFactory.SetHmacKey(this.SharedSecret, macKey);
-                        this.BytesSent = CipherFactory.GetHashSize(this.SharedSecret);
+                        CipherFactory.SetHmacKey(this.inHmac, macKey);
+                        this.macLength = CipherFactory.GetHashSize(this.inHmac);
                     }
 
                     int truncatedAt;
                     truncatedAt = macName.IndexOf("-96", StringComparison.Ordinal);
                     if (truncatedAt > -1)
                     {
-                        this.BytesSent = 96;
+                        this.macLength = 96;
                     }
 
-                    this.BytesSent /= 8;
+                    this.macLength /= 8;
                 }
 
-                // With MAC "none", BytesSent is 0 here, so the buffer is empty.
-                this.LocalWindowSize = new byte[this.BytesSent];
+                // With MAC "none", macLength is 0 here, so the buffer is empty.
+                this.receivedMac = new byte[this.macLength];
                 if (compression.Equals("zlib"))
                 {
-                    this.CipherState = new CompressorState();
-                    this.InitialWindowSize = new byte[65536];
+                    this.inflater = new DecompressorState();
+                    this.inflateBuffer = new byte[65536];
                 }
                 else
                 {
-                    this.CipherState = null;
-                    this.InitialWindowSize = null;
+                    this.inflater = null;
+                    this.inflateBuffer = null;
                 }
 
-                this.ReadingRemote = false;
+                this.zlibHeaderRead = false;
             }
             catch (CryptographicException ex)
             {

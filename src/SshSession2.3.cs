@@ -4,9 +4,6 @@ using System.Security.Cryptography;
 using System.Threading.Tasks;
 namespace SshClient {
 	internal abstract partial class SshSession2 : HttpProxyConnection {
-		protected internal abstract void InitializeKeys(string p0, string p1, byte[] p2, bool[] p3);
-		protected internal abstract void SendChannelRequest(Channel p0, string p1, SftpPacket p2, bool[] p3);
-
 		/// <summary>
 		/// Encrypt or decrypt the buffers using the cipher.
 		/// </summary>
@@ -73,7 +70,7 @@ namespace SshClient {
 				}
 			} else { // DSA
 				DSAParameters dsaParams = (DSAParameters)dparams;
-				pub_keydata.rA("");
+				pub_keydata.rA("ssh-dss");
 				pub_keydata.rU(new PublicKeyBlob(1, dsaParams.P).b());
 				pub_keydata.rU(new PublicKeyBlob(1, dsaParams.Q).b());
 				pub_keydata.rU(new PublicKeyBlob(1, dsaParams.G).b());
@@ -119,65 +116,6 @@ namespace SshClient {
 			else return GetCertificate().mT();
 		}
 		
-		public System.Threading.Tasks.Task<Channel> OpenChannelAsync(string type, int connectTimeout, string originator, int originatorPort) {
-			var stateMachine = new OpenChannelOperation();
-			stateMachine.Builder = AsyncTaskMethodBuilder<Channel>.Create();
-			stateMachine.Session = this;
-			stateMachine.Host = type;
-			stateMachine.Port = connectTimeout;
-			stateMachine.Origin = originator;
-			stateMachine.OriginPort = originatorPort;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
-		}
-
-		public System.Threading.Tasks.Task PostChannelDataAsync(Channel channel, string type, int connectTimeout, string originator, int originatorPort) {
-			var stateMachine = new ChannelRequestOperation();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Session = this;
-			stateMachine.Channel = channel;
-			stateMachine.RequestType = type;
-			stateMachine.WantReply = connectTimeout;
-			stateMachine.Payload = originator;
-			stateMachine.Extra = originatorPort;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
-		}
-
-		protected internal System.Threading.Tasks.Task<Channel> RequestServiceAsync(string type) {
-			var stateMachine = new LookupChannelOperation();
-			stateMachine.Builder = AsyncTaskMethodBuilder<Channel>.Create();
-			stateMachine.Session = this;
-			stateMachine.ChannelName = type;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
-		}
-
-		protected internal System.Threading.Tasks.Task<Channel> SendGlobalRequestAsync(string type, object[] args) {
-			var stateMachine = new ExecuteChannelRequestOperation();
-			stateMachine.Builder = AsyncTaskMethodBuilder<Channel>.Create();
-			stateMachine.Session = this;
-			stateMachine.ChannelName = type;
-			stateMachine.RequestArgs = args;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
-		}
-
-		public System.Threading.Tasks.Task ChannelRequestAsync(Channel channel, object[] args) {
-			var stateMachine = new ChannelRequestState();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Session = this;
-			stateMachine.Channel = channel;
-			stateMachine.OpenArgs = args;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
-		}
-
 		/// <summary>
 		/// Create a "direct-tcpip" channel.
 		/// </summary>
@@ -204,16 +142,6 @@ namespace SshClient {
 			return channel;
 		}
 
-		protected internal virtual System.Threading.Tasks.Task ProcessPacketAsync(SftpPacket session) {
-			var stateMachine = new AcceptChannelOperation();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Session = this;
-			stateMachine.Packet = session;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
-		}
-
 		/// <summary>
 		/// Create an instance of the respective internal class.
 		/// </summary>
@@ -229,56 +157,6 @@ namespace SshClient {
 				throw new SshException(1021, "Invalid channel id.");
 			}
 			return (Channel)BufferPool.w(channels, id);
-		}
-
-		protected internal System.Threading.Tasks.Task<Channel> ReadPacketAsync(SftpPacket buffer, bool raiseEvents) {
-			var stateMachine = new PendingChannelOperation();
-			stateMachine.Builder = AsyncTaskMethodBuilder<Channel>.Create();
-			stateMachine.Session = this;
-			stateMachine.Packet = buffer;
-			stateMachine.Accepted = raiseEvents;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
-		}
-
-		protected internal System.Threading.Tasks.Task DisposeChannelAsync(Channel channel) {
-			var stateMachine = new CloseChannelState();
-			stateMachine.builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.hub = this;
-			stateMachine.channel = channel;
-			stateMachine.state = -1;
-			stateMachine.builder.Start(ref stateMachine);
-			return stateMachine.builder.Task;
-		}
-
-		public System.Threading.Tasks.Task DisconnectAsync(){
-			var stateMachine = new ConnectMachine();
-			stateMachine.builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.hub = this;
-			stateMachine.state = -1;
-			stateMachine.builder.Start(ref stateMachine);
-			return stateMachine.builder.Task;
-		}
-		
-		public System.Threading.Tasks.Task SendEofAsync(Channel channel) {
-			var stateMachine = new ChannelEofState();
-			stateMachine.builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.hub = this;
-			stateMachine.channel = channel;
-			stateMachine.state = -1;
-			stateMachine.builder.Start(ref stateMachine);
-			return stateMachine.builder.Task;
-		}
-
-		protected internal System.Threading.Tasks.Task SendRequestAsync(string request) {
-			var stateMachine = new RequestServiceMachine();
-			stateMachine.builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.hub = this;
-			stateMachine.serviceName = request;
-			stateMachine.state = -1;
-			stateMachine.builder.Start(ref stateMachine);
-			return stateMachine.builder.Task;
 		}
 
 		/// <summary>
@@ -313,75 +191,6 @@ namespace SshClient {
 			return message.r(0);
 		}
 
-		protected internal virtual System.Threading.Tasks.Task SendWindowAdjustAsync(Channel channel, int adjust) {
-			var stateMachine = new DispatchMachine();
-			stateMachine.builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.hub = this;
-			stateMachine.channel = channel;
-			stateMachine.flagMask = adjust;
-			stateMachine.state = -1;
-			stateMachine.builder.Start(ref stateMachine);
-			return stateMachine.builder.Task;
-		}
-
-		private System.Threading.Tasks.Task HandleChannelDataAsync(Channel channel) {
-			var stateMachine = new ChannelDataState();
-			stateMachine.builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.hub = this;
-			stateMachine.channel = channel;
-			stateMachine.state = -1;
-			stateMachine.builder.Start(ref stateMachine);
-			return stateMachine.builder.Task;
-		}
-
-		private System.Threading.Tasks.Task SendKeepAliveAsync(bool considerWindow) {
-			var stateMachine = new KeepAliveState();
-			stateMachine.builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.hub = this;
-			stateMachine.useFastPath = considerWindow;
-			stateMachine.state = -1;
-			stateMachine.builder.Start(ref stateMachine);
-			return stateMachine.builder.Task;
-		}
-
-		internal System.Threading.Tasks.Task ReceivePacketsAsync(int id) {
-			var stateMachine = new ClearFlagsMachine();
-			stateMachine.builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.hub = this;
-			stateMachine.flagMode = id;
-			stateMachine.state = -1;
-			stateMachine.builder.Start(ref stateMachine);
-			return stateMachine.builder.Task;
-		}
-
-		protected internal virtual System.Threading.Tasks.Task<bool> HandlePacketAsync(SftpPacket buffer) {
-			var stateMachine = new HandlePacketState();
-			stateMachine.Builder = AsyncTaskMethodBuilder<bool>.Create();
-			stateMachine.Session = this;
-			stateMachine.Packet = buffer;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
-		}
-
-		private System.Threading.Tasks.Task ReadLoopAsync() {
-			var stateMachine = new QueuedRequestStateMachine();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Session = this;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
-		}
-
-		protected internal System.Threading.Tasks.Task StartAsync2() {
-			var stateMachine = new InitializeCompressionStateMachine();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Session = this;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
-		}
-
 		void AppendIncoming(byte[] content, int index, int count) {
 			try { Array.Copy(content, index, receiveBuffer, receivedCount, count); }
 			catch (Exception ex) {
@@ -392,11 +201,11 @@ namespace SshClient {
 			receivedCount += count;
 
 			if (HasAeadDecryptor())
-				processedCount += ((PacketCipher)decryptor).DecryptPacket(encryptedBuffer, receiveBuffer, processedCount, receivedCount - processedCount, receiveBuffer, processedCount);
+				processedCount += ((PacketCipher)decryptor).DecryptPacket(decryptIv, receiveBuffer, processedCount, receivedCount - processedCount, receiveBuffer, processedCount);
 			else if (decryptor != null) {
 				int count2 = ((receivedCount - processedCount) / blockSize) * blockSize;
 				if (count2 > 0) {
-					try { processedCount += TransformCtr(decryptor, encryptedBuffer, receiveBuffer, processedCount, count2, receiveBuffer, processedCount); }
+					try { processedCount += TransformCtr(decryptor, decryptIv, receiveBuffer, processedCount, count2, receiveBuffer, processedCount); }
 					catch (Exception ex) {
 						string msg = "Packet decryption failed: " + SshException.E(ex);
 						throw new SshException(1015, msg);
@@ -405,17 +214,6 @@ namespace SshClient {
 			}
 		}
 
-		public override System.Threading.Tasks.Task SendDataAsync(byte[] content, bool raiseEvents) {
-			var stateMachine = new PacketWriterStateMachine();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Owner = this;
-			stateMachine.Buffer = content;
-			stateMachine.IsFinal = raiseEvents;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
-		}
-		
 		bool HasAeadEncryptor() {
 			return encryptor is PacketCipher;
 		}
@@ -536,7 +334,7 @@ namespace SshClient {
 				case 99: name = "SSH_MSG_CHANNEL_SUCCESS"; break;
 				case 100: name = "SSH_MSG_CHANNEL_FAILURE"; break;
 			}
-			if (GssMechanism.Length > 0 && AlgorithmNames.H(GssMechanism)) {
+			if (esb.Length > 0 && AlgorithmNames.H(esb)) {
 				switch (messageBytes[index]) {
 					case 30: name = "SSH_MSG_KEXGSS_INIT"; break;
 					case 31: name = "SSH_MSG_KEXGSS_CONTINUE"; break;
@@ -631,58 +429,6 @@ namespace SshClient {
 			return ArrayHelper.WQ(alg,"x509v3-sign-rsa") || ArrayHelper.WQ(alg,"x509v3-sign-dss");
 		}
 
-		public override System.Threading.Tasks.Task ForwardAsync(int count, string key) {
-			var stateMachine = new ExchangeCountersStateMachine();
-			stateMachine.builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.owner = this;
-			stateMachine.count = count;
-			stateMachine.key = key;
-			stateMachine.state = -1;
-			stateMachine.builder.Start(ref stateMachine);
-			return stateMachine.builder.Task;
-		}
-
-		public override System.Threading.Tasks.Task SendErrorAsync(int count, string name) {
-			var stateMachine = new LogMessageState();
-			stateMachine.builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.owner = this;
-			stateMachine.count = count;
-			stateMachine.name = name;
-			stateMachine.state = -1;
-			stateMachine.builder.Start(ref stateMachine);
-			return stateMachine.builder.Task;
-		}
-
-		public override System.Threading.Tasks.Task ShutdownAsync2() {
-			var stateMachine = new ShutdownStateMachine();
-			stateMachine.builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.owner = this;
-			stateMachine.state = -1;
-			stateMachine.builder.Start(ref stateMachine);
-			return stateMachine.builder.Task;
-		}
-
-		protected internal virtual System.Threading.Tasks.Task OnChannelClosedAsync(Channel channel) {
-			var stateMachine = new ChannelCloseState();
-			stateMachine.builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.owner = this;
-			stateMachine.transport = channel;
-			stateMachine.state = -1;
-			stateMachine.builder.Start(ref stateMachine);
-			return stateMachine.builder.Task;
-		}
-
-		protected internal virtual System.Threading.Tasks.Task OnChannelRequestAsync(Channel channel, SftpPacket packet) {
-			var stateMachine = new ChannelRequestSendState();
-			stateMachine.builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.owner = this;
-			stateMachine.transport = channel;
-			stateMachine.packet = packet;
-			stateMachine.state = -1;
-			stateMachine.builder.Start(ref stateMachine);
-			return stateMachine.builder.Task;
-		}
-
 		protected internal virtual void OnChannelOpened(Channel channel) {
 		}
 
@@ -694,24 +440,9 @@ namespace SshClient {
 
 		private System.Threading.Tasks.Task ReadQueueAsync() => base.ProcessLoopAsync();
 
-		private System.Threading.Tasks.Task GetCredentialsAsync() {
-			var stateMachine = new GetCredentialsState();
-			stateMachine.builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.owner = this;
-			stateMachine.state = -1;
-			stateMachine.builder.Start(ref stateMachine);
-			return stateMachine.builder.Task;
-		}
-
 		private System.Threading.Tasks.Task NotifyLogAsync(int level, string message) => base.ForwardAsync(level, message);
 
 		private System.Threading.Tasks.Task NotifyLogMessageAsync(int level, string message) => base.SendErrorAsync(level, message);
 
-		private sealed partial class InitializeStateMachine : IAsyncStateMachine {
-			public int State;
-			public AsyncTaskMethodBuilder Builder;
-			public SshSession2 Owner;
-			private TaskAwaiter Awaiter;
-		}
 	}
 }

@@ -3,62 +3,62 @@ using System.Threading.Tasks;
 
 namespace SshClient {
   internal abstract partial class SshSession2 : SshClient.HttpProxyConnection {
-    private async System.Threading.Tasks.Task ResetSessionAsync() {
-      HandshakeDone = false;
+    protected internal virtual async System.Threading.Tasks.Task NegotiateAsync() {
+      evh = false;
       // With this default set, the receive buffer is capped at 4096 but never raised if already
       // smaller.
       if ((SshClient.Defaults.aft == true)) {
-        if ((ReceiveBufferLimit > 4096))
-          ReceiveBufferLimit = 4096;
+        if ((etc > 4096))
+          etc = 4096;
       };
       PacketSequence = 0;
-      IncomingSequence = 0;
+      inSequence = 0;
       encryptor = null;
       decryptor = null;
-      ServerHostKey = null;
-      SharedSecret = null;
-      ClientKeysSent = false;
-      ServerKeysReceived = false;
-      RekeyCount = 0;
-      BytesSent = 0;
-      BytesReceived = 0;
-      DefaultWindowSize = SshClient.Defaults.Empty;
-      InitialWindowSize = SshClient.Defaults.Empty;
-      LocalWindowSize = SshClient.Defaults.Empty;
-      KeyExchangeState = null;
-      CipherState = null;
-      isRekeying = false;
-      ReadingRemote = false;
-      RekeyBytes = 0;
-      RekeyPackets = 0;
+      outHmac = null;
+      inHmac = null;
+      encryptThenMac = false;
+      outEncryptThenMac = false;
+      outMacLength = 0;
+      macLength = 0;
+      macIndex = 0;
+      compressionBuffer = SshClient.Defaults.Empty;
+      inflateBuffer = SshClient.Defaults.Empty;
+      receivedMac = SshClient.Defaults.Empty;
+      compressor = null;
+      inflater = null;
+      zlibHeaderWritten = false;
+      zlibHeaderRead = false;
+      processState = 0;
+      packetLength = 0;
       receivedCount = 0;
       processedCount = 0;
       ClientBlockSize = 8;
       blockSize = 8;
-      ClientCipherKey = null;
-      ServerCipherKey = null;
-      ClientMacKey = null;
-      ServerMacKey = null;
-      ClientIv = null;
-      ServerIv = null;
-      NegotiatedKex = null;
-      NegotiatedHostKey = null;
-      NegotiatedCipher = null;
-      ClientLanguageTag = "";
-      ServerLanguageTag = "";
-      ClientCompressionContext = null;
-      ServerCompressionContext = null;
-      PendingCompression = null;
+      est = null;
+      esu = null;
+      esv = null;
+      esx = null;
+      esy = null;
+      esw = null;
+      ete = null;
+      etf = null;
+      etg = null;
+      eth = "";
+      eti = "";
+      etj = null;
+      etk = null;
+      etl = null;
       nextChannelId = 0;
       // Channels and forwards belong to the previous connection and are dropped before the new
       // handshake starts.
       channels.Clear();
-      PortForwards.Clear();
-      ServerBanner = "";
+      packetQueue.Clear();
+      evu = "";
       ExtInfoSupported = false;
       // Derived keys are cleared before the handshake so no material from an earlier session
       // survives.
-      ClearKeyMaterial();
+      etq = etr = ett = ety = etz = eub = null;
       // Version strings must be exchanged before any binary packet, so the handshake runs before
       // the key exchange.
       await HandshakeAsync();
@@ -102,8 +102,8 @@ namespace SshClient {
     private async System.Threading.Tasks.Task DisconnectAsync2() {
       LogInfo("Preparing algorithm negotiation.");
       // "ext-info-c" is appended only to the key exchange list, as a signal rather than a
-      // selectable algorithm.
-      string kexList = GetAllowedMacs() + (((((SshClient.HttpProxyConnection)this).W() == true) && (ServerSupportsExtInfo == true)) ? ",ext-info-c" : "");
+      // selectable algorithm, unless SendExtInfoC (SS) is turned off.
+      string kexList = GetAllowedMacs() + ((SS == true) ? ",ext-info-c" : "");
       string hostKeyList = GetAllowedCompression();
       string cipherList = GetAllowedCiphers();
       string macList = GetAllowedKex();
@@ -128,13 +128,13 @@ namespace SshClient {
       // The encoded payload is kept before sending, since the key exchange hash needs the exact
       // bytes of this message.
       ProcessInput(packet.U(5));
-      ConnectionState = 0;
+      esh = 0;
       LogInfo("Sending local enabled algorithm list.");
       LogAlgorithms(true, SshClient.ArrayHelper.U(kexList, ",", true), SshClient.ArrayHelper.U(hostKeyList, ",", true), SshClient.ArrayHelper.U(cipherList, ",", true), SshClient.ArrayHelper.U(macList, ",", true), EnabledAlgorithms);
       await SendPacketFlagAsync(packet, true);
     }
 
-    private async System.Threading.Tasks.Task ReadAlgorithmListAsync(SshClient.SftpPacket packet) {
+    protected internal virtual async System.Threading.Tasks.Task HandleKexMessageAsync(SshClient.SftpPacket packet) {
       LogInfo("Reading remote enabled algorithm list.");
       // The peer's raw payload is kept for the same reason before any field is consumed.
       ProcessOutput(packet.F());
@@ -151,51 +151,55 @@ namespace SshClient {
       // Only recorded from the peer's kex list; the marker is not an algorithm and never wins
       // negotiation because it is absent from GetKexNames().
       ExtInfoSupported = SshClient.ArrayHelper.WJ(kexList, "ext-info-c");
-      GssMechanism = NegotiateAlgorithmOrThrow(GetKexNames(), kexList, "key exchange");
-      HostKeyAlgorithm = NegotiateAlgorithmOrThrow(GetHostKeyNames(), hostKeyList, "server host key");
-      ClientEncryption = NegotiateAlgorithmOrThrow(GetCipherNames(), clientCipherList, "client encryption");
-      ServerEncryption = NegotiateAlgorithmOrThrow(GetCipherNames(), serverCipherList, "server encryption");
+      esb = NegotiateAlgorithmOrThrow(GetKexNames(), kexList, "key exchange");
+      esc = NegotiateAlgorithmOrThrow(GetHostKeyNames(), hostKeyList, "server host key");
+      etp = NegotiateAlgorithmOrThrow(GetCipherNames(), clientCipherList, "client encryption");
+      etx = NegotiateAlgorithmOrThrow(GetCipherNames(), serverCipherList, "server encryption");
       // AEAD ciphers authenticate by themselves, so no MAC is negotiated and "none" is recorded
       // even if the MAC lists share nothing.
-      if ((IsAeadCipher(ClientEncryption) == true)) {
-        ClientMac = "none";
+      if ((IsAeadCipher(etp) == true)) {
+        ets = "none";
       }
       else {
-        ClientMac = NegotiateAlgorithmOrThrow(GetMacNames(), clientMacList, "client MAC");
+        ets = NegotiateAlgorithmOrThrow(GetMacNames(), clientMacList, "client MAC");
       };
-      if ((IsAeadCipher(ServerEncryption) == true)) {
-        ServerMac = "none";
+      if ((IsAeadCipher(etx) == true)) {
+        eua = "none";
       }
       else {
-        ServerMac = NegotiateAlgorithmOrThrow(GetMacNames(), serverMacList, "server MAC");
+        eua = NegotiateAlgorithmOrThrow(GetMacNames(), serverMacList, "server MAC");
       };
-      ClientCompression = NegotiateAlgorithmOrThrow(EnabledAlgorithms, clientCompressionList, "client compression");
-      ServerCompression = NegotiateAlgorithmOrThrow(EnabledAlgorithms, serverCompressionList, "server compression");
+      etw = NegotiateAlgorithmOrThrow(EnabledAlgorithms, clientCompressionList, "client compression");
+      euf = NegotiateAlgorithmOrThrow(EnabledAlgorithms, serverCompressionList, "server compression");
       // The two language lists are read and discarded.
       packet.pr();
       packet.pr();
-      KexMismatch = false;
+      esj = false;
       bool firstKexFollows = packet.T();
       if ((firstKexFollows == true)) {
         // When the server says a guessed first key exchange packet follows, the guess is only
         // valid if its first listed kex and host key algorithms are the ones negotiated; otherwise
-        // KexMismatch marks that packet to be ignored.
-        if (((SshClient.ArrayHelper.WQ(GssMechanism, kexList[0]) == false) || (SshClient.ArrayHelper.WQ(HostKeyAlgorithm, hostKeyList[0]) == false))) {
-          KexMismatch = true;
+        // esj marks that packet to be ignored.
+        if (((SshClient.ArrayHelper.WQ(esb, kexList[0]) == false) || (SshClient.ArrayHelper.WQ(esc, hostKeyList[0]) == false))) {
+          esj = true;
         };
       };
       LogInfo("Algorithm negotiation complete.");
     }
 
-    private async System.Threading.Tasks.Task ReadNextPacketAsync() {
+    protected internal async System.Threading.Tasks.Task ReadNextPacketAsync() {
       if ((IsConnected() == false))
         throw new SshClient.SshException(1001, "Action impossible while not connected.");
       LogInfo("Beginning key exchange.");
+      // A rekey of an open session holds back every message that comes before the server's
+      // KEXINIT (see HandlePacketAsync), as the rekey-threshold path does; handling one that
+      // needs a reply would wait for the very key exchange it holds up.
+      if (esh == 4) isReady = true;
       await DisconnectAsync2();
       await SetEnabledAsync(true);
       // Packets are pumped until the key exchange reaches state 4; a dropped connection is
       // reported instead of waiting forever.
-      while ((ConnectionState != 4)) {
+      while ((esh != 4)) {
         if ((IsConnected() == false)) {
           string message = "Other end disconnected during key negotiation.";
           throw new SshClient.SshException(1001, message);
@@ -204,29 +208,29 @@ namespace SshClient {
       };
     }
 
-    private async System.Threading.Tasks.Task<SshClient.Channel> OpenChannelAsync(string host, int port, string originHost, int originPort) {
+    public async System.Threading.Tasks.Task<SshClient.Channel> OpenChannelAsync(string host, int port, string originHost, int originPort) {
       SshClient.Channel channel = OpenDirectChannel();
       await PostChannelDataAsync(channel, host, port, originHost, originPort);
       return channel;
     }
 
-    private async System.Threading.Tasks.Task PostChannelDataAsync(SshClient.Channel channel, string host, int port, string originHost, int originPort) {
+    public async System.Threading.Tasks.Task PostChannelDataAsync(SshClient.Channel channel, string host, int port, string originHost, int originPort) {
       object[] args = new object[] { host, port, originHost, originPort };
       await ChannelRequestAsync(channel, args);
     }
 
-    private async System.Threading.Tasks.Task<SshClient.Channel> OpenChannelAsync(string channelType) {
+    protected internal async System.Threading.Tasks.Task<SshClient.Channel> RequestServiceAsync(string channelType) {
       SshClient.Channel channel = await SendGlobalRequestAsync(channelType, null);
       return channel;
     }
 
-    private async System.Threading.Tasks.Task<SshClient.Channel> SendGlobalRequestAsync(string channelType, object[] args) {
+    protected internal async System.Threading.Tasks.Task<SshClient.Channel> SendGlobalRequestAsync(string channelType, object[] args) {
       SshClient.Channel channel = OpenChannel(channelType);
       await ChannelRequestAsync(channel, args);
       return channel;
     }
 
-    private async System.Threading.Tasks.Task ChannelRequestAsync(SshClient.Channel channel, object[] args) {
+    public async System.Threading.Tasks.Task ChannelRequestAsync(SshClient.Channel channel, object[] args) {
       if ((IsConnected() == false))
         throw new SshClient.SshException(1001, "Action impossible while not connected.");
       string channelType = channel.m();
@@ -269,7 +273,7 @@ namespace SshClient {
       };
     }
 
-    private async System.Threading.Tasks.Task AcceptChannelAsync(SshClient.SftpPacket packet) {
+    protected internal virtual async System.Threading.Tasks.Task ProcessPacketAsync(SshClient.SftpPacket packet) {
       int channelId = nextChannelId;
       while ((SshClient.BufferPool.w(channels, channelId.ToString()) != null)) {
         // Channel ids wrap modulo GetReceiveWindow(); returning to the starting id means every id

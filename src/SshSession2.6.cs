@@ -8,16 +8,16 @@ namespace SshClient
   {
         /// <summary>
         /// Looks up the channel named by the packet's channel field. An unknown id yields null only
-        /// when evj is set; otherwise it throws SshException 1023.
+        /// when ignoreUnknownChannels is set; otherwise it throws SshException 1023.
         /// </summary>
-        private async Task<Channel> GetPacketChannelAsync(SftpPacket packet, bool accepted)
+        protected internal async Task<Channel> ReadPacketAsync(SftpPacket packet, bool accepted)
         {
             string text;
             Channel Result;
             text = packet.pS().ToString() ?? "";
             if (!channels.ContainsKey(text))
             {
-                if (evj)
+                if (ignoreUnknownChannels)
                 {
                     Result = null;
                 }
@@ -47,38 +47,38 @@ namespace SshClient
             return Result;
         }
 
-        private async Task SendWindowAdjustAsync(Channel channel)
+        protected internal async Task DisposeChannelAsync(Channel channel)
         {
             // Sends the difference between windowSize and LN() as message 93. For example, a
             // windowSize of 131072 with LN() at 100000 sends 31072. That amount is passed to n()
             // only after the send succeeds, so a failed send leaves the channel unchanged.
             int num = windowSize - channel.LN();
-            SftpPacket packet = CreatePacket(93);
+            SftpPacket packet = DecodePacketType(93);
             packet.rp(channel.Ld());
             packet.rp(num);
             await SendPacketAsync(packet).ConfigureAwait(continueOnCapturedContext: false);
             channel.n(num);
         }
 
-        private async Task SendEofToCurrentChannelAsync()
+        public async Task DisconnectAsync()
         {
             await SendEofAsync(GetChannel(nextChannelId.ToString() ?? "")).ConfigureAwait(continueOnCapturedContext: false);
         }
 
-        private async Task CloseChannelStreamsAsync(Channel channel)
+        public async Task SendEofAsync(Channel channel)
         {
-            // Lh() is awaited first and only when evi is set; LA() always runs afterwards.
-            if (evi)
+            // Lh() is awaited first and only when sendEofOnClose is set; LA() always runs afterwards.
+            if (sendEofOnClose)
             {
                 await channel.Lh().ConfigureAwait(continueOnCapturedContext: false);
             }
             await channel.LA().ConfigureAwait(continueOnCapturedContext: false);
         }
 
-        private async Task RequestServiceAsync(string serviceName)
+        protected internal async Task SendRequestAsync(string serviceName)
         {
             LogInfo("Requesting service: \"" + serviceName + "\".");
-            SftpPacket packet = CreatePacket(5);
+            SftpPacket packet = DecodePacketType(5);
             packet.rA(serviceName);
             // Sends message 5 and waits for message 6 as the reply, so the "accepted" log line is
             // written only after that reply arrives.
@@ -86,11 +86,11 @@ namespace SshClient
             LogInfo("Service request \"" + serviceName + "\" accepted.");
         }
 
-        private async Task SetChannelStateAsync(Channel channel, int state)
+        protected internal virtual async Task SendWindowAdjustAsync(Channel channel, int state)
         {
             channel.ro(state);
             await HandleChannelDataAsync(channel).ConfigureAwait(continueOnCapturedContext: false);
-            if (channel.Lk() > 0 && r() == 0)
+            if (channel.Lk() > 0 && GetTimeout() == 0)
             {
                 // Clearing with & -2 removes bit 0 of the channel's flags and leaves every other
                 // bit as it was.
@@ -102,7 +102,7 @@ namespace SshClient
             }
         }
 
-        private async Task SendPendingChannelDataAsync(Channel channel)
+        private async Task HandleChannelDataAsync(Channel channel)
         {
             int m = 0;
             // Walks the pending data in pieces no longer than maxPacketSize, advancing the offset
@@ -126,27 +126,27 @@ namespace SshClient
             }
         }
 
-        private async Task FlushQueuedPacketsAsync(bool useFastPath)
+        private async Task SendKeepAliveAsync(bool useFastPath)
         {
-            // evz serializes flushing, so queued packets leave in queue order. The finally block
+            // flushLock serializes flushing, so queued packets leave in queue order. The finally block
             // releases it even when a write throws.
-            await evz.WaitAsync();
+            await flushLock.WaitAsync();
             try
             {
-                while (evr.J() > 0)
+                while (outgoingData.J() > 0)
                 {
                     if (!useFastPath)
                     {
-                        await FlushAsync(evr.c(), 1).ConfigureAwait(continueOnCapturedContext: false);
-                        evr.b();
+                        await FlushAsync(outgoingData.c(), 1).ConfigureAwait(continueOnCapturedContext: false);
+                        outgoingData.b();
                         continue;
                     }
-                    byte[] array = evr.c();
+                    byte[] array = outgoingData.c();
                     try
                     {
                         // The packet is removed from the queue before it is written. If the write
                         // fails, that packet is not retried.
-                        evr.b();
+                        outgoingData.b();
                         await WriteBufferAsync(array, array.Length).ConfigureAwait(continueOnCapturedContext: false);
                         array = null;
                     }
@@ -165,15 +165,15 @@ namespace SshClient
             }
             finally
             {
-                evz.Release();
+                flushLock.Release();
             }
         }
 
-        private async Task ClearChannelFlagsAsync(int flagMode)
+        internal async Task ReceivePacketsAsync(int flagMode)
         {
             try
             {
-                await evy.WaitAsync();
+                await stateLock.WaitAsync();
                 Task task = Task.Run((Func<Task>)GetCredentialsAsync);
                 IEnumerator enumerator = BufferPool.g(channels);
                 while (enumerator.MoveNext())
@@ -199,7 +199,7 @@ namespace SshClient
             }
             finally
             {
-                evy.Release();
+                stateLock.Release();
             }
         }
     }

@@ -6,18 +6,18 @@ namespace SshClient {
 #pragma warning disable
 
 internal abstract partial class SshSession2 : HttpProxyConnection {
-	internal async Task<bool> HandleMessageAsync(SftpPacket packet) {
+	protected internal virtual async Task<bool> HandlePacketAsync(SftpPacket packet) {
 		Channel channel = null;
 
 		//Reset the keep-alive deadline.
-		this.evm = SshClient.Clock.E() + this.GetKeepAliveInterval() * 1000;
-		this.evn = 0;
+		this.keepAliveDeadline = SshClient.Clock.E() + this.GetKeepAliveInterval() * 1000;
+		this.keepAliveMissed = 0;
 
 		//If a rekey was initiated, and the message received is not SSH_MSG_KEXINIT, leave it unhandled.
 		if (this.isReady && SshSession2.ReadMessageType(packet) == 20) {
 			// A KEXINIT during rekey puts the state back to 0 so the case-20 branch below accepts
 			// it instead of throwing.
-			this.ConnectionState = 0;
+			this.esh = 0;
 			this.isReady = false;
 		}
 		else if (this.isReady) {
@@ -30,15 +30,12 @@ internal abstract partial class SshSession2 : HttpProxyConnection {
 		switch (SshSession2.ReadMessageType(packet)) {
 
 			case 94:
-				if (this.ConnectionState != 4) return false;
+				if (this.esh != 4) return false;
 				channel = await this.ReadPacketAsync(packet, true);
 				if (channel != null) {
 					if (channel.d() > 0) channel.o(SshClient.Clock.E() + channel.d() * this.ash);
 
-					if (channel.U() > 0) await channel.V(packet.pH());
-					else if (channel.k() > 0 || channel.V().Length > 0) await channel.L(packet.pH());
-					else if (channel.h) await channel.lQ(packet);
-					else await this.SendChannelDataAsync(channel, packet);
+					await this.SendChannelDataAsync(channel, packet);
 				}
 				break;
 
@@ -57,9 +54,9 @@ internal abstract partial class SshSession2 : HttpProxyConnection {
 					//keepalive is used to keep the connection alive, and is a request, not a channel.
 					bool isKeepAlive = ArrayHelper.WQ(requestName, "keepalive@openssh.com");
 
-					// A winadj request on a closed session only clears esk. It stays unhandled, so
+					// A winadj request on a closed session only clears rekeyByteLimit. It stays unhandled, so
 					// if a reply is wanted it gets Channel Failure.
-					if (this.isClosed && ArrayHelper.WQ(requestName, "winadj@putty.projects.tartarus.org")) this.esk = 0;
+					if (this.isClosed && ArrayHelper.WQ(requestName, "winadj@putty.projects.tartarus.org")) this.rekeyByteLimit = 0;
 					else if (isKeepAlive) handled[0] = true;
 					else this.SendChannelRequest(channel, requestName, packet, handled);
 
@@ -103,20 +100,20 @@ internal abstract partial class SshSession2 : HttpProxyConnection {
 			case 20:
 				// A KEXINIT in state 4 is started by the server. Local state is torn down before
 				// the exchange is handled. In states 1 to 3 it breaks the protocol.
-				if (this.ConnectionState == 4) {
+				if (this.esh == 4) {
 					this.LogInfo("Server requested renegotiation of SSH session keys. Beginning key exchange.");
 					await this.DisconnectAsync2();
 				}
-				else if (this.ConnectionState != 0) {
+				else if (this.esh != 0) {
 					throw new SshException(13003, "Received unexpected message SSH_MSG_KEXINIT during kex exchange.");
 				}
 				await this.HandleKexMessageAsync(packet);
-				this.ConnectionState = 1;
+				this.esh = 1;
 				break;
 
 			case 21:
 				// NEWKEYS is only valid at the end of an exchange, in state 3.
-				if (this.ConnectionState != 3) {
+				if (this.esh != 3) {
 					throw new SshException(13003, "Received unexpected message SSH_MSG_NEWKEYS.");
 				}
 
@@ -125,12 +122,12 @@ internal abstract partial class SshSession2 : HttpProxyConnection {
 				this.LogInfo("Key exchange complete.");
 
 				//If we are using zlib@openssh.com, setup zlib algorithms and activate them.
-				if (this.HandshakeDone && this.ServerCompression.Equals("zlib@openssh.com")) await this.StartAsync2();
-				this.ConnectionState = 4;
-				this.esl = 0;
+				if (this.evh && this.euf.Equals("zlib@openssh.com")) await this.StartAsync2();
+				this.esh = 4;
+				this.rekeyByteCounter = 0;
 				await this.ReceivePacketsAsync(2);
 
-				IEnumerator enumerator = HashtableHelper.y(this.channels.Values);
+				IEnumerator enumerator = BufferPool.y(this.channels.Values);
 				// Channels whose LN() is zero or negative after rekey are disposed. The others
 				// stay open.
 				while (enumerator.MoveNext()) {
@@ -153,7 +150,7 @@ internal abstract partial class SshSession2 : HttpProxyConnection {
 				break;
 
 			case 90:
-				if (!this.HandshakeDone) return false;
+				if (!this.evh) return false;
 				await this.ProcessPacketAsync(packet);
 				try {
 					//Create the remote channel listener. If no exception, the connection was successful.
@@ -213,9 +210,9 @@ internal abstract partial class SshSession2 : HttpProxyConnection {
 					// Only server-sig-algs is kept. Other extensions are read only to move through
 					// the packet.
 					if (name.Equals("server-sig-algs")) {
-						this.ServerBanner = value;
+						this.evu = value;
 						if (this.verbosity >= 2) {
-							string[] algorithms = ArrayHelper.U(this.ServerBanner, ",", true);
+							string[] algorithms = ArrayHelper.U(this.evu, ",", true);
 							this.LogMessage(2, "Reading remote enabled public key signature algorithms: \r\n        " + ArrayHelper.Ws(algorithms, ",\r\n        "));
 							algorithms = null;
 						}
@@ -231,33 +228,29 @@ internal abstract partial class SshSession2 : HttpProxyConnection {
 	}
 
 	private async Task ReadLoopAsync() {
-		while (this.PortForwards.Count > 0) {
-			try {
-				SftpPacket queued = (SftpPacket)this.PortForwards[0];
-				// Replay stops at the first message that is not handled, unless it was a
-				// REQUEST_FAILURE. The finally still removes that message, so it is dropped and
-				// never retried.
-				if (await this.HandlePacketAsync(queued) == false && SshSession2.ReadMessageType(queued) != 82) break;
-			}
-			finally {
-				this.PortForwards.RemoveAt(0);
-			}
+		int index = 0;
+		while (index < this.packetQueue.Count) {
+			SftpPacket queued = (SftpPacket)this.packetQueue[index];
+			// A message no handler takes stays queued for the caller waiting on it (an unclaimed
+			// REQUEST_FAILURE is dropped); replay goes on with the messages behind it.
+			if (await this.HandlePacketAsync(queued) == false && SshSession2.ReadMessageType(queued) != 82) index++;
+			else this.packetQueue.RemoveAt(index);
 		}
 	}
 
 	//Reset the compression components and flush pending output.
-	protected async Task StartAsync2() {
-		this.CipherState = new CompressorState();
+	protected internal async Task StartAsync2() {
+		this.inflater = new DecompressorState();
 		// Fresh 64 KiB buffers go with the fresh compressor and decompressor states, so no old
 		// stream state carries over.
-		this.InitialWindowSize = new byte[65536];
-		this.ReadingRemote = false;
-		this.KeyExchangeState = new DecompressorState();
-		this.DefaultWindowSize = new byte[65536];
-		this.isRekeying = false;
-		if (this.evs.J() > 0) {
-			await this.SendDataAsync(this.evs.c(), false);
-			this.evs.b();
+		this.inflateBuffer = new byte[65536];
+		this.zlibHeaderRead = false;
+		this.compressor = new CompressorState();
+		this.compressionBuffer = new byte[65536];
+		this.zlibHeaderWritten = false;
+		if (this.incomingData.J() > 0) {
+			await this.SendDataAsync(this.incomingData.c(), false);
+			this.incomingData.b();
 		}
 		await this.SetEnabledAsync(true);
 	}

@@ -5,14 +5,14 @@ using System.Xml.Serialization;
 using System.Net.Sockets;
 using System.Net.Security;
 using System.Runtime;
-using nsoftware.RaldaRix;
 using SshClient;
 namespace SshClient
 {
   internal abstract partial class SshSession2 : HttpProxyConnection
   {
-    // Our internal packet processor
-    internal async System.Threading.Tasks.Task ProcessInput(byte[] data)
+    // Our internal packet processor: the connection layer hands every chunk of received bytes
+    // to it.
+    public override async System.Threading.Tasks.Task SendDataAsync(byte[] data, bool raiseEvents)
     {
       int remaining, offset, count, headerLength, position, inflated;
       byte[] temp, headerBuffer, grown, payload;
@@ -148,7 +148,7 @@ namespace SshClient
               if (inUmac != null) {
                 if (encryptThenMac == false) inUmac.Update(receiveBuffer, 0, packetLength);
                 inUmac.SetNonce(ArrayHelper.ToUInt64Bytes(inSequence));
-                temp = inUmac.ComputeTag();
+                temp = inUmac.GetTag();
                 if (!ByteWriter.AreEqual(temp, receivedMac)) {
                   error = new SshException(1015, "SSH packet verification failed: UMAC mismatch (sequence number " + inSequence + ").");
                   throw error;
@@ -205,7 +205,8 @@ namespace SshClient
               }
               processState = 0;
               packet = new SftpPacket(payload);
-              packet.Reset();
+              // Handlers read on from the byte after the message type.
+              packet.L(1);
               LogPacket(packet, false);
               {
                 bool handled = await HandlePacketAsync(packet);
@@ -213,20 +214,21 @@ namespace SshClient
                   packetQueue.Add(packet);
                 }
               }
-              BufferPool.Signal(packetSignal);
+              BufferPool.d(this.packetQueue);
               // See if we received a zlib@openssh.com confirmation message
-              if (packetQueue.Count > 0 && inCompression.Equals("zlib@openssh.com") && ReadMessageType(packet) == 52) {
-                if (remaining > 0) pendingInput.Write(data, offset, data.Length);
+              if (packetQueue.Count > 0 && euf.Equals("zlib@openssh.com") && ReadMessageType(packet) == 52) {
+                if (remaining > 0) incomingData.H(data, offset, remaining);
 
-                await StartDelayedCompressionAsync(false);
+                // Input stops until StartAsync2 sets up the inflater and replays these bytes.
+                await SetEnabledAsync(false);
                 return;
-              } else if (kexState == 4) {
+              } else if (esh == 4) {
                 // Store the current byte count
-                bytesSinceKex += packetLength;
+                rekeyByteCounter += packetLength;
                 // Check for a key renegotiation
-                if (bytesSinceKex >= rekeyThreshold && rekeyThreshold > 0 && !isReady && !kexPending) {
+                if (rekeyByteCounter >= rekeyByteLimit && rekeyByteLimit > 0 && !isReady && !rekeyRequested) {
                   isReady = true;
-                  kexState = 4;
+                  esh = 4;
                   LogInfo("Key renegotiation threshold exceeded. Beginning key renegotiation.");
                   await DisconnectAsync2();
                 }
@@ -241,27 +243,27 @@ namespace SshClient
         OnError((ex is SshException ? (SshException)ex : new SshException(ex)));
       }
     }
-    internal async System.Threading.Tasks.Task NotifyAndResetAsync(int code, string text)
+    public override async System.Threading.Tasks.Task ForwardAsync(int code, string text)
     {
       await NotifyLogAsync(code, text);
-      eventCount = 0; kexState = 0;
+      keepAliveMissed = 0; esh = 0;
     }
-    internal async System.Threading.Tasks.Task NotifyMessageAsync(int code, string text)
+    public override async System.Threading.Tasks.Task SendErrorAsync(int code, string text)
     {
       await NotifyLogMessageAsync(code, text);
-      eventCount = 0;
+      keepAliveMissed = 0;
     }
-    internal async System.Threading.Tasks.Task ReceiveNextPacketAsync()
+    public override async System.Threading.Tasks.Task ShutdownAsync2()
     {
       await ReceivePacketsAsync(1);
     }
-    internal virtual async System.Threading.Tasks.Task SendChannelCloseAsync(Channel channel)
+    protected internal virtual async System.Threading.Tasks.Task OnChannelClosedAsync(Channel channel)
     {
     }
-    internal virtual async System.Threading.Tasks.Task SendChannelDataAsync(Channel channel, SftpPacket packet)
+    protected internal virtual async System.Threading.Tasks.Task OnChannelRequestAsync(Channel channel, SftpPacket packet)
     {
     }
-    internal async System.Threading.Tasks.Task RunAsync()
+    private async System.Threading.Tasks.Task GetCredentialsAsync()
     {
       try {
         await SendKeepAliveAsync(true);

@@ -67,15 +67,18 @@ namespace SshClient
 			return false;
 		}
 
-		private ByteQueue PortForwards = new ByteQueue();
+		private ByteQueue packetQueue = new ByteQueue();
 
 		protected internal bool ThrowOnProtocolError = true;
 
 		protected internal string LocalVersion;
 
-		protected internal string GssMechanism = "";
+		protected internal string esb = "";
 
-		protected internal string HostKeyAlgorithm = "";
+		/// <summary>The server-side files name the negotiated key exchange GssMechanism.</summary>
+		protected internal string GssMechanism { get { return this.esb; } set { this.esb = value; } }
+
+		protected internal string esc = "";
 
 		protected internal Hashtable channels = new Hashtable();
 
@@ -85,11 +88,11 @@ namespace SshClient
 
 		private int maxPacketSize = 32768;
 
-		protected internal int ConnectionState;
+		protected internal int esh;
 
-		protected internal bool sessionFlag;
+		protected internal bool esi;
 
-		protected internal bool KexMismatch;
+		protected internal bool esj;
 
 		/// <summary>
 		/// Rekeying happens after this many bytes, which is 1 GiB.
@@ -117,43 +120,45 @@ namespace SshClient
 
 		private CertificateData currentHostKey;
 
-		protected internal PublicKeyBlob ClientCipherKey;
+		protected internal PublicKeyBlob est;
 
-		protected internal PublicKeyBlob ServerCipherKey;
+		protected internal PublicKeyBlob esu;
 
-		protected internal PublicKeyBlob ClientMacKey;
+		protected internal PublicKeyBlob esv;
 
-		protected internal PublicKeyBlob ServerIv;
+		protected internal PublicKeyBlob esw;
 
-		protected internal PublicKeyBlob ServerMacKey;
+		protected internal PublicKeyBlob esx;
 
-		protected internal PublicKeyBlob ClientIv;
+		protected internal PublicKeyBlob esy;
 
 		protected internal PublicKeyBlob extraKeyValue;
 
-		protected internal int preferredGroupSize = 2048;
+		private int SharedSecretLength;
 
-		protected internal int minGroupSize = 1024;
+		protected internal int eta = 2048;
 
-		protected internal int ReceiveBufferLimit = 8192;
+		protected internal int etb = 1024;
 
-		protected internal bool groupExchangeFlag;
+		protected internal int etc = 8192;
 
-		protected internal HashAlgorithm NegotiatedKex;
+		protected internal bool etd;
 
-		protected internal byte[] NegotiatedHostKey;
+		protected internal HashAlgorithm ete;
 
-		protected internal byte[] NegotiatedCipher;
+		protected internal byte[] etf;
 
-		protected internal string ClientLanguageTag = "";
+		protected internal byte[] etg;
 
-		protected internal string ServerLanguageTag = "";
+		protected internal string eth = "";
 
-		protected internal byte[] ClientCompressionContext;
+		protected internal string eti = "";
 
-		protected internal byte[] ServerCompressionContext;
+		protected internal byte[] etj;
 
-		protected internal byte[] PendingCompression;
+		protected internal byte[] etk;
+
+		protected internal byte[] etl;
 
 		private bool compressionEnabled;
 
@@ -161,39 +166,41 @@ namespace SshClient
 
 		protected internal bool kexFlag;
 
-		protected internal string ClientEncryption;
+		protected internal string etp;
 
-		protected internal byte[] clientKeyData;
+		protected internal byte[] etq;
 
-		protected internal byte[] clientIvData;
+		protected internal byte[] etr;
 
-		protected internal string ClientMac;
+		protected internal string ets;
 
-		protected internal byte[] clientMacKeyData;
+		protected internal byte[] ett;
 
-		protected internal byte[] encryptedBuffer;
+		protected internal byte[] decryptIv;
+
+		private byte[] encryptIv;
 
 		protected internal byte[] clientExtraData;
 
-		public string ClientCompression;
+		public string etw;
 
-		protected internal string ServerEncryption;
+		protected internal string etx;
 
-		protected internal byte[] serverKeyData;
+		protected internal byte[] ety;
 
-		protected internal byte[] serverIvData;
+		protected internal byte[] etz;
 
-		protected internal string ServerMac;
+		protected internal string eua;
 
-		protected internal byte[] serverMacKeyData;
+		protected internal byte[] eub;
 
-		protected internal DhKeyPair dhKeyPair;
+		protected internal DhKeyPair euc;
 
-		protected internal byte[] localPayload = Defaults.afk;
+		protected internal byte[] eud = Defaults.afk;
 
-		protected internal byte[] remotePayload = Defaults.afk;
+		protected internal byte[] eue = Defaults.afk;
 
-		public string ServerCompression;
+		public string euf;
 
 		// CRYPTO
 		private ICryptoTransform encryptor;
@@ -209,49 +216,51 @@ namespace SshClient
 		/// </summary>
 		private byte[] receiveBuffer = new byte[65536];
 
-		private int RekeyBytes;
+		private bool inputReady;
 
-		private int RekeyPackets;
+		private int processState;
+
+		private int packetLength;
 
 		private int receivedCount;
 
 		private int processedCount;
 
-		private KeyedHashAlgorithm ServerHostKey;
+		private KeyedHashAlgorithm outHmac;
 
-		private NativeRsa clientNativeMac;
+		private Umac outUmac;
 
-		private KeyedHashAlgorithm SharedSecret;
+		private KeyedHashAlgorithm inHmac;
 
-		private NativeRsa serverNativeMac;
+		private Umac inUmac;
 
-		private bool ServerKeysReceived;
+		private bool outEncryptThenMac;
 
-		private bool ClientKeysSent;
+		private bool encryptThenMac;
 
-		private int RekeyCount;
+		private int outMacLength;
 
-		private int BytesSent;
+		private int macLength;
 
-		private byte[] LocalWindowSize = Defaults.afk;
+		private byte[] receivedMac = Defaults.afk;
 
-		private int BytesReceived;
+		private int macIndex;
 
 		private int PacketSequence;
 
-		private int IncomingSequence;
+		private int inSequence;
 
-		private DecompressorState KeyExchangeState;
+		private CompressorState compressor;
 
-		private byte[] DefaultWindowSize = Defaults.afk;
+		private byte[] compressionBuffer = Defaults.afk;
 
-		private bool isRekeying;
+		private bool zlibHeaderWritten;
 
-		private CompressorState CipherState;
+		private DecompressorState inflater;
 
-		private byte[] InitialWindowSize = Defaults.afk;
+		private byte[] inflateBuffer = Defaults.afk;
 
-		private bool ReadingRemote;
+		private bool zlibHeaderRead;
 
 		private bool rawSignature;
 
@@ -259,9 +268,9 @@ namespace SshClient
 
 		protected internal bool isReady;
 
-		protected internal bool HandshakeDone;
+		protected internal bool evh;
 
-		private bool initialExchange = true;
+		private bool sendEofOnClose = true;
 
 		private bool rekeyRequested;
 
@@ -269,11 +278,11 @@ namespace SshClient
 
 		private int keepAliveCountMax = 5;
 
-		protected internal long totalBytes;
+		protected internal long keepAliveDeadline;
 
-		protected internal int totalPackets;
+		protected internal int keepAliveMissed;
 
-		private bool closing;
+		private bool ignoreUnknownChannels;
 
 		private int receiveWindow = 1024;
 
@@ -295,33 +304,32 @@ namespace SshClient
 
 		private string RemoteVersionPattern = "*SSH-1.99-*,*SSH-2.0-*";
 
-		protected internal string ServerBanner = "";
+		protected internal string evu = "";
 
 		protected internal string[] userKeyAlgorithms = AlgorithmNames.ffs;
 
 		protected internal bool ExtInfoSupported;
 
-		protected internal bool ServerSupportsExtInfo = true;
+		protected internal bool SS = true;
 
 		protected internal bool extensionFlag = true;
 
 		private ByteQueue hostKeyList = new ByteQueue();
 
-		private bool shutdownFlag;
+		private bool isSending;
 
 		/// <summary>
-		/// These single-slot semaphores let only one sender, one receiver and one state change run
-		/// at a time.
+		/// These single-slot semaphores let only one sender, one flush of queued output and one
+		/// state change run at a time.
 		/// </summary>
 		private SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
 
-		private SemaphoreSlim receiveLock = new SemaphoreSlim(1, 1);
+		private SemaphoreSlim flushLock = new SemaphoreSlim(1, 1);
 
 		private SemaphoreSlim stateLock = new SemaphoreSlim(1, 1);
 
 		/// <summary>
-		/// Initialization is started without being awaited, so OnInitialize runs before
-		/// InitializeAsync is guaranteed to have finished.
+		/// InitializeAsync (a Reset of every layer) runs to completion before OnInitialize.
 		/// </summary>
 		public SshSession2(object owner, Socket socket, object state)
 			: base(owner, socket, state)
@@ -330,15 +338,9 @@ namespace SshClient
 			OnInitialize();
 		}
 
-		[AsyncStateMachine(typeof(SshSession2.InitializeStateMachine))]
-		private Task InitializeAsync()
+		private async Task InitializeAsync()
 		{
-			SshSession2.InitializeStateMachine stateMachine = new SshSession2.InitializeStateMachine();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Owner = this;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			await this.RunReceiveLoopAsync();
 		}
 
 		public int GetKeepAliveInterval()
@@ -545,7 +547,7 @@ namespace SshClient
 			this.SetMacAlgorithms(ArrayHelper.U(value, ",", true));
 		}
 
-		public void OpenChannelAsync(string value)
+		public void SetHostKeyAlgorithms(string value)
 		{
 			this.SetHostKeyAlgorithms(ArrayHelper.U(value, ",", true));
 		}
@@ -630,248 +632,180 @@ namespace SshClient
 			this.LocalVersion = version;
 		}
 
+		/// <summary>
+		/// The names SshClientSession uses for the version and algorithm-list accessors above.
+		/// </summary>
+		public void rX(string version) { this.SetServerVersion(version); }
+
+		public string[] OL() { return this.GetHostKeyNames(); }
+
+		public void rp(string[] values) { this.SetHostKeyAlgorithms(values); }
+
+		public void rr(string value) { this.SetUserKeyAlgorithms(value); }
+
 		public bool IsConnected3()
 		{
 			return this.isReady;
 		}
 
-		[AsyncStateMachine(typeof(SshSession2.FlushStateMachine))]
-		public override Task RunReceiveLoopAsync()
+		/// <summary>
+		/// Reset: the SSH settings go back to their defaults before the connection layer resets.
+		/// </summary>
+		public override async Task RunReceiveLoopAsync()
 		{
-			SshSession2.FlushStateMachine stateMachine = new SshSession2.FlushStateMachine();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Owner = this;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			this.keepAliveInterval = 0;
+			this.keepAliveCountMax = 5;
+			this.kexAlgorithms = AlgorithmNames.N;
+			this.hostKeyAlgorithms = AlgorithmNames.x;
+			this.cipherAlgorithms = AlgorithmNames.Y;
+			this.macAlgorithms = AlgorithmNames.p;
+			this.EnabledAlgorithms = AlgorithmNames.ffr;
+			this.userKeyAlgorithms = AlgorithmNames.ffs;
+			this.currentHostKey = null;
+			this.hostKeyList.Clear();
+			this.windowSize = 1048576;
+			this.maxPacketSize = 32768;
+			this.eta = 2048;
+			this.etb = 1024;
+			this.etc = 8192;
+			this.logChannelData = true;
+			this.verbosity = 1;
+			this.strictKex = false;
+			this.SS = true;
+			await this.ReadAllAsync();
 		}
 
-		[AsyncStateMachine(typeof(SshSession2.WaitForPacketStateMachine))]
-		internal override Task ReadPacketAsync(int index)
+		internal override async Task ReadPacketAsync(int index)
 		{
-			SshSession2.WaitForPacketStateMachine stateMachine = new SshSession2.WaitForPacketStateMachine();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Owner = this;
-			stateMachine.Index = index;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			await this.ReadDataAsync(index);
 		}
 
-		[AsyncStateMachine(typeof(SshSession2.ChannelCleanupStateMachine))]
-		protected internal Task SendKexInitAsync()
+		/// <summary>
+		/// Keep-alive check, run from the reconnect loop (and a server's DoEvents): once
+		/// KeepAliveInterval seconds pass without a message from the peer, a keepalive@openssh.com
+		/// request is sent; after KeepAliveCountMax unanswered ones the connection is closed.
+		/// </summary>
+		protected internal async Task SendKexInitAsync()
 		{
-			SshSession2.ChannelCleanupStateMachine stateMachine = new SshSession2.ChannelCleanupStateMachine();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Owner = this;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			if (this.keepAliveInterval <= 0 || !this.IsConnected() || !this.IsKexComplete() || Clock.E() < this.keepAliveDeadline)
+			{
+				return;
+			}
+			if (this.keepAliveMissed >= this.keepAliveCountMax)
+			{
+				this.LogInfo("No response to " + this.keepAliveMissed + " keep-alive requests. Closing the connection.");
+				await this.S(false, false);
+				return;
+			}
+			this.keepAliveMissed++;
+			this.keepAliveDeadline = Clock.E() + this.keepAliveInterval * 1000;
+			await this.SetCompressionAsync(true);
 		}
 
-		[AsyncStateMachine(typeof(SshSession2.KeepAliveSendStateMachine))]
-		public Task SetCompressionAsync(bool wantReply)
+		/// <summary>
+		/// Sends a keepalive@openssh.com global request.
+		/// </summary>
+		public async Task SetCompressionAsync(bool wantReply)
 		{
-			SshSession2.KeepAliveSendStateMachine stateMachine = new SshSession2.KeepAliveSendStateMachine();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Owner = this;
-			stateMachine.WantReply = wantReply;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			SftpPacket packet = DecodePacketType(80);
+			packet.rA("keepalive@openssh.com");
+			packet.ro(wantReply);
+			await this.SendPacketAsync(packet);
 		}
 
-		[AsyncStateMachine(typeof(SshSession2.KeepAliveStateMachine))]
-		protected internal Task ReadBanner()
+		protected internal override async Task<string> HandleRequestAsync(AuthRequest request)
 		{
-			SshSession2.KeepAliveStateMachine stateMachine = new SshSession2.KeepAliveStateMachine();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Owner = this;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			return await this.ReadStringAsync(request);
 		}
 
-		[AsyncStateMachine(typeof(SshSession2.SettingsStateMachine))]
-		protected internal override Task<string> HandleRequestAsync(AuthRequest request)
+		public async Task SendDataAsync(string name, byte[] data)
 		{
-			SshSession2.SettingsStateMachine stateMachine = new SshSession2.SettingsStateMachine();
-			stateMachine.Builder = AsyncTaskMethodBuilder<string>.Create();
-			stateMachine.Owner = this;
-			stateMachine.Request = request;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			await this.SendSignedAsync(name, data);
 		}
 
-		[AsyncStateMachine(typeof(SshSession2.ChannelWaitStateMachine))]
-		public Task OpenChannelAsync(string name, int index)
+		public async Task SendPairAsync(string channelName, string text)
 		{
-			SshSession2.ChannelWaitStateMachine stateMachine = new SshSession2.ChannelWaitStateMachine();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Owner = this;
-			stateMachine.Name = name;
-			stateMachine.Index = index;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			await this.SendDataAsync(channelName, ArrayHelper.ToBytes(text, ((ProtocolBase)this).GetMode()));
 		}
 
-		[AsyncStateMachine(typeof(SshSession2.ChannelWriteStateMachine))]
-		public Task SendDataAsync(string name, byte[] data)
+		public async Task SendSignedAsync(string channelName, byte[] data)
 		{
-			SshSession2.ChannelWriteStateMachine stateMachine = new SshSession2.ChannelWriteStateMachine();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Owner = this;
-			stateMachine.Name = name;
-			stateMachine.Data = data;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			Channel channel = this.GetChannel(channelName);
+			if (this.GetTimeout() > 0)
+			{
+				await this.SendKexPacketAsync(channel, data);
+			}
+			else
+			{
+				await this.ReceivePacketAsync(channel, data);
+			}
 		}
 
-		[AsyncStateMachine(typeof(SshSession2.ChannelSendStateMachine))]
-		public Task SendRangeAsync(string name, byte[] data, int offset, int length)
+		public async Task SendStringAsync(string channelName)
 		{
-			SshSession2.ChannelSendStateMachine stateMachine = new SshSession2.ChannelSendStateMachine();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Owner = this;
-			stateMachine.Name = name;
-			stateMachine.Data = data;
-			stateMachine.Offset = offset;
-			stateMachine.Length = length;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			await this.SendEofAsync(this.GetChannel(channelName));
 		}
 
-		[AsyncStateMachine(typeof(SshSession2.ChannelDataStateMachine))]
-		public Task SendPairAsync(string channelName, string keyName)
+		public async Task<byte[]> EncryptAsync(byte[] data, string name)
 		{
-			SshSession2.ChannelDataStateMachine stateMachine = new SshSession2.ChannelDataStateMachine();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Owner = this;
-			stateMachine.ChannelName = channelName;
-			stateMachine.KeyName = keyName;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			return SshMessageCodec.ReadField(data, name);
 		}
 
-		[AsyncStateMachine(typeof(SshSession2.ReadChunkState))]
-		public Task SendSignedAsync(string name, byte[] payload)
+		public async Task<string> DecryptAsync(byte[] data, string name)
 		{
-			SshSession2.ReadChunkState stateMachine = new SshSession2.ReadChunkState();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Owner = this;
-			stateMachine.Name = name;
-			stateMachine.Payload = payload;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			return SshMessageCodec.ReadFieldString(data, name);
 		}
 
-		[AsyncStateMachine(typeof(SshSession2.FlushStreamState))]
-		public Task SendStringAsync(string name)
+		public async Task<byte[]> DecryptBytesAsync(byte[] data, string name, string value)
 		{
-			SshSession2.FlushStreamState stateMachine = new SshSession2.FlushStreamState();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Owner = this;
-			stateMachine.Name = name;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			return SshMessageCodec.WriteField(data, name, value);
 		}
 
-		[AsyncStateMachine(typeof(SshSession2.EncryptBytesState))]
-		public Task<byte[]> EncryptAsync(byte[] input, string key)
+		public async Task<string> HashAsync(byte[] data)
 		{
-			SshSession2.EncryptBytesState stateMachine = new SshSession2.EncryptBytesState();
-			stateMachine.Builder = AsyncTaskMethodBuilder<byte[]>.Create();
-			stateMachine.Owner = this;
-			stateMachine.Input = input;
-			stateMachine.Key = key;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			return SshMessageCodec.DecodeString(data);
 		}
 
-		[AsyncStateMachine(typeof(SshSession2.EncryptStringState))]
-		public Task<string> DecryptAsync(byte[] input, string key)
+		public async Task<byte[]> ReadFileAsync(string text)
 		{
-			SshSession2.EncryptStringState stateMachine = new SshSession2.EncryptStringState();
-			stateMachine.Builder = AsyncTaskMethodBuilder<string>.Create();
-			stateMachine.Owner = this;
-			stateMachine.Input = input;
-			stateMachine.Key = key;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			return SshMessageCodec.EncodeString(text);
 		}
 
-		[AsyncStateMachine(typeof(SshSession2.DecryptBytesState))]
-		public Task<byte[]> DecryptBytesAsync(byte[] data, string password, string salt)
+		public async Task WriteChunkAsync(string channelName, int messageType, byte[] payload)
 		{
-			SshSession2.DecryptBytesState stateMachine = new SshSession2.DecryptBytesState();
-			stateMachine.Builder = AsyncTaskMethodBuilder<byte[]>.Create();
-			stateMachine.Owner = this;
-			stateMachine.Data = data;
-			stateMachine.Password = password;
-			stateMachine.Salt = salt;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			SftpPacket packet;
+			Channel channel;
+			packet = DecodePacketType((byte)messageType);
+			if (!channelName.Equals(""))
+			{
+				channel = this.GetChannel(channelName);
+				packet.rp(channel.Ld());
+			}
+			packet.H(payload);
+			await this.SendPacketAsync(packet);
 		}
 
-		[AsyncStateMachine(typeof(SshSession2.DecryptStringState))]
-		public Task<string> HashAsync(byte[] data)
+		public async Task WriteBlobAsync(string channelName, byte[] data)
 		{
-			SshSession2.DecryptStringState stateMachine = new SshSession2.DecryptStringState();
-			stateMachine.Builder = AsyncTaskMethodBuilder<string>.Create();
-			stateMachine.Owner = this;
-			stateMachine.Data = data;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
-		}
-
-		[AsyncStateMachine(typeof(SshSession2.DecodeBytesState))]
-		public Task<byte[]> ReadFileAsync(string text)
-		{
-			SshSession2.DecodeBytesState stateMachine = new SshSession2.DecodeBytesState();
-			stateMachine.Builder = AsyncTaskMethodBuilder<byte[]>.Create();
-			stateMachine.Owner = this;
-			stateMachine.Text = text;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
-		}
-
-		[AsyncStateMachine(typeof(SshSession2.ConfigureCipherState))]
-		public Task WriteChunkAsync(string keyName, int mode, byte[] payload)
-		{
-			SshSession2.ConfigureCipherState stateMachine = new SshSession2.ConfigureCipherState();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Owner = this;
-			stateMachine.KeyName = keyName;
-			stateMachine.Mode = mode;
-			stateMachine.Payload = payload;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
-		}
-
-		[AsyncStateMachine(typeof(SshSession2.StreamCopyState))]
-		public Task WriteBlobAsync(string keyName, byte[] buffer)
-		{
-			SshSession2.StreamCopyState stateMachine = new SshSession2.StreamCopyState();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Owner = this;
-			stateMachine.KeyName = keyName;
-			stateMachine.Buffer = buffer;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			Channel channel;
+			int length;
+			channel = this.GetChannel(channelName);
+			if (channel.Lk() > 0L && !channel.Lq())
+			{
+				length = channel.U(data.Length, this.maxPacketSize);
+				await this.SendChannelDataAsync(channel, data, 0, length);
+				if (length < data.Length)
+				{
+					channel.c(data, length, data.Length - length);
+					// One packet went out; the queue goes on as far as the window allows now, since
+					// the peer may not adjust a window it has barely seen used.
+					await this.HandleChannelDataAsync(channel);
+				}
+			}
+			else
+			{
+				channel.c(data, 0, data.Length);
+			}
 		}
 
 		public static SftpPacket DecodePacketType(byte messageType)
@@ -883,29 +817,14 @@ namespace SshClient
 		{
 		}
 
-		[AsyncStateMachine(typeof(SshSession2.AcquireLockState))]
-		protected internal Task SendPacketAsync(SftpPacket packet)
+		protected internal async Task SendPacketAsync(SftpPacket packet)
 		{
-			SshSession2.AcquireLockState stateMachine = new SshSession2.AcquireLockState();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Owner = this;
-			stateMachine.Options = packet;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			await this.SendPacketFlagAsync(packet, false);
 		}
 
-		[AsyncStateMachine(typeof(SshSession2.ReleaseLockState))]
-		protected internal Task SendPacketFlagAsync(SftpPacket packet, bool flag)
+		protected internal async Task SendPacketFlagAsync(SftpPacket packet, bool resume)
 		{
-			SshSession2.ReleaseLockState stateMachine = new SshSession2.ReleaseLockState();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Owner = this;
-			stateMachine.Options = packet;
-			stateMachine.Flag = flag;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			await this.ProcessPacketAsync(packet, resume, false);
 		}
 
 		/// <summary>
@@ -913,69 +832,281 @@ namespace SshClient
 		/// </summary>
 		protected internal virtual bool IsKexComplete()
 		{
-			return this.ConnectionState == 4;
+			return this.esh == 4;
 		}
 
-		[AsyncStateMachine(typeof(SshSession2.SendPacketState))]
-		protected internal Task ProcessPacketAsync(SftpPacket packet, bool resume, bool isKeyExchange)
+		protected internal async Task ProcessPacketAsync(SftpPacket packet, bool resume, bool isKeyExchange)
 		{
-			SshSession2.SendPacketState stateMachine = new SshSession2.SendPacketState();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Session = this;
-			stateMachine.Packet = packet;
-			stateMachine.Resume = resume;
-			stateMachine.IsKeyExchange = isKeyExchange;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			byte[] output = null;
+			int length;
+			int total;
+			int padding;
+			SshException pendingError = null;
+			await this.sendLock.WaitAsync();
+			// Only one packet is framed and written at a time; the lock is dropped while flushing
+			// so the current sender can finish, then taken again before isSending is rechecked.
+			if (this.isSending)
+			{
+				this.sendLock.Release();
+				while (this.isSending)
+				{
+					await ((IConnectionFlush)this).J();
+				}
+				await this.sendLock.WaitAsync();
+			}
+			// A resumed send skips the key-exchange wait, because packets sent during the exchange
+			// itself would otherwise wait on the exchange they belong to.
+			if (!resume)
+			{
+				if (!this.IsKexComplete() || this.isReady)
+				{
+					this.sendLock.Release();
+					while (!this.IsKexComplete() || this.isReady)
+					{
+						// A key-exchange caller cannot wait for key exchange to finish, so it
+						// fails with code 1133 instead of looping.
+						if (isKeyExchange)
+						{
+							throw new SshException(1133, "would block, reason: key reExchange");
+						}
+						await ((IConnectionFlush)this).J();
+						// If the connection drops while waiting, the packet is abandoned without
+						// sending and the disconnect handler runs instead.
+						if (!this.IsConnected2())
+						{
+							this.OnDisconnected();
+							return;
+						}
+					}
+					await this.sendLock.WaitAsync();
+				}
+			}
+			// isSending is set while the lock is held, so a second caller either sees it or waits
+			// for the lock; every error path below clears it again.
+			this.isSending = true;
+			this.sendLock.Release();
+			try
+			{
+				await this.SendKeepAliveAsync(isKeyExchange);
+			}
+			catch (SshException e)
+			{
+				this.isSending = false;
+				throw e;
+			}
+			this.LogPacket(packet, true);
+			length = packet.GetLength();
+			total = 0;
+			padding = 0;
+			try
+			{
+				if (this.compressor != null)
+				{
+					int written = 0;
+					// The zlib header goes out only once per compressor; the flag records that it
+					// has been written.
+					if (!this.zlibHeaderWritten)
+					{
+						Array.Copy(ZlibHeader, 0, this.compressionBuffer, 0, ZlibHeader.Length);
+						written += ZlibHeader.Length;
+						this.zlibHeaderWritten = true;
+					}
+					byte[] data = packet.GetBuffer();
+					// Compression starts after the 5-byte header, that is the 4-byte length and 1
+					// padding byte, and feeds at most 65530 bytes per block.
+					int offset = 5;
+					int chunk = 0;
+					while (offset < length)
+					{
+						this.compressor.ResetBlock();
+						chunk = length - offset < 65530 ? length - offset : 65530;
+						this.compressor.SetInput(data, offset, chunk);
+						do
+						{
+							// When the output buffer is full it grows by 64 KiB, keeping the bytes
+							// already written, before deflate continues.
+							if (this.compressionBuffer.Length == written)
+							{
+								byte[] grown = new byte[written + 65536];
+								Array.Copy(this.compressionBuffer, 0, grown, 0, written);
+								this.compressionBuffer = grown;
+							}
+							this.compressor.BeginDeflate();
+							written += await this.compressor.DeflateAsync(this.compressionBuffer, written, this.compressionBuffer.Length - written);
+						}
+						while (!this.compressor.IsBlockDone());
+						written += this.compressor.FinishBlock(this.compressionBuffer, written, this.compressionBuffer.Length - written);
+						offset += chunk;
+					}
+					// The length becomes the 5 header bytes plus the compressed bytes, so the
+					// padding below is computed from the compressed size.
+					length = 5 + written;
+				}
+				if (this.HasAeadEncryptor())
+				{
+					// The 16 at the end is the authentication tag. For example, with length 21 and
+					// block size 16: 4 + RoundUp(25, 16) = 32, then + 16 gives a total of 52.
+					total = 4 + ArrayHelper.RoundUp(Math.Max(length + 4, 16), this.ClientBlockSize) + 16;
+					// In that example padding is 52 - 21 - 16 = 15, which fits in the single
+					// padding-length byte.
+					padding = total - length - 16;
+					output = new byte[total];
+					ArrayHelper.WriteUInt(total - 4 - 16, output, 0, 4);
+					output[4] = (byte)padding;
+					if (this.compressor != null)
+					{
+						Array.Copy(this.compressionBuffer, 0, output, 5, length - 5);
+					}
+					else
+					{
+						packet.CopyTo(5, length - 5, output, 5);
+					}
+					CipherFactory.FillRandom(output, total - padding - 16, padding);
+					((PacketCipher)this.encryptor).DecryptPacket(this.encryptIv, output, 0, output.Length, output, 0);
+				}
+				else
+				{
+					if (this.outEncryptThenMac)
+					{
+						// In this mode the 4-byte length field is left out of block rounding, so
+						// only the bytes after it are rounded up and then 4 is added back.
+						int blocks = ArrayHelper.RoundUp(Math.Max(length - 4 + 4, 12), this.ClientBlockSize);
+						total = blocks + 4;
+					}
+					else
+					{
+						total = ArrayHelper.RoundUp(Math.Max(length + 4, 16), this.ClientBlockSize);
+					}
+					// Random padding fills the space from the end of the payload to total, and
+					// outMacLength extra bytes are reserved after it for the MAC.
+					padding = total - length;
+					output = new byte[total + this.outMacLength];
+					ArrayHelper.WriteUInt(total - 4, output, 0, 4);
+					output[4] = (byte)padding;
+					if (this.compressor != null)
+					{
+						Array.Copy(this.compressionBuffer, 0, output, 5, length - 5);
+					}
+					else
+					{
+						packet.CopyTo(5, length - 5, output, 5);
+					}
+					CipherFactory.FillRandom(output, total - padding, padding);
+					if (this.encryptor != null && this.outEncryptThenMac)
+					{
+						this.TransformCtr(this.encryptor, this.encryptIv, output, 4, total - 4, output, 4);
+					}
+					// The MAC covers the 4-byte sequence number followed by the whole unencrypted
+					// packet, and only its first outMacLength bytes are appended.
+					if (this.outHmac != null)
+					{
+						this.outHmac.Initialize();
+						byte[] sequence = ArrayHelper.IntToBytes(this.PacketSequence);
+						this.outHmac.TransformBlock(sequence, 0, sequence.Length, sequence, 0);
+						this.outHmac.TransformBlock(output, 0, total, output, 0);
+						this.outHmac.TransformFinalBlock(new byte[0], 0, 0);
+						Array.Copy(CipherFactory.GetHash(this.outHmac), 0, output, total, this.outMacLength);
+					}
+					else if (this.outUmac != null)
+					{
+						// UMAC takes the packet as the message and the 8-byte sequence number as
+						// the nonce.
+						this.outUmac.Update(output, 0, total);
+						this.outUmac.SetNonce(ArrayHelper.ToUInt64Bytes(this.PacketSequence));
+						Array.Copy(this.outUmac.GetTag(), 0, output, total, this.outMacLength);
+					}
+					// Without outEncryptThenMac the whole packet, length field included, is
+					// encrypted after the MAC is computed; with it, only the bytes after the
+					// length field were encrypted before the MAC.
+					if (this.encryptor != null && !this.outEncryptThenMac)
+					{
+						this.TransformCtr(this.encryptor, this.encryptIv, output, 0, total, output, 0);
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				string message = "Error encrypting packet: " + SshException.GetMessage(ex);
+				try
+				{
+					await this.S(false, false);
+				}
+				finally
+				{
+					this.isSending = false;
+				}
+				throw new SshException(ex, 1014, message);
+			}
+			try
+			{
+				if (isKeyExchange)
+				{
+					await this.WriteBufferAsync(output, total + this.outMacLength);
+				}
+				else
+				{
+					await this.WriteSegmentAsync(output, 0, total + this.outMacLength, 1);
+				}
+			}
+			catch (Exception ex)
+			{
+				// Code 135 from the write is held and thrown only after the sequence number
+				// advances, so later packets keep a sequence that matches the peer.
+				if (ex is SshException && ((SshException)ex).GetCode() == 135)
+				{
+					pendingError = (SshException)ex;
+				}
+				else
+				{
+					try
+					{
+						await this.S(false, false);
+					}
+					finally
+					{
+						this.isSending = false;
+					}
+					string message = "Error sending packet: " + SshException.GetMessage(ex);
+					throw new SshException(ex, 1000, message);
+				}
+			}
+			// The sequence number moves on once per packet written, and the MAC input depends on
+			// it.
+			this.PacketSequence++;
+			this.isSending = false;
+			if (this.esh == 4)
+			{
+				this.rekeyByteCounter += total;
+			}
+			if (pendingError != null)
+			{
+				throw pendingError;
+			}
 		}
 
-		[AsyncStateMachine(typeof(SshSession2.CloseSessionState))]
-		internal override Task ProcessLoopAsync()
+		/// <summary>
+		/// Interrupt: handled by the connection layer.
+		/// </summary>
+		internal override async Task ProcessLoopAsync()
 		{
-			SshSession2.CloseSessionState stateMachine = new SshSession2.CloseSessionState();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Owner = this;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			await this.ReadQueueAsync();
 		}
 
-		[AsyncStateMachine(typeof(SshSession2.PacketReader))]
-		protected internal Task<SftpPacket> ReceivePacketAsync()
+		protected internal async Task SendErrorAsync2(int reasonCode, string description)
 		{
-			SshSession2.PacketReader stateMachine = new SshSession2.PacketReader();
-			stateMachine.Builder = AsyncTaskMethodBuilder<SftpPacket>.Create();
-			stateMachine.Owner = this;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			await this.SendDisconnectAsync(reasonCode, description);
 		}
 
-		[AsyncStateMachine(typeof(SshSession2.ChannelDisconnector))]
-		protected internal Task SendErrorAsync2(int channelId, string reason)
+		/// <summary>
+		/// Sends SSH_MSG_DISCONNECT with the reason code and description.
+		/// </summary>
+		protected internal async Task SendDisconnectAsync(int reasonCode, string description)
 		{
-			SshSession2.ChannelDisconnector stateMachine = new SshSession2.ChannelDisconnector();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Owner = this;
-			stateMachine.ChannelId = channelId;
-			stateMachine.Reason = reason;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
-		}
-
-		[AsyncStateMachine(typeof(SshSession2.ChannelOpener))]
-		protected internal Task SendDisconnectAsync(int id, string label)
-		{
-			SshSession2.ChannelOpener stateMachine = new SshSession2.ChannelOpener();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Owner = this;
-			stateMachine.Id = id;
-			stateMachine.Label = label;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			SftpPacket packet = DecodePacketType(1);
+			packet.rp(reasonCode);
+			packet.rA(description);
+			packet.rA("");
+			await this.SendPacketAsync(packet);
 		}
 
 		/// <summary>
@@ -1385,34 +1516,45 @@ namespace SshClient
 			}
 		}
 
-		[AsyncStateMachine(typeof(SshSession2.DataSender))]
-		protected internal virtual Task SendChannelDataAsync(Channel channel, byte[] data, int offset, int length)
+		/// <summary>
+		/// Sends one SSH_MSG_CHANNEL_DATA with length bytes of data; the caller has made sure the
+		/// remote window and packet size allow it.
+		/// </summary>
+		protected internal virtual async Task SendChannelDataAsync(Channel channel, byte[] data, int offset, int length)
 		{
-			SshSession2.DataSender stateMachine = new SshSession2.DataSender();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Owner = this;
-			stateMachine.Channel = channel;
-			stateMachine.Data = data;
-			stateMachine.Offset = offset;
-			stateMachine.Length = length;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			SftpPacket packet = DecodePacketType(94);
+			packet.rp(channel.Ld());
+			packet.H(data, offset, length);
+			channel.ro(-length);
+			await this.SendPacketAsync(packet);
 		}
 
-		[AsyncStateMachine(typeof(SshSession2.WindowedWriter))]
-		protected internal virtual Task SendChannelDataWindowAsync(Channel channel, byte[] data, int offset, int total)
+		/// <summary>
+		/// Sends total bytes as channel data, pumping the connection while the remote window is
+		/// empty, and returns once all of it is sent.
+		/// </summary>
+		protected internal virtual async Task SendChannelDataWindowAsync(Channel channel, byte[] data, int offset, int total)
 		{
-			SshSession2.WindowedWriter stateMachine = new SshSession2.WindowedWriter();
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.Owner = this;
-			stateMachine.Channel = channel;
-			stateMachine.Data = data;
-			stateMachine.Offset = offset;
-			stateMachine.Total = total;
-			stateMachine.State = -1;
-			stateMachine.Builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
+			int sent = 0;
+			while (sent < total)
+			{
+				if (channel.Lq())
+				{
+					throw new SshException("Channel is closed.");
+				}
+				int length = channel.U(total - sent, this.maxPacketSize);
+				if (length <= 0)
+				{
+					if (!this.IsConnected())
+					{
+						throw new SshException(1001, "Action impossible while not connected.");
+					}
+					await ((IConnectionFlush)this).J();
+					continue;
+				}
+				await this.SendChannelDataAsync(channel, data, offset + sent, length);
+				sent += length;
+			}
 		}
 	}
 }

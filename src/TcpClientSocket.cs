@@ -6,8 +6,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-namespace SshClient {internal sealed class TcpClientSocket:IPropertyMap
-   ,RecordLayer
+namespace SshClient {internal sealed class TcpClientSocket:RecordLayer
+   ,IPropertyMap
    
 {
 
@@ -107,7 +107,7 @@ private HappyEyeballsState happyEyeballs=(HappyEyeballsState)null;
     }
   }
 
-  public void SetLocalHost(String host)
+  public override void SetLocalHost(String host)
   {
     if (this.n != null)
     {
@@ -740,6 +740,12 @@ private HappyEyeballsState happyEyeballs=(HappyEyeballsState)null;
       }
 
       bir = bil.WJ ? (Byte[])new byte[biq.Length] : (Byte[])null;
+      // The connect has finished, so the semaphore ConnectAsync took is given back before
+      // CompleteConnectAsync takes it again.
+      if(bjz){
+        bjz = false;
+        bjy.Release();
+      }
       await CompleteConnectAsync(n);
     }catch{
     }

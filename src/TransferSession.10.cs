@@ -158,7 +158,7 @@ catch(SshException disposeError){
 					}
 					await this.Ud();
 
-					((Defaults)this).y();
+					((ProtocolBase)this).y();
 					TransferRequest current = (TransferRequest) openSessions[chunkLimit];
 					if(current.IsIdle()){
 						anyItemFailed = true;
@@ -391,7 +391,7 @@ catch(SshException disposeError){
 		#pragma warning disable 1998
 	private async System.Threading.Tasks.Task<String> CanonicalizePathAsync(String path){
 				SftpPacket request = SftpPacketFactory.x(16);
-				request.E(path,((Defaults)this).r());
+				request.E(path,((ProtocolBase)this).r());
 
 				// Only the values 2 and 3 are appended to the request.
 				if(this.MaxParallel==2 || this.MaxParallel==3)
@@ -409,7 +409,7 @@ catch(SshException disposeError){
 				}
 				response.pS();
 
-				path = response.rK(((Defaults)this).r());
+				path = response.rK(((ProtocolBase)this).r());
 				// The resolved path always ends with AlgorithmNames.ffh.
 				if(!path.EndsWith(AlgorithmNames.ffh, System.StringComparison.Ordinal))
 					path = path + AlgorithmNames.ffh;
@@ -426,7 +426,7 @@ catch(SshException disposeError){
 						path= SftpPacketFactory.J(this.IsClosed,this.LastReply,path);
 					SftpPacket request = null;
 					request = SftpPacketFactory.x(17);
-					request.E(path,((Defaults)this).r());
+					request.E(path,((ProtocolBase)this).r());
 					if(this.PendingRequests>=4)
 						request.rp((Int32) 0);  // Flags (requires protocol 4 or higher)
 

@@ -123,7 +123,7 @@ namespace SshClient {
                 // exception with its stack trace.
                 if (IsBusy)
                 {
-                    ((Defaults)this).y();
+                    ((ProtocolBase)this).y();
                 }
                 throw;
             }

@@ -15,7 +15,7 @@ namespace SshClient
             if (AutoAdvance)
             {
                 SftpPacket request = SftpPacketFactory.Create(useExtendedRequest ? (byte)7 : (byte)17);
-                request.WriteString(remotePath, ((Defaults)this).GetCharset());
+                request.WriteString(remotePath, ((ProtocolBase)this).GetCharset());
                 // The extra 32-bit value is written only when PendingRequests is 4 or more.
                 if (!(PendingRequests < 4))
                 {
@@ -42,13 +42,13 @@ namespace SshClient
                         int entryCount = listResponse.ReadInt32();
                         for (int entryIndex = 0; entryIndex < entryCount; entryIndex++)
                         {
-                            string entryName = listResponse.ReadString(((Defaults)this).GetCharset());
+                            string entryName = listResponse.ReadString(((ProtocolBase)this).GetCharset());
                             // When PendingRequests is 3 or less, each entry carries a second
                             // string between the name and the attributes, and it is read and
                             // dropped so the attributes are parsed from the right place.
                             if (!(PendingRequests > 3))
                             {
-                                listResponse.ReadString(((Defaults)this).GetCharset());
+                                listResponse.ReadString(((ProtocolBase)this).GetCharset());
                             }
                             RemoteFileInfo currentInfo = new RemoteFileInfo(listResponse, PendingRequests);
                             if (entryName.Equals(CurrentDirectory))

@@ -136,7 +136,7 @@ namespace SshClient
                                         // from the status code, because the reply carries no
                                         // message string there.
                                         if (Owner.PendingRequests > 2)
-                                            localName = packet.rK(((Defaults)Owner).r());
+                                            localName = packet.rK(((ProtocolBase)Owner).r());
                                         else
                                             localName = SftpPacketFactory.V(Owner.ReadCount);
                                         targetPath = commandName + " failed [" + Owner.ReadCount.ToString() + "]";
@@ -449,7 +449,7 @@ namespace SshClient
                         else
                         {
                             request = SftpPacketFactory.x((byte)11);
-                            request.E(path, ((Defaults)this.owner).r());
+                            request.E(path, ((ProtocolBase)this.owner).r());
                             // A handle reply (type 102) is required, and any non-zero status fails
                             // the call.
                             pending = this.owner.SendRequestAsync(request, 102, 0, "Open remote directory").GetAwaiter();
@@ -731,13 +731,13 @@ namespace SshClient
                                     count = response.pS();
                                     for (index = 0; index < count; index++)
                                     {
-                                        fileName = response.rK(((Defaults)owner).r());
+                                        fileName = response.rK(((ProtocolBase)owner).r());
                                         longName = fileName;
                                         // When PendingRequests is 3 or less, each entry carries a
                                         // second string after the name, used as its long form.
                                         // Above 3 the bare name is reused for it.
                                         if (!(owner.PendingRequests > 3))
-                                            longName = response.rK(((Defaults)owner).r());
+                                            longName = response.rK(((ProtocolBase)owner).r());
                                         // RemoteFileInfo reads the attribute block that follows
                                         // the names, using the PendingRequests value to pick its
                                         // layout.
@@ -945,7 +945,7 @@ namespace SshClient
                         {
                             // The open mode is 4 for text and 3 otherwise, and the open starts at
                             // offset 0.
-                            this.request = SftpPacketFactory.N(remotePath, localName, isText ? 4 : 3, 0L, owner.PendingRequests, owner.TransferMode, owner.Verbose, owner.IsClosed, Defaults.afr, ((Defaults)owner).r());
+                            this.request = SftpPacketFactory.N(remotePath, localName, isText ? 4 : 3, 0L, owner.PendingRequests, owner.TransferMode, owner.Verbose, owner.IsClosed, Defaults.afr, ((ProtocolBase)owner).r());
                             pending = owner.SendRequestAsync(this.request, 102, 0, "Open remote file").GetAwaiter();
                             if (!pending.IsCompleted)
                             {
@@ -1113,7 +1113,7 @@ namespace SshClient
                             existingInfo = info;
                             info = null;
                         }
-                        request = SftpPacketFactory.N(owner.LastReply, remoteFile, owner.ConnectionState2, offset, owner.PendingRequests, owner.TransferMode, owner.Verbose, owner.IsClosed, Defaults.afr, ((Defaults)owner).r());
+                        request = SftpPacketFactory.N(owner.LastReply, remoteFile, owner.ConnectionState2, offset, owner.PendingRequests, owner.TransferMode, owner.Verbose, owner.IsClosed, Defaults.afr, ((ProtocolBase)owner).r());
                         openTask = owner.SendRequestAsync(request, 102, 0, "Open remote file").GetAwaiter();
                         if (!openTask.IsCompleted)
                         {

@@ -133,7 +133,7 @@ namespace SshClient {
 								}
 
 								SftpPacket openRequest = SftpPacketFactory.x((byte) 17);
-								openRequest.E(remotePath, ((Defaults) this).r());
+								openRequest.E(remotePath, ((ProtocolBase) this).r());
 								// The extra field is added only when PendingRequests (compared
 								// here like a protocol version) is 4 or higher.
 								if (PendingRequests >= 4) openRequest.rp(65535);
@@ -144,7 +144,7 @@ namespace SshClient {
 								current.Queue.L(ChunkCounter);
 								current.Queue.k(2);
 							} else if (current.Queue.V() == 3 && !current.Queue.d()) {
-								SftpPacket packet = SftpPacketFactory.N(LastReply, current.GetName(), ConnectionState2, Position, PendingRequests, TransferMode, Verbose, IsClosed, Defaults.afr, ((Defaults) this).r());
+								SftpPacket packet = SftpPacketFactory.N(LastReply, current.GetName(), ConnectionState2, Position, PendingRequests, TransferMode, Verbose, IsClosed, Defaults.afr, ((ProtocolBase) this).r());
 
 								await ProcessPacketAsync2(packet);
 
@@ -396,7 +396,7 @@ namespace SshClient {
 			if (PendingRequests < 3) throw new SshException(1103, "Not supported for SFTP version " + PendingRequests);
 
 			SftpPacket request = SftpPacketFactory.x((byte) 19);
-			request.E(path, ((Defaults) this).r());
+			request.E(path, ((ProtocolBase) this).r());
 
 			SftpPacket response = await SendRequestAsync(request, 104, 5, "Read link.");
 
@@ -408,7 +408,7 @@ namespace SshClient {
 
 			response.pS();
 
-			path = response.rK(((Defaults) this).r());
+			path = response.rK(((ProtocolBase) this).r());
 
 			return path;
 		}

@@ -159,7 +159,7 @@ internal sealed partial class TransferSession : SshClientSession, ISftpSession {
     // Brings the transfer buffer back to the 32768 default, which also reallocates the receive
     // buffer.
     this.SetAuthenticationMode(32768);
-    ((Defaults)this).i("UTF-8");
+    ((ProtocolBase)this).i("UTF-8");
   }
 
   /// <summary>

@@ -1077,7 +1077,7 @@ namespace nsoftware.RaldaRix{
         try {
           // Read through IAuthSettings while the setter calls the engine directly. Both must reach
           // the same engine state.
-          SshClient.CertificateHandle val = ((SshClient.IAuthSettings) (obj)).GetSshAcceptServerHostKey();
+          SshClient.CertificateData val = ((SshClient.IAuthSettings) (obj)).GetSshAcceptServerHostKey();
           return (val == null ? null : new Certificate(val));
         }catch (SshClient.EngineException ue) {
           throw new RaldaRixScpException(ue);
@@ -1132,7 +1132,7 @@ namespace nsoftware.RaldaRix{
     public Certificate SSHCert {
       get {
         try {
-          SshClient.CertificateHandle val = obj.GetSshCert();
+          SshClient.CertificateData val = obj.GetSshCert();
           return (val == null ? null : new Certificate(val));
         }catch (SshClient.EngineException ue) {
           throw new RaldaRixScpException(ue);

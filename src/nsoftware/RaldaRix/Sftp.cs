@@ -982,7 +982,7 @@ namespace nsoftware.RaldaRix {
 			{
 				// The getter reads through the IAuthSettings interface while the setter calls the
 				// engine directly. Both must reach the same stored key.
-				try { CertificateHandle ret = ((SshClient.IAuthSettings)obj).GetAcceptServerHostKey(); return ret != null ? new Certificate(ret) : null; }
+				try { CertificateData ret = ((SshClient.IAuthSettings)obj).GetAcceptServerHostKey(); return ret != null ? new Certificate(ret) : null; }
 				catch (EngineException e) { throw new RaldaRixSftpException(e); }
 			}
 			set
@@ -1027,7 +1027,7 @@ namespace nsoftware.RaldaRix {
 		{
 			get
 			{
-				try { CertificateHandle ret = obj.GetSSHCert(); return ret != null ? new Certificate(ret) : null; }
+				try { CertificateData ret = obj.GetSSHCert(); return ret != null ? new Certificate(ret) : null; }
 				catch (EngineException e) { throw new RaldaRixSftpException(e); }
 			}
 			set

@@ -803,7 +803,7 @@ namespace nsoftware.RaldaRix {
 		public Certificate SSHAcceptServerHostKey {
 			get {
 				try {
-					CertificateHandle val = obj.H();
+					CertificateData val = obj.H();
 					return val != null ? new Certificate(val) : null;
 				}
 				catch (EngineException e) {
@@ -878,7 +878,7 @@ namespace nsoftware.RaldaRix {
 		public Certificate SSHCert {
 			get {
 				try {
-					CertificateHandle val = obj.cI();
+					CertificateData val = obj.cI();
 					return val != null ? new Certificate(val) : null;
 				}
 				catch (EngineException e) {

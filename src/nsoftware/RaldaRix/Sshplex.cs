@@ -1309,7 +1309,7 @@ namespace nsoftware.RaldaRix {
 		public Certificate SSHAcceptServerHostKey {
 			get {
 				try {
-					SshClient.CertificateHandle __v = obj.H();
+					SshClient.CertificateData __v = obj.H();
 					return (__v != null) ? new Certificate(__v) : null;
 				}
 				catch(SshClient.EngineException __ex) {
@@ -1367,7 +1367,7 @@ namespace nsoftware.RaldaRix {
 		public Certificate SSHCert {
 			get {
 				try {
-					SshClient.CertificateHandle __v = obj.cI();
+					SshClient.CertificateData __v = obj.cI();
 					return (__v != null) ? new Certificate(__v) : null;
 				}
 				catch(SshClient.EngineException __ex) {

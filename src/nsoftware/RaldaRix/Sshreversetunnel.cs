@@ -894,7 +894,7 @@ namespace nsoftware.RaldaRix{
         public Certificate SSHAcceptServerHostKey {
             get {
                 try {
-                    CertificateHandle val = obj.H();
+                    CertificateData val = obj.H();
                     // Same null mapping as Firewall, which ShouldSerializeSSHAcceptServerHostKey
                     // depends on.
                     return (val == null) ? null : new Certificate(val);
@@ -938,7 +938,7 @@ namespace nsoftware.RaldaRix{
         public Certificate SSHCert {
             get {
                 try {
-                    CertificateHandle val = obj.cI();
+                    CertificateData val = obj.cI();
                     // A null handle means no certificate is set.
                     return (val == null) ? null : new Certificate(val);
                 }

@@ -936,7 +936,7 @@ namespace nsoftware.RaldaRix {
 		public Certificate SSHAcceptServerHostKey { 
 			get {
 				try {
-					CertificateHandle ret = obj.H();
+					CertificateData ret = obj.H();
 					return ret == null ? null : new Certificate(ret);
 				}
 				catch(EngineException e) {
@@ -993,7 +993,7 @@ namespace nsoftware.RaldaRix {
 		public Certificate SSHCert { 
 			get {
 				try {
-					CertificateHandle ret = obj.cI();
+					CertificateData ret = obj.cI();
 					return ret == null ? null : new Certificate(ret);
 				}
 				catch(EngineException e) {

@@ -961,7 +961,7 @@ public class Sshtunnel : System.ComponentModel.Component, IComponentEngine {
   public Certificate SSHAcceptServerHostKey {
     get {
       try {
-        CertificateHandle val = this.obj.J();
+        CertificateData val = this.obj.J();
         return (val != null) ? new Certificate(val) : null;
       }catch(EngineException e){
         throw new RaldaRixSshtunnelException(e);
@@ -1018,7 +1018,7 @@ public class Sshtunnel : System.ComponentModel.Component, IComponentEngine {
   public Certificate SSHCert {
     get {
       try {
-        CertificateHandle val = this.obj.x();
+        CertificateData val = this.obj.x();
         return (val != null) ? new Certificate(val) : null;
       }catch(EngineException e){
         throw new RaldaRixSshtunnelException(e);

@@ -1,0 +1,5 @@
+namespace SshClient {
+// The FIPS crypto provider (see CryptoProviders).
+internal sealed class FipsProvider {
+}
+}

@@ -1,0 +1,6 @@
+namespace SshClient {
+// How NativeKexHash inserts the shared secret.
+internal enum KexHashMode {
+  Default
+}
+}

@@ -1,0 +1,7 @@
+namespace nsoftware.RaldaRix {
+	public enum SshclientSSHAuthModes {
+		amPassword = 2,
+		amPublicKey = 3,
+		amKeyboardInteractive = 4
+	}
+}

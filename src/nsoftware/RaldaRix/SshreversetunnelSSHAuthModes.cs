@@ -1,0 +1,7 @@
+namespace nsoftware.RaldaRix {
+	public enum SshreversetunnelSSHAuthModes {
+		amPassword = 2,
+		amPublicKey = 3,
+		amKeyboardInteractive = 4
+	}
+}
