@@ -60,6 +60,11 @@ internal static class BufferPool {
     return Task.FromResult(true);
   }
 
+  // Waits on obj until pulsed or ms pass.
+  public static void i(object obj, int ms) {
+    K(obj, ms);
+  }
+
   // The current thread.
   public static Thread h() {
     return Thread.CurrentThread;

@@ -170,7 +170,7 @@ public void T(byte[] data) {
 	P(data);
 }
 public void q(string text) {
-	P(BufferUtils.Pj(text, ((IEngineBase)this).H()));
+	P(ArrayHelper.Pj(text, ((IEngineBase)this).H()));
 }
 public Hashtable ss() {
 	return pendingOperations;
@@ -217,9 +217,9 @@ public override void Xz() {
 protected internal override string XO(jSN setting) {
 	if (setting.E("ShellPrompt")) {
 		if (setting.c()) {
-			return BufferUtils.Oh(shellChannel.d());
+			return ArrayHelper.Oh(shellChannel.d());
 		}
-		shellChannel.sh(BufferUtils.OS(setting.m()));
+		shellChannel.sh(ArrayHelper.OS(setting.m()));
 	}
 	else if (setting.E("ShellPromptExpression")) {
 		if (setting.c()) {
@@ -241,27 +241,27 @@ protected internal override string XO(jSN setting) {
 	}
 	else if (setting.E("ExtraUserPrompt")) {
 		if (setting.c()) {
-			return BufferUtils.Oh(shellChannel.a());
+			return ArrayHelper.Oh(shellChannel.a());
 		}
-		shellChannel.E(BufferUtils.OS(setting.m()));
+		shellChannel.E(ArrayHelper.OS(setting.m()));
 	}
 	else if (setting.E("ExtraUser")) {
 		if (setting.c()) {
-			return BufferUtils.Oh(shellChannel.c());
+			return ArrayHelper.Oh(shellChannel.c());
 		}
-		shellChannel.d(BufferUtils.OS(setting.m()));
+		shellChannel.d(ArrayHelper.OS(setting.m()));
 	}
 	else if (setting.E("ExtraPasswordPrompt")) {
 		if (setting.c()) {
-			return BufferUtils.Oh(shellChannel.i());
+			return ArrayHelper.Oh(shellChannel.i());
 		}
-		shellChannel.y(BufferUtils.OS(setting.m()));
+		shellChannel.y(ArrayHelper.OS(setting.m()));
 	}
 	else if (setting.E("ExtraPassword")) {
 		if (setting.c()) {
-			return BufferUtils.Oh(shellChannel.H());
+			return ArrayHelper.Oh(shellChannel.H());
 		}
-		shellChannel.k(BufferUtils.OS(setting.m()));
+		shellChannel.k(ArrayHelper.OS(setting.m()));
 	}
 	else if (setting.E("UpdateTerminalSize") && setting.c()) {
 		// The terminal size is sent only when a terminal is in use. The shell channel is opened
@@ -309,10 +309,10 @@ protected internal override string XO(jSN setting) {
 		}
 		// Text input is the same comma list. Parsing stops at a zero opcode, and a zero terminator
 		// is always appended. Malformed numbers raise the exceptions of byte.Parse or int.Parse.
-		string[] pairs = BufferUtils.m(setting.m(), ",", true);
+		string[] pairs = ArrayHelper.m(setting.m(), ",", true);
 		SftpPacket encoded = new SftpPacket();
 			for (int i = 0; i < pairs.Length; i++) {
-			string[] pair = BufferUtils.m(pairs[i], "=", true);
+			string[] pair = ArrayHelper.m(pairs[i], "=", true);
 			byte mode = byte.Parse(pair[0]);
 			if (mode == ((byte) 0)) {
 				break;
@@ -325,9 +325,9 @@ protected internal override string XO(jSN setting) {
 	}
 	else if (setting.E("EncodedTerminalModes")) {
 		if (setting.c()) {
-			return BufferUtils.Oh(shellChannel.J());
+			return ArrayHelper.Oh(shellChannel.J());
 		}
-		shellChannel.a(BufferUtils.OS(setting.m()));
+		shellChannel.a(ArrayHelper.OS(setting.m()));
 	}
 	else if (setting.E("TerminalWidth")) {
 		if (setting.c()) {
@@ -478,9 +478,9 @@ protected internal override string XO(jSN setting) {
 	}
 	else if (setting.E("IgnoreEntries")) {
 		if (setting.c()) {
-			return BufferUtils.Py(ignoredEntries, ",");
+			return ArrayHelper.Py(ignoredEntries, ",");
 		}
-		ignoredEntries = BufferUtils.d(setting.m(), ",", true, false);
+		ignoredEntries = ArrayHelper.d(setting.m(), ",", true, false);
 	}
 	else if (setting.E("NegotiatedProtocolVersion") && setting.c()) {
 		return sftpChannel.jn().ToString();
@@ -623,17 +623,17 @@ public void sx() {
 	if (channelType == 2) {
 		// SCP validation reports problems through the Error event and returns without throwing.
 		// SFTP validation throws instead.
-		if (scpChannel.GetSourceFile() == null && BufferUtils.OV(scpChannel.GetLocalPath())) {
+		if (scpChannel.GetSourceFile() == null && ArrayHelper.OV(scpChannel.GetLocalPath())) {
 			MA(1101, "You must set LocalFile or DownloadStream before attempting to download.");
 		}
-		else if (BufferUtils.OV(scpChannel.GetFileName()) && BufferUtils.OV(scpChannel.GetRemoteDirectory())) {
+		else if (ArrayHelper.OV(scpChannel.GetFileName()) && ArrayHelper.OV(scpChannel.GetRemoteDirectory())) {
 			MA(1101, "You must set RemoteFile or RemotePath before attempting a download or upload.");
 		}
 		else RunOperation(5, null);
 	}
 	else if (channelType == 3) {
 		// SFTP transfers only require RemoteFile to be set.
-		if (BufferUtils.OV(sftpChannel.P())) {
+		if (ArrayHelper.OV(sftpChannel.P())) {
 			string message = "You must set RemoteFile before attempting a download or upload.";
 			throw new EngineException(1107, message);
 		}
@@ -643,18 +643,18 @@ public void sx() {
 public string sB() {
 	RequireChannelType(2, 3);
 	if (channelType == 2) {
-		if (scpChannel.GetSourceFile() == null && BufferUtils.OV(scpChannel.GetLocalPath())) {
+		if (scpChannel.GetSourceFile() == null && ArrayHelper.OV(scpChannel.GetLocalPath())) {
 			MA(1101, "You must set LocalFile or DownloadStream before attempting to download.");
 			return "";
 		}
-		else if (BufferUtils.OV(scpChannel.GetFileName()) && BufferUtils.OV(scpChannel.GetRemoteDirectory())) {
+		else if (ArrayHelper.OV(scpChannel.GetFileName()) && ArrayHelper.OV(scpChannel.GetRemoteDirectory())) {
 			MA(1101, "You must set RemoteFile or RemotePath before attempting a download or upload.");
 			return "";
 		}
 		else return RunOperation(6, null);
 	}
 	else if (channelType == 3) {
-		if (BufferUtils.OV(sftpChannel.P())) {
+		if (ArrayHelper.OV(sftpChannel.P())) {
 			string message = "You must set RemoteFile before attempting a download or upload.";
 			throw new EngineException(1107, message);
 		}
@@ -732,16 +732,16 @@ public string sd() {
 public void sf() {
 	RequireChannelType(2, 3);
 	if (channelType == 2) {
-		if (BufferUtils.OV(scpChannel.GetFileName()) && BufferUtils.OV(scpChannel.GetRemoteDirectory())) {
+		if (ArrayHelper.OV(scpChannel.GetFileName()) && ArrayHelper.OV(scpChannel.GetRemoteDirectory())) {
 			MA(1101, "You must set RemoteFile or RemotePath before attempting a download or upload.");
 		}
-		else if (scpChannel.GetInputStream() == null && BufferUtils.OV(scpChannel.GetLocalPath())) {
+		else if (scpChannel.GetInputStream() == null && ArrayHelper.OV(scpChannel.GetLocalPath())) {
 			MA(1101, "You must set LocalFile or DownloadStream before attempting to download.");
 		}
 		else RunOperation(7, null);
 	}
 	else if (channelType == 3) {
-		if (BufferUtils.OV(sftpChannel.P())) {
+		if (ArrayHelper.OV(sftpChannel.P())) {
 			string message = "You must set RemoteFile before attempting a download or upload.";
 			throw new EngineException(1107, message);
 		}
@@ -751,18 +751,18 @@ public void sf() {
 public string sI() {
 	RequireChannelType(2, 3);
 	if (channelType == 2) {
-		if (BufferUtils.OV(scpChannel.GetFileName()) && BufferUtils.OV(scpChannel.GetRemoteDirectory())) {
+		if (ArrayHelper.OV(scpChannel.GetFileName()) && ArrayHelper.OV(scpChannel.GetRemoteDirectory())) {
 			MA(1101, "You must set RemoteFile or RemotePath before attempting a download or upload.");
 			return "";
 		}
-		else if (scpChannel.GetInputStream() == null && BufferUtils.OV(scpChannel.GetLocalPath())) {
+		else if (scpChannel.GetInputStream() == null && ArrayHelper.OV(scpChannel.GetLocalPath())) {
 			MA(1101, "You must set LocalFile or DownloadStream before attempting to download.");
 			return "";
 		}
 		else return RunOperation(8, null);
 	}
 	else if (channelType == 3) {
-		if (BufferUtils.OV(sftpChannel.P())) {
+		if (ArrayHelper.OV(sftpChannel.P())) {
 			string message = "You must set RemoteFile before attempting a download or upload.";
 			throw new EngineException(1107, message);
 		}
@@ -781,7 +781,7 @@ public void cL(StreamHandle stream) {
 public void cx(string command) {
 	RequireChannelType(0, 1);
 	// An empty command is ignored without error, but only after the channel-type check.
-	if (BufferUtils.OV(command)) return;
+	if (ArrayHelper.OV(command)) return;
 	if (channelType == 0) {
 			RunOperation(1, command);
 	}
@@ -791,7 +791,7 @@ public void cx(string command) {
 }
 public string cy(string command) {
 	RequireChannelType(0, 1);
-	if (BufferUtils.OV(command)) return "";
+	if (ArrayHelper.OV(command)) return "";
 	else if (channelType == 0) {
 		return RunOperation(2, command);
 	}
@@ -972,9 +972,9 @@ private string RunOperation(int operation, object argument) {
 	}
 	// Only operations that produced a non-empty id on a channel are tracked. Synchronous calls
 	// leave operationId empty, so they never enter pendingOperations.
-	if (channel != null && !BufferUtils.OV(operationId)) {
+	if (channel != null && !ArrayHelper.OV(operationId)) {
 		QueuedItem item = new QueuedItem(operationId, channel);
-		ThreadWaiter.W(pendingOperations, operationId, item);
+		BufferPool.W(pendingOperations, operationId, item);
 	}
 	}
  
@@ -985,7 +985,7 @@ private string RunOperation(int operation, object argument) {
 /// canceled by id on it. Other kinds have their own channel, which is failed with code 1040.
 /// </summary>
 public void cg(string operationId) {
-	QueuedItem item = (QueuedItem) ThreadWaiter.r(pendingOperations, operationId);
+	QueuedItem item = (QueuedItem) BufferPool.r(pendingOperations, operationId);
 	if (item != null) {
 		if (item.session is jwA) {
 			sftpChannel.gL(operationId);
@@ -1039,10 +1039,10 @@ protected internal override void Yz() {
 	base.Yz();
 	// After the base reset, the four template channels are put back into the channel table under
 	// their own ids. Otherwise later lookups would not find them.
-	ThreadWaiter.W(jmx, ((ChannelCommand)shellChannel).r(), shellChannel);
-	ThreadWaiter.W(jmx, ((ChannelCommand)execChannel).r(), execChannel);
-	ThreadWaiter.W(jmx, ((ChannelCommand)scpChannel).r(), scpChannel);
-	ThreadWaiter.W(jmx, ((ChannelCommand)sftpChannel).r(), sftpChannel);
+	BufferPool.W(jmx, ((ChannelCommand)shellChannel).r(), shellChannel);
+	BufferPool.W(jmx, ((ChannelCommand)execChannel).r(), execChannel);
+	BufferPool.W(jmx, ((ChannelCommand)scpChannel).r(), scpChannel);
+	BufferPool.W(jmx, ((ChannelCommand)sftpChannel).r(), sftpChannel);
 }
 /// <summary>
 /// Closing is done once per channel type. The flag is checked and set under the lock, and waiters
@@ -1054,7 +1054,7 @@ public override void XQ() {
 			if (scpClosed)
 				return;
 			scpClosed = true;
-			ThreadWaiter.W(ikg);
+			BufferPool.W(ikg);
 		}
 		jj();
 	}
@@ -1065,7 +1065,7 @@ public override void XQ() {
 			if (sftpClosed)
 				return;
 			sftpClosed = true;
-			ThreadWaiter.W(ikg);
+			BufferPool.W(ikg);
 		}
 		base.Xs();
 	}
@@ -1087,11 +1087,11 @@ public override void Xv() {
 	}
 	Hashtable channels = cG();
 	ByteQueue finished = new ByteQueue();
-	IEnumerator keys = ThreadWaiter.d(jmx);
+	IEnumerator keys = BufferPool.d(jmx);
 
 	while (keys.MoveNext()) {
 		string key = (string)keys.Current;
-		SessionBase2 channel = (SessionBase2) ThreadWaiter.r(channels, key);
+		SessionBase2 channel = (SessionBase2) BufferPool.r(channels, key);
 		if (error != null)
 			channel.S(error.i(), error.c());
 		if (channel is jGZ) {
@@ -1131,21 +1131,21 @@ public override void Xv() {
 /// loop does not end.
 /// </summary>
 public override void XQ(bool immediate) {
-	if (ThreadWaiter.x(pendingOperations) > 0) {
-		IEnumerator keys = ThreadWaiter.d(pendingOperations);
+	if (BufferPool.x(pendingOperations) > 0) {
+		IEnumerator keys = BufferPool.d(pendingOperations);
 		while (keys.MoveNext()) {
 			string operationId = (string)keys.Current;
 			cg(operationId);
 		}
 
-		while (ThreadWaiter.x(pendingOperations) > 0)
+		while (BufferPool.x(pendingOperations) > 0)
 			Xv();
 	}
 	base.XQ(immediate);
 }
 protected internal override void pe(ChannelCommand channel) {
 	if (channel is ScpSession)
- ThreadWaiter.W(cG(), channel.r(), channel);
+ BufferPool.W(cG(), channel.r(), channel);
 	((SessionBase2)channel).pp();
 }
 protected internal override void Il(ChannelCommand channel, SftpPacket data) {
@@ -1163,7 +1163,7 @@ protected internal override void MI(ChannelCommand channel, string request, Sftp
 /// </summary>
 private SessionBase2 OpenChannel(int kind) {
 	int channelId = jmy;
-	while (ThreadWaiter.r(jmx, channelId.ToString()) != null) {
+	while (BufferPool.r(jmx, channelId.ToString()) != null) {
 		channelId = (channelId + 1) % cE();
 		if (channelId == jmy) {
 			throw new EngineException(1020, "No channels available.");
@@ -1182,7 +1182,7 @@ private SessionBase2 OpenChannel(int kind) {
 	// The channel is registered in jmx under its number as a string, which is the same key the
 	// free-number search looks up.
 	channel.L(channelId, cs(), cl());
-	ThreadWaiter.W(jmx, channelId.ToString(), channel);
+	BufferPool.W(jmx, channelId.ToString(), channel);
 	return channel;
 }
 public override void Ms(int statusCode, string description) {

@@ -6,6 +6,14 @@ namespace SshClient
 	internal partial class HttpProxyConnection : IConnectionFlush, IConnectionHandler
 	{
 		/// <summary>
+		/// Releases the engine: a connection still open is closed.
+		/// </summary>
+		public virtual void Dispose()
+		{
+			if (IsConnected()) Disconnect(true);
+		}
+
+		/// <summary>
 		/// Secure connects refuse to start while connectionState is 1 or 2; non-secure connects
 		/// skip those checks and the handshake reset.
 		/// </summary>

@@ -11,8 +11,10 @@ namespace SshClient
   /// the timeout, the DoEvents tick and the Config, Error and Timeout virtuals that each layer
   /// overrides. The static defaults live in Defaults.
   /// </summary>
-  internal abstract class ProtocolBase
+  internal abstract class ProtocolBase : IEngineBase, ITimeoutSettings
   {
+    private string productName = "";
+    private string buildNumber = "";
     private string charset = "UTF-8";
     // The component's sync object; waits and pulses (BufferPool.K/d) go through it.
     protected internal object age;
@@ -133,6 +135,19 @@ namespace SshClient
     public virtual async Task ReenterAsync()
     {
     }
+
+    void IEngineBase.r(string value) { productName = value; }
+    void IEngineBase.d(string value) { buildNumber = value; }
+    string IEngineBase.H() { return r(); }
+    object IEngineBase.i() { return age; }
+    void IEngineBase.V(EngineException error) { afz = error as SshException ?? new SshException(error, error.i(), error.c()); }
+    void IEngineBase.SetProductName(string value) { productName = value; }
+    void IEngineBase.SetBuildNumber(string value) { buildNumber = value; }
+    string IEngineBase.GetCharset() { return r(); }
+    object IEngineBase.GetSyncRoot() { return age; }
+    void IEngineBase.ReportError(EngineException error) { ((IEngineBase)this).V(error); }
+    int ITimeoutSettings.L() { return GetTimeout(); }
+    int ITimeoutSettings.GetTimeout() { return GetTimeout(); }
 
     /// <summary>Config: a setting no layer knows reads as empty and is not stored.</summary>
     protected internal virtual async Task<string> HandleRequestAsync(AuthRequest request)

@@ -317,7 +317,7 @@ namespace SshClient
 							}
 							// A non-empty line is parsed in step 2. An empty one while the channel
 							// is closing is drained for any last warning.
-							if (!BufferUtils.OV(controlLine))
+							if (!ArrayHelper.OV(controlLine))
 							{
 								if (cs())
 								{
@@ -349,7 +349,7 @@ namespace SshClient
 							// are kept, and a number that fails to parse is skipped.
 							if (controlLine.StartsWith("T", StringComparison.Ordinal))
 							{
-								TokenReader tokens = new TokenReader(BufferUtils.Pl(controlLine, 1), " ", false);
+								TokenReader tokens = new TokenReader(ArrayHelper.Pl(controlLine, 1), " ", false);
 								accessTime = 0;
 								modificationTime = 0;
 								while (tokens.r())
@@ -395,11 +395,11 @@ namespace SshClient
 								// gives mode "0644", size 120 and name "a.txt".
 								string line = controlLine.Trim();
 								int space = line.IndexOf(' ');
-								string mode = BufferUtils.Rx(line, 1, space);
-								line = BufferUtils.Pl(line, space + 1);
+								string mode = ArrayHelper.Rx(line, 1, space);
+								line = ArrayHelper.Pl(line, space + 1);
 								space = line.IndexOf(' ');
-								long size = BufferUtils.PB(BufferUtils.Rx(line, 0, space), 10);
-								string entryName = BufferUtils.Pl(line, space + 1);
+								long size = ArrayHelper.PB(ArrayHelper.Rx(line, 0, space), 10);
+								string entryName = ArrayHelper.Pl(line, space + 1);
 								// Names holding a separator, ".", or ".." are refused, so a server
 								// cannot place files outside localPath.
 								if ((controlLine.StartsWith("D", StringComparison.Ordinal) || controlLine.StartsWith("C", StringComparison.Ordinal)) && !IsPlainEntryName(entryName))
@@ -445,7 +445,7 @@ namespace SshClient
 								}
 								else
 								{
-									throw new EngineException(1103, "SCP protocol error. " + BufferUtils.Pl(controlLine, 1));
+									throw new EngineException(1103, "SCP protocol error. " + ArrayHelper.Pl(controlLine, 1));
 								}
 							}
 						}
@@ -718,12 +718,12 @@ namespace SshClient
 									string[] modes = new string[] { directoryMode };
 									base.i.Q(base.y, 0, current.W, "", current.c, modes);
 									line = "D" + modes[0] + " 0 " + QuotePath(current.u) + ProtocolConstants.p;
-									vS(BufferUtils.OE(line));
+									vS(ArrayHelper.OE(line));
 								}
 								else
 								{
 									line = "E" + ProtocolConstants.p;
-									vS(BufferUtils.OE(line));
+									vS(ArrayHelper.OE(line));
 									base.i.MC(base.y, 0, current.W, "", current.c);
 								}
 								base.p = 5;
@@ -736,9 +736,9 @@ namespace SshClient
 								if (preserveTimes)
 								{
 									string timeLine = "T" + accessTime.ToString() + " 0 " + modificationTime.ToString() + " 0\n";
-									vS(BufferUtils.OE(timeLine));
+									vS(ArrayHelper.OE(timeLine));
 									string timeReply = ReadResponse(false);
-									if (!BufferUtils.OV(timeReply))
+									if (!ArrayHelper.OV(timeReply))
 									{
 										throw new EngineException(1103, "SCP protocol error. " + timeReply + ".");
 									}
@@ -746,9 +746,9 @@ namespace SshClient
 								// C header: mode, byte length, name. The server must answer with a
 								// zero byte before any data is sent.
 								string header = "C" + modes[0] + " " + current.i.ToString() + " " + QuotePath(current.c) + ProtocolConstants.p;
-								vS(BufferUtils.OE(header));
+								vS(ArrayHelper.OE(header));
 								string reply = ReadResponse(false);
-								if (!BufferUtils.OV(reply))
+								if (!ArrayHelper.OV(reply))
 								{
 									throw new EngineException(1103, "SCP protocol error. " + reply + ".");
 								}
@@ -799,7 +799,7 @@ namespace SshClient
 									{
 										ContinueTransfer();
 									}
-									byte[] sent = BufferUtils.q(chunk, 0, count);
+									byte[] sent = ArrayHelper.q(chunk, 0, count);
 									// -1 is reported when the size is 0, to avoid dividing by
 									// zero.
 									int percent = (fileSize != 0) ? (int) ((double) bytesTransferred / (double) fileSize * 100) : -1;
@@ -1018,7 +1018,7 @@ namespace SshClient
 							end = receiveBuffer.o(ProtocolConstants.q);
 							if (end > 0)
 							{
-								string text = BufferUtils.OF(receiveBuffer.g(1, end));
+								string text = ArrayHelper.OF(receiveBuffer.g(1, end));
 								int code = (receiveBuffer.S(0) == 1) ? 1104 : 1103;
 								receiveBuffer.c(0, end + 1);
 								throw new EngineException(code, text);
@@ -1029,7 +1029,7 @@ namespace SshClient
 							end = receiveBuffer.o(ProtocolConstants.q);
 							if (end > 0)
 							{
-								line = BufferUtils.OF(receiveBuffer.g(0, end));
+								line = ArrayHelper.OF(receiveBuffer.g(0, end));
 								receiveBuffer.c(0, end + 1);
 								break;
 							}
@@ -1065,7 +1065,7 @@ namespace SshClient
 					end = receiveBuffer.o(ProtocolConstants.q);
 					if (end > 0)
 					{
-						string text = BufferUtils.OF(receiveBuffer.g(1, end));
+						string text = ArrayHelper.OF(receiveBuffer.g(1, end));
 						int code = (receiveBuffer.S(0) == 1) ? 1104 : 1103;
 						receiveBuffer.c(0, end + 1);
 						throw new EngineException(code, text);
@@ -1142,7 +1142,7 @@ namespace SshClient
 							outputFile.MQ(bytes, 0, count);
 						}
 					}
-					bytes = BufferUtils.q(bytes, 0, count);
+					bytes = ArrayHelper.q(bytes, 0, count);
 					int percent = (fileSize != 0) ? (int) ((double) bytesTransferred / (double) fileSize * 100) : -1;
 					base.i.T(base.y, 1, currentLocalFile, currentRemoteFile, currentRemotePath, bytesTransferred, percent, bytes);
 					if (!(bytesTransferred < fileSize))
@@ -1185,7 +1185,7 @@ namespace SshClient
 
 		private static string AppendSeparator(string path, char separator)
 		{
-			if (BufferUtils.OV(path))
+			if (ArrayHelper.OV(path))
 			{
 				return "";
 			}
@@ -1205,7 +1205,7 @@ namespace SshClient
 		/// </summary>
 		private static string QuotePath(string path)
 		{
-			if (BufferUtils.OV(path))
+			if (ArrayHelper.OV(path))
 			{
 				return path;
 			}
@@ -1260,7 +1260,7 @@ namespace SshClient
 			int index = LastSeparatorIndex(path);
 			if (index == 0)
 			{
-				return BufferUtils.Rx(path, 0, 1);
+				return ArrayHelper.Rx(path, 0, 1);
 			}
 			else if (index == -1)
 			{
@@ -1268,11 +1268,11 @@ namespace SshClient
 			}
 			else if (index > 1 && path[index - 1] == ':')
 			{
-				return BufferUtils.Rx(path, 0, index + 1);
+				return ArrayHelper.Rx(path, 0, index + 1);
 			}
 			else
 			{
-				return BufferUtils.Rx(path, 0, index);
+				return ArrayHelper.Rx(path, 0, index);
 			}
 		}
 
@@ -1285,7 +1285,7 @@ namespace SshClient
 			}
 			else
 			{
-				return BufferUtils.Pl(path, index + 1);
+				return ArrayHelper.Pl(path, index + 1);
 			}
 		}
 	}

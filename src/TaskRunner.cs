@@ -9,5 +9,9 @@ internal static class TaskRunner {
   public static void W(Task task) {
     task.GetAwaiter().GetResult();
   }
+
+  public static T W<T>(Task<T> task) {
+    return task.GetAwaiter().GetResult();
+  }
 }
 }

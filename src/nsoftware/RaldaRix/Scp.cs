@@ -835,7 +835,7 @@ namespace nsoftware.RaldaRix{
         // loop relies on the wait call in the body to pick up the change.
         while(!finished)
         {
-          SshClient.ThreadWaiter.Wait(syncObj, 10);
+          SshClient.BufferPool.Wait(syncObj, 10);
         }
       }
     }

@@ -716,7 +716,7 @@ namespace nsoftware.RaldaRix {
 						finished = true;
 					}}, null);
 				while (!finished) {
-					ThreadWaiter.Wait(syncObj, 10);
+					BufferPool.Wait(syncObj, 10);
 				}
 			}
 		}

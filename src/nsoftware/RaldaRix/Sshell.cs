@@ -581,7 +581,7 @@ namespace nsoftware.RaldaRix {
 		        }, null);
 		        // This polls every 10 ms while holding syncObj. Other callers that lock syncObj
 		        // wait until the handler completes.
-		        while (!finished) { ThreadWaiter.i(syncObj, 10); }
+		        while (!finished) { BufferPool.i(syncObj, 10); }
 		    }
 		}
 
@@ -1150,7 +1150,7 @@ namespace nsoftware.RaldaRix {
 		/// </summary>
 		public void SetStdin(byte[] value, int offset, int length) {
 			try {
-				obj.q(BufferUtils.q(value, offset, length));
+				obj.q(ArrayHelper.q(value, offset, length));
 			}
 			catch (EngineException e) {
 				throw new RaldaRixSshellException(e);

@@ -922,7 +922,7 @@ namespace nsoftware.RaldaRix {
 				}), null);
 
 				while (!finished) {
-					ThreadWaiter.i(syncObj, 10);
+					BufferPool.i(syncObj, 10);
 				}
 			}
 		}
@@ -1619,7 +1619,7 @@ namespace nsoftware.RaldaRix {
 		/// <summary>This property includes a string of data to be sent to the remote host while connected.</summary>
 		public void SetStdin(byte[] value, int offset, int length) {
 			try {
-				obj.P((byte[]) SshClient.BufferUtils.q(value, offset, length));
+				obj.P((byte[]) SshClient.ArrayHelper.q(value, offset, length));
 			}
 			catch(SshClient.EngineException __ex) {
 				throw new RaldaRixSshplexException(__ex);

@@ -776,7 +776,7 @@ namespace nsoftware.RaldaRix{
                 // component.
                 while(!finished)
                 {
-                    ThreadWaiter.i(syncObj, 10);
+                    BufferPool.i(syncObj, 10);
                 }
             }
         }

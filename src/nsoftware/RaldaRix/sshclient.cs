@@ -792,7 +792,7 @@ namespace nsoftware.RaldaRix {
 				// The loop returns only after the posted delegate has run. A context that never
 				// drains its queue keeps this thread here indefinitely.
 				while (!finished) {
-					ThreadWaiter.i(syncObj, 10);
+					BufferPool.i(syncObj, 10);
 				}
 			}
 		}
@@ -1421,7 +1421,7 @@ namespace nsoftware.RaldaRix {
 		public void SendBytes(string channelId, byte[] data, int offset, int lenData) {
 			RTKCheck();
 			try {
-				obj.m(channelId, BufferUtils.q(data, offset, lenData));
+				obj.m(channelId, ArrayHelper.q(data, offset, lenData));
 			}
 			catch(EngineException e) {
 				throw new RaldaRixSshclientException(e);

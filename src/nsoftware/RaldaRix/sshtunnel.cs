@@ -589,7 +589,7 @@ public class Sshtunnel : System.ComponentModel.Component, IComponentEngine {
            //prevent subsequent callbacks from overlapping (out of order)
            while (!finished)
            {
-             SshClient.ThreadWaiter.i(syncObj, 10);
+             SshClient.BufferPool.i(syncObj, 10);
 
            }
       }
@@ -736,7 +736,7 @@ public class Sshtunnel : System.ComponentModel.Component, IComponentEngine {
   /// <param name="length">   The length of the segment. </param>
   public void SetDefaultEOL(byte[] value, int offset, int length) {
     try {
-      this.obj.r(BufferUtils.q(value, offset, length));
+      this.obj.r(ArrayHelper.q(value, offset, length));
     }catch(EngineException e){
       throw new RaldaRixSshtunnelException(e);
     }
