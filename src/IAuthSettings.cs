@@ -46,7 +46,7 @@ internal class IAuthSettings : SshClientSession, IAlgorithmSettings {
   public void x(string user) { SetUser(user); }
   public string b() { return GetPassword(); }
   public void y(string password) { SetPassword(password); }
-  public new int d() { return GetAuthenticationMode(); }
+  public int d() { return GetAuthenticationMode(); }
   public void g(int authMode) { SetAuthenticationMode(authMode); }
   public new CertificateData H() { return GetHostKey(); }
   public void d(CertificateData acceptServerHostKey) { SetHostKey(acceptServerHostKey); }

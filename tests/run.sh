@@ -42,6 +42,7 @@ KbdInteractiveAuthentication yes
 PubkeyAuthentication yes
 AllowTcpForwarding yes
 Subsystem sftp internal-sftp
+Ciphers +aes128-cbc,aes256-cbc
 CONF
 mkdir -p /run/sshd
 /usr/sbin/sshd -f "$work/sshd_config" -E "$work/sshd.log"

@@ -1,0 +1,53 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace RaldaRix.Tests {
+// The sshd that tests/run.sh starts, and a TCP echo server for the forwarding tests.
+static class TestServer {
+  public static string Host => Environment.GetEnvironmentVariable("RALDARIX_SSH_HOST") ?? "127.0.0.1";
+  public static int Port => int.Parse(Environment.GetEnvironmentVariable("RALDARIX_SSH_PORT") ?? "22");
+  public static string User => Environment.GetEnvironmentVariable("RALDARIX_SSH_USER") ?? "raldatest";
+  public static string Password => Environment.GetEnvironmentVariable("RALDARIX_SSH_PASSWORD") ?? "";
+  public static string KeyPath => Environment.GetEnvironmentVariable("RALDARIX_SSH_KEY") ?? "";
+}
+
+// Echoes every byte back on each connection, on 127.0.0.1 at a free port, until disposed.
+sealed class EchoServer : IDisposable {
+  private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+
+  public EchoServer() {
+    listener.Start();
+    new Thread(Accept) { IsBackground = true }.Start();
+  }
+
+  public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+
+  private void Accept() {
+    try {
+      while (true) {
+        Socket client = listener.AcceptSocket();
+        new Thread(() => Echo(client)) { IsBackground = true }.Start();
+      }
+    } catch (SocketException) {
+    } catch (ObjectDisposedException) {
+    }
+  }
+
+  private static void Echo(Socket client) {
+    byte[] buffer = new byte[8192];
+    try {
+      int count;
+      while ((count = client.Receive(buffer)) > 0) client.Send(buffer, 0, count, SocketFlags.None);
+    } catch (SocketException) {
+    } finally {
+      client.Close();
+    }
+  }
+
+  public void Dispose() {
+    listener.Stop();
+  }
+}
+}
