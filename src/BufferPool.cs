@@ -65,6 +65,8 @@ internal static class BufferPool {
     K(obj, ms);
   }
 
+  public static void Wait(object obj, int ms) { i(obj, ms); }
+
   // The current thread.
   public static Thread h() {
     return Thread.CurrentThread;

@@ -48,6 +48,14 @@ namespace SshClient
 
 		private int pendingLength;
 
+		/// <summary>
+		/// 1 while a walk sends the queue (the sender and the receive thread both start walks);
+		/// walkAgain asks for one more round, which the running walk makes before it ends.
+		/// </summary>
+		internal int walking;
+
+		internal bool walkAgain;
+
 		private int timeout;
 
 		private long deadline;
@@ -161,10 +169,13 @@ namespace SshClient
 			this.localWindow -= count;
 		}
 
-		/// <summary>Adds count bytes to the remote window (negative when data is sent).</summary>
+		/// <summary>
+		/// Adds count bytes to the remote window (negative when data is sent). The sender and the
+		/// receive thread (window adjusts) both change it, so the change is atomic.
+		/// </summary>
 		public void ro(int count)
 		{
-			this.remoteWindow += count;
+			System.Threading.Interlocked.Add(ref this.remoteWindow, count);
 		}
 
 		public bool LE()
@@ -261,14 +272,18 @@ namespace SshClient
 		/// <summary>Queues count bytes of data until the remote window opens.</summary>
 		public void c(byte[] data, int offset, int count)
 		{
-			if (this.pendingLength + count > this.pending.Length)
+			// The sender queues while a walk on the receive thread may drop sent bytes (U).
+			lock (this)
 			{
-				Array.Resize(ref this.pending, Math.Max(this.pending.Length * 2, this.pendingLength + count));
+				if (this.pendingLength + count > this.pending.Length)
+				{
+					Array.Resize(ref this.pending, Math.Max(this.pending.Length * 2, this.pendingLength + count));
+				}
+				Array.Copy(data, offset, this.pending, this.pendingLength, count);
+				this.pendingLength += count;
+				this.flags |= 1;
+				this.readyPending = true;
 			}
-			Array.Copy(data, offset, this.pending, this.pendingLength, count);
-			this.pendingLength += count;
-			this.flags |= 1;
-			this.readyPending = true;
 		}
 
 		/// <summary>True while queued data waits, so new data goes behind it.</summary>
@@ -292,8 +307,11 @@ namespace SshClient
 		/// <summary>Drops the first count queued bytes once they are sent.</summary>
 		public void U(int count)
 		{
-			Array.Copy(this.pending, count, this.pending, 0, this.pendingLength - count);
-			this.pendingLength -= count;
+			lock (this)
+			{
+				Array.Copy(this.pending, count, this.pending, 0, this.pendingLength - count);
+				this.pendingLength -= count;
+			}
 		}
 
 		/// <summary>The idle timeout in seconds (0: none).</summary>
@@ -311,6 +329,22 @@ namespace SshClient
 		public void o(long value)
 		{
 			this.deadline = value;
+		}
+
+		/// <summary>
+		/// Makes the channel ready to be opened again on session, with nothing sent or queued: a
+		/// channel object that outlives its SSH channel (the Sshplex template channels) is reused
+		/// this way.
+		/// </summary>
+		internal void Reopen(SshSession2 session)
+		{
+			this.session = session;
+			this.eofSent = false;
+			this.closeSent = false;
+			this.autoAdjust = true;
+			this.flags = 0;
+			this.readyPending = false;
+			this.pendingLength = 0;
 		}
 	}
 }

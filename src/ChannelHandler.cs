@@ -8,7 +8,10 @@ namespace SshClient
 		private Channel ldChannel_ = null;
 		private ChannelEventSink2 lobjShellSocket_ = null;
 
-		public ChannelHandler(object createParam, object controlParam, Channel channel, ChannelEventSink2 shellSocket) : base(createParam, controlParam)
+		/// <summary>
+		/// socket is the accepted connection of a local client; the channel may be attached later.
+		/// </summary>
+		public ChannelHandler(object createParam, System.Net.Sockets.Socket socket, object controlParam, Channel channel, ChannelEventSink2 shellSocket) : base(createParam, socket, controlParam)
 		{
 			// Binds the channel and sink before ApplyWindowSize, so the base class already sees
 			// them when the window is set to 0.
@@ -62,7 +65,43 @@ namespace SshClient
 			if (ldChannel_ == null || ldChannel_.Lq())
 				return;
 
-			await ldChannel_.rq(data);
+			await ldChannel_.WriteAsync(data, 0, data.Length);
+		}
+
+		/// <summary>
+		/// DataIn: the bytes from the client are buffered, reported to the sink and sent on the
+		/// channel once it is open, waiting for its remote window. The wait keeps the channel's
+		/// queue out of use: the receive thread drains that queue on window adjusts at the same time.
+		/// </summary>
+		public override async Task SendDataAsync(byte[] data, bool flag)
+		{
+			await base.SendDataAsync(data, flag);
+			if (lobjShellSocket_ != null)
+				lobjShellSocket_.FireDataIn(this, data, flag);
+			await SendBufferedAsync();
+		}
+
+		/// <summary>
+		/// ReadyToSend: the socket takes data again, so what waits for the client goes on.
+		/// </summary>
+		public override async Task ShutdownAsync2()
+		{
+			await base.ShutdownAsync2();
+			await FlushPendingAsync();
+		}
+
+		/// <summary>Disconnected and Error of this connection go to the sink.</summary>
+		public override async Task ForwardAsync(int code, string text)
+		{
+			await base.ForwardAsync(code, text);
+			if (lobjShellSocket_ != null)
+				await lobjShellSocket_.FireDisconnectedAsync(this, code, text);
+		}
+
+		public override void NotifyStatus(int code, string text)
+		{
+			if (lobjShellSocket_ != null)
+				lobjShellSocket_.FireError(this, code, text);
 		}
 
 		public override async Task SendErrorAsync(int signedRequests, string authorizationHeader)

@@ -27,7 +27,7 @@ namespace SshClient
 		private int running = 0;
 		private System.Threading.SemaphoreSlim flushLock = new System.Threading.SemaphoreSlim(1, 1);
 
-		public ChunkedUploader(object parent, object options) : base(parent, options)
+		public ChunkedUploader(object parent, System.Net.Sockets.Socket socket, object options) : base(parent, socket, options)
 		{
 		}
 

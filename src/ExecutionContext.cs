@@ -4,33 +4,35 @@ using System.Globalization;
 using nsoftware.RaldaRix;
 using SshClient;
 namespace SshClient {
-	internal sealed class ExecutionContext: IAuthSettings, jGj {
+	internal sealed class ExecutionContext: IAuthSettings {
 		private bool scpClosed = false;
 		private bool sftpClosed = false;
 		private int channelType = 0;
 		 private Hashtable pendingOperations = new Hashtable();
 		private int operationCounter = 0;
-		private jGA shellChannel = null;
-		private jGZ execChannel = null;
-		private ScpSession scpChannel = null;
-		private jwA sftpChannel = null;
+		private ShellChannel shellChannel = null;
+		private ExecChannel execChannel = null;
+		private ScpTransferSession scpChannel = null;
+		private SftpSession2 sftpChannel = null;
 		private bool checkResult = false;
-		private jGb fileAttributes = null;
+		private RemoteFileInfo fileAttributes = null;
 		private ByteQueue directoryEntries = new ByteQueue();
 		private string[] ignoredEntries = new string[0];
-		private jpi owner = null;
+		private IRaldaRixCore owner = null;
+		// Operations run under this lock, so the channel state, lazy connect and pending table change together.
+		private readonly object ikg = new object();
 /// <summary>
 /// All four template channels are opened up front, so a new context holds four channel numbers
 /// before any operation runs.
 /// </summary>
 public ExecutionContext(object component, object settings): base(component, settings) {
-	if (component is jpi) {
-	owner = (jpi)component;
+	if (component is IRaldaRixCore) {
+	owner = (IRaldaRixCore)component;
 	}
-	shellChannel = (jGA)OpenChannel(0);
-	execChannel = (jGZ)OpenChannel(1);
-	scpChannel = (ScpSession)OpenChannel(2);
-	sftpChannel = (jwA)OpenChannel(3);
+	shellChannel = (ShellChannel)OpenChannel(0);
+	execChannel = (ExecChannel)OpenChannel(1);
+	scpChannel = (ScpTransferSession)OpenChannel(2);
+	sftpChannel = (SftpSession2)OpenChannel(3);
 	}
 public void W(int type) {
 	channelType = type;
@@ -39,7 +41,7 @@ public void c(string mode) {
 	scpChannel.SetFileMode(mode);
 }
 public void n(long offset) {
-	sftpChannel.d(offset);
+	sftpChannel.SetStartByte(offset);
 }
 public bool U() {
 	return scpClosed;
@@ -56,13 +58,13 @@ public string pX() {
 	return GetHashCode().ToString() + "." + operationCounter.ToString();
 }
 public long c() {
-	return sftpChannel.y();
+	return sftpChannel.GetStartByte();
 }
 public string x() {
 	return scpChannel.GetFileMode();
 }
 public string a() {
-	return ((jGD)shellChannel).L();
+	return shellChannel.GetCommand();
 }
 public void d(string command) {
 	cx(command);
@@ -75,7 +77,7 @@ public void x(bool overwrite) {
 		scpChannel.SetOverwrite(overwrite);
 	}
 	if (channelType == 3) {
-		sftpChannel.n(overwrite);
+		sftpChannel.SetOverwrite(overwrite);
 	}
 }
 public void y(string localPath) {
@@ -83,7 +85,7 @@ public void y(string localPath) {
 		scpChannel.SetLocalPath(localPath);
 	}
 	if (channelType == 3) {
-		sftpChannel.b(localPath);
+		sftpChannel.SetLocalFile(localPath);
 	}
 }
 public void g(string remotePath) {
@@ -91,7 +93,7 @@ public void g(string remotePath) {
 }
 public void S(string remotePath) {
 	if (channelType == 2) {
-		scpChannel.SetRemoteDirectory(remotePath);
+		scpChannel.SetSourceDirectory(remotePath);
 	}
 	if (channelType == 3) {
 		RunOperation(9, remotePath);
@@ -102,10 +104,10 @@ public string E() {
 }
 public void V(string fileName) {
 	if (channelType == 2) {
-		scpChannel.SetFileName(fileName);
+		scpChannel.SetSourceFileName(fileName);
 	}
 	if (channelType == 3) {
-		sftpChannel.L(fileName);
+		sftpChannel.SetRemoteFile(fileName);
 	}
 }
 public bool d() {
@@ -113,7 +115,7 @@ public bool d() {
 		return scpChannel.IsOverwrite();
 	}
 	else if (channelType == 3) {
-		return sftpChannel.E();
+		return sftpChannel.IsOverwrite();
 	}
 	return false;
 }
@@ -122,60 +124,60 @@ public string y() {
 		return scpChannel.GetLocalPath();
 	}
 	else if (channelType == 3) {
-		return sftpChannel.x();
+		return sftpChannel.GetLocalFile();
 	}
 	return "";
 }
 public string k() {
 	if (channelType == 2) {
-		return scpChannel.GetRemoteDirectory();
+		return scpChannel.GetSourceDirectory();
 	}
 	else if (channelType == 3) {
 		// Reading the SFTP remote directory may open the SFTP channel when connected, so the
 		// server-resolved path can be returned.
-		if(uY() && !((SessionBase2)sftpChannel).x()) sftpChannel.wR(this);
-		return sftpChannel.m();
+		if(uY() && !sftpChannel.IsOpen()) Run(sftpChannel.ExecuteAsync(this));
+		return sftpChannel.GetRemotePath();
 	}
 	return "";
 }
 public string sh() {
 	if (channelType == 2) {
-		return scpChannel.GetFileName();
+		return scpChannel.GetSourceFileName();
 	}
 	else if (channelType == 3) {
-		return sftpChannel.P();
+		return sftpChannel.GetRemoteFile();
 	}
 	return "";
 }
 public void P(byte[] data) {
 	// In shell mode the shared shell channel is opened on first use. Any other type sends through
 	// the exec channel, and that channel is not opened here.
-	if (channelType == 0 && !((SessionBase2)shellChannel).x()) {
-		shellChannel.wR(this);
+	if (channelType == 0 && !shellChannel.IsOpen()) {
+		Run(shellChannel.ExecuteAsync(this));
 	}
-	jGD selected;
+	Tw selected;
 	if (channelType != 0) selected = execChannel; else selected = shellChannel;
-	jGD channel = selected;
+	Tw channel = selected;
 	// An open channel receives the bytes directly. Otherwise ww holds them for the channel to use
 	// once it is opened.
-	if (channel.x()) {
+	if (channel.IsOpen()) {
 		
-		channel.V(data, 0, data.Length);
+		Run(channel.g(data, 0, data.Length));
 	}
 	else {
-		channel.ww(data);
+		channel.SetStdin(data);
 	}
 }
 public void T(byte[] data) {
 	P(data);
 }
 public void q(string text) {
-	P(ArrayHelper.Pj(text, ((IEngineBase)this).H()));
+	P(StringEncoder.o(text, ((IEngineBase)this).H()));
 }
 public Hashtable ss() {
 	return pendingOperations;
 }
-public void k(jGb attributes) {
+public void k(RemoteFileInfo attributes) {
 	fileAttributes = attributes;
 }
 /// <summary>
@@ -185,7 +187,7 @@ public void st() {
 	RequireChannelType(3);
 	RunOperation(17, null);
 }
-public jGb sU() {
+public RemoteFileInfo sU() {
 	st();
 	return fileAttributes;
 }
@@ -204,115 +206,118 @@ public ByteQueue sl() {
 }
 public override void Xz() {
 	base.Xz();
-	shellChannel.pY();
-	execChannel.pY();
+	shellChannel.Reset();
+	execChannel.Reset();
 	scpChannel.Reset();
-	sftpChannel.pY();
+	sftpChannel.Reset();
 }
 /// <summary>
 /// Handles a named setting. When c() is true the value is read and returned; otherwise it is
 /// written and an empty string is returned. Action names such as Download and Upload run the
 /// operation. Unknown names go to the base class.
 /// </summary>
-protected internal override string XO(jSN setting) {
+public override string XO(string configurationString) {
+	return XO(new jSN(configurationString));
+}
+private string XO(jSN setting) {
 	if (setting.E("ShellPrompt")) {
 		if (setting.c()) {
-			return ArrayHelper.Oh(shellChannel.d());
+			return ArrayHelper.jC(shellChannel.GetFallbackPrompt());
 		}
-		shellChannel.sh(ArrayHelper.OS(setting.m()));
+		shellChannel.SetFallbackPrompt(ArrayHelper.jw(setting.m()));
 	}
 	else if (setting.E("ShellPromptExpression")) {
 		if (setting.c()) {
-			return shellChannel.L();
+			return shellChannel.GetFallbackPattern();
 		}
-		shellChannel.st(setting.m());
+		shellChannel.SetFallbackPattern(setting.m());
 	}
 	else if (setting.E("UseTerminal")) {
 		if (setting.c()) {
-			return shellChannel.n().ToString();
+			return shellChannel.GetPtyRequested().ToString();
 		}
-		shellChannel.U(setting.b());
+		shellChannel.SetPtyRequested(setting.b());
 	}
 	else if (setting.E("TerminalType")) {
 		if (setting.c()) {
-			return shellChannel.P();
+			return shellChannel.GetTerminalType();
 		}
-		shellChannel.ss(setting.J());
+		shellChannel.SetTerminalType(setting.J());
 	}
 	else if (setting.E("ExtraUserPrompt")) {
 		if (setting.c()) {
-			return ArrayHelper.Oh(shellChannel.a());
+			return ArrayHelper.jC(shellChannel.GetFirstPrompt());
 		}
-		shellChannel.E(ArrayHelper.OS(setting.m()));
+		shellChannel.SetFirstPrompt(ArrayHelper.jw(setting.m()));
 	}
 	else if (setting.E("ExtraUser")) {
 		if (setting.c()) {
-			return ArrayHelper.Oh(shellChannel.c());
+			return ArrayHelper.jC(shellChannel.GetFirstResponse());
 		}
-		shellChannel.d(ArrayHelper.OS(setting.m()));
+		shellChannel.SetFirstResponse(ArrayHelper.jw(setting.m()));
 	}
 	else if (setting.E("ExtraPasswordPrompt")) {
 		if (setting.c()) {
-			return ArrayHelper.Oh(shellChannel.i());
+			return ArrayHelper.jC(shellChannel.GetSecondPrompt());
 		}
-		shellChannel.y(ArrayHelper.OS(setting.m()));
+		shellChannel.SetSecondPrompt(ArrayHelper.jw(setting.m()));
 	}
 	else if (setting.E("ExtraPassword")) {
 		if (setting.c()) {
-			return ArrayHelper.Oh(shellChannel.H());
+			return ArrayHelper.jC(shellChannel.GetSecondResponse());
 		}
-		shellChannel.k(ArrayHelper.OS(setting.m()));
+		shellChannel.SetSecondResponse(ArrayHelper.jw(setting.m()));
 	}
 	else if (setting.E("UpdateTerminalSize") && setting.c()) {
 		// The terminal size is sent only when a terminal is in use. The shell channel is opened
 		// first if needed.
-		if (shellChannel.n()) {
-			if (!((SessionBase2)shellChannel).x()) shellChannel.wR(this);
-			U(shellChannel, shellChannel.m(), shellChannel.S(), shellChannel.g());
+		if (shellChannel.GetPtyRequested()) {
+			if (!shellChannel.IsOpen()) Run(shellChannel.ExecuteAsync(this));
+			Run(ResizeTerminalAsync(shellChannel, shellChannel.GetTerminalWidth(), shellChannel.GetTerminalHeight(), shellChannel.GetForceNewline()));
 		}
 	}
 	else if (setting.E("StripANSI")) {
 		if (setting.c()) {
-			return shellChannel.x() != null ? "True" : "False";
+			return shellChannel.GetDataFilter() != null ? "True" : "False";
 		}
 		// ANSI stripping is on exactly when a filter object is present, and clearing it turns
 		// stripping off.
-		if(setting.b()) shellChannel.sU(new jGx()); else shellChannel.sU(null);
+		if(setting.b()) shellChannel.SetDataFilter(new TV()); else shellChannel.SetDataFilter(null);
 	}
 	else if (setting.E("CommandEOL")) {
-		jGD selected;
+		Tw selected;
 		if (channelType != 0) selected = execChannel; else selected = shellChannel;
-		jGD channel = selected;
+		Tw channel = selected;
 		if (setting.c()) {
 			// CommandEOL applies to the exec channel for every type except 0. The same selection
 			// is used by StdInFile.
-			return channel.r();
+			return channel.H();
 		}
-		channel.wh(setting.m());
+		channel.SetCommandEOL(setting.m());
 	}
 	else if (setting.E("TerminalModes")) {
 
 		if (setting.c()) {
 			// Terminal modes are stored as opcode/value pairs ended by a zero opcode. They are
 			// read back as a comma list, for example pairs (3,127) and (4,21) give "3=127,4=21".
-			SftpPacket modes = new SftpPacket(shellChannel.J());
+			SftpPacket modes = new SftpPacket(shellChannel.GetTerminalModes());
 			byte opcode = 0;
-			jLU builder = new jLU();
+			System.Text.StringBuilder builder = new System.Text.StringBuilder();
 			while ((opcode = modes.k()) != 0) {
-				if (builder.W() > 0) {
-					builder.wu(",");
+				if (builder.Length > 0) {
+					builder.Append(",");
 				}
-				builder.wu(opcode.ToString() + "=" + modes.i().ToString());
+				builder.Append(opcode.ToString() + "=" + modes.i().ToString());
 			}
 
-			return builder.J();
+			return builder.ToString();
 		}
 		// Text input is the same comma list. Parsing stops at a zero opcode, and a zero terminator
 		// is always appended. Malformed numbers raise the exceptions of byte.Parse or int.Parse.
-		string[] pairs = ArrayHelper.m(setting.m(), ",", true);
+		string[] pairs = ArrayHelper.U(setting.m(), ",", true);
 		SftpPacket encoded = new SftpPacket();
 			for (int i = 0; i < pairs.Length; i++) {
-			string[] pair = ArrayHelper.m(pairs[i], "=", true);
+			string[] pair = ArrayHelper.U(pairs[i], "=", true);
 			byte mode = byte.Parse(pair[0]);
 			if (mode == ((byte) 0)) {
 				break;
@@ -321,49 +326,49 @@ protected internal override string XO(jSN setting) {
 			encoded.uX(int.Parse(pair[1]));
 		}
 		encoded.V(0);
-		shellChannel.a(encoded.V());
+		shellChannel.SetTerminalModes(encoded.V());
 	}
 	else if (setting.E("EncodedTerminalModes")) {
 		if (setting.c()) {
-			return ArrayHelper.Oh(shellChannel.J());
+			return ArrayHelper.jC(shellChannel.GetTerminalModes());
 		}
-		shellChannel.a(ArrayHelper.OS(setting.m()));
+		shellChannel.SetTerminalModes(ArrayHelper.jw(setting.m()));
 	}
 	else if (setting.E("TerminalWidth")) {
 		if (setting.c()) {
-			return shellChannel.m().ToString();
+			return shellChannel.GetTerminalWidth().ToString();
 		}
-		shellChannel.c(setting.x());
+		shellChannel.SetTerminalWidth(setting.x());
 	}
 	else if (setting.E("TerminalHeight")) {
 		if (setting.c()) {
-			return shellChannel.S().ToString();
+			return shellChannel.GetTerminalHeight().ToString();
 		}
-		shellChannel.x(setting.x());
+		shellChannel.SetTerminalHeight(setting.x());
 	}
 	else if (setting.E("TerminalUsePixel")) {
 		if (setting.c()) {
-			return shellChannel.g().ToString();
+			return shellChannel.GetForceNewline().ToString();
 		}
-		shellChannel.g(setting.b());
+		shellChannel.SetForceNewline(setting.b());
 	}
 	else if (setting.E("StdInFile") && !setting.c()) {
-		jGD selected;
+		Tw selected;
 		if (channelType != 0) selected = execChannel; else selected = shellChannel;
-		jGD channel = selected;
-		channel.wY(setting.m());
+		Tw channel = selected;
+		channel.SetStdinFile(setting.m());
 	}
 	else if (setting.E("CommandHasExited") && setting.c()) {
-		return execChannel.b().ToString();
+		return execChannel.HasExited().ToString();
 	}
 	else if (setting.E("CloseStdIn")) {
 		// The session is processed even when closing stdin throws, so pending events still get
 		// delivered.
 		try {
-			execChannel.H();
+			Run(execChannel.Lh());
 		}
 		finally {
-			XA();
+			Xv();
 		}
 	}
 	else if (setting.E("RecursiveMode")) {
@@ -380,172 +385,172 @@ protected internal override string XO(jSN setting) {
 	}
 	else if (setting.E("IgnoreWarning")) {
 		if (setting.c()) {
-			return scpChannel.IsContinueOnError().ToString();
+			return scpChannel.GetContinueOnError().ToString();
 		}
 		scpChannel.SetContinueOnError(setting.b());
 	}
 	else if (setting.E("ServerResponseWindow")) {
 		if (setting.c()) {
-			return scpChannel.GetKeepAliveInterval().ToString();
+			return scpChannel.GetWindowSize().ToString();
 		}
-		scpChannel.SetKeepAliveInterval(setting.x());
+		scpChannel.SetWindowSize(setting.x());
 	}
 	else if (setting.E("LastModifiedTime") && setting.c()) {
-		return scpChannel.GetAccessTimeText();
+		return scpChannel.GetModifiedTime();
 	}
 	else if (setting.E("LastAccessedTime") && setting.c()) {
-		return scpChannel.GetModificationTimeText();
+		return scpChannel.GetAccessTime();
 	}
 	else if (setting.E("PreserveFileTime")) {
 		if (setting.c()) {
-			if (channelType == 2) return scpChannel.IsPreserveTimes().ToString();
-			if (channelType == 3) return sftpChannel.c().ToString();
+			if (channelType == 2) return scpChannel.IsPreserveTime().ToString();
+			if (channelType == 3) return sftpChannel.IsPreserveFileTime().ToString();
 		}
-		if (channelType == 2) scpChannel.SetPreserveTimes(setting.b());
-		if (channelType == 3) sftpChannel.gg(setting.b());
+		if (channelType == 2) scpChannel.SetPreserveTime(setting.b());
+		if (channelType == 3) sftpChannel.SetPreserveFileTime(setting.b());
 	}
 	else if (setting.E("FileTimeFormat")) {
 		if (setting.c()) {
-			return sftpChannel.jE();
+			return sftpChannel.GetFileTimeFormat();
 		}
-		sftpChannel.gf(setting.J());
+		sftpChannel.SetFileTimeFormat(setting.J());
 	}
 	else if (setting.E("TransferMode")) {
 		if (setting.c()) {
-			return sftpChannel.jH().ToString();
+			return sftpChannel.GetTransferMode().ToString();
 		}
-		sftpChannel.S(setting.x());
+		sftpChannel.SetTransferMode(setting.x());
 	}
 	else if (setting.E("DisableRealPath")) {
 		if (setting.c()) {
-			return (!sftpChannel.r()).ToString();
+			return (!sftpChannel.IsRealPathEnabled()).ToString();
 		}
-		sftpChannel.gS(!setting.b());
+		sftpChannel.SetRealPathEnabled(!setting.b());
 	}
 	else if (setting.E("MaxFileData")) {
 		if (setting.c()) {
-			return sftpChannel.jx().ToString();
+			return sftpChannel.GetMaxFileData().ToString();
 		}
-		sftpChannel.J(setting.x());
+		sftpChannel.SetMaxFileData(setting.x());
 	}
 	else if (setting.E("ProtocolVersion")) {
 		if (setting.c()) {
-			return sftpChannel.jt().ToString();
+			return sftpChannel.GetProtocolVersion().ToString();
 		}
-		sftpChannel.m(setting.x());
+		sftpChannel.SetProtocolVersion(setting.x());
 	}
 	else if (setting.E("IgnoreFileMaskCasing")) {
 		if (setting.c()) {
-			return sftpChannel.b().ToString();
+			return sftpChannel.IsIgnoreFileMaskCasing().ToString();
 		}
-		sftpChannel.gw(setting.b());
+		sftpChannel.SetIgnoreFileMaskCasing(setting.b());
 	}
 	else if (setting.E("TransferredDataLimit")) {
 		if (setting.c()) {
-			return sftpChannel.jy().ToString();
+			return sftpChannel.GetTransferredDataLimit().ToString();
 		}
-		sftpChannel.gi(setting.k());
+		sftpChannel.SetTransferredDataLimit(setting.k());
 	}
 	else if (setting.E("ResetRemotePath")) {
 		if (setting.c()) {
-			return sftpChannel.m();
+			return sftpChannel.GetRemotePath();
 		}
-		sftpChannel.P(setting.m());
+		sftpChannel.SetRemotePath(setting.m());
 	}
 	else if (setting.E("LocalEOL")) {
 		if (setting.c()) {
-			return sftpChannel.V();
+			return sftpChannel.GetLocalEOL();
 		}
-		sftpChannel.c(setting.J());
+		sftpChannel.SetLocalEOL(setting.J());
 	}
 	else if (setting.E("ServerEOL")) {
 		if (setting.c()) {
-			return sftpChannel.F();
+			return sftpChannel.GetServerEOL();
 		}
-		sftpChannel.H(setting.J());
+		sftpChannel.SetServerEOL(setting.J());
 	}
 	else if (setting.E("RealTimeUpload")) {
 		if (setting.c()) {
-			return sftpChannel.n().ToString();
+			return sftpChannel.IsRealTimeUpload().ToString();
 		}
-		sftpChannel.gn(setting.b());
+		sftpChannel.SetRealTimeUpload(setting.b());
 	}
 	else if (setting.E("RealTimeUploadAgeLimit")) {
 		if (setting.c()) {
-			return sftpChannel.jP().ToString();
+			return sftpChannel.GetRealTimeUploadAgeLimit().ToString();
 		}
-		sftpChannel.gH(setting.x());
+		sftpChannel.SetRealTimeUploadAgeLimit(setting.x());
 	}
 	else if (setting.E("IgnoreEntries")) {
 		if (setting.c()) {
-			return ArrayHelper.Py(ignoredEntries, ",");
+			return ArrayHelper.WA(",", ignoredEntries);
 		}
-		ignoredEntries = ArrayHelper.d(setting.m(), ",", true, false);
+		ignoredEntries = ArrayHelper.U(setting.m(), ",", true);
 	}
 	else if (setting.E("NegotiatedProtocolVersion") && setting.c()) {
-		return sftpChannel.jn().ToString();
+		return sftpChannel.GetNegotiatedProtocolVersion().ToString();
 	}
 	else if (setting.E("AllowBackslashInName")) {
 		if (setting.c()) {
-			return sftpChannel.H().ToString();
+			return sftpChannel.IsAllowBackslash().ToString();
 		}
-		sftpChannel.g(setting.b());
+		sftpChannel.SetAllowBackslash(setting.b());
 	}
 	else if (setting.E("ReadLink") && !setting.c()) {
-		return sftpChannel.y(setting.m(), false);
+		return Run(sftpChannel.ReadLinkAsync(setting.m()));
 	}
 	else if (setting.E("MaxOutstandingPackets")) {
 		if (setting.c()) {
-			return sftpChannel.jA().ToString();
+			return sftpChannel.GetMaxOutstandingPackets().ToString();
 		}
-		sftpChannel.gc(setting.x());
+		sftpChannel.SetMaxOutstandingPackets(setting.x());
 	}
 	else if (setting.E("FileMaskDelimiter")) {
 		if (setting.c()) {
-			return sftpChannel.U();
+			return sftpChannel.GetFileMaskDelimiter();
 		}
-		sftpChannel.gJ(setting.J());
+		sftpChannel.SetFileMaskDelimiter(setting.J());
 	}
 	else if (setting.E("GetSymLinkAttrs")) {
 		if (setting.c()) {
-			return sftpChannel.L().ToString();
+			return sftpChannel.IsGetSymLinkAttrs().ToString();
 		}
 		// The value is written and the attributes refreshed only when it actually changes.
-		if (!(sftpChannel.L() == setting.b())) {
-			sftpChannel.gm(setting.b());
-			sftpChannel.jO();
+		if (!(sftpChannel.IsGetSymLinkAttrs() == setting.b())) {
+			sftpChannel.SetGetSymLinkAttrs(setting.b());
+			sftpChannel.ClearCachedAttributes();
 		}
 	}
 	else if (setting.E("AttrAccessTime") && setting.c()) {
-		return sftpChannel.jc() == null ? "" : jGc.H(sftpChannel.jc().jzi, sftpChannel.jE(), "MM/dd/yyyy HH:mm:ss");
+		return sftpChannel.GetCachedAttributes() == null ? "" : sftpChannel.FormatFileTime(sftpChannel.GetCachedAttributes().AccessTime);
 	}
 	else if (setting.E("AttrCreationTime") && setting.c()) {
-		return sftpChannel.jc() == null ? "" : jGc.H(sftpChannel.jc().A, sftpChannel.jE(), "MM/dd/yyyy HH:mm:ss");
+		return sftpChannel.GetCachedAttributes() == null ? "" : sftpChannel.FormatFileTime(sftpChannel.GetCachedAttributes().CreationTime);
 	}
 	else if (setting.E("AttrFileType") && setting.c()) {
 		string result;
-		if (sftpChannel.jc() != null) result = sftpChannel.jc().jzd.ToString(); else result = "-1";
+		if (sftpChannel.GetCachedAttributes() != null) result = sftpChannel.GetCachedAttributes().FileType.ToString(); else result = "-1";
 		return result;
 	}
 	else if (setting.E("AttrGroupId") && setting.c()) {
-		return sftpChannel.jc() == null ? "" : sftpChannel.jc().j;
+		return sftpChannel.GetCachedAttributes() == null ? "" : sftpChannel.GetCachedAttributes().GroupId;
 	}
 	else if (setting.E("AttrLinkCount") && setting.c()) {
 		string result;
-		if (sftpChannel.jc() != null) result = sftpChannel.jc().jzm.ToString(); else result = "-1";
+		if (sftpChannel.GetCachedAttributes() != null) result = sftpChannel.GetCachedAttributes().LinkCount.ToString(); else result = "-1";
 		return result;
 	}
 	else if (setting.E("AttrOwnerId") && setting.c()) {
-		return sftpChannel.jc() == null ? "" : sftpChannel.jc().t;
+		return sftpChannel.GetCachedAttributes() == null ? "" : sftpChannel.GetCachedAttributes().OwnerId;
 	}
 	else if (setting.E("AttrPermission") && setting.c()) {
 		string result;
-		if (sftpChannel.jc() != null) result = sftpChannel.jc().jzh.ToString(); else result = "-1";
+		if (sftpChannel.GetCachedAttributes() != null) result = sftpChannel.GetCachedAttributes().Permissions.ToString(); else result = "-1";
 		return result;
 	}
 	else if (setting.E("SftpServerExec")) {
-		if (setting.c()) return sftpChannel.jj();
-		sftpChannel.x(setting.J());
+		if (setting.c()) return sftpChannel.GetAuthToken();
+		sftpChannel.SetAuthToken(setting.J());
 	}
 	else if (setting.E("Append") && setting.c()) {
 		sQ();
@@ -581,7 +586,7 @@ protected internal override string XO(jSN setting) {
 		sf();
 	}
 	else {
-		return base.XO(setting);
+		return Run(HandleRequestAsync(setting));
 	}
 	return "";
 }
@@ -623,17 +628,17 @@ public void sx() {
 	if (channelType == 2) {
 		// SCP validation reports problems through the Error event and returns without throwing.
 		// SFTP validation throws instead.
-		if (scpChannel.GetSourceFile() == null && ArrayHelper.OV(scpChannel.GetLocalPath())) {
+		if (scpChannel.GetSourceStream() == null && ArrayHelper.jQ(scpChannel.GetLocalPath())) {
 			MA(1101, "You must set LocalFile or DownloadStream before attempting to download.");
 		}
-		else if (ArrayHelper.OV(scpChannel.GetFileName()) && ArrayHelper.OV(scpChannel.GetRemoteDirectory())) {
+		else if (ArrayHelper.jQ(scpChannel.GetSourceFileName()) && ArrayHelper.jQ(scpChannel.GetSourceDirectory())) {
 			MA(1101, "You must set RemoteFile or RemotePath before attempting a download or upload.");
 		}
 		else RunOperation(5, null);
 	}
 	else if (channelType == 3) {
 		// SFTP transfers only require RemoteFile to be set.
-		if (ArrayHelper.OV(sftpChannel.P())) {
+		if (ArrayHelper.jQ(sftpChannel.GetRemoteFile())) {
 			string message = "You must set RemoteFile before attempting a download or upload.";
 			throw new EngineException(1107, message);
 		}
@@ -643,18 +648,18 @@ public void sx() {
 public string sB() {
 	RequireChannelType(2, 3);
 	if (channelType == 2) {
-		if (scpChannel.GetSourceFile() == null && ArrayHelper.OV(scpChannel.GetLocalPath())) {
+		if (scpChannel.GetSourceStream() == null && ArrayHelper.jQ(scpChannel.GetLocalPath())) {
 			MA(1101, "You must set LocalFile or DownloadStream before attempting to download.");
 			return "";
 		}
-		else if (ArrayHelper.OV(scpChannel.GetFileName()) && ArrayHelper.OV(scpChannel.GetRemoteDirectory())) {
+		else if (ArrayHelper.jQ(scpChannel.GetSourceFileName()) && ArrayHelper.jQ(scpChannel.GetSourceDirectory())) {
 			MA(1101, "You must set RemoteFile or RemotePath before attempting a download or upload.");
 			return "";
 		}
 		else return RunOperation(6, null);
 	}
 	else if (channelType == 3) {
-		if (ArrayHelper.OV(sftpChannel.P())) {
+		if (ArrayHelper.jQ(sftpChannel.GetRemoteFile())) {
 			string message = "You must set RemoteFile before attempting a download or upload.";
 			throw new EngineException(1107, message);
 		}
@@ -666,14 +671,14 @@ public void sv() {
 	RequireChannelType(3);
 	// An empty RemotePath is rejected only once the SFTP channel is open. Before that, the listing
 	// proceeds and the path is resolved when the channel opens.
-	if (((SessionBase2)sftpChannel).x() && sftpChannel.m().Length == 0) {
+	if (sftpChannel.IsOpen() && sftpChannel.GetRemotePath().Length == 0) {
 		throw new EngineException(1106, "You must set RemotePath before attempting to list the directory.");
 	}
 	RunOperation(24, null);
 }
 public string sa() {
 	RequireChannelType(3);
-	if (((SessionBase2)sftpChannel).x() && sftpChannel.m().Length == 0) {
+	if (sftpChannel.IsOpen() && sftpChannel.GetRemotePath().Length == 0) {
 		throw new EngineException(1106, "You must set RemotePath before attempting to list the directory.");
 	}
 	return RunOperation(25, null);
@@ -704,10 +709,10 @@ public string cd(string newName) {
 }
 public void cj(StreamHandle stream) {
 	if (channelType == 2) {
-		scpChannel.SetSourceFile(stream);
+		scpChannel.SetSourceStream(stream);
 	}
 	else if (channelType == 3) {
-		sftpChannel.ga(stream);
+		sftpChannel.SetDownloadStream(stream);
 	}
 }
 /// <summary>
@@ -732,16 +737,16 @@ public string sd() {
 public void sf() {
 	RequireChannelType(2, 3);
 	if (channelType == 2) {
-		if (ArrayHelper.OV(scpChannel.GetFileName()) && ArrayHelper.OV(scpChannel.GetRemoteDirectory())) {
+		if (ArrayHelper.jQ(scpChannel.GetSourceFileName()) && ArrayHelper.jQ(scpChannel.GetSourceDirectory())) {
 			MA(1101, "You must set RemoteFile or RemotePath before attempting a download or upload.");
 		}
-		else if (scpChannel.GetInputStream() == null && ArrayHelper.OV(scpChannel.GetLocalPath())) {
+		else if (scpChannel.GetInputStream() == null && ArrayHelper.jQ(scpChannel.GetLocalPath())) {
 			MA(1101, "You must set LocalFile or DownloadStream before attempting to download.");
 		}
 		else RunOperation(7, null);
 	}
 	else if (channelType == 3) {
-		if (ArrayHelper.OV(sftpChannel.P())) {
+		if (ArrayHelper.jQ(sftpChannel.GetRemoteFile())) {
 			string message = "You must set RemoteFile before attempting a download or upload.";
 			throw new EngineException(1107, message);
 		}
@@ -751,18 +756,18 @@ public void sf() {
 public string sI() {
 	RequireChannelType(2, 3);
 	if (channelType == 2) {
-		if (ArrayHelper.OV(scpChannel.GetFileName()) && ArrayHelper.OV(scpChannel.GetRemoteDirectory())) {
+		if (ArrayHelper.jQ(scpChannel.GetSourceFileName()) && ArrayHelper.jQ(scpChannel.GetSourceDirectory())) {
 			MA(1101, "You must set RemoteFile or RemotePath before attempting a download or upload.");
 			return "";
 		}
-		else if (scpChannel.GetInputStream() == null && ArrayHelper.OV(scpChannel.GetLocalPath())) {
+		else if (scpChannel.GetInputStream() == null && ArrayHelper.jQ(scpChannel.GetLocalPath())) {
 			MA(1101, "You must set LocalFile or DownloadStream before attempting to download.");
 			return "";
 		}
 		else return RunOperation(8, null);
 	}
 	else if (channelType == 3) {
-		if (ArrayHelper.OV(sftpChannel.P())) {
+		if (ArrayHelper.jQ(sftpChannel.GetRemoteFile())) {
 			string message = "You must set RemoteFile before attempting a download or upload.";
 			throw new EngineException(1107, message);
 		}
@@ -775,13 +780,13 @@ public void cL(StreamHandle stream) {
 		scpChannel.SetInputStream(stream);
 	}
 	else if (channelType == 3) {
-		sftpChannel.ge(stream);
+		sftpChannel.SetUploadStream(stream);
 	}
 }
 public void cx(string command) {
 	RequireChannelType(0, 1);
 	// An empty command is ignored without error, but only after the channel-type check.
-	if (ArrayHelper.OV(command)) return;
+	if (ArrayHelper.jQ(command)) return;
 	if (channelType == 0) {
 			RunOperation(1, command);
 	}
@@ -791,7 +796,7 @@ public void cx(string command) {
 }
 public string cy(string command) {
 	RequireChannelType(0, 1);
-	if (ArrayHelper.OV(command)) return "";
+	if (ArrayHelper.jQ(command)) return "";
 	else if (channelType == 0) {
 		return RunOperation(2, command);
 	}
@@ -800,8 +805,8 @@ public string cy(string command) {
 		// After an asynchronous exec starts, its clone keeps its own copy of the input settings.
 		// They are then cleared on the shared exec channel so the next command does not reuse
 		// them.
-		execChannel.wY("");
-		execChannel.ww(null);
+		execChannel.SetStdinFile("");
+		execChannel.SetStdin(null);
 		return operationId;
 	}
 	return "";
@@ -813,12 +818,12 @@ public string cy(string command) {
 /// pendingOperations.
 /// </summary>
 private string RunOperation(int operation, object argument) {
-	jGA shell = null;
-	jGZ exec = null;
-	ScpSession scp = null;
-	jwA sftp = null;
+	ShellChannel shell = null;
+	ExecChannel exec = null;
+	ScpTransferSession scp = null;
+	SftpSession2 sftp = null;
 	string operationId = "";
-	SessionBase2 channel = null;
+	ScpCommandBase channel = null;
 	lock(ikg) {
 
  
@@ -827,121 +832,121 @@ private string RunOperation(int operation, object argument) {
 	if (operation != 9 && !uY()) uf(true);
 	// Codes 9 through 31 are SFTP operations. The shared SFTP channel is opened lazily, only once
 	// the session is connected and only if it is not open already.
-	if (operation >= 9 && operation <= 31 && !((SessionBase2)sftpChannel).x() && uY()) sftpChannel.wR(this);
+	if (operation >= 9 && operation <= 31 && !sftpChannel.IsOpen() && uY()) Run(sftpChannel.ExecuteAsync(this));
 	switch(operation) {
 		case 1:
             shell = shellChannel;
-            shell.wp((string)argument);
-            if (!((SessionBase2)shell).x()) shell.wR(this);
-			shell.gn(); break;
+            shell.U((string)argument);
+            if (!shell.IsOpen()) Run(shell.ExecuteAsync(this));
+			Run(shell.ReadInputAsync()); break;
 		case 2:
 			// The asynchronous shell runs on a fresh channel that copies the template's settings.
 			// This lets several commands run at once without disturbing the shared shell channel.
-			shell = (jGA)OpenChannel(0);
-			shell.Xe(shellChannel);
-			shell.wp((string)argument);
+			shell = (ShellChannel)OpenChannel(0);
+			shell.CopyFrom(shellChannel);
+			shell.U((string)argument);
 			// Marks the cloned channel as asynchronous. The order matters: settings are copied and
 			// the command set before the channel is opened.
-			shell.q(true);
-			if (!((SessionBase2)shell).x()) shell.wR(this);
-			operationId = shell.gn();
+			shell.SetAsync(true);
+			if (!shell.IsOpen()) Run(shell.ExecuteAsync(this));
+			operationId = Run(shell.ReadInputAsync());
 			channel = shell;
 		break;
 		case 3:
 			exec = execChannel;
-			exec.wp((string)argument);
-			if (!exec.x()) exec.wR(this);
-			exec.E(); break;
+			exec.U((string)argument);
+			if (!exec.IsOpen()) Run(exec.ExecuteAsync(this));
+			Run(exec.RunAsync()); break;
 		case 4:
 			// Same cloning pattern as case 2, applied to the exec channel.
-			exec = (jGZ)OpenChannel(1);
-			exec.Xe(execChannel);
-			exec.wp((string)argument);
-			exec.q(true);
-			if (!exec.x()) exec.wR(this);
-			operationId = exec.E();
+			exec = (ExecChannel)OpenChannel(1);
+			exec.CopyFrom(execChannel);
+			exec.U((string)argument);
+			exec.SetAsync(true);
+			if (!exec.IsOpen()) Run(exec.ExecuteAsync(this));
+			operationId = Run(exec.RunAsync());
 			channel = exec;
 		break;
 		case 5:
 			scp = scpChannel;
-			scp.BuildCommand(true);
-			if (!((SessionBase2)scp).x()) scp.StartCommand(this);
-			scp.RunDownload(); break;
+			scp.BuildCommandLine(true);
+			if (!scp.IsOpen()) Run(scp.ExecuteAsync(this));
+			Run(scp.ReceiveFilesAsync()); break;
 		case 6:
 			// Asynchronous SCP copies the template session, then builds the command for download
 			// (true) or upload (false) before starting it.
-			scp = (ScpSession)OpenChannel(2);
+			scp = (ScpTransferSession)OpenChannel(2);
 			scp.CopyFrom(scpChannel);
-			scp.BuildCommand(true);
-			scp.q(true);
-			if (!((SessionBase2)scp).x()) scp.StartCommand(this);
-			operationId = scp.RunDownload();
+			scp.BuildCommandLine(true);
+			scp.SetAsync(true);
+			if (!scp.IsOpen()) Run(scp.ExecuteAsync(this));
+			operationId = Run(scp.ReceiveFilesAsync());
 			channel = scp;
 		break;
 		case 7:
 			scp = scpChannel;
-			scp.BuildCommand(false);
-			if (!((SessionBase2)scp).x()) scp.StartCommand(this);
-			scp.RunUpload(); break;
+			scp.BuildCommandLine(false);
+			if (!scp.IsOpen()) Run(scp.ExecuteAsync(this));
+			Run(scp.SendFilesAsync()); break;
 		case 8:
-			scp = (ScpSession)OpenChannel(2);
+			scp = (ScpTransferSession)OpenChannel(2);
 			scp.CopyFrom(scpChannel);
-			scp.BuildCommand(false);
-			scp.q(true);
-			if (!((SessionBase2)scp).x()) scp.StartCommand(this);
-			operationId = scp.RunUpload();
+			scp.BuildCommandLine(false);
+			scp.SetAsync(true);
+			if (!scp.IsOpen()) Run(scp.ExecuteAsync(this));
+			operationId = Run(scp.SendFilesAsync());
 			channel = scp;
 		break;
 		case 9:
 			sftp = sftpChannel;
-			sftp.gR((string)argument);
+			Run(sftp.ChangeRemotePathAsync((string)argument));
 			// A new remote path invalidates any previously listed entries, so the cached listing
 			// is dropped.
 			directoryEntries.Clear(); break;
 		case 10:
 		case 11:
             sftp = sftpChannel;
-            sftp.L((string)argument);
-            operationId = sftp.gb(operation == 11);
+            sftp.SetRemoteFile((string)argument);
+            operationId = Run(sftp.CreateFileAsync(operation == 11));
             channel = sftp;
 			break;
 		case 12:
 		case 13:
             sftp = sftpChannel;
-            sftp.L((string)argument);
-            operationId = sftp.gx(operation == 13);
+            sftp.SetRemoteFile((string)argument);
+            operationId = Run(sftp.DeleteFileAsync(operation == 13));
             channel = sftp;
 			break;
 		case 14:
 		case 15:
             sftp = sftpChannel;
-            operationId = sftp.n((string)argument, operation == 15);
+            operationId = Run(sftp.RenameFileAsync((string)argument, operation == 15));
             channel = sftp;
 			break;
 		case 16:
 			sftp = sftpChannel;
-			checkResult = sftp.mn(false);
+			checkResult = Run(sftp.FileExistsAsync(false));
 			break;
 		case 17:
 			sftp = sftpChannel;
-			fileAttributes = sftp.mm(false);
+			fileAttributes = Run(sftp.QueryAttributesAsync(false));
 			break;
 		case 18:
 		case 19:
             sftp = sftpChannel;
-            operationId = sftp.d(fileAttributes, operation == 19);
+            operationId = Run(sftp.UpdateAttributesAsync(fileAttributes, operation == 19));
             channel = sftp;
 			break;
 		case 20:
 		case 21:
             sftp = sftpChannel;
-            operationId = sftp.L((string)argument, operation == 21);
+            operationId = Run(sftp.MakeDirectoryAsync((string)argument, operation == 21));
             channel = sftp;
 			break;
 		case 22:
 		case 23:
             sftp = sftpChannel;
-            operationId = sftp.x((string)argument, operation == 23);
+            operationId = Run(sftp.RemoveDirectoryAsync((string)argument, operation == 23));
             channel = sftp;
 			break;
 		case 24:
@@ -950,13 +955,13 @@ private string RunOperation(int operation, object argument) {
 			// Listing results accumulate through IX, so the list is cleared before each listing
 			// starts.
 			directoryEntries.Clear();
-            operationId = sftp.ma(operation == 25);
+            operationId = Run(sftp.ListDirectoryAsync(operation == 25));
             channel = sftp; 
 			break;
 		case 26:
 		case 27:
             sftp = sftpChannel;
-            operationId = sftp.mv(operation == 27);
+            operationId = Run(sftp.DownloadAsync(operation == 27));
             channel = sftp;
 			break;
 		case 28:
@@ -966,15 +971,15 @@ private string RunOperation(int operation, object argument) {
             sftp = sftpChannel;
             // The first flag is true for 28 and 29, the second for 29 and 31. Example: 29 gives
             // (true, true), 30 gives (false, false).
-            operationId = sftp.g(operation == 28 || operation == 29, operation == 31 || operation == 29);
+            operationId = Run(sftp.UploadAsync(operation == 28 || operation == 29, operation == 31 || operation == 29));
             channel = sftp;
 			break;
 	}
 	// Only operations that produced a non-empty id on a channel are tracked. Synchronous calls
 	// leave operationId empty, so they never enter pendingOperations.
-	if (channel != null && !ArrayHelper.OV(operationId)) {
-		QueuedItem item = new QueuedItem(operationId, channel);
-		BufferPool.W(pendingOperations, operationId, item);
+	if (channel != null && !ArrayHelper.jQ(operationId)) {
+		SettingEntry item = new SettingEntry(operationId, channel);
+		BufferPool.j(pendingOperations, operationId, item);
 	}
 	}
  
@@ -985,13 +990,13 @@ private string RunOperation(int operation, object argument) {
 /// canceled by id on it. Other kinds have their own channel, which is failed with code 1040.
 /// </summary>
 public void cg(string operationId) {
-	QueuedItem item = (QueuedItem) BufferPool.r(pendingOperations, operationId);
+	SettingEntry item = (SettingEntry) BufferPool.w(pendingOperations, operationId);
 	if (item != null) {
-		if (item.session is jwA) {
-			sftpChannel.gL(operationId);
+		if (item.Config is SftpSession2) {
+			sftpChannel.CancelOperation(operationId);
 		}
 		else {
-			item.session.S(1040, "Operation has been canceled.");
+			item.Config.S(1040, "Operation has been canceled.");
 		}
 	}
 }
@@ -1031,32 +1036,32 @@ private void RequireChannelType(int type, int alternative) {
 public void n(SftpPacket packet, bool outgoing) {
 	// Packet logging happens only when the log level is above 1. A level above 2 passes the extra
 	// flag to the packet formatter.
-	if (Xf() > 1) {
-		Me(Xf(), jwK.S(packet, outgoing, Xf() > 2, ((IAlgorithmSettings)this).E()), "Info");
+	if (GetWindowSize() > 1) {
+		OnSessionEnded(GetWindowSize(), TransferSession.FormatPacket(packet, outgoing, GetWindowSize() > 2, IsAuthenticated()), "Info");
 	}
 }
-protected internal override void Yz() {
-	base.Yz();
+protected internal override async System.Threading.Tasks.Task NegotiateAsync() {
+	await base.NegotiateAsync();
 	// After the base reset, the four template channels are put back into the channel table under
 	// their own ids. Otherwise later lookups would not find them.
-	BufferPool.W(jmx, ((ChannelCommand)shellChannel).r(), shellChannel);
-	BufferPool.W(jmx, ((ChannelCommand)execChannel).r(), execChannel);
-	BufferPool.W(jmx, ((ChannelCommand)scpChannel).r(), scpChannel);
-	BufferPool.W(jmx, ((ChannelCommand)sftpChannel).r(), sftpChannel);
+	BufferPool.j(channels, shellChannel.F(), shellChannel);
+	BufferPool.j(channels, execChannel.F(), execChannel);
+	BufferPool.j(channels, scpChannel.F(), scpChannel);
+	BufferPool.j(channels, sftpChannel.F(), sftpChannel);
 }
 /// <summary>
 /// Closing is done once per channel type. The flag is checked and set under the lock, and waiters
 /// are woken, so a second call returns at once.
 /// </summary>
-public override void XQ() {
+public void XQ() {
 	if (channelType == 2) {
 		lock(ikg) {
 			if (scpClosed)
 				return;
 			scpClosed = true;
-			BufferPool.W(ikg);
+			BufferPool.d(ikg);
 		}
-		jj();
+		Run(((IConnectionFlush)this).J());
 	}
 	else if (channelType == 3) {
 		// SFTP closing is skipped when not connected.
@@ -1065,12 +1070,12 @@ public override void XQ() {
 			if (sftpClosed)
 				return;
 			sftpClosed = true;
-			BufferPool.W(ikg);
+			BufferPool.d(ikg);
 		}
-		base.Xs();
+		Run(ReenterAsync());
 	}
 	else {
-		Xs();
+		Run(ReenterAsync());
 	}
 }
 /// <summary>
@@ -1080,49 +1085,49 @@ public override void XQ() {
 public override void Xv() {
 	EngineException error = null;
 	try {
-		uM(0);
+		base.Xv();
 	}
 	catch (EngineException ex) {
 		error = ex;
 	}
-	Hashtable channels = cG();
+	Hashtable channels = GetEnvironment();
 	ByteQueue finished = new ByteQueue();
-	IEnumerator keys = BufferPool.d(jmx);
+	IEnumerator keys = BufferPool.g(channels);
 
 	while (keys.MoveNext()) {
 		string key = (string)keys.Current;
-		SessionBase2 channel = (SessionBase2) BufferPool.r(channels, key);
-		if (error != null)
+		ScpCommandBase channel = BufferPool.w(channels, key) as ScpCommandBase;
+		if (error != null && channel != null)
 			channel.S(error.i(), error.c());
-		if (channel is jGZ) {
-			if (channel != null && channel.U() && channel.q() != 0) {
-				channel.pu();
+		if (channel is ExecChannel) {
+			if (channel != null && channel.IsAsync() && channel.fjm != 0) {
+				Run(channel.FinishAsync());
 			}
 		}
-		else if (channel is jGA) {
-			if (channel != null && channel.U()) {
-				channel.pu();
+		else if (channel is ShellChannel) {
+			if (channel != null && channel.IsAsync()) {
+				Run(channel.FinishAsync());
 			}
 		}
-		else if (channel is ScpSession) {
-			if (channel != null && channel.U()) {
-				channel.pu();
+		else if (channel is ScpTransferSession) {
+			if (channel != null && channel.IsAsync()) {
+				Run(channel.FinishAsync());
 				// A finished SCP channel that is no longer open is collected. It is removed from
-				// jmx only after the loop, so the table is not changed while it is being
+				// the channel table only after the loop, so the table is not changed while it is being
 				// enumerated.
-				if (channel.cs() && !channel.x())
-					finished.Add(channel.r());
+				if (channel.Lq() && !channel.IsOpen())
+					finished.Add(channel.F());
 			}
 		}
-		else if (channel is jwA) {
-			if (channel != null && !channel.cs()) {
-				channel.pu();
+		else if (channel is SftpSession2) {
+			if (channel != null && !channel.Lq()) {
+				Run(channel.FinishAsync());
 			}
 		}
 	}
 	// Removal runs from the end of the list, so entries still to be visited keep their positions.
 	for (int i = finished.Count - 1; i >= 0; i--) {
-		jmx.Remove(finished[i]);
+		channels.Remove(finished[i]);
 	}
 }
 /// <summary>
@@ -1130,77 +1135,80 @@ public override void Xv() {
 /// has removed its entry, and only then does the base close run. If a callback never fires, this
 /// loop does not end.
 /// </summary>
-public override void XQ(bool immediate) {
-	if (BufferPool.x(pendingOperations) > 0) {
-		IEnumerator keys = BufferPool.d(pendingOperations);
+public override void Disconnect(bool immediate) {
+	if (BufferPool.c(pendingOperations) > 0) {
+		IEnumerator keys = BufferPool.g(pendingOperations);
 		while (keys.MoveNext()) {
 			string operationId = (string)keys.Current;
 			cg(operationId);
 		}
 
-		while (BufferPool.x(pendingOperations) > 0)
+		while (BufferPool.c(pendingOperations) > 0)
 			Xv();
 	}
-	base.XQ(immediate);
+	base.Disconnect(immediate);
 }
-protected internal override void pe(ChannelCommand channel) {
-	if (channel is ScpSession)
- BufferPool.W(cG(), channel.r(), channel);
-	((SessionBase2)channel).pp();
+protected internal override async System.Threading.Tasks.Task SendChannelCloseAsync(Channel channel) {
+	if (channel is ScpTransferSession)
+ BufferPool.j(GetEnvironment(), channel.F(), channel);
+	((ScpCommandBase)channel).OnClosed();
 }
-protected internal override void Il(ChannelCommand channel, SftpPacket data) {
-	((SessionBase2)channel).wB(data);
+protected internal override async System.Threading.Tasks.Task SendChannelDataAsync(Channel channel, SftpPacket data) {
+	await ((ScpCommandBase)channel).WriteChunkAsync(data);
 }
-protected internal override void ID(ChannelCommand channel, SftpPacket data) {
-	((SessionBase2)channel).wl(data);
+protected internal override async System.Threading.Tasks.Task OnChannelRequestAsync(Channel channel, SftpPacket data) {
+	await ((ScpCommandBase)channel).HandleExtendedDataAsync(data);
 }
-protected internal override void MI(ChannelCommand channel, string request, SftpPacket data, bool[] reply) {
-	((SessionBase2)channel).IX(request, data, reply);
+protected internal override void SendChannelRequest(Channel channel, string request, SftpPacket data, bool[] reply) {
+	((ScpCommandBase)channel).OnChannelRequest(request, data, reply);
 }
 /// <summary>
-/// Searches for a free channel number. It starts at jmy and wraps modulo cE(). Example with cE() =
-/// 4 and jmy = 3: it tries 3, 0, 1, 2. After a full cycle with every number in use it throws 1020.
+/// Searches for a free channel number. It starts at nextChannelId and wraps modulo GetReceiveWindow(). Example with a window of
+/// 4 and nextChannelId 3: it tries 3, 0, 1, 2. After a full cycle with every number in use it throws 1020.
 /// </summary>
-private SessionBase2 OpenChannel(int kind) {
-	int channelId = jmy;
-	while (BufferPool.r(jmx, channelId.ToString()) != null) {
-		channelId = (channelId + 1) % cE();
-		if (channelId == jmy) {
+private ScpCommandBase OpenChannel(int kind) {
+	int channelId = nextChannelId;
+	while (BufferPool.w(channels, channelId.ToString()) != null) {
+		channelId = (channelId + 1) % GetReceiveWindow();
+		if (channelId == nextChannelId) {
 			throw new EngineException(1020, "No channels available.");
 		}
 	}
 	// The last number handed out is remembered, so the next search starts from it.
-	jmy = channelId;
-	cz("Attempting to open \"session\" channel [" + channelId.ToString() + "].");
-	SessionBase2 channel = null;
+	nextChannelId = channelId;
+	LogInfo("Attempting to open \"session\" channel [" + channelId.ToString() + "].");
+	ScpCommandBase channel = null;
 	switch(kind) {
-		case 0: channel = new jGA(channelId.ToString()); break;
-		case 1: channel = new jGZ(channelId.ToString()); break;
-		case 2: channel = new ScpSession(channelId.ToString()); break;
-		case 3: channel = new jwA(channelId.ToString()); break;
+		case 0: channel = new ShellChannel(channelId.ToString()); break;
+		case 1: channel = new ExecChannel(channelId.ToString()); break;
+		case 2: channel = new ScpTransferSession(channelId.ToString()); break;
+		case 3: channel = new SftpSession2(channelId.ToString()); break;
 	}
-	// The channel is registered in jmx under its number as a string, which is the same key the
+	// The channel is registered in the channel table under its number as a string, which is the same key the
 	// free-number search looks up.
-	channel.L(channelId, cs(), cl());
-	BufferPool.W(jmx, channelId.ToString(), channel);
+	channel.Reopen(this);
+	channel.d(channelId, GetMaxWindowSize(), GetMaxPacketSize());
+	BufferPool.j(channels, channelId.ToString(), channel);
 	return channel;
 }
-public override void Ms(int statusCode, string description) {
+public override async System.Threading.Tasks.Task SendErrorAsync(int statusCode, string description) {
+	await base.SendErrorAsync(statusCode, description);
 	if (owner != null) {
 		owner.FireConnected(statusCode, description);
 	}
 }
-public override void Rt(string connectionEvent, int statusCode, string description, string detail) {
+public override void NotifyReply(string connectionEvent, int statusCode, string description, string detail) {
 	if (owner != null) {
 		owner.FireConnectionStatus(connectionEvent, statusCode, description);
 	}
 }
-public override void MO(int statusCode, string description) {
+public override async System.Threading.Tasks.Task ForwardAsync(int statusCode, string description) {
+	await base.ForwardAsync(statusCode, description);
 	// On disconnect the SFTP state is reset before the owner is notified, so handlers see it
 	// already cleared.
 	if (channelType == 3) {
-		sftpChannel.jL();
-		((SessionBase2)sftpChannel).E();
+		sftpChannel.OnDisconnected();
+		sftpChannel.U();
 	}
 	if (owner != null) {
 		owner.FireDisconnected(statusCode, description);
@@ -1209,7 +1217,7 @@ public override void MO(int statusCode, string description) {
 /// <summary>
 /// With no owner component, these events are dropped.
 /// </summary>
-public override void MA(int errorCode, string description) {
+public override void NotifyStatus(int errorCode, string description) {
 	if (owner != null) {
 		owner.FireError("", errorCode, description, "", "");
 	}
@@ -1219,22 +1227,23 @@ public void r(string operationId, int errorCode, string description) {
 		owner.FireError(operationId, errorCode, description, "", "");
 	}
 }
+public void MA(int errorCode, string description) { NotifyStatus(errorCode, description); }
 public void MN(string operationId, int errorCode, string description, string localFile, string remoteFile) {
 	if (owner != null) {
 		owner.FireError(operationId, errorCode, description, localFile, remoteFile);
 	}
 }
-public void b(string channelId, ChannelCommand channel, byte[] data) {
+public void b(string channelId, ScpCommandBase channel, byte[] data) {
 	if (owner != null) {
 		owner.FireStderr(channelId, data);
 	}
 }
-public void W(string channelId, ChannelCommand channel, byte[] data) {
+public void W(string channelId, ScpCommandBase channel, byte[] data) {
 	if (owner != null) {
 		owner.FireStdout(channelId, data);
 	}
 }
-public void IX(string operationId, jrc entry) {
+public void IX(string operationId, FtpListItem entry) {
 	for (int i = 0; i < ignoredEntries.Length; i++) {
 		// The entry name is compared as it comes, while each ignored entry is lowercased first. A
 		// match suppresses both the cached entry and the DirList event.
@@ -1337,5 +1346,40 @@ public void MQ(string operationId, int statusCode, string description, string re
 		owner.FireUpdateFileAttributesComplete(operationId, statusCode, description, remotePath, fileName);
 	}
 }
+// The names the channels (ScpTransferSession, ShellChannel, ExecChannel, SftpSession2) call.
+public string lp() { return pX(); }
+public bool Ml() { return uY(); }
+public void RM(string message) { LogInfo(message); }
+// CloseStreamAfterTransfer: whether a stream the caller handed in is closed after its transfer.
+public bool MG() { return isSecure; }
+public bool ShouldCloseStream() { return MG(); }
+public System.Threading.Tasks.Task u(ScpCommandBase channel, string service, string parameter) { return StartServiceAsync(channel, service, parameter); }
+public System.Threading.Tasks.Task c(ScpCommandBase channel, string terminalType, int width, int height, bool usePixels, string modes) { return RequestTerminalAsync(channel, terminalType, width, height, usePixels, modes); }
+public void J(SftpPacket packet, bool outgoing) { n(packet, outgoing); }
+public void R(int errorCode, string description) { NotifyStatus(errorCode, description); }
+public void FireLog(int logLevel, string message) { LogInfo(message); }
+public void S(string operationId, int errorCode, string description) { r(operationId, errorCode, description); }
+public void O(string operationId, int errorCode, string description, string localFile, string remoteFile) { MN(operationId, errorCode, description, localFile, remoteFile); }
+public void FireError(string operationId, int errorCode, string description, string localFile, string remoteFile) { MN(operationId, errorCode, description, localFile, remoteFile); }
+public void ReportError(string operationId, int errorCode, string description, string localFile, string remoteFile) { MN(operationId, errorCode, description, localFile, remoteFile); }
+public void r(string operationId, ScpCommandBase channel, byte[] data) { b(operationId, channel, data); }
+public void M(string operationId, int direction, string localFile, string remoteFile, string remotePath, string[] filePermissions) { Q(operationId, direction, localFile, remoteFile, remotePath, filePermissions); }
+public void FireTransfer(string operationId, int direction, string localFile, string remoteFile, string remotePath, string[] filePermissions) { Q(operationId, direction, localFile, remoteFile, remotePath, filePermissions); }
+public void K(string operationId, int direction, string localFile, string remoteFile, string remotePath) { MC(operationId, direction, localFile, remoteFile, remotePath); }
+public void FireEndTransfer(string operationId, int direction, string localFile, string remoteFile, string remotePath) { MC(operationId, direction, localFile, remoteFile, remotePath); }
+public void i(string operationId, int direction, string localFile, string remoteFile, string remotePath, long bytesTransferred, int percentDone, byte[] text) { T(operationId, direction, localFile, remoteFile, remotePath, bytesTransferred, percentDone, text); }
+public void M(string operationId, int direction, string localFile, string remoteFile, string remotePath, long bytesTransferred, int percentDone, byte[] text, bool[] cancel) { u(operationId, direction, localFile, remoteFile, remotePath, bytesTransferred, percentDone, text, cancel); }
+public void FireTransfer(string operationId, int direction, string localFile, string remoteFile, string remotePath, long bytesTransferred, int percentDone, byte[] text, bool[] cancel) { u(operationId, direction, localFile, remoteFile, remotePath, bytesTransferred, percentDone, text, cancel); }
+public void OnTransferProgress(string operationId, int direction, string localFile, string remoteFile, string remotePath, long bytesTransferred, int percentDone, byte[] text, bool[] cancel) { u(operationId, direction, localFile, remoteFile, remotePath, bytesTransferred, percentDone, text, cancel); }
+public void b(string operationId, int errorCode, string description, int exitStatus) { d(operationId, errorCode, description, exitStatus); }
+public void I(string operationId, int errorCode, string description, string localFile, string remoteFile, string remotePath) { s(operationId, errorCode, description, localFile, remoteFile, remotePath); }
+public void FireTransferComplete(string operationId, int errorCode, string description, string localFile, string remoteFile, string remotePath) { s(operationId, errorCode, description, localFile, remoteFile, remotePath); }
+public void B(string operationId, int errorCode, string description, string localFile, string remoteFile, string remotePath) { v(operationId, errorCode, description, localFile, remoteFile, remotePath); }
+public void l(string operationId, int errorCode, string description, string localFile, string remoteFile, string remotePath) { O(operationId, errorCode, description, localFile, remoteFile, remotePath); }
+public void ReportDelete(string operationId, int errorCode, string description, string remoteFile, string remotePath) { MA(operationId, errorCode, description, remoteFile, remotePath); }
+public void ReportRename(string operationId, int errorCode, string description, string remoteFile, string remotePath, string newName) { K(operationId, errorCode, description, remoteFile, remotePath, newName); }
+public void FireSetAttributesComplete(string operationId, int errorCode, string description, string remoteFile, string remotePath) { MQ(operationId, errorCode, description, remoteFile, remotePath); }
+public void FireMakeDirectoryComplete(string operationId, int errorCode, string description, string directory) { Ml(operationId, errorCode, description, directory); }
+public void FireRemoveDirectoryComplete(string operationId, int errorCode, string description, string directory, string remotePath) { Me(operationId, errorCode, description, directory, remotePath); }
 	}
 }

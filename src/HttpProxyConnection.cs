@@ -74,7 +74,7 @@
       // SynchronizeConnectionStatusEvent, RaiseProxyReadErrors, CloseStreamAfterTransfer.
       private bool isTunneled = false;
       private bool useProxyConfig = false;
-      private bool isSecure = false;
+      internal bool isSecure = false;
       private byte[] firewallData = new byte[0];
       private bool firewallListener = false;
       // TLS settings. They are kept and reported; this build opens no TLS connection.
@@ -1104,7 +1104,9 @@
       /// <summary>
       /// Sends length bytes from offset in pieces of at most limit bytes; count is the send flag
       /// (1 keeps the bytes out of the data-sent hook). With a timeout a piece waits until the
-      /// socket takes it; without one a full socket gives error 135 and ReadyToSend follows.
+      /// socket takes it; without one a piece is sent once and the rest tried again, until a full
+      /// socket gives error 135 (ReadyToSend follows) and GetAvailableBytes tells how many bytes
+      /// of this call went out.
       /// </summary>
       internal async Task ReadCountAsync(byte[] buffer, int offset, int length, int count, int limit)
       {
@@ -1114,12 +1116,20 @@
         }
         bool blocking = this.r() > 0;
         recordLayer.E = BufferPool.h();
-        while (length > 0)
+        int sent = 0;
+        try
         {
-          int piece = Math.Min(length, limit);
-          await recordLayer.SendAsync(buffer, offset, piece, count, blocking);
-          offset += piece;
-          length -= piece;
+          while (length > 0)
+          {
+            await recordLayer.SendAsync(buffer, offset, Math.Min(length, limit), count, blocking);
+            offset += recordLayer.If();
+            length -= recordLayer.If();
+            sent += recordLayer.If();
+          }
+        }
+        finally
+        {
+          recordLayer.bio = sent;
         }
       }
 

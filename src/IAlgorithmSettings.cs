@@ -19,5 +19,7 @@ internal interface IAlgorithmSettings {
   void SetCompressionAlgorithms(string compressionAlgorithms);
   string GetEncryptionAlgorithms();
   void SetEncryptionAlgorithms(string encryptionAlgorithms);
+  string GetSshHost();
+  void SetSshHost(string host);
 }
 }

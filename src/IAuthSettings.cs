@@ -55,6 +55,22 @@ internal class IAuthSettings : SshClientSession, IAlgorithmSettings {
   public new string r() { return ArrayHelper.WA(",", GetHostKeyNames()); }
   public void H(string publicKeyAlgorithms) { SetHostKeyAlgorithms(ArrayHelper.U(publicKeyAlgorithms, ",", true)); }
   public void g(string macAlgorithms) { SetMacAlgorithms(ArrayHelper.U(macAlgorithms, ",", true)); }
+  public string GetSshUser() { return GetUser(); }
+  public void SetSshUser(string user) { SetUser(user); }
+  public string GetSshPassword() { return GetPassword(); }
+  public void SetSshPassword(string password) { SetPassword(password); }
+  public int GetSshPort() { return Kn(); }
+  public void SetSshPort(int port) { rC(port); }
+  public int GetSshAuthMode() { return GetAuthenticationMode(); }
+  public void SetSshAuthMode(int authMode) { SetAuthenticationMode(authMode); }
+  public CertificateData GetSshAcceptServerHostKey() { return GetHostKey(); }
+  public void SetSshAcceptServerHostKey(CertificateData acceptServerHostKey) { SetHostKey(acceptServerHostKey); }
+  public CertificateData GetSshCert() { return GetCertificate(); }
+  public void SetSshCert(CertificateData certificate) { SetCertificate(certificate); }
+  public int GetSSHAuthMode() { return GetAuthenticationMode(); }
+  public string GetSSHPassword() { return GetPassword(); }
+  public CertificateData GetAcceptServerHostKey() { return GetHostKey(); }
+  public virtual void SSHLogon(string host, int port) { n(host, port); }
 
   string IAlgorithmSettings.H() { return Ks(); }
   void IAlgorithmSettings.r(string host) { rK(host); }
@@ -73,6 +89,8 @@ internal class IAuthSettings : SshClientSession, IAlgorithmSettings {
   void IAlgorithmSettings.SetCompressionAlgorithms(string value) { ((IAlgorithmSettings)this).V(value); }
   string IAlgorithmSettings.GetEncryptionAlgorithms() { return ((IAlgorithmSettings)this).d(); }
   void IAlgorithmSettings.SetEncryptionAlgorithms(string value) { ((IAlgorithmSettings)this).y(value); }
+  string IAlgorithmSettings.GetSshHost() { return Ks(); }
+  void IAlgorithmSettings.SetSshHost(string host) { rK(host); }
 
   // Control
   public virtual string XO(string configurationString) { return Run(HandleRequestAsync(new AuthRequest(configurationString))); }

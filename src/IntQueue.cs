@@ -7,7 +7,7 @@ namespace SshClient {
 internal sealed class IntQueue {
   internal IntQueue() {items = new int[capacity];}
 
-  public RemoteFileInfo Owner;
+  public RemoteFileInfo FileInfo;
   
   //Maximum number of items the buffer can hold.
   private int capacity = 128;
@@ -62,5 +62,24 @@ internal sealed class IntQueue {
     return 0;
   } 
 
+  // Other names of the members above: the window of a transfer's outstanding request ids, its
+  // stage (the flags) and the remote file's attributes.
+  public RemoteFileInfo f { get { return FileInfo; } set { FileInfo = value; } }
+  internal void SetWindow(int size) { SetCapacity(size); }
+  internal void V(int size) { SetCapacity(size); }
+  internal void SetState(int state) { SetFlags(state); }
+  internal void k(int state) { SetFlags(state); }
+  internal int GetState() { return GetFlags(); }
+  internal int V() { return GetFlags(); }
+  internal bool IsWaiting() { return IsFull(); }
+  internal bool d() { return IsFull(); }
+  internal void SetRequestId(int requestId) { Enqueue(requestId); }
+  internal void L(int requestId) { Enqueue(requestId); }
+  internal int GetRequestId() { return Peek(); }
+  internal int L() { return Peek(); }
+  internal int GetPendingCount() { return Count(); }
+  internal int k() { return Count(); }
+  internal void Complete(int requestId) { Remove(requestId); }
+  internal void d(int requestId) { Remove(requestId); }
 }
 }

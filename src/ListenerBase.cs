@@ -35,7 +35,7 @@ if (Listening) {
 throw new SshException(107, "Cannot change LocalHost when Listening is true.");
 } 
 bai = localHost;
-recordLayer.MD(ArrayHelper.L(localHost));
+recordLayer.SetLocalHost(ArrayHelper.L(localHost));
 } 
 /// <summary>
 /// While listening, the port and host come from the bound socket, which shows the real port when
@@ -75,7 +75,7 @@ return Listening;
 } 
 protected internal abstract bool HasFreeConnectionSlot();
 protected internal abstract Task<bool> AuthorizeConnection(Socket socket);
-protected internal override async Task<string> ProcessPropertyRequest(AuthRequest request) {
+protected internal override async Task<string> HandleRequestAsync(AuthRequest request) {
 string result;
 if (request.W("BindExclusively")) {
 if (request.U()) {
@@ -105,7 +105,7 @@ useBackgroundThread = request.m();
 result = "";
 } 
 }
-else result = await base.ProcessPropertyRequest(request);
+else result = await base.HandleRequestAsync(request);
 return result;
 }
 public virtual async Task StartListeningAsync(bool listen) {
@@ -156,7 +156,7 @@ socketError = ex;
 try {
 // The fallback address is tried only when no host was set and socket creation failed.
 if ((serverSocket == null) && ((host == null) || (host.Length == 0)) && UseFallbackAddress) {
-address = Nj.E();
+address = IPAddress.Any;
 serverSocket = new Socket(address.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 } 
 } catch (Exception ex) {

@@ -12,7 +12,7 @@ using SshClient;
 
 namespace SshClient
 {
-	internal sealed class ScpClient : SshClientSession
+	internal class ScpClient : IAuthSettings
 	{
 		private static byte[] AckBytes = new byte[] { 0 };
 		private static char PathSeparator = FileInfoHelper.uI();
@@ -21,7 +21,7 @@ namespace SshClient
 		private IDataStream downloadStream;
 		private IDataStream outputStream;
 		private IDataStream uploadStream;
-		private IScpEvents events;
+		private IScpComponent events;
 		private string remotePath = "";
 		private string remoteFile = "";
 		private string localFile = "";
@@ -45,12 +45,15 @@ namespace SshClient
 		private int lastModifiedTime = 0;
 		private int lastAccessedTime = 0;
 		private bool preserveFileTime = true;
+		// Set in the flow of a running action: the events it raises run in that flow, on whatever
+		// thread its awaits resumed, and an Interrupt made from them must not wait for it to end.
+		private static readonly System.Threading.AsyncLocal<ScpClient> actionFlow = new System.Threading.AsyncLocal<ScpClient>();
 
 		public ScpClient(Object sender, Object container) : base(sender, container)
 		{
-			if (sender is IScpEvents)
+			if (sender is IScpComponent)
 			{
-				this.events = (IScpEvents)sender;
+				this.events = (IScpComponent)sender;
 			}
 			this.ResetTransferState();
 		}
@@ -113,16 +116,14 @@ namespace SshClient
 				}
 				this.uploadStream = null;
 			}
-			((IConnectionFlush)this).U(true);
-			((IConnectionFlush)this).H(true);
 			((ProtocolBase)this).i("UTF-8");
 		}
 
 		public override void AttachEvents(Object sender)
 		{
-			if (sender is IScpEvents)
+			if (sender is IScpComponent)
 			{
-				this.events = (IScpEvents)sender;
+				this.events = (IScpComponent)sender;
 			}
 			base.AttachEvents(sender);
 		}
@@ -137,7 +138,7 @@ namespace SshClient
 			this.localFile = value;
 		}
 
-		public string GetAllowedHostKeys()
+		public string GetLocalFile()
 		{
 			return this.localFile;
 		}
@@ -152,12 +153,12 @@ namespace SshClient
 			this.remotePath = value;
 		}
 
-		public void SetServerCaKey(string value)
+		public void SetRemoteFile(string value)
 		{
 			this.remoteFile = value;
 		}
 
-		public string GetCipherCount()
+		public string GetRemoteFile()
 		{
 			return this.remoteFile;
 		}
@@ -172,7 +173,7 @@ namespace SshClient
 			this.overwrite = value;
 		}
 
-		public string GetAllowedCompression()
+		public string GetFilePermissions()
 		{
 			return this.filePermissions;
 		}
@@ -188,17 +189,17 @@ namespace SshClient
 			this.ResetTransferState();
 		}
 
-		public async Task GetMaxRetryCount()
+		public async Task LogoffAsync()
 		{
 			await this.ExecuteActionAsync(2);
 		}
 
-		public async Task GetAllowedKex()
+		public async Task StartDownloadAsync()
 		{
 			await this.ExecuteActionAsync(3);
 		}
 
-		public async Task FinishSessionAsync()
+		public async Task StartUploadAsync()
 		{
 			await this.ExecuteActionAsync(4);
 		}
@@ -288,7 +289,7 @@ namespace SshClient
 				return;
 			}
 			this.interrupted = true;
-			if ((object)((IConnectionFlush)this).E() == (object)BufferPool.h())
+			if ((object)((IConnectionFlush)this).E() == (object)BufferPool.h() || actionFlow.Value == this)
 			{
 				return;
 			}
@@ -338,6 +339,7 @@ namespace SshClient
 			}
 			this.actionCode = action;
 			this.interrupted = false;
+			actionFlow.Value = this;
 			this.RA();
 			try
 			{
@@ -347,6 +349,10 @@ namespace SshClient
 						await this.CloseScpChannelAsync();
 						await base.NegotiateAsync();
 						this.RA();
+						break;
+					case 2:
+						await this.CloseScpChannelAsync();
+						await this.CloseAsync();
 						break;
 					case 3:
 						await this.DownloadAsync();
@@ -640,7 +646,7 @@ namespace SshClient
 					}
 					this.HandleTransferError(this.afz, "", "", "", false);
 					if (line.StartsWith("T", StringComparison.Ordinal)) {
-						StringTokenizer fields = new StringTokenizer(ArrayHelper.WU(line, 1), " ", false);
+						StringTokenizer fields = new StringTokenizer(ArrayHelper.WU(line, 1), " ");
 						this.lastModifiedTime = 0;
 						this.lastAccessedTime = 0;
 						while (fields.c()) {

@@ -275,12 +275,12 @@ namespace SshClient
             }
         }
 
-        private Task BaseExecuteAsync(RemoteOperation operation)
+        private Task BaseExecuteAsync(ExecutionContext operation)
         {
             return base.ExecuteAsync(operation);
         }
 
-        public override async Task ExecuteAsync(RemoteOperation operation)
+        public override async Task ExecuteAsync(ExecutionContext operation)
         {
             await this.BaseExecuteAsync(operation);
 
@@ -309,7 +309,7 @@ namespace SshClient
                 await this.rq(ackBytes);
             }
 
-            while ((this.V == null || this.V.Ml()) && !this.Lq() && !this.V.x())
+            while ((this.V == null || this.V.Ml()) && !this.Lq() && !this.V.U())
             {
                 if (this.fjn != null)
                 {
@@ -385,7 +385,7 @@ namespace SshClient
                             // to 0 and leaves its field unset, so the next number fills it. For
                             // example, "T1700000000 0 1700000001 0" gives modifiedTime 1700000000
                             // and accessTime 1700000001. Tokens that do not parse are ignored.
-                            StringTokenizer tokenizer = new StringTokenizer(ArrayHelper.WU(this.responseLine, 1), " ", false);
+                            StringTokenizer tokenizer = new StringTokenizer(ArrayHelper.WU(this.responseLine, 1), " ");
                             this.modifiedTime = 0;
                             this.accessTime = 0;
                             while (tokenizer.c())
@@ -494,7 +494,7 @@ namespace SshClient
                                 this.fileSize = size;
                                 this.fileMode = mode;
 
-                                if (!this.V.x())
+                                if (!this.V.U())
                                 {
                                     this.fjm = 3;
                                     state = 3;
@@ -780,7 +780,7 @@ namespace SshClient
                 }
             }
 
-            while (this.pendingItems.Count != 0 && !this.V.x())
+            while (this.pendingItems.Count != 0 && !this.V.U())
             {
                 TransferItem news = (TransferItem)this.pendingItems[0];
                 try
@@ -897,7 +897,7 @@ namespace SshClient
                         {
                             throw new SshException(responseError.d(), responseError.a());
                         }
-                        if (!this.V.x())
+                        if (!this.V.U())
                         {
                             byte[] source = new byte[1024];
                             int num = 0;

@@ -4,11 +4,6 @@ using System.Security;
 
 namespace SshClient {
   internal sealed partial class SftpSession2 : ScpCommandBase {
-    private sealed partial class TransferFileStateMachine2 : System.Runtime.CompilerServices.IAsyncStateMachine {
-      void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine stateMachine) {
-      }
-    }
-
     /// <summary>
     /// Creates a kind-6 request and yields a string: GroupName on the cached path, otherwise an
     /// empty string after processing.
@@ -1106,11 +1101,11 @@ namespace SshClient {
             writeAwaiter.GetResult();
 
             // The reply is inspected before RemovePacket drops it. If its first byte is 101,
-            // Connected is false only when byte 5 is 2. Otherwise, Connected is true only when the
-            // first byte is 105. For example, a reply starting with 101 whose byte 5 is 0 gives
-            // true.
+            // Connected is false only when its status (the word at 5) is 2. Otherwise, Connected is
+            // true only when the first byte is 105. For example, a reply starting with 101 whose
+            // status is 0 gives true.
             if (this.Owner.PeekByte(this.TargetHandle) == 101) {
-              this.Job.Connected = !(this.TargetHandle.ReadByteAt(5) == 2);
+              this.Job.Connected = !(this.TargetHandle.ReadIntAt(5) == 2);
             }
 
             else {

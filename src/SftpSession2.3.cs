@@ -190,7 +190,7 @@ L9:
 						{
 							this.PendingPath = SftpPacketFactory.CombinePath(Owner.isCompressed, Owner.delimiter, Owner.localPath);
 							this.ReadRequest = SftpPacketFactory.CreatePacket((byte)(9));
-							this.ReadRequest.WriteString(this.PendingPath, Owner.bufferIndex());
+							this.ReadRequest.WriteString(this.PendingPath, Owner.GetCharset());
 							this.PendingPath = null;
 						}
 						Job.SessionInfo.Record(this.ReadRequest, Owner.protocolVersionNumber);
@@ -1138,43 +1138,6 @@ L2:
 			void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine stateMachine)
 			{
 			}
-		}
-		private sealed partial class DirectoryListingMachine : System.Runtime.CompilerServices.IAsyncStateMachine {
-			public int state;
-			public System.Runtime.CompilerServices.AsyncTaskMethodBuilder builder;
-			public SftpSessionState context;
-			public SftpSession2 session;
-			private int savedStatus;
-			private SftpPacket openRequest;
-			private int openResult;
-			private int readCount;
-			private int directoryHandleId;
-			private SftpPacket directoryHandle;
-			private string[] pathArgs;
-			private SftpPacket readRequest;
-			private int responseStatus;
-			private int readStatus;
-			private int fileHandleId;
-			private SftpPacket entryHandle;
-			private int entryTotal;
-			private int entryIndex;
-			private string entryName;
-			private string entryPath;
-			private RemoteFileInfo entryAttributes;
-			private FtpListItem entryRecord;
-			private bool entryMatched;
-			private string[] patterns;
-			private int patternIndex;
-			private SftpPacket closeRequest;
-			private int closeResult;
-			private int closeStatus;
-			private int closeHandleId;
-			private SftpPacket closeHandle;
-			private Exception exception;
-			private int errorCode;
-			private string errorMessage;
-			private System.Runtime.CompilerServices.TaskAwaiter<int> intAwaiter;
-			private System.Runtime.CompilerServices.TaskAwaiter voidAwaiter;
 		}
 	}
 }

@@ -186,9 +186,9 @@ namespace SshClient {
       }
     }
     #if !NETSTANDARD2_0
-    public async Task<string> GetReferenceAsync(bool referenceType, bool useCache)
+    public async Task<string> UploadAsync(bool referenceType, bool useCache)
     #else
-    private async Task<string> GetReferenceAsync(bool referenceType, bool useCache)
+    private async Task<string> UploadAsync(bool referenceType, bool useCache)
     #endif
     {
       SftpSessionState context = CreateRequest(referenceType ? 4 : 5);
@@ -199,9 +199,9 @@ namespace SshClient {
       return "";
     }
     #if !NETSTANDARD2_0
-    public async Task<string> SSHFileTimeAsync(bool useCache)
+    public async Task<string> DownloadAsync(bool useCache)
     #else
-    private async Task<string> SSHFileTimeAsync(bool useCache)
+    private async Task<string> DownloadAsync(bool useCache)
     #endif
     {
       SftpSessionState context = CreateRequest(3);

@@ -4,133 +4,6 @@ using System.Threading.Tasks;
 
 namespace SshClient {
 	internal sealed partial class SftpSession2 : ScpCommandBase {
-		private async Task ReadDirectoryAsync(SftpPacket packet) {
-			int handle = packet.ReadInt();
-			string name = packet.ReadString("UTF-8");
-			int[] resultBuffer = new int[1];
-			if (listenerInfo != null) {
-				listenerInfo.OnRemove(name, resultBuffer);
-			}
-			await (ProcessRangeAsync(handle, resultBuffer[0]));
-		}
-
-		private async Task PathRequestAsync(SftpPacket packet) {
-			int handle = packet.ReadInt();
-			string path = packet.ReadString("UTF-8");
-			string name = packet.ReadString("UTF-8");
-			int flags = 0;
-			// The flags word is read only when pendingSize is above 3; for lower values it stays
-			// 0.
-			if (pendingSize > 3) {
-				flags = packet.ReadInt();
-			}
-			int[] resultBuffer = new int[1];
-			if (listenerInfo != null) {
-				listenerInfo.OnRename(path, name, flags, resultBuffer);
-			}
-			await (ProcessRangeAsync(handle, resultBuffer[0]));
-		}
-
-		private async Task NameRequestAsync(SftpPacket packet) {
-			int handle = packet.ReadInt();
-			string name = packet.ReadString("UTF-8");
-			int[] resultBuffer = new int[1];
-			if (listenerInfo != null) {
-				listenerInfo.OnRemoveDirectory(name, resultBuffer);
-			}
-			await (ProcessRangeAsync(handle, resultBuffer[0]));
-		}
-
-		private async Task SegmentRequestAsync(SftpPacket packet) {
-			int handle = packet.ReadInt();
-			string name = packet.ReadString("UTF-8");
-			RemoteFileInfo segment = new RemoteFileInfo(packet, pendingSize);
-			int[] resultBuffer = new int[1];
-			if (listenerInfo != null) {
-				listenerInfo.OnMakeDirectory(name, segment, resultBuffer);
-			}
-			await (ProcessRangeAsync(handle, resultBuffer[0]));
-		}
-
-		private async Task FlagRequestAsync(SftpPacket packet) {
-			int handle = packet.ReadInt();
-			string name = packet.ReadString("UTF-8");
-			// The byte is peeked so the attribute parse below still sees it.
-			bool isFlagged = PeekByte(packet) == 10;
-			RemoteFileInfo segment = new RemoteFileInfo(packet, pendingSize);
-			int[] resultBuffer = new int[1];
-			if (listenerInfo != null) {
-				listenerInfo.OnSetAttributes(name, isFlagged, segment, resultBuffer);
-			}
-			await (ProcessRangeAsync(handle, resultBuffer[0]));
-		}
-
-		private async Task CommandRequestAsync(SftpPacket packet) {
-			int handle = packet.ReadInt();
-			string name = packet.ReadString("UTF-8");
-			int offset = 0;
-			// The offset word is read only when pendingSize is above 4.
-			if (pendingSize > 4) {
-				offset = packet.ReadInt();
-			}
-			int length = packet.ReadInt();
-			RemoteFileInfo segment = new RemoteFileInfo(packet, pendingSize);
-			int[] resultBuffer = new int[1];
-			string[] names = new string[1] { "" };
-			if (listenerInfo != null) {
-				listenerInfo.OnOpen(name, offset, length, segment, names, resultBuffer);
-			}
-			// When the listener reports a nonzero result, a status reply goes out in place of the
-			// handle reply.
-			if (resultBuffer[0] != 0) {
-				await (ProcessRangeAsync(handle, resultBuffer[0]));
-				return;
-			}
-			SftpPacket command = SftpPacketFactory.Create((byte)102);
-			command.WriteIntAt(5, handle);
-			command.WriteString(names[0]);
-			await (ReadBytesAsync(command));
-		}
-
-		private async Task ReadChunkAsync(SftpPacket packet) {
-			int handle = packet.ReadInt();
-			string path = packet.ReadHandle();
-			long offset = packet.ReadLong();
-			int length = packet.ReadInt();
-			// A negative length becomes 0, and a positive length is capped at chunkSize when
-			// chunkSize is set, so the buffer stays bounded.
-			if (length < 0) {
-				length = 0;
-			}
-			else if (chunkSize > 0 && length > chunkSize) {
-				length = chunkSize;
-			}
-			int[] resultBuffer = new int[1];
-			byte[] bytes = new byte[length];
-			// With no listener, count is 0 and an empty data reply is sent.
-			int count = ((listenerInfo != null) ? listenerInfo.OnRead(path, offset, length, bytes, resultBuffer) : 0);
-			if (resultBuffer[0] != 0) {
-				await (ProcessRangeAsync(handle, resultBuffer[0]));
-				return;
-			}
-			SftpPacket command = SftpPacketFactory.Create((byte)103);
-			command.WriteIntAt(5, handle);
-			command.WriteBytes(bytes, 0, count);
-			await (ReadBytesAsync(command));
-		}
-
-		private async Task WriteRequestAsync(SftpPacket packet) {
-			int handle = packet.ReadInt();
-			string path = packet.ReadHandle();
-			long offset = packet.ReadLong();
-			byte[] bytes = packet.ReadBytes();
-			int[] resultBuffer = new int[1];
-			if (listenerInfo != null) {
-				await (listenerInfo.OnWriteAsync(path, bytes, offset, resultBuffer));
-			}
-			await (ProcessRangeAsync(handle, resultBuffer[0]));
-		}
-
 		/// <summary>
 		/// Upload state machine; Retries holds the step and the return value tells the caller
 		/// whether to call again. Step 0 opens the file when there is no SessionId, otherwise it
@@ -149,7 +22,7 @@ namespace SshClient {
 				goto case 3;
 			case 1:
 			{
-				SftpPacket command = SftpPacketFactory.CreateOpenRequest(context.HostName, context.UserName, context.SentCount, context.BytesReceived, protocolVersionNumber, priority, 2, isCompressed, "\\", ((ProtocolBase)GetDefaults()).GetCharset());
+				SftpPacket command = SftpPacketFactory.CreateOpenRequest(context.HostName, context.UserName, context.SentCount, context.BytesReceived, protocolVersionNumber, priority, preserveTimes, isCompressed, "\\", ((ProtocolBase)GetDefaults()).GetCharset());
 				int count = await (ReadBytesAsync(command));
 				context.EnqueueRequestId(count);
 				context.Retries = 2;

@@ -73,7 +73,7 @@ namespace SshClient {
 					// for 10000.
 					while (request.RequestIdCount() < 5 && request.BytesReceived - request.BytesSent < request.Timeout) {
 						int chunkLength = (int) (chunkSize < request.Timeout + request.BytesSent - request.BytesReceived ? chunkSize : request.Timeout + request.BytesSent - request.BytesReceived);
-						SftpPacket readPacket = SftpPacketFactory.x(request.SessionId, request.BytesReceived, chunkLength);
+						SftpPacket readPacket = SftpPacketFactory.CreateReadPacket(request.SessionId, request.BytesReceived, chunkLength);
 						int requestId = await ReadBytesAsync(readPacket);
 
 						request.BytesReceived += chunkLength;
@@ -220,8 +220,8 @@ namespace SshClient {
 				return requestId;
 			} finally {
 				if (isClientSide) {
-					if (LI() is RemoteOperation) {
-						((RemoteOperation) LI()).J(packet, true);
+					if (LI() is ExecutionContext) {
+						((ExecutionContext) LI()).J(packet, true);
 					} else {
 						((TransferSession) LI()).LogPacket(packet, true);
 					}
@@ -287,8 +287,8 @@ namespace SshClient {
 				}
 			} finally {
 				if (isClientSide) {
-					if (LI() is RemoteOperation) {
-						((RemoteOperation) LI()).J(packet, false);
+					if (LI() is ExecutionContext) {
+						((ExecutionContext) LI()).J(packet, false);
 					} else {
 						((TransferSession) LI()).LogPacket(packet, false);
 					}
@@ -298,7 +298,7 @@ namespace SshClient {
 			}
 		}
 
-		private async Task InitializeAsync(RemoteOperation operation) {
+		private async Task InitializeAsync(ExecutionContext operation) {
 			string resolvedPath = null;
 
 			await ForwardRequestAsync(operation);

@@ -233,7 +233,7 @@ internal sealed partial class SftpSession2 : ScpCommandBase {
 		}
 		if (request.Retries == 11) {
 			await request.CloseStreamsAsync();
-			serverEndpoint.K(request.GroupName, 1, request.LocalPath, request.UserName, request.HostName);
+			serverEndpoint.K(request.GroupName, 0, request.LocalPath, request.UserName, request.HostName);
 			if (!ArrayHelper.jQ(request.GroupName)) {
 				int errorCode = request.LastException == null ? 0 : request.LastException.d();
 				string errorText = request.LastException == null ? "" : request.LastException.a();
@@ -242,82 +242,6 @@ internal sealed partial class SftpSession2 : ScpCommandBase {
 			}
 			request.Retries = 99;
 			RemoveOperation(request);
-		}
-	}
-
-	public async Task ProcessRangeAsync(int requestId, int statusCode)
-	{
-		string message = SftpPacketFactory.V(statusCode);
-		SftpPacket packet = SftpPacketFactory.x(101);
-		packet.c(5, requestId);
-		packet.rp(statusCode);
-		packet.E(message, "UTF-8");
-		packet.rA(hostName);
-		await ReadBytesAsync(packet);
-	}
-
-	public async Task HandleInitAsync(SftpPacket packet)
-	{
-		int version = packet.pS();
-		if (!(version > 0)) {
-			version = 1;
-		}
-		pendingSize = Math.Min(version, fileAccessMode);
-		LI().qD("Negotiated SFTP protocol draft version: " + pendingSize.ToString());
-		packet = SftpPacketFactory.x(2);
-		packet.rp(pendingSize);
-		if (pendingSize > 3) {
-			packet.rA("newline");
-			packet.rA(ArrayHelper.jI(receiveBuffer));
-		}
-		await ReadBytesAsync(packet);
-	}
-
-	public async Task HandleOpenDirAsync(SftpPacket packet)
-	{
-		int requestId = packet.pS();
-		string path = packet.rK("UTF-8");
-		string[] handle = new string[] { "" };
-		int[] status = new int[1];
-		if (listenerInfo != null) listenerInfo.RG(path, handle, status);
-		if (status[0] == 0) {
-			SftpPacket reply = SftpPacketFactory.x(102);
-			reply.c(5, requestId);
-			reply.rA(handle[0]);
-			await ReadBytesAsync(reply);
-		} else {
-			await ProcessRangeAsync(requestId, status[0]);
-		}
-	}
-
-	public async Task HandleCloseAsync(SftpPacket packet)
-	{
-		int requestId = packet.pS();
-		string handle = packet.pr();
-		int[] status = new int[1];
-		if (listenerInfo != null) listenerInfo.RD(handle, status);
-		await ProcessRangeAsync(requestId, status[0]);
-	}
-
-	public async Task HandleStatAsync(SftpPacket packet)
-	{
-		int requestId = packet.pS();
-		string path = packet.rK("UTF-8");
-		int flags = 65535;
-		if (pendingSize > 3) {
-			flags = packet.pS();
-		}
-		bool isHandle = PeekByte(packet) == 8;
-		int[] status = new int[1];
-		RemoteFileInfo attributes = new RemoteFileInfo();
-		if (listenerInfo != null) listenerInfo.RM(path, isHandle, flags, attributes, status);
-		if (status[0] == 0) {
-			SftpPacket reply = SftpPacketFactory.x(105);
-			reply.c(5, requestId);
-			attributes.E(reply, pendingSize);
-			await ReadBytesAsync(reply);
-		} else {
-			await ProcessRangeAsync(requestId, status[0]);
 		}
 	}
 }

@@ -149,7 +149,7 @@ namespace SshClient {
 
 
 
-		public override async Task SendRequestAsync(RemoteOperation parent) {
+		public override async Task SendRequestAsync(ExecutionContext parent) {
 			await base.SendRequestAsync(parent);
 
 			if (ptyRequested) {

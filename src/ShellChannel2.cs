@@ -7,7 +7,7 @@ namespace SshClient {
   /// then waits for the prompt after startup and after each command when a prompt string or
   /// expression is set.
   /// </summary>
-  internal sealed class ShellChannel2
+  internal class ShellChannel2
     : ChannelBase {
 
     /// <summary>
@@ -113,7 +113,7 @@ namespace SshClient {
         this.extraPassword = ArrayHelper.jw(data.d());
       } else if (data.W("UpdateTerminalSize") && data.U()) {
         if (this.useTerminal) {
-          await this.g(base.E, this.eqo, this.eqp, this.eqq);
+          await this.ResizeTerminalAsync(base.E, this.eqo, this.eqp, this.eqq);
         }
       } else if (data.W("StripANSI")) {
         if (data.U()) {
@@ -141,9 +141,9 @@ namespace SshClient {
         // The terminal request has to come before "shell", since the shell starts with whatever
         // terminal the session has when it opens.
         if (this.useTerminal) {
-          await this.c(base.E, this.GetTerminalType(), this.eqo, this.eqp, this.eqq, ArrayHelper.jC(this.eqj));
+          await this.RequestTerminalAsync(base.E, this.GetTerminalType(), this.eqo, this.eqp, this.eqq, ArrayHelper.jC(this.eqj));
         }
-        await this.u(base.E, "shell", null);
+        await this.StartServiceAsync(base.E, "shell", null);
         // Without a prompt string or expression, nothing can mark the prompt as seen, so waiting
         // would never end and the method returns at once.
         if (this.shellPrompt.Length > 0 || (this.shellPromptExpression != null && this.shellPromptExpression.Length > 0)) {
@@ -161,8 +161,8 @@ namespace SshClient {
       try {
         // A null or empty command is not sent and does not wait.
         if (s != null && s.Length > 0) {
-          if (!base.Ml()) {
-            await this.M(base.GetServerVersionString(), this.GetCipherCount());
+          if (!base.IsConnected()) {
+            await this.ConnectToAsync(base.GetServerVersionString(), this.GetCipherCount());
           }
           // Clears collected output and the prompt flag, so a prompt left from the last command
           // cannot end this wait.
@@ -170,8 +170,8 @@ namespace SshClient {
           this.i();
           // The line ending is added only when missing, so a command that already has it is not
           // sent with two.
-          if (!s.EndsWith(this.GetAllowedHostKeys(), StringComparison.Ordinal)) {
-            s += this.GetAllowedHostKeys();
+          if (!s.EndsWith(this.x(), StringComparison.Ordinal)) {
+            s += this.x();
           }
           this.eqh = s;
           await base.E.rq(ArrayHelper.jw(this.eqh));
@@ -234,8 +234,8 @@ namespace SshClient {
 
     private byte[] AppendLineEnding(byte[] data) {
       string s = ArrayHelper.jC(data);
-      if (!s.EndsWith(this.GetAllowedHostKeys(), StringComparison.Ordinal)) {
-        s += this.GetAllowedHostKeys();
+      if (!s.EndsWith(this.x(), StringComparison.Ordinal)) {
+        s += this.x();
       }
       return ArrayHelper.jw(s);
     }

@@ -104,25 +104,40 @@ namespace SshClient
 
         private async Task HandleChannelDataAsync(Channel channel)
         {
-            int m = 0;
-            // Walks the pending data in pieces no longer than maxPacketSize, advancing the offset
-            // m each time. It stops when U() returns zero or less, so empty pending data sends
-            // nothing.
-            while (m <= channel.x())
+            // One walk at a time per channel, so no queued byte goes out twice or out of order; a
+            // walk asked for while another runs is made by the running one.
+            channel.walkAgain = true;
+            while (channel.walkAgain && System.Threading.Interlocked.Exchange(ref channel.walking, 1) == 0)
             {
-                int num = channel.U(channel.x() - m, maxPacketSize);
-                if (num <= 0)
+                channel.walkAgain = false;
+                int m = 0;
+                try
                 {
-                    break;
+                    // Walks the pending data in pieces no longer than maxPacketSize, advancing the offset
+                    // m each time. It stops when U() returns zero or less, so empty pending data sends
+                    // nothing.
+                    while (m <= channel.x())
+                    {
+                        int num = channel.U(channel.x() - m, maxPacketSize);
+                        if (num <= 0)
+                        {
+                            break;
+                        }
+                        await SendChannelDataAsync(channel, channel.g(), m, num).ConfigureAwait(continueOnCapturedContext: false);
+                        m += num;
+                    }
                 }
-                await SendChannelDataAsync(channel, channel.g(), m, num).ConfigureAwait(continueOnCapturedContext: false);
-                m += num;
-            }
-            // Passes the total sent to U(m) once after the loop, and only when something was
-            // actually sent.
-            if (m > 0)
-            {
-                channel.U(m);
+                finally
+                {
+                    // Passes the total sent to U(m) once after the loop, and only when something was
+                    // actually sent.
+                    // A send that throws ends the walk here too, so what went out is not sent again.
+                    if (m > 0)
+                    {
+                        channel.U(m);
+                    }
+                    System.Threading.Interlocked.Exchange(ref channel.walking, 0);
+                }
             }
         }
 
@@ -137,15 +152,30 @@ namespace SshClient
                 {
                     if (!useFastPath)
                     {
-                        await FlushAsync(outgoingData.c(), 1).ConfigureAwait(continueOnCapturedContext: false);
+                        try
+                        {
+                            await FlushAsync(outgoingData.c(), 1).ConfigureAwait(continueOnCapturedContext: false);
+                        }
+                        catch (SshException ex)
+                        {
+                            // What went out before error 135 leaves the buffer; the rest stays first.
+                            // As below, the caller's packet has not gone: 1130, not 135 (which
+                            // ProcessPacketAsync gives only for a packet that is on its way).
+                            outgoingData.r(0, GetAvailableBytes());
+                            if (ex.d() != 135)
+                            {
+                                throw;
+                            }
+                            throw new SshException(1130, "operation would block");
+                        }
                         outgoingData.b();
                         continue;
                     }
                     byte[] array = outgoingData.c();
                     try
                     {
-                        // The packet is removed from the queue before it is written. If the write
-                        // fails, that packet is not retried.
+                        // The bytes are removed from the queue before they are written. If the write
+                        // fails, they are not retried; on error 135 the unsent rest goes back.
                         outgoingData.b();
                         await WriteBufferAsync(array, array.Length).ConfigureAwait(continueOnCapturedContext: false);
                         array = null;
@@ -157,6 +187,7 @@ namespace SshClient
                         {
                             throw ex3;
                         }
+                        outgoingData.H(array, GetAvailableBytes(), array.Length - GetAvailableBytes());
                         // Error code 135 from the write is rethrown as SshException 1130; any
                         // other code is rethrown unchanged.
                         throw new SshException(1130, "operation would block");

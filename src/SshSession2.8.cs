@@ -268,7 +268,8 @@ namespace SshClient
       try {
         await SendKeepAliveAsync(true);
       } catch (SshException ex) {
-        if (ex.GetCode() != 135) {
+        // The flush turns would-block (135) into 1130; the next ReadyToSend flushes again.
+        if (ex.GetCode() != 1130) {
           OnError(ex);
         }
       }

@@ -790,7 +790,8 @@ namespace SshClient
 			Channel channel;
 			int length;
 			channel = this.GetChannel(channelName);
-			if (channel.Lk() > 0L && !channel.Lq())
+			// New data goes behind data already queued.
+			if (channel.Lk() > 0L && !channel.Lq() && !channel.q())
 			{
 				length = channel.U(data.Length, this.maxPacketSize);
 				await this.SendChannelDataAsync(channel, data, 0, length);
@@ -805,6 +806,10 @@ namespace SshClient
 			else
 			{
 				channel.c(data, 0, data.Length);
+				if (!channel.Lq())
+				{
+					await this.HandleChannelDataAsync(channel);
+				}
 			}
 		}
 
@@ -842,10 +847,11 @@ namespace SshClient
 			int total;
 			int padding;
 			SshException pendingError = null;
+			wait:
 			await this.sendLock.WaitAsync();
 			// Only one packet is framed and written at a time; the lock is dropped while flushing
 			// so the current sender can finish, then taken again before isSending is rechecked.
-			if (this.isSending)
+			while (this.isSending)
 			{
 				this.sendLock.Release();
 				while (this.isSending)
@@ -878,7 +884,8 @@ namespace SshClient
 							return;
 						}
 					}
-					await this.sendLock.WaitAsync();
+					// Another sender may have started meanwhile: both checks are made again.
+					goto wait;
 				}
 			}
 			// isSending is set while the lock is held, so a second caller either sees it or waits
@@ -1051,10 +1058,12 @@ namespace SshClient
 			catch (Exception ex)
 			{
 				// Code 135 from the write is held and thrown only after the sequence number
-				// advances, so later packets keep a sequence that matches the peer.
+				// advances, so later packets keep a sequence that matches the peer. The unsent
+				// rest of the packet waits in outgoingData, which goes out before any later packet.
 				if (ex is SshException && ((SshException)ex).GetCode() == 135)
 				{
 					pendingError = (SshException)ex;
+					this.outgoingData.H(output, this.GetAvailableBytes(), total + this.outMacLength - this.GetAvailableBytes());
 				}
 				else
 				{
@@ -1526,7 +1535,20 @@ namespace SshClient
 			packet.rp(channel.Ld());
 			packet.H(data, offset, length);
 			channel.ro(-length);
-			await this.SendPacketAsync(packet);
+			try
+			{
+				await this.SendPacketAsync(packet);
+			}
+			catch (SshException e)
+			{
+				// 1130: the socket was still full, the packet did not go and the window is as before
+				// (135: it is on its way).
+				if (e.d() == 1130)
+				{
+					channel.ro(length);
+				}
+				throw;
+			}
 		}
 
 		/// <summary>

@@ -47,27 +47,27 @@ internal sealed class TransferRequest {
     this.total = value;
   }
 
-  public long GetChunkSize() {
+  public long GetAccessTime() {
     return this.chunkSize;
   }
 
-  public void SetChunkSize(long value) {
+  public void SetAccessTime(long value) {
     this.chunkSize = value;
   }
 
-  public long GetLength() {
+  public long GetCreationTime() {
     return this.length;
   }
 
-  public void SetLength(long value) {
+  public void SetCreationTime(long value) {
     this.length = value;
   }
 
-  public long GetStartByte() {
+  public long GetModifiedTime() {
     return this.startByte;
   }
 
-  public void SetStartByte(long value) {
+  public void SetModifiedTime(long value) {
     this.startByte = value;
   }
 

@@ -1,9 +1,9 @@
 using System;
 namespace SshClient{
-	internal sealed partial class TransferSession:SshClientSession,ISftpSession
+	internal partial class TransferSession:IAuthSettings,ISftpSession
 {
 	#pragma warning disable 1998
-	private async System.Threading.Tasks.Task InitializeAsync(){
+	public async System.Threading.Tasks.Task QueryFileAttributesAsync(){
 			if(this.UsesProxy){
 				this.CachedEntry=await this.ProxyChannelState.qL(false);
 			}
@@ -25,7 +25,7 @@ namespace SshClient{
 		#pragma warning restore 1998
 
 		#pragma warning disable 1998
-	private async System.Threading.Tasks.Task ResumeAsync(){
+	private async System.Threading.Tasks.Task UploadSingleAsync(){
 ByteQueue openSessions = new ByteQueue();
 bool isRetrying = false;
 ByteQueue pendingWrites = null;
@@ -328,7 +328,7 @@ catch(SshException disposeError){
 									}
 								}
 
-								this.c(1,current.GetPath(),current.GetName());
+								this.c(0,current.GetPath(),current.GetName());
 							}
 						}
 						current = null;
@@ -382,14 +382,14 @@ catch(SshException disposeError){
 	#pragma warning restore 1998
 
 		#pragma warning disable 1998
-	private async System.Threading.Tasks.Task<bool> ExistsCheckAsync(){
-			bool exists = await this.pX(this.CurrentDirectory);
+	public async System.Threading.Tasks.Task<bool> ExistsCheckAsync(){
+			bool exists = await this.FileExistsAsync(this.CurrentDirectory);
 			return exists;
 		}
 	#pragma warning restore 1998
 
 		#pragma warning disable 1998
-	private async System.Threading.Tasks.Task<String> CanonicalizePathAsync(String path){
+	private async System.Threading.Tasks.Task<String> RealPathAsync(String path){
 				SftpPacket request = SftpPacketFactory.x(16);
 				request.E(path,((ProtocolBase)this).r());
 
@@ -418,7 +418,7 @@ catch(SshException disposeError){
 		#pragma warning restore 1998
 
 		#pragma warning disable 1998
-	private async System.Threading.Tasks.Task<bool> FileInfoAsync(String path){
+	private async System.Threading.Tasks.Task<bool> FileExistsAsync(String path){
 					if (!this.IsConnected())
 						return false;
 					// A path without this prefix is joined to LastReply first.

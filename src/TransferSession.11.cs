@@ -4,7 +4,7 @@ using System;
 using System.Threading.Tasks;
 
 namespace SshClient {
-internal sealed partial class TransferSession : SshClientSession, ISftpSession {
+internal partial class TransferSession : IAuthSettings, ISftpSession {
   #region Async APIs
 
   public async Task FireConnectedAsync(int connectionId, string host) {
@@ -13,7 +13,7 @@ internal sealed partial class TransferSession : SshClientSession, ISftpSession {
     }
   }
   
-  public async Task ReceiveChunksAsync(Channel target, SftpPacket input) {
+  protected internal override async Task SendChannelDataAsync(Channel target, SftpPacket input) {
     SftpPacket frame;
     
     ByteQueue lockObject;
@@ -77,8 +77,8 @@ internal sealed partial class TransferSession : SshClientSession, ISftpSession {
     }
   }
 
-  public async Task ConnectAsync(Channel endpoint) {
-    await rH(endpoint);
+  protected internal override async Task SendChannelCloseAsync(Channel endpoint) {
+    await base.SendChannelCloseAsync(endpoint);
     if (!Disconnecting) await S(false, false);
   }
 

@@ -3,17 +3,17 @@ using System.Collections.Generic;
 using SshClient;
 using System.Threading.Tasks;
 namespace SshClient {
-    internal sealed partial class TransferSession : SshClientSession, ISftpSession {
+    internal partial class TransferSession : IAuthSettings, ISftpSession {
         #region Public Methods
-        public async Task Connect() {
+        public async Task DownloadAsync() {
             await this.ReadResponseAsync(3);
         }
 
-        public async Task DisconnectAsync() {
+        public async Task InterruptAsync() {
             await this.ReadResponseAsync(0);
         }
 
-        public async Task Get(string file) {
+        public async Task MakeDirectoryAsync(string file) {
             // With a proxy the channel handles the whole step and the local directory is left
             // unchanged.
             if (UsesProxy) {
@@ -23,7 +23,7 @@ namespace SshClient {
             this.SetLocalDirectory(file);
             await this.ReadResponseAsync(9);
         }
-        public async Task Put(string file) {
+        public async Task RemoveDirectoryAsync(string file) {
             if (UsesProxy) {
                 await ProxyChannelState.E(file, false);
                 return;
@@ -31,7 +31,7 @@ namespace SshClient {
             this.SetLocalDirectory(file);
             await this.ReadResponseAsync(10);
         }
-        public async Task List(string path) {
+        public async Task RenameFileAsync(string path) {
             if (UsesProxy) {
                 await ProxyChannelState.J(path, false);
                 return;
@@ -45,7 +45,7 @@ namespace SshClient {
             if (ProxyChannelState != null) await ProxyChannelState.rD(path);
         }
 
-        public async Task RefreshAttributesAsync() {
+        public async Task ListDirectoryAsync() {
             if (UsesProxy) {
                 await ProxyChannelState.qU(false);
                 return;
@@ -65,7 +65,7 @@ namespace SshClient {
             await ProxyChannelState.S(key, tag, offset, length, payload);
         }
 
-        public async Task CopyFileAsync(string first, string second) {
+        public async Task QueueFileAsync(string first, string second) {
             // Only queues the two names, first then second; nothing is sent here.
             SftpPacketQueue.Add(first);
             SftpPacketQueue.Add(second);
@@ -83,11 +83,11 @@ namespace SshClient {
         private async Task KeepAliveAsync() {
             await this.ReadResponseAsync(26);
         }
-        private async Task ReadStatusAsync() {
+        public async Task UploadAsync() {
             await this.ReadResponseAsync(4);
         }
 
-        private async Task FlushBufferAsync() {
+        public async Task UpdateFileAttributesAsync() {
             if (UsesProxy) {
                 await ProxyChannelState.H(CachedEntry, false);
                 return;
@@ -95,16 +95,16 @@ namespace SshClient {
             await this.ReceiveAsync(12);
         }
 
-        private async Task SetReadStreamAsync(IDataStream value) {
+        public async Task SetDownloadStreamAsync(IDataStream value) {
             ReadStream = value;
         }
-        private async Task SetWriteStreamAsync(IDataStream value) {
+        public async Task SetUploadStreamAsync(IDataStream value) {
             WriteStream = value;
         }
 
-        private async Task ShutdownAsync() {
+        public async Task LogonAsync() {
             if (UsesProxy) {
-                await ReadStatusAsync();
+                await UploadAsync();
                 RA();
                 // The channel state is cleared before AuthenticateAsync runs, so authentication
                 // starts with no channel state.

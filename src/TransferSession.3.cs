@@ -5,19 +5,14 @@ namespace SshClient
 {
 	#region TransferSession
 
-	internal sealed partial class TransferSession : SshClientSession, ISftpSession
+	internal partial class TransferSession : IAuthSettings, ISftpSession
 	{
-		private async Task<bool> IsAliveAsync()
-		{
-			return await PingAsync();
-		}
-
 		/// <summary>
 		/// Dispatches a named setting request: a get returns the current value as a string, a set
 		/// applies the value and returns an empty string. Names not matched here fall through to
 		/// the base session.
 		/// </summary>
-		internal override async Task<string> HandleRequestAsync(AuthRequest request)
+		protected internal override async Task<string> HandleRequestAsync(AuthRequest request)
 		{
 			if (request.IsName("FileTimeFormat"))
 			{
@@ -27,22 +22,22 @@ namespace SshClient
 			}
 			if (request.IsName("TransferMode"))
 			{
-				if (request.IsGet()) return GetGssapiMechanisms().ToString();
-				SetBatchSize(request.GetInt());
+				if (request.IsGet()) return GetTransferMode().ToString();
+				SetTransferMode(request.GetInt());
 				return "";
 			}
 			if (request.IsName("DisableRealPath"))
 			{
 				// The stored flag is the inverse of the setting, so both the get and the set
 				// negate it.
-				if (request.IsGet()) return (!IsKeepAlive()).ToString();
-				SetKeepAlive(!request.GetBool());
+				if (request.IsGet()) return (!IsResolveRealPath()).ToString();
+				SetResolveRealPath(!request.GetBool());
 				return "";
 			}
 			if (request.IsName("MaxFileData"))
 			{
-				if (request.IsGet()) return GetAllowedCiphers().ToString();
-				SetAuthenticationMode(request.GetInt());
+				if (request.IsGet()) return GetMaxFileData().ToString();
+				SetMaxFileData(request.GetInt());
 				return "";
 			}
 			if (request.IsName("ProtocolVersion"))
@@ -53,19 +48,19 @@ namespace SshClient
 			}
 			if (request.IsName("IgnoreFileMaskCasing"))
 			{
-				if (request.IsGet()) return IsBlocking().ToString();
-				SetBlocking(request.GetBool());
+				if (request.IsGet()) return IsIgnoreFileMaskCasing().ToString();
+				SetIgnoreFileMaskCasing(request.GetBool());
 				return "";
 			}
 			if (request.IsName("StartByte"))
 			{
-				if (request.IsGet()) return GetRetryInterval().ToString();
-				SetPosition(request.GetLong());
+				if (request.IsGet()) return GetStartByte().ToString();
+				SetStartByte(request.GetLong());
 				return "";
 			}
 			if (request.IsName("TransferredDataLimit"))
 			{
-				if (request.IsGet()) return GetKeyAlgorithms().ToString();
+				if (request.IsGet()) return GetTransferredDataLimit().ToString();
 				SetLength(request.GetLong());
 				return "";
 			}
@@ -83,8 +78,8 @@ namespace SshClient
 			}
 			if (request.IsName("ServerEOL"))
 			{
-				if (request.IsGet()) return GetRemotePath() ?? "";
-				SetRemotePath(request.GetValue());
+				if (request.IsGet()) return GetServerEOL() ?? "";
+				SetServerEOL(request.GetValue());
 				return "";
 			}
 			if (request.IsName("RealTimeUpload"))
@@ -276,7 +271,7 @@ namespace SshClient
 			}
 			if (request.IsName("OpenFile") && request.IsGet())
 			{
-				byte[] fileData = await ReadFileBytesAsync(ProxyChannelState.GetDelimiter(), ProxyChannelState.GetUserName(), true);
+				byte[] fileData = await OpenFileAsync(ProxyChannelState.GetDelimiter(), ProxyChannelState.GetUserName(), true);
 				return ArrayHelper.ToHex(fileData);
 			}
 			if (request.IsName("CloseFile") && !request.IsGet())
@@ -313,7 +308,7 @@ namespace SshClient
 		/// Returns early when not connected or already busy. The busy flag is set here and is not
 		/// cleared in this method.
 		/// </summary>
-		private async Task ProcessIncomingAsync()
+		internal override async Task ProcessLoopAsync()
 		{
 			if (!IsConnected()) return;
 			// Readiness is sampled before the busy check so the reconnect decision reflects the
@@ -327,14 +322,14 @@ namespace SshClient
 				await ReconnectCoreAsync();
 				await ResetChannelsAsync(false, false);
 			}
-			else if (!ReferenceEquals(BufferPool.Current(), ((IConnectionFlush)this).GetCurrent()))
+			else if (!ReferenceEquals(BufferPool.Current(), ((IConnectionFlush)this).E()))
 			{
 				// Waits until the counter moves off its value on entry, meaning other activity has
 				// advanced the connection.
 				int savedIndex = ConnectionState2;
 				while (ConnectionState2 == savedIndex)
 				{
-					await ((IConnectionFlush)this).WaitForActivityAsync();
+					await ((IConnectionFlush)this).J();
 				}
 			}
 		}
@@ -347,7 +342,7 @@ namespace SshClient
 		{
 			while (IsListening)
 			{
-				await ((IConnectionFlush)this).WaitForActivityAsync();
+				await ((IConnectionFlush)this).J();
 			}
 			// Nothing to do if a channel was opened while this call was waiting.
 			if (ProxyChannelState != null) return;

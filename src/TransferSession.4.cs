@@ -9,8 +9,8 @@ namespace SshClient {
     /*
      * FXP client.
      */
-    internal sealed partial class TransferSession
-        : SshClientSession
+    internal partial class TransferSession
+        : IAuthSettings
         , ISftpSession
     {
         /// <summary>
@@ -123,6 +123,7 @@ namespace SshClient {
                         await RunExtendedActionAsync();
                         break;
                     case 2:
+                        await CloseAsync();
                         break;
                     case 3:
                         if (IsOpen) await DownloadQueueAsync();
@@ -186,7 +187,7 @@ namespace SshClient {
                         break;
                     }
                     case 8:
-                        await HandshakeAsync2();
+                        await ReadDirectoryAsync();
                         break;
                     case 9:
                     {
@@ -326,10 +327,10 @@ namespace SshClient {
                         CachedEntry = await OpenEntryAsync(CurrentDirectory, IsResumable);
                         break;
                     case 15:
-                        await ReadHeaderAsync();
+                        await CheckFileHashAsync();
                         break;
                     case 16:
-                        await SendHeaderAsync();
+                        await GetDiskSpaceAsync();
                         break;
                     default:
                         break;
@@ -345,7 +346,7 @@ namespace SshClient {
             {
                 failure = ex;
             }
-            ((IConnectionFlush)this).Flush();
+            ((IConnectionFlush)this).c();
             // LocalDirectory is cleared after every action except an open that is still marked in
             // ConnectionState2.
             if (ConnectionState2 != 1) LocalDirectory = "";

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 
 namespace SshClient
 {
-    internal sealed partial class TransferSession : SshClientSession, ISftpSession
+    internal partial class TransferSession : IAuthSettings, ISftpSession
     {
         public async Task<RemoteFileInfo> OpenEntryAsync(string remotePath, bool useExtendedRequest)
         {
@@ -25,7 +25,7 @@ namespace SshClient
                 return new RemoteFileInfo(response, PendingRequests);
             }
 
-            await RemoveDirectoryAsync(LastReply);
+            await OpenDirectoryAsync(LastReply);
             bool endOfDirectory = false;
             try
             {
@@ -68,7 +68,7 @@ namespace SshClient
             {
                 // Runs whether the entry is found, the listing ends or a request throws, so the
                 // step begun before the loop is always finished.
-                await SyncFilesAsync();
+                await CloseDirectoryAsync();
             }
             // Reached only when the listing ends without an entry named CurrentDirectory.
             return null;
@@ -243,13 +243,13 @@ namespace SshClient
             // complete, so that only one packet is on the stream at a time.
             while (IsConnected4)
             {
-                await ((IConnectionFlush)this).WaitAsync();
+                await ((IConnectionFlush)this).J();
             }
             if (!IsConnected4)
             {
                 while (!IsKexComplete())
                 {
-                    await ((IConnectionFlush)this).WaitAsync();
+                    await ((IConnectionFlush)this).J();
                 }
             }
             IsConnected4 = true;

@@ -3,13 +3,152 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace SshClient
 {
-    internal sealed partial class TransferSession : SshClientSession, ISftpSession
+    internal partial class TransferSession : IAuthSettings, ISftpSession
     {
+        // Each method below starts one of the state machines of this file and returns its task.
+
+        /// <summary>
+        /// Waits for the next reply, which must answer responseId with a packet of responseType
+        /// or a status of 0 or errorCode (-1 accepts anything); commandName names the request in
+        /// errors.
+        /// </summary>
+        public Task<SftpPacket> RequestStatusAsync(int responseType, int errorCode, int responseId, string commandName)
+        {
+            ResponseReaderStateMachine machine = new ResponseReaderStateMachine();
+            machine.Owner = this;
+            machine.expectedResponseType = responseType;
+            machine.expectedErrorCode = errorCode;
+            machine.expectedResponseId = responseId;
+            machine.commandName = commandName;
+            machine.Builder = AsyncTaskMethodBuilder<SftpPacket>.Create();
+            machine.State = -1;
+            machine.Builder.Start(ref machine);
+            return machine.Builder.Task;
+        }
+
+        private Task CloseHandleAsync(byte[] handle)
+        {
+            CloseHandleStateMachine machine = new CloseHandleStateMachine();
+            machine.owner = this;
+            machine.handle = handle;
+            machine.builder = AsyncTaskMethodBuilder.Create();
+            machine.state = -1;
+            machine.builder.Start(ref machine);
+            return machine.builder.Task;
+        }
+
+        private Task WriteQueueAsync(ByteQueue queue)
+        {
+            ProcessQueueStateMachine machine = new ProcessQueueStateMachine();
+            machine.owner = this;
+            machine.queue = queue;
+            machine.builder = AsyncTaskMethodBuilder.Create();
+            machine.state = -1;
+            machine.builder.Start(ref machine);
+            return machine.builder.Task;
+        }
+
+        private Task OpenDirectoryAsync(string path)
+        {
+            OpenDirectoryStateMachine machine = new OpenDirectoryStateMachine();
+            machine.owner = this;
+            machine.path = path;
+            machine.builder = AsyncTaskMethodBuilder.Create();
+            machine.state = -1;
+            machine.builder.Start(ref machine);
+            return machine.builder.Task;
+        }
+
+        private Task CloseDirectoryAsync()
+        {
+            ResetHandleStateMachine machine = new ResetHandleStateMachine();
+            machine.owner = this;
+            machine.builder = AsyncTaskMethodBuilder.Create();
+            machine.state = -1;
+            machine.builder.Start(ref machine);
+            return machine.builder.Task;
+        }
+
+        private Task ReadDirectoryAsync()
+        {
+            HandshakeMachine machine = new HandshakeMachine();
+            machine.owner = this;
+            machine.builder = AsyncTaskMethodBuilder.Create();
+            machine.state = -1;
+            machine.builder.Start(ref machine);
+            return machine.builder.Task;
+        }
+
+        private Task<byte[]> OpenFileAsync(string remotePath, string localName, bool isText)
+        {
+            DownloadStateMachine machine = new DownloadStateMachine();
+            machine.owner = this;
+            machine.remotePath = remotePath;
+            machine.localName = localName;
+            machine.isText = isText;
+            machine.builder = AsyncTaskMethodBuilder<byte[]>.Create();
+            machine.state = -1;
+            machine.builder.Start(ref machine);
+            return machine.builder.Task;
+        }
+
+        private Task<TransferRequest> OpenHandleAsync(string remoteFile, long offset)
+        {
+            OpenHandleMachine machine = new OpenHandleMachine();
+            machine.owner = this;
+            machine.remoteFile = remoteFile;
+            machine.offset = offset;
+            machine.builder = AsyncTaskMethodBuilder<TransferRequest>.Create();
+            machine.state = -1;
+            machine.builder.Start(ref machine);
+            return machine.builder.Task;
+        }
+
+        private Task SendBytesAsync(byte[] handle)
+        {
+            RemoveFileStateMachine machine = new RemoveFileStateMachine();
+            machine.owner = this;
+            machine.path = handle;
+            machine.builder = AsyncTaskMethodBuilder.Create();
+            machine.state = -1;
+            machine.builder.Start(ref machine);
+            return machine.builder.Task;
+        }
+
         private sealed partial class ResponseReaderStateMachine : IAsyncStateMachine
         {
+            public int State;
+            public AsyncTaskMethodBuilder<SftpPacket> Builder;
+            public TransferSession Owner;
+            public int expectedResponseType;
+            public int expectedErrorCode;
+            public int expectedResponseId;
+            public string commandName;
+
+            TaskAwaiter awaiter;
+
+            SftpPacket packet;
+
+            ByteQueue fileHandle;
+
+            bool isFinished;
+
+            int retryCount;
+
+            string tempPath;
+
+            string remoteName;
+
+            string localName;
+
+            string targetPath;
+
+            string sourcePath;
+
             void IAsyncStateMachine.MoveNext()
             {
                 int st = State;
@@ -539,7 +678,7 @@ namespace SshClient
                         }
                         else
                         {
-                            pending = owner.WriteBytesAsync3(owner.EmptyPayload).GetAwaiter();
+                            pending = owner.CloseHandleAsync(owner.EmptyPayload).GetAwaiter();
                             if (!pending.IsCompleted)
                             {
                                 state = st = 1;
@@ -652,7 +791,7 @@ namespace SshClient
                                 errorMessage = "You must set RemotePath before attempting to list the directory.";
                                 throw new SshException(1106, errorMessage);
                             }
-                            openAwaiter = owner.RemoveDirectoryAsync(owner.LastReply).GetAwaiter();
+                            openAwaiter = owner.OpenDirectoryAsync(owner.LastReply).GetAwaiter();
                             if (!openAwaiter.IsCompleted)
                             {
                                 this.state = st = 0;
@@ -835,7 +974,7 @@ namespace SshClient
                     {
                         // SyncFilesAsync always runs, on success and after a read failure alike,
                         // so the open handle is not leaked.
-                        syncAwaiter = owner.SyncFilesAsync().GetAwaiter();
+                        syncAwaiter = owner.CloseDirectoryAsync().GetAwaiter();
                         if (!syncAwaiter.IsCompleted)
                         {
                             this.state = st = 3;
@@ -1071,7 +1210,7 @@ namespace SshClient
                                 }
                                 else
                                 {
-                                    existsTask = owner.pX(remoteFile).GetAwaiter();
+                                    existsTask = owner.FileExistsAsync(remoteFile).GetAwaiter();
                                     if (!existsTask.IsCompleted)
                                     {
                                         this.state = st = 0;
@@ -1140,9 +1279,9 @@ namespace SshClient
                     if (existingInfo != null)
                     {
                         transfer.SetProgress(existingInfo.u);
-                        transfer.SetStartByte(existingInfo.eov);
-                        transfer.SetChunkSize(existingInfo.X);
-                        transfer.SetLength(existingInfo.G);
+                        transfer.SetModifiedTime(existingInfo.eov);
+                        transfer.SetAccessTime(existingInfo.X);
+                        transfer.SetCreationTime(existingInfo.G);
                     }
                     result = transfer;
                 }
@@ -1220,7 +1359,7 @@ namespace SshClient
                         }
                         else
                         {
-                            pending = owner.WriteBytesAsync3(this.path).GetAwaiter();
+                            pending = owner.CloseHandleAsync(this.path).GetAwaiter();
                             if (!pending.IsCompleted)
                             {
                                 this.state = st = 1;
@@ -1246,37 +1385,6 @@ namespace SshClient
             void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine js)
             {
             }
-        }
-        private sealed partial class FileQueueLoader : IAsyncStateMachine
-        {
-            public int State;
-            public AsyncTaskMethodBuilder Builder;
-            public ByteQueue Queue;
-            public TransferSession Owner;
-
-            string remotePath;
-
-            string localPath;
-
-            string message;
-
-            TransferRequest currentFile;
-
-            TransferRequest loadedFile;
-
-            long[] fileSize;
-
-            IDataStream localStream;
-
-            TransferRequest awaitedFile;
-
-            SshException pendingError;
-
-            IOException ioError;
-
-            SshException fault;
-
-            TaskAwaiter<TransferRequest> awaiter;
         }
     }
 }

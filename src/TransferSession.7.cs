@@ -4,7 +4,7 @@ using System.IO;
 using System.Collections;
 
 namespace SshClient {
-	internal sealed partial class TransferSession: SshClientSession, ISftpSession {
+	internal partial class TransferSession: IAuthSettings, ISftpSession {
 		/// <summary>
 		/// Runs the download loop: each batch entry moves through numbered stages (0 stat, 2
 		/// awaiting stat reply, 3 open, 4 awaiting open reply, 5 reading, 6 close, 7 awaiting close
@@ -164,7 +164,7 @@ namespace SshClient {
 									// window. Example: LN 48K, offset 40K, buffer 32K gives an 8K
 									// request.
 									if (CurrentCommand.LN() < offset + BufferSize && offset < CurrentCommand.LN()) {
-										writeRequest.rY(CurrentCommand.LN() - offset);
+										writeRequest.rY((int)(CurrentCommand.LN() - offset));
 										current.SetTotal(position + CurrentCommand.LN() - offset);
 									} else {
 										writeRequest.rp(BufferSize);
@@ -210,9 +210,9 @@ namespace SshClient {
 
 									if (current.Queue.f != null) {
 										current.SetProgress(current.Queue.f.u);
-										current.SetStartByte(current.Queue.f.eov);
-										current.SetChunkSize(current.Queue.f.X);
-										current.SetLength(current.Queue.f.G);
+										current.SetModifiedTime(current.Queue.f.eov);
+										current.SetAccessTime(current.Queue.f.X);
+										current.SetCreationTime(current.Queue.f.G);
 									}
 
 									current.Queue.d(earliestTime);
@@ -315,7 +315,7 @@ namespace SshClient {
 							} else if (completed) {
 								c(1, current.GetPath(), current.GetName());
 
-								if(IsDisposed) L(current.GetPath(), current.GetStartByte(), current.GetChunkSize(), current.GetLength());
+								if(IsDisposed) L(current.GetPath(), current.GetModifiedTime(), current.GetAccessTime(), current.GetCreationTime());
 							}
 						}
 					}

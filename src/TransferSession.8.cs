@@ -4,14 +4,14 @@ using System.Threading.Tasks;
 
 namespace SshClient
 {
-	internal sealed partial class TransferSession : SshClientSession, ISftpSession
+	internal partial class TransferSession : IAuthSettings, ISftpSession
 	{
 		/// <summary>
 		/// Reads queued remote files chunk by chunk until every entry is finished and removed. With
 		/// no packets queued, one file is opened from CurrentDirectory and Position and read on its
 		/// own.
 		/// </summary>
-		private async Task ReceiveFilesAsync()
+		private async Task DownloadSingleAsync()
 		{
 			ByteQueue entries = new ByteQueue();
 			bool hasMore = false;
@@ -189,7 +189,7 @@ namespace SshClient
 							FireEndTransfer(1, item.GetPath(), item.GetName());
 							if (IsDisposed)
 							{
-								VerifyTransfer(item.GetPath(), item.GetStartByte(), item.GetChunkSize(), item.GetLength());
+								SetLocalFileTimes(item.GetPath(), item.GetModifiedTime(), item.GetAccessTime(), item.GetCreationTime());
 							}
 						}
 					}

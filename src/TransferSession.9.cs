@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 namespace SshClient
 {
-	internal sealed partial class TransferSession : SshClientSession, ISftpSession
+	internal partial class TransferSession : IAuthSettings, ISftpSession
 	{
 		/// <summary>
 		/// Drives every upload from one loop of per-file state machines: either a single file from
@@ -12,7 +12,7 @@ namespace SshClient
 		/// moves 0 → 2 → 3 → 4 → 5 → 6 → 7 → (8 → 9) → 10, and 1 or 10 removes it from the active
 		/// set.
 		/// </summary>
-		public async Task SendFilesAsync()
+		public async Task UploadQueueAsync()
 		{
 			ByteQueue activeSessions = new ByteQueue();
 			bool creatingBatch = false;
@@ -388,7 +388,7 @@ namespace SshClient
 							currentSession.Queue.SetState(9);
 						}
 
-						await ((IConnectionFlush)this).FlushPendingAsync();
+						await ((IConnectionFlush)this).J();
 
 						try
 						{
@@ -565,7 +565,7 @@ namespace SshClient
 						}
 						else if (completed)
 						{
-							this.FireEndTransfer(1, currentSession.GetPath(), currentSession.GetName());
+							this.FireEndTransfer(0, currentSession.GetPath(), currentSession.GetName());
 						}
 					}
 

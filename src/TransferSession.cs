@@ -1,8 +1,9 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 
 namespace SshClient {
-internal sealed partial class TransferSession : SshClientSession, ISftpSession {
+internal partial class TransferSession : IAuthSettings, ISftpSession {
   public int PendingRequests = 0;
   private int MaxRetries = 3;
   private int TransferMode = 0;
@@ -17,7 +18,7 @@ internal sealed partial class TransferSession : SshClientSession, ISftpSession {
   private string LastReply = "";
   private string CurrentDirectory = "";
   private string LocalDirectory = "";
-  private string ServerBanner = "";
+  private string LocalFile = "";
   private bool Blocking = true;
   private IDataStream ReadStream = null;
   private IDataStream WriteStream = null;
@@ -41,7 +42,7 @@ internal sealed partial class TransferSession : SshClientSession, ISftpSession {
   private bool IsOpen = true;
   private bool IsDisposed = false;
   private int WindowSize = 8;
-  private ConnectionInfo Info = null;
+  private ISftpEvents Info = null;
   private byte[] RemotePathBytes = Defaults.afo;
   private byte[] LocalPathBytes = Defaults.afq;
   private bool IsResuming = false;
@@ -71,15 +72,14 @@ internal sealed partial class TransferSession : SshClientSession, ISftpSession {
   private RemoteFileInfo CurrentEntry = null;
 
   /// <summary>
-  /// The connection is kept as Info only when it is a ConnectionInfo. For any other type, Info
+  /// The connection is kept as Info only when it is an ISftpEvents. For any other type, Info
   /// stays null.
   /// </summary>
   public TransferSession(object connection, object owner) : base(connection, owner) {
-    if (connection is ConnectionInfo) {
-      Info = (ConnectionInfo)connection;
+    if (connection is ISftpEvents) {
+      Info = (ISftpEvents)connection;
     }
     ResetState3();
-    L(false);
   }
 
   /// <summary>
@@ -102,7 +102,7 @@ internal sealed partial class TransferSession : SshClientSession, ISftpSession {
     LastReply = "";
     CurrentDirectory = "";
     LocalDirectory = "";
-    ServerBanner = "";
+    LocalFile = "";
     Blocking = true;
     Position = 0L;
     Length = 0L;
@@ -154,20 +154,18 @@ internal sealed partial class TransferSession : SshClientSession, ISftpSession {
     }
     // Sized to hold the four leading bytes of a packet.
     HeaderBuffer = new byte[4];
-    ((IConnectionFlush)this).U(true);
-    ((IConnectionFlush)this).H(true);
     // Brings the transfer buffer back to the 32768 default, which also reallocates the receive
     // buffer.
-    this.SetAuthenticationMode(32768);
+    this.SetMaxFileData(32768);
     ((ProtocolBase)this).i("UTF-8");
   }
 
   /// <summary>
-  /// Same rule as the constructor: a non-ConnectionInfo owner leaves Info unchanged.
+  /// Same rule as the constructor: a non-ISftpEvents owner leaves Info unchanged.
   /// </summary>
   public override void AttachEvents(object owner) {
-    if (owner is ConnectionInfo) {
-      Info = (ConnectionInfo)owner;
+    if (owner is ISftpEvents) {
+      Info = (ISftpEvents)owner;
     }
     base.AttachEvents(owner);
   }
@@ -176,22 +174,22 @@ internal sealed partial class TransferSession : SshClientSession, ISftpSession {
     LocalDirectory = directory;
   }
 
-  public ByteQueue GetSendQueue() {
+  public ByteQueue GetDirList() {
     return SendQueue;
   }
 
   /// <summary>
   /// True only while ConnectionState2 is 0.
   /// </summary>
-  public bool GetAutoReconnect() {
+  public bool IsIdle() {
     return ConnectionState2 == 0;
   }
 
-  public void SetBlocking(bool value) {
+  public void SetIgnoreFileMaskCasing(bool value) {
     Blocking = value;
   }
 
-  public bool IsBlocking() {
+  public bool IsIgnoreFileMaskCasing() {
     return Blocking;
   }
 
@@ -200,14 +198,14 @@ internal sealed partial class TransferSession : SshClientSession, ISftpSession {
   /// is never smaller than 32768. A request of 32768 gives a 33024-byte buffer, and a request of
   /// 1000 gives BufferSize 4096 with a 32768-byte buffer.
   /// </summary>
-  public void SetAuthenticationMode(int size) {
+  public void SetMaxFileData(int size) {
     BufferSize = Math.Max(4096, Math.Min(size, 131072));
     int capacity = Math.Max(BufferSize + 256, 32768);
     // Each call replaces the receive buffer, so any bytes still held in the old one are dropped.
     ReceiveBuffer = new byte[capacity];
   }
 
-  public int GetAllowedCiphers() {
+  public int GetMaxFileData() {
     return BufferSize;
   }
 
@@ -219,15 +217,15 @@ internal sealed partial class TransferSession : SshClientSession, ISftpSession {
     LocalPathBytes = ArrayHelper.jw(value);
   }
 
-  private string GetRemotePath() {
+  private string GetServerEOL() {
     return ArrayHelper.jC(RemotePathBytes);
   }
 
-  private void SetRemotePath(string value) {
+  private void SetServerEOL(string value) {
     RemotePathBytes = ArrayHelper.jw(value);
   }
 
-  public void SetBatchSize(int mode) {
+  public void SetTransferMode(int mode) {
     // Only 0 and 1 are accepted. Any other value throws error 202 and leaves the current mode as
     // it was.
     if(mode != 0 && mode != 1) {
@@ -236,53 +234,53 @@ internal sealed partial class TransferSession : SshClientSession, ISftpSession {
     TransferMode = mode;
   }
 
-  public int GetGssapiMechanisms() {
+  public int GetTransferMode() {
     return TransferMode;
   }
 
-  public void SetVerbose(bool value) {
+  public void SetOverwrite(bool value) {
     Verbose = value;
     // Passes the setting on to the proxy state when there is one, so both stay in step.
     if(ProxyChannelState != null) ProxyChannelState.SetSecureMode(value);
   }
 
-  public bool IsVerbose() {
+  public bool GetOverwrite() {
     return Verbose;
   }
 
-  public void SetServerBanner(string value) {
-    ServerBanner = value;
+  public void SetLocalFile(string value) {
+    LocalFile = value;
   }
 
-  public string GetMaxRetryCount() {
-    return ServerBanner;
+  public string GetLocalFile() {
+    return LocalFile;
   }
 
   /// <summary>
   /// When a proxy is in use, the path is passed to the proxy state and CurrentDirectory is left
   /// alone. The cached entry is cleared in both cases, because it may belong to the old directory.
   /// </summary>
-  public void SetCurrentDirectory(string path) {
+  public void SetRemoteFile(string path) {
     if(UsesProxy) ProxyChannelState.SetUserName(path); else CurrentDirectory = path;
     CachedEntry = null;
   }
 
   /// <summary>
-  /// Reads from the same place SetCurrentDirectory writes to, depending on UsesProxy.
+  /// Reads from the same place SetRemoteFile writes to, depending on UsesProxy.
   /// </summary>
-  public string IsAuthenticated() {
+  public string GetRemoteFile() {
     if(UsesProxy) return ProxyChannelState.GetUserName(); else return CurrentDirectory;
   }
 
-  public long GetRetryInterval() {
+  public long GetStartByte() {
     return Position;
   }
 
-  public void SetPosition(long value) {
+  public void SetStartByte(long value) {
     Position = value;
   }
 
-  public long GetKeyAlgorithms() {
+  public long GetTransferredDataLimit() {
     return Length;
   }
 
@@ -290,18 +288,18 @@ internal sealed partial class TransferSession : SshClientSession, ISftpSession {
     Length = value;
   }
 
-  public string GetStatusText() {
+  public string GetRemotePath() {
     // When a proxy is in use, the status text comes from the proxy state and not from LastReply.
     if(UsesProxy) return ProxyChannelState.GetDelimiter(); else {
       return LastReply;
     }
   }
 
-  public void SetKeepAlive(bool value) {
+  public void SetResolveRealPath(bool value) {
     KeepAlive = value;
   }
 
-  public bool IsKeepAlive() {
+  public bool IsResolveRealPath() {
     return KeepAlive;
   }
 
@@ -510,6 +508,172 @@ internal sealed partial class TransferSession : SshClientSession, ISftpSession {
   protected internal override bool IsKexComplete() {
     return base.IsKexComplete() && !((SshSession2)this).isReady;
   }
+
+  /// <summary>
+  /// The attributes QueryFileAttributes reads and UpdateFileAttributes writes.
+  /// </summary>
+  public RemoteFileInfo GetFileAttributes() {
+    return CachedEntry;
+  }
+
+  public void SetFileAttributes(RemoteFileInfo value) {
+    CachedEntry = value;
+  }
+
+  /// <summary>
+  /// Reset: the SSH session and then this session's own settings.
+  /// </summary>
+  public override async Task RunReceiveLoopAsync() {
+    await base.RunReceiveLoopAsync();
+    ResetState3();
+  }
+
+  /// <summary>
+  /// Connects and logs in to the SSH host unless already connected (the first step of action 1).
+  /// </summary>
+  private async Task EstablishConnectionAsync() {
+    if (!IsConnected()) await ConnectToAsync(Ks(), Kn());
+  }
+
+  /// <summary>
+  /// Action 26; no body of it survives, so it does nothing.
+  /// </summary>
+  private async Task RunExtendedActionAsync() {
+  }
+
+  /// <summary>
+  /// A remote path as it goes into a REALPATH request: separators as the server sees them.
+  /// </summary>
+  private string NormalizePath(string path) {
+    return SftpPacketFactory.FormatPath(IsClosed, path);
+  }
+
+  /// <summary>
+  /// Gives a downloaded file the remote file's times (PreserveFileTime); a time of 0 is skipped and
+  /// a failure is only reported.
+  /// </summary>
+  private void SetLocalFileTimes(string path, long modified, long accessed, long created) {
+    FileInfoHelper file = new FileInfoHelper(path);
+    try {
+      if (modified > 0) file.x(modified);
+      if (accessed > 0) file.q(accessed);
+      if (created > 0) file.E(created);
+    } catch (Exception) {
+      NotifyStatus(1100, "Failed to set local file times. (file: " + path + ")");
+    }
+  }
+
+  /// <summary>
+  /// The request that gives an uploaded file the local file's times (PreserveFileTime): by handle
+  /// from version 4 on, else by path. A failure is reported and gives null.
+  /// </summary>
+  private SftpPacket BuildAttributesRequest(TransferRequest transfer) {
+    SftpPacket request = null;
+    try {
+      if (PendingRequests >= 4) {
+        request = SftpPacketFactory.Create((byte)10);
+        request.WriteBlob(transfer.GetData());
+      } else {
+        request = SftpPacketFactory.Create((byte)9);
+        request.WriteString(SftpPacketFactory.CombinePath(IsClosed, LastReply, transfer.GetName()), GetCharset());
+      }
+      FileInfoHelper localFile = new FileInfoHelper(transfer.GetPath());
+      RemoteFileInfo attributes = new RemoteFileInfo();
+      attributes.n(56);
+      attributes.gg(localFile.o());
+      attributes.g(localFile.a());
+      attributes.i(localFile.b());
+      attributes.WriteTo(request, PendingRequests);
+    } catch (Exception ex) {
+      NotifyStatus(1100, "Failed to set remote file times. (" + SshException.E(ex) + ")");
+      request = null;
+    }
+    return request;
+  }
+
+  /// <summary>
+  /// A file time (Unix milliseconds) as the DirList event and the Attr*Time settings give it, in
+  /// FileTimeFormat when that is set.
+  /// </summary>
+  private string FormatFileTime(long milliseconds) {
+    return new FileTimeConverter(milliseconds).r(StatusMessage.Length > 0 ? StatusMessage : "MM/dd/yyyy HH:mm:ss");
+  }
+
+  /// <summary>
+  /// One listed entry: kept in DirList and raised as the DirList event.
+  /// </summary>
+  private void AddDirEntry(FtpListItem entry) {
+    SendQueue.Add(entry);
+    if (Info != null) Info.FireDirList(entry.W(), entry.d(), entry.J(), entry.T(), entry.m(), entry.x());
+  }
+
+  private void FireStartTransfer(int direction, string localFile, string remoteFile) {
+    if (Info != null) Info.FireStartTransfer(direction, localFile, remoteFile);
+  }
+
+  private void FireEndTransfer(int direction, string localFile, string remoteFile) {
+    if (Info != null) Info.FireEndTransfer(direction, localFile, remoteFile);
+  }
+
+  private void FireTransfer(int direction, string localFile, string remoteFile, long bytesTransferred, int percentDone, byte[] text, bool[] cancel) {
+    if (Info != null) Info.FireTransfer(direction, localFile, remoteFile, bytesTransferred, percentDone, text, cancel);
+  }
+
+  private void FireError(int errorCode, string description, string localFile, string remoteFile) {
+    if (Info != null) Info.FireError(errorCode, description, localFile, remoteFile);
+  }
+
+  // The Connected, Disconnected, ConnectionStatus and Error events go to the owner.
+  public override async Task SendErrorAsync(int statusCode, string description) {
+    await base.SendErrorAsync(statusCode, description);
+    await FireConnectedAsync(statusCode, description);
+  }
+
+  public override async Task ForwardAsync(int statusCode, string description) {
+    await base.ForwardAsync(statusCode, description);
+    await FireDisconnectedAsync(statusCode, description);
+  }
+
+  public override void NotifyReply(string connectionEvent, int statusCode, string description, string detail) {
+    base.NotifyReply(connectionEvent, statusCode, description, detail);
+    if (Info != null) Info.FireConnectionStatus(connectionEvent, statusCode, description);
+  }
+
+  public override void NotifyStatus(int errorCode, string description) {
+    base.NotifyStatus(errorCode, description);
+    FireError(errorCode, description, "", "");
+  }
+
+  // Other names of members of this session.
+  internal override Task ReceiveAsync(int action) { return PerformActionAsync(action); }
+  private Task ReadResponseAsync(int action) { return PerformActionAsync(action); }
+  private void ResetActionState() { RA(); }
+  private void ResetTransferState() { RA(); }
+  private void EndAction() { ((ProtocolBase)this).y(); }
+  private void CheckInterrupt() { ((ProtocolBase)this).y(); }
+  private Task Ud() { return InterruptCheckAsync(); }
+  private Task FlushPendingAsync() { return InterruptCheckAsync(); }
+  private Task WaitForDirectoryAsync() { return InterruptCheckAsync(); }
+  private Task AwaitPendingRepliesAsync() { return InterruptCheckAsync(); }
+  private Task LoadQueueAsync(ByteQueue queue) { return FillQueueAsync(queue); }
+  private Task pl(ByteQueue queue) { return FillQueueAsync(queue); }
+  private Task<bool> DirectoryExistsAsync(string path) { return FileExistsAsync(path); }
+  private Task AuthenticateAsync() { return OpenSessionChannelAsync(); }
+  private Task ReconnectCoreAsync() { return base.ProcessLoopAsync(); }
+  private Task ResetChannelsAsync(bool connect, bool wait) { return S(connect, wait); }
+  private Task<string> ReadLineAsync(string encodedPacket) { return ReadAndDecodeAsync(encodedPacket); }
+  private SftpPacket pi(TransferRequest transfer) { return BuildAttributesRequest(transfer); }
+  private void L(string path, long modified, long accessed, long created) { SetLocalFileTimes(path, modified, accessed, created); }
+  private string rS(long milliseconds) { return FormatFileTime(milliseconds); }
+  private void rp(FtpListItem entry) { AddDirEntry(entry); }
+  private void J(int direction, string localFile, string remoteFile) { FireStartTransfer(direction, localFile, remoteFile); }
+  private void c(int direction, string localFile, string remoteFile) { FireEndTransfer(direction, localFile, remoteFile); }
+  private void b(int direction, string localFile, string remoteFile, long bytesTransferred, int percentDone, byte[] text, bool[] cancel) { FireTransfer(direction, localFile, remoteFile, bytesTransferred, percentDone, text, cancel); }
+  private void J(int errorCode, string description, string localFile, string remoteFile) { FireError(errorCode, description, localFile, remoteFile); }
+  private bool Ml() { return IsConnected(); }
+  private string dpi { get { return LocalFile; } }
+  private string LocalFilePath { get { return LocalFile; } }
+  private object StateSignal { get { return age; } }
 }
 
 }

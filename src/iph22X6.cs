@@ -38,7 +38,7 @@ namespace SshClient
             // Pumps incoming data until at least one packet is queued. This loop returns only once
             // a packet arrives.
             while (this.PacketCount() == 0)
-                await ((IConnectionFlush)connection).ProcessIncomingAsync();
+                await ((IConnectionFlush)connection).FlushAsync();
             SftpPacket response = this.PeekPacket();
             // The reply is dequeued before it is checked, so a failed check still leaves it out of
             // the queue.

@@ -21,10 +21,8 @@ user=raldatest
 password=RaldaRix-test-1
 id "$user" >/dev/null 2>&1 || useradd -m -s /bin/bash "$user"
 echo "$user:$password" | chpasswd
-home=$(getent passwd "$user" | cut -d: -f6)
 ssh-keygen -q -t rsa -b 2048 -m PEM -N '' -f "$work/user_rsa"
-install -d -m 700 -o "$user" "$home/.ssh"
-install -m 600 -o "$user" "$work/user_rsa.pub" "$home/.ssh/authorized_keys"
+install -m 644 "$work/user_rsa.pub" "$work/authorized_keys"
 
 # The server: its own host keys, config and pid file, on a free port.
 for type in rsa ecdsa ed25519; do ssh-keygen -q -t $type -N '' -f "$work/host_$type"; done
@@ -40,6 +38,8 @@ UsePAM yes
 PasswordAuthentication yes
 KbdInteractiveAuthentication yes
 PubkeyAuthentication yes
+AuthorizedKeysFile $work/authorized_keys
+StrictModes no
 AllowTcpForwarding yes
 Subsystem sftp internal-sftp
 Ciphers +aes128-cbc,aes256-cbc

@@ -788,7 +788,7 @@ namespace nsoftware.RaldaRix {
 			{
 				// A null engine handle maps to a null property value and not to an empty wrapper.
 				// The setter maps null back the same way.
-				try { SshClient.FileAttributesHandle ret = obj.GetFileAttributes(); return ret != null ? new SFTPFileAttributes(ret) : null; }
+				try { SshClient.RemoteFileInfo ret = obj.GetFileAttributes(); return ret != null ? new SFTPFileAttributes(ret) : null; }
 				catch (EngineException e) { throw new RaldaRixSftpException(e); }
 			}
 			set

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Threading;
 
-using nsoftware.RaldaRix.System;
 using SshClient;
 
 namespace nsoftware.RaldaRix {
@@ -59,7 +58,7 @@ namespace nsoftware.RaldaRix {
 				((IAlgorithmSettings)obj).y("aes256-ctr,aes192-ctr,aes128-ctr,aes256-cbc,aes192-cbc,aes128-cbc,3des-ctr,3des-cbc,blowfish-cbc,arcfour256,arcfour128,arcfour,cast128-cbc,aes256-gcm@openssh.com,aes128-gcm@openssh.com,chacha20-poly1305@openssh.com");
 				((IAlgorithmSettings)obj).r("");
 				obj.y("");
-				((IAlgorithmSettings)obj).d(22);
+				obj.d(22);
 				((IAuthSettings)obj).x("");
 				obj.uR(0);
 			}
@@ -1039,7 +1038,7 @@ namespace nsoftware.RaldaRix {
 			}
 			set {
 				try {
-					((IAlgorithmSettings)obj).d(value);
+					obj.d(value);
 				}
 				catch (EngineException e) {
 					throw new RaldaRixSshellException(e);

@@ -1035,7 +1035,7 @@ namespace nsoftware.RaldaRix {
 		public SFTPFileAttributes FileAttributes {
 			get {
 				try {
-					SshClient.NativeFileAttributes __v = obj.sU();
+					SshClient.RemoteFileInfo __v = obj.sU();
 					return (__v != null) ? new SFTPFileAttributes(__v) : null;
 				}
 				catch(SshClient.EngineException __ex) {
@@ -3193,6 +3193,15 @@ namespace nsoftware.RaldaRix {
 			get { return _PercentDone; }
 		}
 
+		public string Text {
+			get { return (string)SshClient.StringEncoder.q(_TextB, this.Charset); }
+		}
+
+		internal byte[] _TextB;
+		public byte[] TextB {
+			get { return _TextB; }
+		}
+
 		internal bool _Cancel;
 		public bool Cancel {
 			get { return _Cancel; }
@@ -3346,6 +3355,138 @@ namespace nsoftware.RaldaRix {
 			_ErrorCode = 0;
 			_ErrorDescription = "";
 			_LocalFile = "";
+			_RemoteFile = "";
+			_RemotePath = "";
+		}
+
+	}
+
+	/// <summary>The event args class for the SSHPlex OnCreateFileComplete event.</summary>
+	public class SshplexCreateFileCompleteEventArgs : System.EventArgs {
+
+		private string _Charset;
+		private bool _charsetChanged;
+		public string Charset {
+			get { 
+				return _Charset; 
+			}
+			set {
+				if ((_Charset != value)) {
+					_charsetChanged = true;
+					_Charset = value;
+				}
+			}
+		}
+
+		internal string _OperationId;
+		/// <summary>
+		/// The ID of the operation.
+		/// </summary>
+		public string OperationId {
+			get { return _OperationId; }
+		}
+
+		internal int _ErrorCode;
+		/// <summary>
+		/// Error code of operation.
+		/// </summary>
+		public int ErrorCode {
+			get { return _ErrorCode; }
+		}
+
+		internal string _ErrorDescription;
+		/// <summary>
+		/// Description of cause of error.
+		/// </summary>
+		public string ErrorDescription {
+			get { return _ErrorDescription; }
+		}
+
+		internal string _RemoteFile;
+		/// <summary>
+		/// Name of the file created on the SSH server.
+		/// </summary>
+		public string RemoteFile {
+			get { return _RemoteFile; }
+		}
+
+		internal string _RemotePath;
+		/// <summary>
+		/// The path to the file on the SSH server.
+		/// </summary>
+		public string RemotePath {
+			get { return _RemotePath; }
+		}
+		public SshplexCreateFileCompleteEventArgs() {
+			_OperationId = "";
+			_ErrorCode = 0;
+			_ErrorDescription = "";
+			_RemoteFile = "";
+			_RemotePath = "";
+		}
+
+	}
+
+	/// <summary>The event args class for the SSHPlex OnDeleteFileComplete event.</summary>
+	public class SshplexDeleteFileCompleteEventArgs : System.EventArgs {
+
+		private string _Charset;
+		private bool _charsetChanged;
+		public string Charset {
+			get { 
+				return _Charset; 
+			}
+			set {
+				if ((_Charset != value)) {
+					_charsetChanged = true;
+					_Charset = value;
+				}
+			}
+		}
+
+		internal string _OperationId;
+		/// <summary>
+		/// The ID of the operation.
+		/// </summary>
+		public string OperationId {
+			get { return _OperationId; }
+		}
+
+		internal int _ErrorCode;
+		/// <summary>
+		/// Error code of operation.
+		/// </summary>
+		public int ErrorCode {
+			get { return _ErrorCode; }
+		}
+
+		internal string _ErrorDescription;
+		/// <summary>
+		/// Description of cause of error.
+		/// </summary>
+		public string ErrorDescription {
+			get { return _ErrorDescription; }
+		}
+
+		internal string _RemoteFile;
+		/// <summary>
+		/// Name of the file deleted on the SSH server.
+		/// </summary>
+		public string RemoteFile {
+			get { return _RemoteFile; }
+		}
+
+		internal string _RemotePath;
+		/// <summary>
+		/// The path to the file on the SSH server.
+		/// </summary>
+		public string RemotePath {
+			get { return _RemotePath; }
+		}
+		public SshplexDeleteFileCompleteEventArgs() {
+			_OperationId = "";
+			_ErrorCode = 0;
+			_ErrorDescription = "";
 			_RemoteFile = "";
 			_RemotePath = "";
 		}

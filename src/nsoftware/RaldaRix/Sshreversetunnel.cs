@@ -513,6 +513,12 @@ namespace nsoftware.RaldaRix{
                 accept[0] = e._Accept;
             }
         }
+
+        // The engine raises the decoded form above; an open request with undecoded parameters
+        // carries no addresses.
+        void ConnectionEventSink.FireSSHChannelOpenRequest(string channelId, string service, byte[] parameters, bool[] accept) {
+            FireSSHChannelOpenRequest(channelId, service, "", 0, "", 0, accept);
+        }
         
         /// <summary>Fired when the component is ready to send data.</summary>
         [Description("Fired when the component is ready to send data.")]

@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using SshClient;
+using Xunit;
+
+namespace RaldaRix.Tests {
+// The Scp component's engine, created and driven as src/nsoftware/RaldaRix/Scp.cs drives it, with
+// this sink in the component's place. Remote files are unique names in the server's /tmp (the
+// test sshd runs on this machine, so the tests read and write them there directly too).
+public class ScpTests {
+  internal sealed class Sink : IScpComponent, IScpConfiguration {
+    public readonly List<string> Events = new List<string>();
+    public long Transferred;
+    public long DataBytes;
+    public Action OnTransfer;
+
+    public void FireConnected(int statusCode, string description) { Events.Add("Connected " + statusCode); }
+    public void FireConnectionStatus(string connectionEvent, int statusCode, string description) {}
+    public void FireDisconnected(int statusCode, string description) { Events.Add("Disconnected"); }
+    public void FireEndTransfer(int direction, string localFile, string remoteFile, string remotePath) { Events.Add("End " + direction + " " + remoteFile); }
+    public void FireError(int errorCode, string description, string localFile, string remoteFile, string remotePath) { Events.Add("Error " + errorCode); }
+    public void FireStartTransfer(int direction, string localFile, string remoteFile, string remotePath, string[] filePermissions) {
+      Events.Add("Start " + direction + " " + remoteFile + " " + filePermissions[0]);
+      Transferred = DataBytes = 0;
+    }
+    public void FireTransfer(int direction, string localFile, string remoteFile, string remotePath, long bytesTransferred, int percentDone, byte[] text) {
+      Transferred = bytesTransferred;
+      DataBytes += text.Length;
+      if (OnTransfer != null) OnTransfer();
+    }
+    public void FireLog(int logLevel, string message, string logType) {}
+    public void FireSSHCustomAuth(string[] packet) {}
+    public void FireSSHKeyboardInteractive(string name, string instructions, string prompt, string[] response, bool echoResponse) {}
+    public void FireSSHServerAuthentication(byte[] hostKey, string fingerprint, string keyAlgorithm, string certSubject, string certIssuer, string status, bool[] accept) { accept[0] = true; }
+    public void FireSSHStatus(string message) {}
+  }
+
+  // The engine with the defaults the component's constructor sets, then SSHUser, SSHPassword and
+  // SSHLogon.
+  internal static SecureShellEngine LoggedOn(Sink sink) {
+    SecureShellEngine obj = new SecureShellEngine(sink, new object());
+    ((IEngineBase)obj).SetProductName("RaldaRix");
+    ((IEngineBase)obj).SetBuildNumber("8669");
+    obj.SetFilePermissions("0600");
+    obj.SetLocalFile("");
+    obj.SetLocalPort(0);
+    obj.SetOverwrite(false);
+    obj.SetRemoteFile("");
+    obj.SetRemotePath("");
+    obj.SetSshAuthMode(2);
+    ((IAlgorithmSettings)obj).SetCompressionAlgorithms("none,zlib");
+    ((IAlgorithmSettings)obj).SetEncryptionAlgorithms("aes256-ctr,aes192-ctr,aes128-ctr,aes256-cbc,aes192-cbc,aes128-cbc,3des-ctr,3des-cbc,blowfish-cbc,arcfour256,arcfour128,arcfour,cast128-cbc,aes256-gcm@openssh.com,aes128-gcm@openssh.com,chacha20-poly1305@openssh.com");
+    ((IAlgorithmSettings)obj).SetSshHost("");
+    obj.SetSshPassword("");
+    obj.SetSshPort(22);
+    ((IAuthSettings)obj).SetSshUser("");
+    obj.SetTimeout(60);
+    ((IAuthSettings)obj).SetSshUser(TestServer.User);
+    obj.SetSshPassword(TestServer.Password);
+    obj.SshLogon(TestServer.Host, TestServer.Port);
+    return obj;
+  }
+
+  static byte[] Data(int length) {
+    byte[] data = new byte[length];
+    new Random(length).NextBytes(data);
+    return data;
+  }
+
+  static string RemoteName() { return "scp-test-" + Guid.NewGuid().ToString("N"); }
+
+  static int Code(Action action) { return Assert.ThrowsAny<EngineException>(action).GetCode(); }
+
+  [Fact]
+  public void LogsOnAndOffTwice() {
+    Sink sink = new Sink();
+    SecureShellEngine obj = LoggedOn(sink);
+    Assert.True(obj.GetConnected());
+    obj.SshLogoff();
+    Assert.False(obj.GetConnected());
+    obj.SshLogon(TestServer.Host, TestServer.Port);
+    Assert.True(obj.GetConnected());
+    obj.SshLogoff();
+    Assert.False(obj.GetConnected());
+    Assert.Equal(new[] { "Connected 0", "Disconnected", "Connected 0", "Disconnected" }, sink.Events);
+  }
+
+  [Fact]
+  public void UploadsAFileAndAStreamWithPermissionsAndTransferEvents() {
+    Sink sink = new Sink();
+    SecureShellEngine obj = LoggedOn(sink);
+    string local = Path.GetTempFileName(), first = RemoteName(), second = RemoteName();
+    byte[] data = Data(300000), streamData = Data(5000);
+    try {
+      File.WriteAllBytes(local, data);
+      obj.SetLocalFile(local);
+      obj.SetRemotePath("/tmp");
+      obj.SetRemoteFile(first);
+      obj.SetFilePermissions("0640");
+      obj.Upload();
+      Assert.Equal(new[] { "Connected 0", "Start 0 " + first + " 0640", "End 0 " + first }, sink.Events);
+      Assert.Equal(data.Length, sink.Transferred);
+      Assert.Equal(data.Length, sink.DataBytes);
+      Assert.Equal(data, File.ReadAllBytes("/tmp/" + first));
+
+      obj.SetLocalFile("");
+      obj.SetUploadStream(new StreamHandle(new MemoryStream(streamData)));
+      obj.SetRemoteFile(second);
+      obj.Upload();
+      Assert.Equal(streamData.Length, sink.Transferred);
+      Assert.Equal(streamData, File.ReadAllBytes("/tmp/" + second));
+
+      // The server reports the mode the upload gave the file.
+      MemoryStream back = new MemoryStream();
+      obj.SetDownloadStream(new StreamHandle(back));
+      obj.SetRemoteFile(first);
+      obj.Download();
+      Assert.Contains("Start 1 " + first + " 0640", sink.Events);
+      Assert.Equal(data, back.ToArray());
+    } finally {
+      File.Delete(local);
+      File.Delete("/tmp/" + first);
+      File.Delete("/tmp/" + second);
+      obj.SshLogoff();
+    }
+  }
+
+  // Overwrite governs the local file a download writes (an upload cannot see the remote side).
+  [Fact]
+  public void DownloadsToAFileAndAStreamRefusingAnExistingFileAndAMissingOne() {
+    Sink sink = new Sink();
+    SecureShellEngine obj = LoggedOn(sink);
+    string local = Path.Combine(Path.GetTempPath(), RemoteName()), name = RemoteName();
+    byte[] data = Data(200000);
+    try {
+      File.WriteAllBytes("/tmp/" + name, data);
+      obj.SetLocalFile(local);
+      obj.SetRemotePath("/tmp");
+      obj.SetRemoteFile(name);
+      obj.Download();
+      Assert.Equal(data, File.ReadAllBytes(local));
+      Assert.Equal(data.Length, sink.Transferred);
+      Assert.Contains("End 1 " + name, sink.Events);
+
+      Assert.Equal(1102, Code(() => obj.Download()));
+      obj.SetOverwrite(true);
+      obj.Download();
+      Assert.Equal(data, File.ReadAllBytes(local));
+
+      obj.SetRemoteFile("no-such-file");
+      Assert.Equal(1104, Code(() => obj.Download()));
+
+      MemoryStream stream = new MemoryStream();
+      obj.SetDownloadStream(new StreamHandle(stream));
+      obj.SetRemoteFile(name);
+      obj.Download();
+      Assert.Equal(data, stream.ToArray());
+    } finally {
+      File.Delete(local);
+      File.Delete("/tmp/" + name);
+      obj.SshLogoff();
+    }
+  }
+
+  [Fact]
+  public void InterruptStopsAnUploadAndTheNextOneRuns() {
+    Sink sink = new Sink();
+    SecureShellEngine obj = LoggedOn(sink);
+    string name = RemoteName();
+    try {
+      obj.SetRemotePath("/tmp");
+      obj.SetRemoteFile(name);
+      obj.SetUploadStream(new StreamHandle(new MemoryStream(Data(4000000))));
+      sink.OnTransfer = () => { if (sink.Transferred >= 65536) obj.Interrupt(); };
+      Assert.Equal(301, Code(() => obj.Upload()));
+      Assert.True(sink.Transferred < 4000000);
+
+      sink.OnTransfer = null;
+      byte[] data = Data(1000);
+      obj.SetUploadStream(new StreamHandle(new MemoryStream(data)));
+      obj.Upload();
+      Assert.Equal(data, File.ReadAllBytes("/tmp/" + name));
+    } finally {
+      File.Delete("/tmp/" + name);
+      obj.SshLogoff();
+    }
+  }
+}
+}

@@ -1,0 +1,166 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using SshClient;
+using Xunit;
+
+namespace RaldaRix.Tests {
+// Sshtunnel's engine, driven as the component drives it, forwarding local clients through the
+// test sshd to an echo server.
+public class SshtunnelTests : IDisposable {
+  private readonly Sink sink = new Sink();
+  private readonly EchoServer echo = new EchoServer();
+  private SshEngine engine;
+
+  public void Dispose() {
+    engine?.Dispose();
+    echo.Dispose();
+  }
+
+  [Fact]
+  public void ConnectsAndListensOnTheLocalHost() {
+    Start(echo.Port);
+    Assert.True(engine.uY());
+    Assert.True(((IServerSettings)engine).J());
+    Assert.NotEqual(0, engine.uh());
+    Assert.Equal("127.0.0.1", engine.uu());
+  }
+
+  [Fact]
+  public void ForwardsTwoClientsAtOnce() {
+    Start(echo.Port);
+    // Two megabytes fill the channel's windows both ways, while the receive thread adjusts them.
+    string large = new string('x', 2 << 20);
+    using (TcpClient first = Client(), second = Client()) {
+      Assert.Equal("one", Echo(first, "one"));
+      Assert.Equal("two", Echo(second, "two"));
+      Assert.True(large == Echo(second, large));
+      Assert.Equal("one more", Echo(first, "one more"));
+      Assert.Equal(2, engine.ds().Count);
+      Assert.Equal(new[] { "1:one", "1:one more", "2:two" }, sink.DataIn.Where(text => !text.Contains("x")).OrderBy(text => text));
+    }
+  }
+
+  [Fact]
+  public void RefusesListsDisconnectsAndShutsDown() {
+    Start(echo.Port);
+    sink.Refuse = true;
+    using (TcpClient refused = Client()) Assert.Equal(0, Read(refused));
+    sink.Refuse = false;
+    using (TcpClient first = Client(), second = Client()) {
+      Echo(first, "a");
+      Echo(second, "b");
+      Assert.Equal(new[] { "1", "2" }, engine.ds().Keys.Cast<string>().OrderBy(id => id));
+      engine.S((object)"1");
+      Assert.Equal(0, Read(first));
+      Assert.True(sink.WaitFor(() => sink.Disconnected.Contains("1:0")));
+      Assert.Single(engine.ds());
+      ((IListenerControl)engine).g();
+      Assert.Throws<SocketException>(() => Client());
+      Assert.Equal("still", Echo(second, "still"));
+      engine.a();
+      Assert.Equal(0, Read(second));
+      Assert.False(engine.uY());
+      Assert.Empty(engine.ds());
+    }
+  }
+
+  [Fact]
+  public void ForwardToAClosedPortFailsThatConnectionOnly() {
+    TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
+    closed.Start();
+    int port = ((IPEndPoint)closed.LocalEndpoint).Port;
+    closed.Stop();
+    Start(port);
+    using (TcpClient client = Client()) Assert.Equal(0, Read(client));
+    Assert.True(sink.WaitFor(() => sink.Disconnected.Contains("1:1020")));
+    Assert.Contains("1:1020", sink.Errors);
+    Assert.True(engine.uY());
+    Assert.True(((IServerSettings)engine).J());
+  }
+
+  // The component's constructor, then its SSH and tunnel properties, Connect and StartListening.
+  private void Start(int forwardPort) {
+    engine = new SshEngine(sink, new object());
+    ((IEngineBase)engine).r("RaldaRix");
+    ((IEngineBase)engine).d("8669");
+    engine.r(new byte[0]);
+    ((IListenerControl)engine).H(false);
+    engine.ul(0);
+    engine.AB(false);
+    engine.AK(true);
+    engine.uC(0);
+    engine.E(2);
+    engine.d("none,zlib");
+    engine.m("aes256-ctr,aes128-ctr,aes256-gcm@openssh.com,chacha20-poly1305@openssh.com");
+    engine.b(TestServer.Host);
+    engine.c(TestServer.Port);
+    engine.a(TestServer.User);
+    engine.r(TestServer.Password);
+    engine.J("127.0.0.1");
+    engine.H(forwardPort);
+    engine.uN("127.0.0.1");
+    engine.Ax();
+    ((IListenerControl)engine).b();
+  }
+
+  private TcpClient Client() {
+    TcpClient client = new TcpClient("127.0.0.1", engine.uh());
+    client.ReceiveTimeout = 10000;
+    return client;
+  }
+
+  private static string Echo(TcpClient client, string text) {
+    byte[] data = Encoding.ASCII.GetBytes(text);
+    Thread writer = new Thread(() => client.GetStream().Write(data, 0, data.Length));
+    writer.Start();
+    byte[] reply = new byte[data.Length];
+    for (int count = 0; count < reply.Length; ) {
+      int read = client.GetStream().Read(reply, count, reply.Length - count);
+      if (read == 0) break;
+      count += read;
+    }
+    writer.Join();
+    return Encoding.ASCII.GetString(reply);
+  }
+
+  // What one read gives: 0 once the tunnel has closed the connection.
+  private static int Read(TcpClient client) {
+    try {
+      return client.GetStream().Read(new byte[16], 0, 16);
+    } catch (System.IO.IOException) {
+      return 0;
+    }
+  }
+
+  private sealed class Sink : IComponentEngine {
+    public volatile bool Refuse;
+    public readonly List<string> DataIn = new List<string>();
+    public readonly List<string> Disconnected = new List<string>();
+    public readonly List<string> Errors = new List<string>();
+
+    public bool WaitFor(Func<bool> condition) {
+      for (DateTime end = DateTime.Now.AddSeconds(10); DateTime.Now < end; Thread.Sleep(10)) {
+        lock (this) if (condition()) return true;
+      }
+      return false;
+    }
+
+    public void FireConnectionRequest(string address, int port, bool[] accept) { accept[0] = !Refuse; }
+    public void FireDataIn(string connectionId, byte[] text, bool EOL) { lock (this) DataIn.Add(connectionId + ":" + Encoding.ASCII.GetString(text)); }
+    public void FireDisconnected(string connectionId, int statusCode, string description) { lock (this) Disconnected.Add(connectionId + ":" + statusCode); }
+    public void FireError(string connectionId, int errorCode, string description) { lock (this) Errors.Add(connectionId + ":" + errorCode); }
+    public void FireSSHServerAuthentication(byte[] hostKey, string fingerprint, string keyAlgorithm, string certSubject, string certIssuer, string status, bool[] accept) { accept[0] = true; }
+    public void FireConnected(string connectionId, int statusCode, string description) { }
+    public void FireReconnectAttempt(string host, int port, int retryCount, int retriesRemaining, int maxRetryCount, int retryInterval, int retryType, int remoteListeningPort, bool[] cancel) { }
+    public void FireLog(int logLevel, string message, string logType) { }
+    public void FireSSHCustomAuth(string[] packet) { }
+    public void FireSSHKeyboardInteractive(string name, string instructions, string prompt, string[] response, bool echoResponse) { }
+    public void FireSSHStatus(string message) { }
+  }
+}
+}
