@@ -36,7 +36,7 @@ namespace SshClient
 		{
 		}
 
-		private CertificateEntry certificate = new CertificateEntry();
+		private CertificateData certificate = new CertificateData();
 
 		private ByteQueue certificateExtensions = new ByteQueue();
 
@@ -134,7 +134,7 @@ namespace SshClient
 			return this.certificateExtensions;
 		}
 
-		internal CertificateEntry GetCertificate()
+		internal CertificateData GetCertificate()
 		{
 			return this.certificate;
 		}
@@ -143,7 +143,7 @@ namespace SshClient
 		/// When a certificate is assigned, its extension list is adopted as certificateExtensions.
 		/// Assigning null leaves the previous extension list in place.
 		/// </summary>
-		internal void SetCertificate(CertificateEntry value)
+		internal void SetCertificate(CertificateData value)
 		{
 			this.certificate = value;
 			if (value != null)
@@ -907,7 +907,7 @@ namespace SshClient
 			{
 				string store = request.W();
 				string[] parts = ArrayHelper.Wd(store, ";");
-				CertificateEntry entry = new CertificateEntry(20, ArrayHelper.jK(parts[0]), parts[1], "*");
+				CertificateData entry = new CertificateData(20, ArrayHelper.jK(parts[0]), parts[1], "*");
 				string dllPath = (string)BufferPool.w(entry.k(), "PKCS11_DLL_PATH");
 				int slotId = (int)BufferPool.w(entry.k(), "PKCS11_SLOT_ID");
 				return dllPath + ";" + slotId.ToString();
@@ -943,7 +943,7 @@ namespace SshClient
 				{
 					// A failure to read the chain is ignored, and the check then runs with an
 					// empty chain list. The certificate is passed as both subject and issuer.
-					CertificateEntry[] certificates = this.certificate.c();
+					CertificateData[] certificates = this.certificate.c();
 					for (int i = 0; certificates != null && i < certificates.Length; i++)
 					{
 						chain.Add(certificates[i]);
@@ -960,7 +960,7 @@ namespace SshClient
 				ByteQueue chain = new ByteQueue();
 				try
 				{
-					CertificateEntry[] certificates = this.certificate.c();
+					CertificateData[] certificates = this.certificate.c();
 					for (int i = 0; certificates != null && i < certificates.Length; i++)
 					{
 						chain.Add(certificates[i]);
@@ -977,7 +977,7 @@ namespace SshClient
 
 		internal async Task SetCertificateAsync(string data)
 		{
-			this.SetCertificate(new CertificateEntry(data));
+			this.SetCertificate(new CertificateData(data));
 		}
 
 		internal async Task SaveCertificateToFileAsync(string fileName)
@@ -1121,7 +1121,7 @@ namespace SshClient
 				}
 				else
 				{
-					CertificateEntry created = new CertificateEntry(3, pfx, "", "*");
+					CertificateData created = new CertificateData(3, pfx, "", "*");
 					CertificateStore store = created.E();
 					byte[] certificatePem = CertificateValidator.m(store, "X509", false, "", new Hashtable());
 					// The private key is written as PKCS1 when either check on the key is true,
@@ -1146,7 +1146,7 @@ namespace SshClient
 				// The new certificate is reloaded from the store it was just written to. The
 				// options string records which API created it, so later operations use the same
 				// path.
-				this.SetCertificate(new CertificateEntry(this.storeType, this.storeContent, this.storePassword, subject, options));
+				this.SetCertificate(new CertificateData(this.storeType, this.storeContent, this.storePassword, subject, options));
 			}
 			finally
 			{
@@ -1192,7 +1192,7 @@ namespace SshClient
 			this.LogInfo("Issued the certificate successfully, setting it to the Certificate property.");
 			// Unlike creation, no UseInternalSecurityAPI option is passed when the issued
 			// certificate is reloaded.
-			this.SetCertificate(new CertificateEntry(this.storeType, this.storeContent, this.storePassword, subject));
+			this.SetCertificate(new CertificateData(this.storeType, this.storeContent, this.storePassword, subject));
 		}
 
 		internal async Task DeleteCertificateAsync()
@@ -1438,7 +1438,7 @@ namespace SshClient
 				{
 					if (this.exportX5c)
 					{
-						CertificateEntry[] chain = this.certificate.c();
+						CertificateData[] chain = this.certificate.c();
 						if (chain != null && chain.Length != 0)
 						{
 							string x5c = "[";
@@ -1981,7 +1981,7 @@ namespace SshClient
 					ByteQueue certificates = signer.W();
 					for (int i = 0; i < certificates.b(); i++)
 					{
-						CertificateEntry entry = (CertificateEntry)certificates.W(i);
+						CertificateData entry = (CertificateData)certificates.W(i);
 						this.WriteCertificateList(entry.o(), entry.mo(), entry.mb(), entry.mH(), entry.ms());
 					}
 				}
@@ -2085,7 +2085,7 @@ namespace SshClient
 			this.output = new StringWriter();
 			int status = 0;
 			int info = 0;
-			CertificateEntry[] chain = this.certificate.c();
+			CertificateData[] chain = this.certificate.c();
 			if (this.IsNativeApiUsed())
 			{
 				this.GetKeyProviderInfo(ref status, ref info);
@@ -2162,7 +2162,7 @@ namespace SshClient
 							// issuer name. Lookup errors count as "not found".
 							for (int j = chain.Length - 1; j >= 0; j--)
 							{
-								CertificateEntry current = chain[j];
+								CertificateData current = chain[j];
 								TrustResult bySubject = null;
 								try
 								{
@@ -2201,7 +2201,7 @@ namespace SshClient
 				{
 					// The Windows path checks only the last chain element, so the chain must not
 					// be empty.
-					CertificateEntry root = chain[chain.Length - 1];
+					CertificateData root = chain[chain.Length - 1];
 					ManagedWindowsStore store = new ManagedWindowsStore();
 					string[] storeNames;
 					// When Defaults.x() is true, only the "Root" store is searched.
@@ -2287,7 +2287,7 @@ namespace SshClient
 			}
 			for (int i = 0; i < chain.Length; i++)
 			{
-				CertificateEntry current = chain[i];
+				CertificateData current = chain[i];
 				// Each chain element is reported with the same overall status and info.
 				this.WriteCertificateChain(current.q(), current.mo(), current.mb(), current.mH(), status, info);
 			}

@@ -1,5 +1,5 @@
 namespace SshClient {
-// What Sshclient and Sshreversetunnel implement: the connection and channel events of the engine.
+// What Sshclient implements: the connection and channel events of the engine.
 internal interface ISshControl : ConnectionEventSink {
 }
 }

@@ -34,7 +34,7 @@ namespace SshClient {
 
 			connectionName = name;
 
-			((HttpProxyConnection)this).r( false );
+			TaskRunner.W(((HttpProxyConnection)this).SetEnabledAsync( false ));
 
 		}
 
@@ -106,13 +106,13 @@ namespace SshClient {
 			try {
 
 				// Send the client our algorithm lists
-				await C(true);
+				await S(true, true);
 				await BaseNegotiateAsync();
 
 				// Authenticate the client
 				await AuthenticateClientAsync();
 
-				((ConnectionBase)this).c();
+				((HttpProxyConnection)this).c();
 
 			}
 			catch( Exception e) {
@@ -354,7 +354,7 @@ namespace SshClient {
 				}
 
 				if( failure != null ) {
-					await C(false);
+					await S(false, false);
 					throw new SshException(1038, SshException.E(failure));
 				}
 			}
@@ -511,7 +511,7 @@ namespace SshClient {
 			SetupEncryption( etx, etz, ety, eua, eub, euf );
 
 			// If there are extension algorithms that might be useful for the client, send them
-			if(SW && SI) {
+			if(ExtInfoSupported && extensionFlag) {
 				if(GetWindowSize() >= 2) LogMessage(2, "Sending enabled public key signature algorithms.");
 				SftpPacket extInfo = SshSession2.DecodePacketType(7);
 				extInfo.rp(1);
@@ -733,7 +733,7 @@ namespace SshClient {
 						hasSignature = request.T();
 
 						string algorithm = request.pr(); // Signature algorithm
-						string[] supported = Oa(); // Supported signature algorithms
+						string[] supported = GetUserKeyNames(); // Supported signature algorithms
 						if( supported.Length != 0 ) {
 							if( !ArrayHelper.WJ(supported, algorithm) ) {
 								LogInfo( "Cannot perform public key authentication: Client used a public key signature algorithm that is not enabled (client: " + algorithm + " server: " + ArrayHelper.WA( ",", supported ) + ")" );
@@ -788,13 +788,13 @@ namespace SshClient {
 							// kept only if the signature verifies. The signature is checked over
 							// the session id plus the request bytes read so far.
 							if( hasSignature ) {
-								CertificateEntry certificate = null;
+								CertificateData certificate = null;
 
 								if( SshSession2.IsCertificateAlgorithm( algorithm ) ) {
-									certificate = new CertificateEntry(keyBlob);
+									certificate = new CertificateData(keyBlob);
 								}
 								else {
-									certificate = new CertificateEntry( 10, keyBlob, "", "*" );
+									certificate = new CertificateData( 10, keyBlob, "", "*" );
 								}
 
 								// Build the signed data

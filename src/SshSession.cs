@@ -40,8 +40,6 @@ namespace SshClient {
         } catch (IOException) { } // best effort
         outputStream = null;
       }
-
-      ((IConnectionFlush)this).U(true);
     }
 
     public override void AttachEvents(Object target) {
