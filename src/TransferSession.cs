@@ -58,7 +58,7 @@ internal partial class TransferSession : IAuthSettings, ISftpSession {
   private string LocalTarget = "";
   private long DataOffset = 0L;
   private long DataLength = 0L;
-  private SftpSession2 ProxyChannelState = null;
+  private ISftpChannel ProxyChannelState = null;
   private bool IsPassive = false;
   private bool IsResumable = false;
   private bool AllowOverwrite = true;

@@ -1,0 +1,277 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using SshClient;
+using Xunit;
+
+namespace RaldaRix.Tests {
+// The Sftp component's engine, created and driven as src/nsoftware/RaldaRix/Sftp.cs drives it,
+// with this sink in the component's place (the public component refuses: no licence). Each test
+// works in a folder of its own under the test user's home.
+public class SftpTests : IDisposable {
+  internal sealed class Sink : ISftpEvents, IScpConfiguration {
+    public readonly List<string> Events = new List<string>();
+    public readonly List<string> Listed = new List<string>();
+
+    public void FireConnected(int statusCode, string description) { Events.Add("Connected " + statusCode); }
+    public void FireConnectionStatus(string connectionEvent, int statusCode, string description) {}
+    public void FireDirList(string dirEntry, string fileName, bool isDir, long fileSize, string fileTime, bool isSymlink) {
+      Listed.Add(fileName + " " + (isDir ? "dir" : fileSize.ToString()) + " " + fileTime.Substring(6, 4) + (dirEntry.Contains(fileName) ? "" : " ?"));
+    }
+    public void FireDisconnected(int statusCode, string description) { Events.Add("Disconnected " + statusCode); }
+    public void FireEndTransfer(int direction, string localFile, string remoteFile) { Events.Add("End " + direction + " " + remoteFile); }
+    public void FireError(int errorCode, string description, string localFile, string remoteFile) { Events.Add("Error " + errorCode); }
+    public void FireStartTransfer(int direction, string localFile, string remoteFile) { Events.Add("Start " + direction + " " + remoteFile); }
+    public void FireTransfer(int direction, string localFile, string remoteFile, long bytesTransferred, int percentDone, byte[] text, bool[] cancel) {}
+    public void FireLog(int logLevel, string message, string logType) {}
+    public void FireSSHCustomAuth(string[] packet) {}
+    public void FireSSHKeyboardInteractive(string name, string instructions, string prompt, string[] response, bool echoResponse) {}
+    public void FireSSHServerAuthentication(byte[] hostKey, string fingerprint, string keyAlgorithm, string certSubject, string certIssuer, string status, bool[] accept) { accept[0] = true; }
+    public void FireSSHStatus(string message) {}
+  }
+
+  private readonly Sink sink = new Sink();
+  private readonly string local = Path.Combine(Path.GetTempPath(), "sftptest-" + Guid.NewGuid().ToString("N"));
+  private readonly string folder = "sftptest-" + Guid.NewGuid().ToString("N");
+  private readonly string remote;
+  private SftpEngine obj;
+
+  // The engine with the defaults the component's constructor sets.
+  internal static SftpEngine Engine(Sink sink) {
+    SftpEngine obj = new SftpEngine(sink, new object());
+    ((IEngineBase)obj).SetProductName("RaldaRix");
+    ((IEngineBase)obj).SetBuildNumber("8669");
+    obj.SetLocalFile("");
+    obj.SetLocalPort(0);
+    obj.SetOverwrite(false);
+    obj.SetRemoteFile("");
+    obj.SetRemotePath("");
+    obj.SetSSHAuthMode(2);
+    ((IAlgorithmSettings)obj).SetCompressionAlgorithms("none,zlib");
+    ((IAlgorithmSettings)obj).SetEncryptionAlgorithms("aes256-ctr,aes192-ctr,aes128-ctr,aes256-cbc,aes192-cbc,aes128-cbc,3des-ctr,3des-cbc,blowfish-cbc,arcfour256,arcfour128,arcfour,cast128-cbc,aes256-gcm@openssh.com,aes128-gcm@openssh.com,chacha20-poly1305@openssh.com");
+    ((IAlgorithmSettings)obj).SetSSHHost("");
+    obj.SetSSHPassword("");
+    obj.SetSSHPort(22);
+    obj.SetSSHUser("");
+    obj.SetStartByte(0L);
+    obj.SetTimeout(60);
+    return obj;
+  }
+
+  // Logged on (SSHUser, SSHPassword, SSHLogon) and in a new folder of this test's own.
+  public SftpTests() {
+    Directory.CreateDirectory(local);
+    obj = Engine(sink);
+    obj.SetSSHUser(TestServer.User);
+    obj.SetSSHPassword(TestServer.Password);
+    ((IAuthSettings)obj).SSHLogon(TestServer.Host, TestServer.Port);
+    obj.MakeDirectory(folder);
+    obj.ChangeRemotePath(folder);
+    remote = obj.GetRemotePath();
+  }
+
+  // sshd runs on this machine, so the test's remote folder is removed the local way.
+  public void Dispose() {
+    obj.Disconnect();
+    Directory.Delete(local, true);
+    if (Directory.Exists(remote)) Directory.Delete(remote, true);
+  }
+
+  private string Local(string name, string text = null) {
+    string path = Path.Combine(local, name);
+    if (text != null) File.WriteAllText(path, text);
+    return path;
+  }
+
+  private void Put(string remoteFile, string text) {
+    obj.SetRemoteFile(remoteFile);
+    obj.SetUploadStream(new StreamHandle(new MemoryStream(Encoding.ASCII.GetBytes(text))));
+    obj.Upload();
+    obj.SetUploadStream(null);
+  }
+
+  private string Get(string remoteFile) {
+    MemoryStream output = new MemoryStream();
+    obj.SetRemoteFile(remoteFile);
+    obj.SetDownloadStream(new StreamHandle(output));
+    obj.Download();
+    obj.SetDownloadStream(null);
+    return Encoding.ASCII.GetString(output.ToArray());
+  }
+
+  [Fact]
+  public void ConnectLogsOnAndLogsOff() {
+    Assert.True(obj.IsConnected());
+    Assert.Contains("Connected 0", sink.Events);
+    Assert.EndsWith("/" + folder + "/", obj.GetRemotePath());
+    obj.SSHLogoff();
+    Assert.False(obj.IsConnected());
+    ((IAlgorithmSettings)obj).SetSSHHost(TestServer.Host);
+    obj.SetSSHPort(TestServer.Port);
+    obj.Connect();
+    Assert.True(obj.IsConnected());
+    obj.Disconnect();
+    Assert.False(obj.IsConnected());
+    Assert.Contains(sink.Events, e => e.StartsWith("Disconnected"));
+  }
+  [Fact]
+  public void ListDirectoryRaisesDirListWithNamesSizesDatesAndFolders() {
+    Put("one.txt", "1");
+    Put("two.txt", "twelve bytes");
+    obj.MakeDirectory("sub");
+    obj.SetRemoteFile("");
+    obj.ListDirectory();
+    string year = DateTime.UtcNow.Year.ToString();
+    Assert.Contains("one.txt 1 " + year, sink.Listed);
+    Assert.Contains("two.txt 12 " + year, sink.Listed);
+    Assert.Contains("sub dir " + year, sink.Listed);
+    Assert.Equal(sink.Listed.Count, obj.GetDirList().Count);
+    // RemoteFile is a mask for the listing.
+    sink.Listed.Clear();
+    obj.SetRemoteFile("*.txt");
+    obj.ListDirectory();
+    Assert.Equal(2, sink.Listed.Count);
+    Assert.Equal(2, obj.GetDirList().Count);
+  }
+
+  [Fact]
+  public void UploadFromFileAndStreamAppendResumeAndOverwriteOff() {
+    obj.SetLocalFile(Local("local.txt", "from a file"));
+    obj.SetRemoteFile("file.txt");
+    obj.Upload();
+    Put("stream.txt", "from a stream");
+    Assert.Equal("from a file", Get("file.txt"));
+    Assert.Equal("from a stream", Get("stream.txt"));
+    Assert.Contains("Start 0 file.txt", sink.Events);
+    Assert.Contains("End 0 file.txt", sink.Events);
+
+    obj.SetUploadStream(new StreamHandle(new MemoryStream(Encoding.ASCII.GetBytes(", appended"))));
+    obj.SetRemoteFile("file.txt");
+    obj.Append();
+    obj.SetUploadStream(null);
+    Assert.Equal("from a file, appended", Get("file.txt"));
+
+    // Resume: the first 5 bytes are there already; StartByte 5 sends the rest.
+    Put("resumed.txt", "01234");
+    obj.SetOverwrite(true);
+    obj.SetLocalFile(Local("whole.txt", "0123456789"));
+    obj.SetRemoteFile("resumed.txt");
+    obj.SetStartByte(5);
+    obj.Upload();
+    Assert.Equal("0123456789", Get("resumed.txt"));
+
+    obj.SetOverwrite(false);
+    obj.SetRemoteFile("stream.txt");
+    SshException error = Assert.Throws<SshException>(() => obj.Upload());
+    Assert.Equal(1103, error.GetCode());
+    Assert.Equal("from a stream", Get("stream.txt"));
+  }
+
+  [Fact]
+  public void DownloadToFileAndStreamResumeAndMissingFile() {
+    Put("data.txt", "0123456789");
+    obj.SetLocalFile(Local("data.txt"));
+    obj.SetRemoteFile("data.txt");
+    obj.Download();
+    Assert.Equal("0123456789", File.ReadAllText(Local("data.txt")));
+    Assert.Equal("0123456789", Get("data.txt"));
+
+    // Resume: 4 bytes are here already; StartByte 4 fetches the rest onto them.
+    obj.SetLocalFile(Local("part.txt", "0123"));
+    obj.SetStartByte(4);
+    obj.Download();
+    Assert.Equal("0123456789", File.ReadAllText(Local("part.txt")));
+
+    obj.SetLocalFile(Local("missing.txt"));
+    obj.SetRemoteFile("missing.txt");
+    SshException error = Assert.Throws<SshException>(() => obj.Download());
+    Assert.Equal(1103, error.GetCode());
+    Assert.Contains("Error 1103", sink.Events);
+    Assert.False(File.Exists(Local("missing.txt")));
+  }
+
+  [Fact]
+  public void RenameDeleteAndCreateEmptyFile() {
+    obj.CreateFile("empty.txt");
+    obj.SetRemoteFile("empty.txt");
+    Assert.True(obj.CheckFileExists());
+    Assert.Equal("", Get("empty.txt"));
+    obj.SetRemoteFile("empty.txt");
+    obj.RenameFile("renamed.txt");
+    Assert.False(obj.CheckFileExists());
+    obj.SetRemoteFile("renamed.txt");
+    Assert.True(obj.CheckFileExists());
+    obj.DeleteFile("renamed.txt");
+    Assert.False(obj.CheckFileExists());
+  }
+
+  [Fact]
+  public void MakeRemoveAndChangeDirectory() {
+    obj.MakeDirectory("a/b");
+    string top = obj.GetRemotePath();
+    obj.ChangeRemotePath("a/b");
+    Assert.Equal(top + "a/b/", obj.GetRemotePath());
+    obj.ChangeRemotePath("..");
+    Assert.Equal(top + "a/", obj.GetRemotePath());
+    obj.RemoveDirectory("b");
+    obj.SetRemotePath(top);
+    obj.ListDirectory();
+    Assert.Equal(new[] { "a dir " + DateTime.UtcNow.Year }, sink.Listed.FindAll(e => !e.StartsWith(".")).ToArray());
+    obj.RemoveDirectory("a");
+    SshException error = Assert.Throws<SshException>(() => obj.RemoveDirectory("a"));
+    Assert.Equal(1103, error.GetCode());
+  }
+
+  [Fact]
+  public void QueryAndUpdateFileAttributes() {
+    Put("attrs.txt", "seven b");
+    obj.SetRemoteFile("attrs.txt");
+    obj.QueryFileAttributes();
+    RemoteFileInfo attributes = obj.GetFileAttributes();
+    Assert.Equal(7, attributes.Size);
+    Assert.False(attributes.IsDir);
+    Assert.True(attributes.ModifiedTime > 0);
+
+    RemoteFileInfo update = new RemoteFileInfo();
+    update.Permissions = Convert.ToInt32("600", 8);
+    update.ModifiedTime = 946684800000L;
+    update.AccessTime = 946684800000L;
+    obj.SetFileAttributes(update);
+    obj.UpdateFileAttributes();
+    obj.QueryFileAttributes();
+    attributes = obj.GetFileAttributes();
+    Assert.Equal(Convert.ToInt32("600", 8), attributes.Permissions & 4095);
+    Assert.Equal(946684800000L, attributes.ModifiedTime);
+    Assert.Equal(7, attributes.Size);
+  }
+
+  [Fact]
+  public void CheckFileExists() {
+    Put("here.txt", "x");
+    obj.SetRemoteFile("here.txt");
+    Assert.True(obj.CheckFileExists());
+    Assert.True(obj.FileExists());
+    obj.SetRemoteFile("not-here.txt");
+    Assert.False(obj.CheckFileExists());
+  }
+
+  [Fact]
+  public void QueuedFilesTransferInOneCall() {
+    obj.QueueFile(Local("q1.txt", "first"), "q1.txt");
+    obj.QueueFile(Local("q2.txt", "second"), "q2.txt");
+    obj.Upload();
+    Assert.Equal("first", Get("q1.txt"));
+    Assert.Equal("second", Get("q2.txt"));
+
+    obj.QueueFile(Local("back1.txt"), "q1.txt");
+    obj.ResetQueue();
+    obj.QueueFile(Local("back2.txt"), "q2.txt");
+    obj.QueueFile(Local("back3.txt"), "q1.txt");
+    obj.Download();
+    Assert.False(File.Exists(Local("back1.txt")));
+    Assert.Equal("second", File.ReadAllText(Local("back2.txt")));
+    Assert.Equal("first", File.ReadAllText(Local("back3.txt")));
+  }
+}
+}
