@@ -158,7 +158,7 @@ public void P(byte[] data) {
 	Tw selected;
 	if (channelType != 0) selected = execChannel; else selected = shellChannel;
 	Tw channel = selected;
-	// An open channel receives the bytes directly. Otherwise ww holds them for the channel to use
+	// An open channel receives the bytes directly. Otherwise SetStdin holds them for the channel to use
 	// once it is opened.
 	if (channel.IsOpen()) {
 		
@@ -1050,6 +1050,18 @@ protected internal override async System.Threading.Tasks.Task NegotiateAsync() {
 	BufferPool.j(channels, sftpChannel.F(), sftpChannel);
 }
 /// <summary>
+/// Logoff closes the open channels. The template channels keep their ids in the channel table while
+/// they are not open, and a channel never opened is left out rather than closed on the server.
+/// </summary>
+public override async System.Threading.Tasks.Task CloseAsync() {
+	IEnumerator keys = BufferPool.g(channels);
+	while (keys.MoveNext()) {
+		ScpCommandBase channel = BufferPool.w(channels, keys.Current) as ScpCommandBase;
+		if (channel != null && !channel.IsOpen()) channels.Remove(keys.Current);
+	}
+	await base.CloseAsync();
+}
+/// <summary>
 /// Closing is done once per channel type. The flag is checked and set under the lock, and waiters
 /// are woken, so a second call returns at once.
 /// </summary>
@@ -1079,7 +1091,7 @@ public void XQ() {
 	}
 }
 /// <summary>
-/// Pumps incoming data once. A failure from uM is not thrown here; it is passed to every channel so
+/// Pumps incoming data once. A failure of the pump is not thrown here; it is passed to every channel so
 /// each can report it.
 /// </summary>
 public override void Xv() {

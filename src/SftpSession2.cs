@@ -173,19 +173,38 @@ internal sealed partial class SftpSession2:ScpCommandBase {
   private void InsertOperation(SftpSessionState request) { chunkBuffers.Add(request); }
   private void RemoveOperation(SftpSessionState request) { chunkBuffers.Remove(request); }
 
-  // A received packet goes to the request that waits for its id; others (VERSION) stay here.
+  // A received packet goes to the request that waits for its id; others stay here: VERSION, and
+  // a reply that came in before its request had queued the id (RoutePackets hands it on then).
   private void EnqueuePacket(SftpPacket packet) {
-    if (PeekByte(packet) != 2) {
-      int requestId = packet.GetInt32At(1);
-      for (int i = 0; i < chunkBuffers.Count; i++) {
-        SftpSessionState request = (SftpSessionState)chunkBuffers[i];
-        if (request.ContainsRequestId(requestId)) {
-          request.EnqueuePacket(packet);
-          return;
+    lock (queuedPackets) {
+      SftpSessionState request = FindRequest(packet);
+      if (request != null) request.EnqueuePacket(packet);
+      else SftpPacketFactory.Append(packet, queuedPackets);
+    }
+  }
+
+  private SftpSessionState FindRequest(SftpPacket packet) {
+    if (PeekByte(packet) == 2) return null;
+    int requestId = packet.GetInt32At(1);
+    for (int i = 0; i < chunkBuffers.Count; i++) {
+      SftpSessionState request = (SftpSessionState)chunkBuffers[i];
+      if (request.ContainsRequestId(requestId)) return request;
+    }
+    return null;
+  }
+
+  private void RoutePackets() {
+    lock (queuedPackets) {
+      for (int i = 0; i < queuedPackets.Count; ) {
+        SftpSessionState request = FindRequest((SftpPacket)queuedPackets[i]);
+        if (request == null) {
+          i++;
+          continue;
         }
+        request.EnqueuePacket((SftpPacket)queuedPackets[i]);
+        queuedPackets.RemoveAt(i);
       }
     }
-    SftpPacketFactory.Append(packet, queuedPackets);
   }
 
   private int PacketCount() { return queuedPackets.Count; }
@@ -232,6 +251,10 @@ internal sealed partial class SftpSession2:ScpCommandBase {
     return StartSftpSubsystemAsync(connection);
   }
 
+  public override void OnClosed() {
+    isInitialized = false;
+  }
+
   // SFTP data of the channel.
   public override Task WriteChunkAsync(SftpPacket packet) {
     return ProcessReceivedDataAsync(packet);
@@ -249,6 +272,7 @@ internal sealed partial class SftpSession2:ScpCommandBase {
       await ((IConnectionFlush)LI()).J();
       return;
     }
+    RoutePackets();
     ByteQueue requests = (ByteQueue)chunkBuffers.Clone();
     for (int i = 0; i < requests.Count; i++) {
       SftpSessionState request = (SftpSessionState)requests[i];

@@ -137,7 +137,17 @@ namespace SshClient
         /// </summary>
         public bool ContainsRequestId(int requestId) => requestIds.Contains((object)requestId);
 
-        public void EnqueuePacket(SftpPacket packet) => SftpPacketFactory.Append(packet, packets);
+        /// <summary>
+        /// Replies are kept in request-id order, so one held back until its id was queued goes
+        /// ahead of the later ones.
+        /// </summary>
+        public void EnqueuePacket(SftpPacket packet)
+        {
+            int index = packets.Count;
+            while (index > 0 && ((SftpPacket)packets[index - 1]).GetInt32At(1) > packet.GetInt32At(1)) index--;
+            if (index == packets.Count) SftpPacketFactory.Append(packet, packets);
+            else packets.Insert(index, packet);
+        }
 
         /// <summary>
         /// Throws if the queue is empty. Callers check PacketCount first.

@@ -146,7 +146,7 @@ internal abstract class Tw : ScpCommandBase {
 
   public override void OnClosed() {
     exited = true;
-    base.OnClosed();
+    isInitialized = false;
   }
 }
 }

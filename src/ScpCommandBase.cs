@@ -79,9 +79,9 @@ internal abstract class ScpCommandBase : Channel {
   public virtual void OnChannelRequest(string request, SftpPacket packet, bool[] reply) {
   }
 
-  // The channel was closed; it must be opened again before its next operation.
+  // The server closed the channel. A channel the engine keeps (shell, exec, SFTP) must be opened
+  // again before its next operation; an SCP channel ends its operation itself (U()).
   public virtual void OnClosed() {
-    isInitialized = false;
   }
 
   // Fails the running operation: it ends with this error at its next step.

@@ -1,0 +1,334 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using SshClient;
+using Xunit;
+
+namespace RaldaRix.Tests {
+// The Sshplex component's engine, created and driven as src/nsoftware/RaldaRix/Sshplex.cs drives
+// it, with this sink in the component's place. Its methods return an operation id and end with a
+// *Complete event that DoEvents delivers. Remote files are unique names in the server's /tmp.
+public class SshplexTests {
+  internal sealed class Sink : IRaldaRixCore, IScpConfiguration {
+    public readonly List<string> Events = new List<string>();
+    public readonly Dictionary<string, string> Done = new Dictionary<string, string>();
+    public readonly StringBuilder Stdout = new StringBuilder(), Stderr = new StringBuilder();
+    public readonly List<string> Listed = new List<string>();
+
+    void Complete(string kind, string operationId, object result) { lock (Done) Done[operationId] = kind + " " + result; }
+    public void FireAppendComplete(string operationId, int errorCode, string errorDescription, string localFile, string remoteFile, string remotePath) { Complete("Append", operationId, errorCode); }
+    public void FireConnected(int statusCode, string description) { Events.Add("Connected " + statusCode); }
+    public void FireConnectionStatus(string connectionEvent, int statusCode, string description) {}
+    public void FireCreateFileComplete(string operationId, int errorCode, string errorDescription, string remoteFile, string remotePath) { Complete("CreateFile", operationId, errorCode); }
+    public void FireDeleteFileComplete(string operationId, int errorCode, string errorDescription, string remoteFile, string remotePath) { Complete("DeleteFile", operationId, errorCode); }
+    public void FireDirList(string operationId, string dirEntry, string fileName, bool isDir, long fileSize, string fileTime, bool isSymlink) { lock (Listed) Listed.Add(fileName + (isDir ? "/" : " " + fileSize)); }
+    public void FireDisconnected(int statusCode, string description) { Events.Add("Disconnected"); }
+    public void FireDownloadComplete(string operationId, int errorCode, string errorDescription, string localFile, string remoteFile, string remotePath) { Complete("Download", operationId, errorCode); }
+    public void FireEndTransfer(string operationId, int direction, string localFile, string remoteFile, string remotePath) {}
+    public void FireError(string operationId, int errorCode, string description, string localFile, string remoteFile) { lock (Events) Events.Add("Error " + errorCode); }
+    public void FireExecuteComplete(string operationId, int errorCode, string errorDescription, int exitStatus) { Complete("Execute", operationId, errorCode + " " + exitStatus); }
+    public void FireListDirectoryComplete(string operationId, int errorCode, string errorDescription, string remotePath) { Complete("ListDirectory", operationId, errorCode); }
+    public void FireMakeDirectoryComplete(string operationId, int errorCode, string errorDescription, string remotePath) { Complete("MakeDirectory", operationId, errorCode); }
+    public void FireRemoveDirectoryComplete(string operationId, int errorCode, string errorDescription, string directoryName, string remotePath) { Complete("RemoveDirectory", operationId, errorCode); }
+    public void FireRenameFileComplete(string operationId, int errorCode, string errorDescription, string remoteFile, string remotePath, string newFileName) { Complete("RenameFile", operationId, errorCode); }
+    public void FireStartTransfer(string operationId, int direction, string localFile, string remoteFile, string remotePath, string[] filePermissions) {}
+    public void FireStderr(string operationId, byte[] text) { lock (Stderr) Stderr.Append(Encoding.ASCII.GetString(text)); }
+    public void FireStdout(string operationId, byte[] text) { lock (Stdout) Stdout.Append(Encoding.ASCII.GetString(text)); }
+    public void FireTransfer(string operationId, int direction, string localFile, string remoteFile, string remotePath, long bytesTransferred, int percentDone, byte[] text, bool[] cancel) {}
+    public void FireUpdateFileAttributesComplete(string operationId, int errorCode, string errorDescription, string remoteFile, string remotePath) { Complete("UpdateFileAttributes", operationId, errorCode); }
+    public void FireUploadComplete(string operationId, int errorCode, string errorDescription, string localFile, string remoteFile, string remotePath) { Complete("Upload", operationId, errorCode); }
+    public void FireLog(int logLevel, string message, string logType) {}
+    public void FireSSHCustomAuth(string[] packet) {}
+    public void FireSSHKeyboardInteractive(string name, string instructions, string prompt, string[] response, bool echoResponse) {}
+    public void FireSSHServerAuthentication(byte[] hostKey, string fingerprint, string keyAlgorithm, string certSubject, string certIssuer, string status, bool[] accept) { accept[0] = true; }
+    public void FireSSHStatus(string message) {}
+  }
+
+  // The engine with the defaults the component's constructor sets, then ChannelType, SSHUser,
+  // SSHPassword and SSHLogon.
+  internal static ExecutionContext LoggedOn(Sink sink, int channelType) {
+    ExecutionContext obj = new ExecutionContext(sink, new object());
+    ((IEngineBase)obj).r("RaldaRix");
+    ((IEngineBase)obj).d("8669");
+    obj.W(0);
+    obj.c("0600");
+    obj.y("");
+    obj.uC(0);
+    obj.x(false);
+    obj.V("");
+    obj.S("");
+    obj.g(2);
+    ((IAlgorithmSettings)obj).V("none,zlib");
+    ((IAlgorithmSettings)obj).r("");
+    ((IAuthSettings)obj).y("");
+    obj.d(22);
+    obj.x("");
+    obj.n(0L);
+    obj.uR(60);
+    obj.W(channelType);
+    obj.x(TestServer.User);
+    ((IAuthSettings)obj).y(TestServer.Password);
+    obj.n(TestServer.Host, TestServer.Port);
+    return obj;
+  }
+
+  // DoEvents until every operation id has its completion event, or 20 s pass; the results by id.
+  static string[] Await(ExecutionContext obj, Sink sink, params string[] operationIds) {
+    DateTime end = DateTime.UtcNow.AddSeconds(20);
+    Func<bool> done = () => { lock (sink.Done) return Array.TrueForAll(operationIds, id => sink.Done.ContainsKey(id)); };
+    while (!done() && DateTime.UtcNow < end) obj.Xv();
+    Assert.True(done(), "timed out: " + string.Join(",", sink.Done.Values));
+    return Array.ConvertAll(operationIds, id => sink.Done[id]);
+  }
+
+  static byte[] Data(int length) {
+    byte[] data = new byte[length];
+    new Random(length).NextBytes(data);
+    return data;
+  }
+
+  static string RemoteName() { return "sshplex-test-" + Guid.NewGuid().ToString("N"); }
+
+  static int Code(Action action) { return Assert.ThrowsAny<EngineException>(action).i(); }
+
+  [Fact]
+  public void ConnectsLogsOnLogsOffAndDisconnects() {
+    Sink sink = new Sink();
+    ExecutionContext obj = LoggedOn(sink, 3);
+    Assert.True(obj.uY());
+    obj.pD();
+    Assert.False(obj.uY());
+    ((IAlgorithmSettings)obj).r(TestServer.Host);
+    obj.d(TestServer.Port);
+    obj.uf(true);
+    Assert.True(obj.uY());
+    obj.AT();
+    Assert.False(obj.uY());
+    Assert.Equal(new[] { "Connected 0", "Disconnected", "Connected 0", "Disconnected" }, sink.Events);
+  }
+
+  // Several commands run at once on their own channels; each completion carries its exit status.
+  [Fact]
+  public void ExecutesCommandsWithTheirExitStatusAndOutput() {
+    Sink sink = new Sink();
+    ExecutionContext obj = LoggedOn(sink, 1);
+    try {
+      string first = obj.cy("sleep 1; echo one; echo two >&2; exit 3");
+      string second = obj.cy("sleep 1; echo three");
+      Assert.Equal(2, obj.ss().Count);
+      Assert.Equal(new[] { "Execute 0 3", "Execute 0 0" }, Await(obj, sink, first, second));
+      Assert.Contains("one", sink.Stdout.ToString());
+      Assert.Contains("three", sink.Stdout.ToString());
+      Assert.Equal("two\n", sink.Stderr.ToString());
+      Assert.Empty(obj.ss());
+      // Only the shell and exec channel types run commands.
+      obj.W(3);
+      Assert.Equal(1039, Code(() => obj.cy("true")));
+    } finally {
+      obj.pD();
+    }
+  }
+
+  // SendCommand opens the shell on first use; SendStdinText types into the same shell. Config
+  // reaches the engine's own settings (StripANSI drops the terminal's escape sequences), then the
+  // base's.
+  [Fact]
+  public void RunsAnInteractiveShell() {
+    Sink sink = new Sink();
+    ExecutionContext obj = LoggedOn(sink, 0);
+    try {
+      obj.XO("TerminalWidth=100");
+      Assert.Equal("100", obj.XO("TerminalWidth"));
+      obj.XO("StripANSI=true");
+      obj.XO("UseNone=true");
+      Assert.Equal("True", obj.XO("UseNone"));
+      obj.L("echo first-$((1+1))");
+      obj.q("echo second-$((2+2))\n");
+      // An empty command is ignored.
+      obj.L("");
+      DateTime end = DateTime.UtcNow.AddSeconds(20);
+      Func<bool> seen = () => { lock (sink.Stdout) return sink.Stdout.ToString().Contains("first-2") && sink.Stdout.ToString().Contains("second-4"); };
+      while (!seen() && DateTime.UtcNow < end) obj.Xv();
+      Assert.True(seen(), sink.Stdout.ToString());
+      Assert.DoesNotContain("\x1b", sink.Stdout.ToString());
+    } finally {
+      obj.pD();
+    }
+  }
+
+  // Two uploads, then two downloads, each on its own SCP channel.
+  [Fact]
+  public void UploadsAndDownloadsOverScp() {
+    Sink sink = new Sink();
+    ExecutionContext obj = LoggedOn(sink, 2);
+    string[] names = { RemoteName(), RemoteName() };
+    string[] locals = { Path.GetTempFileName(), Path.GetTempFileName() };
+    byte[][] data = { Data(100000), Data(3000) };
+    try {
+      obj.S("/tmp");
+      string[] ids = new string[2];
+      for (int i = 0; i < 2; i++) {
+        File.WriteAllBytes(locals[i], data[i]);
+        obj.y(locals[i]);
+        obj.V(names[i]);
+        ids[i] = obj.sI();
+      }
+      Assert.Equal(new[] { "Upload 0", "Upload 0" }, Await(obj, sink, ids));
+      for (int i = 0; i < 2; i++) {
+        Assert.Equal(data[i], File.ReadAllBytes("/tmp/" + names[i]));
+        File.Delete(locals[i]);
+        obj.y(locals[i]);
+        obj.V(names[i]);
+        ids[i] = obj.sB();
+      }
+      Assert.Equal(new[] { "Download 0", "Download 0" }, Await(obj, sink, ids));
+      for (int i = 0; i < 2; i++) Assert.Equal(data[i], File.ReadAllBytes(locals[i]));
+      // Without LocalFile a download only reports the error.
+      obj.y("");
+      Assert.Equal("", obj.sB());
+      Assert.Contains("Error 1101", sink.Events);
+    } finally {
+      foreach (string name in names) File.Delete("/tmp/" + name);
+      foreach (string local in locals) File.Delete(local);
+      obj.pD();
+    }
+  }
+
+  // Two uploads in flight, an append to one, then its download in two parts: the second resumes
+  // at StartByte.
+  [Fact]
+  public void UploadsAppendsAndDownloadsOverSftp() {
+    Sink sink = new Sink();
+    ExecutionContext obj = LoggedOn(sink, 3);
+    string[] names = { RemoteName(), RemoteName() };
+    string local = Path.GetTempFileName();
+    byte[] first = Data(200000), second = Data(5000), tail = Data(777);
+    try {
+      obj.S("/tmp");
+      Assert.Equal("/tmp/", obj.k());
+      obj.x(true);
+      File.WriteAllBytes(local, first);
+      obj.y(local);
+      obj.V(names[0]);
+      string a = obj.sI();
+      obj.cL(new StreamHandle(new MemoryStream(second)));
+      obj.V(names[1]);
+      string b = obj.sI();
+      Assert.Equal(new[] { "Upload 0", "Upload 0" }, Await(obj, sink, a, b));
+      Assert.Equal(second, File.ReadAllBytes("/tmp/" + names[1]));
+
+      obj.cL(new StreamHandle(new MemoryStream(tail)));
+      Assert.Equal(new[] { "Append 0" }, Await(obj, sink, obj.sc()));
+      byte[] all = new byte[second.Length + tail.Length];
+      second.CopyTo(all, 0);
+      tail.CopyTo(all, second.Length);
+      Assert.Equal(all, File.ReadAllBytes("/tmp/" + names[1]));
+
+      obj.cL(null);
+      obj.y(local);
+      File.WriteAllBytes(local, new byte[0]);
+      File.WriteAllBytes(local, ArraySlice(all, 0, 1000));
+      obj.x(false);
+      obj.n(1000L);
+      Assert.Equal(new[] { "Download 0" }, Await(obj, sink, obj.sB()));
+      Assert.Equal(all, File.ReadAllBytes(local));
+      // A download needs RemoteFile.
+      obj.V("");
+      Assert.Equal(1107, Code(() => obj.sB()));
+    } finally {
+      foreach (string name in names) File.Delete("/tmp/" + name);
+      File.Delete(local);
+      obj.pD();
+    }
+  }
+
+  static byte[] ArraySlice(byte[] data, int offset, int count) {
+    byte[] part = new byte[count];
+    Array.Copy(data, offset, part, 0, count);
+    return part;
+  }
+
+  // A directory made, two files created in it, one renamed, the listing, attributes queried and
+  // updated, existence checked, then the files and the directory removed.
+  [Fact]
+  public void ManagesRemoteFilesAndDirectoriesOverSftp() {
+    Sink sink = new Sink();
+    ExecutionContext obj = LoggedOn(sink, 3);
+    string dir = RemoteName();
+    try {
+      obj.S("/tmp");
+      Assert.Equal(new[] { "MakeDirectory 0" }, Await(obj, sink, obj.cW(dir)));
+      obj.g(dir);
+      Assert.Equal("/tmp/" + dir + "/", obj.k());
+      Assert.Equal(new[] { "CreateFile 0", "CreateFile 0" }, Await(obj, sink, obj.i("a.txt"), obj.i("b.txt")));
+      obj.V("a.txt");
+      Assert.Equal(new[] { "RenameFile 0" }, Await(obj, sink, obj.cd("c.txt")));
+      obj.V("");
+      Assert.Equal(new[] { "ListDirectory 0" }, Await(obj, sink, obj.sa()));
+      sink.Listed.Sort(StringComparer.Ordinal);
+      Assert.Equal(new[] { "../", "./", "b.txt 0", "c.txt 0" }, sink.Listed);
+
+      obj.V("b.txt");
+      Assert.True(obj.sN());
+      RemoteFileInfo attributes = obj.sU();
+      Assert.Equal(0L, attributes.Size);
+      attributes = new RemoteFileInfo();
+      attributes.Permissions = Convert.ToInt32("640", 8);
+      obj.k(attributes);
+      Assert.Equal(new[] { "UpdateFileAttributes 0" }, Await(obj, sink, obj.sd()));
+      Assert.Equal(Convert.ToInt32("640", 8), obj.sU().Permissions & 511);
+
+      Assert.Equal(new[] { "DeleteFile 0", "DeleteFile 0" }, Await(obj, sink, obj.r("b.txt"), obj.r("c.txt")));
+      obj.V("b.txt");
+      Assert.False(obj.sN());
+      // Deleting a file that is not there again fails with the server's status.
+      string again = obj.r("b.txt");
+      Assert.NotEqual("DeleteFile 0", Await(obj, sink, again)[0]);
+      obj.g("..");
+      Assert.Equal(new[] { "RemoveDirectory 0" }, Await(obj, sink, obj.cn(dir)));
+      Assert.False(Directory.Exists("/tmp/" + dir));
+    } finally {
+      if (Directory.Exists("/tmp/" + dir)) Directory.Delete("/tmp/" + dir, true);
+      obj.pD();
+    }
+  }
+
+  // Two SFTP uploads and a command in flight at once; Operations lists them, CancelOperation stops
+  // one upload and the command, the other upload completes.
+  [Fact]
+  public void RunsSeveralOperationsAndCancelsSome() {
+    Sink sink = new Sink();
+    ExecutionContext obj = LoggedOn(sink, 3);
+    string[] names = { RemoteName(), RemoteName() };
+    byte[] data = Data(2000000);
+    try {
+      obj.S("/tmp");
+      string[] ids = new string[3];
+      for (int i = 0; i < 2; i++) {
+        obj.cL(new StreamHandle(new MemoryStream(data)));
+        obj.V(names[i]);
+        ids[i] = obj.sI();
+      }
+      obj.W(1);
+      ids[2] = obj.cy("sleep 10");
+      nsoftware.RaldaRix.SSHPlexOperationMap operations = new nsoftware.RaldaRix.SSHPlexOperationMap(obj.ss());
+      Assert.Equal(3, operations.Count);
+      foreach (string id in ids) Assert.Equal(id, operations[id].OperationId);
+      obj.cg(ids[0]);
+      obj.cg(ids[2]);
+      // An id that is not in progress is ignored.
+      obj.cg("no-such-operation");
+      string[] results = Await(obj, sink, ids);
+      Assert.Equal("Upload 1040", results[0]);
+      Assert.Equal("Upload 0", results[1]);
+      Assert.StartsWith("Execute 1040 ", results[2]);
+      Assert.Equal(0, operations.Count);
+      Assert.Equal(data, File.ReadAllBytes("/tmp/" + names[1]));
+    } finally {
+      foreach (string name in names) File.Delete("/tmp/" + name);
+      obj.pD();
+    }
+  }
+}
+}
