@@ -99,6 +99,8 @@ internal sealed class ByteWriter {
   // Other names of the members above.
   public void E(byte[] bytes) { Write(bytes); }
   public int J() { return Length(); }
+  // The bytes as text, one char per byte.
+  public string E() { return ArrayHelper.jI(c()); }
   public byte T(int index) { return ByteAt(index); }
   public static bool i(byte[] a, byte[] b) { return AreEqual(a, b); }
 }

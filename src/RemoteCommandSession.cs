@@ -16,8 +16,6 @@ namespace SshClient
 				listener = outputListener;
 			}
 
-			((IConnectionFlush) this).U(true);
-			((IConnectionFlush) this).H(true);
 			eqr = false;
 		}
 

@@ -145,5 +145,23 @@ internal sealed class RemoteFileInfo {
   public void i(long value) { creationTime = value; }
   public void E(SftpPacket packet, int version) { WriteTo(packet, version); }
   public void Record(SftpPacket packet, int version) { WriteTo(packet, version); }
+  // Under the names the server session (SftpSession) uses.
+  public string jm() { return ownerId; }
+  public string F() { return groupId; }
+  public long b() { return size; }
+  public long jy() { return modifiedTime; }
+  public int V() { return fileType; }
+  public int jP() { return permissions; }
+  public void gw(int value) { Permissions = value; }
+  // The permissions as a long listing shows them (e.g. "drwxr-xr-x").
+  public string E() {
+    char[] text = "-rwxrwxrwx".ToCharArray();
+    if (fileType == 2) text[0] = 'd';
+    else if (fileType == 3) text[0] = 'l';
+    for (int i = 0; i < 9; i++) {
+      if ((permissions & (0x100 >> i)) == 0) text[i + 1] = '-';
+    }
+    return new string(text);
+  }
 }
 }

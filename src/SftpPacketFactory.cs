@@ -192,5 +192,65 @@ internal static class SftpPacketFactory {
   public static bool x(byte[] localEol, byte[] remoteEol) { return NeedsLineConversion(localEol, remoteEol); }
   public static byte[] c(byte[] data, byte[] fromEol, byte[] toEol, int count) { return ConvertLineEndings(data, fromEol, toEol, count); }
   public static Task y(IDataStream output, byte[] data, byte[] remoteEol, byte[] localEol) { return WriteConvertedAsync(output, data, remoteEol, localEol); }
+  public static Task<byte[]> b(string path, long offset, long length, string algorithm) { return ComputeHashAsync(path, offset, length, algorithm); }
+
+  // The server side (SftpSession): paths as the client sends them, always with slashes.
+  public static string W(string directory, string name, bool slashesOnly) { return CombinePath(!slashesOnly, directory, name); }
+  public static bool L(string path) { return path.StartsWith("/", StringComparison.Ordinal); }
+
+  // The path with "." and ".." resolved, from the root.
+  public static string c(string path) {
+    string[] parts = path.Split('/');
+    string[] kept = new string[parts.Length];
+    int count = 0;
+    foreach (string part in parts) {
+      if (part.Length == 0 || part == ".") continue;
+      if (part == "..") { if (count > 0) count--; }
+      else kept[count++] = part;
+    }
+    return "/" + string.Join("/", kept, 0, count);
+  }
+
+  // Whether the path leads out of the root.
+  public static bool V(string path, string root) {
+    path = c(path);
+    root = c(root);
+    return root != "/" && path != root && !path.StartsWith(root + "/", StringComparison.Ordinal);
+  }
+
+  // The local file of a path under the local root.
+  public static string b(string localRoot, string path) { return localRoot + path.Replace('/', Path.DirectorySeparatorChar); }
+
+  // REALPATH's compose paths (version 6), each taken relative to the result so far.
+  public static string S(string path, string[] composePaths) {
+    foreach (string part in composePaths) path = W(path, part, true);
+    return path;
+  }
+
+  // Reads the attributes of a local file; false if it does not exist (or, case-sensitive, its
+  // name differs in case).
+  public static bool a(string localPath, RemoteFileInfo attrs, int version, bool caseSensitive) {
+    FileSystemInfo info = Directory.Exists(localPath) ? (FileSystemInfo)new DirectoryInfo(localPath) : new FileInfo(localPath);
+    if (!info.Exists) return false;
+    string parent = Path.GetDirectoryName(info.FullName.TrimEnd('/', '\\'));
+    if (caseSensitive && parent != null && Array.IndexOf(Directory.GetFileSystemEntries(parent, info.Name), Path.Combine(parent, info.Name)) < 0) return false;
+    bool directory = info is DirectoryInfo;
+    attrs.FileType = (info.Attributes & FileAttributes.ReparsePoint) != 0 ? 3 : (directory ? 2 : 1);
+    if (!directory) attrs.Size = ((FileInfo)info).Length;
+    attrs.Permissions = directory ? 0x1ED : ((info.Attributes & FileAttributes.ReadOnly) != 0 ? 0x124 : 0x1A4);
+    attrs.AccessTime = UnixTimeConverter.ToUnixMilliseconds(info.LastAccessTime.Ticks);
+    attrs.CreationTime = UnixTimeConverter.ToUnixMilliseconds(info.CreationTime.Ticks);
+    attrs.ModifiedTime = UnixTimeConverter.ToUnixMilliseconds(info.LastWriteTime.Ticks);
+    return true;
+  }
+
+  // Applies the size and times present in the attributes to a local file.
+  public static void U(string localPath, RemoteFileInfo attrs) {
+    if ((attrs.Flags & 0x1) != 0 && File.Exists(localPath)) {
+      using (FileStream file = new FileStream(localPath, FileMode.Open, FileAccess.Write, FileShare.ReadWrite)) file.SetLength(attrs.Size);
+    }
+    if ((attrs.Flags & 0x8) != 0) File.SetLastAccessTime(localPath, new DateTime(UnixTimeConverter.FromUnixMilliseconds(attrs.AccessTime)));
+    if ((attrs.Flags & 0x20) != 0) File.SetLastWriteTime(localPath, new DateTime(UnixTimeConverter.FromUnixMilliseconds(attrs.ModifiedTime)));
+  }
 }
 }

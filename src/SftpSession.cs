@@ -46,7 +46,6 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
     if (owner != null && owner is ISftpEventSink) {
       eventSink = (ISftpEventSink)owner;
     }
-    y(100, 1);
   }
 
   public void SetTimeout(int value) {
@@ -134,7 +133,7 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
     return rootDirectory;
   }
   public void SetServerCaKey(String value) {
-    rootDirectory = PacketFactory.W("/", value, true);
+    rootDirectory = SftpPacketFactory.W("/", value, true);
   }
 
   private String NextHandleId() {
@@ -176,8 +175,8 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
   }
 
   private async Task SendPacketAsync(SftpPacket packet) {
-    while (sending) await ((ConnectionBase)this).J();
-    while (!IsKexComplete()) await ((ConnectionBase)this).J();
+    while (sending) await ((HttpProxyConnection)this).J();
+    while (!IsKexComplete()) await ((HttpProxyConnection)this).J();
     sending = true;
     try {
       packet.c(0, packet.S() - 4);
@@ -225,7 +224,7 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
 
   private async Task SendStatusAsync(int requestId, int code) {
     if (lastMessage.Length == 0) {
-      lastMessage = PacketFactory.V(code);
+      lastMessage = SftpPacketFactory.V(code);
     }
 
     SftpPacket packet = CreatePacket((byte)101); // SSH_FXP_STATUS
@@ -237,7 +236,7 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
     await SendPacketAsync(packet);
   }
 
-  private void WriteNameEntry(SftpPacket packet, EntryAttributes attrs, String longName, String name) {
+  private void WriteNameEntry(SftpPacket packet, RemoteFileInfo attrs, String longName, String name) {
     packet.E(name, "UTF-8");
     if (version <= 3) {
       if (longName.Length > 0) {
@@ -250,24 +249,24 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
           text += " " + (attrs.jm().Length > 0 ? attrs.jm() : "0");
           text += " " + (attrs.F().Length > 0 ? attrs.F() : "0");
           text += " " + attrs.b().ToString();
-          DateTime modTime = new DateTime(UnixTime.V(attrs.jy()));
+          DateTime modTime = new DateTime(UnixTimeConverter.FromUnixMilliseconds(attrs.jy()));
           long currTime = DateTime.Now.Ticks;
           long timeDiff = (currTime - modTime.Ticks) / 10000L;
           if (eventSink != null && eventSink.T() && (timeDiff < 0 /* file in the future */ || timeDiff > 15552000000L /* 6 months */)) {
             mtimeFormat = "MMM dd yyyy";
           }
-          text += " " + ClientOptions.c(new DateTime(UnixTime.V(attrs.jy())), mtimeFormat) + " " + name;
+          text += " " + new FileTimeConverter(attrs.jy()).r(mtimeFormat) + " " + name;
         }
         packet.E(text, "UTF-8");
       }
     }
     if (attrs == null) {
-      attrs = new EntryAttributes();
+      attrs = new RemoteFileInfo();
     }
     attrs.E(packet, version);
   }
 
-  private void AdjustAttributes(EntryAttributes attrs) {
+  private void AdjustAttributes(RemoteFileInfo attrs) {
     attrs.n(4799);
     if (version <= 3) {
       if (attrs.V() == 2 /* directory */) {
@@ -282,6 +281,20 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
     }
   }
 
+  // ISftpHost: the handlers, under the names its SFTP channel (SftpSession2) calls them by.
+  public void RB(SftpPacket packet, bool outgoing) { LogPacketInfo(packet, outgoing); }
+  void ISftpHost.RG(String path, String[] handleId, int[] status) { OpenDirectory(path, handleId, status); }
+  void ISftpHost.RD(String handleId, int[] status) { CloseHandle(handleId, status); }
+  void ISftpHost.RM(String name, bool isHandle, int flags, RemoteFileInfo attrs, int[] status) { StatPath(name, isHandle, flags, attrs, status); }
+  void ISftpHost.OnRemove(String path, int[] status) { RemovePath(path, status); }
+  void ISftpHost.OnRename(String oldPath, String newPath, int flags, int[] status) { RenamePath(oldPath, newPath, flags, status); }
+  void ISftpHost.OnRemoveDirectory(String path, int[] status) { RemoveDirectory(path, status); }
+  void ISftpHost.OnMakeDirectory(String path, RemoteFileInfo attrs, int[] status) { CreateDirectory(path, attrs, status); }
+  void ISftpHost.OnSetAttributes(String name, bool isHandle, RemoteFileInfo attrs, int[] status) { SetStat(name, isHandle, attrs, status); }
+  void ISftpHost.OnOpen(String path, int access, int flags, RemoteFileInfo attrs, String[] handleId, int[] status) { OpenFileHandle(path, access, flags, attrs, handleId, status); }
+  int ISftpHost.OnRead(String handleId, long offset, int length, byte[] buffer, int[] status) { return ReadFileData(handleId, offset, length, buffer, status); }
+  Task ISftpHost.OnWriteAsync(String handleId, byte[] data, long offset, int[] status) { return WriteFileAsync(handleId, data, offset, status); }
+
   public void LogPacketInfo(SftpPacket packet, bool outgoing) {
     if (GetWindowSize() > 1) {
       OnSessionEnded(GetWindowSize(), TransferSession.FormatPacket(packet, outgoing, GetWindowSize() > 2, IsAuthenticated()), "Info");
@@ -289,7 +302,7 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
   }
 
   protected internal async Task DispatchPacketAsync(SftpPacket packet) {
-    while (dispatching) await ((ConnectionBase)this).J();
+    while (dispatching) await ((HttpProxyConnection)this).J();
     dispatching = true;
     errorMessage = "";
     try {
@@ -384,7 +397,7 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
     }
     int[] status = new int[1];
     String[] resolved = new String[] {""};
-    EntryAttributes attrs = new EntryAttributes();
+    RemoteFileInfo attrs = new RemoteFileInfo();
     ResolveRealPath(path, control, composePaths, resolved, status);
     if (status[0] != 0) {
       await SendStatusAsync(requestId, status[0]);
@@ -431,12 +444,12 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
     String handle = packet.pr();
     int[] status = new int[1];
     String[] name = new String[] {""};
-    EntryAttributes[] attrs = new EntryAttributes[batchSize];
+    RemoteFileInfo[] attrs = new RemoteFileInfo[batchSize];
     String[] names = new String[batchSize];
     String[] longNames = new String[batchSize];
     int count = batchSize;
     for (int i = 0; i < batchSize; i++) {
-      attrs[i] = new EntryAttributes();
+      attrs[i] = new RemoteFileInfo();
       SetHandleAttributes(handle, name, attrs[i], status);
       names[i] = name[0];
       longNames[i] = pendingName;
@@ -466,7 +479,7 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
     }
     bool isHandle = ReadPacketType(packet) == 8;
     int[] status = new int[1];
-    EntryAttributes attrs = new EntryAttributes();
+    RemoteFileInfo attrs = new RemoteFileInfo();
     StatPath(path, isHandle, flags, attrs, status);
     if (status[0] != 0) {
       await SendStatusAsync(requestId, status[0]);
@@ -482,7 +495,7 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
     int requestId = packet.pS();
     String path = packet.rK("UTF-8");
     bool isHandle = ReadPacketType(packet) == 10;
-    EntryAttributes attrs = new EntryAttributes(packet, version);
+    RemoteFileInfo attrs = new RemoteFileInfo(packet, version);
     int[] status = new int[1];
     SetStat(path, isHandle, attrs, status);
     await SendStatusAsync(requestId, status[0]);
@@ -491,7 +504,7 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
   protected internal async Task MakeDirectoryAsync(SftpPacket packet) {
     int requestId = packet.pS();
     String path = packet.rK("UTF-8");
-    EntryAttributes attrs = new EntryAttributes(packet, version);
+    RemoteFileInfo attrs = new RemoteFileInfo(packet, version);
     int[] status = new int[1];
     CreateDirectory(path, attrs, status);
     await SendStatusAsync(requestId, status[0]);
@@ -534,7 +547,7 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
       access = packet.pS();
     }
     int flags = packet.pS();
-    EntryAttributes attrs = new EntryAttributes(packet, version);
+    RemoteFileInfo attrs = new RemoteFileInfo(packet, version);
     int[] status = new int[1];
     String[] handle = new String[] {""};
     OpenFileHandle(path, access, flags, attrs, handle, status);
@@ -660,7 +673,7 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
       await SendStatusAsync(requestId, 4);
       return;
     }
-    ByteBuffer hash = new ByteBuffer();
+    ByteWriter hash = new ByteWriter();
     if (md5) {
       String quickHash = packet.pr();
       if (fileSize == 0) {
@@ -669,13 +682,13 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
       }
       int quickLength = fileSize < 2048 ? (int)fileSize : 2048;
       try {
-        hash.E(await PacketFactory.b(localPath, 0, quickLength, algorithm));
+        hash.E(await SftpPacketFactory.b(localPath, 0, quickLength, algorithm));
       }
       catch (Exception) {
       }
       if (quickHash.Equals(hash.E())) {
         try {
-          hash.c(await PacketFactory.b(localPath, offset, length, algorithm));
+          hash.c(await SftpPacketFactory.b(localPath, offset, length, algorithm));
         }
         catch (Exception) {
         }
@@ -694,10 +707,10 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
         int blockCount = blockSize == 0 ? 1 : (int)((length + blockSize - 1) / blockSize);
         for (int i = 0; i < blockCount; i++) {
           if (i == blockCount - 1) {
-            hash.E(await PacketFactory.b(localPath, offset + (long)i * blockSize, length - (long)i * blockSize, algorithm));
+            hash.E(await SftpPacketFactory.b(localPath, offset + (long)i * blockSize, length - (long)i * blockSize, algorithm));
           }
           else {
-            hash.E(await PacketFactory.b(localPath, offset + (long)i * blockSize, blockSize, algorithm));
+            hash.E(await SftpPacketFactory.b(localPath, offset + (long)i * blockSize, blockSize, algorithm));
           }
         }
       }
@@ -835,26 +848,31 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
   }
 
   protected internal String ResolvePath(String path) {
-    if (!PacketFactory.L(path)) {
-      path = PacketFactory.W(GetRootDirectory(), path, true);
+    if (!SftpPacketFactory.L(path)) {
+      path = SftpPacketFactory.W(GetRootDirectory(), path, true);
     }
-    if (restrictToRoot && PacketFactory.V(path, GetRootDirectory())) {
+    if (restrictToRoot && SftpPacketFactory.V(path, GetRootDirectory())) {
       path = GetRootDirectory();
     }
-    return PacketFactory.c(path);
+    return SftpPacketFactory.c(path);
   }
 
   protected internal String ResolveLocalPath(String path) {
-    if (!PacketFactory.L(path)) {
-      path = PacketFactory.W(GetRootDirectory(), path, true);
+    if (!SftpPacketFactory.L(path)) {
+      path = SftpPacketFactory.W(GetRootDirectory(), path, true);
     }
-    if (restrictToRoot && PacketFactory.V(path, GetRootDirectory())) {
+    if (restrictToRoot && SftpPacketFactory.V(path, GetRootDirectory())) {
       path = GetRootDirectory();
     }
-    return PacketFactory.b(GetAllowedKex(), path);
+    return SftpPacketFactory.b(GetAllowedKex(), path);
   }
 
-  public override void ReportError(SshException error) {
+  public override void NotifyStatus(int code, String text) { ReportError(new SshException(code, text)); }
+
+  // The error event, under the name the handlers call (it hides the inherited member R).
+  private void R(int code, String message) { NotifyStatus(code, message); }
+
+  public void ReportError(SshException error) {
     if (eventSink != null) {
       eventSink.O(base.GetConnectionName(), error.d(), error.a());
     }
@@ -877,12 +895,12 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
   }
 
   public void ResolveRealPath(String path, int control, String[] composePaths, String[] resolved, int[] status) {
-    path = ResolvePath(PacketFactory.S(path, composePaths));
+    path = ResolvePath(SftpPacketFactory.S(path, composePaths));
     resolved[0] = path;
     NotifyEntryNames(base.GetConnectionName(), GetSessionId2(), path, control, resolved, status);
   }
 
-  public void StatPath(String name, bool isHandle, int flags, EntryAttributes attrs, int[] status) {
+  public void StatPath(String name, bool isHandle, int flags, RemoteFileInfo attrs, int[] status) {
     String path = null;
     if (isHandle) {
       SftpOpenHandle handle = FindHandle(name);
@@ -898,7 +916,7 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
     if (GetEnvironment2()) {
       try {
         String localPath = ResolveLocalPath(path);
-        if (!PacketFactory.a(localPath, attrs, version, caseSensitive)) {
+        if (!SftpPacketFactory.a(localPath, attrs, version, caseSensitive)) {
           status[0] = 2;
         }
       }
@@ -912,7 +930,7 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
     AdjustAttributes(attrs);
   }
 
-  public void SetStat(String name, bool isHandle, EntryAttributes attrs, int[] status) {
+  public void SetStat(String name, bool isHandle, RemoteFileInfo attrs, int[] status) {
     String path = null;
     if (isHandle) {
       SftpOpenHandle handle = FindHandle(name);
@@ -935,11 +953,11 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
     NotifyFileOperation(base.GetConnectionName(), GetSessionId2(), path, attrs, false, status);
   }
 
-  private void ApplyLocalAttributes(EntryAttributes attrs, int[] status, String path) {
+  private void ApplyLocalAttributes(RemoteFileInfo attrs, int[] status, String path) {
     if (GetEnvironment2()) {
       try {
         String localPath = ResolveLocalPath(path);
-        PacketFactory.U(localPath, attrs);
+        SftpPacketFactory.U(localPath, attrs);
       }
       catch (SshException e) {
         status[0] = 2;
@@ -953,7 +971,7 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
     }
   }
 
-  public void CreateDirectory(String path, EntryAttributes attrs, int[] status) {
+  public void CreateDirectory(String path, RemoteFileInfo attrs, int[] status) {
     path = ResolvePath(path);
     NotifyCreateDirectory(base.GetConnectionName(), GetSessionId2(), path, attrs, true, status);
     if (status[0] != 0) return;
@@ -1033,13 +1051,13 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
     }
   }
 
-  public void SetHandleAttributes(String handleId, String[] name, EntryAttributes attrs, int[] status) {
+  public void SetHandleAttributes(String handleId, String[] name, RemoteFileInfo attrs, int[] status) {
     SftpOpenHandle handle = FindHandle(handleId);
     if (handle == null || !handle.V()) {
       status[0] = 9;
     }
     else if (handle.d(name, attrs, caseSensitive)) {
-      String path = PacketFactory.W(handle.L(), name[0], true);
+      String path = SftpPacketFactory.W(handle.L(), name[0], true);
       StatPath(path, false, 0, attrs, status);
       AdjustAttributes(attrs);
     }
@@ -1048,7 +1066,7 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
     }
   }
 
-  public void OpenFileHandle(String path, int access, int flags, EntryAttributes attrs, String[] handleId, int[] status) {
+  public void OpenFileHandle(String path, int access, int flags, RemoteFileInfo attrs, String[] handleId, int[] status) {
     SftpOpenHandle handle = null;
     bool existed = true;
     try {
@@ -1113,7 +1131,7 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
     }
     else {
       handle.H();
-      EntryAttributes attrs = handle.c();
+      RemoteFileInfo attrs = handle.c();
       if (attrs != null) {
         ApplyLocalAttributes(attrs, status, handle.L());
       }
@@ -1241,19 +1259,19 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
     }
   }
 
-  protected internal void NotifyStatAttributes(String connectionId, String user, String path, int flags, EntryAttributes attrs, int[] status) {
+  protected internal void NotifyStatAttributes(String connectionId, String user, String path, int flags, RemoteFileInfo attrs, int[] status) {
     if (eventSink != null) {
       eventSink.g(connectionId, user, path, flags, attrs, status);
     }
   }
 
-  protected internal void NotifyFileOperation(String connectionId, String user, String path, EntryAttributes attrs, bool beforeExec, int[] status) {
+  protected internal void NotifyFileOperation(String connectionId, String user, String path, RemoteFileInfo attrs, bool beforeExec, int[] status) {
     if (eventSink != null) {
       eventSink.S(connectionId, user, path, attrs, beforeExec, status);
     }
   }
 
-  protected internal void NotifyCreateDirectory(String connectionId, String user, String path, EntryAttributes attrs, bool beforeExec, int[] status) {
+  protected internal void NotifyCreateDirectory(String connectionId, String user, String path, RemoteFileInfo attrs, bool beforeExec, int[] status) {
     if (eventSink != null) {
       eventSink.m(connectionId, user, path, attrs, beforeExec, status);
     }
@@ -1271,7 +1289,7 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
     }
   }
 
-  protected internal void NotifyOpenFileOperation(String connectionId, String user, String path, int access, int flags, EntryAttributes attrs, String[] handleId, bool beforeExec, int[] status) {
+  protected internal void NotifyOpenFileOperation(String connectionId, String user, String path, int access, int flags, RemoteFileInfo attrs, String[] handleId, bool beforeExec, int[] status) {
     if (eventSink != null) {
       eventSink.i(connectionId, user, path, access, flags, attrs, handleId, beforeExec, status);
     }

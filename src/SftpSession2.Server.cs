@@ -4,9 +4,33 @@ using System.IO;
 using System.Threading.Tasks;
 
 // The server half of SftpSession2: the request loop and handlers of an SFTP server channel
-// (SftpSession). Left out of the build with the server side.
+// (SftpSession).
 internal sealed partial class SftpSession2:ScpCommandBase {
   private bool isClosed = false;
+  // The language tag of the status replies.
+  private string hostName = "";
+  // The negotiated version (protocolVersionNumber), under the name the handlers use.
+  private int pendingSize { get { return protocolVersionNumber; } set { protocolVersionNumber = value; } }
+
+  // The handler of each request type, under the names the request loop calls.
+  private Task HandlePacketAsync(SftpPacket packet) { return HandleInitAsync(packet); }          // INIT
+  private Task DispatchPacketAsync(SftpPacket packet) { return HandleOpenDirAsync(packet); }     // OPENDIR
+  private Task ValidatePacketAsync(SftpPacket packet) { return HandleCloseAsync(packet); }       // CLOSE
+  private Task ParsePacketAsync(SftpPacket packet) { return HandleStatAsync(packet); }          // LSTAT, FSTAT, STAT
+  private Task ApplyPacketAsync(SftpPacket packet) { return ReadDirectoryAsync(packet); }       // REMOVE
+  private Task ProcessHeaderAsync(SftpPacket packet) { return PathRequestAsync(packet); }       // RENAME
+  private Task ProcessBodyAsync(SftpPacket packet) { return NameRequestAsync(packet); }         // RMDIR
+  private Task FinishPacketAsync(SftpPacket packet) { return SegmentRequestAsync(packet); }     // MKDIR
+  private Task RoutePacketAsync(SftpPacket packet) { return FlagRequestAsync(packet); }         // SETSTAT, FSETSTAT
+  private Task AcknowledgePacketAsync(SftpPacket packet) { return CommandRequestAsync(packet); } // OPEN
+  private Task WritePacketAsync(SftpPacket packet) { return ReadChunkAsync(packet); }           // READ
+  private Task SendPacketAsync(SftpPacket packet) { return WriteRequestAsync(packet); }         // WRITE
+
+  // The settings a server session (SftpSession) gives its channel, under the names
+  // TransferSession's ISftpChannel uses for them.
+  public void ResizeBuffers(int maxFileData) { SetMaxFileData(maxFileData); }
+  public void SetRetryCount(int protocolVersion) { SetProtocolVersion(protocolVersion); }
+  public void SetResponseBytes(byte[] serverEol) { receiveBuffer = serverEol; }
 
   // Called from ProcessReceivedDataAsync for each packet on the server side.
   private async Task OnServerPacketAsync() {
@@ -35,13 +59,13 @@ internal sealed partial class SftpSession2:ScpCommandBase {
             await this.HandlePacketAsync(packet);
             break;
           case 16:
-            this.OnPacketReceived(packet);
+            await this.HandleRealPathAsync(packet);
             break;
           case 11:
             await this.DispatchPacketAsync(packet);
             break;
           case 12:
-            this.OnPacketSent(packet);
+            await this.HandleReadDirAsync(packet);
             break;
           case 4:
             await this.ValidatePacketAsync(packet);
@@ -110,7 +134,7 @@ internal sealed partial class SftpSession2:ScpCommandBase {
 			version = 1;
 		}
 		pendingSize = Math.Min(version, fileAccessMode);
-		LI().qD("Negotiated SFTP protocol draft version: " + pendingSize.ToString());
+		LI().LogInfo("Negotiated SFTP protocol draft version: " + pendingSize.ToString());
 		packet = SftpPacketFactory.x(2);
 		packet.rp(pendingSize);
 		if (pendingSize > 3) {
@@ -166,6 +190,58 @@ internal sealed partial class SftpSession2:ScpCommandBase {
 		} else {
 			await ProcessRangeAsync(requestId, status[0]);
 		}
+	}
+
+	// REALPATH: the path as the server session resolves it, in a NAME reply of one entry (version
+	// 3 entries carry a long name too; here the name itself).
+	public async Task HandleRealPathAsync(SftpPacket packet)
+	{
+		int requestId = packet.pS();
+		string path = packet.rK("UTF-8");
+		string[] resolved = new string[] { "" };
+		int[] status = new int[1];
+		if (listenerInfo != null) listenerInfo.ResolveRealPath(path, 1, new string[0], resolved, status);
+		if (status[0] != 0) {
+			await ProcessRangeAsync(requestId, status[0]);
+			return;
+		}
+		SftpPacket reply = SftpPacketFactory.x(104);
+		reply.c(5, requestId);
+		reply.rp(1);
+		reply.rA(resolved[0]);
+		if (pendingSize <= 3) reply.rA(resolved[0]);
+		new RemoteFileInfo().E(reply, pendingSize);
+		await ReadBytesAsync(reply);
+	}
+
+	// READDIR: the entries the server session still has for the handle, in one NAME reply; when
+	// none is left, the status it gave (1, end of file).
+	public async Task HandleReadDirAsync(SftpPacket packet)
+	{
+		int requestId = packet.pS();
+		string handle = packet.pr();
+		SftpPacket reply = SftpPacketFactory.x(104);
+		reply.c(5, requestId);
+		reply.rp(0);
+		int count = 0;
+		int[] status = new int[] { 1 };
+		while (listenerInfo != null && count < 100) {
+			string[] name = new string[] { "" };
+			RemoteFileInfo attrs = new RemoteFileInfo();
+			status[0] = 0;
+			listenerInfo.SetHandleAttributes(handle, name, attrs, status);
+			if (status[0] != 0) break;
+			reply.rA(name[0]);
+			if (pendingSize <= 3) reply.rA(name[0]);
+			attrs.E(reply, pendingSize);
+			count++;
+		}
+		if (count == 0) {
+			await ProcessRangeAsync(requestId, status[0]);
+			return;
+		}
+		reply.c(9, count);
+		await ReadBytesAsync(reply);
 	}
 
 		private async Task ReadDirectoryAsync(SftpPacket packet) {
@@ -258,7 +334,7 @@ internal sealed partial class SftpSession2:ScpCommandBase {
 
 		private async Task ReadChunkAsync(SftpPacket packet) {
 			int handle = packet.ReadInt();
-			string path = packet.ReadHandle();
+			string path = packet.pr();
 			long offset = packet.ReadLong();
 			int length = packet.ReadInt();
 			// A negative length becomes 0, and a positive length is capped at chunkSize when
@@ -285,7 +361,7 @@ internal sealed partial class SftpSession2:ScpCommandBase {
 
 		private async Task WriteRequestAsync(SftpPacket packet) {
 			int handle = packet.ReadInt();
-			string path = packet.ReadHandle();
+			string path = packet.pr();
 			long offset = packet.ReadLong();
 			byte[] bytes = packet.ReadBytes();
 			int[] resultBuffer = new int[1];
