@@ -142,5 +142,18 @@ internal class IAuthSettings : SshClientSession, IAlgorithmSettings {
       await base.SendChannelDataAsync(channel, record);
     }
   }
+
+  // The records belong to one channel: a closed channel's id is handed out again.
+  protected internal override async Task SendChannelCloseAsync(Channel channel) {
+    recordLengths.Remove(channel.F());
+    records.Remove(channel.F());
+    await base.SendChannelCloseAsync(channel);
+  }
+
+  public override async Task ForwardAsync(int code, string description) {
+    recordLengths.Clear();
+    records.Clear();
+    await base.ForwardAsync(code, description);
+  }
 }
 }

@@ -186,6 +186,37 @@ public class SshclientTests {
     obj.pD();
   }
 
+  // ChangeRecordLength belongs to its channel: the next channel on the same id, after a close
+  // and after the connection ends, gets its data unchanged.
+  [Fact]
+  public void RecordLengthEndsWithItsChannel() {
+    Sink sink = new Sink();
+    IAuthSettings obj = LoggedOn(sink);
+    string id = obj.T("session");
+    obj.g(id, 10);
+    obj.S(id, "exec", "printf 0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ");
+    Pump(obj, () => sink.Events.Contains("Closed " + id));
+    Assert.Equal("0123456789ABCDEFGHIJKLMNOPQRST", sink.Data.ToString());
+    void NextChannelGetsItsDataUnchanged() {
+      sink.Data.Clear();
+      sink.Events.Clear();
+      Assert.Equal(id, obj.T("session"));
+      obj.S(id, "exec", "printf second");
+      Pump(obj, () => sink.Events.Contains("Closed " + id));
+      Assert.Equal("second", sink.Data.ToString());
+    }
+    NextChannelGetsItsDataUnchanged();
+    Assert.Equal(id, obj.T("session"));
+    obj.g(id, 10);
+    sink.Data.Clear();
+    obj.S(id, "exec", "printf 0123456789ABCDEF; cat");
+    Pump(obj, () => sink.Data.ToString() == "0123456789");
+    obj.AT();
+    obj.n(TestServer.Host, TestServer.Port);
+    NextChannelGetsItsDataUnchanged();
+    obj.pD();
+  }
+
   [Fact]
   public void DirectTcpIpChannelCarriesDataBothWays() {
     using (EchoServer echo = new EchoServer()) {
