@@ -322,7 +322,7 @@ namespace SshClient
 				await ReconnectCoreAsync();
 				await ResetChannelsAsync(false, false);
 			}
-			else if (!ReferenceEquals(BufferPool.Current(), ((IConnectionFlush)this).E()))
+			else if (!ReferenceEquals(BufferPool.Current(), ((IConnectionFlush)this).E()) && actionFlow.Value != this)
 			{
 				// Waits until the counter moves off its value on entry, meaning other activity has
 				// advanced the connection.

@@ -42,6 +42,7 @@ namespace SshClient {
             // From here on, the finally-style cleanup after the try blocks must run so that
             // ConnectionState2 is put back.
             ConnectionState2 = action;
+            actionFlow.Value = this;
             IsBusy = false;
             ResetActionState();
             LastError = null;

@@ -13,6 +13,9 @@ internal partial class TransferSession : IAuthSettings, ISftpSession {
   private int ReadCount = 0;
   private int WriteCount = 0;
   private int ConnectionState2 = 0;
+  // Set in the flow of a running action: the events it raises run in that flow, on whatever
+  // thread its awaits resumed, and an Interrupt made from them must not wait for it to end.
+  private static readonly System.Threading.AsyncLocal<TransferSession> actionFlow = new System.Threading.AsyncLocal<TransferSession>();
   private Channel CurrentCommand = null;
   private bool KeepAlive = true;
   private string LastReply = "";

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using SshClient;
 using Xunit;
 
@@ -23,7 +24,12 @@ public class SftpTests : IDisposable {
     public void FireEndTransfer(int direction, string localFile, string remoteFile) { Events.Add("End " + direction + " " + remoteFile); }
     public void FireError(int errorCode, string description, string localFile, string remoteFile) { Events.Add("Error " + errorCode); }
     public void FireStartTransfer(int direction, string localFile, string remoteFile) { Events.Add("Start " + direction + " " + remoteFile); }
-    public void FireTransfer(int direction, string localFile, string remoteFile, long bytesTransferred, int percentDone, byte[] text, bool[] cancel) {}
+    public Action OnTransfer;
+    public long Transferred;
+    public void FireTransfer(int direction, string localFile, string remoteFile, long bytesTransferred, int percentDone, byte[] text, bool[] cancel) {
+      Transferred = bytesTransferred;
+      if (OnTransfer != null) OnTransfer();
+    }
     public void FireLog(int logLevel, string message, string logType) {}
     public void FireSSHCustomAuth(string[] packet) {}
     public void FireSSHKeyboardInteractive(string name, string instructions, string prompt, string[] response, bool echoResponse) {}
@@ -272,6 +278,34 @@ public class SftpTests : IDisposable {
     Assert.False(File.Exists(Local("back1.txt")));
     Assert.Equal("second", File.ReadAllText(Local("back2.txt")));
     Assert.Equal("first", File.ReadAllText(Local("back3.txt")));
+  }
+
+  // The code the transfer ends with (0 if none), waiting at most 30 s for it to end.
+  private static int CodeWithin(Action transfer) {
+    Task<int> run = Task.Run(() => { try { transfer(); return 0; } catch (SshException e) { return e.GetCode(); } });
+    Assert.True(run.Wait(30000), "the transfer did not end");
+    return run.Result;
+  }
+
+  // Interrupt from the Transfer event, the usual way to stop a transfer, ends the upload and the
+  // download with 301, and the next request runs.
+  [Fact]
+  public void InterruptFromTheTransferEventStopsUploadAndDownload() {
+    byte[] data = new byte[4000000];
+    sink.OnTransfer = () => { if (sink.Transferred >= 65536) obj.Interrupt(); };
+    obj.SetRemoteFile("big.bin");
+    obj.SetUploadStream(new StreamHandle(new MemoryStream(data)));
+    Assert.Equal(301, CodeWithin(() => obj.Upload()));
+    Assert.True(sink.Transferred < data.Length);
+    obj.SetUploadStream(null);
+    sink.OnTransfer = null;
+    Put("whole.bin", Encoding.ASCII.GetString(data));
+    sink.OnTransfer = () => { if (sink.Transferred >= 65536) obj.Interrupt(); };
+    Assert.Equal(301, CodeWithin(() => Get("whole.bin")));
+    Assert.True(sink.Transferred < data.Length);
+    obj.SetDownloadStream(null);
+    sink.OnTransfer = null;
+    Assert.Equal(data.Length, Get("whole.bin").Length);
   }
 }
 }
