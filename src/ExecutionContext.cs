@@ -4,7 +4,7 @@ using System.Globalization;
 using nsoftware.RaldaRix;
 using SshClient;
 namespace SshClient {
-	internal sealed class ExecutionContext: IAuthSettings {
+	internal sealed class ExecutionContext: IAuthSettings, ISftpSession {
 		private bool scpClosed = false;
 		private bool sftpClosed = false;
 		private int channelType = 0;

@@ -27,7 +27,7 @@ internal sealed partial class SftpSession2:ScpCommandBase {
   private Task SendPacketAsync(SftpPacket packet) { return WriteRequestAsync(packet); }         // WRITE
 
   // The settings a server session (SftpSession) gives its channel, under the names
-  // TransferSession's ISftpChannel uses for them.
+  // TransferSession uses for them.
   public void ResizeBuffers(int maxFileData) { SetMaxFileData(maxFileData); }
   public void SetRetryCount(int protocolVersion) { SetProtocolVersion(protocolVersion); }
   public void SetResponseBytes(byte[] serverEol) { receiveBuffer = serverEol; }

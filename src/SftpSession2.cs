@@ -45,8 +45,9 @@ internal sealed partial class SftpSession2:ScpCommandBase {
   private string fileMaskDelimiter = "";
   private int cacheSweepInterval = 2000;      // ms an unused cached handle stays open
 
-  // The engine the channel runs for, and its sync root, pulsed after each request sent.
-  private ExecutionContext serverEndpoint = null;
+  // The engine the channel runs for (ExecutionContext, or TransferSession with UseSFTPChannel),
+  // and its sync root, pulsed after each request sent.
+  private ISftpSession serverEndpoint = null;
   private object boundSource = null;
   // The server session of a server channel.
   private ISftpHost listenerInfo = null;
@@ -72,6 +73,8 @@ internal sealed partial class SftpSession2:ScpCommandBase {
   private long receivedBytes = 0L;
   private long droppedBytes = 0L;
   private long lastActivityTicks = 0L;
+  // The directory handle qi opens and pd closes.
+  private byte[] directoryHandle = null;
   private string sessionLabel = "";
 
   public SftpSession2(string name) : base(name) {
@@ -80,6 +83,7 @@ internal sealed partial class SftpSession2:ScpCommandBase {
   public SftpSession2(SshSession2 session, string type, string name) : base(session, type, name) {
     listenerInfo = session as ISftpHost;
     isClientSide = listenerInfo == null;
+    serverEndpoint = session as ISftpSession;
     boundSource = session.age;
   }
 
@@ -614,6 +618,126 @@ internal sealed partial class SftpSession2:ScpCommandBase {
       catch (System.Exception) {
         this.serverEndpoint.R(1100, "Failed to set creation time. (file: " + path + ")");
       }
+    }
+  }
+
+  // The members TransferSession calls on its channel with UseSFTPChannel: its settings under its
+  // names and its operations, each run to its end (with useCache the request runs asynchronously,
+  // as for Sshplex).
+  public void SetSecureMode(bool overwrite) { SetOverwrite(overwrite); }
+  public void SetPriority(int transferMode) { SetTransferMode(transferMode); }
+  public void SetCompressed(bool allowBackslash) { SetAllowBackslash(allowBackslash); }
+  public void SetCommandBytes(byte[] localEol) { commandBytes = localEol; }
+  public void SetCacheSweepInterval(int milliseconds) { cacheSweepInterval = milliseconds; }
+  public string GetUserName() { return GetRemoteFile(); }
+  public void SetUserName(string remoteFile) { SetRemoteFile(remoteFile); }
+  public string GetDelimiter() { return GetRemotePath(); }
+  public long GetReceivedBytes() { return receivedBytes; }
+  public long GetDroppedBytes() { return droppedBytes; }
+  public Task P(string directory, bool useCache) { return MakeDirectoryAsync(directory, useCache); }
+  public Task E(string directory, bool useCache) { return RemoveDirectoryAsync(directory, useCache); }
+  public Task J(string newName, bool useCache) { return RenameFileAsync(newName, useCache); }
+  public Task qU(bool useCache) { return ListDirectoryAsync(useCache); }
+  public Task<RemoteFileInfo> qL(bool useCache) { return QueryAttributesAsync(useCache); }
+  public Task H(RemoteFileInfo attributes, bool useCache) { return UpdateAttributesAsync(attributes, useCache); }
+  public Task ReadLineWaitAsync(bool useCache) { return FileTimeAsync(useCache); }
+  public Task rD(string path) { return ReadLinkAsync(path); }
+  public Task rt(string path) { return ChangeRemotePathAsync(path); }
+  public Task SyncAttributesAsync(string directory, string path) { return ResetTransferAsync(directory, path); }
+  public Task ReleaseAsync() { return FlushSweptCacheAsync(); }
+
+  // Cancels every request: each ends with error 1040 at its next step.
+  public Task lw() {
+    for (int i = 0; i < chunkBuffers.Count; i++) ((SftpSessionState)chunkBuffers[i]).LastException = new SshException(1040, "Operation has been canceled.");
+    return Task.CompletedTask;
+  }
+
+  // Opens a file (path in directory) for writing or reading and gives its handle, which stays in
+  // the handle cache for the writes (S) or reads (H) by offset on that file.
+  public async Task<byte[]> c(string directory, string path, bool write) {
+    SftpSessionState request = CreateRequest(write ? 4 : 3);
+    request.HostName = directory;
+    request.UserName = path;
+    await RunByOffsetAsync(request, 3);
+    return request.SessionId;
+  }
+
+  // Reads length bytes of a file from offset into data and gives the count read (less at its end).
+  public async Task<int> H(string directory, string path, long offset, int length, byte[] data) {
+    SftpSessionState request = CreateRequest(3);
+    request.HostName = directory;
+    request.UserName = path;
+    request.SessionId = c(directory + path, true);
+    request.BytesReceived = request.BytesSent = offset;
+    request.Timeout = length;
+    request.InitialVector = data;
+    await RunByOffsetAsync(request, 99);
+    return request.MaxPacketSize;
+  }
+
+  // Writes length bytes of data to a file at offset.
+  public async Task S(string directory, string path, long offset, int length, byte[] data) {
+    SftpSessionState request = CreateRequest(4);
+    request.HostName = directory;
+    request.UserName = path;
+    request.SessionId = c(directory + path, false);
+    request.BytesReceived = offset;
+    request.Timeout = length;
+    request.InitialVector = data;
+    await RunByOffsetAsync(request, 99);
+  }
+
+  public Task SendDataAsync(string directory, string path, long offset, int length, byte[] data) { return S(directory, path, offset, length, data); }
+
+  // Closes a handle, which leaves the handle cache.
+  public async Task qe(byte[] handle) {
+    IEnumerator keys = new ArrayList(responseCache.Keys).GetEnumerator();
+    while (keys.MoveNext()) {
+      if (!ArrayHelper.V((byte[])responseCache[keys.Current], handle)) continue;
+      responseCache.Remove(keys.Current);
+      cacheTimes.Remove(keys.Current);
+    }
+    SftpSessionState request = CreateRequest(19);
+    request.Digest = handle;
+    await ProcessRequestAsync(request);
+  }
+
+  // Opens a directory; pd closes it.
+  public async Task qi(string path) {
+    SftpPacket packet = SftpPacketFactory.Create(11);
+    packet.WriteString(path, GetCharset());
+    SftpSessionState request = CreateRequest(0);
+    try {
+      request.EnqueueRequestId(await ReadBytesAsync(packet));
+      while (request.PacketCount() == 0) {
+        if (Lq()) throw new SshException("Channel is closed.");
+        await ((IConnectionFlush)LI()).J();
+        RoutePackets();
+      }
+      await WriteChunkAsync(request.PeekPacket(), 102, 0, request.PeekRequestId(), "Open remote directory");
+      directoryHandle = request.PeekPacket().ReadHandle();
+    }
+    finally {
+      RemoveOperation(request);
+    }
+  }
+
+  public Task pd() { return qe(directoryHandle); }
+
+  // Drives a read (3) or write (4, 5) by offset until its step reaches until (3: the file is open;
+  // 99: done). The request leaves the list at the end, also on failure.
+  private async Task RunByOffsetAsync(SftpSessionState request, int until) {
+    try {
+      while (request.Retries < until) {
+        if (Lq()) throw new SshException("Channel is closed.");
+        if (!LI().IsConnected()) throw new SshException("Connection disconnected.");
+        RoutePackets();
+        bool running = request.SentCount == 3 ? await DownloadStepAsync(request) : await TransferAsync(request);
+        if (!running) await ((IConnectionFlush)LI()).J();
+      }
+    }
+    finally {
+      RemoveOperation(request);
     }
   }
 

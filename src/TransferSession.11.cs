@@ -14,6 +14,10 @@ internal partial class TransferSession : IAuthSettings, ISftpSession {
   }
   
   protected internal override async Task SendChannelDataAsync(Channel target, SftpPacket input) {
+    if (target == ProxyChannelState) {
+      await ProxyChannelState.WriteChunkAsync(input);
+      return;
+    }
     SftpPacket frame;
     
     ByteQueue lockObject;

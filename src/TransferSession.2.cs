@@ -104,7 +104,7 @@ namespace SshClient {
 
         public async Task LogonAsync() {
             if (UsesProxy) {
-                await UploadAsync();
+                await ReadResponseAsync(1);
                 RA();
                 // The channel state is cleared before AuthenticateAsync runs, so authentication
                 // starts with no channel state.

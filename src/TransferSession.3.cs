@@ -364,7 +364,7 @@ namespace SshClient
 				}
 				nextChannelId = channelIndex;
 				LogInfo("Attempting to open \"session\" channel [" + channelIndex.ToString() + "].");
-				throw new SshException(1020, "UseSFTPChannel needs the SFTP channel class (SftpSession2), which is not built.");
+				ProxyChannelState = new SftpSession2(this, "session", channelIndex.ToString());
 				ProxyChannelState.SetWindow(channelIndex, GetMaxWindowSize(), GetMaxPacketSize());
 				// The channel is registered under its id before it is configured and started, so
 				// the id counts as taken from this point on.

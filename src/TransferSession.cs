@@ -61,7 +61,7 @@ internal partial class TransferSession : IAuthSettings, ISftpSession {
   private string LocalTarget = "";
   private long DataOffset = 0L;
   private long DataLength = 0L;
-  private ISftpChannel ProxyChannelState = null;
+  private SftpSession2 ProxyChannelState = null;
   private bool IsPassive = false;
   private bool IsResumable = false;
   private bool AllowOverwrite = true;
@@ -646,6 +646,35 @@ internal partial class TransferSession : IAuthSettings, ISftpSession {
     base.NotifyStatus(errorCode, description);
     FireError(errorCode, description, "", "");
   }
+
+  // The owner of the SFTP channel of UseSFTPChannel (SftpSession2). Its operations run to their
+  // end before the call returns, so no operation ids and no completion events.
+  string ISftpSession.lp() { return ""; }
+  bool ISftpSession.MG() { return true; }
+  bool ISftpSession.ShouldCloseStream() { return true; }
+  void ISftpSession.R(int errorCode, string description) { NotifyStatus(errorCode, description); }
+  void ISftpSession.FireLog(int logLevel, string message) { LogInfo(message); }
+  void ISftpSession.O(string operationId, int errorCode, string description, string localFile, string remoteFile) { FireError(errorCode, description, localFile, remoteFile); }
+  void ISftpSession.FireError(string operationId, int errorCode, string description, string localFile, string remoteFile) { FireError(errorCode, description, localFile, remoteFile); }
+  void ISftpSession.ReportError(string operationId, int errorCode, string description, string localFile, string remoteFile) { FireError(errorCode, description, localFile, remoteFile); }
+  void ISftpSession.IX(string operationId, FtpListItem entry) { AddDirEntry(entry); }
+  void ISftpSession.M(string operationId, int direction, string localFile, string remoteFile, string remotePath, string[] filePermissions) { FireStartTransfer(direction, localFile, remoteFile); }
+  void ISftpSession.FireTransfer(string operationId, int direction, string localFile, string remoteFile, string remotePath, string[] filePermissions) { FireStartTransfer(direction, localFile, remoteFile); }
+  void ISftpSession.M(string operationId, int direction, string localFile, string remoteFile, string remotePath, long bytesTransferred, int percentDone, byte[] text, bool[] cancel) { FireTransfer(direction, localFile, remoteFile, bytesTransferred, percentDone, text, cancel); }
+  void ISftpSession.FireTransfer(string operationId, int direction, string localFile, string remoteFile, string remotePath, long bytesTransferred, int percentDone, byte[] text, bool[] cancel) { FireTransfer(direction, localFile, remoteFile, bytesTransferred, percentDone, text, cancel); }
+  void ISftpSession.OnTransferProgress(string operationId, int direction, string localFile, string remoteFile, string remotePath, long bytesTransferred, int percentDone, byte[] text, bool[] cancel) { FireTransfer(direction, localFile, remoteFile, bytesTransferred, percentDone, text, cancel); }
+  void ISftpSession.K(string operationId, int direction, string localFile, string remoteFile, string remotePath) { FireEndTransfer(direction, localFile, remoteFile); }
+  void ISftpSession.FireEndTransfer(string operationId, int direction, string localFile, string remoteFile, string remotePath) { FireEndTransfer(direction, localFile, remoteFile); }
+  void ISftpSession.FireTransferComplete(string operationId, int errorCode, string description, string localFile, string remoteFile, string remotePath) {}
+  void ISftpSession.B(string operationId, int errorCode, string description, string localFile, string remoteFile, string remotePath) {}
+  void ISftpSession.l(string operationId, int errorCode, string description, string localFile, string remoteFile, string remotePath) {}
+  void ISftpSession.Mf(string operationId, int statusCode, string description, string remoteFile, string fileName) {}
+  void ISftpSession.ReportDelete(string operationId, int errorCode, string description, string remoteFile, string remotePath) {}
+  void ISftpSession.ReportRename(string operationId, int errorCode, string description, string remoteFile, string remotePath, string newName) {}
+  void ISftpSession.MB(string operationId, int statusCode, string description, string remotePath) {}
+  void ISftpSession.FireSetAttributesComplete(string operationId, int errorCode, string description, string remoteFile, string remotePath) {}
+  void ISftpSession.FireMakeDirectoryComplete(string operationId, int errorCode, string description, string directory) {}
+  void ISftpSession.FireRemoveDirectoryComplete(string operationId, int errorCode, string description, string directory, string remotePath) {}
 
   // Other names of members of this session.
   internal override Task ReceiveAsync(int action) { return PerformActionAsync(action); }

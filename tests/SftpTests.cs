@@ -307,5 +307,45 @@ public class SftpTests : IDisposable {
     sink.OnTransfer = null;
     Assert.Equal(data.Length, Get("whole.bin").Length);
   }
+  // UseSFTPChannel on: logon opens the SFTP channel (SftpSession2) beside the session's own, and
+  // list, make/remove directory, rename, the file writes and reads by offset run on it.
+  [Fact]
+  public void UseSFTPChannelRunsTheJobsOnTheSftpChannel() {
+    Sink channelSink = new Sink();
+    SftpEngine sftp = Engine(channelSink);
+    sftp.Config("UseSFTPChannel=true");
+    sftp.SetSSHUser(TestServer.User);
+    sftp.SetSSHPassword(TestServer.Password);
+    ((IAuthSettings)sftp).SSHLogon(TestServer.Host, TestServer.Port);
+    try {
+      Assert.Equal("True", sftp.Config("UseSFTPChannel"));
+      Assert.Equal(Path.GetDirectoryName(remote.TrimEnd('/')), sftp.GetRemotePath().TrimEnd('/'));
+      sftp.MakeDirectory(folder + "/sub");
+      Assert.True(Directory.Exists(Path.Combine(remote, "sub")));
+      sftp.SetRemoteFile(folder);
+      sftp.ListDirectory();
+      Assert.Equal(new[] { folder + " dir " + DateTime.UtcNow.Year }, channelSink.Listed.ToArray());
+
+      sftp.SetRemoteFile(folder + "/up.txt");
+      string handle = sftp.Config("OpenFile");
+      sftp.Config("SendFileData=" + ArrayHelper.ToHex(Encoding.ASCII.GetBytes("hello")));
+      sftp.SetStartByte(5);
+      sftp.Config("SendFileData=" + ArrayHelper.ToHex(Encoding.ASCII.GetBytes(" world")));
+      sftp.SetStartByte(0);
+      sftp.Config("CloseFile=" + handle);
+      Assert.Equal("hello world", File.ReadAllText(Path.Combine(remote, "up.txt")));
+      byte[] read = new byte[64];
+      Assert.Equal(11, TaskRunner.W(sftp.UploadChunkAsync(sftp.GetRemotePath(), folder + "/up.txt", 0, 64, read)));
+      Assert.Equal("hello world", Encoding.ASCII.GetString(read, 0, 11));
+
+      sftp.RenameFile(folder + "/renamed.txt");
+      Assert.Equal("hello world", File.ReadAllText(Path.Combine(remote, "renamed.txt")));
+      sftp.DeleteFile(folder + "/renamed.txt");
+      sftp.RemoveDirectory(folder + "/sub");
+      Assert.Empty(Directory.GetFileSystemEntries(remote));
+    } finally {
+      sftp.Disconnect();
+    }
+  }
 }
 }
