@@ -307,6 +307,7 @@ public class SftpTests : IDisposable {
     sink.OnTransfer = null;
     Assert.Equal(data.Length, Get("whole.bin").Length);
   }
+
   // UseSFTPChannel on: logon opens the SFTP channel (SftpSession2) beside the session's own, and
   // list, make/remove directory, rename, the file writes and reads by offset run on it.
   [Fact]
