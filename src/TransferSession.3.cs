@@ -322,7 +322,7 @@ namespace SshClient
 				await ReconnectCoreAsync();
 				await ResetChannelsAsync(false, false);
 			}
-			else if (!ReferenceEquals(BufferPool.Current(), ((IConnectionFlush)this).E()))
+			else if (!ReferenceEquals(BufferPool.Current(), ((IConnectionFlush)this).E()) && actionFlow.Value != this)
 			{
 				// Waits until the counter moves off its value on entry, meaning other activity has
 				// advanced the connection.
@@ -364,7 +364,7 @@ namespace SshClient
 				}
 				nextChannelId = channelIndex;
 				LogInfo("Attempting to open \"session\" channel [" + channelIndex.ToString() + "].");
-				throw new SshException(1020, "UseSFTPChannel needs the SFTP channel class (SftpSession2), which is not built.");
+				ProxyChannelState = new SftpSession2(this, "session", channelIndex.ToString());
 				ProxyChannelState.SetWindow(channelIndex, GetMaxWindowSize(), GetMaxPacketSize());
 				// The channel is registered under its id before it is configured and started, so
 				// the id counts as taken from this point on.
