@@ -239,11 +239,12 @@ namespace SshClient
 					E = await RequestServiceAsync("session");
 					await StartServiceAsync(E, "exec", eqh);
 					await H();
-					// Input in eqi is written only when it is non-empty, then E.Lh() runs after
-					// any input is sent.
+					// Input in eqi is written only when it is non-empty, and only to this command,
+					// then E.Lh() runs after any input is sent.
 					if (!ArrayHelper.jQ(eqi))
 					{
 						await Rz(ArrayHelper.ToBytes(eqi, GetCharset()));
+						eqi = "";
 					}
 
 					await E.Lh();

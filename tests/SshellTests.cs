@@ -92,6 +92,21 @@ public class SshellTests {
     obj.pD();
   }
 
+  // Stdin set before Execute goes to that command only, not again to the next one.
+  [Fact]
+  public void StdinGoesOnlyToTheNextCommand() {
+    Sink sink = new Sink();
+    SshEngine2 obj = Engine(sink);
+    obj.q(Encoding.ASCII.GetBytes("alpha\nbeta\ngamma\n"));
+    obj.pj("sort -r");
+    Pump(obj, () => obj.XO("CommandHasExited") == "True");
+    obj.XO("CloseStdIn");
+    obj.pj("cat");
+    Pump(obj, () => obj.XO("CommandHasExited") == "True");
+    Assert.Equal("gamma\nbeta\nalpha\n", sink.Stdout);
+    obj.pD();
+  }
+
   // With a timeout Execute logs on, waits for the command and logs off; a command whose server
   // goes away before it exits fails with 1033 and its ErrorMessage.
   [Fact]
