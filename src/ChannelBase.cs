@@ -30,8 +30,10 @@ namespace SshClient
 
 		protected internal bool eqq = false;
 
-		// StripANSI.
+		// StripANSI, and its filter of Stdout and Stderr.
 		protected internal bool eqr = false;
+
+		private TV ansiFilter = new TV();
 
 		// The command has exited (its channel closed), or the shell prompt has come.
 		protected internal bool N = false;
@@ -351,7 +353,7 @@ namespace SshClient
 
 		protected internal override async Task SendChannelDataAsync(Channel channel, SftpPacket packet)
 		{
-			await ProcessStdoutAsync(packet.pH());
+			await ProcessStdoutAsync(eqr ? ansiFilter.W(packet.pH()) : packet.pH());
 		}
 
 		// Extended data: type 1 is the standard error of the command or shell.
@@ -359,7 +361,7 @@ namespace SshClient
 		{
 			if (packet.pS() == 1)
 			{
-				RaiseStderr(packet.pH());
+				RaiseStderr(eqr ? ansiFilter.W(packet.pH()) : packet.pH());
 			}
 		}
 

@@ -140,6 +140,23 @@ public class SshellTests {
     obj.pD();
   }
 
+  // StripANSI: the escape sequences leave the shell's output and a command's Stderr.
+  [Fact]
+  public void StripANSIRemovesEscapeSequences() {
+    Sink sink = new Sink();
+    SshEngine2 obj = Engine(sink);
+    obj.XO("ShellPrompt=$");
+    obj.XO("StripANSI=true");
+    obj.Ax();
+    obj.g("printf '\\033[1mBOLD\\033[0m\\n'");
+    Assert.Contains("BOLD\r\n", sink.Stdout);
+    obj.pj("printf '\\033[31mRED\\033[0m\\n' >&2");
+    Pump(obj, () => obj.XO("CommandHasExited") == "True");
+    Assert.Equal("RED\n", sink.Stderr);
+    Assert.DoesNotContain("\u001b", sink.Stdout);
+    obj.pD();
+  }
+
   // Interrupt from another thread while SendCommand waits: the shell gets Ctrl-C, stops the
   // command and shows its prompt, so SendCommand returns long before the command would end.
   [Fact]
