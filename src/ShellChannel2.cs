@@ -137,23 +137,27 @@ namespace SshClient {
     protected internal override async Task StartShellAsync() {
       try {
         await base.StartShellAsync();
-        base.E = await this.RequestServiceAsync("session");
-        // The terminal request has to come before "shell", since the shell starts with whatever
-        // terminal the session has when it opens.
-        if (this.useTerminal) {
-          await this.RequestTerminalAsync(base.E, this.GetTerminalType(), this.eqo, this.eqp, this.eqq, ArrayHelper.jC(this.eqj));
-        }
-        await this.StartServiceAsync(base.E, "shell", null);
-        // Without a prompt string or expression, nothing can mark the prompt as seen, so waiting
-        // would never end and the method returns at once.
-        if (this.shellPrompt.Length > 0 || (this.shellPromptExpression != null && this.shellPromptExpression.Length > 0)) {
-          while (!base.N) {
-            await ((IConnectionFlush) this).J();
-          }
-        }
+        await this.OpenShellAsync();
       }
       finally {
         ((IConnectionFlush) this).c();
+      }
+    }
+
+    private async Task OpenShellAsync() {
+      base.E = await this.RequestServiceAsync("session");
+      // The terminal request has to come before "shell", since the shell starts with whatever
+      // terminal the session has when it opens.
+      if (this.useTerminal) {
+        await this.RequestTerminalAsync(base.E, this.GetTerminalType(), this.eqo, this.eqp, this.eqq, ArrayHelper.jC(this.eqj));
+      }
+      await this.StartServiceAsync(base.E, "shell", null);
+      // Without a prompt string or expression, nothing can mark the prompt as seen, so waiting
+      // would never end and the method returns at once.
+      if (this.shellPrompt.Length > 0 || (this.shellPromptExpression != null && this.shellPromptExpression.Length > 0)) {
+        while (!base.N) {
+          await ((IConnectionFlush) this).J();
+        }
       }
     }
 
@@ -163,6 +167,11 @@ namespace SshClient {
         if (s != null && s.Length > 0) {
           if (!base.IsConnected()) {
             await this.ConnectToAsync(base.GetServerVersionString(), this.GetCipherCount());
+          } else if (base.E == null || base.E.Lq()) {
+            // Execute took the channel for its command and that has ended: a new shell, whose
+            // prompt is waited for with the done flag of that command cleared.
+            this.i();
+            await this.OpenShellAsync();
           }
           // Clears collected output and the prompt flag, so a prompt left from the last command
           // cannot end this wait.

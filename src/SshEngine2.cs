@@ -13,7 +13,7 @@ internal sealed class SshEngine2 : ShellChannel2 {
 
   // Stdin: sent at once on the open channel, else kept as the next command's standard input.
   public void q(byte[] stdin) {
-    if (base.E != null) E(stdin);
+    if (base.E != null && !base.E.Lq()) E(stdin);
     else eqi = stdin == null ? "" : ArrayHelper.Wp(stdin, GetCharset());
   }
 

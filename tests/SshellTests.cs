@@ -157,6 +157,27 @@ public class SshellTests {
     obj.pD();
   }
 
+  // After an Execute, at Timeout 0 and with a timeout, SendCommand opens a new shell and Stdin is
+  // kept for the next command.
+  [Fact]
+  public void SendCommandAfterExecuteOpensAShell() {
+    Sink sink = new Sink();
+    SshEngine2 obj = Engine(sink);
+    obj.XO("ShellPrompt=$");
+    obj.Ax();
+    obj.g("expr 40 + 2");
+    obj.pj("echo exec");
+    Pump(obj, () => obj.XO("CommandHasExited") == "True");
+    obj.q(Encoding.ASCII.GetBytes("kept\n"));
+    obj.g("expr 50 + 5");
+    Assert.Matches("(?s)42.*exec\n.*55", sink.Stdout);
+    obj.uR(20);
+    obj.pj("cat");
+    obj.g("expr 60 + 6");
+    Assert.Matches("(?s)55.*kept\n.*66", sink.Stdout);
+    obj.pD();
+  }
+
   // Interrupt from another thread while SendCommand waits: the shell gets Ctrl-C, stops the
   // command and shows its prompt, so SendCommand returns long before the command would end.
   [Fact]
