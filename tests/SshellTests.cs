@@ -92,6 +92,21 @@ public class SshellTests {
     obj.pD();
   }
 
+  // Stdin set before Execute goes to that command only, not again to the next one.
+  [Fact]
+  public void StdinGoesOnlyToTheNextCommand() {
+    Sink sink = new Sink();
+    SshEngine2 obj = Engine(sink);
+    obj.q(Encoding.ASCII.GetBytes("alpha\nbeta\ngamma\n"));
+    obj.pj("sort -r");
+    Pump(obj, () => obj.XO("CommandHasExited") == "True");
+    obj.XO("CloseStdIn");
+    obj.pj("cat");
+    Pump(obj, () => obj.XO("CommandHasExited") == "True");
+    Assert.Equal("gamma\nbeta\nalpha\n", sink.Stdout);
+    obj.pD();
+  }
+
   // With a timeout Execute logs on, waits for the command and logs off; a command whose server
   // goes away before it exits fails with 1033 and its ErrorMessage.
   [Fact]
@@ -122,6 +137,44 @@ public class SshellTests {
     obj.E(Encoding.ASCII.GetBytes("expr 70 + 7\n"));
     Pump(obj, () => sink.Stdout.Contains("77"));
     Assert.Contains("66", sink.Stdout);
+    obj.pD();
+  }
+
+  // StripANSI: the escape sequences leave the shell's output and a command's Stderr.
+  [Fact]
+  public void StripANSIRemovesEscapeSequences() {
+    Sink sink = new Sink();
+    SshEngine2 obj = Engine(sink);
+    obj.XO("ShellPrompt=$");
+    obj.XO("StripANSI=true");
+    obj.Ax();
+    obj.g("printf '\\033[1mBOLD\\033[0m\\n'");
+    Assert.Contains("BOLD\r\n", sink.Stdout);
+    obj.pj("printf '\\033[31mRED\\033[0m\\n' >&2");
+    Pump(obj, () => obj.XO("CommandHasExited") == "True");
+    Assert.Equal("RED\n", sink.Stderr);
+    Assert.DoesNotContain("\u001b", sink.Stdout);
+    obj.pD();
+  }
+
+  // After an Execute, at Timeout 0 and with a timeout, SendCommand opens a new shell and Stdin is
+  // kept for the next command.
+  [Fact]
+  public void SendCommandAfterExecuteOpensAShell() {
+    Sink sink = new Sink();
+    SshEngine2 obj = Engine(sink);
+    obj.XO("ShellPrompt=$");
+    obj.Ax();
+    obj.g("expr 40 + 2");
+    obj.pj("echo exec");
+    Pump(obj, () => obj.XO("CommandHasExited") == "True");
+    obj.q(Encoding.ASCII.GetBytes("kept\n"));
+    obj.g("expr 50 + 5");
+    Assert.Matches("(?s)42.*exec\n.*55", sink.Stdout);
+    obj.uR(20);
+    obj.pj("cat");
+    obj.g("expr 60 + 6");
+    Assert.Matches("(?s)55.*kept\n.*66", sink.Stdout);
     obj.pD();
   }
 
