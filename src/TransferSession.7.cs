@@ -19,14 +19,14 @@ namespace SshClient {
 			// that mode any per-file error is rethrown instead of being reported and skipped.
 			if (SftpPacketQueue.Count <= 0) {
 				isSingle = true;
-				TransferRequest newFile = new TransferRequest(CurrentDirectory, null);
+				TransferRequest newFile = new TransferRequest(GetRemoteFile(), null);
 
 				newFile.Reserved = Length;
 				newFile.SetOffset(Position);
 				newFile.SetTotal(Position);
 				newFile.SetPath(dpi);
 
-				newFile.SetName(CurrentDirectory);
+				newFile.SetName(GetRemoteFile());
 				newFile.Queue.V(WindowSize);
 
 				if(AutoAdvance) newFile.Queue.k(0); else newFile.Queue.k(3);

@@ -54,11 +54,11 @@ namespace SshClient
 					throw caughtError;
 				}
 
-				TransferRequest session = new TransferRequest(this.CurrentDirectory, null);
+				TransferRequest session = new TransferRequest(this.GetRemoteFile(), null);
 				session.Reserved = this.Length;
 				session.SetOffset(this.Position);
 				session.SetPath(this.LocalFile);
-				session.SetName(this.CurrentDirectory);
+				session.SetName(this.GetRemoteFile());
 				session.Queue.SetWindow(this.WindowSize);
 				// State 4 starts the file at the open-for-write step; state 5 starts it at 0, so
 				// the remote file is first queried for its current size.

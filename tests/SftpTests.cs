@@ -339,6 +339,22 @@ public class SftpTests : IDisposable {
       Assert.Equal(11, TaskRunner.W(sftp.UploadChunkAsync(sftp.GetRemotePath(), folder + "/up.txt", 0, 64, read)));
       Assert.Equal("hello world", Encoding.ASCII.GetString(read, 0, 11));
 
+      // Download() and Upload(), to and from a file and a stream, run on the session's own channel
+      // with the RemoteFile the SFTP channel holds.
+      sftp.SetLocalFile(Local("down.txt"));
+      sftp.Download();
+      sftp.DeleteFile(folder + "/up.txt");
+      sftp.Upload();
+      MemoryStream output = new MemoryStream();
+      sftp.SetDownloadStream(new StreamHandle(output));
+      sftp.Download();
+      sftp.SetDownloadStream(null);
+      Assert.Equal("hello world", Encoding.ASCII.GetString(output.ToArray()));
+      sftp.DeleteFile(folder + "/up.txt");
+      sftp.SetUploadStream(new StreamHandle(new MemoryStream(output.ToArray())));
+      sftp.Upload();
+      sftp.SetUploadStream(null);
+
       sftp.RenameFile(folder + "/renamed.txt");
       Assert.Equal("hello world", File.ReadAllText(Path.Combine(remote, "renamed.txt")));
       sftp.DeleteFile(folder + "/renamed.txt");
