@@ -198,11 +198,11 @@ namespace SshClient {
       await DisconnectAsync2();
       await SetEnabledAsync(true);
       // Packets are pumped until the key exchange reaches state 4; a dropped connection is
-      // reported instead of waiting forever.
+      // reported (with the error that closed it, if any) instead of waiting forever.
       while ((esh != 4)) {
         if ((IsConnected() == false)) {
           string message = "Other end disconnected during key negotiation.";
-          throw new SshClient.SshException(1001, message);
+          throw ((afz == null) ? new SshClient.SshException(1001, message) : afz);
         };
         await ((SshClient.IConnectionFlush)this).J();
       };
