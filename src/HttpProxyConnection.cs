@@ -13,8 +13,8 @@
       protected internal int connectionState = 0;
       // The socket transport.
       protected internal TcpClientSocket recordLayer;
-      // The firewall (proxy) settings; null until one is set.
-      protected internal FirewallHandle proxySettings = null;
+      // The firewall (proxy) settings; type 0 with no host (as at the start) is no proxy.
+      protected internal FirewallHandle proxySettings = new FirewallHandle();
       // RemoteHost and RemotePort.
       protected internal string host = "";
       protected internal int port = 0;
@@ -267,7 +267,7 @@
         this.recordSize = 0;
         this.recordFlag = false;
         this.isTrusted = true;
-        this.proxySettings = null;
+        this.proxySettings = new FirewallHandle();
         this.afz = null;
       }
 

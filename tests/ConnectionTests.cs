@@ -1,8 +1,11 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
+using nsoftware.RaldaRix;
 using SshClient;
 using Xunit;
 
@@ -17,6 +20,122 @@ public class ConnectionTests {
     obj.y(TestServer.Password);
     EngineException error = Assert.ThrowsAny<EngineException>(() => obj.n(TestServer.Host, TestServer.Port));
     Assert.Equal(1030, error.i());
+  }
+
+  // The Firewall property as the component's getter gives it (new Firewall(obj.uX())).
+  static Firewall ProxyFirewall(IAuthSettings obj, int type, int port) {
+    Firewall firewall = new Firewall(obj.uX());
+    firewall.FirewallType = type;
+    firewall.Host = "127.0.0.1";
+    firewall.Port = port;
+    return firewall;
+  }
+
+  [Fact]
+  public void LogonThroughAnHttpProxySetThroughTheFirewallGetter() {
+    using (ConnectProxy proxy = new ConnectProxy(null)) {
+      IAuthSettings obj = SshclientTests.Engine(new SshclientTests.Sink());
+      ProxyFirewall(obj, 1, proxy.Port);
+      obj.x(TestServer.User);
+      obj.y(TestServer.Password);
+      obj.n(TestServer.Host, TestServer.Port);
+      Assert.True(obj.uY());
+      Assert.Equal(1, proxy.Tunnels);
+      obj.pD();
+    }
+  }
+}
+
+// Stands in for an HTTP proxy, on 127.0.0.1 at a free port: opens a CONNECT tunnel and relays bytes
+// both ways. Given a password, it answers 407 with a Digest challenge and opens the tunnel only for
+// a CONNECT whose digest response matches that password, with the CONNECT target as its uri.
+sealed class ConnectProxy : IDisposable {
+  private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+  private readonly string password;
+  public int Tunnels;
+
+  public ConnectProxy(string digestPassword) {
+    password = digestPassword;
+    listener.Start();
+    new Thread(Accept) { IsBackground = true }.Start();
+  }
+
+  public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+
+  private void Accept() {
+    try {
+      while (true) {
+        Socket client = listener.AcceptSocket();
+        new Thread(() => Serve(client)) { IsBackground = true }.Start();
+      }
+    } catch (SocketException) {
+    } catch (ObjectDisposedException) {
+    }
+  }
+
+  private void Serve(Socket client) {
+    try {
+      string head;
+      while ((head = ReadHead(client)) != null) {
+        string target = head.Split(' ')[1];
+        if (password != null && !Authorized(head, target)) {
+          client.Send(Encoding.ASCII.GetBytes("HTTP/1.0 407 Proxy Authentication Required\r\nProxy-Authenticate: Digest realm=\"raldarix\", nonce=\"4a2f\", qop=\"auth\"\r\nContent-Length: 6\r\n\r\ndenied"));
+          continue;
+        }
+        string[] hostPort = target.Split(':');
+        Socket server = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        server.Connect(hostPort[0], int.Parse(hostPort[1]));
+        Interlocked.Increment(ref Tunnels);
+        client.Send(Encoding.ASCII.GetBytes("HTTP/1.0 200 Connection established\r\n\r\n"));
+        new Thread(() => Relay(client, server)) { IsBackground = true }.Start();
+        Relay(server, client);
+        server.Close();
+        return;
+      }
+    } catch (SocketException) {
+    } finally {
+      client.Close();
+    }
+  }
+
+  // The request line and headers, read a byte at a time so nothing after them is taken.
+  private static string ReadHead(Socket client) {
+    StringBuilder head = new StringBuilder();
+    byte[] one = new byte[1];
+    while (!head.ToString().EndsWith("\r\n\r\n")) {
+      if (client.Receive(one) == 0) return null;
+      head.Append((char)one[0]);
+    }
+    return head.ToString();
+  }
+
+  private bool Authorized(string head, string target) {
+    Match header = Regex.Match(head, "Proxy-Authorization: Digest (.*)\r\n");
+    if (!header.Success) return false;
+    Func<string, string> field = name => Regex.Match(header.Groups[1].Value, name + "=\"?([^\",]*)").Groups[1].Value;
+    string ha1 = Md5(field("username") + ":raldarix:" + password);
+    string ha2 = Md5("CONNECT:" + target);
+    string expected = Md5(ha1 + ":4a2f:" + field("nc") + ":" + field("cnonce") + ":auth:" + ha2);
+    return field("uri") == target && field("response") == expected;
+  }
+
+  private static string Md5(string text) {
+    using (MD5 md5 = MD5.Create()) return BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "").ToLowerInvariant();
+  }
+
+  private static void Relay(Socket from, Socket to) {
+    byte[] buffer = new byte[8192];
+    try {
+      int count;
+      while ((count = from.Receive(buffer)) > 0) to.Send(buffer, 0, count, SocketFlags.None);
+      to.Shutdown(SocketShutdown.Send);
+    } catch (SocketException) {
+    } catch (ObjectDisposedException) {
+    }
+  }
+
+  public void Dispose() {
+    listener.Stop();
   }
 }
 }
