@@ -87,8 +87,7 @@ namespace SshClient {
         } else if (ArrayHelper.WQ(type, "b")) {
           value = ArrayHelper.jw(packet.E().ToString() ?? "");
         } else if (ArrayHelper.WQ(type, "f")) {
-          // A boolean ends the read at once, so any types listed after "f" are never read.
-          return ArrayHelper.jw((packet.T() ? true : false).ToString());
+          value = ArrayHelper.jw((packet.T() ? true : false).ToString());
         } else {
           throw new SshException(1500, "Cannot read parameter: field type unknown.");
         }

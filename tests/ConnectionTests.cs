@@ -22,6 +22,19 @@ public class ConnectionTests {
     Assert.Equal(1030, error.i());
   }
 
+  // An exit-signal request built with SetSSHParam; GetSSHParam reads the fields after its boolean.
+  [Fact]
+  public void GetSSHParamReadsTheFieldsAfterABoolean() {
+    IAuthSettings obj = SshclientTests.Engine(new SshclientTests.Sink());
+    byte[] packet = null;
+    foreach (string[] field in new[] { new[] { "b", "98" }, new[] { "i", "0" }, new[] { "s", "exit-signal" }, new[] { "f", "false" },
+        new[] { "s", "TERM" }, new[] { "f", "true" }, new[] { "s", "it ended" }, new[] { "s", "en" } })
+      packet = obj.q(packet, field[0], field[1]);
+    Assert.Equal("True", obj.c(packet, "coredumped"));
+    Assert.Equal("it ended", obj.c(packet, "errormessage"));
+    Assert.Equal("en", obj.c(packet, "language"));
+  }
+
   // The Firewall property as the component's getter gives it (new Firewall(obj.uX())).
   static Firewall ProxyFirewall(IAuthSettings obj, int type, int port) {
     Firewall firewall = new Firewall(obj.uX());
