@@ -43,11 +43,11 @@ internal static class AlgorithmNames {
     "rsa-sha2-512", "rsa-sha2-256", "ssh-rsa"
   };
 
-  // Default cipher list.
+  // Default cipher list: the components' EncryptionAlgorithms default.
   public static readonly string[] Y = new string[] {
-    "aes256-ctr", "aes192-ctr", "aes128-ctr",
-    "aes256-gcm@openssh.com", "aes128-gcm@openssh.com", "chacha20-poly1305@openssh.com",
-    "aes256-cbc", "aes192-cbc", "aes128-cbc", "3des-cbc"
+    "aes256-ctr", "aes192-ctr", "aes128-ctr", "aes256-cbc", "aes192-cbc", "aes128-cbc",
+    "3des-ctr", "3des-cbc", "blowfish-cbc", "arcfour256", "arcfour128", "arcfour", "cast128-cbc",
+    "aes256-gcm@openssh.com", "aes128-gcm@openssh.com", "chacha20-poly1305@openssh.com"
   };
 
   // Default MAC list.
@@ -56,8 +56,8 @@ internal static class AlgorithmNames {
     "hmac-sha1", "umac-64@openssh.com", "umac-128@openssh.com"
   };
 
-  // Default compression list.
-  public static readonly string[] ffr = new string[] { "none", "zlib@openssh.com", "zlib" };
+  // Default compression list: the components' CompressionAlgorithms default.
+  public static readonly string[] ffr = new string[] { "none", "zlib" };
 
   // Default user-key signature algorithm list.
   public static readonly string[] ffs = new string[] {

@@ -24,5 +24,6 @@ internal sealed class SshEngine2 : ShellChannel2 {
   public void E(byte[] data) { Run(Rz(data)); }
   public void U(string text) { E(ArrayHelper.ToBytes(text, GetCharset())); }
   public void XQ() { Run(ReenterAsync()); }
+  public override void Xz() { base.Xz(); uR(0); }
 }
 }

@@ -673,6 +673,10 @@ namespace SshClient
 			this.strictKex = false;
 			this.SS = true;
 			await this.ReadAllAsync();
+			// SSHPort and Timeout go back to the components' defaults, which the connection layer
+			// does not know (Sshell's Timeout default, 0, is set again by SshEngine2).
+			this.port = 22;
+			this.SetTimeout(60);
 		}
 
 		internal override async Task ReadPacketAsync(int index)

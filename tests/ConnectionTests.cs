@@ -35,6 +35,23 @@ public class ConnectionTests {
     Assert.Equal("en", obj.c(packet, "language"));
   }
 
+  // Reset (obj.Xz(), as the component's Reset calls it) after other values are set: each
+  // property reads the DefaultValue of the Sshclient component again.
+  [Fact]
+  public void ResetBringsBackTheComponentDefaults() {
+    IAuthSettings obj = SshclientTests.Engine(new SshclientTests.Sink());
+    string ciphers = ((IAlgorithmSettings)obj).d(), compression = ((IAlgorithmSettings)obj).o();
+    obj.d(2222);
+    obj.uR(5);
+    ((IAlgorithmSettings)obj).y("aes128-ctr");
+    ((IAlgorithmSettings)obj).V("zlib");
+    obj.Xz();
+    Assert.Equal(22, obj.P());
+    Assert.Equal(60, ((ITimeoutSettings)obj).L());
+    Assert.Equal(ciphers, ((IAlgorithmSettings)obj).d());
+    Assert.Equal(compression, ((IAlgorithmSettings)obj).o());
+  }
+
   // The Firewall property as the component's getter gives it (new Firewall(obj.uX())).
   static Firewall ProxyFirewall(IAuthSettings obj, int type, int port) {
     Firewall firewall = new Firewall(obj.uX());
