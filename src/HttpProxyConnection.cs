@@ -1431,7 +1431,8 @@
       /// Builds the proxy login token. The Handshaker is created once, on first use, and then
       /// reused, so a multi-leg exchange keeps its state between challenge and response. The
       /// challenge string is decoded to bytes before use. Any failure is rewrapped as an
-      /// SshException with code 0. An empty string is returned when no token is produced.
+      /// SshException with its code (0 if it has none). An empty string is returned when no
+      /// token is produced.
       /// </summary>
       internal string ComputeAuthToken(string user, string password, string domain, string workstation, string challenge)
       {
@@ -1455,7 +1456,7 @@
         }
         catch (Exception ex)
         {
-          throw new SshException(0, SshException.E(ex));
+          throw new SshException(ex);
         }
         return "";
       }

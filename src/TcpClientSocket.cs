@@ -957,18 +957,14 @@ private HappyEyeballsState happyEyeballs=(HappyEyeballsState)null;
             failure = ex;
           }
           if(failure != (SshException)null){
-            // A 303 failure while a configured file path does not exist is reported through the
-            // close path rather than thrown.
-            if(failure.d() == 303 && ((IConnectionFlush)bil).a().Length > 0 && !(System.IO.File.Exists(((IConnectionFlush)bil).a()))){
-              try{
-                await c();
-              }catch{
-              }
-              await r(failure);
-              return;
-            }else {
-              throw failure;
+            // A failure while the connection is opened (a proxy tunnel refused, a 303 for a
+            // missing file...) closes the socket and is reported at once with its own code.
+            try{
+              await c();
+            }catch{
             }
+            await r(failure);
+            return;
           }
         }finally{
           bjy.Release();

@@ -61,6 +61,22 @@ public class ConnectionTests {
     return firewall;
   }
 
+  // NTLM over an HTTP proxy (type 4) has no provider here: the logon fails at once with 702, not
+  // with 302 when the Timeout (5 s) ends.
+  [Fact]
+  public void NtlmProxyFailsAtOnceWith702() {
+    using (ConnectProxy proxy = new ConnectProxy(null)) {
+      IAuthSettings obj = SshclientTests.Engine(new SshclientTests.Sink());
+      ProxyFirewall(obj, 4, proxy.Port);
+      obj.uR(5);
+      obj.x(TestServer.User);
+      obj.y(TestServer.Password);
+      EngineException error = Assert.ThrowsAny<EngineException>(() => obj.n(TestServer.Host, TestServer.Port));
+      Assert.Equal(702, error.i());
+      Assert.Equal(0, proxy.Tunnels);
+    }
+  }
+
   [Fact]
   public void LogonThroughAnHttpProxySetThroughTheFirewallGetter() {
     using (ConnectProxy proxy = new ConnectProxy(null)) {
