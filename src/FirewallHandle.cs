@@ -118,7 +118,7 @@ namespace SshClient
       return "";
     }
 
-    /// <summary>The proxy as "host:port", the digest URI of the CONNECT.</summary>
+    /// <summary>The proxy as "host:port".</summary>
     public string m()
     {
       return host + ":" + port.ToString();

@@ -1373,6 +1373,12 @@
               dataLength--;
             }
             this.errorData = this.bax.U(0, lineLength);
+            // A 407 to the Basic CONNECT goes on, from its headers, in the Digest exchange.
+            if (ArrayHelper.Wp(this.errorData, this.bdi).Substring(9).StartsWith("407", StringComparison.Ordinal))
+            {
+              this.proxyHandler = 2;
+              this.headerPhase = 2;
+            }
           }
           else
           {
@@ -1541,7 +1547,8 @@
         }
         case 2:
         {
-          statusLine = this.baw.E();
+          // Header lines come with their CR (line mode is off); the blank line is "\r".
+          statusLine = this.baw.E().TrimEnd('\r');
           if (statusLine.Length == 0)
           {
             // With chunked encoding the empty line ending the headers is followed by a
@@ -1632,10 +1639,13 @@
         case 4:
         {
           this.cipherState.S(this.proxySettings.U(), this.proxySettings.k());
-          this.cipherState.b("CONNECT", this.proxySettings.m(), Defaults.afk);
+          this.cipherState.b("CONNECT", Ks() + ":" + Kn().ToString(), Defaults.afk);
           string requestText = this.cipherState.b();
           // This request targets Ks() and Kn() rather than host and port.
           string connectText = "CONNECT " + Ks() + ":" + Kn().ToString() + " HTTP/1.0\r\nContent-Length: 0\r\nProxy-Connection: Keep-Alive\r\nPragma: no-cache\r\nProxy-Authorization: " + requestText + "\r\n" + BuildUserAgentHeader() + "\r\n";
+          // The reply is read a line at a time again, so that what follows its status line
+          // in the same packet is not taken with it.
+          this.recordLayer.II(new byte[] { 10 });
           await ProcessRecordAsync(ArrayHelper.jw(connectText));
           this.headerPhase = 5;
           break;

@@ -77,6 +77,24 @@ public class ConnectionTests {
     }
   }
 
+  // The proxy answers the Basic CONNECT with 407 and a Digest challenge; the Digest reply opens it.
+  [Fact]
+  public void DigestProxyIsPassedWithUserAndPassword() {
+    using (ConnectProxy proxy = new ConnectProxy("proxy-secret")) {
+      IAuthSettings obj = SshclientTests.Engine(new SshclientTests.Sink());
+      Firewall firewall = ProxyFirewall(obj, 1, proxy.Port);
+      firewall.User = "proxy-user";
+      firewall.Password = "proxy-secret";
+      obj.uR(10);
+      obj.x(TestServer.User);
+      obj.y(TestServer.Password);
+      obj.n(TestServer.Host, TestServer.Port);
+      Assert.True(obj.uY());
+      Assert.Equal(1, proxy.Tunnels);
+      obj.pD();
+    }
+  }
+
   [Fact]
   public void LogonThroughAnHttpProxySetThroughTheFirewallGetter() {
     using (ConnectProxy proxy = new ConnectProxy(null)) {
@@ -132,7 +150,12 @@ sealed class ConnectProxy : IDisposable {
         Socket server = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         server.Connect(hostPort[0], int.Parse(hostPort[1]));
         Interlocked.Increment(ref Tunnels);
-        client.Send(Encoding.ASCII.GetBytes("HTTP/1.0 200 Connection established\r\n\r\n"));
+        // The reply goes out with the server's first bytes (its banner) in one packet.
+        string established = "HTTP/1.0 200 Connection established\r\n\r\n";
+        byte[] reply = new byte[8192];
+        int length = Encoding.ASCII.GetBytes(established, 0, established.Length, reply, 0);
+        length += server.Receive(reply, length, reply.Length - length, SocketFlags.None);
+        client.Send(reply, 0, length, SocketFlags.None);
         new Thread(() => Relay(client, server)) { IsBackground = true }.Start();
         Relay(server, client);
         server.Close();
