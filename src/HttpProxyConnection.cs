@@ -1374,7 +1374,7 @@
             }
             this.errorData = this.bax.U(0, lineLength);
             // A 407 to the Basic CONNECT goes on, from its headers, in the Digest exchange.
-            if (ArrayHelper.Wp(this.errorData, this.bdi).Substring(9).StartsWith("407", StringComparison.Ordinal))
+            if (ArrayHelper.Wp(this.errorData, this.bdi).IndexOf(" 407", StringComparison.Ordinal) == 8)
             {
               this.proxyHandler = 2;
               this.headerPhase = 2;
