@@ -13,8 +13,8 @@
       protected internal int connectionState = 0;
       // The socket transport.
       protected internal TcpClientSocket recordLayer;
-      // The firewall (proxy) settings; null until one is set.
-      protected internal FirewallHandle proxySettings = null;
+      // The firewall (proxy) settings; type 0 with no host (as at the start) is no proxy.
+      protected internal FirewallHandle proxySettings = new FirewallHandle();
       // RemoteHost and RemotePort.
       protected internal string host = "";
       protected internal int port = 0;
@@ -267,7 +267,7 @@
         this.recordSize = 0;
         this.recordFlag = false;
         this.isTrusted = true;
-        this.proxySettings = null;
+        this.proxySettings = new FirewallHandle();
         this.afz = null;
       }
 
@@ -1373,6 +1373,12 @@
               dataLength--;
             }
             this.errorData = this.bax.U(0, lineLength);
+            // A 407 to the Basic CONNECT goes on, from its headers, in the Digest exchange.
+            if (ArrayHelper.Wp(this.errorData, this.bdi).IndexOf(" 407", StringComparison.Ordinal) == 8)
+            {
+              this.proxyHandler = 2;
+              this.headerPhase = 2;
+            }
           }
           else
           {
@@ -1431,7 +1437,8 @@
       /// Builds the proxy login token. The Handshaker is created once, on first use, and then
       /// reused, so a multi-leg exchange keeps its state between challenge and response. The
       /// challenge string is decoded to bytes before use. Any failure is rewrapped as an
-      /// SshException with code 0. An empty string is returned when no token is produced.
+      /// SshException with its code (0 if it has none). An empty string is returned when no
+      /// token is produced.
       /// </summary>
       internal string ComputeAuthToken(string user, string password, string domain, string workstation, string challenge)
       {
@@ -1455,7 +1462,7 @@
         }
         catch (Exception ex)
         {
-          throw new SshException(0, SshException.E(ex));
+          throw new SshException(ex);
         }
         return "";
       }
@@ -1540,7 +1547,8 @@
         }
         case 2:
         {
-          statusLine = this.baw.E();
+          // Header lines come with their CR (line mode is off); the blank line is "\r".
+          statusLine = this.baw.E().TrimEnd('\r');
           if (statusLine.Length == 0)
           {
             // With chunked encoding the empty line ending the headers is followed by a
@@ -1631,10 +1639,13 @@
         case 4:
         {
           this.cipherState.S(this.proxySettings.U(), this.proxySettings.k());
-          this.cipherState.b("CONNECT", this.proxySettings.m(), Defaults.afk);
+          this.cipherState.b("CONNECT", Ks() + ":" + Kn().ToString(), Defaults.afk);
           string requestText = this.cipherState.b();
           // This request targets Ks() and Kn() rather than host and port.
           string connectText = "CONNECT " + Ks() + ":" + Kn().ToString() + " HTTP/1.0\r\nContent-Length: 0\r\nProxy-Connection: Keep-Alive\r\nPragma: no-cache\r\nProxy-Authorization: " + requestText + "\r\n" + BuildUserAgentHeader() + "\r\n";
+          // The reply is read a line at a time again, so that what follows its status line
+          // in the same packet is not taken with it.
+          this.recordLayer.II(new byte[] { 10 });
           await ProcessRecordAsync(ArrayHelper.jw(connectText));
           this.headerPhase = 5;
           break;
