@@ -120,12 +120,13 @@ internal class SshEngine3 : IAuthSettings {
       await connection.WriteAsync(data);
   }
 
-  // The server's EOF ends the channel's connection, which then closes the channel.
+  // The server's EOF ends the sending side of the channel's connection; the channel closes when
+  // the forwarding host ends the connection.
   protected internal override async Task OnChannelClosedAsync(Channel channel) {
     await base.OnChannelClosedAsync(channel);
     ForwardedConnection connection = (ForwardedConnection)BufferPool.w(connections, channel.F());
     if (connection != null)
-      await connection.ShutdownAsync();
+      await connection.EndSendingAsync();
   }
 
   protected internal override async Task SendChannelCloseAsync(Channel channel) {
@@ -160,6 +161,7 @@ internal sealed class ForwardedConnection : ChunkedUploader {
   private SshEngine3 engine;
   private Channel channel;
   private SemaphoreSlim writeLock = new SemaphoreSlim(1, 1);
+  private bool sendingEnded = false;
 
   public ForwardedConnection(SshEngine3 engine, Channel channel, object syncObj) : base(null, null, syncObj) {
     this.engine = engine;
@@ -173,10 +175,18 @@ internal sealed class ForwardedConnection : ChunkedUploader {
       if (data != null)
         await EnqueueAsync(data);
       await FlushPendingAsync();
+      if (sendingEnded && IsConnected() && IsPendingEmpty())
+        recordLayer.n?.Shutdown(System.Net.Sockets.SocketShutdown.Send);
     }
     finally {
       writeLock.Release();
     }
+  }
+
+  // The channel's EOF: once what the channel brought is written, the sending side ends.
+  internal async Task EndSendingAsync() {
+    sendingEnded = true;
+    await WriteAsync(null);
   }
 
   // The channel's window stops while the target does not take the data.

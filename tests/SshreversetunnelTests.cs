@@ -156,6 +156,35 @@ public class SshreversetunnelTests {
     }
   }
 
+  // A remote client that sends its last words and shuts down its sending side still gets the
+  // answer of a local server that replies only once its client has finished sending.
+  [Fact]
+  public void HalfClosingClientGetsTheLastAnswer() {
+    TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+    server.Start();
+    new Thread(() => {
+      using (Socket local = server.AcceptSocket()) {
+        byte[] buffer = new byte[100];
+        int count = 0, read;
+        while ((read = local.Receive(buffer, count, buffer.Length - count, SocketFlags.None)) > 0) count += read;
+        local.Send(Encoding.ASCII.GetBytes(Encoding.ASCII.GetString(buffer, 0, count) + " BYE"));
+      }
+    }) { IsBackground = true }.Start();
+    Sink sink = new Sink();
+    SshEngine3 obj = LoggedOn(sink);
+    int port = FreePort();
+    obj.U("127.0.0.1", port, "127.0.0.1", ((IPEndPoint)server.LocalEndpoint).Port);
+    using (TcpClient client = Client(port)) {
+      client.GetStream().Write(Encoding.ASCII.GetBytes("last words"), 0, 10);
+      client.Client.Shutdown(SocketShutdown.Send);
+      Assert.Equal("last words BYE", Read(client, 100));
+    }
+    WaitFor(() => sink.Count("Closed") == 1);
+    Assert.Equal(0, sink.Count("Error"));
+    obj.pD();
+    server.Stop();
+  }
+
   [Fact]
   public void CancelForwardingStopsNewConnections() {
     using (EchoServer echo = new EchoServer()) {
