@@ -20,11 +20,13 @@ internal class SshEngine3 : IAuthSettings {
     tunnelSink = component as IReverseTunnelControl;
   }
 
-  // RequestForwarding: the server listens on address:port; each connection it takes there comes
-  // back as a channel joined to forwardingHost:forwardingPort.
-  public void U(string address, int port, string forwardingHost, int forwardingPort) {
-    Run(SendForwardRequestAsync("tcpip-forward", address, port));
+  // RequestForwarding: the server listens on address:port (port 0: on a port it picks, which is
+  // returned); each connection it takes there comes back as a channel joined to
+  // forwardingHost:forwardingPort.
+  public int U(string address, int port, string forwardingHost, int forwardingPort) {
+    port = Run(SendForwardRequestAsync("tcpip-forward", address, port));
     BufferPool.j(forwards, address + ":" + port, new object[] { forwardingHost, forwardingPort });
+    return port;
   }
 
   // CancelForwarding: the server stops listening there; open channels stay.
@@ -33,8 +35,9 @@ internal class SshEngine3 : IAuthSettings {
     forwards.Remove(address + ":" + port);
   }
 
-  // A global request of the forwarding: the name, want-reply, the address and port to bind.
-  private async Task SendForwardRequestAsync(string request, string address, int port) {
+  // A global request of the forwarding: the name, want-reply, the address and port to bind. The
+  // port bound is returned: the one the reply carries when port 0 asked the server to pick one.
+  private async Task<int> SendForwardRequestAsync(string request, string address, int port) {
     SftpPacket packet = DecodePacketType(80);
     packet.rA(request);
     packet.ro(true);
@@ -43,6 +46,7 @@ internal class SshEngine3 : IAuthSettings {
     SftpPacket reply = await BuildMessageAsync(packet, new byte[] { 81, 82 });
     if (ReadMessageType(reply) == 82)
       throw new SshException(1033, "Global request failed: the server refused \"" + request + "\" for " + address + ":" + port + ".");
+    return port == 0 && reply.RemainingLength() >= 4 ? reply.pS() : port;
   }
 
   protected internal override Channel CreateChannel(SshSession2 owner, string type, string id) {

@@ -201,6 +201,21 @@ public class SshreversetunnelTests {
     }
   }
 
+  // Port 0: the server picks the port; the forward is kept and cancelled under that port.
+  [Fact]
+  public void ForwardsAndCancelsOnAPortTheServerPicks() {
+    using (EchoServer echo = new EchoServer()) {
+      SshEngine3 obj = LoggedOn(new Sink());
+      int port = obj.U("127.0.0.1", 0, "127.0.0.1", echo.Port);
+      Assert.NotEqual(0, port);
+      using (TcpClient client = Client(port))
+        Assert.Equal("picked", Echo(client, "picked"));
+      obj.b("127.0.0.1", port);
+      Assert.Throws<SocketException>(() => Client(port));
+      obj.pD();
+    }
+  }
+
   // A non-root user may not have the server listen on a privileged port.
   [Fact]
   public void RefusedForwardingRequestThrows() {
