@@ -153,11 +153,11 @@ internal abstract partial class SshSession2 : HttpProxyConnection {
 				if (!this.evh) return false;
 				await this.ProcessPacketAsync(packet);
 				try {
-					//Create the remote channel listener. If no exception, the connection was successful.
-					channel = this.GetChannel(this.nextChannelId.ToString());
+					//The remote channel listener, if the channel was accepted (a refused one was never added).
+					channel = (Channel)BufferPool.w(this.channels, this.nextChannelId.ToString());
 
 					//If a max packet size was specified, use it.
-					if (this.GetSendWindow() > 0) {
+					if (channel != null && this.GetSendWindow() > 0) {
 						channel.r(this.GetSendWindow());
 						channel.o(SshClient.Clock.E() + channel.d() * this.ash);
 					}

@@ -15,6 +15,7 @@ namespace RaldaRix.Tests {
 public class SshreversetunnelTests {
   internal sealed class Sink : IReverseTunnelControl, IScpConfiguration {
     private readonly List<string> events = new List<string>();
+    public bool Refuse;
 
     private void Add(string e) { lock (events) events.Add(e); }
     public int Count(string prefix) { lock (events) return events.FindAll(e => e.StartsWith(prefix)).Count; }
@@ -33,6 +34,7 @@ public class SshreversetunnelTests {
     public void FireSSHChannelOpenRequest(string channelId, string service, byte[] parameters, bool[] accept) {}
     public void FireSSHChannelOpenRequest(string channelId, string service, string connectedAddress, int connectedPort, string originAddress, int originPort, bool[] accept) {
       Add("OpenRequest " + service + " " + connectedAddress + ":" + connectedPort + " " + accept[0]);
+      if (Refuse) accept[0] = false;
     }
     public void FireSSHChannelReadyToSend(string channelId) {}
     public void FireSSHChannelRequest(string channelId, string requestType, byte[] packet, bool[] success) {}
@@ -212,6 +214,26 @@ public class SshreversetunnelTests {
         Assert.Equal("picked", Echo(client, "picked"));
       obj.b("127.0.0.1", port);
       Assert.Throws<SocketException>(() => Client(port));
+      obj.pD();
+    }
+  }
+
+  // A channel the SSHChannelOpenRequest handler refuses is closed without an Error; the next one
+  // is forwarded.
+  [Fact]
+  public void RefusedChannelRaisesNoError() {
+    using (EchoServer echo = new EchoServer()) {
+      Sink sink = new Sink { Refuse = true };
+      SshEngine3 obj = LoggedOn(sink);
+      int port = FreePort();
+      obj.U("127.0.0.1", port, "127.0.0.1", echo.Port);
+      using (TcpClient refused = Client(port))
+        Assert.Equal("", Read(refused, 1));
+      sink.Refuse = false;
+      using (TcpClient client = Client(port))
+        Assert.Equal("taken", Echo(client, "taken"));
+      Assert.Equal(0, sink.Count("Error"));
+      Assert.Equal(1, sink.Count("Opened"));
       obj.pD();
     }
   }
