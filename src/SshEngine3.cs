@@ -152,6 +152,16 @@ internal class SshEngine3 : IAuthSettings {
     }
   }
 
+  // Logged on again after a reconnect: the server is asked for each forward again.
+  protected internal override void OnReconnected() {
+    IEnumerator addresses = BufferPool.g(forwards);
+    while (addresses.MoveNext()) {
+      string address = (string)addresses.Current;
+      int colon = address.LastIndexOf(':');
+      Run(SendForwardRequestAsync("tcpip-forward", address.Substring(0, colon), int.Parse(address.Substring(colon + 1))));
+    }
+  }
+
   protected internal override void OnReconnecting(string host, int port, int retryCount, int retriesRemaining, int maxRetryCount, int retryInterval, int retryType, int remoteListeningPort, bool[] cancel) {
     if (tunnelSink != null)
       tunnelSink.FireReconnectAttempt(host, port, retryCount, retriesRemaining, maxRetryCount, retryInterval, retryType, remoteListeningPort, cancel);

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using nsoftware.RaldaRix;
@@ -45,9 +48,9 @@ public class SshreversetunnelTests {
     public void FireSSHStatus(string message) {}
   }
 
-  // The engine with the defaults the component's constructor sets, then SSHUser, SSHPassword and
-  // SSHLogon.
-  static SshEngine3 LoggedOn(Sink sink) {
+  // The engine with the defaults the component's constructor sets, then SSHUser, SSHPassword, the
+  // Config settings given and SSHLogon.
+  static SshEngine3 LoggedOn(Sink sink, params string[] settings) {
     SshEngine3 obj = new SshEngine3(sink, new object());
     ((IEngineBase)obj).r("RaldaRix");
     obj.d("8669");
@@ -62,6 +65,7 @@ public class SshreversetunnelTests {
     obj.uR(60);
     obj.x(TestServer.User);
     obj.y(TestServer.Password);
+    foreach (string setting in settings) obj.XO(setting);
     obj.n(TestServer.Host, TestServer.Port);
     return obj;
   }
@@ -100,6 +104,43 @@ public class SshreversetunnelTests {
   static string Echo(TcpClient client, string text) {
     client.GetStream().Write(Encoding.ASCII.GetBytes(text), 0, text.Length);
     return Read(client, text.Length);
+  }
+
+  [DllImport("libc")]
+  static extern int readlink(string path, byte[] buffer, int size);
+
+  // Kills the sshd process that listens on 127.0.0.1:port for the engine, the one serving its
+  // connection, which drops as when that process dies (tests/run.sh runs as root).
+  static void KillListener(int port) {
+    string inode = null;
+    foreach (string line in File.ReadAllLines("/proc/net/tcp")) {
+      string[] fields = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+      if (fields[1] == "0100007F:" + port.ToString("X4") && fields[3] == "0A") inode = fields[9];
+    }
+    byte[] target = new byte[64];
+    foreach (string process in Directory.GetDirectories("/proc")) {
+      int pid;
+      if (!int.TryParse(Path.GetFileName(process), out pid)) continue;
+      try {
+        foreach (string fd in Directory.GetFiles(process + "/fd"))
+          if (Encoding.ASCII.GetString(target, 0, Math.Max(0, readlink(fd, target, target.Length))) == "socket:[" + inode + "]") {
+            Process.GetProcessById(pid).Kill();
+            return;
+          }
+      } catch (IOException) {
+      } catch (UnauthorizedAccessException) {
+      }
+    }
+    Assert.Fail("No process listens on port " + port + ".");
+  }
+
+  // Whether a connection to port is forwarded to the echo server.
+  static bool Forwarded(int port) {
+    try {
+      using (TcpClient client = Client(port)) return Echo(client, "again") == "again";
+    } catch (SocketException) {
+      return false;
+    }
   }
 
   [Fact]
@@ -234,6 +275,23 @@ public class SshreversetunnelTests {
         Assert.Equal("taken", Echo(client, "taken"));
       Assert.Equal(0, sink.Count("Error"));
       Assert.Equal(1, sink.Count("Opened"));
+      obj.pD();
+    }
+  }
+
+  // AutoReconnect: the sshd process serving the connection dies, the engine logs on again and the
+  // forward works again.
+  [Fact]
+  public void ForwardWorksAgainAfterAReconnect() {
+    using (EchoServer echo = new EchoServer()) {
+      Sink sink = new Sink();
+      SshEngine3 obj = LoggedOn(sink, "AutoReconnect=1", "RetryInterval=0");
+      int port = FreePort();
+      obj.U("127.0.0.1", port, "127.0.0.1", echo.Port);
+      Assert.True(Forwarded(port));
+      KillListener(port);
+      WaitFor(() => sink.Count("Connected 0") == 2);
+      WaitFor(() => Forwarded(port));
       obj.pD();
     }
   }
