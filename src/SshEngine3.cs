@@ -20,11 +20,13 @@ internal class SshEngine3 : IAuthSettings {
     tunnelSink = component as IReverseTunnelControl;
   }
 
-  // RequestForwarding: the server listens on address:port; each connection it takes there comes
-  // back as a channel joined to forwardingHost:forwardingPort.
-  public void U(string address, int port, string forwardingHost, int forwardingPort) {
-    Run(SendForwardRequestAsync("tcpip-forward", address, port));
+  // RequestForwarding: the server listens on address:port (port 0: on a port it picks, which is
+  // returned); each connection it takes there comes back as a channel joined to
+  // forwardingHost:forwardingPort.
+  public int U(string address, int port, string forwardingHost, int forwardingPort) {
+    port = Run(SendForwardRequestAsync("tcpip-forward", address, port));
     BufferPool.j(forwards, address + ":" + port, new object[] { forwardingHost, forwardingPort });
+    return port;
   }
 
   // CancelForwarding: the server stops listening there; open channels stay.
@@ -33,8 +35,9 @@ internal class SshEngine3 : IAuthSettings {
     forwards.Remove(address + ":" + port);
   }
 
-  // A global request of the forwarding: the name, want-reply, the address and port to bind.
-  private async Task SendForwardRequestAsync(string request, string address, int port) {
+  // A global request of the forwarding: the name, want-reply, the address and port to bind. The
+  // port bound is returned: the one the reply carries when port 0 asked the server to pick one.
+  private async Task<int> SendForwardRequestAsync(string request, string address, int port) {
     SftpPacket packet = DecodePacketType(80);
     packet.rA(request);
     packet.ro(true);
@@ -43,6 +46,7 @@ internal class SshEngine3 : IAuthSettings {
     SftpPacket reply = await BuildMessageAsync(packet, new byte[] { 81, 82 });
     if (ReadMessageType(reply) == 82)
       throw new SshException(1033, "Global request failed: the server refused \"" + request + "\" for " + address + ":" + port + ".");
+    return port == 0 && reply.RemainingLength() >= 4 ? reply.pS() : port;
   }
 
   protected internal override Channel CreateChannel(SshSession2 owner, string type, string id) {
@@ -120,12 +124,13 @@ internal class SshEngine3 : IAuthSettings {
       await connection.WriteAsync(data);
   }
 
-  // The server's EOF ends the channel's connection, which then closes the channel.
+  // The server's EOF ends the sending side of the channel's connection; the channel closes when
+  // the forwarding host ends the connection.
   protected internal override async Task OnChannelClosedAsync(Channel channel) {
     await base.OnChannelClosedAsync(channel);
     ForwardedConnection connection = (ForwardedConnection)BufferPool.w(connections, channel.F());
     if (connection != null)
-      await connection.ShutdownAsync();
+      await connection.EndSendingAsync();
   }
 
   protected internal override async Task SendChannelCloseAsync(Channel channel) {
@@ -147,6 +152,16 @@ internal class SshEngine3 : IAuthSettings {
     }
   }
 
+  // Logged on again after a reconnect: the server is asked for each forward again.
+  protected internal override void OnReconnected() {
+    IEnumerator addresses = BufferPool.g(forwards);
+    while (addresses.MoveNext()) {
+      string address = (string)addresses.Current;
+      int colon = address.LastIndexOf(':');
+      Run(SendForwardRequestAsync("tcpip-forward", address.Substring(0, colon), int.Parse(address.Substring(colon + 1))));
+    }
+  }
+
   protected internal override void OnReconnecting(string host, int port, int retryCount, int retriesRemaining, int maxRetryCount, int retryInterval, int retryType, int remoteListeningPort, bool[] cancel) {
     if (tunnelSink != null)
       tunnelSink.FireReconnectAttempt(host, port, retryCount, retriesRemaining, maxRetryCount, retryInterval, retryType, remoteListeningPort, cancel);
@@ -160,6 +175,7 @@ internal sealed class ForwardedConnection : ChunkedUploader {
   private SshEngine3 engine;
   private Channel channel;
   private SemaphoreSlim writeLock = new SemaphoreSlim(1, 1);
+  private bool sendingEnded = false;
 
   public ForwardedConnection(SshEngine3 engine, Channel channel, object syncObj) : base(null, null, syncObj) {
     this.engine = engine;
@@ -173,10 +189,18 @@ internal sealed class ForwardedConnection : ChunkedUploader {
       if (data != null)
         await EnqueueAsync(data);
       await FlushPendingAsync();
+      if (sendingEnded && IsConnected() && IsPendingEmpty())
+        recordLayer.n?.Shutdown(System.Net.Sockets.SocketShutdown.Send);
     }
     finally {
       writeLock.Release();
     }
+  }
+
+  // The channel's EOF: once what the channel brought is written, the sending side ends.
+  internal async Task EndSendingAsync() {
+    sendingEnded = true;
+    await WriteAsync(null);
   }
 
   // The channel's window stops while the target does not take the data.

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using nsoftware.RaldaRix;
@@ -15,6 +18,7 @@ namespace RaldaRix.Tests {
 public class SshreversetunnelTests {
   internal sealed class Sink : IReverseTunnelControl, IScpConfiguration {
     private readonly List<string> events = new List<string>();
+    public bool Refuse;
 
     private void Add(string e) { lock (events) events.Add(e); }
     public int Count(string prefix) { lock (events) return events.FindAll(e => e.StartsWith(prefix)).Count; }
@@ -33,6 +37,7 @@ public class SshreversetunnelTests {
     public void FireSSHChannelOpenRequest(string channelId, string service, byte[] parameters, bool[] accept) {}
     public void FireSSHChannelOpenRequest(string channelId, string service, string connectedAddress, int connectedPort, string originAddress, int originPort, bool[] accept) {
       Add("OpenRequest " + service + " " + connectedAddress + ":" + connectedPort + " " + accept[0]);
+      if (Refuse) accept[0] = false;
     }
     public void FireSSHChannelReadyToSend(string channelId) {}
     public void FireSSHChannelRequest(string channelId, string requestType, byte[] packet, bool[] success) {}
@@ -43,9 +48,9 @@ public class SshreversetunnelTests {
     public void FireSSHStatus(string message) {}
   }
 
-  // The engine with the defaults the component's constructor sets, then SSHUser, SSHPassword and
-  // SSHLogon.
-  static SshEngine3 LoggedOn(Sink sink) {
+  // The engine with the defaults the component's constructor sets, then SSHUser, SSHPassword, the
+  // Config settings given and SSHLogon.
+  static SshEngine3 LoggedOn(Sink sink, params string[] settings) {
     SshEngine3 obj = new SshEngine3(sink, new object());
     ((IEngineBase)obj).r("RaldaRix");
     obj.d("8669");
@@ -60,6 +65,7 @@ public class SshreversetunnelTests {
     obj.uR(60);
     obj.x(TestServer.User);
     obj.y(TestServer.Password);
+    foreach (string setting in settings) obj.XO(setting);
     obj.n(TestServer.Host, TestServer.Port);
     return obj;
   }
@@ -98,6 +104,43 @@ public class SshreversetunnelTests {
   static string Echo(TcpClient client, string text) {
     client.GetStream().Write(Encoding.ASCII.GetBytes(text), 0, text.Length);
     return Read(client, text.Length);
+  }
+
+  [DllImport("libc")]
+  static extern int readlink(string path, byte[] buffer, int size);
+
+  // Kills the sshd process that listens on 127.0.0.1:port for the engine, the one serving its
+  // connection, which drops as when that process dies (tests/run.sh runs as root).
+  static void KillListener(int port) {
+    string inode = null;
+    foreach (string line in File.ReadAllLines("/proc/net/tcp")) {
+      string[] fields = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+      if (fields[1] == "0100007F:" + port.ToString("X4") && fields[3] == "0A") inode = fields[9];
+    }
+    byte[] target = new byte[64];
+    foreach (string process in Directory.GetDirectories("/proc")) {
+      int pid;
+      if (!int.TryParse(Path.GetFileName(process), out pid)) continue;
+      try {
+        foreach (string fd in Directory.GetFiles(process + "/fd"))
+          if (Encoding.ASCII.GetString(target, 0, Math.Max(0, readlink(fd, target, target.Length))) == "socket:[" + inode + "]") {
+            Process.GetProcessById(pid).Kill();
+            return;
+          }
+      } catch (IOException) {
+      } catch (UnauthorizedAccessException) {
+      }
+    }
+    Assert.Fail("No process listens on port " + port + ".");
+  }
+
+  // Whether a connection to port is forwarded to the echo server.
+  static bool Forwarded(int port) {
+    try {
+      using (TcpClient client = Client(port)) return Echo(client, "again") == "again";
+    } catch (SocketException) {
+      return false;
+    }
   }
 
   [Fact]
@@ -156,6 +199,35 @@ public class SshreversetunnelTests {
     }
   }
 
+  // A remote client that sends its last words and shuts down its sending side still gets the
+  // answer of a local server that replies only once its client has finished sending.
+  [Fact]
+  public void HalfClosingClientGetsTheLastAnswer() {
+    TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+    server.Start();
+    new Thread(() => {
+      using (Socket local = server.AcceptSocket()) {
+        byte[] buffer = new byte[100];
+        int count = 0, read;
+        while ((read = local.Receive(buffer, count, buffer.Length - count, SocketFlags.None)) > 0) count += read;
+        local.Send(Encoding.ASCII.GetBytes(Encoding.ASCII.GetString(buffer, 0, count) + " BYE"));
+      }
+    }) { IsBackground = true }.Start();
+    Sink sink = new Sink();
+    SshEngine3 obj = LoggedOn(sink);
+    int port = FreePort();
+    obj.U("127.0.0.1", port, "127.0.0.1", ((IPEndPoint)server.LocalEndpoint).Port);
+    using (TcpClient client = Client(port)) {
+      client.GetStream().Write(Encoding.ASCII.GetBytes("last words"), 0, 10);
+      client.Client.Shutdown(SocketShutdown.Send);
+      Assert.Equal("last words BYE", Read(client, 100));
+    }
+    WaitFor(() => sink.Count("Closed") == 1);
+    Assert.Equal(0, sink.Count("Error"));
+    obj.pD();
+    server.Stop();
+  }
+
   [Fact]
   public void CancelForwardingStopsNewConnections() {
     using (EchoServer echo = new EchoServer()) {
@@ -168,6 +240,58 @@ public class SshreversetunnelTests {
         Assert.Throws<SocketException>(() => Client(port));
         Assert.Equal("after", Echo(client, "after"));
       }
+      obj.pD();
+    }
+  }
+
+  // Port 0: the server picks the port; the forward is kept and cancelled under that port.
+  [Fact]
+  public void ForwardsAndCancelsOnAPortTheServerPicks() {
+    using (EchoServer echo = new EchoServer()) {
+      SshEngine3 obj = LoggedOn(new Sink());
+      int port = obj.U("127.0.0.1", 0, "127.0.0.1", echo.Port);
+      Assert.NotEqual(0, port);
+      using (TcpClient client = Client(port))
+        Assert.Equal("picked", Echo(client, "picked"));
+      obj.b("127.0.0.1", port);
+      Assert.Throws<SocketException>(() => Client(port));
+      obj.pD();
+    }
+  }
+
+  // A channel the SSHChannelOpenRequest handler refuses is closed without an Error; the next one
+  // is forwarded.
+  [Fact]
+  public void RefusedChannelRaisesNoError() {
+    using (EchoServer echo = new EchoServer()) {
+      Sink sink = new Sink { Refuse = true };
+      SshEngine3 obj = LoggedOn(sink);
+      int port = FreePort();
+      obj.U("127.0.0.1", port, "127.0.0.1", echo.Port);
+      using (TcpClient refused = Client(port))
+        Assert.Equal("", Read(refused, 1));
+      sink.Refuse = false;
+      using (TcpClient client = Client(port))
+        Assert.Equal("taken", Echo(client, "taken"));
+      Assert.Equal(0, sink.Count("Error"));
+      Assert.Equal(1, sink.Count("Opened"));
+      obj.pD();
+    }
+  }
+
+  // AutoReconnect: the sshd process serving the connection dies, the engine logs on again and the
+  // forward works again.
+  [Fact]
+  public void ForwardWorksAgainAfterAReconnect() {
+    using (EchoServer echo = new EchoServer()) {
+      Sink sink = new Sink();
+      SshEngine3 obj = LoggedOn(sink, "AutoReconnect=1", "RetryInterval=0");
+      int port = FreePort();
+      obj.U("127.0.0.1", port, "127.0.0.1", echo.Port);
+      Assert.True(Forwarded(port));
+      KillListener(port);
+      WaitFor(() => sink.Count("Connected 0") == 2);
+      WaitFor(() => Forwarded(port));
       obj.pD();
     }
   }
