@@ -32,6 +32,8 @@ sealed class EchoServer : IDisposable {
       }
     } catch (SocketException) {
     } catch (ObjectDisposedException) {
+    } catch (InvalidOperationException) {
+      // Disposed before this thread started to accept.
     }
   }
 
