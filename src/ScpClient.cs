@@ -789,7 +789,7 @@ namespace SshClient
 					if (transferError != null) {
 						ExceptionDispatchInfo.Capture(transferError).Throw();
 					}
-					this.UpdateFileTime(this.currentLocalFile, false);
+					if (ownsStream) this.UpdateFileTime(this.currentLocalFile, false);
 					if (this.afz != null && this.afz.d() == 201) {
 						throw this.afz;
 					}

@@ -118,6 +118,7 @@ public class ScpTests {
       obj.Download();
       Assert.Contains("Start 1 " + first + " 0640", sink.Events);
       Assert.Equal(data, back.ToArray());
+      Assert.DoesNotContain(sink.Events, e => e.StartsWith("Error"));
     } finally {
       File.Delete(local);
       File.Delete("/tmp/" + first);
