@@ -45,8 +45,9 @@ namespace SshClient
 		private int lastModifiedTime = 0;
 		private int lastAccessedTime = 0;
 		private bool preserveFileTime = true;
-		// Set in the flow of a running action: the events it raises run in that flow, on whatever
-		// thread its awaits resumed, and an Interrupt made from them must not wait for it to end.
+		// Set in the flow of a running action (the events it raises run in that flow, on whatever
+		// thread its awaits resumed) and where a download's data arrive on the receive thread: an
+		// Interrupt made from those events must not wait for the action to end.
 		private static readonly System.Threading.AsyncLocal<ScpClient> actionFlow = new System.Threading.AsyncLocal<ScpClient>();
 
 		public ScpClient(Object sender, Object container) : base(sender, container)
@@ -611,6 +612,7 @@ namespace SshClient
 
 			string options = "-f" + (this.preserveFileTime ? "p" : "") + (this.recursiveMode ? "r " : " ");
 			bool isDir = this.recursiveMode || ScpClient.HasWildcard(source);
+			this.afz = null;
 			await this.StartScpCommandAsync(options + ScpClient.QuotePath(source));
 
 			this.HandleTransferError(this.afz, "", "", "", false);
@@ -790,7 +792,7 @@ namespace SshClient
 						ExceptionDispatchInfo.Capture(transferError).Throw();
 					}
 					if (ownsStream) this.UpdateFileTime(this.currentLocalFile, false);
-					if (this.afz != null && this.afz.d() == 201) {
+					if (this.afz != null && this.afz.d() == 301) {
 						throw this.afz;
 					}
 				}
@@ -1093,6 +1095,7 @@ namespace SshClient
 		{
 			byte[] buffer = chunk.pH();
 			if(this.actionCode == 3 && this.expectingData) {
+				actionFlow.Value = this;
 				try {
 					int length = (int)System.Math.Min(this.expectedSize - this.receivedSize, buffer.Length);
 					this.receivedSize += length;

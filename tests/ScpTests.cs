@@ -187,5 +187,28 @@ public class ScpTests {
       obj.SshLogoff();
     }
   }
+
+  // Download Transfer events come on the session's receive thread; an Interrupt from them ends
+  // the download at once.
+  [Fact]
+  public void InterruptFromTheTransferEventStopsADownload() {
+    Sink sink = new Sink();
+    SecureShellEngine obj = LoggedOn(sink);
+    string name = RemoteName();
+    byte[] data = Data(4000000);
+    try {
+      File.WriteAllBytes("/tmp/" + name, data);
+      obj.SetRemotePath("/tmp");
+      obj.SetRemoteFile(name);
+      obj.SetDownloadStream(new StreamHandle(new MemoryStream()));
+      sink.OnTransfer = () => { if (sink.Transferred >= 65536) obj.Interrupt(); };
+      Assert.Equal(301, Code(() => obj.Download()));
+      Assert.True(sink.Transferred < data.Length);
+      Assert.True(obj.GetConnected());
+    } finally {
+      File.Delete("/tmp/" + name);
+      obj.SshLogoff();
+    }
+  }
 }
 }
