@@ -377,6 +377,7 @@ namespace SshClient
 
 		private async Task StartScpCommandAsync(string arguments) {
 			await this.CloseScpChannelAsync();
+			this.responseBuffer = new ByteWriter();
 			Channel session = await this.RequestServiceAsync("session");
 			this.scpChannel = session;
 			string command;
@@ -1020,13 +1021,13 @@ namespace SshClient
 
 		protected internal override async Task OnChannelClosedAsync(Channel channel)
 		{
-			this.channelOpen = false;
+			if (channel == this.scpChannel) this.channelOpen = false;
 			return;
 		}
 
 		protected internal override async Task SendChannelCloseAsync(Channel channel)
 		{
-			this.channelOpen = false;
+			if (channel == this.scpChannel) this.channelOpen = false;
 			return;
 		}
 
@@ -1094,6 +1095,7 @@ namespace SshClient
 		protected internal override async Task SendChannelDataAsync(Channel channel, SftpPacket chunk)
 		{
 			byte[] buffer = chunk.pH();
+			if (channel != this.scpChannel) return;
 			if(this.actionCode == 3 && this.expectingData) {
 				actionFlow.Value = this;
 				try {

@@ -164,34 +164,43 @@ public class ScpTests {
     }
   }
 
+  // The interrupted upload's channel may still answer or close while the next upload runs; that
+  // must not count for the next one, round after round. (Each upload has a file of its own: the
+  // interrupted one's server side may still write its file.)
   [Fact]
   public void InterruptStopsAnUploadAndTheNextOneRuns() {
     Sink sink = new Sink();
     SecureShellEngine obj = LoggedOn(sink);
-    string name = RemoteName();
+    List<string> names = new List<string>();
     try {
       obj.SetRemotePath("/tmp");
-      obj.SetRemoteFile(name);
-      obj.SetUploadStream(new StreamHandle(new MemoryStream(Data(4000000))));
-      sink.OnTransfer = () => { if (sink.Transferred >= 65536) obj.Interrupt(); };
-      Assert.Equal(301, Code(() => obj.Upload()));
-      Assert.True(sink.Transferred < 4000000);
+      for (int round = 0; round < 20; round++) {
+        names.Add(RemoteName());
+        names.Add(RemoteName());
+        obj.SetRemoteFile(names[2 * round]);
+        obj.SetUploadStream(new StreamHandle(new MemoryStream(Data(4000000))));
+        sink.OnTransfer = () => { if (sink.Transferred >= 1000000) obj.Interrupt(); };
+        Assert.Equal(301, Code(() => obj.Upload()));
+        Assert.True(sink.Transferred < 4000000);
 
-      sink.OnTransfer = null;
-      byte[] data = Data(1000);
-      obj.SetUploadStream(new StreamHandle(new MemoryStream(data)));
-      obj.Upload();
-      Assert.Equal(data, File.ReadAllBytes("/tmp/" + name));
+        sink.OnTransfer = null;
+        byte[] data = Data(1000 + round);
+        obj.SetRemoteFile(names[2 * round + 1]);
+        obj.SetUploadStream(new StreamHandle(new MemoryStream(data)));
+        obj.Upload();
+        Assert.Equal(data, File.ReadAllBytes("/tmp/" + names[2 * round + 1]));
+      }
     } finally {
-      File.Delete("/tmp/" + name);
+      foreach (string name in names) File.Delete("/tmp/" + name);
       obj.SshLogoff();
     }
   }
 
   // Download Transfer events come on the session's receive thread; an Interrupt from them ends
-  // the download at once.
+  // the download at once. The interrupted channel's data still coming in must not count for the
+  // next download.
   [Fact]
-  public void InterruptFromTheTransferEventStopsADownload() {
+  public void InterruptFromTheTransferEventStopsADownloadAndTheNextOneRuns() {
     Sink sink = new Sink();
     SecureShellEngine obj = LoggedOn(sink);
     string name = RemoteName();
@@ -204,7 +213,12 @@ public class ScpTests {
       sink.OnTransfer = () => { if (sink.Transferred >= 65536) obj.Interrupt(); };
       Assert.Equal(301, Code(() => obj.Download()));
       Assert.True(sink.Transferred < data.Length);
-      Assert.True(obj.GetConnected());
+
+      sink.OnTransfer = null;
+      MemoryStream stream = new MemoryStream();
+      obj.SetDownloadStream(new StreamHandle(stream));
+      obj.Download();
+      Assert.Equal(data, stream.ToArray());
     } finally {
       File.Delete("/tmp/" + name);
       obj.SshLogoff();
