@@ -45,8 +45,9 @@ namespace SshClient
 		private int lastModifiedTime = 0;
 		private int lastAccessedTime = 0;
 		private bool preserveFileTime = true;
-		// Set in the flow of a running action: the events it raises run in that flow, on whatever
-		// thread its awaits resumed, and an Interrupt made from them must not wait for it to end.
+		// Set in the flow of a running action (the events it raises run in that flow, on whatever
+		// thread its awaits resumed) and where a download's data arrive on the receive thread: an
+		// Interrupt made from those events must not wait for the action to end.
 		private static readonly System.Threading.AsyncLocal<ScpClient> actionFlow = new System.Threading.AsyncLocal<ScpClient>();
 
 		public ScpClient(Object sender, Object container) : base(sender, container)
@@ -376,6 +377,7 @@ namespace SshClient
 
 		private async Task StartScpCommandAsync(string arguments) {
 			await this.CloseScpChannelAsync();
+			this.responseBuffer = new ByteWriter();
 			Channel session = await this.RequestServiceAsync("session");
 			this.scpChannel = session;
 			string command;
@@ -611,6 +613,7 @@ namespace SshClient
 
 			string options = "-f" + (this.preserveFileTime ? "p" : "") + (this.recursiveMode ? "r " : " ");
 			bool isDir = this.recursiveMode || ScpClient.HasWildcard(source);
+			this.afz = null;
 			await this.StartScpCommandAsync(options + ScpClient.QuotePath(source));
 
 			this.HandleTransferError(this.afz, "", "", "", false);
@@ -789,8 +792,8 @@ namespace SshClient
 					if (transferError != null) {
 						ExceptionDispatchInfo.Capture(transferError).Throw();
 					}
-					this.UpdateFileTime(this.currentLocalFile, false);
-					if (this.afz != null && this.afz.d() == 201) {
+					if (ownsStream) this.UpdateFileTime(this.currentLocalFile, false);
+					if (this.afz != null && this.afz.d() == 301) {
 						throw this.afz;
 					}
 				}
@@ -1018,13 +1021,13 @@ namespace SshClient
 
 		protected internal override async Task OnChannelClosedAsync(Channel channel)
 		{
-			this.channelOpen = false;
+			if (channel == this.scpChannel) this.channelOpen = false;
 			return;
 		}
 
 		protected internal override async Task SendChannelCloseAsync(Channel channel)
 		{
-			this.channelOpen = false;
+			if (channel == this.scpChannel) this.channelOpen = false;
 			return;
 		}
 
@@ -1092,7 +1095,9 @@ namespace SshClient
 		protected internal override async Task SendChannelDataAsync(Channel channel, SftpPacket chunk)
 		{
 			byte[] buffer = chunk.pH();
+			if (channel != this.scpChannel) return;
 			if(this.actionCode == 3 && this.expectingData) {
+				actionFlow.Value = this;
 				try {
 					int length = (int)System.Math.Min(this.expectedSize - this.receivedSize, buffer.Length);
 					this.receivedSize += length;
