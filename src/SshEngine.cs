@@ -170,10 +170,13 @@ internal class SshEngine : ListenerBase, IListenerControl, IServerSettings, Chan
     await connection.S(true, true);
     if (owner != null) owner.FireConnected(connectionId, 0, "OK");
     try {
-      Channel channel = await ssh.OpenChannelAsync(forwardHost, forwardPort, client.Address.ToString(), client.Port);
+      // Attached before the open, as the server's data may follow its confirmation at once.
+      Channel channel = ssh.OpenDirectChannel();
       connection.Attach(channel, this);
+      await ssh.PostChannelDataAsync(channel, forwardHost, forwardPort, client.Address.ToString(), client.Port);
       await connection.SetEnabledAsync(true);
     } catch (SshException ex) {
+      connection.Attach(null, this);
       connection.OnError(ex);
     }
     return true;

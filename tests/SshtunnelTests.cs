@@ -83,6 +83,20 @@ public class SshtunnelTests : IDisposable {
     Assert.True(((IServerSettings)engine).J());
   }
 
+  [Fact]
+  public void ATargetThatSpeaksFirstReachesEveryClientWhole() {
+    byte[] data = Enumerable.Range(0, 256 << 10).Select(index => (byte)(index % 251)).ToArray();
+    using (Target target = new Target(data, false)) {
+      Start(target.Port);
+      TcpClient[] clients = Enumerable.Range(0, 12).Select(index => Client()).ToArray();
+      try {
+        foreach (TcpClient client in clients) Assert.True(data.SequenceEqual(ReadAll(client, data.Length)));
+      } finally {
+        foreach (TcpClient client in clients) client.Close();
+      }
+    }
+  }
+
   // The component's constructor, then its SSH and tunnel properties, Connect and StartListening.
   private void Start(int forwardPort) {
     engine = new SshEngine(sink, new object());
@@ -134,6 +148,61 @@ public class SshtunnelTests : IDisposable {
       return client.GetStream().Read(new byte[16], 0, 16);
     } catch (System.IO.IOException) {
       return 0;
+    }
+  }
+
+  // What a client reads until count bytes, the end of the stream or a 10 s silence.
+  private static byte[] ReadAll(TcpClient client, int count) {
+    System.IO.MemoryStream read = new System.IO.MemoryStream();
+    byte[] buffer = new byte[65536];
+    try {
+      for (int length; read.Length < count && (length = client.GetStream().Read(buffer, 0, buffer.Length)) > 0; ) read.Write(buffer, 0, length);
+    } catch (System.IO.IOException) {
+    }
+    return read.ToArray();
+  }
+
+  // A forward target on 127.0.0.1 that sends Data to each client as soon as it accepts it, then
+  // closes (close) or keeps what the client sends in Received until the client ends.
+  private sealed class Target : IDisposable {
+    private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+    private readonly byte[] data;
+    private readonly bool close;
+    public readonly System.IO.MemoryStream Received = new System.IO.MemoryStream();
+
+    public Target(byte[] data, bool close) {
+      this.data = data;
+      this.close = close;
+      listener.Start();
+      new Thread(Accept) { IsBackground = true }.Start();
+    }
+
+    public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+
+    private void Accept() {
+      try {
+        while (true) {
+          Socket client = listener.AcceptSocket();
+          new Thread(() => Serve(client)) { IsBackground = true }.Start();
+        }
+      } catch (SocketException) {
+      } catch (ObjectDisposedException) {
+      }
+    }
+
+    private void Serve(Socket client) {
+      byte[] buffer = new byte[8192];
+      try {
+        client.Send(data);
+        for (int count; !close && (count = client.Receive(buffer)) > 0; ) lock (Received) Received.Write(buffer, 0, count);
+      } catch (SocketException) {
+      } finally {
+        client.Close();
+      }
+    }
+
+    public void Dispose() {
+      listener.Stop();
     }
   }
 
