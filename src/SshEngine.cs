@@ -234,7 +234,7 @@ internal class SshEngine : ListenerBase, IListenerControl, IServerSettings, Chan
     if (owner != null) owner.FireDisconnected(connectionId, statusCode, description);
   }
 
-  // The SSH client session: the data and the close of a connection's channel go to the
+  // The SSH client session: the data, the EOF and the close of a connection's channel go to the
   // connection.
   private sealed class Session : IAuthSettings {
     private readonly SshEngine engine;
@@ -257,6 +257,15 @@ internal class SshEngine : ListenerBase, IListenerControl, IServerSettings, Chan
       await base.SendChannelCloseAsync(channel);
       ChannelHandler connection = engine.ConnectionOf(channel);
       if (connection != null) await connection.S(false, false);
+    }
+
+    // The server's EOF: what waits for the client is written, then the connection closes.
+    protected internal override async Task OnChannelClosedAsync(Channel channel) {
+      await base.OnChannelClosedAsync(channel);
+      ChannelHandler connection = engine.ConnectionOf(channel);
+      if (connection == null) return;
+      await connection.FlushPendingAsync();
+      await connection.S(false, false);
     }
 
     protected internal override void OnReconnecting(string host, int port, int retryCount, int retriesRemaining, int maxRetryCount, int retryInterval, int retryType, int remoteListeningPort, bool[] cancel) {

@@ -97,6 +97,21 @@ public class SshtunnelTests : IDisposable {
     }
   }
 
+  [Fact]
+  public void TheTargetsCloseEndsTheClientsStream() {
+    byte[] data = Enumerable.Range(0, 3 << 20).Select(index => (byte)(index % 251)).ToArray();
+    using (Target target = new Target(data, true)) {
+      Start(target.Port);
+      using (TcpClient client = Client()) {
+        // The client reads late, so the EOF finds data still on its way.
+        Thread.Sleep(500);
+        Assert.True(data.SequenceEqual(ReadAll(client, data.Length)));
+        Assert.Equal(0, client.GetStream().Read(new byte[1], 0, 1));
+        Assert.True(sink.WaitFor(() => sink.Disconnected.Contains("1:0")));
+      }
+    }
+  }
+
   // The component's constructor, then its SSH and tunnel properties, Connect and StartListening.
   private void Start(int forwardPort) {
     engine = new SshEngine(sink, new object());
