@@ -72,10 +72,13 @@ namespace SshClient
 		/// DataIn: the bytes from the client are buffered, reported to the sink and sent on the
 		/// channel once it is open, waiting for its remote window. The wait keeps the channel's
 		/// queue out of use: the receive thread drains that queue on window adjusts at the same time.
+		/// A line comes without its end, which the channel carries on as the client sent it.
 		/// </summary>
 		public override async Task SendDataAsync(byte[] data, bool flag)
 		{
 			await base.SendDataAsync(data, flag);
+			if (flag)
+				await base.SendDataAsync(recordLayer.lineEnd, false);
 			if (lobjShellSocket_ != null)
 				lobjShellSocket_.FireDataIn(this, data, flag);
 			await SendBufferedAsync();

@@ -59,6 +59,8 @@ namespace SshClient
     private bool lineMode = false;
     private int maxLineLength = 0;
     private bool partialLine = false;
+    // The line end cut off the last bytes handed on (empty if none was).
+    internal byte[] lineEnd = new byte[0];
     private bool tcpNoDelay = false;
     private bool useHttpPolicyFileMethod = false;
     private bool reuseAddress = false;
@@ -330,6 +332,7 @@ namespace SshClient
               }
               chunk = new byte[length];
               Array.Copy(biq, bis, chunk, 0, length);
+              lineEnd = ArrayHelper.L(biq, bis + length, consumed - length);
               bis += consumed;
               bit = bis;
               partialLine = (lineMode || eol.Length > 0) && !atEol;

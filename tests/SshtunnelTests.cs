@@ -112,6 +112,29 @@ public class SshtunnelTests : IDisposable {
     }
   }
 
+  [Fact]
+  public void LineModesLeaveTheForwardedBytesAsSent() {
+    using (Target target = new Target(new byte[0], false)) {
+      Start(target.Port);
+      engine.r(Encoding.ASCII.GetBytes("\r\n"));
+      Forward(target, "line-one\r\nline-two\r\n");
+      engine.r(new byte[0]);
+      ((IListenerControl)engine).H(true);
+      Forward(target, "line-three\r\nline-four\n");
+      Assert.Equal(new[] { "1:line-one", "1:line-two", "2:line-three", "2:line-four" }, sink.DataIn);
+    }
+  }
+
+  // Sends text through a new client and waits until the target has it all.
+  private void Forward(Target target, string text) {
+    lock (target.Received) target.Received.SetLength(0);
+    using (TcpClient client = Client()) {
+      client.GetStream().Write(Encoding.ASCII.GetBytes(text), 0, text.Length);
+      Assert.True(sink.WaitFor(() => { lock (target.Received) return target.Received.Length >= text.Length; }));
+      lock (target.Received) Assert.Equal(text, Encoding.ASCII.GetString(target.Received.ToArray()));
+    }
+  }
+
   // The component's constructor, then its SSH and tunnel properties, Connect and StartListening.
   private void Start(int forwardPort) {
     engine = new SshEngine(sink, new object());
