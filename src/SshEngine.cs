@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace SshClient {
@@ -15,6 +16,9 @@ internal class SshEngine : ListenerBase, IListenerControl, IServerSettings, Chan
   // The forwarded connections by connection id.
   private readonly Hashtable connections = new Hashtable();
   private int lastConnectionId = 0;
+  // The channels being opened, by their connections, and the lock that lets one open at a time.
+  private readonly Hashtable opening = new Hashtable();
+  private readonly SemaphoreSlim opens = new SemaphoreSlim(1, 1);
   private string forwardHost = "";
   private int forwardPort = 0;
   // What each accepted connection starts with.
@@ -169,17 +173,35 @@ internal class SshEngine : ListenerBase, IListenerControl, IServerSettings, Chan
     await connection.SetEnabledAsync(false);
     await connection.S(true, true);
     if (owner != null) owner.FireConnected(connectionId, 0, "OK");
+    // The channel opens apart from the accept loop, which goes on with the next client.
+    Task.Run(() => OpenForwardAsync(connection, client));
+    return true;
+  }
+
+  // Once a reconnect under way has logged on again, the channel opens; opens go one at a time, as
+  // their replies share the session's queue. Until the open is answered the channel's data goes
+  // to the connection through opening, as it may follow the confirmation at once; a connection
+  // closed meanwhile has its channel closed here.
+  private async Task OpenForwardAsync(ChannelHandler connection, IPEndPoint client) {
+    Channel channel = null;
+    bool listed = false;
     try {
-      // Attached before the open, as the server's data may follow its confirmation at once.
-      Channel channel = ssh.OpenDirectChannel();
-      connection.Attach(channel, this);
-      await ssh.PostChannelDataAsync(channel, forwardHost, forwardPort, client.Address.ToString(), client.Port);
-      await connection.SetEnabledAsync(true);
+      await ssh.WaitForReconnectAsync();
+      await opens.WaitAsync();
+      try {
+        channel = ssh.OpenDirectChannel();
+        lock (connections) opening[channel] = connection;
+        await ssh.PostChannelDataAsync(channel, forwardHost, forwardPort, client.Address.ToString(), client.Port);
+        lock (connections) if (listed = IdOf(connection) != null) connection.Attach(channel, this);
+      } finally {
+        lock (connections) if (channel != null) opening.Remove(channel);
+        opens.Release();
+      }
+      if (listed) await connection.SetEnabledAsync(true);
+      else await ssh.SendEofAsync(channel);
     } catch (SshException ex) {
-      connection.Attach(null, this);
       connection.OnError(ex);
     }
-    return true;
   }
 
   private string IdOf(ChannelHandler connection) {
@@ -196,8 +218,8 @@ internal class SshEngine : ListenerBase, IListenerControl, IServerSettings, Chan
       foreach (ChannelHandler connection in connections.Values) {
         if (connection.GetChannel() == channel) return connection;
       }
+      return (ChannelHandler)opening[channel];
     }
-    return null;
   }
 
   // The listener's errors (and a connection's that has no id) are Error events with no connection.
@@ -241,6 +263,12 @@ internal class SshEngine : ListenerBase, IListenerControl, IServerSettings, Chan
 
     public Session(SshEngine engine, object component, object syncObj) : base(component, syncObj) {
       this.engine = engine;
+    }
+
+    // A reconnect holds ConnectLock until it has logged on again or failed.
+    internal async Task WaitForReconnectAsync() {
+      await ConnectLock.WaitAsync();
+      ConnectLock.Release();
     }
 
     protected internal override async Task SendChannelDataAsync(Channel channel, SftpPacket packet) {

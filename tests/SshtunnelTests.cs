@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using SshClient;
@@ -135,8 +136,25 @@ public class SshtunnelTests : IDisposable {
     }
   }
 
-  // The component's constructor, then its SSH and tunnel properties, Connect and StartListening.
-  private void Start(int forwardPort) {
+  [Fact]
+  public void ClientsDuringAReconnectAreServedOnceTheLogonCompletes() {
+    Start(echo.Port, "AutoReconnect=1", "RetryInterval=0");
+    // The SSH connection drops; the reconnect then waits in ReconnectAttempt until released.
+    sink.Reconnect.Reset();
+    ((HttpProxyConnection)typeof(SshEngine).GetField("ssh", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(engine)).recordLayer.n.Shutdown(SocketShutdown.Both);
+    Assert.True(sink.WaitFor(() => sink.Reconnects > 0));
+    using (TcpClient first = Client(), second = Client()) {
+      Assert.True(sink.WaitFor(() => sink.Connected == 2));
+      sink.Reconnect.Set();
+      Assert.Equal("first", Echo(first, "first"));
+      Assert.Equal("second", Echo(second, "second"));
+    }
+    engine.a();
+  }
+
+  // The component's constructor, then its SSH and tunnel properties, Config, Connect and
+  // StartListening.
+  private void Start(int forwardPort, params string[] config) {
     engine = new SshEngine(sink, new object());
     ((IEngineBase)engine).r("RaldaRix");
     ((IEngineBase)engine).d("8669");
@@ -156,6 +174,7 @@ public class SshtunnelTests : IDisposable {
     engine.J("127.0.0.1");
     engine.H(forwardPort);
     engine.uN("127.0.0.1");
+    foreach (string setting in config) engine.XO(setting);
     engine.Ax();
     ((IListenerControl)engine).b();
   }
@@ -246,6 +265,8 @@ public class SshtunnelTests : IDisposable {
 
   private sealed class Sink : IComponentEngine {
     public volatile bool Refuse;
+    public volatile int Reconnects, Connected;
+    public readonly ManualResetEventSlim Reconnect = new ManualResetEventSlim(true);
     public readonly List<string> DataIn = new List<string>();
     public readonly List<string> Disconnected = new List<string>();
     public readonly List<string> Errors = new List<string>();
@@ -262,8 +283,11 @@ public class SshtunnelTests : IDisposable {
     public void FireDisconnected(string connectionId, int statusCode, string description) { lock (this) Disconnected.Add(connectionId + ":" + statusCode); }
     public void FireError(string connectionId, int errorCode, string description) { lock (this) Errors.Add(connectionId + ":" + errorCode); }
     public void FireSSHServerAuthentication(byte[] hostKey, string fingerprint, string keyAlgorithm, string certSubject, string certIssuer, string status, bool[] accept) { accept[0] = true; }
-    public void FireConnected(string connectionId, int statusCode, string description) { }
-    public void FireReconnectAttempt(string host, int port, int retryCount, int retriesRemaining, int maxRetryCount, int retryInterval, int retryType, int remoteListeningPort, bool[] cancel) { }
+    public void FireConnected(string connectionId, int statusCode, string description) { Connected++; }
+    public void FireReconnectAttempt(string host, int port, int retryCount, int retriesRemaining, int maxRetryCount, int retryInterval, int retryType, int remoteListeningPort, bool[] cancel) {
+      Reconnects++;
+      Reconnect.Wait(10000);
+    }
     public void FireLog(int logLevel, string message, string logType) { }
     public void FireSSHCustomAuth(string[] packet) { }
     public void FireSSHKeyboardInteractive(string name, string instructions, string prompt, string[] response, bool echoResponse) { }
