@@ -192,7 +192,10 @@ internal class SshEngine : ListenerBase, IListenerControl, IServerSettings, Chan
         channel = ssh.OpenDirectChannel();
         lock (connections) opening[channel] = connection;
         await ssh.PostChannelDataAsync(channel, forwardHost, forwardPort, client.Address.ToString(), client.Port);
-        lock (connections) if (listed = IdOf(connection) != null) connection.Attach(channel, this);
+        lock (connections) {
+          listed = IdOf(connection) != null;
+          if (listed) connection.Attach(channel, this);
+        }
       } finally {
         lock (connections) if (channel != null) opening.Remove(channel);
         opens.Release();
