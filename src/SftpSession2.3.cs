@@ -801,7 +801,7 @@ L23:
 					if (Session.Retries == 11) {
 						this.ErrorCode = Session.LastException == null ? 0 : Session.LastException.GetCode();
 						this.ErrorMessage = Session.LastException == null ? "" : Session.LastException.GetMessage();
-						if (!ArrayHelper.IsEmpty(Session.GroupName)) Owner.serverEndpoint.FireMakeDirectoryComplete(Session.GroupName, this.ErrorCode, this.ErrorMessage, Session.HostName);
+						if (!ArrayHelper.IsEmpty(Session.GroupName)) Owner.serverEndpoint.FireMakeDirectoryComplete(Session.GroupName, this.ErrorCode, this.ErrorMessage, Session.OwnerName);
 						Session.Retries = 99;
 						Owner.RemoveOperation(Session);
 						this.ErrorMessage = null;

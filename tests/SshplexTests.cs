@@ -29,7 +29,7 @@ public class SshplexTests {
     public void FireError(string operationId, int errorCode, string description, string localFile, string remoteFile) { lock (Events) Events.Add("Error " + errorCode); }
     public void FireExecuteComplete(string operationId, int errorCode, string errorDescription, int exitStatus) { Complete("Execute", operationId, errorCode + " " + exitStatus); }
     public void FireListDirectoryComplete(string operationId, int errorCode, string errorDescription, string remotePath) { Complete("ListDirectory", operationId, errorCode); }
-    public void FireMakeDirectoryComplete(string operationId, int errorCode, string errorDescription, string remotePath) { Complete("MakeDirectory", operationId, errorCode); }
+    public void FireMakeDirectoryComplete(string operationId, int errorCode, string errorDescription, string remotePath) { Complete("MakeDirectory", operationId, errorCode + " " + remotePath); }
     public void FireRemoveDirectoryComplete(string operationId, int errorCode, string errorDescription, string directoryName, string remotePath) { Complete("RemoveDirectory", operationId, errorCode); }
     public void FireRenameFileComplete(string operationId, int errorCode, string errorDescription, string remoteFile, string remotePath, string newFileName) { Complete("RenameFile", operationId, errorCode); }
     public void FireStartTransfer(string operationId, int direction, string localFile, string remoteFile, string remotePath, string[] filePermissions) {}
@@ -258,7 +258,8 @@ public class SshplexTests {
     string dir = RemoteName();
     try {
       obj.S("/tmp");
-      Assert.Equal(new[] { "MakeDirectory 0" }, Await(obj, sink, obj.cW(dir)));
+      // MakeDirectoryComplete names the new directory.
+      Assert.Equal(new[] { "MakeDirectory 0 /tmp/" + dir }, Await(obj, sink, obj.cW(dir)));
       obj.g(dir);
       Assert.Equal("/tmp/" + dir + "/", obj.k());
       Assert.Equal(new[] { "CreateFile 0", "CreateFile 0" }, Await(obj, sink, obj.i("a.txt"), obj.i("b.txt")));
