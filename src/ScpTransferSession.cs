@@ -662,6 +662,16 @@ namespace SshClient
             SshException kx = this.fjn;
             if (this.Lq())
             {
+                // An error line that came in with the channel close is still in the buffer.
+                try
+                {
+                    this.CheckResponse();
+                }
+                catch (SshException readError)
+                {
+                    this.V.S(this.I, readError.d(), readError.a());
+                    if (!(this.continueOnError & multiple && readError.d() == 1104) && kx == null) kx = readError;
+                }
                 if (this.sourceStream != null && this.V != null && this.V.MG())
                 {
                     try

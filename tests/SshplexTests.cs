@@ -184,6 +184,10 @@ public class SshplexTests {
       }
       Assert.Equal(new[] { "Download 0", "Download 0" }, Await(obj, sink, ids));
       for (int i = 0; i < 2; i++) Assert.Equal(data[i], File.ReadAllBytes(locals[i]));
+      // A missing remote file ends the download with the server's error line.
+      obj.V(RemoteName());
+      Assert.Equal(new[] { "Download 1104" }, Await(obj, sink, obj.sB()));
+      Assert.Contains("Error 1104", sink.Events);
       // Without LocalFile a download only reports the error.
       obj.y("");
       Assert.Equal("", obj.sB());
