@@ -365,7 +365,10 @@ private string XO(jSN setting) {
 		// The session is processed even when closing stdin throws, so pending events still get
 		// delivered.
 		try {
-			Run(execChannel.Lh());
+			// Asynchronous commands run on their own channels; the template one is open only
+			// during a synchronous command.
+			foreach (SettingEntry item in new ArrayList(pendingOperations.Values)) if (item.Config is ExecChannel) Run(item.Config.Lh());
+			if (execChannel.IsOpen()) Run(execChannel.Lh());
 		}
 		finally {
 			Xv();

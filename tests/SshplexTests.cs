@@ -130,6 +130,22 @@ public class SshplexTests {
     }
   }
 
+  // CloseStdIn sends EOF to the commands in flight, each on its own channel.
+  [Fact]
+  public void CloseStdInEndsTheRunningCommands() {
+    Sink sink = new Sink();
+    ExecutionContext obj = LoggedOn(sink, 1);
+    try {
+      string first = obj.cy("cat >/dev/null; echo first-got-eof");
+      string second = obj.cy("cat >/dev/null; echo second-got-eof");
+      obj.XO("CloseStdIn");
+      Assert.Equal(new[] { "Execute 0 0", "Execute 0 0" }, Await(obj, sink, first, second));
+      Assert.Contains("second-got-eof", sink.Stdout.ToString());
+    } finally {
+      obj.pD();
+    }
+  }
+
   // SendCommand opens the shell on first use; SendStdinText types into the same shell. Config
   // reaches the engine's own settings (StripANSI drops the terminal's escape sequences), then the
   // base's.
