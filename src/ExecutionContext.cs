@@ -868,7 +868,9 @@ private string RunOperation(int operation, object argument) {
 			exec.SetAsync(true);
 			if (!exec.IsOpen()) Run(exec.ExecuteAsync(this));
 			operationId = Run(exec.RunAsync());
-			channel = exec;
+			// A command that ended within RunAsync has fired ExecuteComplete already (its channel
+			// is closed), so it is not tracked.
+			if (exec.IsOpen()) channel = exec;
 		break;
 		case 5:
 			scp = scpChannel;

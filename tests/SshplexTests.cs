@@ -146,6 +146,23 @@ public class SshplexTests {
     }
   }
 
+  // Commands that end at once, even within Execute, leave Operations empty; SSHLogoff ends a
+  // command still running; Disconnect then returns.
+  [Fact]
+  public void EndedCommandsLeaveOperationsAndLogoffEndsARunningOne() {
+    Sink sink = new Sink();
+    ExecutionContext obj = LoggedOn(sink, 1);
+    // In rounds of 8, below sshd's 10 sessions per connection.
+    for (int round = 0; round < 5; round++) {
+      string[] ids = new string[8];
+      for (int i = 0; i < ids.Length; i++) ids[i] = obj.cy("true");
+      Assert.All(Await(obj, sink, ids), result => Assert.Equal("Execute 0 0", result));
+    }
+    Assert.Empty(obj.ss());
+    obj.AT();
+    Assert.False(obj.uY());
+  }
+
   // SendCommand opens the shell on first use; SendStdinText types into the same shell. Config
   // reaches the engine's own settings (StripANSI drops the terminal's escape sequences), then the
   // base's.
