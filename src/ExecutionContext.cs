@@ -1059,6 +1059,10 @@ protected internal override async System.Threading.Tasks.Task NegotiateAsync() {
 /// they are not open, and a channel never opened is left out rather than closed on the server.
 /// </summary>
 public override async System.Threading.Tasks.Task CloseAsync() {
+	// Running operations end first, as on Disconnect: canceled, then pumped until each completes.
+	IEnumerator operations = BufferPool.g(pendingOperations);
+	while (operations.MoveNext()) cg((string)operations.Current);
+	while (BufferPool.c(pendingOperations) > 0 && uY()) Xv();
 	IEnumerator keys = BufferPool.g(channels);
 	while (keys.MoveNext()) {
 		ScpCommandBase channel = BufferPool.w(channels, keys.Current) as ScpCommandBase;
@@ -1149,8 +1153,8 @@ public override void Xv() {
 }
 /// <summary>
 /// Every pending operation is canceled first. Events are then pumped until each completion callback
-/// has removed its entry, and only then does the base close run. If a callback never fires, this
-/// loop does not end.
+/// has removed its entry or the connection is gone, and only then does the base close run. If a
+/// callback never fires while the connection stays up, this loop does not end.
 /// </summary>
 public override void Disconnect(bool immediate) {
 	if (BufferPool.c(pendingOperations) > 0) {
@@ -1160,7 +1164,7 @@ public override void Disconnect(bool immediate) {
 			cg(operationId);
 		}
 
-		while (BufferPool.c(pendingOperations) > 0)
+		while (BufferPool.c(pendingOperations) > 0 && uY())
 			Xv();
 	}
 	base.Disconnect(immediate);

@@ -159,6 +159,10 @@ public class SshplexTests {
       Assert.All(Await(obj, sink, ids), result => Assert.Equal("Execute 0 0", result));
     }
     Assert.Empty(obj.ss());
+    string running = obj.cy("sleep 10");
+    obj.pD();
+    Assert.StartsWith("Execute 1040 ", Await(obj, sink, running)[0]);
+    Assert.Empty(obj.ss());
     obj.AT();
     Assert.False(obj.uY());
   }
