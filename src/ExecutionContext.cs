@@ -1071,17 +1071,15 @@ public override async System.Threading.Tasks.Task CloseAsync() {
 	await base.CloseAsync();
 }
 /// <summary>
-/// Closing is done once per channel type. The flag is checked and set under the lock, and waiters
-/// are woken, so a second call returns at once.
+/// Running SCP transfers (the asynchronous ones and a synchronous one on the template channel) end
+/// at their next step as CancelOperation ends them, with the interrupt's code. SFTP closing is done
+/// once: the flag is checked and set under the lock, and waiters are woken, so a second call
+/// returns at once.
 /// </summary>
 public void XQ() {
 	if (channelType == 2) {
-		lock(ikg) {
-			if (scpClosed)
-				return;
-			scpClosed = true;
-			BufferPool.d(ikg);
-		}
+		foreach (SettingEntry item in new ArrayList(pendingOperations.Values)) if (item.Config is ScpTransferSession) item.Config.S(301, "Interrupted.");
+		scpChannel.S(301, "Interrupted.");
 		Run(((IConnectionFlush)this).J());
 	}
 	else if (channelType == 3) {

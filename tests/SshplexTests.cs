@@ -236,6 +236,36 @@ public class SshplexTests {
     }
   }
 
+  // Interrupt ends a running SCP download with its code, as CancelOperation would; the next
+  // transfer (a synchronous upload on the template channel) then runs.
+  [Fact]
+  public void InterruptEndsAnScpTransferAndTheNextOneRuns() {
+    Sink sink = new Sink();
+    ExecutionContext obj = LoggedOn(sink, 2);
+    string name = RemoteName(), uploaded = RemoteName(), local = Path.GetTempFileName();
+    byte[] data = Data(3000);
+    try {
+      File.WriteAllBytes("/tmp/" + name, Data(20000000));
+      obj.S("/tmp");
+      obj.x(true);
+      obj.y(local);
+      obj.V(name);
+      string download = obj.sB();
+      obj.XQ();
+      Assert.Equal(new[] { "Download 301" }, Await(obj, sink, download));
+      Assert.Empty(obj.ss());
+      File.WriteAllBytes(local, data);
+      obj.V(uploaded);
+      obj.XO("Upload");
+      Assert.Equal(data, File.ReadAllBytes("/tmp/" + uploaded));
+      obj.pD();
+    } finally {
+      File.Delete("/tmp/" + name);
+      File.Delete("/tmp/" + uploaded);
+      File.Delete(local);
+    }
+  }
+
   // Two uploads in flight, an append to one, then its download in two parts: the second resumes
   // at StartByte.
   [Fact]
