@@ -167,6 +167,20 @@ public class SshplexTests {
     Assert.False(obj.uY());
   }
 
+  // With the connection lost under a running command, Disconnect returns.
+  [Fact]
+  public void DisconnectReturnsOnceTheConnectionIsLost() {
+    Sink sink = new Sink();
+    ExecutionContext obj = LoggedOn(sink, 1);
+    obj.cy("sleep 10");
+    // The server's session process, the command's parent, ends the connection.
+    obj.cy("kill -9 $PPID");
+    DateTime end = DateTime.UtcNow.AddSeconds(20);
+    while (obj.uY() && DateTime.UtcNow < end) obj.Xv();
+    Assert.False(obj.uY());
+    Assert.True(System.Threading.Tasks.Task.Run(() => obj.AT()).Wait(20000));
+  }
+
   // SendCommand opens the shell on first use; SendStdinText types into the same shell. Config
   // reaches the engine's own settings (StripANSI drops the terminal's escape sequences), then the
   // base's.
