@@ -868,9 +868,7 @@ private string RunOperation(int operation, object argument) {
 			exec.SetAsync(true);
 			if (!exec.IsOpen()) Run(exec.ExecuteAsync(this));
 			operationId = Run(exec.RunAsync());
-			// A command that ended within RunAsync has fired ExecuteComplete already (its channel
-			// is closed), so it is not tracked.
-			if (exec.IsOpen()) channel = exec;
+			channel = exec;
 		break;
 		case 5:
 			scp = scpChannel;
@@ -984,7 +982,10 @@ private string RunOperation(int operation, object argument) {
 	// leave operationId empty, so they never enter pendingOperations.
 	if (channel != null && !ArrayHelper.jQ(operationId)) {
 		SettingEntry item = new SettingEntry(operationId, channel);
-		BufferPool.j(pendingOperations, operationId, item);
+		// An exec command may have ended already (within RunAsync, or on the receive thread) and
+		// fired ExecuteComplete; its channel is then closed, and it is not tracked. The check and
+		// the completion's removal share a lock.
+		lock (pendingOperations) if (exec == null || exec.IsOpen()) BufferPool.j(pendingOperations, operationId, item);
 	}
 	}
  
@@ -1300,7 +1301,7 @@ public void u(string operationId, int direction, string localFile, string remote
 public void d(string operationId, int statusCode, string description, int exitStatus) {
 	// Each completion handler removes the id before firing its event. This is what ends the drain
 	// loop in XQ(bool).
-	pendingOperations.Remove(operationId);
+	lock (pendingOperations) pendingOperations.Remove(operationId);
 	if (owner != null) {
 		owner.FireExecuteComplete(operationId, statusCode, description, exitStatus);
 	}
