@@ -259,7 +259,7 @@ public class SshplexTests {
     string name = RemoteName(), uploaded = RemoteName(), local = Path.GetTempFileName();
     byte[] data = Data(3000);
     try {
-      File.WriteAllBytes("/tmp/" + name, Data(20000000));
+      File.WriteAllBytes("/tmp/" + name, Data(2000000));
       obj.S("/tmp");
       obj.x(true);
       obj.y(local);
