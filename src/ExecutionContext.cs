@@ -365,7 +365,10 @@ private string XO(jSN setting) {
 		// The session is processed even when closing stdin throws, so pending events still get
 		// delivered.
 		try {
-			Run(execChannel.Lh());
+			// Asynchronous commands run on their own channels; the template one is open only
+			// during a synchronous command.
+			foreach (SettingEntry item in new ArrayList(pendingOperations.Values)) if (item.Config is ExecChannel) Run(item.Config.Lh());
+			if (execChannel.IsOpen()) Run(execChannel.Lh());
 		}
 		finally {
 			Xv();
@@ -979,7 +982,10 @@ private string RunOperation(int operation, object argument) {
 	// leave operationId empty, so they never enter pendingOperations.
 	if (channel != null && !ArrayHelper.jQ(operationId)) {
 		SettingEntry item = new SettingEntry(operationId, channel);
-		BufferPool.j(pendingOperations, operationId, item);
+		// An exec command may have ended already (within RunAsync, or on the receive thread) and
+		// fired ExecuteComplete; its channel is then closed, and it is not tracked. The check and
+		// the completion's removal share a lock.
+		lock (pendingOperations) if (exec == null || exec.IsOpen()) BufferPool.j(pendingOperations, operationId, item);
 	}
 	}
  
@@ -1054,6 +1060,10 @@ protected internal override async System.Threading.Tasks.Task NegotiateAsync() {
 /// they are not open, and a channel never opened is left out rather than closed on the server.
 /// </summary>
 public override async System.Threading.Tasks.Task CloseAsync() {
+	// Running operations end first, as on Disconnect: canceled, then pumped until each completes.
+	IEnumerator operations = BufferPool.g(pendingOperations);
+	while (operations.MoveNext()) cg((string)operations.Current);
+	while (BufferPool.c(pendingOperations) > 0 && uY()) Xv();
 	IEnumerator keys = BufferPool.g(channels);
 	while (keys.MoveNext()) {
 		ScpCommandBase channel = BufferPool.w(channels, keys.Current) as ScpCommandBase;
@@ -1062,17 +1072,15 @@ public override async System.Threading.Tasks.Task CloseAsync() {
 	await base.CloseAsync();
 }
 /// <summary>
-/// Closing is done once per channel type. The flag is checked and set under the lock, and waiters
-/// are woken, so a second call returns at once.
+/// Running SCP transfers (the asynchronous ones and a synchronous one on the template channel) end
+/// at their next step as CancelOperation ends them, with the interrupt's code. SFTP closing is done
+/// once: the flag is checked and set under the lock, and waiters are woken, so a second call
+/// returns at once.
 /// </summary>
 public void XQ() {
 	if (channelType == 2) {
-		lock(ikg) {
-			if (scpClosed)
-				return;
-			scpClosed = true;
-			BufferPool.d(ikg);
-		}
+		foreach (SettingEntry item in new ArrayList(pendingOperations.Values)) if (item.Config is ScpTransferSession) item.Config.S(301, "Interrupted.");
+		scpChannel.S(301, "Interrupted.");
 		Run(((IConnectionFlush)this).J());
 	}
 	else if (channelType == 3) {
@@ -1144,8 +1152,8 @@ public override void Xv() {
 }
 /// <summary>
 /// Every pending operation is canceled first. Events are then pumped until each completion callback
-/// has removed its entry, and only then does the base close run. If a callback never fires, this
-/// loop does not end.
+/// has removed its entry or the connection is gone, and only then does the base close run. If a
+/// callback never fires while the connection stays up, this loop does not end.
 /// </summary>
 public override void Disconnect(bool immediate) {
 	if (BufferPool.c(pendingOperations) > 0) {
@@ -1155,7 +1163,7 @@ public override void Disconnect(bool immediate) {
 			cg(operationId);
 		}
 
-		while (BufferPool.c(pendingOperations) > 0)
+		while (BufferPool.c(pendingOperations) > 0 && uY())
 			Xv();
 	}
 	base.Disconnect(immediate);
@@ -1293,7 +1301,7 @@ public void u(string operationId, int direction, string localFile, string remote
 public void d(string operationId, int statusCode, string description, int exitStatus) {
 	// Each completion handler removes the id before firing its event. This is what ends the drain
 	// loop in XQ(bool).
-	pendingOperations.Remove(operationId);
+	lock (pendingOperations) pendingOperations.Remove(operationId);
 	if (owner != null) {
 		owner.FireExecuteComplete(operationId, statusCode, description, exitStatus);
 	}

@@ -29,7 +29,7 @@ public class SshplexTests {
     public void FireError(string operationId, int errorCode, string description, string localFile, string remoteFile) { lock (Events) Events.Add("Error " + errorCode); }
     public void FireExecuteComplete(string operationId, int errorCode, string errorDescription, int exitStatus) { Complete("Execute", operationId, errorCode + " " + exitStatus); }
     public void FireListDirectoryComplete(string operationId, int errorCode, string errorDescription, string remotePath) { Complete("ListDirectory", operationId, errorCode); }
-    public void FireMakeDirectoryComplete(string operationId, int errorCode, string errorDescription, string remotePath) { Complete("MakeDirectory", operationId, errorCode); }
+    public void FireMakeDirectoryComplete(string operationId, int errorCode, string errorDescription, string remotePath) { Complete("MakeDirectory", operationId, errorCode + " " + remotePath); }
     public void FireRemoveDirectoryComplete(string operationId, int errorCode, string errorDescription, string directoryName, string remotePath) { Complete("RemoveDirectory", operationId, errorCode); }
     public void FireRenameFileComplete(string operationId, int errorCode, string errorDescription, string remoteFile, string remotePath, string newFileName) { Complete("RenameFile", operationId, errorCode); }
     public void FireStartTransfer(string operationId, int direction, string localFile, string remoteFile, string remotePath, string[] filePermissions) {}
@@ -130,6 +130,57 @@ public class SshplexTests {
     }
   }
 
+  // CloseStdIn sends EOF to the commands in flight, each on its own channel.
+  [Fact]
+  public void CloseStdInEndsTheRunningCommands() {
+    Sink sink = new Sink();
+    ExecutionContext obj = LoggedOn(sink, 1);
+    try {
+      string first = obj.cy("cat >/dev/null; echo first-got-eof");
+      string second = obj.cy("cat >/dev/null; echo second-got-eof");
+      obj.XO("CloseStdIn");
+      Assert.Equal(new[] { "Execute 0 0", "Execute 0 0" }, Await(obj, sink, first, second));
+      Assert.Contains("second-got-eof", sink.Stdout.ToString());
+    } finally {
+      obj.pD();
+    }
+  }
+
+  // Commands that end at once, even within Execute, leave Operations empty; SSHLogoff ends a
+  // command still running; Disconnect then returns.
+  [Fact]
+  public void EndedCommandsLeaveOperationsAndLogoffEndsARunningOne() {
+    Sink sink = new Sink();
+    ExecutionContext obj = LoggedOn(sink, 1);
+    // In rounds of 8, below sshd's 10 sessions per connection.
+    for (int round = 0; round < 5; round++) {
+      string[] ids = new string[8];
+      for (int i = 0; i < ids.Length; i++) ids[i] = obj.cy("true");
+      Assert.All(Await(obj, sink, ids), result => Assert.Equal("Execute 0 0", result));
+    }
+    Assert.Empty(obj.ss());
+    string running = obj.cy("sleep 10");
+    obj.pD();
+    Assert.StartsWith("Execute 1040 ", Await(obj, sink, running)[0]);
+    Assert.Empty(obj.ss());
+    obj.AT();
+    Assert.False(obj.uY());
+  }
+
+  // With the connection lost under a running command, Disconnect returns.
+  [Fact]
+  public void DisconnectReturnsOnceTheConnectionIsLost() {
+    Sink sink = new Sink();
+    ExecutionContext obj = LoggedOn(sink, 1);
+    obj.cy("sleep 10");
+    // The server's session process, the command's parent, ends the connection.
+    obj.cy("kill -9 $PPID");
+    DateTime end = DateTime.UtcNow.AddSeconds(20);
+    while (obj.uY() && DateTime.UtcNow < end) obj.Xv();
+    Assert.False(obj.uY());
+    Assert.True(System.Threading.Tasks.Task.Run(() => obj.AT()).Wait(20000));
+  }
+
   // SendCommand opens the shell on first use; SendStdinText types into the same shell. Config
   // reaches the engine's own settings (StripANSI drops the terminal's escape sequences), then the
   // base's.
@@ -184,6 +235,10 @@ public class SshplexTests {
       }
       Assert.Equal(new[] { "Download 0", "Download 0" }, Await(obj, sink, ids));
       for (int i = 0; i < 2; i++) Assert.Equal(data[i], File.ReadAllBytes(locals[i]));
+      // A missing remote file ends the download with the server's error line.
+      obj.V(RemoteName());
+      Assert.Equal(new[] { "Download 1104" }, Await(obj, sink, obj.sB()));
+      Assert.Contains("Error 1104", sink.Events);
       // Without LocalFile a download only reports the error.
       obj.y("");
       Assert.Equal("", obj.sB());
@@ -192,6 +247,36 @@ public class SshplexTests {
       foreach (string name in names) File.Delete("/tmp/" + name);
       foreach (string local in locals) File.Delete(local);
       obj.pD();
+    }
+  }
+
+  // Interrupt ends a running SCP download with its code, as CancelOperation would; the next
+  // transfer (a synchronous upload on the template channel) then runs.
+  [Fact]
+  public void InterruptEndsAnScpTransferAndTheNextOneRuns() {
+    Sink sink = new Sink();
+    ExecutionContext obj = LoggedOn(sink, 2);
+    string name = RemoteName(), uploaded = RemoteName(), local = Path.GetTempFileName();
+    byte[] data = Data(3000);
+    try {
+      File.WriteAllBytes("/tmp/" + name, Data(2000000));
+      obj.S("/tmp");
+      obj.x(true);
+      obj.y(local);
+      obj.V(name);
+      string download = obj.sB();
+      obj.XQ();
+      Assert.Equal(new[] { "Download 301" }, Await(obj, sink, download));
+      Assert.Empty(obj.ss());
+      File.WriteAllBytes(local, data);
+      obj.V(uploaded);
+      obj.XO("Upload");
+      Assert.Equal(data, File.ReadAllBytes("/tmp/" + uploaded));
+      obj.pD();
+    } finally {
+      File.Delete("/tmp/" + name);
+      File.Delete("/tmp/" + uploaded);
+      File.Delete(local);
     }
   }
 
@@ -258,7 +343,8 @@ public class SshplexTests {
     string dir = RemoteName();
     try {
       obj.S("/tmp");
-      Assert.Equal(new[] { "MakeDirectory 0" }, Await(obj, sink, obj.cW(dir)));
+      // MakeDirectoryComplete names the new directory.
+      Assert.Equal(new[] { "MakeDirectory 0 /tmp/" + dir }, Await(obj, sink, obj.cW(dir)));
       obj.g(dir);
       Assert.Equal("/tmp/" + dir + "/", obj.k());
       Assert.Equal(new[] { "CreateFile 0", "CreateFile 0" }, Await(obj, sink, obj.i("a.txt"), obj.i("b.txt")));
