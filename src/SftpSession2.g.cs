@@ -152,7 +152,9 @@ internal sealed partial class SftpSession2 : ScpCommandBase {
 					break;
 				}
 				case 6: {
-					if (request.PacketCount() == 0) {
+					// A reply that came in before its write's id was queued waits for RoutePackets
+					// to put it ahead of the later ones, so a later reply at the head waits too.
+					if (request.PacketCount() == 0 || request.PeekRequestId() < request.PeekPacket().GetInt32At(1)) {
 						await ((IConnectionFlush)LI()).J();
 						break;
 					}

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using SshClient;
 using Xunit;
 
@@ -38,7 +39,18 @@ public class SshplexTests {
     public void FireTransfer(string operationId, int direction, string localFile, string remoteFile, string remotePath, long bytesTransferred, int percentDone, byte[] text, bool[] cancel) {}
     public void FireUpdateFileAttributesComplete(string operationId, int errorCode, string errorDescription, string remoteFile, string remotePath) { Complete("UpdateFileAttributes", operationId, errorCode); }
     public void FireUploadComplete(string operationId, int errorCode, string errorDescription, string localFile, string remoteFile, string remotePath) { Complete("Upload", operationId, errorCode); }
-    public void FireLog(int logLevel, string message, string logType) {}
+    // With LogLevel 2 each outgoing SFTP packet is logged once sent, before its id is queued. The
+    // first, third, ... write or read on a handle is held there: its reply comes in before its id
+    // is queued, and the reply to the one before it after.
+    public int HoldMs;
+    readonly Dictionary<string, int> sent = new Dictionary<string, int>();
+    public void FireLog(int logLevel, string message, string logType) {
+      Match packet = Regex.Match(message, @"^\[SFTP\] Outgoing .*(SSH_FXP_WRITE|SSH_FXP_READ),.*Handle=(\w+)");
+      if (!packet.Success) return;
+      string key = packet.Groups[1].Value + packet.Groups[2].Value;
+      sent[key] = sent.TryGetValue(key, out int count) ? count + 1 : 1;
+      if (sent[key] % 2 == 1) System.Threading.Thread.Sleep(HoldMs);
+    }
     public void FireSSHCustomAuth(string[] packet) {}
     public void FireSSHKeyboardInteractive(string name, string instructions, string prompt, string[] response, bool echoResponse) {}
     public void FireSSHServerAuthentication(byte[] hostKey, string fingerprint, string keyAlgorithm, string certSubject, string certIssuer, string status, bool[] accept) { accept[0] = true; }
@@ -196,11 +208,13 @@ public class SshplexTests {
   }
 
   // Two uploads in flight, an append to one, then its download in two parts: the second resumes
-  // at StartByte.
+  // at StartByte, in reads of 1000 bytes. Every other write and read is held (see Sink.FireLog):
+  // a reply that came in before its id was queued still goes to its request first.
   [Fact]
   public void UploadsAppendsAndDownloadsOverSftp() {
-    Sink sink = new Sink();
+    Sink sink = new Sink { HoldMs = 200 };
     ExecutionContext obj = LoggedOn(sink, 3);
+    obj.RI(2); // LogLevel
     string[] names = { RemoteName(), RemoteName() };
     string local = Path.GetTempFileName();
     byte[] first = Data(200000), second = Data(5000), tail = Data(777);
@@ -231,6 +245,7 @@ public class SshplexTests {
       File.WriteAllBytes(local, ArraySlice(all, 0, 1000));
       obj.x(false);
       obj.n(1000L);
+      obj.XO("MaxFileData=1000");
       Assert.Equal(new[] { "Download 0" }, Await(obj, sink, obj.sB()));
       Assert.Equal(all, File.ReadAllBytes(local));
       // A download needs RemoteFile.
