@@ -75,7 +75,7 @@ namespace SshClient
     private readonly object bufferLock = new object();
     private int delivering = 0;
     private bool deliverAgain = false;
-    private int closing = 0;
+    private int closing = 0;  // 1 while a close runs, 2 once it is done
 
     protected RecordLayer(HttpProxyConnection owner, Socket socket, object state)
     {
@@ -109,19 +109,32 @@ namespace SshClient
         await ConnectAsync();
         return;
       }
-      if (Interlocked.Exchange(ref closing, 1) == 1)
+      // A close under way on another thread (the receive side's, when the server closed first)
+      // is waited for, so that its report cannot reach a connection opened after this returns.
+      if (Interlocked.CompareExchange(ref closing, 1, 0) != 0)
       {
+        while (closing == 1)
+        {
+          await ((IConnectionFlush)bil).J();
+        }
         return;
       }
-      bool wasOpen = n != null;
-      SshException error = lastError;
-      lastError = null;
-      await DisconnectAsync();
-      if (wasOpen)
+      try
       {
-        await If(error);
+        bool wasOpen = n != null;
+        SshException error = lastError;
+        lastError = null;
+        await DisconnectAsync();
+        if (wasOpen)
+        {
+          await If(error);
+        }
+        V();
       }
-      V();
+      finally
+      {
+        closing = 2;
+      }
     }
 
     /// <summary>The socket is connected: the owner goes on with the proxy or the connection.</summary>

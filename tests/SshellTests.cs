@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using SshClient;
@@ -17,7 +18,10 @@ public class SshellTests {
 
     public void FireConnected(int statusCode, string description) { lock (events) events.Append("Connected " + statusCode + ";"); }
     public void FireConnectionStatus(string connectionEvent, int statusCode, string description) {}
-    public void FireDisconnected(int statusCode, string description) { lock (events) events.Append("Disconnected;"); }
+    // Disconnected is held for HoldDisconnectedMs once Disconnecting is set.
+    public int HoldDisconnectedMs;
+    public readonly ManualResetEventSlim Disconnecting = new ManualResetEventSlim();
+    public void FireDisconnected(int statusCode, string description) { Disconnecting.Set(); Thread.Sleep(HoldDisconnectedMs); lock (events) events.Append("Disconnected;"); }
     public void FireError(int errorCode, string description) { lock (events) events.Append("Error " + errorCode + ";"); }
     public void FireStderr(byte[] text) { lock (stderr) stderr.Append(Encoding.UTF8.GetString(text)); }
     public void FireStdout(byte[] text) { lock (stdout) stdout.Append(Encoding.UTF8.GetString(text)); }
@@ -71,6 +75,23 @@ public class SshellTests {
     obj.AT();
     Assert.False(obj.uY());
     Assert.Contains("Disconnected;", sink.Events);
+  }
+
+  // The connection ends on the receive side (here its socket is shut) and that close is still
+  // being reported when the application disconnects: Disconnect returns only once it is done, so
+  // the report cannot reach the next connection (it failed that connect with "Connection closed.").
+  [Fact]
+  public void DisconnectWaitsForACloseUnderWay() {
+    Sink sink = new Sink { HoldDisconnectedMs = 500 };
+    SshEngine2 obj = Engine(sink);
+    obj.Ax();
+    obj.recordLayer.n.Shutdown(SocketShutdown.Both);
+    Assert.True(sink.Disconnecting.Wait(20000));
+    obj.AT();
+    Assert.Contains("Disconnected;", sink.Events);
+    obj.n(TestServer.Host, TestServer.Port);
+    Assert.True(obj.uY());
+    obj.AT();
   }
 
   // Timeout 0 (the component's default): Execute returns once the command runs; its output, exit
