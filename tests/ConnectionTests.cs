@@ -134,6 +134,8 @@ sealed class ConnectProxy : IDisposable {
       }
     } catch (SocketException) {
     } catch (ObjectDisposedException) {
+    } catch (InvalidOperationException) {
+      // Disposed before this thread started to accept.
     }
   }
 
