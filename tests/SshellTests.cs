@@ -129,7 +129,8 @@ public class SshellTests {
   }
 
   // With a timeout Execute logs on, waits for the command and logs off; a command whose server
-  // goes away before it exits fails with 1033 and its ErrorMessage.
+  // goes away before it exits fails with 1033 and its ErrorMessage. The command ends its server
+  // once its stdin ends: by then Execute has sent all it sends and only waits for the exit.
   [Fact]
   public void ExecuteWhoseServerGoesAwayReportsItsError() {
     SshEngine2 obj = Engine(new Sink());
@@ -137,7 +138,7 @@ public class SshellTests {
     obj.pj("echo waited");
     Assert.False(obj.uY());
     Assert.Equal("", obj.q());
-    EngineException error = Assert.ThrowsAny<EngineException>(() => obj.pj("kill -9 $PPID"));
+    EngineException error = Assert.ThrowsAny<EngineException>(() => obj.pj("cat >/dev/null; kill -9 $PPID"));
     Assert.Equal(1033, error.i());
     Assert.Contains("server disconnected before the process exited", obj.q());
   }
