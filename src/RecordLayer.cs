@@ -76,6 +76,7 @@ namespace SshClient
     private int delivering = 0;
     private bool deliverAgain = false;
     private int closing = 0;  // 1 while a close runs, 2 once it is done
+    private Thread closer = null;  // the thread the close runs on
 
     protected RecordLayer(HttpProxyConnection owner, Socket socket, object state)
     {
@@ -110,10 +111,11 @@ namespace SshClient
         return;
       }
       // A close under way on another thread (the receive side's, when the server closed first)
-      // is waited for, so that its report cannot reach a connection opened after this returns.
+      // is waited for, so that its report cannot reach a connection opened after this returns;
+      // one asked for from within that close (by its Disconnected event) returns at once.
       if (Interlocked.CompareExchange(ref closing, 1, 0) != 0)
       {
-        while (closing == 1)
+        while (closing == 1 && closer != BufferPool.h())
         {
           await ((IConnectionFlush)bil).J();
         }
@@ -121,12 +123,14 @@ namespace SshClient
       }
       try
       {
+        closer = BufferPool.h();
         bool wasOpen = n != null;
         SshException error = lastError;
         lastError = null;
         await DisconnectAsync();
         if (wasOpen)
         {
+          closer = BufferPool.h();
           await If(error);
         }
         V();

@@ -18,10 +18,11 @@ public class SshellTests {
 
     public void FireConnected(int statusCode, string description) { lock (events) events.Append("Connected " + statusCode + ";"); }
     public void FireConnectionStatus(string connectionEvent, int statusCode, string description) {}
-    // Disconnected is held for HoldDisconnectedMs once Disconnecting is set.
+    // Disconnected is held for HoldDisconnectedMs once Disconnecting is set, then runs Within.
     public int HoldDisconnectedMs;
+    public Action Within;
     public readonly ManualResetEventSlim Disconnecting = new ManualResetEventSlim();
-    public void FireDisconnected(int statusCode, string description) { Disconnecting.Set(); Thread.Sleep(HoldDisconnectedMs); lock (events) events.Append("Disconnected;"); }
+    public void FireDisconnected(int statusCode, string description) { Disconnecting.Set(); Thread.Sleep(HoldDisconnectedMs); Within?.Invoke(); lock (events) events.Append("Disconnected;"); }
     public void FireError(int errorCode, string description) { lock (events) events.Append("Error " + errorCode + ";"); }
     public void FireStderr(byte[] text) { lock (stderr) stderr.Append(Encoding.UTF8.GetString(text)); }
     public void FireStdout(byte[] text) { lock (stdout) stdout.Append(Encoding.UTF8.GetString(text)); }
@@ -80,6 +81,7 @@ public class SshellTests {
   // The connection ends on the receive side (here its socket is shut) and that close is still
   // being reported when the application disconnects: Disconnect returns only once it is done, so
   // the report cannot reach the next connection (it failed that connect with "Connection closed.").
+  // A Disconnect from within that report returns at once.
   [Fact]
   public void DisconnectWaitsForACloseUnderWay() {
     Sink sink = new Sink { HoldDisconnectedMs = 500 };
@@ -91,7 +93,11 @@ public class SshellTests {
     Assert.Contains("Disconnected;", sink.Events);
     obj.n(TestServer.Host, TestServer.Port);
     Assert.True(obj.uY());
-    obj.AT();
+    sink.Within = () => obj.AT();
+    obj.recordLayer.n.Shutdown(SocketShutdown.Both);
+    DateTime end = DateTime.UtcNow.AddSeconds(20);
+    while (sink.Events != "Connected 0;Disconnected;Connected 0;Disconnected;" && DateTime.UtcNow < end) Thread.Sleep(20);
+    Assert.Equal("Connected 0;Disconnected;Connected 0;Disconnected;", sink.Events);
   }
 
   // Timeout 0 (the component's default): Execute returns once the command runs; its output, exit
