@@ -75,7 +75,8 @@ namespace SshClient
     private readonly object bufferLock = new object();
     private int delivering = 0;
     private bool deliverAgain = false;
-    private int closing = 0;
+    private int closing = 0;  // 1 while a close runs, 2 once it is done
+    private Thread closer = null;  // the thread the close runs on
 
     protected RecordLayer(HttpProxyConnection owner, Socket socket, object state)
     {
@@ -109,19 +110,35 @@ namespace SshClient
         await ConnectAsync();
         return;
       }
-      if (Interlocked.Exchange(ref closing, 1) == 1)
+      // A close under way on another thread (the receive side's, when the server closed first)
+      // is waited for, so that its report cannot reach a connection opened after this returns;
+      // one asked for from within that close (by its Disconnected event) returns at once.
+      if (Interlocked.CompareExchange(ref closing, 1, 0) != 0)
       {
+        while (closing == 1 && closer != BufferPool.h())
+        {
+          await ((IConnectionFlush)bil).J();
+        }
         return;
       }
-      bool wasOpen = n != null;
-      SshException error = lastError;
-      lastError = null;
-      await DisconnectAsync();
-      if (wasOpen)
+      try
       {
-        await If(error);
+        closer = BufferPool.h();
+        bool wasOpen = n != null;
+        SshException error = lastError;
+        lastError = null;
+        await DisconnectAsync();
+        if (wasOpen)
+        {
+          closer = BufferPool.h();
+          await If(error);
+        }
+        V();
       }
-      V();
+      finally
+      {
+        closing = 2;
+      }
     }
 
     /// <summary>The socket is connected: the owner goes on with the proxy or the connection.</summary>

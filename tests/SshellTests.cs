@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using SshClient;
@@ -17,7 +18,11 @@ public class SshellTests {
 
     public void FireConnected(int statusCode, string description) { lock (events) events.Append("Connected " + statusCode + ";"); }
     public void FireConnectionStatus(string connectionEvent, int statusCode, string description) {}
-    public void FireDisconnected(int statusCode, string description) { lock (events) events.Append("Disconnected;"); }
+    // Disconnected is held for HoldDisconnectedMs once Disconnecting is set, then runs Within.
+    public int HoldDisconnectedMs;
+    public Action Within;
+    public readonly ManualResetEventSlim Disconnecting = new ManualResetEventSlim();
+    public void FireDisconnected(int statusCode, string description) { Disconnecting.Set(); Thread.Sleep(HoldDisconnectedMs); Within?.Invoke(); lock (events) events.Append("Disconnected;"); }
     public void FireError(int errorCode, string description) { lock (events) events.Append("Error " + errorCode + ";"); }
     public void FireStderr(byte[] text) { lock (stderr) stderr.Append(Encoding.UTF8.GetString(text)); }
     public void FireStdout(byte[] text) { lock (stdout) stdout.Append(Encoding.UTF8.GetString(text)); }
@@ -73,6 +78,28 @@ public class SshellTests {
     Assert.Contains("Disconnected;", sink.Events);
   }
 
+  // The connection ends on the receive side (here its socket is shut) and that close is still
+  // being reported when the application disconnects: Disconnect returns only once it is done, so
+  // the report cannot reach the next connection (it failed that connect with "Connection closed.").
+  // A Disconnect from within that report returns at once.
+  [Fact]
+  public void DisconnectWaitsForACloseUnderWay() {
+    Sink sink = new Sink { HoldDisconnectedMs = 500 };
+    SshEngine2 obj = Engine(sink);
+    obj.Ax();
+    obj.recordLayer.n.Shutdown(SocketShutdown.Both);
+    Assert.True(sink.Disconnecting.Wait(20000));
+    obj.AT();
+    Assert.Contains("Disconnected;", sink.Events);
+    obj.n(TestServer.Host, TestServer.Port);
+    Assert.True(obj.uY());
+    sink.Within = () => obj.AT();
+    obj.recordLayer.n.Shutdown(SocketShutdown.Both);
+    DateTime end = DateTime.UtcNow.AddSeconds(20);
+    while (sink.Events != "Connected 0;Disconnected;Connected 0;Disconnected;" && DateTime.UtcNow < end) Thread.Sleep(20);
+    Assert.Equal("Connected 0;Disconnected;Connected 0;Disconnected;", sink.Events);
+  }
+
   // Timeout 0 (the component's default): Execute returns once the command runs; its output, exit
   // and exit status come in while the application pumps DoEvents.
   [Fact]
@@ -108,7 +135,8 @@ public class SshellTests {
   }
 
   // With a timeout Execute logs on, waits for the command and logs off; a command whose server
-  // goes away before it exits fails with 1033 and its ErrorMessage.
+  // goes away before it exits fails with 1033 and its ErrorMessage. The command ends its server
+  // once its stdin ends: by then Execute has sent all it sends and only waits for the exit.
   [Fact]
   public void ExecuteWhoseServerGoesAwayReportsItsError() {
     SshEngine2 obj = Engine(new Sink());
@@ -116,7 +144,7 @@ public class SshellTests {
     obj.pj("echo waited");
     Assert.False(obj.uY());
     Assert.Equal("", obj.q());
-    EngineException error = Assert.ThrowsAny<EngineException>(() => obj.pj("kill -9 $PPID"));
+    EngineException error = Assert.ThrowsAny<EngineException>(() => obj.pj("cat >/dev/null; kill -9 $PPID"));
     Assert.Equal(1033, error.i());
     Assert.Contains("server disconnected before the process exited", obj.q());
   }
