@@ -113,33 +113,15 @@ public class ConnectionTests {
 // Stands in for an HTTP proxy, on 127.0.0.1 at a free port: opens a CONNECT tunnel and relays bytes
 // both ways. Given a password, it answers 407 with a Digest challenge and opens the tunnel only for
 // a CONNECT whose digest response matches that password, with the CONNECT target as its uri.
-sealed class ConnectProxy : IDisposable {
-  private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+sealed class ConnectProxy : LoopbackServer {
   private readonly string password;
   public int Tunnels;
 
   public ConnectProxy(string digestPassword) {
     password = digestPassword;
-    listener.Start();
-    new Thread(Accept) { IsBackground = true }.Start();
   }
 
-  public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
-
-  private void Accept() {
-    try {
-      while (true) {
-        Socket client = listener.AcceptSocket();
-        new Thread(() => Serve(client)) { IsBackground = true }.Start();
-      }
-    } catch (SocketException) {
-    } catch (ObjectDisposedException) {
-    } catch (InvalidOperationException) {
-      // Disposed before this thread started to accept.
-    }
-  }
-
-  private void Serve(Socket client) {
+  protected override void Serve(Socket client) {
     try {
       string head;
       while ((head = ReadHead(client)) != null) {
@@ -205,8 +187,5 @@ sealed class ConnectProxy : IDisposable {
     }
   }
 
-  public void Dispose() {
-    listener.Stop();
-  }
 }
 }

@@ -221,8 +221,7 @@ public class SshtunnelTests : IDisposable {
 
   // A forward target on 127.0.0.1 that sends Data to each client as soon as it accepts it, then
   // closes (close) or keeps what the client sends in Received until the client ends.
-  private sealed class Target : IDisposable {
-    private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+  private sealed class Target : LoopbackServer {
     private readonly byte[] data;
     private readonly bool close;
     public readonly System.IO.MemoryStream Received = new System.IO.MemoryStream();
@@ -230,24 +229,9 @@ public class SshtunnelTests : IDisposable {
     public Target(byte[] data, bool close) {
       this.data = data;
       this.close = close;
-      listener.Start();
-      new Thread(Accept) { IsBackground = true }.Start();
     }
 
-    public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
-
-    private void Accept() {
-      try {
-        while (true) {
-          Socket client = listener.AcceptSocket();
-          new Thread(() => Serve(client)) { IsBackground = true }.Start();
-        }
-      } catch (SocketException) {
-      } catch (ObjectDisposedException) {
-      }
-    }
-
-    private void Serve(Socket client) {
+    protected override void Serve(Socket client) {
       byte[] buffer = new byte[8192];
       try {
         client.Send(data);
@@ -256,10 +240,6 @@ public class SshtunnelTests : IDisposable {
       } finally {
         client.Close();
       }
-    }
-
-    public void Dispose() {
-      listener.Stop();
     }
   }
 

@@ -13,11 +13,12 @@ static class TestServer {
   public static string KeyPath => Environment.GetEnvironmentVariable("RALDARIX_SSH_KEY") ?? "";
 }
 
-// Echoes every byte back on each connection, on 127.0.0.1 at a free port, until disposed.
-sealed class EchoServer : IDisposable {
+// A TCP server on 127.0.0.1 at a free port, serving each connection on a thread of its own
+// until disposed.
+abstract class LoopbackServer : IDisposable {
   private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 
-  public EchoServer() {
+  protected LoopbackServer() {
     listener.Start();
     new Thread(Accept) { IsBackground = true }.Start();
   }
@@ -28,7 +29,7 @@ sealed class EchoServer : IDisposable {
     try {
       while (true) {
         Socket client = listener.AcceptSocket();
-        new Thread(() => Echo(client)) { IsBackground = true }.Start();
+        new Thread(() => Serve(client)) { IsBackground = true }.Start();
       }
     } catch (SocketException) {
     } catch (ObjectDisposedException) {
@@ -37,7 +38,16 @@ sealed class EchoServer : IDisposable {
     }
   }
 
-  private static void Echo(Socket client) {
+  protected abstract void Serve(Socket client);
+
+  public void Dispose() {
+    listener.Stop();
+  }
+}
+
+// Echoes every byte back on each connection.
+sealed class EchoServer : LoopbackServer {
+  protected override void Serve(Socket client) {
     byte[] buffer = new byte[8192];
     try {
       int count;
@@ -46,10 +56,6 @@ sealed class EchoServer : IDisposable {
     } finally {
       client.Close();
     }
-  }
-
-  public void Dispose() {
-    listener.Stop();
   }
 }
 }
