@@ -383,7 +383,7 @@ catch(SshException disposeError){
 
 		#pragma warning disable 1998
 	public async System.Threading.Tasks.Task<bool> ExistsCheckAsync(){
-			bool exists = await this.FileExistsAsync(this.CurrentDirectory);
+			bool exists = await this.FileExistsAsync(this.GetRemoteFile());
 			return exists;
 		}
 	#pragma warning restore 1998

@@ -358,6 +358,8 @@ public class SftpTests : IDisposable {
       sftp.RenameFile(folder + "/renamed.txt");
       Assert.Equal("hello world", File.ReadAllText(Path.Combine(remote, "renamed.txt")));
       sftp.DeleteFile(folder + "/renamed.txt");
+      sftp.SetRemoteFile(folder + "/renamed.txt");
+      Assert.False(sftp.CheckFileExists());
       sftp.RemoveDirectory(folder + "/sub");
       Assert.Empty(Directory.GetFileSystemEntries(remote));
     } finally {
