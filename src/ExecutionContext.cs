@@ -1060,10 +1060,8 @@ protected internal override async System.Threading.Tasks.Task NegotiateAsync() {
 /// they are not open, and a channel never opened is left out rather than closed on the server.
 /// </summary>
 public override async System.Threading.Tasks.Task CloseAsync() {
-	// Running operations end first, as on Disconnect: canceled, then pumped until each completes.
-	IEnumerator operations = BufferPool.g(pendingOperations);
-	while (operations.MoveNext()) cg((string)operations.Current);
-	while (BufferPool.c(pendingOperations) > 0 && uY()) Xv();
+	// Running operations end first, as on Disconnect.
+	EndPendingOperations();
 	IEnumerator keys = BufferPool.g(channels);
 	while (keys.MoveNext()) {
 		ScpCommandBase channel = BufferPool.w(channels, keys.Current) as ScpCommandBase;
@@ -1151,11 +1149,18 @@ public override void Xv() {
 	}
 }
 /// <summary>
-/// Every pending operation is canceled first. Events are then pumped until each completion callback
-/// has removed its entry or the connection is gone, and only then does the base close run. If a
-/// callback never fires while the connection stays up, this loop does not end.
+/// Running operations end first, and only then does the base close run.
 /// </summary>
 public override void Disconnect(bool immediate) {
+	EndPendingOperations();
+	base.Disconnect(immediate);
+}
+/// <summary>
+/// Every pending operation is canceled first. Events are then pumped until each completion callback
+/// has removed its entry or the connection is gone. If a callback never fires while the connection
+/// stays up, this loop does not end.
+/// </summary>
+private void EndPendingOperations() {
 	if (BufferPool.c(pendingOperations) > 0) {
 		IEnumerator keys = BufferPool.g(pendingOperations);
 		while (keys.MoveNext()) {
@@ -1166,7 +1171,6 @@ public override void Disconnect(bool immediate) {
 		while (BufferPool.c(pendingOperations) > 0 && uY())
 			Xv();
 	}
-	base.Disconnect(immediate);
 }
 protected internal override async System.Threading.Tasks.Task SendChannelCloseAsync(Channel channel) {
 	if (channel is ScpTransferSession)
