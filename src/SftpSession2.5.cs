@@ -168,10 +168,7 @@ namespace SshClient
 						}
 						case 6:
 						{
-							// A reply that came in before its read's id was queued waits for
-							// RoutePackets to put it ahead of the later ones, so a later reply at
-							// the head waits too.
-							if (state.PacketCount() == 0 || state.PeekRequestId() < state.PeekPacket().GetInt32At(1))
+							if (!state.HasReplyForOldestRequest())
 							{
 								await ((IConnectionFlush)GetConnection()).FlushAsync();
 								return;

@@ -152,9 +152,7 @@ internal sealed partial class SftpSession2 : ScpCommandBase {
 					break;
 				}
 				case 6: {
-					// A reply that came in before its write's id was queued waits for RoutePackets
-					// to put it ahead of the later ones, so a later reply at the head waits too.
-					if (request.PacketCount() == 0 || request.PeekRequestId() < request.PeekPacket().GetInt32At(1)) {
+					if (!request.HasReplyForOldestRequest()) {
 						await ((IConnectionFlush)LI()).J();
 						break;
 					}

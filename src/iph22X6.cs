@@ -158,6 +158,12 @@ namespace SshClient
 
         public int PacketCount() => packets.Count;
 
+        /// <summary>
+        /// The reply at the head answers the oldest request id. A later one there means a reply
+        /// came in before its id was queued and waits for RoutePackets to put it ahead.
+        /// </summary>
+        public bool HasReplyForOldestRequest() => packets.Count > 0 && PeekPacket().GetInt32At(1) <= PeekRequestId();
+
         public void EnqueueRequestId(int requestId) => requestIds.Add((object)requestId);
 
         public int PeekRequestId() => (int)requestIds[0];
