@@ -86,12 +86,7 @@ public class ConnectionTests {
       firewall.User = "proxy-user";
       firewall.Password = "proxy-secret";
       obj.uR(10);
-      obj.x(TestServer.User);
-      obj.y(TestServer.Password);
-      obj.n(TestServer.Host, TestServer.Port);
-      Assert.True(obj.uY());
-      Assert.Equal(1, proxy.Tunnels);
-      obj.pD();
+      LogOnThrough(obj, proxy);
     }
   }
 
@@ -100,13 +95,18 @@ public class ConnectionTests {
     using (ConnectProxy proxy = new ConnectProxy(null)) {
       IAuthSettings obj = SshclientTests.Engine(new SshclientTests.Sink());
       ProxyFirewall(obj, 1, proxy.Port);
-      obj.x(TestServer.User);
-      obj.y(TestServer.Password);
-      obj.n(TestServer.Host, TestServer.Port);
-      Assert.True(obj.uY());
-      Assert.Equal(1, proxy.Tunnels);
-      obj.pD();
+      LogOnThrough(obj, proxy);
     }
+  }
+
+  // Logs on and off; the connection went through one tunnel of the proxy.
+  private static void LogOnThrough(IAuthSettings obj, ConnectProxy proxy) {
+    obj.x(TestServer.User);
+    obj.y(TestServer.Password);
+    obj.n(TestServer.Host, TestServer.Port);
+    Assert.True(obj.uY());
+    Assert.Equal(1, proxy.Tunnels);
+    obj.pD();
   }
 }
 
