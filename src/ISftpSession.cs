@@ -9,16 +9,10 @@ internal interface ISftpSession {
   bool ShouldCloseStream();
   void R(int errorCode, string description);
   void FireLog(int logLevel, string message);
-  void O(string operationId, int errorCode, string description, string localFile, string remoteFile);
-  void FireError(string operationId, int errorCode, string description, string localFile, string remoteFile);
   void ReportError(string operationId, int errorCode, string description, string localFile, string remoteFile);
   void IX(string operationId, FtpListItem entry);
-  void M(string operationId, int direction, string localFile, string remoteFile, string remotePath, string[] filePermissions);
   void FireTransfer(string operationId, int direction, string localFile, string remoteFile, string remotePath, string[] filePermissions);
-  void M(string operationId, int direction, string localFile, string remoteFile, string remotePath, long bytesTransferred, int percentDone, byte[] text, bool[] cancel);
   void FireTransfer(string operationId, int direction, string localFile, string remoteFile, string remotePath, long bytesTransferred, int percentDone, byte[] text, bool[] cancel);
-  void OnTransferProgress(string operationId, int direction, string localFile, string remoteFile, string remotePath, long bytesTransferred, int percentDone, byte[] text, bool[] cancel);
-  void K(string operationId, int direction, string localFile, string remoteFile, string remotePath);
   void FireEndTransfer(string operationId, int direction, string localFile, string remoteFile, string remotePath);
   void FireTransferComplete(string operationId, int errorCode, string description, string localFile, string remoteFile, string remotePath);
   void B(string operationId, int errorCode, string description, string localFile, string remoteFile, string remotePath);

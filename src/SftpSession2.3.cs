@@ -365,7 +365,7 @@ L28:
 						error = ex;
 						this.CapturedError = error;
 						if (this.CapturedError is SshException) Job.LastException = (SshException)this.CapturedError; else Job.LastException = new SshException(this.CapturedError);
-						Owner.serverEndpoint.FireError(Job.GroupName, Job.LastException.GetCode(), Job.LastException.GetMessage(), Job.LocalPath, Job.UserName);
+						Owner.serverEndpoint.ReportError(Job.GroupName, Job.LastException.GetCode(), Job.LastException.GetMessage(), Job.LocalPath, Job.UserName);
 						Job.Retries = 11;
 					}
 					// An ErrorCode of 0 and an empty message mean success. The completion event
@@ -793,7 +793,7 @@ L23:
 						// SshException code and message. Retries 11 runs the completion block in
 						// this pass.
 						if (this.Failure is SshException) Session.LastException = (SshException)this.Failure; else Session.LastException = new SshException(this.Failure);
-						Owner.serverEndpoint.FireError(Session.GroupName, Session.LastException.GetCode(), Session.LastException.GetMessage(), Session.LocalPath, Session.UserName);
+						Owner.serverEndpoint.ReportError(Session.GroupName, Session.LastException.GetCode(), Session.LastException.GetMessage(), Session.LocalPath, Session.UserName);
 						Session.Retries = 11;
 					}
 					// Success is reported as code 0 with an empty message. The event fires only
@@ -1048,7 +1048,7 @@ L9:
 						// Other exception types are wrapped, so LastException always carries a
 						// code and message for the events.
 						if (this.Failure is SshException) Session.LastException = (SshException)this.Failure; else Session.LastException = new SshException(this.Failure);
-						Owner.serverEndpoint.FireError(Session.GroupName, Session.LastException.GetCode(), Session.LastException.GetMessage(), Session.LocalPath, Session.UserName);
+						Owner.serverEndpoint.ReportError(Session.GroupName, Session.LastException.GetCode(), Session.LastException.GetMessage(), Session.LocalPath, Session.UserName);
 						Session.Retries = 11;
 					}
 					// Success is code 0 with an empty message. The event fires only for a

@@ -42,7 +42,7 @@ namespace SshClient {
       catch (Exception caughtError)
       {
         request.LastException = caughtError as SshException ?? new SshException(caughtError);
-        serverEndpoint.FireError(request.GroupName, request.LastException.GetCode(), request.LastException.GetDescription(), request.LocalPath, request.UserName);
+        serverEndpoint.ReportError(request.GroupName, request.LastException.GetCode(), request.LastException.GetDescription(), request.LocalPath, request.UserName);
         request.Retries = 11;
       }
       if (request.Retries == 11)
@@ -176,7 +176,7 @@ namespace SshClient {
       catch (Exception caughtException)
       {
         request.LastException = caughtException as SshException ?? new SshException(caughtException);
-        serverEndpoint.FireError(request.GroupName, request.LastException.GetCode(), request.LastException.GetDescription(), request.LocalPath, request.UserName);
+        serverEndpoint.ReportError(request.GroupName, request.LastException.GetCode(), request.LastException.GetDescription(), request.LocalPath, request.UserName);
         request.Retries = 11;
       }
       if (request.Retries == 11)

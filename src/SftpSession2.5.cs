@@ -279,7 +279,7 @@ namespace SshClient
 				{
 					state.LastException = new SshException(ex);
 				}
-				serverEndpoint.FireError(state.GroupName, state.LastException.GetCode(), state.LastException.GetDescription(), state.LocalPath, state.UserName);
+				serverEndpoint.ReportError(state.GroupName, state.LastException.GetCode(), state.LastException.GetDescription(), state.LocalPath, state.UserName);
 				// Any failure skips ahead to cleanup.
 				state.Retries = 11;
 			}

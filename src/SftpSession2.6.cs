@@ -106,7 +106,7 @@ namespace SshClient {
 				try {
 					lastActivityTicks = context.BytesSent;
 					sessionLabel = context.HostName;
-					serverEndpoint.OnTransferProgress(context.GroupName, 0, context.LocalPath, context.UserName, context.HostName, context.ChannelWindow, position, context.InitialVector, buffer);
+					serverEndpoint.FireTransfer(context.GroupName, 0, context.LocalPath, context.UserName, context.HostName, context.ChannelWindow, position, context.InitialVector, buffer);
 				}
 				finally {
 					lastActivityTicks = 0L;

@@ -175,7 +175,7 @@ namespace SshClient {
 				}
 			} catch (Exception ex) {
 				request.LastException = ex as SshException ?? new SshException(ex);
-				serverEndpoint.O(request.GroupName, request.LastException.d(), request.LastException.a(), request.LocalPath, request.UserName);
+				serverEndpoint.ReportError(request.GroupName, request.LastException.d(), request.LastException.a(), request.LocalPath, request.UserName);
 				request.Retries = 11;
 			}
 			// Any failure is stored on the request and raised later by ProcessRequestAsync.

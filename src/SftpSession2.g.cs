@@ -56,7 +56,7 @@ internal sealed partial class SftpSession2 : ScpCommandBase {
 						throw ex;
 					}
 					string[] target = new string[] { "" };
-					serverEndpoint.M(request.GroupName, 0, request.LocalPath, request.UserName, request.HostName, target);
+					serverEndpoint.FireTransfer(request.GroupName, 0, request.LocalPath, request.UserName, request.HostName, target);
 					break;
 				}
 				case 1: {
@@ -163,7 +163,7 @@ internal sealed partial class SftpSession2 : ScpCommandBase {
 					request.RemovePacket();
 					int percent = !(request.SequenceNumber == 0L || request.Disposed) ? (int)((double)request.ChannelWindow / request.SequenceNumber * 100d) : -1;
 					bool[] cancel = new bool[1];
-					serverEndpoint.M(request.GroupName, 0, request.LocalPath, request.UserName, request.HostName, request.ChannelWindow, percent, request.InitialVector, cancel);
+					serverEndpoint.FireTransfer(request.GroupName, 0, request.LocalPath, request.UserName, request.HostName, request.ChannelWindow, percent, request.InitialVector, cancel);
 					if (request.Disposed) {
 						request.Options = new FileTimeConverter().d(request.Offset);
 					}
@@ -228,12 +228,12 @@ internal sealed partial class SftpSession2 : ScpCommandBase {
 			}
 		} catch (Exception ex) {
 			request.LastException = ex is SshException ? (SshException)ex : new SshException(ex);
-			serverEndpoint.O(request.GroupName, request.LastException.d(), request.LastException.a(), request.LocalPath, request.UserName);
+			serverEndpoint.ReportError(request.GroupName, request.LastException.d(), request.LastException.a(), request.LocalPath, request.UserName);
 			request.Retries = 11;
 		}
 		if (request.Retries == 11) {
 			await request.CloseStreamsAsync();
-			serverEndpoint.K(request.GroupName, 0, request.LocalPath, request.UserName, request.HostName);
+			serverEndpoint.FireEndTransfer(request.GroupName, 0, request.LocalPath, request.UserName, request.HostName);
 			if (!ArrayHelper.jQ(request.GroupName)) {
 				int errorCode = request.LastException == null ? 0 : request.LastException.d();
 				string errorText = request.LastException == null ? "" : request.LastException.a();

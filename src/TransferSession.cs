@@ -654,16 +654,10 @@ internal partial class TransferSession : IAuthSettings, ISftpSession {
   bool ISftpSession.ShouldCloseStream() { return true; }
   void ISftpSession.R(int errorCode, string description) { NotifyStatus(errorCode, description); }
   void ISftpSession.FireLog(int logLevel, string message) { LogInfo(message); }
-  void ISftpSession.O(string operationId, int errorCode, string description, string localFile, string remoteFile) { FireError(errorCode, description, localFile, remoteFile); }
-  void ISftpSession.FireError(string operationId, int errorCode, string description, string localFile, string remoteFile) { FireError(errorCode, description, localFile, remoteFile); }
   void ISftpSession.ReportError(string operationId, int errorCode, string description, string localFile, string remoteFile) { FireError(errorCode, description, localFile, remoteFile); }
   void ISftpSession.IX(string operationId, FtpListItem entry) { AddDirEntry(entry); }
-  void ISftpSession.M(string operationId, int direction, string localFile, string remoteFile, string remotePath, string[] filePermissions) { FireStartTransfer(direction, localFile, remoteFile); }
   void ISftpSession.FireTransfer(string operationId, int direction, string localFile, string remoteFile, string remotePath, string[] filePermissions) { FireStartTransfer(direction, localFile, remoteFile); }
-  void ISftpSession.M(string operationId, int direction, string localFile, string remoteFile, string remotePath, long bytesTransferred, int percentDone, byte[] text, bool[] cancel) { FireTransfer(direction, localFile, remoteFile, bytesTransferred, percentDone, text, cancel); }
   void ISftpSession.FireTransfer(string operationId, int direction, string localFile, string remoteFile, string remotePath, long bytesTransferred, int percentDone, byte[] text, bool[] cancel) { FireTransfer(direction, localFile, remoteFile, bytesTransferred, percentDone, text, cancel); }
-  void ISftpSession.OnTransferProgress(string operationId, int direction, string localFile, string remoteFile, string remotePath, long bytesTransferred, int percentDone, byte[] text, bool[] cancel) { FireTransfer(direction, localFile, remoteFile, bytesTransferred, percentDone, text, cancel); }
-  void ISftpSession.K(string operationId, int direction, string localFile, string remoteFile, string remotePath) { FireEndTransfer(direction, localFile, remoteFile); }
   void ISftpSession.FireEndTransfer(string operationId, int direction, string localFile, string remoteFile, string remotePath) { FireEndTransfer(direction, localFile, remoteFile); }
   void ISftpSession.FireTransferComplete(string operationId, int errorCode, string description, string localFile, string remoteFile, string remotePath) {}
   void ISftpSession.B(string operationId, int errorCode, string description, string localFile, string remoteFile, string remotePath) {}
