@@ -1373,7 +1373,8 @@
               dataLength--;
             }
             this.errorData = this.bax.U(0, lineLength);
-            // A 407 to the Basic CONNECT goes on, from its headers, in the Digest exchange.
+            // A 407 to the Basic CONNECT is read on, from its headers, by the Digest exchange,
+            // which goes on only if they carry a Digest challenge.
             if (ArrayHelper.Wp(this.errorData, this.bdi).IndexOf(" 407", StringComparison.Ordinal) == 8)
             {
               this.proxyHandler = 2;
@@ -1551,6 +1552,11 @@
           statusLine = this.baw.E().TrimEnd('\r');
           if (statusLine.Length == 0)
           {
+            // The Basic CONNECT's 407 (errorData) with no Digest challenge is a firewall error.
+            if (this.errorData != null)
+            {
+              throw new SshException(118, "Firewall error. " + ArrayHelper.Wp(this.errorData, this.bdi) + ".");
+            }
             // With chunked encoding the empty line ending the headers is followed by a
             // hexadecimal chunk size rather than a counted body.
             if (this.bba)
@@ -1561,6 +1567,11 @@
             this.headerPhase = 3;
             this.recordLayer.Me(false);
             this.recordLayer.II(Defaults.afk);
+            // With no body to read (Content-Length: 0), the digest CONNECT goes out at once.
+            if (this.bay == 0)
+            {
+              goto case 4;
+            }
           }
           // After the blank line the phase has already moved on, so this parse runs once
           // more on the empty line and matches no header.
@@ -1576,6 +1587,7 @@
           {
             if (headerValue.ToLower(CultureInfo.InvariantCulture).Trim().StartsWith("digest", StringComparison.Ordinal))
             {
+              this.errorData = null;
               this.cipherState.S(headerValue);
             }
           }
@@ -1661,9 +1673,11 @@
           // via S(false, false) before throwing.
           if (statusCode[0] != '2')
           {
+            string errorMessage = "Firewall error after digest authentication. Expected a status code beginning with 2 but got: " + statusCode + " " + reasonPhrase;
+            // The close reports this error to the waiting connect, not "Connection closed.".
+            this.afz = new SshException(118, errorMessage);
             await S(false, false);
             NotifyStatus(118, this.bax.E());
-            string errorMessage = "Firewall error after digest authentication. Expected a status code beginning with 2 but got: " + statusCode + " " + reasonPhrase;
             throw new SshException(118, errorMessage);
           }
           this.baw.b();

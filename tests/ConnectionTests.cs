@@ -77,16 +77,32 @@ public class ConnectionTests {
     }
   }
 
-  // The proxy answers the Basic CONNECT with 407 and a Digest challenge; the Digest reply opens it.
-  [Fact]
-  public void DigestProxyIsPassedWithUserAndPassword() {
-    using (ConnectProxy proxy = new ConnectProxy("proxy-secret")) {
+  // A proxy that wants "proxy-secret" by Basic or Digest (its 407 with a body of "denied" or none).
+  // The Basic CONNECT goes first: the right password opens the tunnel (for Digest, through the
+  // Digest exchange); a wrong one fails with 118 and the proxy's status line.
+  [Theory]
+  [InlineData("Digest", "denied", "proxy-secret", 0)]
+  [InlineData("Digest", "", "proxy-secret", 0)]
+  [InlineData("Basic", "denied", "proxy-secret", 0)]
+  [InlineData("Basic", "denied", "wrong", 118)]
+  [InlineData("Digest", "denied", "wrong", 118)]
+  public void ProxyIsPassedOnlyWithItsPassword(string scheme, string body, string password, int code) {
+    using (ConnectProxy proxy = new ConnectProxy("proxy-secret", scheme, body)) {
       IAuthSettings obj = SshclientTests.Engine(new SshclientTests.Sink());
       Firewall firewall = ProxyFirewall(obj, 1, proxy.Port);
       firewall.User = "proxy-user";
-      firewall.Password = "proxy-secret";
+      firewall.Password = password;
       obj.uR(10);
-      LogOnThrough(obj, proxy);
+      if (code == 0) {
+        LogOnThrough(obj, proxy);
+        return;
+      }
+      obj.x(TestServer.User);
+      obj.y(TestServer.Password);
+      EngineException error = Assert.ThrowsAny<EngineException>(() => obj.n(TestServer.Host, TestServer.Port));
+      Assert.Equal(code, error.i());
+      Assert.Contains(" 407 Proxy Authentication Required", error.Message);
+      Assert.Equal(0, proxy.Tunnels);
     }
   }
 
@@ -111,14 +127,17 @@ public class ConnectionTests {
 }
 
 // Stands in for an HTTP proxy, on 127.0.0.1 at a free port: opens a CONNECT tunnel and relays bytes
-// both ways. Given a password, it answers 407 with a Digest challenge and opens the tunnel only for
-// a CONNECT whose digest response matches that password, with the CONNECT target as its uri.
+// both ways. Given a password, it opens the tunnel only for a CONNECT whose Basic credentials or
+// digest response (with the CONNECT target as its uri) match it, else answers 407 with a challenge
+// of its scheme and the body given; after a Basic 407 it closes, as an HTTP/1.0 proxy does.
 sealed class ConnectProxy : LoopbackServer {
-  private readonly string password;
+  private readonly string password, scheme, body;
   public int Tunnels;
 
-  public ConnectProxy(string digestPassword) {
-    password = digestPassword;
+  public ConnectProxy(string password, string scheme = "Digest", string body = "denied") {
+    this.password = password;
+    this.scheme = scheme;
+    this.body = body;
   }
 
   protected override void Serve(Socket client) {
@@ -127,7 +146,9 @@ sealed class ConnectProxy : LoopbackServer {
       while ((head = ReadHead(client)) != null) {
         string target = head.Split(' ')[1];
         if (password != null && !Authorized(head, target)) {
-          client.Send(Encoding.ASCII.GetBytes("HTTP/1.0 407 Proxy Authentication Required\r\nProxy-Authenticate: Digest realm=\"raldarix\", nonce=\"4a2f\", qop=\"auth\"\r\nContent-Length: 6\r\n\r\ndenied"));
+          string challenge = scheme == "Basic" ? "Basic realm=\"raldarix\"" : "Digest realm=\"raldarix\", nonce=\"4a2f\", qop=\"auth\"";
+          client.Send(Encoding.ASCII.GetBytes("HTTP/1.0 407 Proxy Authentication Required\r\nProxy-Authenticate: " + challenge + "\r\nContent-Length: " + body.Length + "\r\n\r\n" + body));
+          if (scheme == "Basic") return;
           continue;
         }
         string[] hostPort = target.Split(':');
@@ -163,6 +184,7 @@ sealed class ConnectProxy : LoopbackServer {
   }
 
   private bool Authorized(string head, string target) {
+    if (scheme == "Basic") return head.Contains("Proxy-Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("proxy-user:" + password)) + "\r\n");
     Match header = Regex.Match(head, "Proxy-Authorization: Digest (.*)\r\n");
     if (!header.Success) return false;
     Func<string, string> field = name => Regex.Match(header.Groups[1].Value, name + "=\"?([^\",]*)").Groups[1].Value;
