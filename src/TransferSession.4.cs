@@ -272,6 +272,8 @@ namespace SshClient {
                             path = await RealPathAsync(NormalizePath(path));
                         }
                         LastReply = path;
+                        // With UseSFTPChannel, RemotePath is read from the SFTP channel.
+                        if (ProxyChannelState != null) ProxyChannelState.SetRemotePath(path);
                         // Clearing SendQueue after the folder change drops state tied to the old
                         // folder.
                         SendQueue.Clear();

@@ -313,11 +313,7 @@ public class SftpTests : IDisposable {
   [Fact]
   public void UseSFTPChannelRunsTheJobsOnTheSftpChannel() {
     Sink channelSink = new Sink();
-    SftpEngine sftp = Engine(channelSink);
-    sftp.Config("UseSFTPChannel=true");
-    sftp.SetSSHUser(TestServer.User);
-    sftp.SetSSHPassword(TestServer.Password);
-    ((IAuthSettings)sftp).SSHLogon(TestServer.Host, TestServer.Port);
+    SftpEngine sftp = LogOnWithSftpChannel(channelSink);
     try {
       Assert.Equal("True", sftp.Config("UseSFTPChannel"));
       Assert.Equal(Path.GetDirectoryName(remote.TrimEnd('/')), sftp.GetRemotePath().TrimEnd('/'));
@@ -365,6 +361,42 @@ public class SftpTests : IDisposable {
     } finally {
       sftp.Disconnect();
     }
+  }
+
+  // UseSFTPChannel on: the folder RemotePath is set to is the one the SFTP channel gives back and
+  // lists, and the one a relative RemoteFile is downloaded from and uploaded to.
+  [Fact]
+  public void UseSFTPChannelListsAndTransfersInTheRemotePathSet() {
+    Put("data.bin", "binary");
+    Put("note.txt", "text");
+    Sink channelSink = new Sink();
+    SftpEngine sftp = LogOnWithSftpChannel(channelSink);
+    try {
+      sftp.SetRemotePath(folder);
+      Assert.Equal(remote, sftp.GetRemotePath());
+      sftp.SetRemoteFile("*.bin");
+      sftp.ListDirectory();
+      Assert.Equal(new[] { "data.bin 6 " + DateTime.UtcNow.Year }, channelSink.Listed.ToArray());
+      sftp.SetRemoteFile("data.bin");
+      sftp.SetLocalFile(Local("data.bin"));
+      sftp.Download();
+      Assert.Equal("binary", File.ReadAllText(Local("data.bin")));
+      sftp.SetRemoteFile("copy.bin");
+      sftp.Upload();
+      Assert.Equal("binary", File.ReadAllText(Path.Combine(remote, "copy.bin")));
+    } finally {
+      sftp.Disconnect();
+    }
+  }
+
+  // An engine with UseSFTPChannel on, logged on.
+  private static SftpEngine LogOnWithSftpChannel(Sink channelSink) {
+    SftpEngine sftp = Engine(channelSink);
+    sftp.Config("UseSFTPChannel=true");
+    sftp.SetSSHUser(TestServer.User);
+    sftp.SetSSHPassword(TestServer.Password);
+    ((IAuthSettings)sftp).SSHLogon(TestServer.Host, TestServer.Port);
+    return sftp;
   }
 }
 }
