@@ -6,7 +6,6 @@ using SshClient;
 namespace SshClient {
 	internal sealed class ExecutionContext: IAuthSettings, ISftpSession {
 		private bool scpClosed = false;
-		private bool sftpClosed = false;
 		private int channelType = 0;
 		 private Hashtable pendingOperations = new Hashtable();
 		private int operationCounter = 0;
@@ -999,7 +998,7 @@ public void cg(string operationId) {
 	SettingEntry item = (SettingEntry) BufferPool.w(pendingOperations, operationId);
 	if (item != null) {
 		if (item.Config is SftpSession2) {
-			sftpChannel.CancelOperation(operationId);
+			sftpChannel.CancelOperation(operationId, 1040, "Operation has been canceled.");
 		}
 		else {
 			item.Config.S(1040, "Operation has been canceled.");
@@ -1071,9 +1070,8 @@ public override async System.Threading.Tasks.Task CloseAsync() {
 }
 /// <summary>
 /// Running SCP transfers (the asynchronous ones and a synchronous one on the template channel) end
-/// at their next step as CancelOperation ends them, with the interrupt's code. SFTP closing is done
-/// once: the flag is checked and set under the lock, and waiters are woken, so a second call
-/// returns at once.
+/// at their next step as CancelOperation ends them, with the interrupt's code. So do the running
+/// SFTP requests (the asynchronous operations' and a synchronous one, which has the empty id).
 /// </summary>
 public void XQ() {
 	if (channelType == 2) {
@@ -1082,14 +1080,10 @@ public void XQ() {
 		Run(((IConnectionFlush)this).J());
 	}
 	else if (channelType == 3) {
-		// SFTP closing is skipped when not connected.
+		// Nothing is interrupted when not connected.
 		if (!uY()) return;
-		lock(ikg) {
-			if (sftpClosed)
-				return;
-			sftpClosed = true;
-			BufferPool.d(ikg);
-		}
+		foreach (SettingEntry item in new ArrayList(pendingOperations.Values)) if (item.Config is SftpSession2) sftpChannel.CancelOperation(item.Key, 301, "Interrupted.");
+		sftpChannel.CancelOperation("", 301, "Interrupted.");
 		Run(ReenterAsync());
 	}
 	else {

@@ -377,11 +377,12 @@ internal sealed partial class SftpSession2:ScpCommandBase {
     return request.ServerVersion;
   }
 
-  // CancelOperation: the request ends with error 1040 at its next step.
-  public void CancelOperation(string operationId) {
+  // CancelOperation: the requests of the operation end with the error (1040 when canceled, 301
+  // when interrupted) at their next step.
+  public void CancelOperation(string operationId, int code, string description) {
     for (int i = 0; i < chunkBuffers.Count; i++) {
       SftpSessionState request = (SftpSessionState)chunkBuffers[i];
-      if (request.GroupName == operationId) request.LastException = new SshException(1040, "Operation has been canceled.");
+      if (request.GroupName == operationId) request.LastException = new SshException(code, description);
     }
   }
 

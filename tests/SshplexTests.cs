@@ -292,6 +292,41 @@ public class SshplexTests {
     }
   }
 
+  // Interrupt ends a running SFTP download with its code once data arrives, and a second one on
+  // the same connection again; the next transfer then runs.
+  [Fact]
+  public void InterruptEndsSftpTransfersAndTheNextOneRuns() {
+    Sink sink = new Sink();
+    ExecutionContext obj = LoggedOn(sink, 3);
+    string name = RemoteName(), uploaded = RemoteName(), local = Path.GetTempFileName();
+    byte[] data = Data(3000);
+    try {
+      File.WriteAllBytes("/tmp/" + name, Data(10000000));
+      obj.S("/tmp");
+      obj.x(true);
+      obj.y(local);
+      for (int i = 0; i < 2; i++) {
+        File.WriteAllBytes(local, new byte[0]);
+        obj.V(name);
+        string download = obj.sB();
+        DateTime end = DateTime.UtcNow.AddSeconds(20);
+        while (new FileInfo(local).Length == 0 && DateTime.UtcNow < end) obj.Xv();
+        obj.XQ();
+        Assert.Equal(new[] { "Download 301" }, Await(obj, sink, download));
+        Assert.Empty(obj.ss());
+      }
+      File.WriteAllBytes(local, data);
+      obj.V(uploaded);
+      Assert.Equal(new[] { "Upload 0" }, Await(obj, sink, obj.sI()));
+      Assert.Equal(data, File.ReadAllBytes("/tmp/" + uploaded));
+      obj.pD();
+    } finally {
+      File.Delete("/tmp/" + name);
+      File.Delete("/tmp/" + uploaded);
+      File.Delete(local);
+    }
+  }
+
   // Two uploads in flight, an append to one, then its download in two parts: the second resumes
   // at StartByte, in reads of 1000 bytes. Every other write and read is held (see Sink.FireLog):
   // a reply that came in before its id was queued still goes to its request first.
