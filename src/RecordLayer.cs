@@ -77,6 +77,7 @@ namespace SshClient
     private bool deliverAgain = false;
     private int closing = 0;  // 1 while a close runs, 2 once it is done
     private Thread closer = null;  // the thread the close runs on
+    private readonly AsyncLocal<bool> handingOn = new AsyncLocal<bool>();  // true in the flow IC hands data on in
 
     protected RecordLayer(HttpProxyConnection owner, Socket socket, object state)
     {
@@ -119,6 +120,7 @@ namespace SshClient
         {
           await ((IConnectionFlush)bil).J();
         }
+        await WaitForHandingOnAsync();
         return;
       }
       try
@@ -138,6 +140,21 @@ namespace SshClient
       finally
       {
         closing = 2;
+      }
+      await WaitForHandingOnAsync();
+    }
+
+    /// <summary>
+    /// After a close: what the receive side got before it (the server's reply to a logoff) may
+    /// still be handed on in another flow, and what that asks for (a close, when the SFTP channel
+    /// closes) must not reach a connection opened after the close returns, so the close waits for
+    /// it. A close asked for from within that flow, or from within the close, returns at once.
+    /// </summary>
+    private async Task WaitForHandingOnAsync()
+    {
+      while (delivering == 1 && closing == 2 && !handingOn.Value)
+      {
+        await ((IConnectionFlush)bil).J();
       }
     }
 
@@ -289,6 +306,7 @@ namespace SshClient
         deliverAgain = true;
         return;
       }
+      handingOn.Value = true;
       try
       {
         do

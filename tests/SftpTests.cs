@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using SshClient;
 using Xunit;
@@ -30,7 +31,8 @@ public class SftpTests : IDisposable {
       Transferred = bytesTransferred;
       if (OnTransfer != null) OnTransfer();
     }
-    public void FireLog(int logLevel, string message, string logType) {}
+    public Action<string> OnLog;
+    public void FireLog(int logLevel, string message, string logType) { if (OnLog != null) OnLog(message); }
     public void FireSSHCustomAuth(string[] packet) {}
     public void FireSSHKeyboardInteractive(string name, string instructions, string prompt, string[] response, bool echoResponse) {}
     public void FireSSHServerAuthentication(byte[] hostKey, string fingerprint, string keyAlgorithm, string certSubject, string certIssuer, string status, bool[] accept) { accept[0] = true; }
@@ -121,6 +123,25 @@ public class SftpTests : IDisposable {
     Assert.False(obj.IsConnected());
     Assert.Contains(sink.Events, e => e.StartsWith("Disconnected"));
   }
+
+  // The server's reply to SSHLogoff's channel close is handed on late (held here until the next
+  // connection starts): the close the SFTP session asks for when its channel closes must not reach
+  // the connection Connect opens right after SSHLogoff (it failed Connect with "Connection closed.").
+  [Fact]
+  public void ConnectRightAfterSSHLogoffIsNotClosedByTheLogoffsReply() {
+    ManualResetEventSlim reconnecting = new ManualResetEventSlim();
+    obj.RI(2); // LogLevel: sent packets are logged
+    sink.OnLog = message => {
+      if (message.Contains("Outgoing packet type (1)")) Thread.Sleep(200); // the reply comes in
+      else if (message.StartsWith("SSH channel [")) reconnecting.Wait(2000);
+      else if (message.StartsWith("Sending local version")) reconnecting.Set();
+    };
+    obj.SSHLogoff();
+    obj.Connect();
+    obj.ListDirectory();
+    Assert.True(obj.IsConnected());
+  }
+
   [Fact]
   public void ListDirectoryRaisesDirListWithNamesSizesDatesAndFolders() {
     Put("one.txt", "1");
