@@ -38,6 +38,15 @@ namespace SshClient
 		private bool closeSent;
 
 		/// <summary>
+		/// Set while an EOF is on its way; a CLOSE asked for meanwhile (by another flow, such as
+		/// the receive flow answering the peer's CLOSE) is left to the EOF's sender, so it never
+		/// goes out before the EOF.
+		/// </summary>
+		private bool eofPending;
+
+		private bool closeAfterEof;
+
+		/// <summary>
 		/// Bit 0: blocked by the remote window, bit 1: by key exchange, bit 2: by the socket.
 		/// </summary>
 		private int flags;
@@ -223,24 +232,57 @@ namespace SshClient
 		/// <summary>Sends SSH_MSG_CHANNEL_EOF, once and only before CLOSE.</summary>
 		public async Task Lh()
 		{
-			if (this.eofSent || this.closeSent)
+			lock (this)
 			{
-				return;
+				if (this.eofSent || this.closeSent)
+				{
+					return;
+				}
+				this.eofSent = this.eofPending = true;
 			}
-			this.eofSent = true;
 			SftpPacket packet = SshSession2.DecodePacketType(96);
 			packet.rp(this.remoteId);
-			await this.session.SendPacketAsync(packet);
+			bool close;
+			try
+			{
+				await this.session.SendPacketAsync(packet);
+			}
+			finally
+			{
+				lock (this)
+				{
+					this.eofPending = false;
+					close = this.closeAfterEof;
+					this.closeAfterEof = false;
+				}
+			}
+			if (close)
+			{
+				await this.SendCloseAsync();
+			}
 		}
 
-		/// <summary>Sends SSH_MSG_CHANNEL_CLOSE, once.</summary>
+		/// <summary>Sends SSH_MSG_CHANNEL_CLOSE, once, after an EOF on its way.</summary>
 		public async Task LA()
 		{
-			if (this.closeSent)
+			lock (this)
 			{
-				return;
+				if (this.closeSent)
+				{
+					return;
+				}
+				this.closeSent = true;
+				if (this.eofPending)
+				{
+					this.closeAfterEof = true;
+					return;
+				}
 			}
-			this.closeSent = true;
+			await this.SendCloseAsync();
+		}
+
+		private async Task SendCloseAsync()
+		{
 			SftpPacket packet = SshSession2.DecodePacketType(97);
 			packet.rp(this.remoteId);
 			await this.session.SendPacketAsync(packet);

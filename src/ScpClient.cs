@@ -622,7 +622,8 @@ namespace SshClient
 			Exception error = null;
 			try {
 				ByteQueue directories = new ByteQueue();
-				while (this.IsConnected() && this.channelOpen) {
+				// What the server sent before its EOF is still read once the channel has closed.
+				while (this.IsConnected() && (this.channelOpen || this.responseBuffer.J() > 0)) {
 					this.currentLocalFile = "";
 					this.currentFileName = "";
 					this.currentRemotePath = "";

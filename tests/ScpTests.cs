@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 using SshClient;
 using Xunit;
 
@@ -18,7 +21,12 @@ public class ScpTests {
     public void FireConnected(int statusCode, string description) { Events.Add("Connected " + statusCode); }
     public void FireConnectionStatus(string connectionEvent, int statusCode, string description) {}
     public void FireDisconnected(int statusCode, string description) { Events.Add("Disconnected"); }
-    public void FireEndTransfer(int direction, string localFile, string remoteFile, string remotePath) { Events.Add("End " + direction + " " + remoteFile); }
+    public Action OnEndTransfer;
+    public Action<string> OnLog;
+    public void FireEndTransfer(int direction, string localFile, string remoteFile, string remotePath) {
+      Events.Add("End " + direction + " " + remoteFile);
+      if (OnEndTransfer != null) OnEndTransfer();
+    }
     public void FireError(int errorCode, string description, string localFile, string remoteFile, string remotePath) { Events.Add("Error " + errorCode); }
     public void FireStartTransfer(int direction, string localFile, string remoteFile, string remotePath, string[] filePermissions) {
       Events.Add("Start " + direction + " " + remoteFile + " " + filePermissions[0]);
@@ -29,7 +37,7 @@ public class ScpTests {
       DataBytes += text.Length;
       if (OnTransfer != null) OnTransfer();
     }
-    public void FireLog(int logLevel, string message, string logType) {}
+    public void FireLog(int logLevel, string message, string logType) { if (OnLog != null) OnLog(message); }
     public void FireSSHCustomAuth(string[] packet) {}
     public void FireSSHKeyboardInteractive(string name, string instructions, string prompt, string[] response, bool echoResponse) {}
     public void FireSSHServerAuthentication(byte[] hostKey, string fingerprint, string keyAlgorithm, string certSubject, string certIssuer, string status, bool[] accept) { accept[0] = true; }
@@ -221,6 +229,66 @@ public class ScpTests {
       Assert.Equal(data, stream.ToArray());
     } finally {
       File.Delete("/tmp/" + name);
+      obj.SshLogoff();
+    }
+  }
+
+  // The server's error for the last file a wildcard matches comes with its EOF while the download
+  // still reports the file before it (held here until the channel has closed): the error is still
+  // read and reported (it was lost once the channel had closed).
+  [Fact]
+  public void AnErrorSentBeforeTheServersEofIsReportedOnceTheChannelHasClosed() {
+    Sink sink = new Sink();
+    SecureShellEngine obj = LoggedOn(sink);
+    string remote = "/tmp/" + RemoteName(), local = Path.Combine(Path.GetTempPath(), RemoteName());
+    ManualResetEventSlim closed = new ManualResetEventSlim();
+    try {
+      Directory.CreateDirectory(remote + "/b"); // "not a regular file" for scp
+      File.WriteAllBytes(remote + "/a", new byte[0]);
+      Directory.CreateDirectory(local);
+      obj.SetLocalFile(local);
+      obj.SetRemotePath(remote);
+      obj.SetRemoteFile("*");
+      sink.OnLog = message => { if (message.StartsWith("SSH channel [")) closed.Set(); };
+      sink.OnEndTransfer = () => closed.Wait(5000);
+      obj.Download();
+      Assert.True(closed.IsSet);
+      Assert.True(File.Exists(Path.Combine(local, "a")));
+      Assert.Contains("Error 1104", sink.Events);
+    } finally {
+      Directory.Delete(remote, true);
+      Directory.Delete(local, true);
+      obj.SshLogoff();
+    }
+  }
+
+  // A download closes its channel while the receive flow answers the server's CLOSE with EOF and
+  // CLOSE. Here the EOF one flow sends waits for the connection (held by a keep-alive going out)
+  // when the other flow closes the channel: the CLOSE still follows the EOF (the server drops the
+  // connection for an EOF after it).
+  [Fact]
+  public void AChannelsCloseFromAnotherFlowFollowsItsEof() {
+    Sink sink = new Sink();
+    SecureShellEngine obj = LoggedOn(sink);
+    Channel channel = obj.RequestServiceAsync("session").Result;
+    List<string> sent = new List<string>();
+    ManualResetEventSlim sending = new ManualResetEventSlim(), release = new ManualResetEventSlim();
+    obj.RI(2); // LogLevel: sent packets are logged
+    sink.OnLog = message => {
+      Match packet = Regex.Match(message, @"Outgoing packet type \((80|96|97)\)");
+      if (!packet.Success) return;
+      lock (sent) sent.Add(packet.Groups[1].Value);
+      if (packet.Groups[1].Value == "80") { sending.Set(); release.Wait(5000); }
+    };
+    try {
+      Task closing = Task.Run(async () => { await obj.SetCompressionAsync(true); await obj.SendEofAsync(channel); });
+      sending.Wait(5000);
+      Task eof = Task.Run(() => obj.SendEofAsync(channel));
+      Thread.Sleep(200);
+      release.Set();
+      Task.WaitAll(closing, eof);
+      Assert.Equal(new[] { "80", "96", "97" }, sent);
+    } finally {
       obj.SshLogoff();
     }
   }
