@@ -23,9 +23,10 @@ internal static class BufferPool {
 
   public static object Find(IDictionary table, object key) { return w(table, key); }
 
-  // The keys, copied first, so entries may be removed while enumerating.
+  // The keys, copied first (under the table's SyncRoot), so entries may be removed while
+  // enumerating.
   public static IEnumerator g(IDictionary table) {
-    return new ArrayList(table.Keys).GetEnumerator();
+    lock (table.SyncRoot) return new ArrayList(table.Keys).GetEnumerator();
   }
 
   // The items, copied first, so entries may be removed while enumerating.

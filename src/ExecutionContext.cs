@@ -982,9 +982,10 @@ private string RunOperation(int operation, object argument) {
 	if (channel != null && !ArrayHelper.jQ(operationId)) {
 		SettingEntry item = new SettingEntry(operationId, channel);
 		// An exec command may have ended already (within RunAsync, or on the receive thread) and
-		// fired ExecuteComplete; its channel is then closed, and it is not tracked. The check and
-		// the completion's removal share a lock.
-		lock (pendingOperations) if (exec == null || exec.IsOpen()) BufferPool.j(pendingOperations, operationId, item);
+		// fired ExecuteComplete, and so may an SCP transfer (within its first step); its channel is
+		// then closed, and it is not tracked. For exec, the check and the completion's removal
+		// share a lock.
+		lock (pendingOperations) if ((exec == null || exec.IsOpen()) && (scp == null || scp.IsOpen())) BufferPool.j(pendingOperations, operationId, item);
 	}
 	}
  

@@ -80,7 +80,9 @@ namespace SshClient
 
 		protected internal string esc = "";
 
-		protected internal Hashtable channels = new Hashtable();
+		// The receive flow adds and removes channels while DoEvents and the operations walk the
+		// table: its changes are made under its SyncRoot, as BufferPool.g's copies are.
+		protected internal Hashtable channels = Hashtable.Synchronized(new Hashtable());
 
 		protected internal int nextChannelId;
 

@@ -139,22 +139,26 @@ namespace SshClient
 
         /// <summary>
         /// Replies are kept in request-id order, so one held back until its id was queued goes
-        /// ahead of the later ones.
+        /// ahead of the later ones. The receive flow adds them while DoEvents takes them: each
+        /// change of the queue is made under its lock.
         /// </summary>
         public void EnqueuePacket(SftpPacket packet)
         {
-            int index = packets.Count;
-            while (index > 0 && ((SftpPacket)packets[index - 1]).GetInt32At(1) > packet.GetInt32At(1)) index--;
-            if (index == packets.Count) SftpPacketFactory.Append(packet, packets);
-            else packets.Insert(index, packet);
+            lock (packets)
+            {
+                int index = packets.Count;
+                while (index > 0 && ((SftpPacket)packets[index - 1]).GetInt32At(1) > packet.GetInt32At(1)) index--;
+                if (index == packets.Count) SftpPacketFactory.Append(packet, packets);
+                else packets.Insert(index, packet);
+            }
         }
 
         /// <summary>
         /// Throws if the queue is empty. Callers check PacketCount first.
         /// </summary>
-        public SftpPacket PeekPacket() => (SftpPacket)packets[0];
+        public SftpPacket PeekPacket() { lock (packets) return (SftpPacket)packets[0]; }
 
-        public void RemovePacket() => packets.RemoveAt(0);
+        public void RemovePacket() { lock (packets) packets.RemoveAt(0); }
 
         public int PacketCount() => packets.Count;
 

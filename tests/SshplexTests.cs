@@ -43,8 +43,10 @@ public class SshplexTests {
     // first, third, ... write or read on a handle is held there: its reply comes in before its id
     // is queued, and the reply to the one before it after.
     public int HoldMs;
+    public Action<string> OnLog;
     readonly Dictionary<string, int> sent = new Dictionary<string, int>();
     public void FireLog(int logLevel, string message, string logType) {
+      if (OnLog != null) OnLog(message);
       Match packet = Regex.Match(message, @"^\[SFTP\] Outgoing .*(SSH_FXP_WRITE|SSH_FXP_READ),.*Handle=(\w+)");
       if (!packet.Success) return;
       string key = packet.Groups[1].Value + packet.Groups[2].Value;
@@ -292,6 +294,33 @@ public class SshplexTests {
     }
   }
 
+  // A download whose command the server's shell refuses (an unmatched quote in RemoteFile) ends
+  // as soon as it starts; here its channel has closed before Download returns (held through the
+  // Log event). Its id is not left in Operations (SSHLogoff waited for it for ever).
+  [Fact]
+  public void AnScpDownloadEndedBeforeDownloadReturnsIsNotLeftInOperations() {
+    Sink sink = new Sink();
+    ExecutionContext obj = LoggedOn(sink, 2);
+    System.Threading.ManualResetEventSlim closed = new System.Threading.ManualResetEventSlim();
+    string local = Path.GetTempFileName();
+    try {
+      obj.S("/tmp");
+      obj.y(local);
+      obj.V("unmatched\"quote");
+      sink.OnLog = message => {
+        if (message.StartsWith("Successfully started service")) closed.Wait(5000);
+        else if (message.StartsWith("SSH channel [")) closed.Set();
+      };
+      string download = obj.sB();
+      Assert.True(closed.IsSet);
+      Assert.StartsWith("Download ", Await(obj, sink, download)[0]);
+      Assert.Empty(obj.ss());
+      Assert.True(System.Threading.Tasks.Task.Run(() => obj.pD()).Wait(20000));
+    } finally {
+      File.Delete(local);
+    }
+  }
+
   // Interrupt ends a running SFTP download with its code once data arrives, and a second one on
   // the same connection again; the next transfer then runs.
   [Fact]
@@ -465,6 +494,64 @@ public class SshplexTests {
       foreach (string name in names) File.Delete("/tmp/" + name);
       obj.pD();
     }
+  }
+
+  // The receive flow adds channels to the engine's table and takes them out (a channel closed by
+  // the server) while DoEvents walks it: each walk sees whole entries (a walk made while the table
+  // changed saw a null key: ArgumentNullException "Key cannot be null." from DoEvents).
+  [Fact]
+  public void TheChannelTableIsWalkedWhileTheReceiveFlowChangesIt() {
+    System.Collections.Hashtable channels = new ExecutionContext(new Sink(), new object()).GetEnvironment();
+    bool done = false;
+    System.Threading.Thread receive = new System.Threading.Thread(() => {
+      for (int i = 0; !done; i++) {
+        BufferPool.j(channels, (i % 50).ToString(), i);
+        channels.Remove(((i + 25) % 50).ToString());
+      }
+    });
+    receive.Start();
+    try {
+      for (int walk = 0; walk < 100000; walk++) {
+        System.Collections.IEnumerator keys = BufferPool.g(channels);
+        while (keys.MoveNext()) BufferPool.w(channels, keys.Current);
+      }
+    } finally {
+      done = true;
+      receive.Join();
+    }
+  }
+
+  // The receive flow queues an SFTP request's replies while DoEvents takes them off: each is taken
+  // once, in order (changes of the queue from both at once lost replies or gave "Insertion index
+  // was out of range", and a reply was taken for a later request's: 1105 "expected response id").
+  [Fact]
+  public void RepliesQueuedWhileDoEventsTakesThemAreEachTakenOnceInOrder() {
+    SftpSessionState request = new SftpSessionState();
+    const int count = 200000;
+    Exception failure = null;
+    System.Threading.Thread receive = new System.Threading.Thread(() => {
+      try {
+        for (int id = 1; id <= count; id++) {
+          SftpPacket reply = new SftpPacket();
+          reply.WriteByte(103);
+          reply.WriteInt(id);
+          request.EnqueuePacket(reply);
+        }
+      } catch (Exception e) {
+        failure = e;
+      }
+    });
+    receive.Start();
+    DateTime end = DateTime.UtcNow.AddSeconds(20);
+    int next = 1;
+    while (next <= count && failure == null && DateTime.UtcNow < end) {
+      if (request.PacketCount() == 0) continue;
+      Assert.Equal(next++, request.PeekPacket().GetInt32At(1));
+      request.RemovePacket();
+    }
+    receive.Join();
+    Assert.Null(failure);
+    Assert.Equal(count + 1, next);
   }
 }
 }
