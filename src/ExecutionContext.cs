@@ -1168,8 +1168,10 @@ private void EndPendingOperations() {
 	}
 }
 protected internal override async System.Threading.Tasks.Task SendChannelCloseAsync(Channel channel) {
+	// An SCP channel stays in the table until DoEvents collects it, unless its id already names a
+	// channel opened since DoEvents collected it.
 	if (channel is ScpTransferSession)
- BufferPool.j(GetEnvironment(), channel.F(), channel);
+ lock (GetEnvironment().SyncRoot) if (BufferPool.w(GetEnvironment(), channel.F()) == null) BufferPool.j(GetEnvironment(), channel.F(), channel);
 	((ScpCommandBase)channel).OnClosed();
 }
 protected internal override async System.Threading.Tasks.Task SendChannelDataAsync(Channel channel, SftpPacket data) {

@@ -143,7 +143,8 @@ internal abstract partial class SshSession2 : HttpProxyConnection {
 				channel = await this.ReadPacketAsync(packet, false);
 				if (channel != null) {
 					await this.SendEofAsync(channel);
-					this.channels.Remove(channel.r().ToString());
+					// Only its own entry: once its CLOSE is out, its id may name a channel opened since.
+					lock (this.channels.SyncRoot) if (this.channels[channel.r().ToString()] == channel) this.channels.Remove(channel.r().ToString());
 					this.LogInfo("SSH channel [" + channel.F() + "] closed.");
 					await this.SendChannelCloseAsync(channel);
 				}

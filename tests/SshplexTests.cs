@@ -321,6 +321,44 @@ public class SshplexTests {
     }
   }
 
+  // The server closes a finished download's channel; the close is handled (held here through the
+  // Log event, with its CLOSE answered) until the next download has opened a channel under the
+  // same id: the late close leaves that channel in place (it put the old one there instead, and the
+  // next download lost its channel or the connection).
+  [Fact]
+  public void AClosedScpChannelsLateCloseLeavesTheNextChannelUnderItsId() {
+    Sink sink = new Sink();
+    ExecutionContext obj = LoggedOn(sink, 2);
+    string name = RemoteName(), local = Path.GetTempFileName();
+    byte[] data = Data(3000);
+    System.Threading.ManualResetEventSlim opening = new System.Threading.ManualResetEventSlim();
+    int held = 0;
+    try {
+      File.WriteAllBytes("/tmp/" + name, data);
+      obj.S("/tmp");
+      obj.x(true);
+      obj.y(local);
+      obj.V(name);
+      obj.RI(2); // LogLevel: sent packets are logged
+      sink.OnLog = message => {
+        if (message.Contains("Outgoing packet type (97)") && System.Threading.Interlocked.Exchange(ref held, 1) == 0) {
+          opening.Wait(5000);
+          System.Threading.Thread.Sleep(200);
+        }
+        else if (message.StartsWith("Attempting to open") && held == 1) opening.Set();
+      };
+      Assert.Equal(new[] { "Download 0" }, Await(obj, sink, obj.sB()));
+      Assert.Equal(new[] { "Download 0" }, Await(obj, sink, obj.sB()));
+      Assert.True(opening.IsSet);
+      Assert.Equal(data, File.ReadAllBytes(local));
+      Assert.Empty(obj.ss());
+    } finally {
+      File.Delete("/tmp/" + name);
+      File.Delete(local);
+      System.Threading.Tasks.Task.Run(() => obj.pD()).Wait(20000);
+    }
+  }
+
   // Interrupt ends a running SFTP download with its code once data arrives, and a second one on
   // the same connection again; the next transfer then runs.
   [Fact]
