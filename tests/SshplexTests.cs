@@ -540,9 +540,9 @@ public class SshplexTests {
   [Fact]
   public void TheChannelTableIsWalkedWhileTheReceiveFlowChangesIt() {
     System.Collections.Hashtable channels = new ExecutionContext(new Sink(), new object()).GetEnvironment();
-    bool done = false;
+    System.Threading.ManualResetEventSlim done = new System.Threading.ManualResetEventSlim();
     System.Threading.Thread receive = new System.Threading.Thread(() => {
-      for (int i = 0; !done; i++) {
+      for (int i = 0; !done.IsSet; i++) {
         BufferPool.j(channels, (i % 50).ToString(), i);
         channels.Remove(((i + 25) % 50).ToString());
       }
@@ -554,7 +554,7 @@ public class SshplexTests {
         while (keys.MoveNext()) BufferPool.w(channels, keys.Current);
       }
     } finally {
-      done = true;
+      done.Set();
       receive.Join();
     }
   }
