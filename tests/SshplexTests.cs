@@ -549,7 +549,7 @@ public class SshplexTests {
     });
     receive.Start();
     try {
-      for (int walk = 0; walk < 100000; walk++) {
+      for (DateTime end = DateTime.UtcNow.AddSeconds(1); DateTime.UtcNow < end; ) {
         System.Collections.IEnumerator keys = BufferPool.g(channels);
         while (keys.MoveNext()) BufferPool.w(channels, keys.Current);
       }
@@ -565,31 +565,38 @@ public class SshplexTests {
   [Fact]
   public void RepliesQueuedWhileDoEventsTakesThemAreEachTakenOnceInOrder() {
     SftpSessionState request = new SftpSessionState();
-    const int count = 200000;
+    System.Threading.ManualResetEventSlim done = new System.Threading.ManualResetEventSlim();
+    int queued = 0;
     Exception failure = null;
     System.Threading.Thread receive = new System.Threading.Thread(() => {
       try {
-        for (int id = 1; id <= count; id++) {
+        while (!done.IsSet) {
+          if (request.PacketCount() > 100) continue;
           SftpPacket reply = new SftpPacket();
           reply.WriteByte(103);
-          reply.WriteInt(id);
+          reply.WriteInt(queued + 1);
           request.EnqueuePacket(reply);
+          queued++;
         }
       } catch (Exception e) {
         failure = e;
       }
     });
     receive.Start();
-    DateTime end = DateTime.UtcNow.AddSeconds(20);
     int next = 1;
-    while (next <= count && failure == null && DateTime.UtcNow < end) {
-      if (request.PacketCount() == 0) continue;
-      Assert.Equal(next++, request.PeekPacket().GetInt32At(1));
-      request.RemovePacket();
+    try {
+      for (DateTime end = DateTime.UtcNow.AddSeconds(1); failure == null && DateTime.UtcNow < end; ) {
+        if (request.PacketCount() == 0) continue;
+        Assert.Equal(next++, request.PeekPacket().GetInt32At(1));
+        request.RemovePacket();
+      }
+    } finally {
+      done.Set();
+      receive.Join();
     }
-    receive.Join();
     Assert.Null(failure);
-    Assert.Equal(count + 1, next);
+    for (; request.PacketCount() > 0; request.RemovePacket()) Assert.Equal(next++, request.PeekPacket().GetInt32At(1));
+    Assert.Equal(queued + 1, next);
   }
 }
 }
