@@ -308,7 +308,10 @@ public class SshplexTests {
       obj.y(local);
       obj.V("unmatched\"quote");
       sink.OnLog = message => {
-        if (message.StartsWith("Successfully started service")) closed.Wait(5000);
+        if (message.StartsWith("Successfully started service")) {
+          closed.Wait(5000);
+          System.Threading.Thread.Sleep(200); // the close is handled to its end
+        }
         else if (message.StartsWith("SSH channel [")) closed.Set();
       };
       string download = obj.sB();
