@@ -1818,6 +1818,7 @@ namespace SshClient
 					// algorithm and length 0.
 					this.WriteKeyListEntry(container, 0, "", 0);
 				}
+				length = buffer.Length - 1;
 			}
 			this.ListKeyContainers();
 			return this.output.ToString();
