@@ -180,7 +180,12 @@ namespace SshClient
             }
 
             if (issuerCert == null)
-                throw new SshException(280, "Failed to find the Issuer of the certificate: " + certificate.mo());
+            {
+                if (throwOnFailure)
+                    throw new SshException(280, "Failed to find the Issuer of the certificate: " + certificate.mo());
+                else
+                    return false;
+            }
 
             OcspRequestBuilder builder = new OcspRequestBuilder();
             builder.L(issuerCert.mT());
@@ -495,7 +500,15 @@ namespace SshClient
                     }
                 }
 
-                if (crlIssuer != null && !A(crl.h, crl.j, crl.d, crlIssuer))
+                if (crlIssuer == null)
+                {
+                    if (throwOnFailure)
+                        throw new SshException(280, "Failed to find the Issuer of the CRL: " + url);
+                    else
+                        return false;
+                }
+
+                if (!A(crl.h, crl.j, crl.d, crlIssuer))
                 {
                     throw new SshException(280, "Server CRL cert signature mismatched.");
                 }
