@@ -417,7 +417,7 @@ namespace SshClient
 							if (this.recursiveMode) {
 								string[] permissions = new string[]{ this.directoryPermissions };
 								this.RaiseStartTransfer(0, localPath, "", remoteItem, permissions);
-								string line = "D" + permissions[0] + " 0 " + ScpClient.QuotePath(name) + "\n";
+								string line = "D" + permissions[0] + " 0 " + name + "\n";
 								await this.SendKexPacketAsync(this.scpChannel, ArrayHelper.jb(line));
 								await this.UploadDirectoryAsync(pattern, localPath, remoteItem);
 								line = "E\n";
@@ -476,7 +476,7 @@ namespace SshClient
 					throw new SshException(1103, "SCP protocol error. " + timeResponse + ".");
 				}
 			}
-			string cmd = "C" + permissions[0] + " " + fileSize.ToString() + " " + ScpClient.QuotePath(targetFile) + "\n";
+			string cmd = "C" + permissions[0] + " " + fileSize.ToString() + " " + targetFile + "\n";
 			await this.SendKexPacketAsync(this.scpChannel, ArrayHelper.jb(cmd));
 			string response = await this.ReadResponseAsync();
 			if (!ScpClient.IsEmpty(response)) {
@@ -770,7 +770,7 @@ namespace SshClient
 							await this.SendKexPacketAsync(this.scpChannel, ScpClient.AckBytes);
 							this.NotifyEndTransfer(1, this.currentLocalFile, this.currentFileName, this.currentRemotePath);
 						} catch (SshException x) {
-							this.afz = x;
+							transferError = x;
 						}
 					} catch (Exception ex) {
 						transferError = ex;
