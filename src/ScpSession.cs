@@ -271,6 +271,20 @@ namespace SshClient
 			{
 				if (!((base.i == null || base.i.uY()) && !cs()) || base.i.U())
 				{
+					lock (kdm)
+					{
+						if (outputFile != null && ownsOutputFile)
+						{
+							try
+							{
+								outputFile.uw();
+							}
+							catch (System.IO.IOException)
+							{
+							}
+							outputFile = null;
+						}
+					}
 					break;
 				}
 				// An earlier step failed: close the channel and wait for the close to finish
@@ -690,6 +704,29 @@ namespace SshClient
 			{
 				if ((uploadQueue.Count == 0) || base.i.U())
 				{
+					for (int index = 0; index < uploadQueue.Count; ++index)
+					{
+						PendingTransfer pending = (PendingTransfer) uploadQueue[index];
+						if (pending.p && pending.kdw != null)
+						{
+							try
+							{
+								pending.kdw.uw();
+							}
+							catch (System.IO.IOException)
+							{
+							}
+						}
+					}
+					uploadQueue.Clear();
+					if (!cs())
+					{
+						cE();
+						while (!cs())
+						{
+							base.i.jj();
+						}
+					}
 					break;
 				}
 				PendingTransfer current = (PendingTransfer) uploadQueue[0];
@@ -717,7 +754,7 @@ namespace SshClient
 								{
 									string[] modes = new string[] { directoryMode };
 									base.i.Q(base.y, 0, current.W, "", current.c, modes);
-									line = "D" + modes[0] + " 0 " + QuotePath(current.u) + ProtocolConstants.p;
+									line = "D" + modes[0] + " 0 " + current.u + ProtocolConstants.p;
 									vS(ArrayHelper.OE(line));
 								}
 								else
@@ -745,7 +782,7 @@ namespace SshClient
 								}
 								// C header: mode, byte length, name. The server must answer with a
 								// zero byte before any data is sent.
-								string header = "C" + modes[0] + " " + current.i.ToString() + " " + QuotePath(current.c) + ProtocolConstants.p;
+								string header = "C" + modes[0] + " " + current.i.ToString() + " " + current.c + ProtocolConstants.p;
 								vS(ArrayHelper.OE(header));
 								string reply = ReadResponse(false);
 								if (!ArrayHelper.OV(reply))
@@ -788,14 +825,16 @@ namespace SshClient
 								}
 								catch (Exception)
 								{
+									throw;
 								}
 								if (count >= 0)
 								{
 									V(chunk, 0, count);
 									((ITimeoutSettings) base.i).m(0);
 									bytesTransferred += count;
-									// Yields to other work every 256 KiB (262144 bytes) sent.
-									if ((bytesTransferred % 262144) == 0)
+									// Yields to other work every 256 KiB (262144 bytes) sent, while more
+									// than one chunk remains.
+									if ((bytesTransferred % 262144) == 0 && (fileSize - bytesTransferred) > chunk.Length)
 									{
 										ContinueTransfer();
 									}
@@ -833,7 +872,7 @@ namespace SshClient
 				}
 				if (base.p == 5)
 				{
-					if (current.p)
+					if (current.p && current.kdw != null)
 					{
 						try
 						{
