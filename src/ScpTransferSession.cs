@@ -915,11 +915,12 @@ namespace SshClient
                             {
                                 num = await news.N.W(source, 0, source.Length);
                             }
-                            catch (Exception)
+                            catch (Exception readError)
                             {
+                                throw new SshException(readError);
                             }
-                            // Read failures leave num at 0. The loop then retries in later passes
-                            // without sending anything.
+                            // Read failures are raised and end this item through the handler
+                            // below.
                             if (num >= 0)
                             {
                                 await this.g(source, 0, num);
