@@ -453,7 +453,7 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
       SetHandleAttributes(handle, name, attrs[i], status);
       names[i] = name[0];
       longNames[i] = pendingName;
-      if (status[0] == 1) {
+      if (status[0] == 1 || status[0] == 9) {
         count = i;
         break;
       }
@@ -636,7 +636,7 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
       fileSize = new LocalFileInfo(localPath).H();
     }
     else {
-      localPath = ResolveLocalPath(target);
+      localPath = ResolveLocalPath(ResolvePath(target));
       LocalFileInfo file = new LocalFileInfo(localPath);
       if (file.uS()) {
         await SendStatusAsync(requestId, 24);
@@ -685,12 +685,16 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
         hash.E(await SftpPacketFactory.b(localPath, 0, quickLength, algorithm));
       }
       catch (Exception) {
+        await SendStatusAsync(requestId, 4);
+        return;
       }
       if (quickHash.Equals(hash.E())) {
         try {
           hash.c(await SftpPacketFactory.b(localPath, offset, length, algorithm));
         }
         catch (Exception) {
+          await SendStatusAsync(requestId, 4);
+          return;
         }
       }
       else {
@@ -715,6 +719,8 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
         }
       }
       catch (Exception) {
+        await SendStatusAsync(requestId, 4);
+        return;
       }
       reply = CreatePacket((byte)201); // SSH_FXP_EXTENDED_REPLY
       reply.rp(requestId);
@@ -1166,6 +1172,8 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
       catch (IOException e) {
         String message = "Can't read from file \"" + handle.L() + "\": " + SshException.E(e);
         R(305, message);
+        status[0] = 4;
+        SetBannerText(message);
       }
     }
     original = resultData;
@@ -1207,12 +1215,12 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
   public void RenamePath(String oldPath, String newPath, int flags, int[] status) {
     oldPath = ResolvePath(oldPath);
     newPath = ResolvePath(newPath);
+    NotifyRename(base.GetConnectionName(), GetSessionId2(), oldPath, newPath, flags, true, status);
+    if (status[0] != 0) return;
     if (GetEnvironment2()) {
       try {
         String localOldPath = ResolveLocalPath(oldPath);
         String localNewPath = ResolveLocalPath(newPath);
-        NotifyRename(base.GetConnectionName(), GetSessionId2(), localOldPath, localNewPath, flags, true, status);
-        if (status[0] != 0) return;
         LocalFileInfo file = new LocalFileInfo(localOldPath);
         if (!file.i(new LocalFileInfo(localNewPath))) {
           status[0] = 4;
