@@ -612,9 +612,12 @@ namespace SshClient {
                   this.SourcePath = SftpPacketFactory.CombinePath(this.Job.CompressionEnabled, this.Job.HostName, this.Job.ServerVersion);
                 }
 
-                // The target is always joined to Job.HostName, without the prefix check that the
-                // source gets.
-                this.TargetPath = SftpPacketFactory.CombinePath(this.Job.CompressionEnabled, this.Job.HostName, this.Job.UserName);
+                // The target gets the same prefix check as the source.
+                this.TargetPath = this.Job.UserName;
+
+                if (!this.Job.UserName.StartsWith(SftpPacketFactory.GetPathPrefix(this.Job.CompressionEnabled, "\\"), System.StringComparison.Ordinal)) {
+                  this.TargetPath = SftpPacketFactory.CombinePath(this.Job.CompressionEnabled, this.Job.HostName, this.Job.UserName);
+                }
 
                 this.SourceRequest = SftpPacketFactory.Create(18);
 
