@@ -701,7 +701,7 @@ L13:
 						this.FileRequest = SftpPacketFactory.CreatePacket((byte)(14));
 						this.FileRequest.WriteString(Session.OwnerName, ((ProtocolBase)(Owner.GetTransport())).GetCharset());
 						this.FileRequest.WriteUInt32(0);
-						if (!(Owner.fileAccessMode < 4))
+						if (!(Owner.protocolVersionNumber < 4))
 						{
 							this.FileRequest.WriteByte(2);
 						}
