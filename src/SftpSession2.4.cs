@@ -122,6 +122,7 @@ namespace SshClient {
             request.RemoveRequestId();
             request.RemovePacket();
             if(request.LastException != null){
+              request.LastException = null;
               request.Retries = phase = 3;
             }
             else
