@@ -207,8 +207,9 @@ namespace SshClient
 											output.Write(data);
 										}
 									}
-									catch (IOException)
+									catch (IOException ex)
 									{
+										throw new SshException(304, "Cannot write LocalFile: " + SshException.GetMessage(ex));
 									}
 								}
 								// -1 when the total size is unknown. 5000 of 20000 gives 25.
