@@ -79,6 +79,7 @@ namespace SshClient {
 						context.EnqueueRequestId(written);
 					}
 					catch (IOException) {
+						throw;
 					}
 				}
 				context.Retries = 4;
