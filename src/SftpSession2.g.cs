@@ -143,6 +143,7 @@ internal sealed partial class SftpSession2 : ScpCommandBase {
 								request.ChannelWindow += read;
 							}
 						} catch (IOException) {
+							throw;
 						}
 					}
 					if (!exhausted) {
