@@ -216,6 +216,7 @@ namespace SshClient {
 					switch (intType) {
 					case 0:
 						if (ArrayHelper.jQ(J())) break;
+						fjn = null;
 						if (h) {
 							I = V.lp();
 						}
