@@ -90,7 +90,7 @@ namespace SshClient {
         if (data.U()) {
           return this.GetTerminalType();
         }
-        this.SetTerminalType(data.W());
+        this.SetTerminalType(data.d());
       } else if (data.W("ExtraUserPrompt")) {
         if (data.U()) {
           return ArrayHelper.jC(this.extraUserPrompt);
