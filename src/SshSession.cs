@@ -131,7 +131,7 @@ namespace SshClient {
 
       Exception ex = null;
       try {
-        SetBusyState(1);
+        SetBusyState(4);
         await ExecuteAsync(command);
       }
       catch (Exception e) {
@@ -330,6 +330,10 @@ namespace SshClient {
       try {
         SetBusyState(3);
         await ReceiveFileAsync();
+
+        if (pendingError != null) {
+          throw pendingError;
+        }
       }
       catch (Exception e) {
         ex = e;
