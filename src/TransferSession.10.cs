@@ -77,13 +77,15 @@ else{
 					try
 					{
 						// Resuming skips Position bytes of the supplied stream. A failed skip is
-						// only reported, and the upload continues.
+						// reported and stops the upload.
 						if (this.Position > 0) this.WriteStream.lB(this.Position);
 					}
 					catch(System.IO.IOException closeIoError)
 					{
 						this.NotifyStatus(305,"Failed to skip '" + this.Position.ToString() + "' " +
 							"bytes for upload stream.");
+						throw(new SshException(305,"Failed to skip '" + this.Position.ToString() + "' " +
+							"bytes for upload stream."));
 					}
 
 					item.SetUploadStream("", this.WriteStream, ((HttpProxyConnection)this).isSecure);
