@@ -377,7 +377,16 @@ namespace SshClient
 				ProxyChannelState.SetRetryCount(MaxRetries);
 				ProxyChannelState.SetCacheSweepInterval(ReadTimeout);
 				ProxyChannelState.SetAuthToken(LocalTarget);
-				await ProxyChannelState.ExecuteExtendedAsync(this);
+				try
+				{
+					await ProxyChannelState.ExecuteExtendedAsync(this);
+				}
+				catch
+				{
+					// A channel that failed to start is not kept as the current channel.
+					ProxyChannelState = null;
+					throw;
+				}
 			}
 			finally
 			{
