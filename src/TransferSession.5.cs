@@ -239,9 +239,9 @@ namespace SshClient
 
         public async Task ProcessPacketAsync2(SftpPacket packet)
         {
-            // Waits while another write holds IsConnected4, and then until key exchange is
-            // complete, so that only one packet is on the stream at a time.
-            while (IsConnected4)
+            // Waits until no other write holds IsConnected4 and key exchange is complete at
+            // the same time, so that only one packet is on the stream at a time.
+            while (IsConnected4 || !IsKexComplete())
             {
                 await ((IConnectionFlush)this).J();
             }
