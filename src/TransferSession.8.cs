@@ -136,8 +136,8 @@ namespace SshClient
 							}
 							else if (SshSession2.ReadMessageType(response) == 101)
 							{
-								// A status reply ends the file only when ReadCount is 1.
-								canWrite = ReadCount == 1;
+								// A status reply ends the file.
+								canWrite = true;
 							}
 						}
 						catch (SshException captured)
