@@ -562,6 +562,8 @@ namespace SshClient
 								throw pendingError;
 							}
 							this.FireError(pendingError.GetCode(), pendingError.GetDescription(), currentSession.GetPath(), currentSession.GetName());
+							currentSession.Queue.SetState(10);
+							pendingError = null;
 						}
 						else if (completed)
 						{
