@@ -390,7 +390,7 @@ internal sealed class Umac {
 	/// hold streams*8 bytes, the size L1Finish and HashFullBlock return.
 	/// </summary>
 	private void PolyStep(byte[] data){
-		Word64 marker = new Word64(268435455);
+		Word64 marker = new Word64(0XFFFFFFFF);
 		for(int i = 0; i < this.streams; i++){
 			Word64 word = new Word64(data, i*8);
 			// A word whose high 32 bits equal the marker is fed as two steps, PrimeModulus64-1 and
