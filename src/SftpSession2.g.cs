@@ -36,6 +36,7 @@ internal sealed partial class SftpSession2 : ScpCommandBase {
 								if (request.FileSize > 0L) request.ControlTransport.lB(request.FileSize);
 							} catch (IOException) {
 								serverEndpoint.R(305, "Failed to skip '" + request.FileSize.ToString() + "' bytes for upload stream.");
+								throw new SshException(305, "Failed to skip '" + request.FileSize.ToString() + "' bytes for upload stream.");
 							}
 							request.CloseOnDispose = serverEndpoint.MG();
 							try {

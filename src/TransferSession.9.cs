@@ -86,6 +86,7 @@ namespace SshClient
 						catch (IOException)
 						{
 							this.NotifyStatus(305, "Failed to skip '" + this.Position + "' bytes for upload stream.");
+							throw new SshException(305, "Failed to skip '" + this.Position + "' bytes for upload stream.");
 						}
 						session.SetUploadStream("", this.WriteStream, base.isSecure);
 						try
