@@ -823,7 +823,7 @@ namespace SshClient
                                 this.V.M(this.I, 0, news.C, "", news.p, array);
                                 // For example, directoryMode "0700" and name "docs" send "D0700 0
                                 // docs". The size field is always 0 for directories.
-                                text2 = "D" + array[0] + " 0 " + QuoteIfNeeded(news.U) + ProtocolConstants.j;
+                                text2 = "D" + array[0] + " 0 " + news.U + ProtocolConstants.j;
                                 await this.rq(ArrayHelper.jb(text2));
                             }
                             else
@@ -871,7 +871,7 @@ namespace SshClient
                                 " ",
                                 news.t.ToString(),
                                 " ",
-                                QuoteIfNeeded(news.p),
+                                news.p,
                                 ProtocolConstants.j
                             });
                             await this.rq(ArrayHelper.jb(text6));
@@ -927,9 +927,10 @@ namespace SshClient
                                 ((IConnectionFlush)this.V).i(0);
                                 this.bytesTransferred = this.bytesTransferred + num;
                                 // FinishAsync is called each time the running total hits a
-                                // multiple of 262144 bytes (256 KiB). For example, this happens at
-                                // 262144 and 524288, but not at 300000.
-                                if (this.bytesTransferred % 262144L == 0L)
+                                // multiple of 262144 bytes (256 KiB) while more than one chunk
+                                // remains. For example, this happens at 262144 and 524288, but not
+                                // at 300000.
+                                if (this.bytesTransferred % 262144L == 0L && this.fileSize - this.bytesTransferred > source.Length)
                                 {
                                     await this.FinishAsync();
                                 }
@@ -1005,6 +1006,17 @@ namespace SshClient
                 if (this.h)
                 {
                     break;
+                }
+            }
+
+            // With nothing queued, as for a wildcard that matches no file, the channel is closed
+            // as after the last item.
+            if (this.pendingItems.Count == 0 && !this.Lq())
+            {
+                await this.Lh();
+                while (!this.Lq())
+                {
+                    await ((IConnectionFlush)this.V).J();
                 }
             }
 

@@ -264,6 +264,30 @@ public class SshplexTests {
     }
   }
 
+  // A folder's file keeps its name on the server, spaces included, and one just over 256 KiB is
+  // sent once. A wildcard that matches no file ends its upload too (SSHLogoff waited for it).
+  [Fact]
+  public void WildcardUploadsOverScpKeepTheNamesAndEnd() {
+    Sink sink = new Sink();
+    ExecutionContext obj = LoggedOn(sink, 2);
+    string folder = Path.Combine(Path.GetTempPath(), RemoteName()), spaced = RemoteName() + " x";
+    byte[] data = Data(262144 + 100);
+    try {
+      Directory.CreateDirectory(folder);
+      File.WriteAllBytes(Path.Combine(folder, spaced), data);
+      obj.S("/tmp");
+      obj.y(Path.Combine(folder, "*"));
+      string upload = obj.sI();
+      obj.y(Path.Combine(folder, "*.none"));
+      Assert.Equal(new[] { "Upload 0", "Upload 0" }, Await(obj, sink, upload, obj.sI()));
+      Assert.Equal(data, File.ReadAllBytes("/tmp/" + spaced));
+      Assert.True(System.Threading.Tasks.Task.Run(() => obj.pD()).Wait(20000));
+    } finally {
+      Directory.Delete(folder, true);
+      File.Delete("/tmp/" + spaced);
+    }
+  }
+
   // Interrupt ends a running SCP download with its code, as CancelOperation would; the next
   // transfer (a synchronous upload on the template channel) then runs.
   [Fact]
