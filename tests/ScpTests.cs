@@ -98,7 +98,7 @@ public class ScpTests {
   public void UploadsAFileAndAStreamWithPermissionsAndTransferEvents() {
     Sink sink = new Sink();
     SecureShellEngine obj = LoggedOn(sink);
-    string local = Path.GetTempFileName(), first = RemoteName(), second = RemoteName();
+    string local = Path.GetTempFileName(), first = RemoteName(), second = RemoteName(), third = RemoteName() + " x";
     byte[] data = Data(300000), streamData = Data(5000);
     try {
       File.WriteAllBytes(local, data);
@@ -127,7 +127,19 @@ public class ScpTests {
       Assert.Contains("Start 1 " + first + " 0640", sink.Events);
       Assert.Equal(data, back.ToArray());
       Assert.DoesNotContain(sink.Events, e => e.StartsWith("Error"));
+
+      // A folder's files keep their names on the server, spaces included.
+      obj.SetUploadStream(null);
+      File.Delete(local);
+      Directory.CreateDirectory(local);
+      File.WriteAllBytes(Path.Combine(local, third), streamData);
+      obj.SetLocalFile(Path.Combine(local, "*"));
+      obj.SetRemoteFile("");
+      obj.Upload();
+      Assert.Equal(streamData, File.ReadAllBytes("/tmp/" + third));
     } finally {
+      if (Directory.Exists(local)) Directory.Delete(local, true);
+      File.Delete("/tmp/" + third);
       File.Delete(local);
       File.Delete("/tmp/" + first);
       File.Delete("/tmp/" + second);
@@ -159,6 +171,13 @@ public class ScpTests {
 
       obj.SetRemoteFile("no-such-file");
       Assert.Equal(1104, Code(() => obj.Download()));
+
+      // A local file that cannot take the data (a full disk) ends the download with 304.
+      obj.SetLocalFile("/dev/full");
+      obj.SetRemoteFile(name);
+      Task<int> full = Task.Run(() => Code(() => obj.Download()));
+      Assert.True(full.Wait(30000), "the download did not end");
+      Assert.Equal(304, full.Result);
 
       MemoryStream stream = new MemoryStream();
       obj.SetDownloadStream(new StreamHandle(stream));
