@@ -2312,8 +2312,8 @@ namespace SshClient
 		private bool OnStoreEnumerated(IntPtr storeName, uint flags, IntPtr storeInfo, IntPtr reserved, IntPtr argument)
 		{
 			this.WriteStoreName(Marshal.PtrToStringUni(storeName));
-			// Enumeration continues only while afz is null.
-			return this.afz == null;
+			// Enumeration continues only while lastError is null.
+			return this.lastError == null;
 		}
 
 		internal void WriteCertificateChain(byte[] encoded, string subject, string issuer, string serialNumber, int trustStatus, int trustInfo)

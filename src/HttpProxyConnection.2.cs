@@ -19,7 +19,7 @@ namespace SshClient
         // 31500 = -500, so S(false, false) runs once the deadline has passed.
         long waitFor = (asj + asi * ash - Clock.E());
         if (waitFor <= 0) {
-          afz = new SshException(302, "Timeout.");
+          lastError = new SshException(302, "Timeout.");
           await S(false, false);
         }
       }

@@ -133,12 +133,12 @@ namespace SshClient
 
 			await SetEnabledAsync(true);
 
-			// Polls until bdb is set. A dropped connection throws afz if it is set, otherwise
+			// Polls until bdb is set. A dropped connection throws lastError if it is set, otherwise
 			// error 32000.
 			while (bdb == null)
 			{
 				if (!IsConnected())
-					throw afz == null ? new SshException(32000, "Connection closed.") : afz;
+					throw lastError == null ? new SshException(32000, "Connection closed.") : lastError;
 				await ((IConnectionFlush)this).J();
 			}
 

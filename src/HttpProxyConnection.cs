@@ -204,7 +204,7 @@
         {
           return;
         }
-        this.afz = null;
+        this.lastError = null;
         this.handshakeStage = 0;
         if (Ku())
         {
@@ -217,9 +217,9 @@
         {
           await this.recordLayer.SetRemoteHostAsync(target);
           this.recordLayer.SetRemotePort(targetPort);
-          if (this.afz != null)
+          if (this.lastError != null)
           {
-            throw this.afz;
+            throw this.lastError;
           }
           ApplyBufferState();
           await this.recordLayer.f(true, wait);
@@ -248,7 +248,7 @@
         }
         if (this.connectionState != 2)
         {
-          throw this.afz ?? new SshException(32000, "Connection closed.");
+          throw this.lastError ?? new SshException(32000, "Connection closed.");
         }
       }
 
@@ -268,7 +268,7 @@
         this.recordFlag = false;
         this.isTrusted = true;
         this.proxySettings = new FirewallHandle();
-        this.afz = null;
+        this.lastError = null;
       }
 
       /// <summary>Interrupt: a connect still in progress is abandoned.</summary>
@@ -276,7 +276,7 @@
       {
         if (this.connectionState == 1)
         {
-          this.afz = new SshException(301, "Interrupted.");
+          this.lastError = new SshException(301, "Interrupted.");
           await S(false, false);
         }
       }
@@ -1675,7 +1675,7 @@
           {
             string errorMessage = "Firewall error after digest authentication. Expected a status code beginning with 2 but got: " + statusCode + " " + reasonPhrase;
             // The close reports this error to the waiting connect, not "Connection closed.".
-            this.afz = new SshException(118, errorMessage);
+            this.lastError = new SshException(118, errorMessage);
             await S(false, false);
             NotifyStatus(118, this.bax.E());
             throw new SshException(118, errorMessage);
@@ -2005,7 +2005,7 @@
         {
           error = new SshException(700, "Connection failed.");
         }
-        this.afz = error;
+        this.lastError = error;
         this.proxyHandler = 0;
         this.connectionState = 0;
         BufferPool.d(age);
@@ -2066,11 +2066,11 @@
       {
         if (error != null)
         {
-          this.afz = error;
+          this.lastError = error;
         }
-        else if (this.connectionState == 1 && this.afz == null)
+        else if (this.connectionState == 1 && this.lastError == null)
         {
-          this.afz = new SshException(32000, "Connection closed.");
+          this.lastError = new SshException(32000, "Connection closed.");
         }
         this.proxyHandler = 0;
         this.connectionState = 0;
@@ -2234,12 +2234,12 @@
       }
 
       /// <summary>
-      /// Polls in steps of about 20 units until afz is set or the event queue reports through r();
+      /// Polls in steps of about 20 units until lastError is set or the event queue reports through r();
       /// it blocks the calling thread while it waits.
       /// </summary>
       protected internal virtual void WaitForReady()
       {
-        while (this.afz == null)
+        while (this.lastError == null)
         {
           if (eventQueue.r())
           {
@@ -2369,7 +2369,7 @@
 
         if (error == null)
         {
-          e("SSL handshake complete.", this.afz);
+          e("SSL handshake complete.", this.lastError);
           if (recordLayer.Ie() != null)
           {
             object session = recordLayer.Ie().Ij();
@@ -2392,7 +2392,7 @@
         else
         {
           this.r((Exception)error);
-          this.e("SSL connection broken.", this.afz);
+          this.e("SSL connection broken.", this.lastError);
           try
           {
             // Closing after a failed handshake is best effort; an SshException here is swallowed

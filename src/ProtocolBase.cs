@@ -7,7 +7,7 @@ namespace SshClient
 {
   /// <summary>
   /// Instance base of every engine (HttpProxyConnection, CertificateManager): the charset used
-  /// for text, the sync object the component hands in, the owning thread R, the last error afz,
+  /// for text, the sync object the component hands in, the owning thread R, the last error lastError,
   /// the timeout, the DoEvents tick and the Config, Error and Timeout virtuals that each layer
   /// overrides. The static defaults live in Defaults.
   /// </summary>
@@ -21,7 +21,7 @@ namespace SshClient
     // The owning thread; when set, events raised on other threads are queued to it.
     protected internal object R = null;
     // The error that ended the last connection or lookup, if any.
-    protected internal SshException afz = null;
+    protected internal SshException lastError = null;
     // Cancels pending waits on the semaphores of the socket layer.
     protected internal CancellationToken afj = CancellationToken.None;
     // Encodes text in the current charset.
@@ -140,7 +140,7 @@ namespace SshClient
     void IEngineBase.d(string value) { buildNumber = value; }
     string IEngineBase.H() { return r(); }
     object IEngineBase.i() { return age; }
-    void IEngineBase.V(EngineException error) { afz = error as SshException ?? new SshException(error, error.i(), error.c()); }
+    void IEngineBase.V(EngineException error) { lastError = error as SshException ?? new SshException(error, error.i(), error.c()); }
     void IEngineBase.SetProductName(string value) { productName = value; }
     void IEngineBase.SetBuildNumber(string value) { buildNumber = value; }
     string IEngineBase.GetCharset() { return r(); }

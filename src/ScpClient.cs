@@ -613,10 +613,10 @@ namespace SshClient
 
 			string options = "-f" + (this.preserveFileTime ? "p" : "") + (this.recursiveMode ? "r " : " ");
 			bool isDir = this.recursiveMode || ScpClient.HasWildcard(source);
-			this.afz = null;
+			this.lastError = null;
 			await this.StartScpCommandAsync(options + ScpClient.QuotePath(source));
 
-			this.HandleTransferError(this.afz, "", "", "", false);
+			this.HandleTransferError(this.lastError, "", "", "", false);
 			await this.SendKexPacketAsync(this.scpChannel, ScpClient.AckBytes);
 
 			Exception error = null;
@@ -630,7 +630,7 @@ namespace SshClient
 					this.expectedSize = -1;
 					this.expectingData = false;
 					this.receivedSize = 0;
-					this.afz = null;
+					this.lastError = null;
 					string line = "";
 					while (ScpClient.IsEmpty(line) && this.channelOpen) {
 						try {
@@ -648,7 +648,7 @@ namespace SshClient
 						}
 						break;
 					}
-					this.HandleTransferError(this.afz, "", "", "", false);
+					this.HandleTransferError(this.lastError, "", "", "", false);
 					if (line.StartsWith("T", StringComparison.Ordinal)) {
 						StringTokenizer fields = new StringTokenizer(ArrayHelper.WU(line, 1), " ");
 						this.lastModifiedTime = 0;
@@ -756,14 +756,14 @@ namespace SshClient
 						try {
 							this.expectingData = true;
 							await this.SendKexPacketAsync(this.scpChannel, ScpClient.AckBytes);
-							while (this.expectingData && this.afz == null) {
+							while (this.expectingData && this.lastError == null) {
 								await ((IConnectionFlush)this).J();
 								if (!this.IsConnected()) {
 									string disconnected = "Encountered error while waiting for packet: server disconnected.";
 									throw new SshException(1001, disconnected);
 								}
 								this.CheckInterrupted();
-								if (this.HandleTransferError(this.afz, this.currentLocalFile, this.currentFileName, this.currentRemotePath, isDir)) {
+								if (this.HandleTransferError(this.lastError, this.currentLocalFile, this.currentFileName, this.currentRemotePath, isDir)) {
 									break;
 								}
 							}
@@ -794,8 +794,8 @@ namespace SshClient
 						ExceptionDispatchInfo.Capture(transferError).Throw();
 					}
 					if (ownsStream) this.UpdateFileTime(this.currentLocalFile, false);
-					if (this.afz != null && this.afz.d() == 301) {
-						throw this.afz;
+					if (this.lastError != null && this.lastError.d() == 301) {
+						throw this.lastError;
 					}
 				}
 				if (this.downloadStream != null && ((HttpProxyConnection)this).isSecure) {
@@ -1116,7 +1116,7 @@ namespace SshClient
 				}
 				catch (IOException ex) {
 					string strErr = "Cannot write LocalFile: " + SshException.E(ex);
-					this.afz = new SshException(304, strErr);
+					this.lastError = new SshException(304, strErr);
 					this.expectingData = false;
 				}
 			}

@@ -202,7 +202,7 @@ namespace SshClient {
       while ((esh != 4)) {
         if ((IsConnected() == false)) {
           string message = "Other end disconnected during key negotiation.";
-          throw ((afz == null) ? new SshClient.SshException(1001, message) : afz);
+          throw ((lastError == null) ? new SshClient.SshException(1001, message) : lastError);
         };
         await ((SshClient.IConnectionFlush)this).J();
       };

@@ -606,7 +606,7 @@ private HappyEyeballsState happyEyeballs=(HappyEyeballsState)null;
     while(biv != 0){
       await MB((Int32)1);
     }
-    bil.afz = (SshException)null;
+    bil.lastError = (SshException)null;
     bis = bit = biu = (Int32)0;
     biv = 0;
     if(this.remoteAddress == (IPAddress)null){
@@ -878,7 +878,7 @@ private HappyEyeballsState happyEyeballs=(HappyEyeballsState)null;
         }
       }
     }catch(Exception ex){
-      bil.afz = new SshException(ex);
+      bil.lastError = new SshException(ex);
     }
   }
 
@@ -906,7 +906,7 @@ private HappyEyeballsState happyEyeballs=(HappyEyeballsState)null;
         }
       }
     }catch(Exception ex){
-      bil.afz = new SshException(ex);
+      bil.lastError = new SshException(ex);
     }
     // Waiters are signalled whether or not resolution succeeded. Callers check the stored error.
     bil.y();
