@@ -818,15 +818,7 @@ namespace SshClient
 							if (!base.i.U())
 							{
 								byte[] chunk = new byte[1024];
-								int count = 0;
-								try
-								{
-									count = current.kdw.Ms(chunk, 0, chunk.Length);
-								}
-								catch (Exception)
-								{
-									throw;
-								}
+								int count = current.kdw.Ms(chunk, 0, chunk.Length);
 								if (count >= 0)
 								{
 									V(chunk, 0, count);

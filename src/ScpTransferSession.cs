@@ -910,17 +910,9 @@ namespace SshClient
                         if (!this.V.U())
                         {
                             byte[] source = new byte[1024];
-                            int num = 0;
-                            try
-                            {
-                                num = await news.N.W(source, 0, source.Length);
-                            }
-                            catch (Exception readError)
-                            {
-                                throw new SshException(readError);
-                            }
                             // Read failures are raised and end this item through the handler
                             // below.
+                            int num = await news.N.W(source, 0, source.Length);
                             if (num >= 0)
                             {
                                 await this.g(source, 0, num);

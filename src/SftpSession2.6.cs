@@ -67,20 +67,15 @@ namespace SshClient {
 				// At most five writes are in flight, and none is queued past Timeout, which serves
 				// as the end offset of the upload.
 				while (context.RequestIdCount() < 5 && context.ChannelWindow < context.Timeout) {
-					try {
-						// Each write covers min(chunkSize, Timeout - ChannelWindow); with Timeout
-						// 10000, ChannelWindow 9000 and chunkSize 4096 the last chunk is 1000
-						// bytes.
-						int chunk = ((context.Timeout - (int)context.ChannelWindow > chunkSize) ? chunkSize : (context.Timeout - (int)context.ChannelWindow));
-						SftpPacket writeCommand = SftpPacketFactory.CreateWriteRequest(context.SessionId, context.BytesReceived, context.InitialVector, (int)context.ChannelWindow, chunk, priority, commandBytes, receiveBuffer);
-						int written = await (ReadBytesAsync(writeCommand));
-						context.BytesReceived += chunk;
-						context.ChannelWindow += chunk;
-						context.EnqueueRequestId(written);
-					}
-					catch (IOException) {
-						throw;
-					}
+					// Each write covers min(chunkSize, Timeout - ChannelWindow); with Timeout
+					// 10000, ChannelWindow 9000 and chunkSize 4096 the last chunk is 1000
+					// bytes.
+					int chunk = ((context.Timeout - (int)context.ChannelWindow > chunkSize) ? chunkSize : (context.Timeout - (int)context.ChannelWindow));
+					SftpPacket writeCommand = SftpPacketFactory.CreateWriteRequest(context.SessionId, context.BytesReceived, context.InitialVector, (int)context.ChannelWindow, chunk, priority, commandBytes, receiveBuffer);
+					int written = await (ReadBytesAsync(writeCommand));
+					context.BytesReceived += chunk;
+					context.ChannelWindow += chunk;
+					context.EnqueueRequestId(written);
 				}
 				context.Retries = 4;
 				break;

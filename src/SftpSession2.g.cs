@@ -128,23 +128,19 @@ internal sealed partial class SftpSession2 : ScpCommandBase {
 							request.Options = new FileTimeConverter().d(request.Offset);
 						}
 						request.InitialVector = new byte[request.ChannelId];
-						try {
-							int read = await request.ControlTransport.W(request.InitialVector, 0, request.InitialVector.Length);
-							if (!(read > 0)) {
-								if (request.Disposed && request.Options.W(FileTimeConverter.L()) > 0) {
-									continue;
-								}
-								request.Retries = request.RequestIdCount() == 0 ? 7 : 6;
-								exhausted = true;
-							} else {
-								SftpPacket packet = SftpPacketFactory.N(request.SessionId, request.BytesReceived, request.InitialVector, 0, read, request.Length, request.ReadBuffer, request.WriteBuffer);
-								int requestId = await ReadBytesAsync(packet);
-								request.EnqueueRequestId(requestId);
-								request.BytesReceived += read;
-								request.ChannelWindow += read;
+						int read = await request.ControlTransport.W(request.InitialVector, 0, request.InitialVector.Length);
+						if (!(read > 0)) {
+							if (request.Disposed && request.Options.W(FileTimeConverter.L()) > 0) {
+								continue;
 							}
-						} catch (IOException) {
-							throw;
+							request.Retries = request.RequestIdCount() == 0 ? 7 : 6;
+							exhausted = true;
+						} else {
+							SftpPacket packet = SftpPacketFactory.N(request.SessionId, request.BytesReceived, request.InitialVector, 0, read, request.Length, request.ReadBuffer, request.WriteBuffer);
+							int requestId = await ReadBytesAsync(packet);
+							request.EnqueueRequestId(requestId);
+							request.BytesReceived += read;
+							request.ChannelWindow += read;
 						}
 					}
 					if (!exhausted) {
