@@ -390,7 +390,7 @@ internal sealed class Umac {
 	/// hold streams*8 bytes, the size L1Finish and HashFullBlock return.
 	/// </summary>
 	private void PolyStep(byte[] data){
-		Word64 marker = new Word64(0XFFFFFFFF);
+		Word64 marker = new Word64(0xFFFFFFFF);
 		for(int i = 0; i < this.streams; i++){
 			Word64 word = new Word64(data, i*8);
 			// A word whose high 32 bits equal the marker is fed as two steps, PrimeModulus64-1 and
@@ -521,7 +521,7 @@ internal sealed class Umac {
 			reduced = reduced.Subtract(ReductionModulus);
 		}
 		// Only the low 32 bits of the residue go into the tag.
-		return reduced.And(new Word64(0XFFFFFFFF));
+		return reduced.And(new Word64(0xFFFFFFFF));
 	}
 
 	//Returns an array streams*8 bytes in length
