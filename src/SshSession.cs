@@ -157,7 +157,7 @@ namespace SshClient {
       outputStream = stream;
     }
 
-    public async Task FinishTransferAsync() {
+    public async Task UploadFileAsync() {
       CheckIdle();
 
       bool connected = false;
@@ -188,7 +188,7 @@ namespace SshClient {
       if (ex != null) {
         ExceptionDispatchInfo.Capture(ex).Throw();
       }
-    } // FinishTransferAsync
+    } // UploadFileAsync
 
     private async Task SendFileAsync() {
       IDataStream stream = null;
@@ -317,7 +317,7 @@ namespace SshClient {
       inputStream = stream;
     }
 
-    public async Task CloseShellAsync() {
+    public async Task DownloadFileAsync() {
       CheckIdle();
 
       bool connected = false;
@@ -346,7 +346,7 @@ namespace SshClient {
       if (ex != null) {
         ExceptionDispatchInfo.Capture(ex).Throw();
       }
-    } // CloseShellAsync
+    } // DownloadFileAsync
 
     private async Task ReceiveFileAsync() {
       IDataStream fi = null;
