@@ -1,7 +1,7 @@
 using System;
 namespace SshClient {
 	internal sealed partial class SftpSession2 : ScpCommandBase {
-		private sealed partial class CopyFileStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine {
+		private sealed partial class SetFileAttributesStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine {
 			/// <summary>
 			/// Sets a remote file's attributes, one step per pass. Job.Retries records the step to
 			/// resume at: 0 start, 3 open a handle, 4 wait for the open reply, 9 send the attribute
@@ -13,7 +13,7 @@ namespace SshClient {
 				int state = State;
 				int stage;
 				System.Runtime.CompilerServices.TaskAwaiter<int> openAwaiter;
-				SftpSession2.CopyFileStateMachine machine;
+				SftpSession2.SetFileAttributesStateMachine machine;
 				System.Runtime.CompilerServices.TaskAwaiter openFlushAwaiter;
 				System.Runtime.CompilerServices.TaskAwaiter openStatusAwaiter;
 				System.Runtime.CompilerServices.TaskAwaiter<int> setAwaiter;
@@ -58,7 +58,7 @@ L0:
 								// at the stored step.
 								if (Job.LastException != null)
 									throw Job.LastException;
-								SftpSession2.CopyFileStateMachine current = this;
+								SftpSession2.SetFileAttributesStateMachine current = this;
 								stage = Job.Retries;
 								current.Stage = stage;
 								// Steps not listed here, including 99 after completion, fall
@@ -99,7 +99,7 @@ L0:
 										State = state = 0;
 										this.IntAwaiter = openAwaiter;
 										machine = this;
-										(this).Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter<int>, SftpSession2.CopyFileStateMachine>(ref openAwaiter, ref machine);
+										(this).Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter<int>, SftpSession2.SetFileAttributesStateMachine>(ref openAwaiter, ref machine);
 										return;
 									default:
 										goto L28;
@@ -134,7 +134,7 @@ L3:
 						State = state = 1;
 						this.VoidAwaiter = openFlushAwaiter;
 						machine = this;
-						(this).Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, SftpSession2.CopyFileStateMachine>(ref openFlushAwaiter, ref machine);
+						(this).Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, SftpSession2.SetFileAttributesStateMachine>(ref openFlushAwaiter, ref machine);
 						return;
 L4:
 						;
@@ -159,7 +159,7 @@ L6:
 						State = state = 2;
 						this.VoidAwaiter = openStatusAwaiter;
 						machine = this;
-						(this).Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, SftpSession2.CopyFileStateMachine>(ref openStatusAwaiter, ref machine);
+						(this).Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, SftpSession2.SetFileAttributesStateMachine>(ref openStatusAwaiter, ref machine);
 						return;
 L7:
 						;
@@ -202,7 +202,7 @@ L9:
 						State = state = 3;
 						this.IntAwaiter = setAwaiter;
 						machine = this;
-						(this).Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter<int>, SftpSession2.CopyFileStateMachine>(ref setAwaiter, ref machine);
+						(this).Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter<int>, SftpSession2.SetFileAttributesStateMachine>(ref setAwaiter, ref machine);
 						return;
 L10:
 						;
@@ -229,7 +229,7 @@ L12:
 						State = state = 4;
 						this.VoidAwaiter = setFlushAwaiter;
 						machine = this;
-						(this).Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, SftpSession2.CopyFileStateMachine>(ref setFlushAwaiter, ref machine);
+						(this).Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, SftpSession2.SetFileAttributesStateMachine>(ref setFlushAwaiter, ref machine);
 						return;
 L13:
 						;
@@ -252,7 +252,7 @@ L15:
 						State = state = 5;
 						this.VoidAwaiter = setStatusAwaiter;
 						machine = this;
-						(this).Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, SftpSession2.CopyFileStateMachine>(ref setStatusAwaiter, ref machine);
+						(this).Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, SftpSession2.SetFileAttributesStateMachine>(ref setStatusAwaiter, ref machine);
 						return;
 L16:
 						;
@@ -289,7 +289,7 @@ L18:
 						State = state = 6;
 						this.IntAwaiter = closeAwaiter;
 						machine = this;
-						(this).Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter<int>, SftpSession2.CopyFileStateMachine>(ref closeAwaiter, ref machine);
+						(this).Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter<int>, SftpSession2.SetFileAttributesStateMachine>(ref closeAwaiter, ref machine);
 						return;
 L19:
 						;
@@ -316,7 +316,7 @@ L21:
 						State = state = 7;
 						this.VoidAwaiter = closeFlushAwaiter;
 						machine = this;
-						(this).Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, SftpSession2.CopyFileStateMachine>(ref closeFlushAwaiter, ref machine);
+						(this).Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, SftpSession2.SetFileAttributesStateMachine>(ref closeFlushAwaiter, ref machine);
 						return;
 L22:
 						;
@@ -339,7 +339,7 @@ L24:
 						State = state = 8;
 						this.VoidAwaiter = closeStatusAwaiter;
 						machine = this;
-						(this).Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, SftpSession2.CopyFileStateMachine>(ref closeStatusAwaiter, ref machine);
+						(this).Builder.AwaitUnsafeOnCompleted<System.Runtime.CompilerServices.TaskAwaiter, SftpSession2.SetFileAttributesStateMachine>(ref closeStatusAwaiter, ref machine);
 						return;
 L25:
 						;

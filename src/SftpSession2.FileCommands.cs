@@ -1628,7 +1628,7 @@ namespace SshClient {
       }
     }
 
-    private sealed partial class CopyFileStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine {
+    private sealed partial class SetFileAttributesStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine {
       public int State;
 
       public System.Runtime.CompilerServices.AsyncTaskMethodBuilder Builder;
@@ -1681,7 +1681,7 @@ namespace SshClient {
 
       private System.Runtime.CompilerServices.TaskAwaiter VoidAwaiter;
 
-      public CopyFileStateMachine() {
+      public SetFileAttributesStateMachine() {
       }
     }
   }

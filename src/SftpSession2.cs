@@ -289,7 +289,7 @@ internal sealed partial class SftpSession2:ScpCommandBase {
         case 8: await ListDirectoryStepAsync(request); break;
         case 9: { CreateDirectoryStateMachine m = new CreateDirectoryStateMachine { Owner = this, Session = request, State = -1, Builder = AsyncTaskMethodBuilder.Create() }; m.Builder.Start(ref m); await m.Builder.Task; break; }
         case 10: { RemoveDirectoryStateMachine m = new RemoveDirectoryStateMachine { Owner = this, Session = request, State = -1, Builder = AsyncTaskMethodBuilder.Create() }; m.Builder.Start(ref m); await m.Builder.Task; break; }
-        case 12: { CopyFileStateMachine m = new CopyFileStateMachine { Owner = this, Job = request, State = -1, Builder = AsyncTaskMethodBuilder.Create() }; m.Builder.Start(ref m); await m.Builder.Task; break; }
+        case 12: { SetFileAttributesStateMachine m = new SetFileAttributesStateMachine { Owner = this, Job = request, State = -1, Builder = AsyncTaskMethodBuilder.Create() }; m.Builder.Start(ref m); await m.Builder.Task; break; }
         case 13: { LoadFileInfoStateMachine m = new LoadFileInfoStateMachine { Owner = this, Job = request, State = -1, Builder = AsyncTaskMethodBuilder.Create() }; m.Builder.Start(ref m); await m.Builder.Task; break; }
         case 14: await CreateFileStepAsync(request); break;
         case 16: await StatvfsAsync(request); break;
