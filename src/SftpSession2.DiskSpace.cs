@@ -52,9 +52,9 @@ namespace SshClient {
       }
     }
     #if !NETSTANDARD2_0
-    public async Task<string> FileTimeAsync(bool useCache)
+    public async Task<string> GetDiskSpaceAsync(bool useCache)
     #else
-    private async Task<string> FileTimeAsync(bool useCache)
+    private async Task<string> GetDiskSpaceAsync(bool useCache)
     #endif
     {
       SftpSessionState context = CreateRequest(16);

@@ -641,7 +641,7 @@ internal sealed partial class SftpSession2:ScpCommandBase {
   public Task qU(bool useCache) { return ListDirectoryAsync(useCache); }
   public Task<RemoteFileInfo> qL(bool useCache) { return QueryAttributesAsync(useCache); }
   public Task H(RemoteFileInfo attributes, bool useCache) { return UpdateAttributesAsync(attributes, useCache); }
-  public Task ReadLineWaitAsync(bool useCache) { return FileTimeAsync(useCache); }
+  public Task ReadLineWaitAsync(bool useCache) { return GetDiskSpaceAsync(useCache); }
   public Task rD(string path) { return ReadLinkAsync(path); }
   public Task rt(string path) { return ChangeRemotePathAsync(path); }
   public Task SyncAttributesAsync(string directory, string path) { return ResetTransferAsync(directory, path); }

@@ -193,7 +193,7 @@ namespace SshClient
 				// response read is expected to refresh them.
 				if (UsesProxy)
 				{
-					await ProxyChannelState.ReadLineWaitAsync(false);
+					await ProxyChannelState.GetDiskSpaceAsync(false);
 					DataOffset = ProxyChannelState.GetReceivedBytes();
 					DataLength = ProxyChannelState.GetDroppedBytes();
 				}
