@@ -980,18 +980,8 @@ namespace SshClient
                         }
                     }
 
-                    // The item leaves the queue only after cleanup. After the last item the remote
-                    // side is signalled and drained until it reports done.
+                    // The item leaves the queue only after cleanup.
                     this.pendingItems.RemoveAt(0);
-                    if (this.pendingItems.Count == 0)
-                    {
-                        await this.Lh();
-
-                        while (!this.Lq())
-                        {
-                            await ((IConnectionFlush)this.V).J();
-                        }
-                    }
                     this.fjm = 0;
                 }
 
@@ -1001,8 +991,8 @@ namespace SshClient
                 }
             }
 
-            // With nothing queued, as for a wildcard that matches no file, the channel is closed
-            // as after the last item.
+            // After the last item, or with nothing queued (a wildcard that matches no file), the
+            // remote side is signalled and drained until it reports done.
             if (this.pendingItems.Count == 0 && !this.Lq())
             {
                 await this.Lh();
