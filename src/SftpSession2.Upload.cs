@@ -35,8 +35,9 @@ internal sealed partial class SftpSession2 : ScpCommandBase {
 							try {
 								if (request.FileSize > 0L) request.ControlTransport.lB(request.FileSize);
 							} catch (IOException) {
-								serverEndpoint.R(305, "Failed to skip '" + request.FileSize.ToString() + "' bytes for upload stream.");
-								throw new SshException(305, "Failed to skip '" + request.FileSize.ToString() + "' bytes for upload stream.");
+								string skipError = "Failed to skip '" + request.FileSize.ToString() + "' bytes for upload stream.";
+								serverEndpoint.R(305, skipError);
+								throw new SshException(305, skipError);
 							}
 							request.CloseOnDispose = serverEndpoint.MG();
 							try {

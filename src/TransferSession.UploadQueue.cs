@@ -85,8 +85,9 @@ namespace SshClient
 						}
 						catch (IOException)
 						{
-							this.NotifyStatus(305, "Failed to skip '" + this.Position + "' bytes for upload stream.");
-							throw new SshException(305, "Failed to skip '" + this.Position + "' bytes for upload stream.");
+							string skipError = "Failed to skip '" + this.Position + "' bytes for upload stream.";
+							this.NotifyStatus(305, skipError);
+							throw new SshException(305, skipError);
 						}
 						session.SetUploadStream("", this.WriteStream, base.isSecure);
 						try

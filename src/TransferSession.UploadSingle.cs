@@ -82,10 +82,10 @@ else{
 					}
 					catch(System.IO.IOException closeIoError)
 					{
-						this.NotifyStatus(305,"Failed to skip '" + this.Position.ToString() + "' " +
-							"bytes for upload stream.");
-						throw(new SshException(305,"Failed to skip '" + this.Position.ToString() + "' " +
-							"bytes for upload stream."));
+						string skipError = "Failed to skip '" + this.Position.ToString() + "' " +
+							"bytes for upload stream.";
+						this.NotifyStatus(305,skipError);
+						throw(new SshException(305,skipError));
 					}
 
 					item.SetUploadStream("", this.WriteStream, ((HttpProxyConnection)this).isSecure);
