@@ -1348,12 +1348,12 @@
         }
         requestText += BuildUserAgentHeader();
         await ProcessRecordAsync(ArrayHelper.jw(requestText));
+        // afo is the blank line that ends the headers; buffered data follows it.
+        await ProcessRecordAsync(Defaults.afo);
         if (this.receiveBuffer.Length != 0)
         {
           await ProcessRecordAsync(this.receiveBuffer);
         }
-        // afo is written after the body as the request's closing bytes.
-        await ProcessRecordAsync(Defaults.afo);
       }
 
       private async Task SendFlaggedAsync(byte[] data, bool isFinal)
@@ -1391,12 +1391,13 @@
           try
           {
             // Index 9 is the first digit of the status code in a line such as "HTTP/1.0
-            // 200 OK", since "HTTP/1.x " is nine characters; 50 is '2' and 52 is '4'.
+            // 200 OK", since "HTTP/1.x " is nine characters; 50 is '2'. Any other status is
+            // a firewall error.
             if (this.errorData[9] == 50)
             {
               await CheckAsync();
             }
-            else if (this.errorData[9] == 52)
+            else
             {
               throw new SshException(118, "Firewall error. " + ArrayHelper.Wp(this.errorData, this.bdi) + ".");
             }

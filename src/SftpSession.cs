@@ -781,6 +781,10 @@ internal sealed class SftpSession : SshConnection, ISftpHost {
           continue;
         }
         packetLength = ArrayHelper.WG(lengthBuffer, 0);
+        // A length below 0 or above 256 KiB (the usual limit of SFTP servers) is refused.
+        if (packetLength < 0 || packetLength > 262144) {
+          throw new SshException(1014, "Invalid packet.");
+        }
         if (packetLength > packetBuffer.Length) {
           packetBuffer = new byte[packetLength];
         }

@@ -832,6 +832,8 @@ namespace SshClient
 		{
 			try
 			{
+				// A new connection clears the disconnect that the last close requested.
+				disconnectRequested = false;
 				F(host);
 				((SshSession2)this).SetBatchSize(port);
 				await OpenConnection(true);
@@ -1027,6 +1029,7 @@ private void ComputeFipsSharedSecret() {
     }
     catch (Exception ex) {
       NotifyStatus(1038, SshException.E(ex));
+      throw new SshException(1038, SshException.E(ex));
     }
     esw=new PublicKeyBlob(1, secret);
   }
@@ -1043,8 +1046,7 @@ private void ComputeFipsSharedSecret() {
 
 public override void ResetState2() {
   // The FIPS path computes ECDH secrets through the FIPS helper and other groups through
-  // KeyExchangeHasher. If ECDH fails here, secret stays null and a status is raised instead of an
-  // exception.
+  // KeyExchangeHasher. If ECDH fails, a status is raised and the key exchange fails with 1038.
   if (Defaults.aft)
     this.ComputeFipsSharedSecret();
   else if (AlgorithmNames.c(esb) || AlgorithmNames.J(esb)) {
@@ -1055,6 +1057,7 @@ public override void ResetState2() {
     }
     catch (Exception ex) {
       NotifyStatus(1038, SshException.E(ex));
+      throw new SshException(1038, SshException.E(ex));
     }
     esw=new PublicKeyBlob(1, secret);
   }
@@ -1449,7 +1452,8 @@ public override void ProcessOutput(byte[] value) {
 				// For ECDSA keys the algorithm name comes from the key blob itself.
 				return new SftpPacket(GetPublicKeyBlob(GetCertificate())).pr();
 			}
-			if (GetKeyType() == 4 && (ArrayHelper.jQ(value) || ArrayHelper.WQ(text3, "ssh-ed448")))
+			// With no configured list an EdDSA key's own name (from its blob) says which of the two it is.
+			if (GetKeyType() == 4 && (ArrayHelper.jQ(value) ? new SftpPacket(GetPublicKeyBlob(GetCertificate())).pr() == "ssh-ed448" : ArrayHelper.WQ(text3, "ssh-ed448")))
 			{
 				return "ssh-ed448";
 			}

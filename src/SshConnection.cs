@@ -158,6 +158,7 @@ namespace SshClient {
 				}
 				catch( Exception e ) {
 					NotifyStatus(1038, SshException.E(e));
+					throw new SshException(1038, SshException.E(e));
 				}
 				esw = new PublicKeyBlob(1, secret);
 			}
@@ -183,6 +184,7 @@ namespace SshClient {
 				}
 				catch( Exception e ) {
 					NotifyStatus(1038, SshException.E(e));
+					throw new SshException(1038, SshException.E(e));
 				}
 				esw = new PublicKeyBlob(1, secret);
 			}

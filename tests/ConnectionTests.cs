@@ -35,6 +35,17 @@ public class ConnectionTests {
     Assert.Equal("en", obj.c(packet, "language"));
   }
 
+  // A server's Curve25519 value that is no public key ends the key exchange with 1038, as
+  // ComputeExchangeHash meets it, instead of going on with no shared secret.
+  [Fact]
+  public void MalformedServerKeyExchangeValueFailsWith1038() {
+    IAuthSettings obj = SshclientTests.Engine(new SshclientTests.Sink());
+    obj.esb = "curve25519-sha256";
+    obj.euc = new DhKeyPair(5, new byte[32], new byte[32]);
+    obj.SetPrivateKeyBlobOverride(new byte[5]);
+    Assert.Equal(1038, Assert.Throws<SshException>(() => obj.ResetState2()).d());
+  }
+
   // Reset (obj.Xz(), as the component's Reset calls it) after other values are set: each
   // property reads the DefaultValue of the Sshclient component again.
   [Fact]
@@ -79,15 +90,17 @@ public class ConnectionTests {
 
   // A proxy that wants "proxy-secret" by Basic or Digest (its 407 with a body of "denied" or none).
   // The Basic CONNECT goes first: the right password opens the tunnel (for Digest, through the
-  // Digest exchange); a wrong one fails with 118 and the proxy's status line.
+  // Digest exchange); a wrong one fails with 118 and the proxy's status line, and so does any
+  // other refusal of the Basic CONNECT (a 503).
   [Theory]
   [InlineData("Digest", "denied", "proxy-secret", 0)]
   [InlineData("Digest", "", "proxy-secret", 0)]
   [InlineData("Basic", "denied", "proxy-secret", 0)]
   [InlineData("Basic", "denied", "wrong", 118)]
   [InlineData("Digest", "denied", "wrong", 118)]
-  public void ProxyIsPassedOnlyWithItsPassword(string scheme, string body, string password, int code) {
-    using (ConnectProxy proxy = new ConnectProxy("proxy-secret", scheme, body)) {
+  [InlineData("Basic", "denied", "wrong", 118, "503 Service Unavailable")]
+  public void ProxyIsPassedOnlyWithItsPassword(string scheme, string body, string password, int code, string status = "407 Proxy Authentication Required") {
+    using (ConnectProxy proxy = new ConnectProxy("proxy-secret", scheme, body, status)) {
       IAuthSettings obj = SshclientTests.Engine(new SshclientTests.Sink());
       Firewall firewall = ProxyFirewall(obj, 1, proxy.Port);
       firewall.User = "proxy-user";
@@ -101,7 +114,7 @@ public class ConnectionTests {
       obj.y(TestServer.Password);
       EngineException error = Assert.ThrowsAny<EngineException>(() => obj.n(TestServer.Host, TestServer.Port));
       Assert.Equal(code, error.i());
-      Assert.Contains(" 407 Proxy Authentication Required", error.Message);
+      Assert.Contains(" " + status, error.Message);
       Assert.Equal(0, proxy.Tunnels);
     }
   }
@@ -129,15 +142,17 @@ public class ConnectionTests {
 // Stands in for an HTTP proxy, on 127.0.0.1 at a free port: opens a CONNECT tunnel and relays bytes
 // both ways. Given a password, it opens the tunnel only for a CONNECT whose Basic credentials or
 // digest response (with the CONNECT target as its uri) match it, else answers 407 with a challenge
-// of its scheme and the body given; after a Basic 407 it closes, as an HTTP/1.0 proxy does.
+// of its scheme and the body given (or with the status given); after a Basic refusal it closes, as
+// an HTTP/1.0 proxy does.
 sealed class ConnectProxy : LoopbackServer {
-  private readonly string password, scheme, body;
+  private readonly string password, scheme, body, status;
   public int Tunnels;
 
-  public ConnectProxy(string password, string scheme = "Digest", string body = "denied") {
+  public ConnectProxy(string password, string scheme = "Digest", string body = "denied", string status = "407 Proxy Authentication Required") {
     this.password = password;
     this.scheme = scheme;
     this.body = body;
+    this.status = status;
   }
 
   protected override void Serve(Socket client) {
@@ -147,7 +162,7 @@ sealed class ConnectProxy : LoopbackServer {
         string target = head.Split(' ')[1];
         if (password != null && !Authorized(head, target)) {
           string challenge = scheme == "Basic" ? "Basic realm=\"raldarix\"" : "Digest realm=\"raldarix\", nonce=\"4a2f\", qop=\"auth\"";
-          client.Send(Encoding.ASCII.GetBytes("HTTP/1.0 407 Proxy Authentication Required\r\nProxy-Authenticate: " + challenge + "\r\nContent-Length: " + body.Length + "\r\n\r\n" + body));
+          client.Send(Encoding.ASCII.GetBytes("HTTP/1.0 " + status + "\r\nProxy-Authenticate: " + challenge + "\r\nContent-Length: " + body.Length + "\r\n\r\n" + body));
           if (scheme == "Basic") return;
           continue;
         }

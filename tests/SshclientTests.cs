@@ -104,6 +104,16 @@ public class SshclientTests {
     Assert.True(obj.uY());
     obj.pD();
 
+    // An Ed25519 key with an empty SSHPubKeyAuthSigAlgorithms: the key's own algorithm is sent.
+    obj = Engine(sink);
+    obj.x(TestServer.User);
+    obj.g(3);
+    obj.XO("SSHPubKeyAuthSigAlgorithms=");
+    obj.pW(new CertificateData(6, TestServer.Ed25519KeyPath, "", "*"));
+    obj.n(TestServer.Host, TestServer.Port);
+    Assert.True(obj.uY());
+    obj.pD();
+
     obj = Engine(sink);
     obj.x(TestServer.User);
     obj.g(4);

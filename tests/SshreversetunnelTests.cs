@@ -279,18 +279,20 @@ public class SshreversetunnelTests {
     }
   }
 
-  // AutoReconnect: the sshd process serving the connection dies, the engine logs on again and the
-  // forward works again.
+  // AutoReconnect, on a connection made after a logoff: the sshd process serving the connection
+  // dies, the engine logs on again and the forward works again.
   [Fact]
   public void ForwardWorksAgainAfterAReconnect() {
     using (EchoServer echo = new EchoServer()) {
       Sink sink = new Sink();
       SshEngine3 obj = LoggedOn(sink, "AutoReconnect=1", "RetryInterval=0");
+      obj.pD();
+      obj.n(TestServer.Host, TestServer.Port);
       int port = FreePort();
       obj.U("127.0.0.1", port, "127.0.0.1", echo.Port);
       Assert.True(Forwarded(port));
       KillListener(port);
-      WaitFor(() => sink.Count("Connected 0") == 2);
+      WaitFor(() => sink.Count("Connected 0") == 3);
       WaitFor(() => Forwarded(port));
       obj.pD();
     }

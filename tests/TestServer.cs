@@ -11,6 +11,7 @@ static class TestServer {
   public static string User => Environment.GetEnvironmentVariable("RALDARIX_SSH_USER") ?? "raldatest";
   public static string Password => Environment.GetEnvironmentVariable("RALDARIX_SSH_PASSWORD") ?? "";
   public static string KeyPath => Environment.GetEnvironmentVariable("RALDARIX_SSH_KEY") ?? "";
+  public static string Ed25519KeyPath => Environment.GetEnvironmentVariable("RALDARIX_SSH_ED25519_KEY") ?? "";
 }
 
 // A TCP server on 127.0.0.1 at a free port, serving each connection on a thread of its own

@@ -16,13 +16,14 @@ stop() {
 }
 trap stop EXIT
 
-# The test user, with a password and an authorized key.
+# The test user, with a password and two authorized keys (RSA and Ed25519).
 user=raldatest
 password=RaldaRix-test-1
 id "$user" >/dev/null 2>&1 || useradd -m -s /bin/bash "$user"
 echo "$user:$password" | chpasswd
 ssh-keygen -q -t rsa -b 2048 -m PEM -N '' -f "$work/user_rsa"
-install -m 644 "$work/user_rsa.pub" "$work/authorized_keys"
+ssh-keygen -q -t ed25519 -N '' -f "$work/user_ed25519"
+cat "$work/user_rsa.pub" "$work/user_ed25519.pub" > "$work/authorized_keys"
 
 # The server: its own host keys, config and pid file, on a free port.
 for type in rsa ecdsa ed25519; do ssh-keygen -q -t $type -N '' -f "$work/host_$type"; done
@@ -48,7 +49,8 @@ mkdir -p /run/sshd
 /usr/sbin/sshd -f "$work/sshd_config" -E "$work/sshd.log"
 
 export RALDARIX_SSH_HOST=127.0.0.1 RALDARIX_SSH_PORT=$port RALDARIX_SSH_USER=$user \
-  RALDARIX_SSH_PASSWORD=$password RALDARIX_SSH_KEY=$work/user_rsa
+  RALDARIX_SSH_PASSWORD=$password RALDARIX_SSH_KEY=$work/user_rsa \
+  RALDARIX_SSH_ED25519_KEY=$work/user_ed25519
 
 status=0
 mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe \

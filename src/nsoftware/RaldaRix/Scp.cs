@@ -819,14 +819,17 @@ namespace nsoftware.RaldaRix{
       lock (syncObj)
       {
         bool finished = false;
+        Exception error = null;
         // The lambda's parameter is named obj and shadows the engine field inside the callback.
         // The callback uses only the captured delegate and arguments.
         invoker.Post((object obj) => {
           try {
-            // DynamicInvoke wraps a handler exception in TargetInvocationException. The Fire
-            // method's catch therefore sees the wrapper, and the wrapper's message is the one
-            // copied into the reported error text.
+            // DynamicInvoke wraps a handler exception in TargetInvocationException. The handler's
+            // own exception is thrown again on this thread after the wait, so the Fire method's
+            // catch reports it as it does for a direct call.
             onEventDelegate.DynamicInvoke(new object[]{this, onEventArgs});
+          }catch (Exception ex) {
+            error = ex.InnerException ?? ex;
           }finally {
             finished = true;
           }
@@ -837,6 +840,7 @@ namespace nsoftware.RaldaRix{
         {
           SshClient.BufferPool.Wait(syncObj, 10);
         }
+        if (error != null) throw error;
       }
     }
 

@@ -703,12 +703,18 @@ namespace nsoftware.RaldaRix {
 		{
 			lock (syncObj) {
 				bool finished = false;
+				Exception error = null;
 				invoker.Post(delegate(object obj) {
 					try {
 						// DynamicInvoke is used because one helper serves every handler type. Each
 						// delegate must take exactly (object sender, TEventArgs e), matching the
 						// object array passed here.
 						onEventDelegate.DynamicInvoke(new object[] { this, onEventArgs });
+					}
+					catch (Exception ex) {
+						// The handler's own exception, out of the TargetInvocationException, is
+						// thrown again on the waiting thread so the Fire method's catch reports it.
+						error = ex.InnerException ?? ex;
 					}
 					finally {
 						// Set in finally so the waiting loop ends even when the handler throws on
@@ -718,6 +724,7 @@ namespace nsoftware.RaldaRix {
 				while (!finished) {
 					BufferPool.Wait(syncObj, 10);
 				}
+				if (error != null) throw error;
 			}
 		}
 		#endregion

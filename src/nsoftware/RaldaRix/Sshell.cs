@@ -564,6 +564,7 @@ namespace nsoftware.RaldaRix {
 		    lock (syncObj)
 		    {
 		        bool finished = false;
+		        global::System.Exception error = null;
 		        // The engine thread blocks here until the posted handler has run on the target
 		        // context. Out-values from the handler (Packet, Response, Accept) are then visible
 		        // when the Fire method copies them back. The callback sets finished in a finally
@@ -573,6 +574,11 @@ namespace nsoftware.RaldaRix {
 		            {
 		                onEventDelegate.DynamicInvoke(new object[] {this, onEventArgs});
 		            }
+		            catch (global::System.Exception ex)
+		            {
+		                // Thrown again on the waiting thread, so the Fire method's catch reports it.
+		                error = ex.InnerException ?? ex;
+		            }
 		            finally
 		            {
 		                finished = true;
@@ -581,6 +587,7 @@ namespace nsoftware.RaldaRix {
 		        // This polls every 10 ms while holding syncObj. Other callers that lock syncObj
 		        // wait until the handler completes.
 		        while (!finished) { BufferPool.i(syncObj, 10); }
+		        if (error != null) throw error;
 		    }
 		}
 

@@ -913,9 +913,13 @@ namespace nsoftware.RaldaRix {
 		void InvokeEvent(Delegate onEventDelegate, object onEventArgs) {
 			lock (syncObj) {
 				bool finished = false;
+				Exception error = null;
 				invoker.Post(new SendOrPostCallback(delegate {
 					try {
 						onEventDelegate.DynamicInvoke(this, onEventArgs);
+					} catch (Exception ex) {
+						// Thrown again on the waiting thread, so the Fire method's catch reports it.
+						error = ex.InnerException ?? ex;
 					} finally {
 						finished = true;
 					}
@@ -924,6 +928,7 @@ namespace nsoftware.RaldaRix {
 				while (!finished) {
 					BufferPool.i(syncObj, 10);
 				}
+				if (error != null) throw error;
 			}
 		}
 

@@ -759,6 +759,7 @@ namespace nsoftware.RaldaRix{
             lock (syncObj)
             {
                 bool finished = false;
+                Exception error = null;
                 // Post is asynchronous, so completion is tracked through the captured flag instead
                 // of a return value. The lambda parameter named obj shadows the engine field
                 // inside this callback.
@@ -768,11 +769,14 @@ namespace nsoftware.RaldaRix{
                     {
                         onEventDelegate.DynamicInvoke(this, onEventArgs);
                     }
+                    catch (Exception ex)
+                    {
+                        // Thrown again on the waiting thread, so the Fire method's catch sees it.
+                        error = ex.InnerException ?? ex;
+                    }
                     finally
                     {
                         // Set in finally so a throwing handler still releases the waiting thread.
-                        // The exception itself is not rethrown on this thread, so the Fire
-                        // method's catch never sees it.
                         finished = true;
                     }
                 }, null);
@@ -784,6 +788,7 @@ namespace nsoftware.RaldaRix{
                 {
                     BufferPool.i(syncObj, 10);
                 }
+                if (error != null) throw error;
             }
         }
 

@@ -773,15 +773,18 @@ namespace nsoftware.RaldaRix {
 		private void InvokeEvent(Delegate onEventDelegate, object onEventArgs) {
 			lock (syncObj) {
 				bool finished = false;
+				Exception error = null;
 				// This posts the handler to the InvokeThrough context and blocks until it has run.
 				// The caller stays inside lock(syncObj) the whole time and polls every 10 ms. If
 				// the target context's thread is itself waiting on syncObj, neither side proceeds.
 				invoker.Post(obj => {
 					try {
-					  // DynamicInvoke wraps a handler exception in TargetInvocationException. That
-					  // exception surfaces on the invoker's thread, not here, so the catch blocks
-					  // in the Fire* methods never see errors from a marshalled handler.
+					  // DynamicInvoke wraps a handler exception in TargetInvocationException. The
+					  // handler's own exception is thrown again on the waiting thread, so the
+					  // catch blocks in the Fire* methods see errors from a marshalled handler.
 					  onEventDelegate.DynamicInvoke(new object[] {this, onEventArgs});
+					} catch (Exception ex) {
+						error = ex.InnerException ?? ex;
 					} finally {
 						// This is set in finally so the wait loop ends even when the handler
 						// throws.
@@ -794,6 +797,7 @@ namespace nsoftware.RaldaRix {
 				while (!finished) {
 					BufferPool.i(syncObj, 10);
 				}
+				if (error != null) throw error;
 			}
 		}
 		#endregion

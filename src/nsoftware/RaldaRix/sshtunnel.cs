@@ -579,9 +579,13 @@ public class Sshtunnel : System.ComponentModel.Component, IComponentEngine {
   private void InvokeEvent(Delegate onEventDelegate, object onEventArgs) {
       lock (syncObj) {
            bool finished = false;
+           Exception error = null;
            invoker.Post((object obj) => { 
                try { 
                   onEventDelegate.DynamicInvoke(new object[] { this, onEventArgs }); 
+               } catch (Exception ex) {
+                  // Thrown again on the waiting thread, so the Fire method's catch reports it.
+                  error = ex.InnerException ?? ex;
                } finally {
                   finished = true;
                }
@@ -592,6 +596,7 @@ public class Sshtunnel : System.ComponentModel.Component, IComponentEngine {
              SshClient.BufferPool.i(syncObj, 10);
 
            }
+           if (error != null) throw error;
       }
   }
 
